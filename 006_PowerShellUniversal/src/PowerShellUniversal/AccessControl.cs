@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+
+namespace PowerShellUniversal
+{
+    /// <summary>
+    /// The hint names the command a serializer writes for this resource, and each property hint
+    /// names its parameter.
+    /// </summary>
+    [SerializerHint("New-PSUAccessControl")]
+    public class AccessControl : IConfigurationModel
+    {
+        [SerializerHint("Role")]
+        public string Role { get; set; }
+
+        [SerializerHint("ObjectId")]
+        public string ObjectId { get; set; }
+
+        [SerializerHint("ObjectType")]
+        public AccessControlObjectType? ObjectType { get; set; }
+
+        [SerializerHint("Type")]
+        public AccessControlType Type { get; set; }
+
+        [SerializerHint("Tag")]
+        public string Tag { get; set; }
+
+        public long Id { get; set; }
+        public bool ReadOnly { get; set; }
+
+        /// <summary>
+        /// The Role, ObjectId and Tag comparisons ignore case, and a null on the other object never
+        /// matches, even when both sides are null. Id and ReadOnly are left out.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            if (obj is AccessControl acl)
+            {
+                return acl.Role?.Equals(Role, StringComparison.OrdinalIgnoreCase) == true &&
+                    acl.ObjectId?.Equals(ObjectId, StringComparison.OrdinalIgnoreCase) == true &&
+                    acl.Tag?.Equals(Tag, StringComparison.OrdinalIgnoreCase) == true &&
+                    acl.ObjectType == ObjectType &&
+                    acl.Type == Type;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Hashes Id and compares strings with case, so entries that Equals treats as equal can
+        /// still hash differently.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            var hashCode = -1360495638;
+            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Role);
+            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(ObjectId);
+            hashCode = hashCode * -1521134295 + ObjectType.GetHashCode();
+            hashCode = hashCode * -1521134295 + Type.GetHashCode();
+            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Tag);
+            hashCode = hashCode * -1521134295 + Id.GetHashCode();
+            return hashCode;
+        }
+    }
+}

@@ -1,0 +1,15 @@
+namespace PowerShellUniversal
+{
+    /// <summary>
+    /// Kind of job.
+    /// </summary>
+    public enum JobType
+    {
+        Script,
+        Prompt,
+        /// <summary>
+        /// Workflow jobs come from workflows.
+        /// </summary>
+        Workflow
+    }
+}

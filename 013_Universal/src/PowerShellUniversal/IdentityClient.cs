@@ -1,0 +1,57 @@
+using PowerShellUniversal.Platform;
+using UniversalAutomation;   
+using Microsoft.Extensions.DependencyInjection;
+namespace PowerShellUniversal
+{
+    [PowerShellUniversal.Service(typeof(IIdentityClient), ServiceLifetime.Transient, true)]
+    public class IdentityClient : IIdentityClient
+    {
+        private IDatabase _database;
+        private IIdentityService _identityService;
+        public IdentityClient(IDatabase database, IIdentityService identityService)
+        {
+            _database = database;
+            _identityService = identityService;
+        }   
+        [Permission("security.identities", "create")]
+        public async ValueTask<Identity> CreateAsync(Identity identity)
+        {
+            await Task.CompletedTask;
+            return _identityService.CreateIdentity(identity);
+        }
+
+        [Permission("security.identities", "update")]
+        public async ValueTask UpdateAsync(Identity identity)
+        {
+            await Task.CompletedTask;
+            _identityService.UpdateIdentity(identity);
+        }
+
+        [Permission("security.identities", "delete")]
+        public async ValueTask DeleteAsync(Identity identity)
+        {
+            await _database.GetTable<Identity>().DeleteAsync(identity);
+        }
+
+        [Permission("security.identities", "read")]
+        public async ValueTask<Identity?> GetAsync(StringRequest name)
+        {
+            await Task.CompletedTask;
+            return _database.GetTable<Identity>().Where(m => m.Name == name.Value).FirstOrDefault();
+        }
+
+        [Permission("security.identities", "read")]
+        public async ValueTask<IEnumerable<Identity>> GetAllAsync()
+        {
+            await Task.CompletedTask;
+            return _database.GetTable<Identity>().ToList();
+        }
+
+        [Permission("security.identities", "read")]
+        public async ValueTask<Identity?> GetByIdAsync(LongRequest id)
+        {
+            await Task.CompletedTask;
+            return _database.GetTable<Identity>().Where(m => m.Id == id.Value).FirstOrDefault();
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using System.Threading.Tasks;
+using Daldevel.PowerShellUniversal.Admin.V1;
+using Grpc.Core;
+using PowerShellUniversal;
+
+namespace Universal.Server.Services.Admin
+{
+    internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
+    {
+        /// <summary>
+        /// Grants access only if the authorization provider says so: a missing provider always
+        /// denies, and the security context is preferred over the web identity.
+        /// </summary>
+        private async Task<bool> IsJobAuthorized(string permission, ServerCallContext context)
+        {
+            if (authorizationProvider == null)
+            {
+                return false;
+            }
+            SecurityContext? current = securityContextAccessor?.Current;
+            if (current != null)
+            {
+                var identity = current.Identity;
+                if (identity != null)
+                {
+                    string? name = identity.Name;
+                    if (name != null)
+                    {
+                        var permissions = current.Permissions;
+                        if (permissions != null)
+                        {
+                            // Synchronous check against the context's own permission set.
+                            return authorizationProvider.IsAuthorized(name, permissions, permission);
+                        }
+                    }
+                }
+            }
+            // Any missing context, identity, name or permission set falls back here to the
+            // caller's HTTP user.
+            return await authorizationProvider.IsAuthorized(context.GetHttpContext().User, permission, null);
+        }
+    }
+}

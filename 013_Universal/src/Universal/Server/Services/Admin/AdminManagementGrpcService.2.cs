@@ -1,0 +1,254 @@
+using System.Collections;
+using System.Linq.Expressions;
+using Daldevel.PowerShellUniversal.Admin.V1;
+using Grpc.Core;
+using Microsoft.AspNetCore.Http;
+using Newtonsoft.Json;
+using PowerShellUniversal;
+using PowerShellUniversal.Authentication;
+using PowerShellUniversal.Auth;
+using PowerShellUniversal.Checks;
+using PowerShellUniversal.Functions;
+using PowerShellUniversal.Middleware;
+using PowerShellUniversal.Module;
+using PowerShellUniversal.Platform;
+using PowerShellUniversal.Services;
+using UniversalAutomation;
+using UniversalAutomation.Common.Interfaces;
+
+namespace Universal.Server.Services.Admin;
+
+internal sealed partial class AdminManagementGrpcService: ManagementService.ManagementServiceBase
+{
+public override async Task<ManagementPage> List(ManagementQuery request, ServerCallContext context)
+{
+await RequireAsync(request.Kind, "read", context);
+// The page size is limited to 1..200 before any model is loaded, so a single call can never map
+// more than 200 rows into the reply.
+if (request.PageIndex < 0 || request.PageSize is < 1 or > 200) throw AdminGrpc.Invalid("RequiredFields");
+var options = await CapabilitiesAsync(request.Kind, context);
+if (request.Kind == ManagementKind.ApiKeys) return await ListAppTokensAsync(request, context, options);
+if (request.Kind == ManagementKind.Permissions) return await ListPermissionsAsync(request, context, options);
+// Cache entries are fetched with the search text here, and the same text is filtered again below
+// against the mapped values.
+IEnumerable<object> models = request.Kind == ManagementKind.Cache ? await CacheModelsAsync(context, request.Search) : Models(request.Kind);
+// Group filtering runs on the raw models before mapping, so non-members are never mapped. It costs
+// one lookup per computer.
+if (request.Kind == ManagementKind.Computers && !string.IsNullOrWhiteSpace(request.Group))
+{
+var members = new List<object>();
+foreach (var model in models)
+{
+if (await lfz.ComputerInGroupAsync(ModelName(model), request.Group)) members.Add(model);
+}
+models = members;
+}
+// The server count is computed once and passed to every computer row instead of being counted
+// again for each model.
+var servers = request.Kind == ManagementKind.Computers ? ServerCount() : 0;
+var rows = new List<ManagementItem>();
+foreach (var model in models)
+{
+// Mapping can be slow on large lists, so a cancelled call stops between rows instead of finishing
+// the whole list.
+context.CancellationToken.ThrowIfCancellationRequested();
+rows.Add(await MapAsync(model, request.Kind, context, options, null, servers));
+}
+IEnumerable<ManagementItem> values = rows;
+// Filters run after mapping because they read mapped fields such as Role.BuiltIn and
+// Identity.Roles.
+if (request.Kind == ManagementKind.Roles && !request.DisplayBuiltIn) values = values.Where(item => !item.Role.BuiltIn);
+if (request.Kind == ManagementKind.Variables && !string.IsNullOrWhiteSpace(request.Role)) values = values.Where(item => item.Identity.Roles.Contains(request.Role));
+if (!string.IsNullOrWhiteSpace(request.Search))
+values = values.Where(item => SearchValues(item).Any(value => value.Contains(request.Search, StringComparison.OrdinalIgnoreCase)));
+if (!string.IsNullOrWhiteSpace(request.Sort))
+{
+// Sorting uses a key computed per item. With no sort field, rows keep the order their source
+// returned.
+Func<ManagementItem, IComparable> key = item => SortValue(item, request.Sort);
+values = request.Descending ? values.OrderByDescending(key) : values.OrderBy(key);
+}
+// Materialized once so that TotalCount and paging both work on the same filtered and sorted set.
+var sorted = values.ToArray();
+// Clamps an out-of-range page to the last one rather than returning an empty page: 45 rows with
+// page size 20 give a last index of (45-1)/20 = 2, so a request for page 7 returns page 2. With no
+// rows, Math.Max keeps the index at 0.
+var pageIndex = Math.Min(request.PageIndex, Math.Max(0, (sorted.Length - 1) / request.PageSize));
+var page = new ManagementPage{TotalCount = sorted.Length, PageIndex = pageIndex};
+// Skip and Take run on the clamped index, so the returned PageIndex always matches the rows sent
+// back.
+page.Items.Add(sorted.Skip(pageIndex * request.PageSize).Take(request.PageSize));
+return page;
+}
+public override async Task<ManagementItem> Get(ManagementReference request, ServerCallContext context)
+{
+await RequireAsync(request.Kind, "read", context);
+return await MapAsync(await FindAsync(request, context), request.Kind, context);
+}
+public override async Task<ManagementOptions> GetOptions(ManagementReference request, ServerCallContext context)
+{
+await RequireAsync(request.Kind, "read", context);
+var result = new ManagementOptions
+{
+CanCreate = request.Kind is not (ManagementKind.Sessions or ManagementKind.Cache or ManagementKind.Log) && await AuthorizedAsync(request.Kind, "create", context),
+CanEdit = await CanEditAsync(request.Kind),
+CanUpdate = await AuthorizedAsync(request.Kind, "update", context),
+CanDelete = await AuthorizedAsync(request.Kind, "delete", context),
+PageSize = 20,
+CanPermissions = await lfi.IsAuthorized(context.GetHttpContext().User, "security.permissions/create"),
+CanClearClaims = request.Kind == ManagementKind.Roles && await AuthorizedAsync(request.Kind, "update", context),
+CanImportWindows = request.Kind == ManagementKind.Roles && OperatingSystem.IsWindows() && await AuthorizedAsync(request.Kind, "create", context)
+};
+if (IsPortalKind(request.Kind)) await AddPortalOptionsAsync(result, request.Kind, context);
+var identity = await lfc.GetIdentityAsync();
+if (!string.IsNullOrWhiteSpace(identity?.Settings))
+{
+// If the stored settings deserialize to null, defaults are used and the warning flag is false.
+var settings = JsonConvert.DeserializeObject<IdentitySettings>(identity.Settings) ?? new IdentitySettings();
+// Only the listed stored page sizes are honoured. Any other value leaves the default of 20.
+if (settings.PageSize is 10 or 20 or 50 or 100) result.PageSize = settings.PageSize;
+result.HideLegacyAgentDeprecationWarning = settings.HideLegacyAgentDeprecationWarning;
+}
+if (request.Kind is ManagementKind.Identities or ManagementKind.Roles or ManagementKind.Variables or ManagementKind.Documentation)
+{
+Add(result, "roles", lew.Get<Role>().Select(item => item.Name));
+}
+if (request.Kind is ManagementKind.Endpoints or ManagementKind.Documentation)
+{
+var tabs = new List<string>();
+foreach (var item in new (string Tab, string Operation)[] {("endpoints", "apis.endpoints"), ("docs", "apis.docs"), ("ratelimits", "platform.ratelimits")})
+{
+if (await lfi.IsAuthorized(context.GetHttpContext().User, $"{item.Operation}/read"))
+tabs.Add(item.Tab);
+}
+var list = new ManagementChoiceList();
+list.Values.Add(tabs);
+result.Choices["api_tabs"] = list;
+}
+if (request.Kind == ManagementKind.ApiKeys)
+{
+var settings = lew.GetTable<Settings>().First();
+result.EnhancedAppTokenSecurity = settings.EnhancedAppTokenSecurity;
+// A stored zero lifetime means unset, so the defaults 5300 and 30 are used instead.
+result.MaximumTokenLifetime = settings.MaximumTokenLifetime == 0 ? 5300 : settings.MaximumTokenLifetime;
+// The default lifetime is clamped to 1..maximum. A maximum of 10 with a stored default of 30 gives
+// 10.
+result.DefaultTokenLifetime = Math.Clamp(settings.DefaultTokenLifetime == 0 ? 30 : settings.DefaultTokenLifetime, 1, result.MaximumTokenLifetime);
+// Role and identity choices are sent only to callers who may create tokens.
+if (result.CanCreate)
+{
+Add(result, "roles", lew.Get<Role>().Select(item => item.Name));
+Add(result, "identities", lew.Get<Identity>().Where(item => item.Name != "System" && !item.System).Select(item => item.Name));
+}
+}
+if (request.Kind == ManagementKind.Variables) Add(result, "vaults", lfh.GetVaults().Select(item => item.Name));
+if (request.Kind == ManagementKind.VaultSecrets) Add(result, "secret_variables", VaultSecretVariables(context).Select(item => item.Name));
+if (request.Kind is ManagementKind.Environments or ManagementKind.Triggers)
+{
+var tabs = new List<string>();
+foreach (var script in lew.Get<Script>())
+{
+// A script is offered only if the caller may read it, so the list differs from user to user.
+if (!string.IsNullOrWhiteSpace(script.FullPath) && await lfi.IsAuthorized(context.GetHttpContext().User, $"{script.Resource}/read")) tabs.Add(script.FullPath);
+}
+Add(result, "scripts", tabs);
+}
+if (request.Kind == ManagementKind.Triggers)
+{
+Add(result, "environments", lew.Get<ExecutionEnvironment>().Select(item => item.Name));
+Add(result, "dashboards", lew.Get<Dashboard>().Select(item => item.Name));
+Add(result, "variables", lew.Get<PowerShellUniversal.Variable>().Where(item => item.Type != "PSCredential" && item.Type != "SecureString").Select(item => item.Name));
+// Each group is offered twice, as "(All)" and "(Any)", next to the individual servers.
+Add(result,"computers", lew.Get<Computer>().Where(item => item.Type == ComputerType.Server).Select(item => item.Name)
+.Concat(lew.Get<ComputerGroup>().SelectMany(item => new[] { item.Name + " (All)", item.Name + " (Any)" })));
+}
+if (request.Kind == ManagementKind.Environments)
+{
+Add(result, "variables", lew.Get<PowerShellUniversal.Variable>().Select(item => item.Name).Append("*"));
+Add(result, "credentials", lew.Get<PowerShellUniversal.Variable>().Where(item => item.Type == "PSCredential").Select(item => item.Name));
+var availability = await lfg.GetAvailabilityAsync();
+if (!availability.IsAvailable) result.Warning = availability.Error ?? "MultiPwshExecutableMissing";
+var versions = await lfg.GetPowerShellVersionsAsync();
+Add(result, "versions", versions.Where(item => item.Isolated).Select(item => item.Version));
+}
+if (request.Kind == ManagementKind.ComputerGroups)
+{
+Add(result, "tags", lew.Get<ComputerTag>().Select(item => item.Value)
+.Concat(lew.Get<ComputerGroup>().SelectMany(item => item.Tags ?? new List<string>())));
+}
+if (request.Kind == ManagementKind.PublishedFolders) Add(result, "roles", lew.Get<Role>().Select(item => item.Name));
+if (request.Kind == ManagementKind.Permissions && (result.CanCreate || result.CanUpdate)) await AddPermissionChoicesAsync(result, context);
+if (request.Kind == ManagementKind.PowerShellMiddleware)
+{
+var list = new ManagementChoiceList();
+list.Values.Add(Enum.GetNames<MiddlewareType>());
+result.Choices["middleware_types"] = list;
+}
+foreach (var name in new[] { "plus-circle", "setting", "delete", "retweet", "search", "tags", "tag", "check-circle", "close", "lock", "ellipsis", "filter", "clear", "windows", "import", "reload", "user", "global", "book", "rocket", "desktop", "team", "edit", "code", "appstore-add", "copy", "info-circle", "question-circle", "database", "robot", "warning", "cloud-server", "upload", "folder", "file", "inbox", "plus-square", "group", "folder-open", "home", "unlock", "close-circle", "export", "exclamation-circle", "file-add", "download", "folder-add", "drag", "funnel-plot", "link", "eye", "block", "barcode", "interaction" })
+result.Icons[name] = AdminMenuIcons.GetPath(name);
+return result;
+}
+public override async Task<ManagementItem> Save(SaveManagementRequest request, ServerCallContext context)
+{
+var input = request.Item ?? throw AdminGrpc.Invalid("RequiredFields");
+// A missing resource is rejected before the create/update choice, because that choice reads
+// Resource.Id.
+if (input.Kind is ManagementKind.Sessions or ManagementKind.Cache or ManagementKind.Log || input.Resource == null) throw AdminGrpc.Invalid("RequiredFields");
+// An empty Id means a create, so the create permission is checked rather than update.
+var create = string.IsNullOrWhiteSpace(input.Resource.Id);
+await RequireAsync(input.Kind, create ? "create" : "update", context);
+// Permission alone is not enough: a kind that cannot be edited is refused even for an authorized
+// caller.
+if (!await CanEditAsync(input.Kind))
+throw ReadOnly();
+// The save runs inside the write gate for this kind.
+return await lgo.RunAsync(input.Kind, () => SaveCoreAsync(input, context), context.CancellationToken);
+}
+public override async Task<DeleteResourceResponse> Delete(ManagementReference request, ServerCallContext context)
+{
+await RequireAsync(request.Kind, "delete", context);
+// Lookup, the revision check and the delete all run inside the gate, so the revision is checked
+// against the state that is actually deleted.
+return await lgo.RunAsync(request.Kind, async () =>
+{
+var model = await FindAsync(request, context);
+var item = await MapAsync(model, request.Kind, context);
+// The mapped item decides per resource whether it may be deleted, beyond the kind-level
+// permission.
+if (!item.CanDelete) throw ReadOnly();
+CheckRevision(item, request.ExpectedRevision);
+switch (model)
+{
+case Computer value: await lfz.DeleteAsync(value); break;
+case ComputerGroup value: await lfx.DeleteAsync(value); break;
+case PublishedFolder value: await lfy.DeleteAsync(value); break;
+case CacheItem value:
+// The cache entry is removed under the caller's security context, whose Id is stamped on the entry
+// first.
+using (var scope = lgb.CreateContextScope(context.GetHttpContext().User))
+{
+value.SecurityContextId = scope.Context.Id;
+lga.RemoveCacheData(value);
+}
+break;
+case ExecutionEnvironment value: await lex.DeleteAsync(value); break;
+case Tag value: await ley.DeleteAsync(value); break;
+case Trigger value: await lez.DeleteAsync(value); break;
+case Role value: await lfa.DeleteAsync(value); break;
+case Identity value: await lew.DeleteAsync(value); break;
+// Claims are cached, so they are cleared after a permission is removed.
+case Permission value: await lew.DeleteAsync(value); await lfp.ClearCachedClaims(); break;
+case AppToken value: lfu.Revoke(value); break;
+case Vault value: await lge.DeleteAsync(value); break;
+case RateLimitRule value: await DeleteRateLimitAsync(value, context.CancellationToken); break;
+case EndpointDocumentation value: await lgg.DeleteAsync(value); break;
+case PortalPage value: await lgh.DeleteAsync(value); break;
+case PortalComponent value: await lgi.DeleteAsync(value); break;
+case PowerShellMiddleware value: await DeleteMiddlewareAsync(value); break;
+// Any model type not listed here is rejected as invalid input.
+default: throw AdminGrpc.Invalid("RequiredFields");
+}
+return new DeleteResourceResponse();
+}, context.CancellationToken);
+}
+}

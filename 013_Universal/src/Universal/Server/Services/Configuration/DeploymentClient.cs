@@ -1,0 +1,77 @@
+using PowerShellUniversal;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using PowerShellUniversal.Platform;
+
+namespace Universal.Server.Services.Configuration
+{
+    /// <summary>
+    /// Registered as transient, so each resolution gets a fresh wrapper around the shared
+    /// deployment service.
+    /// </summary>
+    [PowerShellUniversal.Service(typeof(IDeploymentClient), ServiceLifetime.Transient, true)]
+    public class DeploymentClient : IDeploymentClient
+    {
+        /// <summary>
+        /// Every public method here only checks its permission attribute and forwards to this
+        /// service.
+        /// </summary>
+        private IDeploymentService service;
+
+        public DeploymentClient(
+            PowerShellUniversal.Platform.IDeploymentService service)
+        {
+            this.service = service;
+        }
+
+        /// <summary>
+        /// Each method carries its own permission on "settings.deployments"; generating counts as
+        /// create, deploying and clearing the pin as execute.
+        /// </summary>
+        [Permission("settings.deployments", "create")]
+        public async Task<DeploymentContent> Generate(Deployment deployment)
+        {
+            DeploymentContent content = await service.Generate(deployment);
+            return content;
+        }
+
+        [Permission("settings.deployments", "read")]
+        public async Task<IEnumerable<Deployment>> GetAsync()
+        {
+            IEnumerable<Deployment> deployments = await service.GetAsync();
+            return deployments;
+        }
+
+        [Permission("settings.deployments", "execute")]
+        public async Task DeployModule(IDeploymentClient.DeployRequest request)
+        {
+            // The module deploy call is not awaited by this method; it returns once the service
+            // call has been started.
+            await Task.CompletedTask;
+            service.DeployModule(request.Name, request.Version);
+        }
+
+        [Permission("settings.deployments", "execute")]
+        public async Task DeployVersion(IDeploymentClient.DeployRequest request)
+        {
+            // Pin and Synchronous are passed through unchanged; their effect is decided by the
+            // service.
+            await service.DeployVersion(request.Name, request.Version, request.Pin, request.Synchronous);
+        }
+
+        [Permission("settings.deployments", "delete")]
+        public async Task DeleteAsync(Deployment deployment)
+        {
+            // Only the Id of the supplied deployment is used for removal.
+            await service.DeleteAsync(deployment.Id);
+        }
+
+        [Permission("settings.deployments", "execute")]
+        public async Task ClearPinnedDeploymentAsync()
+        {
+            await service.ClearPinnedDeploymentAsync();
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using UniversalAutomation;
+using System.Collections.Generic;
+using PowerShellUniversal;
+using System.Linq;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.DependencyInjection;
+using System;
+using UniversalAutomation.Services;
+using System.Threading.Tasks;
+using UniversalAutomation.Common.Interfaces;
+
+
+namespace UniversalAutomation.Services
+{
+   /// <summary>
+   /// Loads schedules.ps1, including each schedule's parameters so they are read along with the
+   /// schedule.
+   /// </summary>
+   public class SchedulesConfigurationScript : ConfigurationScript<Schedule>
+   {
+      IJobService _jobService;
+
+      public SchedulesConfigurationScript(IJobService jobService, IConfigurationService configurationService, IDatabase database, IGitService gitService, ILogger<ConfigurationScript<Schedule>> logger, IServiceProvider serviceProvider) : base(configurationService, database, gitService, logger, serviceProvider)
+      {
+         _jobService = jobService;
+      }
+
+      public override string FileName => "schedules.ps1";
+
+      protected override IEnumerable<Schedule> GetExistingItems()
+      {
+         return Database.Schedules.Include(m => m.Parameters).ToArray();
+      }
+
+      /// <summary>
+      /// Recurring jobs are removed before the base reset. Otherwise jobs would keep running for
+      /// schedules that have been cleared.
+      /// </summary>
+      public override async Task ResetAsync()
+      {
+         foreach (var item in Database.Schedules.ToArray())
+         {
+            // The node name service maps a schedule to the same id that was used when the job was
+            // scheduled.
+            var nodeNameSevice = ServiceProvider.GetRequiredService<INodeNameService>();
+            _jobService.RemoveRecurringJob(nodeNameSevice.GetScheduleId(item));
+         }
+
+         await base.ResetAsync();
+      }
+   }
+}

@@ -1,0 +1,12 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PowerShellUniversal.PostgreSQL.Migrations
+{
+    public partial class AddSourceModuleColumns : Migration
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using PowerShellUniversal.PostgreSQL.Data;
+
+#nullable disable
+namespace PowerShellUniversal.PostgreSQL.Migrations
+{
+    [DbContext(typeof(PsuDbContext))]
+    [Migration("20260427172007_2026.2.0-AiAgentCustomProvider")]
+    public partial class AiAgentCustomProvider : Migration
+    {
+    }
+}

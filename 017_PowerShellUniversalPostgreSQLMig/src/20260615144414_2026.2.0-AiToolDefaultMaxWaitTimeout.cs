@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PowerShellUniversal.PostgreSQL.Migrations
+{
+    public partial class AiToolDefaultMaxWaitTimeout : Migration
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PowerShellUniversal.PostgreSQL.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddAiToolsColumns : Migration
+    {
+    }
+}

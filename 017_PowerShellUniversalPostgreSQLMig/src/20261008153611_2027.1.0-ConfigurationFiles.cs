@@ -1,0 +1,11 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace PowerShellUniversal.PostgreSQL.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddConfigurationFiles : Migration
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace PowerShellUniversal.PostgreSQL.Migrations
+{
+    using Microsoft.EntityFrameworkCore.Migrations;
+
+    /// <inheritdoc />
+    public partial class AddDataItemSizeColumn : Migration
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PowerShellUniversal.PostgreSQL.Migrations;
+public partial class AddHealthActivityCounts : Migration
+{
+
+}

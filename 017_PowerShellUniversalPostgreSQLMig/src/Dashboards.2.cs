@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+using PowerShellUniversal.PostgreSQL;
+
+#nullable disable
+
+namespace PowerShellUniversal.PostgreSQL.Migrations
+{
+    /// <inheritdoc />
+    public partial class Dashboards : Migration
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+
+#nullable disable
+
+namespace PowerShellUniversal.SQL.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddGitEnvironmentVariablesSetting : Migration
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using PowerShellUniversal.SQL.Models;
+
+#nullable disable
+
+namespace PowerShellUniversal.SQL.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(PsuDbContext))]
+    [Migration("20260615144431_2026.2.0-AiToolDefaultMaxWaitTimeout")]
+    public partial class _202620AiToolDefaultMaxWaitTimeout : Migration
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PowerShellUniversal.SQL.Migrations
+{
+    /// <inheritdoc />
+    public partial class TriggerScriptsMigration : Migration
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+public partial class ContainerJobOutputSections : Migration
+{
+    /// <summary>
+    /// Entity Framework Core instantiates migrations through this parameterless constructor.
+    /// </summary>
+    public ContainerJobOutputSections()
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace PowerShellUniversal.SQL.Migrations
+{
+    public partial class HostNameMigration
+    {
+    }
+}

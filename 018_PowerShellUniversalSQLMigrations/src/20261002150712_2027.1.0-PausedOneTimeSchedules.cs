@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PowerShellUniversal.SQL.Migrations;
+
+/// <inheritdoc />
+public partial class PausedOneTimeSchedules : Migration
+{
+}

@@ -1,0 +1,13 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PowerShellUniversal.SQL.Migrations
+{
+    public partial class DatabaseInitialization : Migration
+    {
+
+    }
+}

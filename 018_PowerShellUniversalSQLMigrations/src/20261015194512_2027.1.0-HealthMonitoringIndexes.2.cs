@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+using PowerShellUniversal.SQL;
+
+#nullable disable
+
+namespace PowerShellUniversal.SQL.Migrations
+{
+    /// <inheritdoc />
+    public partial class _202710HealthMonitoringIndexes : Migration
+    {
+    }
+}

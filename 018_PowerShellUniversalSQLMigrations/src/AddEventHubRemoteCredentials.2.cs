@@ -1,0 +1,10 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace PowerShellUniversal.SQL.Migrations
+{
+    public partial class AddEventHubRemoteCredentials : Migration
+    {
+    }
+}

@@ -1,0 +1,13 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Migrations;
+using PowerShellUniversal.Database;
+
+#nullable disable
+
+namespace PowerShellUniversal.SQL.Migrations
+{
+    public partial class AddToolsAiAgentsColumn : Migration
+    {
+    }
+}

@@ -1,0 +1,28 @@
+using PowerShellUniversal;
+using PowerShellUniversal.Platform;
+using System.Management.Automation;
+using PowerShellUniversal.Models;
+using PowerShellUniversal.Models.Scripts;
+using PowerShellUniversal.Models.Users;
+using PowerShellUniversal.Models.Security;
+using PowerShellUniversal.Models.Workflows;
+using PowerShellUniversal.Models.JobProviders;
+using PowerShellUniversal.Models.Apps;
+using PowerShellUniversal.Models.Configurations;
+
+namespace UniversalAutomation
+{
+    /// <summary>
+    /// Returns the server information from the connected server; the cmdlet declares no parameters
+    /// of its own.
+    /// </summary>
+    [Cmdlet(VerbsCommon.Get, "PSUInformation", DefaultParameterSetName = "All")]
+    public class GetInformationCommand : GrpcCommand
+    {
+        protected override void ProcessRecord()
+        {
+            var reports = GetService<IPublicClient>();
+            WriteObject(reports.GetServerInformation().ToResult(), true);
+        }
+    }
+}

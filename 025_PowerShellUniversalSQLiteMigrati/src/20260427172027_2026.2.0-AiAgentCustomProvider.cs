@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PowerShellUniversal.SQLite.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddAiAgentCustomProvider : Migration
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PowerShellUniversal.SQLite.Migrations
+{
+    public partial class AddAppsHostNameColumn : Migration
+    {
+    }
+}

@@ -1,0 +1,8 @@
+#nullable disable
+
+namespace PowerShellUniversal.SQLite.Migrations
+{
+    public partial class AddNotebooks
+    {
+    }
+}

@@ -1,0 +1,13 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PowerShellUniversal.SQLite.Migrations
+{
+    public partial class AddDisableRequiredModuleInstallationColumn : Migration
+    {
+    }
+}

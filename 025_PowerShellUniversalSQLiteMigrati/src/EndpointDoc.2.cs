@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PowerShellUniversal.SQLite.Migrations
+{
+    /// <inheritdoc />
+    public partial class EndpointDoc : Migration
+    {
+    }
+}

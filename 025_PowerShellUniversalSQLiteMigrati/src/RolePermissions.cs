@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using PowerShellUniversal.Context;
+
+namespace PowerShellUniversal.SQLite.Migrations
+{
+    [DbContext(typeof(PsuDbContext))]
+    [Migration("20240728125912_RolePermissions")]
+    public partial class RolePermissions : Migration
+    {
+    }
+}

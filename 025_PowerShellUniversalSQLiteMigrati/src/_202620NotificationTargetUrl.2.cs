@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace PowerShellUniversal.SQLite.Migrations
+{
+    public partial class _202620NotificationTargetUrl : Migration
+    {
+    }
+}
