@@ -1,3 +1,5 @@
+using System.Runtime.Serialization;
+
 namespace PowerShellUniversal;
 
 [SerializerHint("Set-PSULicense")]
