@@ -27,6 +27,10 @@ namespace PowerShellUniversal
 
         public long Id { get; set; }
         public bool ReadOnly { get; set; }
+        public string Module { get; set; }
+        public string Command { get; set; }
+        public string SourceModule { get; set; }
+        public string SourceModuleBase { get; set; }
 
         /// <summary>
         /// The Role, ObjectId and Tag comparisons ignore case, and a null on the other object never

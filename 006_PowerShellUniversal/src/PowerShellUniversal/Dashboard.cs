@@ -24,7 +24,7 @@ namespace PowerShellUniversal
 	[DataContract]
     public class DashboardComponent : IModel
     {
-        [SerializerHint(nameof(PowerShellUniversal.App.New_PSUDashboardComponent.Name))]
+        [SerializerHint("Name")]
         [DataMember(Order = 2)]
         public string Name { get; set; } = String.Empty;
 
@@ -121,15 +121,15 @@ namespace PowerShellUniversal
         [DataMember(Order = 1)]
         public Int64 Id { get; set; }
 
-        [SerializerHint(nameof(PowerShellUniversal.App.New_PSUDashboardFramework.Name))]
+        [SerializerHint("Name")]
         [DataMember(Order = 2)]
         public string Name { get; set; } = String.Empty;
 
-        [SerializerHint(nameof(PowerShellUniversal.App.New_PSUDashboardFramework.Path))]
+        [SerializerHint("Path")]
         [DataMember(Order = 3)]
         public string Path { get; set; } = String.Empty;
 
-        [SerializerHint(nameof(PowerShellUniversal.App.New_PSUDashboardFramework.Version))]
+        [SerializerHint("Version")]
         [DataMember(Order = 4)]
         public string Version { get; set; } = String.Empty;
 
@@ -209,15 +209,15 @@ namespace PowerShellUniversal
         [JsonProperty(PropertyName = "modelId")]
         public long Id { get; set; }
 
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.Url))]
+		[SerializerHint("Url")]
         [DataMember(Order = 1)]
         public string Url { get; set; }
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.Name))]
+		[SerializerHint("Name")]
         [DataMember(Order = 2)]
         public string Name { get; set; }
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.Role))]
+		[SerializerHint("Role")]
         [DataMember(Order = 3)]
         public IList<string> Role { get; set; }
 
@@ -236,7 +236,7 @@ namespace PowerShellUniversal
 			}
 		}
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.Content))]
+		[SerializerHint("Content")]
         [DataMember(Order = 4)]
 		[System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public UniversalDashboard.Models.Endpoint Content { get; set; }
@@ -252,23 +252,23 @@ namespace PowerShellUniversal
 			}
 		}
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.Description))]
+		[SerializerHint("Description")]
         [DataMember(Order = 5)]
         public string Description { get; set; }
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.DefaultHomePage), typeof(System.Management.Automation.SwitchParameter))]
+		[SerializerHint("DefaultHomePage", typeof(System.Management.Automation.SwitchParameter))]
         [DataMember(Order = 6)]
         public bool DefaultHomePage { get; set; }
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.Title))]
+		[SerializerHint("Title")]
         [DataMember(Order = 7)]
         public string Title { get; set; }
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.Blank), typeof(System.Management.Automation.SwitchParameter))]
+		[SerializerHint("Blank", typeof(System.Management.Automation.SwitchParameter))]
         [DataMember(Order = 8)]
         public bool Blank { get; set; }
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.OnLoading), typeof(System.Management.Automation.ScriptBlock))]
+		[SerializerHint("OnLoading", typeof(System.Management.Automation.ScriptBlock))]
         [DataMember(Order = 9)]
         public string Loading { get; set; }
 
@@ -278,46 +278,46 @@ namespace PowerShellUniversal
 		[System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public object OnLoading { get; set; }
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.NavigationLayout))]
+		[SerializerHint("NavigationLayout")]
         [DataMember(Order = 10)]
         public string NavLayout { get; set; }
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.Navigation))]
+		[SerializerHint("Navigation")]
 		[JsonProperty(PropertyName = "navigation")]
 		[System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public System.Collections.Hashtable[] Navigation {get;set;}
 
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.Logo))]
+		[SerializerHint("Logo")]
         [DataMember(Order = 12)]
         public string Logo {get;set;}
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.LoadNavigation))]
+		[SerializerHint("LoadNavigation")]
         [DataMember(Order = 13)]
 		[System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public UniversalDashboard.Models.Endpoint LoadNavigation { get; set; }
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.HeaderPosition))]
+		[SerializerHint("HeaderPosition")]
         [DataMember(Order = 14)]
         public string HeaderPosition {get;set;}
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.HeaderColor))]
+		[SerializerHint("HeaderColor")]
         [DataMember(Order = 15)]
         public string HeaderColor {get;set;}
 
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.HeaderBackgroundColor))]
+		[SerializerHint("HeaderBackgroundColor")]
         [DataMember(Order = 16)]
         public string HeaderBackgroundColor {get;set;}
 
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.HeaderContent))]
+		[SerializerHint("HeaderContent")]
         [DataMember(Order = 17)]
 		[System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public UniversalDashboard.Models.Endpoint HeaderContent { get; set; }
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.HideUserName), typeof(System.Management.Automation.SwitchParameter))]
+		[SerializerHint("HideUserName", typeof(System.Management.Automation.SwitchParameter))]
         [DataMember(Order = 19)]
         public bool HideUserName {get;set;}
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.Icon), null, SerializationType.UDIcon)]
+		[SerializerHint("Icon", null, SerializationType.UDIcon)]
         [JsonProperty(PropertyName = "icon")]
 		[System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public System.Collections.Hashtable Icon {get;set;}
@@ -344,11 +344,11 @@ namespace PowerShellUniversal
 			}
 		}
 
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.HideNavigation), typeof(System.Management.Automation.SwitchParameter))]
+		[SerializerHint("HideNavigation", typeof(System.Management.Automation.SwitchParameter))]
         [DataMember(Order = 21)]
         public bool HideNavigation {get;set;}
 	
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.LoadTitle))]
+		[SerializerHint("LoadTitle")]
         [DataMember(Order = 22)]
 		[System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public UniversalDashboard.Models.Endpoint LoadTitle { get; set; }
@@ -363,15 +363,15 @@ namespace PowerShellUniversal
         [JsonProperty("dashboardId")]
         public Int64 DashboardId { get; set; }
 
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.Static), typeof(System.Management.Automation.SwitchParameter))]
+        [SerializerHint("Static", typeof(System.Management.Automation.SwitchParameter))]
         [DataMember(Order = 24)]
         public bool Static { get; set; }
 
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.BackgroundImage))]
+        [SerializerHint("BackgroundImage")]
         [DataMember(Order = 25)]
         public string BackgroundImage { get; set; }
 
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.BackgroundRepeat), typeof(System.Management.Automation.SwitchParameter))]
+        [SerializerHint("BackgroundRepeat", typeof(System.Management.Automation.SwitchParameter))]
         [DataMember(Order = 26)]
         public bool BackgroundRepeat { get; set; }
 
@@ -384,7 +384,7 @@ namespace PowerShellUniversal
 		[System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public System.Collections.Hashtable LogoComponent { get; set; }
 
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDPage.AutoInclude), typeof(System.Management.Automation.SwitchParameter))]
+        [SerializerHint("AutoInclude", typeof(System.Management.Automation.SwitchParameter))]
         [DataMember(Order = 29)]
         public bool AutoInclude { get; set; }
 
@@ -482,27 +482,27 @@ namespace PowerShellUniversal
         /// positions for that width.
         /// </summary>
         [JsonProperty(PropertyName = "lg")]
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDPageLayout.Large))]
+        [SerializerHint("Large")]
         [DataMember(Order = 1)]
         public List<DesignerItemLayout> Large { get; set; } = new List<DesignerItemLayout>();
         
         [JsonProperty(PropertyName = "md")]
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDPageLayout.Medium))]
+        [SerializerHint("Medium")]
         [DataMember(Order = 2)]
         public List<DesignerItemLayout> Medium { get; set; } = new List<DesignerItemLayout>();
         
         [JsonProperty(PropertyName = "sm")]
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDPageLayout.Small))]
+        [SerializerHint("Small")]
         [DataMember(Order = 3)]
         public List<DesignerItemLayout> Small { get; set; } = new List<DesignerItemLayout>();
         
         [JsonProperty(PropertyName = "xs")]
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDPageLayout.ExtraSmall))]
+        [SerializerHint("ExtraSmall")]
         [DataMember(Order = 4)]
         public List<DesignerItemLayout> ExtraSmall { get; set; } = new List<DesignerItemLayout>();
 
         [JsonProperty(PropertyName = "xxs")]
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDPageLayout.ExtraExtraSmall))]
+        [SerializerHint("ExtraExtraSmall")]
         [DataMember(Order = 5)]
         public List<DesignerItemLayout> ExtraExtraSmall { get; set; } = new List<DesignerItemLayout>();
     }
@@ -516,27 +516,27 @@ namespace PowerShellUniversal
         /// "x", Column to "y", RowSpan to "w" and ColumnSpan to "h".
         /// </summary>
         [JsonProperty(PropertyName = "i")]
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDItemLayout.Id))]
+        [SerializerHint("Id")]
         [DataMember(Order = 1)]
         public string Id { get; set; }
         
         [JsonProperty(PropertyName = "x")]
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDItemLayout.Row))]
+        [SerializerHint("Row")]
         [DataMember(Order = 2)]
         public int Row { get; set; }
         
         [JsonProperty(PropertyName = "y")]
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDItemLayout.Column))]
+        [SerializerHint("Column")]
         [DataMember(Order = 3)]
         public int Column { get; set; }
         
         [JsonProperty(PropertyName = "w")]
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDItemLayout.RowSpan))]
+        [SerializerHint("RowSpan")]
         [DataMember(Order = 4)]
         public int RowSpan { get; set; }
         
         [JsonProperty(PropertyName = "h")]
-        [SerializerHint(nameof(PowerShellUniversal.App.New_UDItemLayout.ColumnSpan))]
+        [SerializerHint("ColumnSpan")]
         [DataMember(Order = 5)]
         public int ColumnSpan { get; set; }
     }
@@ -578,11 +578,11 @@ namespace PowerShellUniversal
     {
         public long Id { get; set; }
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDDashboard.Title))]
+		[SerializerHint("Title")]
         public string Title { get; set; }
 		public UDTheme Theme { get; set; }
 		
-		[SerializerHint(nameof(PowerShellUniversal.App.New_UDDashboard.Content), typeof(System.Management.Automation.ScriptBlock))]
+		[SerializerHint("Content", typeof(System.Management.Automation.ScriptBlock))]
         public string Content { get; set; }
     }
 

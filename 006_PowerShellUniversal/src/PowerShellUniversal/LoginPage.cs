@@ -80,6 +80,10 @@ namespace PowerShellUniversal
 
         [DataMember(Order = 18)]
         public bool ReadOnly { get; set; }
+        public string Module { get; set; }
+        public string Command { get; set; }
+        public string SourceModule { get; set; }
+        public string SourceModuleBase { get; set; }
 
         /// <summary>
         /// Every login page equals every other, whatever its fields, so a table keeps at most one

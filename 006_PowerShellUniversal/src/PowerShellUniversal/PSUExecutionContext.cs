@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
-using PowerShellUniversal.Runtime.Execution;
 
 namespace PowerShellUniversal
 {

@@ -1,18 +1,8 @@
 namespace PowerShellUniversal
 {
     /// <summary>
-    /// Represents startup lifecycle states used to gate middleware execution.
-    /// </summary>
-    public enum StartupStateStatus
-    {
-        Starting,
-        Ready,
-        Faulted
-    }
-
-    /// <summary>
     /// Immutable snapshot of the status, its message and the database flag, read together. A
-    /// default instance reads as Starting.
+    /// default instance reads as Loading.
     /// </summary>
     public readonly struct StartupStateSnapshot
     {

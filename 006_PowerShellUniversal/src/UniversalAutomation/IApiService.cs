@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Threading;
+using Endpoint = PowerShellUniversal.Endpoint;
 
 namespace UniversalAutomation
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PowerShellUniversal;
 using PowerShellUniversal.Components;
-using PowerShellUniversal.Components.Services;
 using PowerShellUniversal.Models;
 
 namespace PowerShellUniversal.Models.Automation

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PowerShellUniversal;
-using PowerShellUniversal.Components.Services;
 
 namespace PowerShellUniversal.Models.Automation;
 
