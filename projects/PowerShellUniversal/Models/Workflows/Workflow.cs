@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Runtime.Serialization;
 
 namespace PowerShellUniversal.Models.Workflows
@@ -11,7 +12,7 @@ namespace PowerShellUniversal.Models.Workflows
     /// </summary>
     [DataContract, SerializerHint("New-PSUWorkflow")]
     [ModelDescription("A workflow that runs scripts and other activities in sequence, in parallel or on decisions.")]
-    public class Workflow : IConfigurationNameModel
+    public class Workflow : IConfigurationNameModel, IPermissible
     {
         [DataMember(Order = 1)]
         public long Id { get; set; }
@@ -33,6 +34,12 @@ namespace PowerShellUniversal.Models.Workflows
 
         [DataMember(Order = 6), SerializerHint("ReadPermission")]
         public string ReadPermission { get; set; }
+
+        /// <summary>
+        /// The permission resource workflows are checked against.
+        /// </summary>
+        [NotMapped]
+        public string Resource => PowerShellUniversal.Resource.AutomationWorkflows;
 
         [DataMember(Order = 7)]
         public bool ReadOnly { get; set; }
