@@ -59,8 +59,8 @@ namespace PowerShellUniversal
         public bool Ignored => State == ConfigurationChangeState.Ignored;
 
         /// <summary>
-        /// Both Resolved and Ignored count as completed; only Outstanding does not.
+        /// Both Resolved and Ignored count as completed; only Pending does not.
         /// </summary>
-        public bool Completed => State != ConfigurationChangeState.Outstanding;
+        public bool Completed => State != ConfigurationChangeState.Pending;
     }
 }

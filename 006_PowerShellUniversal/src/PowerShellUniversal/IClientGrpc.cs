@@ -51,6 +51,10 @@ namespace PowerShellUniversal
         /// Sends an API request to be run as an endpoint and returns its response.
         /// </summary>
         ValueTask<ApiResponse> InvokeEndpointAsync(ApiRequest request);
+        /// <summary>
+        /// Runs a create, read, update or delete of a resource; bodies and results travel as JSON.
+        /// </summary>
+        ValueTask<Response<string>> ResourceRequest(ResourceRequest request);
 
         /// <summary>
         /// This method returns a task but does not wait for the procedure call to complete.

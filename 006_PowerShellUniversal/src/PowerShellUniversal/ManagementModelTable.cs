@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using PowerShellUniversal.Models;
 using PowerShellUniversal.Models.Intelligence;
 using PowerShellUniversal.Platform;
-using UniversalAutomation.Configuration.EntityFramework;
 
 namespace PowerShellUniversal
 {

@@ -15,6 +15,9 @@ namespace PowerShellUniversal
         /// <summary>
         /// Deployment stage.
         /// </summary>
-        Deployment
+        Deployment,
+        Task,
+        ScheduledCommand,
+        ScheduledCommandBackground
     }
 }

@@ -1,6 +1,7 @@
 using PowerShellUniversal;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Security = PowerShellUniversal.Security;
 
 namespace Universal;
 

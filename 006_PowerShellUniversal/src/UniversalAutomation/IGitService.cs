@@ -5,7 +5,6 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 using NodaTime;
 using PowerShellUniversal;
-using PowerShellUniversal.ViewModels;
 
 namespace UniversalAutomation
 {

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using PowerShellUniversal;
-using PowerShellUniversal.ViewModels;
 
 namespace UniversalAutomation
 {

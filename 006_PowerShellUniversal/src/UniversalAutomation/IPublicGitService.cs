@@ -3,7 +3,7 @@ using System.ServiceModel;
 using NodaTime;
 using Microsoft.AspNetCore.Authorization;
 using PowerShellUniversal;
-using PowerShellUniversal.ViewModels;
+using PowerShellUniversal.Data;
 
 namespace UniversalAutomation
 {

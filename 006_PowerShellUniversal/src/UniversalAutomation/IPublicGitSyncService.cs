@@ -3,7 +3,6 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using PowerShellUniversal;
-using PowerShellUniversal.ViewModels;
 
 namespace UniversalAutomation
 {

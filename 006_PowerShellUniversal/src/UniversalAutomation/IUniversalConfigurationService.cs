@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using PowerShellUniversal;
-using PowerShellUniversal.ViewModels;
 
 namespace UniversalAutomation
 {

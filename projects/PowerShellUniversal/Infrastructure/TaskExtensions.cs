@@ -18,9 +18,13 @@ public static class TaskExtensions
     /// Returns the response's value. When <paramref name="throwIfNotFound"/> is set, a response
     /// that is not a success throws instead of giving the default value.
     /// </summary>
-    public static T ToResult<T>(this ValueTask<Response<T>> task, bool throwIfNotFound = false) => task.AsTask().ToResult(throwIfNotFound);
+    public static T ToResult<T>(this ValueTask<Response<T>> task, bool throwIfNotFound) => task.AsTask().ToResult(throwIfNotFound);
 
-    public static T ToResult<T>(this Task<Response<T>> task, bool throwIfNotFound = false)
+    public static T ToResult<T>(this ValueTask<Response<T>> task) => task.AsTask().ToResult(false);
+
+    public static T ToResult<T>(this Task<Response<T>> task) => task.ToResult(false);
+
+    public static T ToResult<T>(this Task<Response<T>> task, bool throwIfNotFound)
     {
         var response = task.GetAwaiter().GetResult();
         if (response == null || response.Type != ResponseType.Success)

@@ -9,7 +9,6 @@ using PowerShellUniversal;
 using Newtonsoft.Json;
 using StackExchange.Profiling;
 using Serilog;
-using UniversalDashboard.Extensions;
 using UniversalDashboard.Interfaces;
 using UniversalDashboard.Utilities;
 

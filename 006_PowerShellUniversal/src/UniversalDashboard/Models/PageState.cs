@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using PowerShellUniversal;
-using UniversalDashboard.Extensions;
 
 namespace UniversalDashboard.Models
 {
