@@ -141,6 +141,12 @@ namespace PowerShellUniversal
         Task GroomJobsAsync(int daysBack);
 
         /// <summary>
+        /// Deletes every row of the tables whose model type passes include, together with the
+        /// tables that must go first because they point at them.
+        /// </summary>
+        Task DeleteAllAsync(System.Func<System.Type, bool> include, System.Threading.CancellationToken cancellationToken = default);
+
+        /// <summary>
         /// Clears the database cache. Should only be called by test components.
         /// </summary>
         void ClearCache();
@@ -280,6 +286,26 @@ namespace PowerShellUniversal
         /// Gets all workflow parameters
         /// </summary>
         ITable<WorkflowParameter> WorkflowParameters { get; }
+
+        ITable<Endpoint> Endpoints { get; }
+
+        ITable<EventHub> EventHubs { get; }
+
+        ITable<EventHubConnection> EventHubConnections { get; }
+
+        ITable<Folder> Folders { get; }
+
+        ITable<JobParameter> JobParameters { get; }
+
+        ITable<JobPipelineOutput> JobPipelineOutput { get; }
+
+        ITable<JobLog> JobLogs { get; }
+
+        ITable<PSUFile> Files { get; }
+
+        ITable<Terminal> Terminals { get; }
+
+        ITable<TerminalHistory> TerminalHistories { get; }
         /// <summary>
         /// Adds a new ITable instance to the module and registers object type to context
         /// </summary>
