@@ -6,13 +6,13 @@ using Elsa.Workflows.Models;
 
 namespace Elsa.Workflows
 {
-    public enum ActivityKind { Action, Trigger, Job, Task }
+    public enum ActivityKind { Action }
 
     public enum ActivityStatus { Pending, Running, Completed, Canceled, Faulted }
 
     public enum WorkflowStatus { Running, Finished }
 
-    public enum WorkflowSubStatus { Pending, Executing, Suspended, Finished, Cancelled, Faulted }
+    public enum WorkflowSubStatus { Executing, Suspended, Finished, Faulted }
 
     public interface IActivity
     {
