@@ -9,7 +9,7 @@ namespace PowerShellUniversal
         /// <summary>
         /// The synchronous overload also requires a context that can store data protection keys.
         /// </summary>
-        PSUDataContext GetContext<TContext>(bool local, bool context) where TContext : PSUDataContext, IDataProtectionKeyContext;
-        Task<PSUDataContext> GetContextAsync<TContext>(bool local, bool context) where TContext : PSUDataContext;
+        PSUDataContext GetContext<TContext>(bool local = false, bool newConnection = false) where TContext : PSUDataContext, IDataProtectionKeyContext;
+        Task<PSUDataContext> GetContextAsync<TContext>(bool local = false, bool newConnection = false) where TContext : PSUDataContext;
     }
 }

@@ -47,7 +47,7 @@ public abstract class EFDatabase<T> : DatabaseBase where T : PSUDataContext
         var scope = ServiceProvider.CreateScope();
 
         var scopedFactory = scope.ServiceProvider.GetRequiredService<IEFContextFactory>();
-        var context = await scopedFactory.GetContextAsync<T>(shouldSave: false, newConnection: this.exclusive);
+        var context = await scopedFactory.GetContextAsync<T>(local: false, newConnection: this.exclusive);
 
         var transaction = await context.Database.BeginTransactionAsync();
 
@@ -59,7 +59,7 @@ public abstract class EFDatabase<T> : DatabaseBase where T : PSUDataContext
         using var scope = ServiceProvider.CreateScope();
 
         var scopedFactory = scope.ServiceProvider.GetRequiredService<IEFContextFactory>();
-        var context = await scopedFactory.GetContextAsync<T>(shouldSave: false, newConnection: this.exclusive);
+        var context = await scopedFactory.GetContextAsync<T>(local: false, newConnection: this.exclusive);
 
         try
         {
@@ -99,7 +99,7 @@ public abstract class EFDatabase<T> : DatabaseBase where T : PSUDataContext
 
         using var scope = ServiceProvider.CreateScope();
         var scopedFactory = scope.ServiceProvider.GetRequiredService<IEFContextFactory>();
-        await using var context = await scopedFactory.GetContextAsync<T>(shouldSave: false, newConnection: exclusive).ConfigureAwait(false);
+        await using var context = await scopedFactory.GetContextAsync<T>(local: false, newConnection: exclusive).ConfigureAwait(false);
 
         var executionStrategy = context.Database.CreateExecutionStrategy();
 
@@ -135,7 +135,7 @@ public abstract class EFDatabase<T> : DatabaseBase where T : PSUDataContext
     {
         using var scope = ServiceProvider.CreateScope();
         var scopedFactory = scope.ServiceProvider.GetRequiredService<IEFContextFactory>();
-        await using var context = await scopedFactory.GetContextAsync<T>(shouldSave: false, newConnection: exclusive).ConfigureAwait(false);
+        await using var context = await scopedFactory.GetContextAsync<T>(local: false, newConnection: exclusive).ConfigureAwait(false);
 
         var model = context.Model;
         var selected = model.GetEntityTypes()

@@ -12,7 +12,7 @@ using PowerShellUniversal.Extensibility;
 
 namespace PowerShellUniversal.SQLite;
 
-public class LocalConfigurationFileDatabase : IConfigurationFileDatabase, ICacheable, IDisposable
+public class LocalConfigurationFileDatabase : IConfigurationFileDatabase, ICacheable, IDisposable, ILocalDatabase
 {
     /// <summary>
     /// A "Main" connection to the database to keep the in-memory database open as long as we are running. 
@@ -23,6 +23,8 @@ public class LocalConfigurationFileDatabase : IConfigurationFileDatabase, ICache
     /// In Memory Database
     /// </summary>
     internal string ConnectionString => $"Data Source={DataSource};Mode=Memory;Cache=Shared";
+
+    string ILocalDatabase.ConnectionString => ConnectionString;
 
     /// <summary>
     /// Truncates the table
