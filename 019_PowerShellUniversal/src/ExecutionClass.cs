@@ -1,6 +1,5 @@
 using System.Management.Automation;
 using Microsoft.Extensions.DependencyInjection;
-using PowerShellUniversal.Entities;
 
 namespace PowerShellUniversal;
 

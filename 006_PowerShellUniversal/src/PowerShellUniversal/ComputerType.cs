@@ -8,6 +8,10 @@ namespace PowerShellUniversal
         Server,
         LegacyAgent,
         PsRemoting,
-        Agent
+        Agent,
+        Container,
+        Host,
+        Computer,
+        ComputerOnly
     }
 }

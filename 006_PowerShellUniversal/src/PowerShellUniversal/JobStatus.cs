@@ -20,6 +20,11 @@ namespace PowerShellUniversal
         /// <summary>
         /// Add new states at the end so stored values stay valid.
         /// </summary>
-        InBreakpoint
+        InBreakpoint,
+        Stopping,
+        Stopped,
+        Suspended,
+        PartiallyCompleted,
+        PartiallyFailed
     }
 }

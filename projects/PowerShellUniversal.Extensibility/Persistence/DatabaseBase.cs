@@ -198,4 +198,14 @@ public abstract class DatabaseBase : IDatabase
     public ITable<VariableValue> VariableValues => GetTable<VariableValue>();
     public ITable<Models.Workflows.Workflow> Workflows => GetTable<Models.Workflows.Workflow>();
     public ITable<WorkflowParameter> WorkflowParameters => GetTable<WorkflowParameter>();
+    public ITable<Endpoint> Endpoints => GetTable<Endpoint>();
+    public ITable<EventHub> EventHubs => GetTable<EventHub>();
+    public ITable<EventHubConnection> EventHubConnections => GetTable<EventHubConnection>();
+    public ITable<Folder> Folders => GetTable<Folder>();
+    public ITable<JobParameter> JobParameters => GetTable<JobParameter>();
+    public ITable<JobPipelineOutput> JobPipelineOutput => GetTable<JobPipelineOutput>();
+    public ITable<JobLog> JobLogs => GetTable<JobLog>();
+    public ITable<PSUFile> Files => GetTable<PSUFile>();
+    public ITable<Terminal> Terminals => GetTable<Terminal>();
+    public ITable<TerminalHistory> TerminalHistories => GetTable<TerminalHistory>();
 }

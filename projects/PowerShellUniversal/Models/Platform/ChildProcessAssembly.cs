@@ -19,5 +19,8 @@ namespace PowerShellUniversal
 
         [DataMember(Order = 4)]
         public string Path { get; set; }
+
+        [DataMember(Order = 5)]
+        public int ProcessId { get; set; }
     }
 }

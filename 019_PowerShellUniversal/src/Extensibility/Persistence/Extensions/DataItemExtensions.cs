@@ -66,7 +66,7 @@ namespace PowerShellUniversal.Extensibility.Persistence.Extensions
                 // Only items sharing at least one role with the caller are returned, and an empty
                 // role list returns nothing.
                 queryable = queryable
-                .Where(x => x.RolesHash.IntersectsWith(normalizedRoles));
+                .Where(x => x.RolesHash.Any(role => normalizedRoles.Contains(role)));
 
                 // Without includeValue the projection omits the stored value, keeping large
                 // payloads out of the page.

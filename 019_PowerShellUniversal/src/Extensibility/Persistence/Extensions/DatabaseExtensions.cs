@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Management.Automation;
 using Microsoft.EntityFrameworkCore;
-using PowerShellUniversal.Computers;
 
 namespace PowerShellUniversal.Extensibility.Persistence.Extensions
 {

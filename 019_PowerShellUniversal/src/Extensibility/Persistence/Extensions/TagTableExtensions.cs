@@ -29,7 +29,7 @@ namespace PowerShellUniversal.Extensibility.Persistence.Extensions
                 
                 switch (by.Direction)
                 {
-                    case OrderDirection.Asc:
+                    case OrderDirection.Ascending:
                         tags = by.FieldName switch
                         {
                             "Name" => tags.OrderBy(x => x.Name),
@@ -37,7 +37,7 @@ namespace PowerShellUniversal.Extensibility.Persistence.Extensions
                             _ => tags
                         };
                         break;
-                    // Any direction other than Asc sorts descending.
+                    // Any direction other than Ascending sorts descending.
                     default:
                         tags = by.FieldName switch
                         {

@@ -32,7 +32,7 @@ namespace PowerShellUniversal.Extensibility.Persistence.Extensions
                         Path = x.Key,
                         LastRunId = x.Max(r => r.Id),
                         Total = x.Count(),
-                        Succeeded = x.Count(r => r.Success && r.EndedAt >= successRateCutoff)
+                        Succeeded = x.Count(r => r.Status == TestResultStatus.Finished && r.FailureCount == 0 && r.ErrorCount == 0 && r.EndTime >= successRateCutoff)
                     })
                     .ToListAsync();
 
