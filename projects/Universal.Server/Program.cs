@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using PowerShellUniversal;
+using PowerShellUniversal.Extensibility;
+using UniversalAutomation.Common;
+
+namespace Universal.Server;
+
+/// <summary>
+/// The server's start: reads appsettings.json and the command line (e.g. --urls), loads the
+/// plugins named in "Plugins", takes the database from the database plugin and runs the web host.
+/// </summary>
+public class Program
+{
+    public static void Main(string[] args)
+    {
+        CreateApplication(args).Run();
+    }
+
+    public static WebApplication CreateApplication(string[] args)
+    {
+        // appsettings.json ships beside the binaries, so the server finds it from any working
+        // directory. Relative data paths in it resolve against the working directory.
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        var configuration = builder.Configuration;
+
+        // Plugins are loaded before the service provider exists, so they log through a factory of
+        // their own.
+        var loggerFactory = LoggerFactory.Create(logging => logging.AddConfiguration(configuration.GetSection("Logging")).AddConsole());
+        var pluginService = new PluginService(configuration, loggerFactory.CreateLogger<PluginService>());
+        pluginService.LoadPlugins();
+
+        builder.Services.AddSingleton<IPluginService>(pluginService);
+        builder.Services.AddSingleton<ISystemPluginService>(pluginService);
+
+        // Creating the repository folder also creates the data folder the database file lives in.
+        var repositoryPath = configuration["Data:RepositoryPath"];
+        if (!string.IsNullOrEmpty(repositoryPath))
+        {
+            Directory.CreateDirectory(Environment.ExpandEnvironmentVariables(repositoryPath));
+        }
+
+        pluginService.InitializeDatabase(configuration);
+        pluginService.AddDatabase(builder.Services);
+
+        foreach (var feature in pluginService.GetFeatures<IWebServerFeature>())
+        {
+            feature.ConfigureServices(builder.Services, configuration);
+        }
+
+        foreach (var feature in pluginService.GetFeatures<IServiceProviderFeature>())
+        {
+            feature.AddServices(builder.Services, configuration);
+        }
+
+        pluginService.ConfigureHangfire(builder.Services, configuration);
+
+        var app = builder.Build();
+        app.Lifetime.ApplicationStopped.Register(loggerFactory.Dispose);
+
+        pluginService.InitializePlugins(app.Services);
+
+        app.UseRouting();
+        pluginService.Configure(app);
+
+        foreach (var feature in pluginService.GetFeatures<IEndpointRouterBuilderFeature>())
+        {
+            feature.Configure(app);
+        }
+
+        return app;
+    }
+}
