@@ -35,7 +35,7 @@ public class Program
         var pluginService = new PluginService(configuration, loggerFactory.CreateLogger<PluginService>());
         pluginService.LoadPlugins();
 
-        builder.Services.AddSingleton<IPluginService>(pluginService);
+        builder.Services.AddSingleton<PowerShellUniversal.Extensibility.IPluginService>(pluginService);
         builder.Services.AddSingleton<ISystemPluginService>(pluginService);
 
         // Creating the repository folder also creates the data folder the database file lives in.

@@ -37,7 +37,7 @@ namespace PowerShellUniversal.Services
         /// </summary>
         public int Start<T>(T service) where T : class
         {
-            var clientFactory = ClientFactory.Create(BinderConfiguration.Create(serviceBinder: new UniversalServiceBinder()));
+            var clientFactory = ClientFactory.Create(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
 
             // A limit of -1 removes the default size caps on incoming and outgoing messages.
             _server = new Server(new ChannelOption[]
@@ -70,7 +70,7 @@ namespace PowerShellUniversal.Services
         /// </summary>
         public T CreateClient<T>() where T : class
         {
-            var clientFactory = ClientFactory.Create(BinderConfiguration.Create(serviceBinder: new UniversalServiceBinder()));
+            var clientFactory = ClientFactory.Create(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
 
             var httpClient = new HttpClient(new HttpClientHandler()
             {

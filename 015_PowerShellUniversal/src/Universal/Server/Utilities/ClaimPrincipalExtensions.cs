@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Security.Claims;
 using PowerShellUniversal;
+using Security = PowerShellUniversal.Security;
 
 namespace Universal.Server.Utilities;
 
