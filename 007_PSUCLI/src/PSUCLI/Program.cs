@@ -16,7 +16,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting.Server;
 using PowerShellUniversal.Secrets;
+#if SERVER_GIT
 using PowerShellUniversal.Git;
+#endif
 using UniversalAutomation;
 using PowerShellUniversal.Extensibility;
 using Microsoft.Extensions.Logging;
@@ -55,11 +57,15 @@ namespace PSUCLI
             serviceCollection.AddTransient<PsuDbContext>((_) => new PsuDbContext($"Data Source={_datasource};Mode=Memory;Cache=Shared"));
             serviceCollection.AddPooledDbContextFactory<PsuDbContext>(options => options.UseSqlite($"Data Source={_datasource};Mode=Memory;Cache=Shared"));
             serviceCollection.AddSingleton<IDatabase, Database>();
+#if SERVER_GIT // GitService and GitSettingsService come with the server's git part, SecretManagerService with its secrets part
             serviceCollection.AddTransient<IGitService, GitService>();
             serviceCollection.AddTransient<IGitSettingsService, GitSettingsService>();
+#endif
             serviceCollection.AddTransient<IServer, Mocks.MockServer>();
             serviceCollection.AddTransient<IHttpContextAccessor, Mocks.MockHttpContextAccessor>();
+#if SERVER_SECRETS
             serviceCollection.AddTransient<ISecretManagerService, SecretManagerService>();
+#endif
             serviceCollection.AddSingleton<LocalConfigurationFileDatabase>();
             // Resolving IConfigurationFileDatabase returns the LocalConfigurationFileDatabase
             // singleton, so both service types share one instance and data source.
