@@ -7,8 +7,6 @@ using PowerShellUniversal.PostgreSQL;
 namespace PowerShellUniversal.PostgreSQL.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260429162409_2026.2.0-AuthenticationMethodConfigurationModel")]
     public partial class AuthenticationMethodConfigurationModel : Migration
     {
         /// <inheritdoc />

@@ -6,8 +6,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 #nullable disable
 namespace PowerShellUniversal.PostgreSQL.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260729135716_2026.3.0-LargeJobOutputGuardrails")]
     public partial class _202630LargeJobOutputGuardrails : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

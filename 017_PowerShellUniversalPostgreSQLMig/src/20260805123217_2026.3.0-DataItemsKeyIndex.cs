@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace PowerShellUniversal.PostgreSQL.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260805123217_2026.3.0-DataItemsKeyIndex")]
     public partial class DataItemsKeyIndex : Migration
     {
         /// <inheritdoc />

@@ -7,8 +7,6 @@ using PowerShellUniversal.PostgreSQL;
 
 namespace PowerShellUniversal.PostgreSQL.Migrations;
 
-[DbContext(typeof(PsuDbContext))]
-[Migration("20260826174320_2026.3.0-JobScriptIndexes")]
 public partial class _202630JobScriptIndexes : Migration
 {
     /// <summary>

@@ -8,8 +8,6 @@ using PowerShellUniversal.PostgreSQL;
 namespace PowerShellUniversal.PostgreSQL.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260827123809_2026.3.0-AiToolsConfiguration")]
     public partial class _202630AiToolsConfiguration : Migration
     {
         /// <inheritdoc />

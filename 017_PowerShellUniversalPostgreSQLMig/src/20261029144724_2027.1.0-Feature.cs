@@ -8,8 +8,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace PowerShellUniversal.PostgreSQL.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20261029144712_2027.1.0-FeatureMiddleware")]
     public partial class _202710FeatureMiddleware : Migration
     {
         /// <inheritdoc />

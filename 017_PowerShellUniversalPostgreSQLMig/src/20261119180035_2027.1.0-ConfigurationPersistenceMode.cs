@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 #nullable disable
 namespace PowerShellUniversal.PostgreSQL.Migrations{
-    [DbContext(typeof(PsuDbContext))]
-[Migration("20261119180035_2027.1.0-ConfigurationPersistenceMode")]
 public partial class ConfigurationPersistenceModeMigration: Migration
 {
 protected override void Up(MigrationBuilder migrationBuilder)

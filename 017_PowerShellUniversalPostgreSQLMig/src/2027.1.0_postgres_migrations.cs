@@ -4,8 +4,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace PowerShellUniversal.PostgreSQL.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20261006151623_2027.1.0-ConfigurationModels")]
     public partial class _202710ConfigurationModels : Migration
     {
         /// <summary>

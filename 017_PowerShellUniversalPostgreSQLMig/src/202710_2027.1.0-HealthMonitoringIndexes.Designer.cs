@@ -9,8 +9,6 @@ using PowerShellUniversal.PostgreSQL;
 
 namespace PowerShellUniversal.PostgreSQL.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20261015194459_2027.1.0-HealthMonitoringIndexes")]
     public partial class _202710HealthMonitoringIndexes : Migration
     {
     }

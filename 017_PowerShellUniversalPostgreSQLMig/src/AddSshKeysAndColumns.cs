@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.PostgreSQL.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20250702150410_5.6.0")]
     public partial class AddSshKeysAndColumns : Migration
     {
         /// <inheritdoc />

@@ -7,8 +7,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace PowerShellUniversal.PostgreSQL.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20240712132021_ModuleName")]
     public partial class ModuleName : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

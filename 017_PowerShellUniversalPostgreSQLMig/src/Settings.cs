@@ -9,7 +9,7 @@ namespace PowerShellUniversal.PostgreSQL.Migrations
     /// <inheritdoc />
     [DbContext(typeof(PsuDbContext))]
     [Migration("20240326213423_Settings")]
-    public class Settings : Migration
+    public partial class Settings : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

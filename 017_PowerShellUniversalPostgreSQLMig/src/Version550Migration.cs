@@ -6,8 +6,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 namespace PowerShellUniversal.PostgreSQL.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20250408215407_5.5.0")]
     public partial class Version550Migration : Migration
     {
         /// <inheritdoc />
