@@ -15,7 +15,7 @@ namespace PowerShellUniversal.Extensibility;
 /// <summary>
 /// Provides a specialized implementation of the DatabaseBase class that enables interaction with data using Entity Framework Core (EF Core).
 /// </summary>
-public abstract class EFDatabase<T> : DatabaseBase where T : PSUDataContext
+public abstract partial class EFDatabase<T> : DatabaseBase where T : PSUDataContext
 {
     private readonly bool exclusive;
 

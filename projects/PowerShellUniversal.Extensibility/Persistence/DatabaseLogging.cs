@@ -10,13 +10,13 @@ using Serilog.Core;
 using Serilog.Events;
 using Serilog.Formatting.Json;
 
-namespace PowerShellUniversal.SQLite;
+namespace PowerShellUniversal.Extensibility;
 
 /// <summary>
-/// Log target "database" on SQLite: the events of the target's scope, feature and resource are
-/// written to the LogEntry table.
+/// Log target "database" of the EF providers: the events of the target's scope, feature and
+/// resource are written to the LogEntry table of the provider's context.
 /// </summary>
-public class DatabaseLogging : IDatabaseLogging
+public class DatabaseLogging<TContext> : IDatabaseLogging where TContext : PSUDataContext
 {
     private readonly IServiceProvider _serviceProvider;
 
@@ -25,7 +25,7 @@ public class DatabaseLogging : IDatabaseLogging
         _serviceProvider = serviceProvider;
     }
 
-    private PsuDbContext CreateContext() => _serviceProvider.GetRequiredService<IDbContextFactory<PsuDbContext>>().CreateDbContext();
+    private TContext CreateContext() => _serviceProvider.GetRequiredService<IDbContextFactory<TContext>>().CreateDbContext();
 
     public LoggerConfiguration ConfigureLogging(LoggerConfiguration loggerConfiguration, LoggingTarget target, IEnumerable<ILogEventEnricher> enrichers)
     {
@@ -65,7 +65,8 @@ public class DatabaseLogging : IDatabaseLogging
             var properties = new StringWriter();
             new JsonValueFormatter().Format(new StructureValue(logEvent.Properties.Select(p => new LogEventProperty(p.Key, p.Value))), properties);
 
-            using var context = new PsuDbContext(connectionString);
+            // The provider contexts take their connection string in the constructor.
+            using var context = (TContext)Activator.CreateInstance(typeof(TContext), connectionString);
             context.LogEntry.Add(new LogEntry
             {
                 EntryId = Property(logEvent, "EntryId"),
