@@ -47,6 +47,7 @@ public class Program
 
         pluginService.InitializeDatabase(configuration);
         pluginService.AddDatabase(builder.Services);
+        builder.Services.AddTransient<IEFContextFactory, EFContextFactory>();
 
         foreach (var feature in pluginService.GetFeatures<IWebServerFeature>())
         {

@@ -1,6 +1,8 @@
+using System.Data;
 using System.Net.Http;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using PowerShellUniversal;
 using Xunit;
 
 namespace Universal.Tests.Server;
@@ -28,14 +30,9 @@ public class ServerStartTests
             Assert.Equal("Kestrel", response.Headers.Server.ToString());
             Assert.True(Directory.Exists(repositoryPath));
 
-            using var connection = new SqliteConnection($"Data Source={databasePath};Pooling=false");
-            connection.Open();
-            using var command = new SqliteCommand("SELECT name FROM sqlite_master WHERE type = 'table'", connection);
-            var tables = new List<string>();
-            using (var reader = command.ExecuteReader())
-            {
-                while (reader.Read()) tables.Add(reader.GetString(0));
-            }
+            // The tables, read through the database the plugin registered.
+            var tables = app.Services.GetRequiredService<IDatabase>().Query("SELECT name FROM sqlite_master WHERE type = 'table'")
+                .Rows.Cast<DataRow>().Select(m => (string)m[0]).ToList();
             Assert.Subset(tables.ToHashSet(), new HashSet<string> { "Job", "Identity", "Scripts", "Schedules", "Settings", "Roles" });
         }
         finally
