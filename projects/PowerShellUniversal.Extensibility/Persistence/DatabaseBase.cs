@@ -24,13 +24,16 @@ public abstract class DatabaseBase : IDatabase
 
     private readonly ConcurrentDictionary<Type, object> _tables = new();
     private readonly Lazy<bool> _initialized;
+    private bool _initializing;
 
     protected DatabaseBase(IServiceProvider serviceProvider)
     {
         ServiceProvider = serviceProvider;
         _initialized = new Lazy<bool>(() =>
         {
+            _initializing = true;
             InitializeDatabase();
+            _initializing = false;
             return true;
         });
     }
@@ -46,8 +49,15 @@ public abstract class DatabaseBase : IDatabase
     {
     }
 
+    /// <summary>
+    /// A table added from outside replaces the one InitializeDatabase registered for its type.
+    /// </summary>
     public ITable<T> AddTable<T>(ITable<T> table) where T : IModel
     {
+        if (!_initializing)
+        {
+            _ = _initialized.Value;
+        }
         _tables[typeof(T)] = table;
         return table;
     }
