@@ -27,13 +27,18 @@ internal sealed class AdminSettings
 
     private readonly IConfiguration _configuration;
 
-    private AdminSettings(IConfiguration configuration, string? appSettingsPath, bool appSettingsWasPassedAsArgument, IReadOnlyList<string>? serverArguments)
+    internal AdminSettings(IConfiguration configuration, string? appSettingsPath, bool appSettingsWasPassedAsArgument, IReadOnlyList<string>? serverArguments)
     {
         _configuration = configuration;
         AppSettingsPath = appSettingsPath;
         AppSettingsWasPassedAsArgument = appSettingsWasPassedAsArgument;
         ServerArguments = serverArguments;
     }
+
+    /// <summary>
+    /// The server's configuration as read here (shipped defaults, the file, environment, arguments).
+    /// </summary>
+    internal IConfiguration Configuration => _configuration;
 
     internal string? AppSettingsPath { get; }
 

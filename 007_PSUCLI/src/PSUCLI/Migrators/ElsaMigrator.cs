@@ -43,6 +43,8 @@ public static class ElsaMigrator
         string connectionString,
         CancellationToken cancellationToken = default)
     {
+        // The caller passes the --database-type value (SQL, PostgreSQL, SQLite, any case).
+        databaseType = databaseType.ToLowerInvariant() switch { "sql" => "SqlServer", "postgresql" => "PostgreSql", "sqlite" => "Sqlite", _ => databaseType };
         var services = new Microsoft.Extensions.DependencyInjection.ServiceCollection();
 
         services.AddElsa(module =>
