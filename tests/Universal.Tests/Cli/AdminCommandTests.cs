@@ -1,0 +1,42 @@
+using System.Text;
+using System.Xml.Linq;
+using Daldevel.Cryptography;
+using PowerShellUniversal;
+using Xunit;
+
+namespace Universal.Tests.Cli;
+
+public class AdminCommandTests
+{
+    [Fact]
+    public void ResetStoresAHashTheSignInVerifiesListsAdminsAndRefusesOthers()
+    {
+        using var psu = new Psu();
+        var keyFile = psu.WriteKeyFile(out var key);
+        var appSettings = psu.WriteAppSettings(psu.ConnectionString, keyFile);
+
+        var reset = psu.Run("admin", "reset", "--appsettings", appSettings, "--user-password", "s3cret");
+        Assert.Equal(0, reset.ExitCode);
+
+        // The secret is the CliXml string of the Base64 hash, encrypted with the configured key.
+        var hash = Convert.FromBase64String(XDocument.Parse(psu.ReadSecret("PSUIdentity_admin", key)).Root.Elements().Single(m => m.Name.LocalName == "S").Value);
+        Assert.True(Managed.VerifyPassword(Encoding.UTF8.GetBytes("s3cret"), hash, null));
+        Assert.False(Managed.VerifyPassword(Encoding.UTF8.GetBytes("admin"), hash, null));
+
+        using (var context = psu.Open())
+        {
+            context.Identity.Add(new Identity { Name = "bob", RoleName = "Operator", LocalAccount = true });
+            context.SaveChanges();
+        }
+
+        Assert.NotEqual(0, psu.Run("admin", "reset", "-as", appSettings, "-un", "bob").ExitCode);
+        using (var context = psu.Open())
+        {
+            Assert.False(context.SecretVariables.Any(m => m.Name == "PSUIdentity_bob"));
+        }
+
+        var list = psu.Run("admin", "list", "-as", appSettings);
+        Assert.Equal(0, list.ExitCode);
+        Assert.Equal(new[] { "admin" }, list.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+    }
+}

@@ -1,0 +1,63 @@
+using System.Text.Json.Nodes;
+using Microsoft.Data.Sqlite;
+using PowerShellUniversal;
+using Xunit;
+
+namespace Universal.Tests.Cli;
+
+public class DatabaseCommandTests
+{
+    [Fact]
+    public void MigrateCopiesIdentitiesAndSecretsToAnotherSqliteDatabase()
+    {
+        using var psu = new Psu();
+        using (var context = psu.Open())
+        {
+            context.Identity.Add(new Identity { Name = "admin", RoleName = "Administrator", LocalAccount = true });
+            context.SecretVariables.Add(new SecretVariable { Name = "PSUIdentity_admin", Vault = "Database", Value = "cipher" });
+            context.SaveChanges();
+        }
+        var target = Path.Combine(psu.Folder, "target.db");
+        Psu.CreateDatabase(target);
+
+        var migrate = psu.Run("db", "migrate", "-scn", psu.ConnectionString, "-tcn", $"Data Source={target}");
+
+        Assert.Equal(0, migrate.ExitCode);
+        using var copy = new PowerShellUniversal.SQLite.PsuDbContext($"Data Source={target}");
+        Assert.Equal("Administrator", copy.Identity.Single(m => m.Name == "admin").RoleName);
+        Assert.Equal("cipher", copy.SecretVariables.Single(m => m.Name == "PSUIdentity_admin").Value);
+    }
+
+    [Fact]
+    public void SchemaAddsTheWorkflowTablesForTheDefaultDatabaseType()
+    {
+        using var psu = new Psu();
+
+        Assert.Equal(0, psu.Run("db", "schema", "-cn", psu.ConnectionString).ExitCode);
+
+        using var connection = new SqliteConnection(psu.ConnectionString);
+        connection.Open();
+        using var command = new SqliteCommand("SELECT count(*) FROM sqlite_master WHERE name IN ('WorkflowDefinitions', 'WorkflowInstances')", connection);
+        Assert.Equal(2L, command.ExecuteScalar());
+    }
+
+    [Fact]
+    public void RotateMovesSecretsFromTheStaticKeyToANewKeyFileThatEncryptionKeyVerifies()
+    {
+        using var psu = new Psu();
+        var appSettings = psu.WriteAppSettings(psu.ConnectionString);
+        Assert.Equal(0, psu.Run("admin", "reset", "-as", appSettings).ExitCode);
+
+        var rotate = psu.Run("db", "rotate-encryption-key", "-as", appSettings, "--confirm-backup");
+        Assert.Equal(0, rotate.ExitCode);
+
+        var keyFile = (string)JsonNode.Parse(File.ReadAllText(appSettings))["Secrets"]["Database"]["EncryptionKey_File"];
+        Assert.Equal(Path.Combine(psu.Folder, "encryption.key"), keyFile);
+        var key = Convert.FromBase64String(File.ReadAllText(keyFile));
+        Assert.StartsWith("<Objs", psu.ReadSecret("PSUIdentity_admin", key));
+
+        var encryptionKey = psu.Run("db", "encryption-key", "-as", appSettings);
+        Assert.Equal(0, encryptionKey.ExitCode);
+        Assert.Equal(Convert.ToBase64String(key), encryptionKey.Output.Trim());
+    }
+}
