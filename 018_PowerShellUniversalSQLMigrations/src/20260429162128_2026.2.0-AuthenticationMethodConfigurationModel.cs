@@ -16,8 +16,6 @@ namespace PowerShellUniversal.SQL.Migrations
     using global::PowerShellUniversal;
     
     /// <inheritdoc />
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260429162128_2026.2.0-AuthenticationMethodConfigurationModel")]
     public partial class AuthenticationMethodConfigurationModel : Migration {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder) {

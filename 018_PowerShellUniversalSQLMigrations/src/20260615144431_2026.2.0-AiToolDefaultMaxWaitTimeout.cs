@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.SQL.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260615144431_2026.2.0-AiToolDefaultMaxWaitTimeout")]
     public partial class _202620AiToolDefaultMaxWaitTimeout : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

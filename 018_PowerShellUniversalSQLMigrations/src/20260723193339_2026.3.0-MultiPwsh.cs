@@ -13,9 +13,7 @@ namespace PowerShellUniversal.SQL.Migrations
     /// The migration id ties this class to PsuDbContext's migration history; renaming it makes EF
     /// treat the change as unapplied and run it again.
     /// </summary>
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260723193339_2026.3.0-MultiPwsh")]
-    public class MultiPwshMigration : Migration
+    public partial class MultiPwshMigration : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.SQL.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [MigrationAttribute("20261019170501_2027.1.0-PtyTerminals")]
     public partial class _202710PtyTerminals : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -8,8 +8,6 @@ using PowerShellUniversal;
 
 namespace PowerShellUniversal.SQL.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20261116173142_2027.1.0-AvaloniaPortal")]
     public partial class AddAvaloniaPortalColumns : Migration
     {
     }

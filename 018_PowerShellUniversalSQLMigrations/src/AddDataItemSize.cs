@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace PowerShellUniversal.SQL.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20261019153807_2027.1.0-CacheSize")]
     public partial class AddDataItemSize : Migration
     {
     }

@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.SQL.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20240913201400_5.0.7")]
     public partial class AddJobOutputIndexes : Migration
     {
         /// <summary>

@@ -1,7 +1,6 @@
 #nullable disable
 
 using Microsoft.EntityFrameworkCore.Migrations;
-using PowerShellUniversal.Database;
 
 #nullable disable
 

@@ -8,8 +8,6 @@ using PowerShellUniversal.SQL;
 namespace PowerShellUniversal.SQL.Migrations
 {
 	/// <inheritdoc />
-	[DbContext(typeof(PsuDbContext))]
-	[Migration("20261029144719_2027.1.0-FeatureMiddleware")]
 	public partial class FeatureMiddlewareMigration : Migration
 	{
 		/// <inheritdoc />

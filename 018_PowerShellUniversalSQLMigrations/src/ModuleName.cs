@@ -5,7 +5,7 @@ namespace PowerShellUniversal.SQL.Migrations;
 
 [DbContext(typeof(PsuDbContext))]
 [Migration("20240712132031_ModuleName")]
-public class ModuleName: Migration
+public partial class ModuleName: Migration
 {
 	protected override void Up(MigrationBuilder migrationBuilder)
 	{

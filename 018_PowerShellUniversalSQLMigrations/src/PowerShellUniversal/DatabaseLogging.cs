@@ -62,20 +62,20 @@ namespace PowerShellUniversal
 
         }
 
-        public void Truncate()
+        public async System.Threading.Tasks.Task TruncateAsync()
         {
             using var sqlcontext = new PsuDbContext(_connectionString);
             // This removes every row in LogEntry at once.
-            sqlcontext.Database.ExecuteSql($"TRUNCATE TABLE LogEntry");
+            await sqlcontext.Database.ExecuteSqlAsync($"TRUNCATE TABLE LogEntry");
         }
 
-        public void Truncate(DateTime groomDate)
+        public async System.Threading.Tasks.Task TruncateAsync(DateTime groomDate)
         {
             using var sqlcontext = new PsuDbContext(_connectionString);
             // The age is measured from UTC now, but it is applied against the server's GETDATE().
             var timespan = DateTime.UtcNow - groomDate;
 
-            sqlcontext.Database.ExecuteSql($@"-- specify the number of rows you want 
+            await sqlcontext.Database.ExecuteSqlAsync($@"-- specify the number of rows you want 
             --	to delete per 'gulp':
             DECLARE @count int
             SET @count = 100
@@ -118,7 +118,7 @@ namespace PowerShellUniversal
 
             // This final delete uses groomDate exactly as given, passed as a parameter, after the
             // batched loop has used a cutoff worked out on the server clock.
-            sqlcontext.Database.ExecuteSql($@"DELETE FROM LogEntry WHERE TimeStamp < {groomDate}");
+            await sqlcontext.Database.ExecuteSqlAsync($@"DELETE FROM LogEntry WHERE TimeStamp < {groomDate}");
         }
     }
 }

@@ -27,6 +27,14 @@ public class PsuDbContext : PSUDataContext
     }
 
     /// <summary>
+    /// A runtime context on the given connection string, with the options of Create.
+    /// </summary>
+    public PsuDbContext(string connectionString)
+        : this(CreateOptions(connectionString, null, 200, false, null, null).Options)
+    {
+    }
+
+    /// <summary>
     /// Creates a PSU SQL database context for the specified connection string
     /// and logger
     /// </summary>

@@ -16,7 +16,7 @@ namespace PowerShellUniversal.SQL
         MigrationsSqlGeneratorDependencies dependencies,
         ICommandBatchPreparer commandBatchPreparer) : SqlServerMigrationsSqlGenerator(dependencies, commandBatchPreparer)
     {
-        protected override void Generate(CreateTableOperation operation, IModel? model, MigrationCommandListBuilder builder, bool terminate = true)
+        protected override void Generate(CreateTableOperation operation, Microsoft.EntityFrameworkCore.Metadata.IModel? model, MigrationCommandListBuilder builder, bool terminate = true)
         {
             // The schema is read from the context running the migration; contexts other than
             // PsuDbContext, or a blank schema, leave the operation unchanged.
