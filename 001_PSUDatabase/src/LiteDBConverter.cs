@@ -31,11 +31,17 @@ public class LiteDBConverter
         // Records are written to a temporary file first, so the original path still holds the
         // LiteDB data if any step below throws.
         var tempFile = Path.GetTempFileName();
+        // No migration creates the schema from nothing: the new file starts as the SQLite plugin's
+        // seed (the full schema, with every migration recorded as applied).
+        File.Delete(tempFile);
+        SeedDatabase.CopyTo(tempFile);
 
+        // Without pooling, disposing the context closes the file, which also writes the WAL back
+        // into it before the file is copied over the original.
         using (var existing = new LiteDBv5Database(path))
-        using (var context = new PsuDbContext($"Data Source={tempFile}"))
+        using (var context = new PsuDbContext($"Data Source={tempFile};Pooling=False"))
         {
-            // Creates the full schema in the empty temp file before any rows are added.
+            // Applies any migration newer than the seed before any rows are added.
             context.Database.Migrate();
 
             Console.WriteLine($"[{sw.Elapsed}] Moving identities.");
@@ -214,8 +220,9 @@ public class LiteDBConverter
                         context.Job.Add(job);
 
                         // Children are read straight from the old store, so they do not rely on
-                        // the Children include on the paged query.
-                        var children = existing.Jobs.Where(m => m.ParentJob.Id == jobId).ToArray();
+                        // the Children include on the paged query; their identity and computer are
+                        // loaded so they can be matched by name below.
+                        var children = existing.Jobs.Include(m => m.Identity).Include(m => m.Computer).Where(m => m.ParentJob.Id == jobId).ToArray();
                         foreach (var child in children)
                         {
                             

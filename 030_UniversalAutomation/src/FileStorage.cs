@@ -9,7 +9,7 @@ namespace UniversalAutomation;
 /// Keeps items in memory by Id until Flush writes them to LiteDB file storage as text under
 /// "$/{fileName}/{Id}". Subclasses only map between the item and its text.
 /// </summary>
-public abstract class FileStorage<T> : ITable<T> where T : IModel
+public abstract class FileStorage<T> where T : IModel
 {
     private LiteRepository _liteRepository;
     private readonly string _fileName;
@@ -89,7 +89,7 @@ public abstract class FileStorage<T> : ITable<T> where T : IModel
         return CreateItem(id, data);
     }
 
-    public IDisposableQueryable<T> Include<K>(Expression<Func<T, K>> dbref)
+    public IUaQueryable<T> Include<K>(Expression<Func<T, K>> dbref)
     {
         throw new NotImplementedException();
     }
@@ -149,7 +149,7 @@ public abstract class FileStorage<T> : ITable<T> where T : IModel
         }
     }
 
-    public IDisposableQueryable<T> Where(Expression<Func<T, bool>> predicate)
+    public IUaQueryable<T> Where(Expression<Func<T, bool>> predicate)
     {
         throw new NotImplementedException();
     }
@@ -186,7 +186,7 @@ public abstract class FileStorage<T> : ITable<T> where T : IModel
         _cache.TryRemove(item.Id, out _);
     }
 
-    public IDisposableQueryable<T> NewQuery()
+    public IUaQueryable<T> NewQuery()
     {
         throw new NotImplementedException();
     }

@@ -110,6 +110,8 @@ namespace UniversalAutomation
             HealthChecks = AddTable(new LiteDBTable<HealthCheck>(_repository));
             LogExports = AddTable(new LiteDBTable<LogExport>(_repository));
             VariableValues = AddTable(new LiteDBTable<VariableValue>(_repository));
+            // Job logs are kept as text files in the file storage ("$/joblog/{Id}"), not in a collection.
+            JobLogs = new JobLogStorage(_repository);
             // These tables are only registered in _tables and have no property of their own.
             AddTable(new LiteDBTable<GitBundle>(_repository));
             AddTable(new LiteDBTable<ProductVersion>(_repository));
@@ -165,6 +167,7 @@ namespace UniversalAutomation
         public ILiteDbTable<LogExport> LogExports { get; private set; }
 
         public ILiteDbTable<VariableValue> VariableValues { get; private set; }
+        public JobLogStorage JobLogs { get; private set; }
     }
 
 
