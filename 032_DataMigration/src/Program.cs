@@ -173,7 +173,7 @@ namespace DataMigration
                 }
 
                 // Computer is included so its Id can be read and mapped to the migrated row.
-                TransferItems(o.SqlConnectionString, "Job", db.Jobs.Query(m => m.Include<Computer>(m => m.Computer).ToArray()), (item, dbContext) =>
+                TransferItems(o.SqlConnectionString, "Job", db.Jobs.Include(m => m.Computer).ToArray(), (item, dbContext) =>
                 {
                     // App tokens are not linked from migrated jobs; the reference is cleared
                     // before saving.
