@@ -60,4 +60,23 @@ public class DatabaseCommandTests
         Assert.Equal(0, encryptionKey.ExitCode);
         Assert.Equal(Convert.ToBase64String(key), encryptionKey.Output.Trim());
     }
+
+    [Fact]
+    public void ConvertTurnsALiteDbFileIntoSqliteWithItsRows()
+    {
+        using var psu = new Psu();
+        var path = Path.Combine(psu.Folder, "database.db");
+        using (var liteDb = new UniversalAutomation.LiteDBv5Database(path))
+        {
+            liteDb.Identities.Insert(new Identity { Name = "admin", RoleName = "Administrator" });
+            liteDb.Secrets.Insert(new SecretVariable { Name = "PSUIdentity_admin", Vault = "Database", Value = "cipher" });
+        }
+
+        Assert.Equal(0, psu.Run("db", "convert", "--path", path).ExitCode);
+
+        using var converted = new PowerShellUniversal.SQLite.PsuDbContext($"Data Source={path}");
+        Assert.Equal("Administrator", converted.Identity.Single(m => m.Name == "admin").RoleName);
+        Assert.Equal("cipher", converted.SecretVariables.Single(m => m.Name == "PSUIdentity_admin").Value);
+        Assert.True(File.Exists(Path.Combine(psu.Folder, "database.bak")));
+    }
 }
