@@ -7,6 +7,9 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
 using PowerShellUniversal.Extensibility;
+using PowerShellUniversal.Services;
+using ProtoBuf.Grpc.Configuration;
+using ProtoBuf.Grpc.Server;
 using UniversalAutomation.Common;
 
 namespace Universal.Server;
@@ -61,6 +64,12 @@ public class Program
 
         pluginService.ConfigureHangfire(builder.Services, configuration);
 
+        // The [Service] classes of the server's parts, and the code-first gRPC services among them.
+        ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
+        builder.Services.AddServices();
+        builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
+        builder.Services.AddCodeFirstGrpc();
+
         var app = builder.Build();
         app.Lifetime.ApplicationStopped.Register(loggerFactory.Dispose);
 
@@ -73,6 +82,8 @@ public class Program
         {
             feature.Configure(app);
         }
+
+        app.AddGrpcServices();
 
         return app;
     }
