@@ -25,11 +25,11 @@ public class PluginService : IPluginService, ISystemPluginService
     // Features are read once per plugin, so every hook sees the same feature instances.
     private readonly List<IFeature> _features = new();
 
-    public PluginService(IConfiguration configuration, ILogger logger, string pluginFolder = null)
+    public PluginService(IConfiguration configuration, ILogger logger)
     {
         _configuration = configuration;
         _logger = logger;
-        _pluginFolder = pluginFolder ?? Path.Combine(AppContext.BaseDirectory, "Plugins");
+        _pluginFolder = Path.Combine(AppContext.BaseDirectory, "Plugins");
     }
 
     public IEnumerable<IPlugin> Plugins => _plugins;
