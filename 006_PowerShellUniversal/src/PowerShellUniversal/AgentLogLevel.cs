@@ -9,6 +9,7 @@ namespace PowerShellUniversal
         Error,
         Warning,
         Information,
-        Debug
+        Debug,
+        Verbose
     }
 }

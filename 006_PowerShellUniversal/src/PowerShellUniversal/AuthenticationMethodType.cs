@@ -14,5 +14,8 @@ namespace PowerShellUniversal
         Saml2,
         Basic,
         Daldevel,
+        None,
+        PowerShellScript,
+        ReverseProxy
     }
 }

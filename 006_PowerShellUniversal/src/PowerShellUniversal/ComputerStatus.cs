@@ -9,6 +9,8 @@ namespace PowerShellUniversal
         Online,
         Busy,
         Loading,
-        StartupError
+        StartupError,
+        Unknown,
+        Restarting
     }
 }

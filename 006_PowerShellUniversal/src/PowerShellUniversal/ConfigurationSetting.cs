@@ -47,6 +47,24 @@ namespace PowerShellUniversal
         DatabaseEncryptionPassword,
         DatabaseEncryptionKeyFile,
         DatabaseEncryptionKeyB64,
-        DatabaseEncryptionKeyAkv
+        DatabaseEncryptionKeyAkv,
+        AppData,
+        AutomaticConfigurationReloadDisabled,
+        ClaimsCacheMinutes,
+        ConfigurationDataPath,
+        CustomAppsUrl,
+        Data,
+        DefaultLoginPageMode,
+        FileRootPath,
+        IsPSU,
+        LocationPath,
+        NoAdmin,
+        ReadOnly,
+        ReadOnlyUntilGitSync,
+        RemoteExecutionCompatibleConsoleOutput,
+        RemoteExecutionWinRMPath,
+        RunAsLoadUserProfile,
+        UseProcessIsolation,
+        WorkspacePath
     }
 }

@@ -10,6 +10,8 @@ namespace PowerShellUniversal
         Step,
         StepInto,
         StepOut,
-        Complete
+        Complete,
+        Break,
+        Output
     }
 }

@@ -9,6 +9,10 @@ namespace PowerShellUniversal
         WindowsPowerShell,
         PowerShell7,
         Isolated,
-        Container
+        Container,
+        Agent,
+        Command,
+        Node,
+        Python
     }
 }

@@ -20,6 +20,7 @@ namespace PowerShellUniversal
         /// <summary>
         /// The check was skipped and not performed.
         /// </summary>
-        Skipped
+        Skipped,
+        Unknown
     }
 }

@@ -13,6 +13,7 @@ namespace PowerShellUniversal
         /// <summary>
         /// Progress is its own stream type.
         /// </summary>
-        Progress
+        Progress,
+        Output
     }
 }

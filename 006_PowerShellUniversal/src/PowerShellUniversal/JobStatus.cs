@@ -20,6 +20,9 @@ namespace PowerShellUniversal
         /// <summary>
         /// Add new states at the end so stored values stay valid.
         /// </summary>
-        InBreakpoint
+        InBreakpoint,
+        Suspended,
+        SkippedLimit,
+        SkippedTimeout
     }
 }

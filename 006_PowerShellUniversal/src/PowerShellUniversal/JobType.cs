@@ -10,6 +10,8 @@ namespace PowerShellUniversal
         /// <summary>
         /// Workflow jobs come from workflows.
         /// </summary>
-        Workflow
+        Workflow,
+        Endpoint,
+        ScriptBlock
     }
 }

@@ -18,6 +18,12 @@ namespace PowerShellUniversal
         /// <summary>
         /// Add new types at the end so stored values stay valid.
         /// </summary>
-        TimeOnly
+        TimeOnly,
+        Date,
+        MultiSelect,
+        Code,
+        ScriptBlock,
+        Variable,
+        Unknown
     }
 }

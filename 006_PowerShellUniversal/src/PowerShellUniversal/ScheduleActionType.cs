@@ -10,6 +10,7 @@ namespace PowerShellUniversal
         /// <summary>
         /// Schedules can run tests.
         /// </summary>
-        Test
+        Test,
+        Endpoint
     }
 }

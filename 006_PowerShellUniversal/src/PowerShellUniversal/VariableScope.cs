@@ -9,6 +9,7 @@ namespace PowerShellUniversal
         /// <summary>
         /// Limited to script scope.
         /// </summary>
-        Script
+        Script,
+        Instance
     }
 }

@@ -12,5 +12,6 @@ public enum AuditActionType
     Update,
     Move,
     Delete,
-    Execute
+    Execute,
+    Export
 }
