@@ -349,6 +349,21 @@ namespace PowerShellUniversal
             DUPLICATE_SAME_ACCESS = 2;
 
 
+        public static class LogonType
+        {
+            public const int LOGON32_LOGON_INTERACTIVE = 2, LOGON32_LOGON_NETWORK = 3, LOGON32_LOGON_BATCH = 4, LOGON32_LOGON_SERVICE = 5, LOGON32_LOGON_NEW_CREDENTIALS = 9;
+        }
+
+        public static class LogonProvider
+        {
+            public const int LOGON32_PROVIDER_DEFAULT = 0;
+        }
+
+        public static class CreateProcessFlags
+        {
+            public const uint CREATE_NEW_CONSOLE = 0x00000010, CREATE_UNICODE_ENVIRONMENT = 0x00000400, CREATE_NO_WINDOW = 0x08000000;
+        }
+
         public class HandleOptions
         {
             /// <summary>
@@ -383,7 +398,7 @@ namespace PowerShellUniversal
         /// Each block created here must be released with DestroyEnvironmentBlock.
         /// </summary>
         [DllImport("userenv.dll", SetLastError = true, CharSet = CharSet.Auto)]
-        public static extern bool CreateEnvironmentBlock(out IntPtr lpEnvironment, IntPtr hToken, bool bInherit);
+        public static extern bool CreateEnvironmentBlock(ref IntPtr lpEnvironment, IntPtr hToken, bool bInherit);
 
         [DllImport("userenv.dll", SetLastError = true, CharSet = CharSet.Auto)]
         public static extern bool DestroyEnvironmentBlock(IntPtr lpEnvironment);
@@ -406,7 +421,7 @@ namespace PowerShellUniversal
             IntPtr lpEnvironment,
             string lpCurrentDirectory,
             ref STARTUPINFO lpStartupInfo,
-            out PROCESS_INFORMATION lpProcessInformation
+            ref PROCESS_INFORMATION lpProcessInformation
         );
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
