@@ -23,7 +23,10 @@ public class ModelOperationContext<T>
     [DataMember(Order = 1)]
     public T Item { get; set; }
 
-    [DataMember(Order = 2)]
+    /// <summary>
+    /// Always written, so a false survives the wire although the default is true.
+    /// </summary>
+    [DataMember(Order = 2, IsRequired = true)]
     public bool Serialize { get; set; } = true;
 
     /// <summary>
