@@ -268,10 +268,10 @@ namespace PowerShellUniversal.Extensibility.Persistence.Extensions
 						LastJobId = g.Max(x => x.Id),
 						Total = g.Count(x =>
 							x.EndTime >= successRateCutoff
-							&& (x.Status == JobStatus.Completed || x.Status == JobStatus.PartiallyCompleted || x.Status == JobStatus.Stopped || x.Status == JobStatus.Suspended || x.Status == JobStatus.Failed || x.Status == JobStatus.PartiallyFailed)),
+							&& (x.Status == JobStatus.Completed || x.Status == JobStatus.Warning || x.Status == JobStatus.Canceled || x.Status == JobStatus.Suspended || x.Status == JobStatus.Failed || x.Status == JobStatus.Error)),
 						Succeeded = g.Count(x =>
 							x.EndTime >= successRateCutoff
-							&& (x.Status == JobStatus.Completed || x.Status == JobStatus.PartiallyCompleted)),
+							&& (x.Status == JobStatus.Completed || x.Status == JobStatus.Warning)),
 					})
 					.ToListAsync();
 
@@ -310,7 +310,7 @@ namespace PowerShellUniversal.Extensibility.Persistence.Extensions
 				// Durations are pulled into memory and averaged there.
 				var execDiffs = await query.Select(x => (x.EndTime - x.StartTime).TotalMilliseconds).ToListAsync();
 
-				var totalSuccess = await query.CountAsync(x => x.Status == JobStatus.Completed || x.Status == JobStatus.PartiallyCompleted);
+				var totalSuccess = await query.CountAsync(x => x.Status == JobStatus.Completed || x.Status == JobStatus.Warning);
 
 				var results = new ScriptSuccessMetrics
 				{
@@ -351,7 +351,7 @@ namespace PowerShellUniversal.Extensibility.Persistence.Extensions
 		public static async Task<int> GetCurrentJobCountAsync(this ITable<Job> table, string computerName)
 		{
 			// Counts jobs occupying the given computer, including ones queued or stopping.
-			var count = await table.CountAsync(x => x.ComputerName == computerName && (x.Status == JobStatus.Running || x.Status == JobStatus.Queued || x.Status == JobStatus.Stopping));
+			var count = await table.CountAsync(x => x.ComputerName == computerName && (x.Status == JobStatus.Running || x.Status == JobStatus.Queued || x.Status == JobStatus.Canceling));
 
 			return count;
 		}
@@ -363,7 +363,7 @@ namespace PowerShellUniversal.Extensibility.Persistence.Extensions
 				// Keeps the newest retainCount finished jobs per script and returns at most 100
 				// older ones per call, so cleanup must repeat until this returns empty. Running
 				// and queued jobs are never selected.
-				var query = await m.IgnoreAutoIncludes().Where(x => x.ScriptFullPath == scriptFullPath).Where(x => x.Status == JobStatus.Completed || x.Status == JobStatus.Failed || x.Status == JobStatus.Stopped || x.Status == JobStatus.PartiallyCompleted || x.Status == JobStatus.PartiallyFailed || x.Status == JobStatus.Suspended).OrderByDescending(x => x.EndTime).Skip(retainCount).Take(100).ToListAsync();
+				var query = await m.IgnoreAutoIncludes().Where(x => x.ScriptFullPath == scriptFullPath).Where(x => x.Status == JobStatus.Completed || x.Status == JobStatus.Failed || x.Status == JobStatus.Canceled || x.Status == JobStatus.Warning || x.Status == JobStatus.Error || x.Status == JobStatus.Suspended).OrderByDescending(x => x.EndTime).Skip(retainCount).Take(100).ToListAsync();
 
 				return query;
 			});
