@@ -21,10 +21,8 @@ namespace PowerShellUniversal
         /// Add new states at the end so stored values stay valid.
         /// </summary>
         InBreakpoint,
-        Stopping,
-        Stopped,
         Suspended,
-        PartiallyCompleted,
-        PartiallyFailed
+        SkippedLimit,
+        SkippedTimeout
     }
 }
