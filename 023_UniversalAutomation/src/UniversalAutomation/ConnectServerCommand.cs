@@ -129,7 +129,7 @@ namespace UniversalAutomation
                 // than being meant for edits.
                 SessionState.PSVariable.Set(new PSVariable("DefaultComputerName", ComputerName, ScopedItemOptions.ReadOnly));
                 SessionState.PSVariable.Set(new PSVariable("DefaultAppToken", appToken, ScopedItemOptions.ReadOnly));
-                SessionState.PSVariable.Set(new PSVariable("DefaultUseDefaultCredentials", UseDefaultCredentials, ScopedItemOptions.ReadOnly));
+                SessionState.PSVariable.Set(new PSVariable("DefaultUseDefaultCredentials", UseDefaultCredentials.IsPresent, ScopedItemOptions.ReadOnly));
                 SessionState.PSVariable.Set(new PSVariable("DefaultCredential", Credential, ScopedItemOptions.ReadOnly));
             }
 

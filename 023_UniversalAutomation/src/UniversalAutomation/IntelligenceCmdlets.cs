@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Management.Automation;
 using PowerShellUniversal.Models.Intelligence;
+using PowerShellUniversal;
 using PowerShellUniversal.Platform;
 
 namespace UniversalAutomation

@@ -104,6 +104,13 @@ namespace UniversalAutomation
         [Parameter()]
         public SwitchParameter Integrated { get; set; }
 
+        /// <summary>
+        /// What Connect-PSUServer stored: its Runspace-scope variables first, then its Process-scope defaults.
+        /// </summary>
+        private string DefaultComputerName => SessionState.PSVariable.GetValue("DefaultComputerName") as string ?? ConnectServerCommand.DefaultComputerName;
+        private string DefaultAppToken => SessionState.PSVariable.GetValue("DefaultAppToken") as string ?? ConnectServerCommand.DefaultAppToken;
+        private bool DefaultUseDefaultCredentials => SessionState.PSVariable.GetValue("DefaultUseDefaultCredentials") is bool value ? value : ConnectServerCommand.DefaultUseDefaultCredentials;
+
         public IEnumerable<ScriptParameter> GetScriptParameters(global::PowerShellUniversal.Script Script)
         {
             if (Configuration)
@@ -186,7 +193,7 @@ namespace UniversalAutomation
 
                 // With no address from any source, the in-process client is the last fallback
                 // before failing.
-                if (ComputerName == null && ConnectServerCommand.ServerComputerName == null && psuVarComputerName == null)
+                if (ComputerName == null && DefaultComputerName == null && psuVarComputerName == null)
                 {
                     if (client != null)
                     {
@@ -198,9 +205,9 @@ namespace UniversalAutomation
 
                 // Order of precedence: the explicit parameter, then the Connect-PSUServer address,
                 // then the PSUComputerName variable.
-                if (ComputerName == null && ConnectServerCommand.ServerComputerName != null)
+                if (ComputerName == null && DefaultComputerName != null)
                 {
-                    ComputerName = ConnectServerCommand.ServerComputerName;
+                    ComputerName = DefaultComputerName;
                 }
                 else if (ComputerName == null && psuVarComputerName != null)
                 {
@@ -221,7 +228,7 @@ namespace UniversalAutomation
 
                     if (string.IsNullOrEmpty(psuAppToken))
                     {
-                        AppToken = ConnectServerCommand.Token;
+                        AppToken = DefaultAppToken;
                     }
                     else
                     {
@@ -229,7 +236,7 @@ namespace UniversalAutomation
                     }
                 }
 
-                return new InternalHttpClient(ComputerName, AppToken, UseDefaultCredentials);
+                return new InternalHttpClient(ComputerName, AppToken, UseDefaultCredentials || DefaultUseDefaultCredentials);
             }
         }
 
@@ -243,14 +250,14 @@ namespace UniversalAutomation
             {
                 var psuVarComputerName = SessionState.PSVariable.GetValue("PSUComputerName") as string;
 
-                if (ComputerName == null && ConnectServerCommand.ServerComputerName == null && psuVarComputerName == null)
+                if (ComputerName == null && DefaultComputerName == null && psuVarComputerName == null)
                 {
                     throw new Exception("Specify a computer name or use the Connect-PSUServer command.");
                 }
 
-                if (ComputerName == null && ConnectServerCommand.ServerComputerName != null)
+                if (ComputerName == null && DefaultComputerName != null)
                 {
-                    ComputerName = ConnectServerCommand.ServerComputerName;
+                    ComputerName = DefaultComputerName;
                 }
                 else if (ComputerName == null && psuVarComputerName != null)
                 {
@@ -269,7 +276,7 @@ namespace UniversalAutomation
 
                     if (string.IsNullOrEmpty(psuAppToken))
                     {
-                        AppToken = ConnectServerCommand.Token;
+                        AppToken = DefaultAppToken;
                     }
                     else
                     {
@@ -277,7 +284,7 @@ namespace UniversalAutomation
                     }
                 }
 
-                return CheckVersion(this, ComputerName, AppToken, UseDefaultCredentials);
+                return CheckVersion(this, ComputerName, AppToken, UseDefaultCredentials || DefaultUseDefaultCredentials);
             }
         }
     }

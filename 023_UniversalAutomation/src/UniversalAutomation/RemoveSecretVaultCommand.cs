@@ -1,6 +1,7 @@
 using System;
 using System.Management.Automation;
 using System.Security;
+using PowerShellUniversal;
 using PowerShellUniversal.Platform;
 
 namespace UniversalAutomation

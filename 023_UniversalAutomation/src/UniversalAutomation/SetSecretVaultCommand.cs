@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Management.Automation;
 using System.Security;
+using PowerShellUniversal;
 using PowerShellUniversal.Platform;
 
 namespace UniversalAutomation
