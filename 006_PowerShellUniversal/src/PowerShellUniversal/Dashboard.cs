@@ -43,6 +43,12 @@ namespace PowerShellUniversal
         [DataMember(Order = 6)]
         public string Module { get; set; } = String.Empty;
 
+        [DataMember(Order = 7)]
+        public string Path { get; set; }
+
+        [DataMember(Order = 8)]
+        public string Version { get; set; }
+
         public DashboardComponent()
         {
 

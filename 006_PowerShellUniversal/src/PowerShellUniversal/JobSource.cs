@@ -16,6 +16,7 @@ namespace PowerShellUniversal
         App,
         McpTool,
         AiTool,
-        Portal
+        Portal,
+        Automatic
     }
 }

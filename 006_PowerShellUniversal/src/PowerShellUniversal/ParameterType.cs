@@ -18,6 +18,7 @@ namespace PowerShellUniversal
         /// <summary>
         /// Add new types at the end so stored values stay valid.
         /// </summary>
-        TimeOnly
+        TimeOnly,
+        Variable
     }
 }

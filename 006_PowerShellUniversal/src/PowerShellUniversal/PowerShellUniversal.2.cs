@@ -572,7 +572,7 @@ namespace PowerShellUniversal
         public static Version Current { get; } = typeof(PowerShellUniversalHostVersion).Assembly.GetName().Version ?? new Version(1, 0);
     }
 
-    internal static class RolePolicyExecutionContext
+    public static class RolePolicyExecutionContext
     {
         /// <summary>
         /// The depth lives in an AsyncLocal, so each async flow has its own count and concurrent

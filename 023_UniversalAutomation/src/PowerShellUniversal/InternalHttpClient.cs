@@ -7,8 +7,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
 using System.Threading.Tasks;
-using Universal.Common;
 using UniversalAutomation;
+using NullValueHandling = Flurl.NullValueHandling;
 
 namespace PowerShellUniversal
 {
@@ -16,7 +16,7 @@ namespace PowerShellUniversal
     /// A Flurl-based IClient that sends every call over HTTP to the server at _url. Members whose
     /// bodies throw NotImplementedException are not supported by this client.
     /// </summary>
-    public class InternalHttpClient : PowerShellUniversal.IClient
+    public partial class InternalHttpClient : PowerShellUniversal.IClient
     {
         private readonly string _url;
         private readonly string _appToken;
@@ -396,12 +396,12 @@ namespace PowerShellUniversal
             throw new NotImplementedException();
         }
 
-        public ValueTask<Response<DebugAction>> BreakpointHitAsync(BreakpointHit breakpointHit)
+        public ValueTask<PSUBreakpoint> BreakpointHitAsync(PSUBreakpoint breakpoint)
         {
             throw new NotImplementedException();
         }
 
-        public ValueTask SetDebugResultAsync(DebugResult result)
+        public ValueTask UpdateBreakpointAync(PSUBreakpoint breakpoint)
         {
             throw new NotImplementedException();
         }
@@ -426,13 +426,13 @@ namespace PowerShellUniversal
         /// Jobs are listed under the identity's id. viewModel.Identity must be set, or building the
         /// URL throws.
         /// </summary>
-        public async ValueTask<UniversalAutomation.ViewModels.JobPagedViewModel> GetJobsByIdentity(UniversalAutomation.ViewModels.JobPagedViewModel viewModel) => await _url.AppendPathSegments("api", "v1", "identity", viewModel.Identity.Id, "job").MaybeWithOAuthBearerToken(_appToken, _useDefaultCredentials).SetQueryParams(viewModel.ToQueryParameters(), NullValueHandling.Remove).GetJsonAsync<UniversalAutomation.ViewModels.JobPagedViewModel>();
+        public async ValueTask<UniversalAutomation.ViewModels.JobPagedViewModel> GetJobsByIdentity(UniversalAutomation.ViewModels.JobPagedViewModel viewModel) => await _url.AppendPathSegments("api", "v1", "identity", viewModel.Identity, "job").MaybeWithOAuthBearerToken(_appToken, _useDefaultCredentials).SetQueryParams(viewModel.ToQueryParameters(), NullValueHandling.Remove).GetJsonAsync<UniversalAutomation.ViewModels.JobPagedViewModel>();
 
         /// <summary>
         /// Jobs here are addressed by the script's FullPath, not its numeric id. The path is
         /// appended as a single segment.
         /// </summary>
-        public async ValueTask<UniversalAutomation.ViewModels.JobPagedViewModel> GetJobsByScript(UniversalAutomation.ViewModels.JobPagedViewModel viewModel) => await _url.AppendPathSegments("api", "v1", "script", viewModel.Script.FullPath, "job").MaybeWithOAuthBearerToken(_appToken, _useDefaultCredentials).SetQueryParams(viewModel.ToQueryParameters(), NullValueHandling.Remove).GetJsonAsync<UniversalAutomation.ViewModels.JobPagedViewModel>();
+        public async ValueTask<UniversalAutomation.ViewModels.JobPagedViewModel> GetJobsByScript(UniversalAutomation.ViewModels.JobPagedViewModel viewModel) => await _url.AppendPathSegments("api", "v1", "script", viewModel.Script, "job").MaybeWithOAuthBearerToken(_appToken, _useDefaultCredentials).SetQueryParams(viewModel.ToQueryParameters(), NullValueHandling.Remove).GetJsonAsync<UniversalAutomation.ViewModels.JobPagedViewModel>();
 
         public ValueTask Log(AgentLogMessage message)
         {
@@ -526,7 +526,7 @@ namespace PowerShellUniversal
                 // Call.Response is read without a null check. A failure that produced no HTTP
                 // response at all, such as a refused connection, cannot be treated as not found
                 // here.
-                if (exc.Call.Response.StatusCode == System.Net.HttpStatusCode.NotFound)
+                if (exc.Call.Response.StatusCode == (int)System.Net.HttpStatusCode.NotFound)
                 {
                     throw new ObjectNotFoundException();
                 }

@@ -1,6 +1,5 @@
 using System.Management.Automation;
 using Grpc.Core;
-using PowerShellUniversal.Commands;
 
 namespace PowerShellUniversal
 {

@@ -2,13 +2,7 @@ using PowerShellUniversal;
 using PowerShellUniversal.Platform;
 using System.Management.Automation;
 using PowerShellUniversal.Models;
-using PowerShellUniversal.Models.Scripts;
-using PowerShellUniversal.Models.Users;
-using PowerShellUniversal.Models.Security;
 using PowerShellUniversal.Models.Workflows;
-using PowerShellUniversal.Models.JobProviders;
-using PowerShellUniversal.Models.Apps;
-using PowerShellUniversal.Models.Configurations;
 
 namespace UniversalAutomation
 {

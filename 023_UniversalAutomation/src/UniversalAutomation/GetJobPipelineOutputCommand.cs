@@ -1,6 +1,7 @@
 using System;
 using System.Management.Automation;
 using PowerShellUniversal;
+using Job = PowerShellUniversal.Job;
 
 namespace UniversalAutomation
 {

@@ -127,7 +127,7 @@ namespace UniversalAutomation
             };
 
             var result = jobInvoker.InvokeAiPrompt(request).ToResult();
-            if (result.ResultType != ResponseType.SUCCESS)
+            if (result.ResultType != ResponseType.Success)
             {
                 throw new Exception(
                     $"Failed to invoke AI agent. {result.ResultType} {result.Message}".TrimEnd());

@@ -87,7 +87,7 @@ namespace UniversalAutomation
             else
             {
                 managementService = GetService<ITestManagementService>();
-                var managementResponse = managementService.StartTestAsync(request).ToResult();
+                var managementResponse = managementService.StartTestAsync(request).GetAwaiter().GetResult();
                 if (managementResponse.Value == null)
                 {
                     throw new InvalidOperationException($"Failed to start test run. Result type: {managementResponse.Type}.");
@@ -164,7 +164,7 @@ namespace UniversalAutomation
             do
             {
                 var run = GetTestRun(testRunId, database, grpcService);
-                if (run.Status == TestResultStatus.Passed || run.Status == TestResultStatus.Failed)
+                if (run.Status == TestResultStatus.Finished || run.Status == TestResultStatus.Failed)
                 {
                     return run;
                 }
@@ -198,7 +198,7 @@ namespace UniversalAutomation
                 throw new InvalidOperationException("Unable to resolve test management service.");
             }
 
-            var grpcRun = grpcService.GetTestRunAsync(testRunId).ToResult();
+            var grpcRun = grpcService.GetTestRunAsync(testRunId).GetAwaiter().GetResult();
             if (grpcRun.Value == null)
             {
                 throw new InvalidOperationException($"Test run '{testRunId}' was not found.");
@@ -220,7 +220,7 @@ namespace UniversalAutomation
                 throw new InvalidOperationException("Unable to resolve test management service.");
             }
 
-            var suite = grpcService.GetFullTestSuiteAsync(run).ToResult();
+            var suite = grpcService.GetFullTestSuiteAsync(run).GetAwaiter().GetResult();
             // A null gRPC result becomes an empty suite instead of null.
             return suite.Value ?? new TestSuite();
         }

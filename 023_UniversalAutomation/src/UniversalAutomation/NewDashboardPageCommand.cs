@@ -4,6 +4,7 @@ using System.Linq;
 using System.Management.Automation;
 using PowerShellUniversal;
 using UniversalDashboard.Models;
+using Endpoint = UniversalDashboard.Models.Endpoint;
 
 namespace UniversalAutomation 
 {

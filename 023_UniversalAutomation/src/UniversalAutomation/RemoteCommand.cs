@@ -11,7 +11,7 @@ namespace UniversalAutomation
     /// Base for the commands: resolves the server address and token, and detects configuration mode
     /// and read-only script regions.
     /// </summary>
-    public class RemoteCommand : PSCmdlet
+    public partial class RemoteCommand : PSCmdlet
     {
         /// <summary>
         /// Only creates the transport; no version is compared here.

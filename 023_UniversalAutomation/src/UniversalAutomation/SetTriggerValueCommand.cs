@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Management.Automation;
 using PowerShellUniversal;
-using PowerShellUniversal.Interfaces.Scheduling;
 using PowerShellUniversal.Platform;
 using UniversalAutomation.Cmdlets;
 

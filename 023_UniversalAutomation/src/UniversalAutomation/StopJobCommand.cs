@@ -1,5 +1,6 @@
 using System.Management.Automation;
 using PowerShellUniversal;
+using Job = PowerShellUniversal.Job;
 
 namespace UniversalAutomation
 {

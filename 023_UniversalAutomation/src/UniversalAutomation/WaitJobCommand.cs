@@ -5,6 +5,7 @@ using System.Management.Automation;
 using System.Management.Automation.Host;
 using System.Threading;
 using PowerShellUniversal;
+using Job = PowerShellUniversal.Job;
 using PowerShellUniversal.Interfaces;
 
 namespace UniversalAutomation
@@ -69,9 +70,9 @@ namespace UniversalAutomation
 
             var outputCount = 0;
 
-            // AwaitingInput counts as active, so waiting continues while the job asks for input.
-            while (job.Status == JobStatus.Pending || job.Status == JobStatus.Running || job.Status == JobStatus.Created ||
-                   job.Status == JobStatus.AwaitingInput)
+            // WaitingOnFeedback counts as active, so waiting continues while the job asks for input.
+            while (job.Status == JobStatus.Queued || job.Status == JobStatus.Running ||
+                   job.Status == JobStatus.WaitingOnFeedback)
             {
                 Thread.Sleep(1000);
                 timeCount++;
@@ -92,7 +93,7 @@ namespace UniversalAutomation
                 {
                     // Prompts for the first unanswered request and sends the answer back, as
                     // Set-PSUJobFeedback does.
-                    if (job.Status == JobStatus.AwaitingInput)
+                    if (job.Status == JobStatus.WaitingOnFeedback)
                     {
                         var feedback = dataService.GetJobFeedback(request).ToResult().FirstOrDefault(m => m.Complete == false);
 

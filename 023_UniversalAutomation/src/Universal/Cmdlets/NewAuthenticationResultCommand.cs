@@ -1,6 +1,6 @@
 using System.Linq;
 using System.Management.Automation;
-using Security;
+using PowerShellUniversal.Security;
 
 namespace Universal.Cmdlets
 {
@@ -26,7 +26,7 @@ namespace Universal.Cmdlets
 
             // Every output of the script block must be a Claim, or the cast throws; a missing
             // block leaves Claims null.
-            result.Claims = Claims?.Invoke().Select(m => m.BaseObject).Cast<Claim>().ToArray();
+            result.Claims = Claims?.Invoke().Select(m => m.BaseObject).Cast<Claim>().ToList();
 
             result.ErrorMessage = ErrorMessage;
             result.Success = Success;

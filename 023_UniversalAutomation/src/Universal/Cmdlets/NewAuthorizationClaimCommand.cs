@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Management.Automation;
-using Security;
+using PowerShellUniversal.Security;
 
 namespace Universal.Cmdlets
 {
@@ -28,14 +28,14 @@ namespace Universal.Cmdlets
         
         protected override void BeginProcessing()
         {
-            var properties = new List<PowerShellUniversal.KeyValue>();
+            var properties = new Dictionary<string, string>();
 
             if (Properties != null)
             {
                 foreach (var key in Properties.Keys)
                 {
                     // Each entry becomes a string pair; a null value throws from ToString.
-                    properties.Add(new PowerShellUniversal.KeyValue { Key = key.ToString(), Value = Properties[key].ToString() });
+                    properties.Add(key.ToString(), Properties[key].ToString());
                 }
             }
 
