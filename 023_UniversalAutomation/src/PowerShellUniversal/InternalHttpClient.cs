@@ -441,10 +441,7 @@ namespace PowerShellUniversal
 
         public async ValueTask<Response<SystemEvent>> NewSystemEvent(SystemEvent systemEvent) => new Response<SystemEvent>(await Post<SystemEvent>("systemEvent", systemEvent));
 
-        public ValueTask<Response<FileAssociation>> NewFileAssociation(FileAssociation fileAssociation)
-        {
-            throw new NotImplementedException();
-        }
+        public async ValueTask<Response<FileAssociation>> NewFileAssociation(FileAssociation fileAssociation) => new Response<FileAssociation>(await Post<FileAssociation>("FileAssociation", fileAssociation));
 
         /// <summary>
         /// Makes two sequential GET calls and returns both bodies as raw strings, not as JSON. If
