@@ -19,6 +19,11 @@ namespace PowerShellUniversal
         /// Add new types at the end so stored values stay valid.
         /// </summary>
         TimeOnly,
-        Variable
+        Date,
+        MultiSelect,
+        Code,
+        ScriptBlock,
+        Variable,
+        Unknown
     }
 }
