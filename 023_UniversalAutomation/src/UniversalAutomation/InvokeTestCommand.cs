@@ -87,7 +87,7 @@ namespace UniversalAutomation
             else
             {
                 managementService = GetService<ITestManagementService>();
-                var managementResponse = managementService.StartTestAsync(request).GetAwaiter().GetResult();
+                var managementResponse = managementService.StartTestAsync(request).ToResult();
                 if (managementResponse.Value == null)
                 {
                     throw new InvalidOperationException($"Failed to start test run. Result type: {managementResponse.Type}.");
@@ -198,7 +198,7 @@ namespace UniversalAutomation
                 throw new InvalidOperationException("Unable to resolve test management service.");
             }
 
-            var grpcRun = grpcService.GetTestRunAsync(testRunId).GetAwaiter().GetResult();
+            var grpcRun = grpcService.GetTestRunAsync(testRunId).ToResult();
             if (grpcRun.Value == null)
             {
                 throw new InvalidOperationException($"Test run '{testRunId}' was not found.");
@@ -220,7 +220,7 @@ namespace UniversalAutomation
                 throw new InvalidOperationException("Unable to resolve test management service.");
             }
 
-            var suite = grpcService.GetFullTestSuiteAsync(run).GetAwaiter().GetResult();
+            var suite = grpcService.GetFullTestSuiteAsync(run).ToResult();
             // A null gRPC result becomes an empty suite instead of null.
             return suite.Value ?? new TestSuite();
         }
