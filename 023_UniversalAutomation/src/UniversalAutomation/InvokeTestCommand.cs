@@ -164,7 +164,7 @@ namespace UniversalAutomation
             do
             {
                 var run = GetTestRun(testRunId, database, grpcService);
-                if (run.Status == TestResultStatus.Passed || run.Status == TestResultStatus.Failed)
+                if (run.Status == TestResultStatus.Finished || run.Status == TestResultStatus.Failed)
                 {
                     return run;
                 }
