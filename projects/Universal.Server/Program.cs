@@ -70,6 +70,12 @@ public class Program
         builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
         builder.Services.AddCodeFirstGrpc();
 
+        // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
+        builder.Services.AddControllers();
+        builder.Services.AddSignalR();
+        builder.Services.AddMemoryCache();
+        builder.Services.AddHttpClient();
+
         var app = builder.Build();
         app.Lifetime.ApplicationStopped.Register(loggerFactory.Dispose);
 
@@ -83,6 +89,7 @@ public class Program
             feature.Configure(app);
         }
 
+        app.MapControllers();
         app.AddGrpcServices();
 
         return app;
