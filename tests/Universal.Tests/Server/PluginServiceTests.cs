@@ -24,7 +24,7 @@ public class PluginServiceTests
     public void TheDatabasePluginIsTheOneThePluginsSettingNames()
     {
         // A listed plugin that isn't installed is skipped; the listed SQLite plugin supplies the database.
-        var service = Load("PostgreSQL", "SQLite");
+        var service = Load("MariaDB", "SQLite");
         Assert.Equal("SQLite", Assert.Single(service.Plugins).Name);
         var feature = Assert.Single(service.GetFeatures<IDatabaseFeature>());
 
@@ -40,5 +40,20 @@ public class PluginServiceTests
         Assert.Equal(ServiceLifetime.Transient, services.Single(m => m.ServiceType == typeof(IDatabase)).Lifetime);
 
         Assert.Empty(Load().GetFeatures<IDatabaseFeature>());
+    }
+
+    [Fact]
+    public void TheDatabaseComesFromTheFirstDatabasePluginListed()
+    {
+        static string Provider(params string[] plugins)
+        {
+            var services = new ServiceCollection();
+            Load(plugins).AddDatabase(services);
+            return services.Single(m => m.ServiceType == typeof(IDatabase)).ImplementationFactory.Target.GetType().FullName;
+        }
+
+        Assert.Equal("PowerShellUniversal.PostgreSQL.DatabaseFeature", Provider("PostgreSQL", "SQLite"));
+        Assert.Equal("PowerShellUniversal.SQLite.DatabaseFeature", Provider("SQLite", "PostgreSQL"));
+        Assert.Equal("PowerShellUniversal.SQL.DatabaseFeature", Provider("SQL"));
     }
 }
