@@ -19,7 +19,7 @@ namespace UniversalAutomation.Host
     /// runspaces from a factory, which this class creates and disposes itself when none is passed
     /// in.
     /// </summary>
-    public class JobService : IDisposable
+    public partial class JobService : IDisposable
     {
         private readonly IProtocol protocol;
         private readonly IClient _universalClient;
@@ -131,7 +131,7 @@ namespace UniversalAutomation.Host
 
             // These variables are baked into every runspace the factory creates, so they carry the
             // values of the request that built the factory.
-            initialSessionState.Variables.Add(new SessionStateVariableEntry(UniversalDashboard.Constants.JobSourceVariable, JobSource.DynamicJob, string.Empty));
+            initialSessionState.Variables.Add(new SessionStateVariableEntry(UniversalDashboard.Constants.JobSourceVariable, JobSource.Job, string.Empty));
             initialSessionState.Variables.Add(new SessionStateVariableEntry("parentJobId", request.ParentId, string.Empty));
             initialSessionState.Variables.Add(new SessionStateVariableEntry("Roles", request.Roles, string.Empty));
             initialSessionState.Variables.Add(new SessionStateVariableEntry("PSUIntegratedPort", universalClient.InstancePort, string.Empty));
