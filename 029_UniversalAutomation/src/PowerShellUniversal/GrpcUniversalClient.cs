@@ -30,8 +30,8 @@ namespace PowerShellUniversal
             var clientFactory = ClientFactory.Create(BinderConfiguration.Create());
 
             var grpcService = GrpcClientFactory.CreateGrpcService<IClientGrpc>(
-                channel: channel,
-                clientFactory: clientFactory);
+                channel,
+                clientFactory);
 
             return new ClientServiceRedirect(channel, grpcService, clientFactory, port);
         }
@@ -145,6 +145,11 @@ namespace PowerShellUniversal
         public async ValueTask<IEnumerable<DashboardPage>?> GetDashboardPages(LongRequest dashboardId)
         {
             return await client.GetDashboardPages(dashboardId);
+        }
+
+        public async ValueTask<Response<string?>> ResourceRequest(ResourceRequest request)
+        {
+            return await client.ResourceRequest(request);
         }
 
         public async ValueTask<ApiResponse?> InvokeEndpointAsync(ApiRequest request)

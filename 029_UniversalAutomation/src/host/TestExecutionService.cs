@@ -24,6 +24,7 @@ using UniversalAutomation.Host;
 using Universal.Server.Services;
 using UniversalDashboard.Execution;
 using UniversalDashboard.Services;
+using ServiceAttribute = PowerShellUniversal.ServiceAttribute;
 
 namespace host
 {

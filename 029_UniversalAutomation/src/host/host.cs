@@ -5,13 +5,11 @@ using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal.Host.Terminal;
-using PowerShellUniversal.Host.WebHost;
 using Serilog;
 using Serilog.Configuration;
 using Serilog.Core;
 using Serilog.Events;
 using Serilog.Sinks.File;
-using UniversalAutomation.Agent;
 
 namespace host
 {

@@ -24,6 +24,10 @@ namespace UniversalAutomation.Host
         private EnvironmentConfig _environment;
         private ConcurrentDictionary<long, InternalEndpoint> _endpoints = new ConcurrentDictionary<long, InternalEndpoint>();
 
+        public bool IsRunspacePoolExhausted => _runspaceFactory?.IsExhausted ?? false;
+
+        public void ResetRunspacePool() => _runspaceFactory?.ResetPool();
+
         public ApiService(IClient universalClient)
         {
             _universalClient = universalClient;
@@ -68,7 +72,7 @@ namespace UniversalAutomation.Host
 
                 using (var powerShell = PowerShell.Create())
                 {
-                    using (var runspaceReference = _runspaceFactory.GetRunspace(true))
+                    using (var runspaceReference = _runspaceFactory.GetRunspace())
                     {
                         runspaceReference.SetRunspace(powerShell);
 

@@ -27,7 +27,7 @@ namespace UniversalAutomation.Host
             _channel = new Channel(GrpcLoopbackTarget.ForGrpcCore(port), ChannelCredentials.Insecure, [new ChannelOption("grpc.enable_http_proxy", 0), new ChannelOption("grpc.max_receive_message_length", -1), new ChannelOption("grpc.max_send_message_length", -1)]);
             // The custom service binder decides how the interface's methods map to gRPC method
             // names, so it has to match the binding used on the server side.
-            var clientFactory = ClientFactory.Create(BinderConfiguration.Create(serviceBinder: new UniversalServiceBinder()));
+            var clientFactory = ClientFactory.Create(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
             _client = _channel.CreateGrpcService<PowerShellUniversal.IJobAgent>(clientFactory);
         }
 

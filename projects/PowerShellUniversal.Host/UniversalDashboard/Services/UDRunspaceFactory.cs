@@ -45,6 +45,14 @@ namespace UniversalDashboard.Services
             _slots = new SemaphoreSlim(_maxRunspaces, _maxRunspaces);
         }
 
+        /// <summary>
+        /// A pool whose runspaces use the default host (the API process).
+        /// </summary>
+        public UDRunspaceFactory(InitialSessionState initialSessionState, IClient universalClient, ExecutionEnvironment environment)
+            : this("Api", initialSessionState, universalClient, null, environment)
+        {
+        }
+
         public bool IsExhausted => _slots.CurrentCount == 0;
 
         public RunspaceReference GetRunspace()
