@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using PowerShellUniversal.Utilities;
 using System.Linq;
 using PowerShellUniversal;
+using PowerShellUniversal.Security;
 using System.Security;
 using System.Management.Automation.Runspaces;
 using Newtonsoft.Json;

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Management.Automation;
 using System.Threading.Tasks;
+using PowerShellUniversal;
 using PowerShellUniversal.Host;
 using Serilog;
 using Serilog.Events;

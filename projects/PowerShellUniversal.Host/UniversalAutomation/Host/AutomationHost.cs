@@ -90,6 +90,8 @@ namespace UniversalAutomation.Host
 
             public override void WriteLine(string value) => _protocol.WriteLine(value);
 
+            public override void WriteLine(ConsoleColor foregroundColor, ConsoleColor backgroundColor, string value) => _protocol.WriteLine(value);
+
             public override void WriteDebugLine(string message) => _protocol.WriteDebugLine(message);
 
             public override void WriteErrorLine(string value) => _protocol.WriteErrorLine(value);
