@@ -176,7 +176,7 @@ if (-not (Get-Module -Name Pester)) {
                 Credential = _currentTestRun.Credential,
                 StartTime = _currentTestRun.StartTime == default ? endTime : _currentTestRun.StartTime,
                 EndTime = endTime,
-                Status = TestResultStatus.Failure,
+                Status = TestResultStatus.Failed,
                 Error = $"Test execution did not complete within {ExecutionTimeout} and could not be stopped cooperatively."
             };
 
@@ -459,7 +459,7 @@ else {
                 // Any failure, including a timeout, is reported as a failed run with the exception
                 // message, so the server always gets a final state.
                 testRun.Error = ex.Message;
-                testRun.Status = TestResultStatus.Failure;
+                testRun.Status = TestResultStatus.Failed;
                 testRun.EndTime = DateTime.UtcNow;
                 // If this report itself throws, the exception leaves the method after the finally
                 // block runs.
@@ -660,7 +660,7 @@ else {
             testRun.EndTime = DateTime.UtcNow;
             // Success here only means a result file was read; failure counts are reported beside
             // it and do not change this status.
-            testRun.Status = TestResultStatus.Success;
+            testRun.Status = TestResultStatus.Finished;
             // Missing or non-numeric attributes count as zero, so a result file missing its counts
             // reports 0 rather than failing.
             testRun.Total = ToInt(results?.Attribute("total")?.Value);

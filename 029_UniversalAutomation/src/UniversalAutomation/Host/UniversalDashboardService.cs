@@ -206,7 +206,7 @@ namespace UniversalAutomation.Host
 
                     // These variables are injected into every runspace the factory creates, so app
                     // scripts and handlers can reach the host services.
-                    iss.Variables.Add(new SessionStateVariableEntry(Constants.JobSourceVariable, JobSource.DashboardEndpoint, string.Empty));
+                    iss.Variables.Add(new SessionStateVariableEntry(Constants.JobSourceVariable, JobSource.App, string.Empty));
                     iss.Variables.Add(new SessionStateVariableEntry(Constants.EndpointService, _endpointService, string.Empty));
                     iss.Variables.Add(new SessionStateVariableEntry("CacheClient", _client, string.Empty));
                     iss.Variables.Add(new SessionStateVariableEntry("UniversalClient", _universalClient, string.Empty));
@@ -594,15 +594,14 @@ namespace UniversalAutomation.Host
                 // The finally block below unregisters it.
                 if (!string.IsNullOrEmpty(request.Content))
                 {
-                    var endpoint = new Endpoint
+                    var adHocEndpoint = new UniversalDashboard.Models.Endpoint(request.Content)
                     {
                         Name = Guid.NewGuid().ToString()
                     };
 
-                    endpointId = endpoint.Name;
-                    endpoint.Content = request.Content;
+                    endpointId = adHocEndpoint.Name;
 
-                    _endpointService.Register(endpoint);
+                    _endpointService.Register(adHocEndpoint);
                 }
 
                 var universalEndpoint = _endpointService.Get(endpointId);
@@ -733,7 +732,7 @@ namespace UniversalAutomation.Host
 
                         if (endpoint == null)
                         {
-                            return new DashboardExecuteEndpointResponse {Type = ExecutionResultType.NotFound};
+                            return new DashboardExecuteEndpointResponse {Type = ExecutionResultType.EndpointNotFound};
                         }
 
                         executionContext.SessionId = request.SessionId;
@@ -757,7 +756,7 @@ namespace UniversalAutomation.Host
                         {
                             if (executionContext.Roles?.Select(m => m.ToLower()).Intersect(endpoint.Role.Select(m => m.ToLower())).Any() == false)
                             {
-                                return new DashboardExecuteEndpointResponse {Type = ExecutionResultType.Forbidden};
+                                return new DashboardExecuteEndpointResponse {Type = ExecutionResultType.NotAuthorized};
                             }
                         }
                     }
@@ -843,7 +842,7 @@ namespace UniversalAutomation.Host
                     {
                         ExtendedErrorMessage = e.Message,
                         ExtendedErrorStackTrace = e.StackTrace,
-                        Type = ExecutionResultType.Exception
+                        Type = ExecutionResultType.TerminatingError
                     };
                 }
                 finally
@@ -863,7 +862,7 @@ namespace UniversalAutomation.Host
                 {
                     ExtendedErrorMessage = e.Message,
                     ExtendedErrorStackTrace = e.StackTrace,
-                    Type = ExecutionResultType.Exception
+                    Type = ExecutionResultType.TerminatingError
                 };
             }
         }

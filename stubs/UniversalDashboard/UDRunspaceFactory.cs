@@ -32,6 +32,7 @@ namespace UniversalDashboard.Services
         private int _maxRunspaces;
         private int _generation;
         private bool _processStartupScriptRan;
+        private string _moduleContent;
         private bool _disposed;
 
         public UDRunspaceFactory(string name, InitialSessionState initialSessionState, IClient universalClient, Func<PSHost> hostFactory, ExecutionEnvironment environment)
@@ -43,6 +44,16 @@ namespace UniversalDashboard.Services
             _environment = environment;
             _maxRunspaces = environment?.MaxRunspaces > 0 ? environment.MaxRunspaces : 25;
             _slots = new SemaphoreSlim(_maxRunspaces, _maxRunspaces);
+        }
+
+        /// <summary>
+        /// An app's pool: its runspaces run under the app's host, and an app module held in the
+        /// database (moduleContent) is loaded into each.
+        /// </summary>
+        public UDRunspaceFactory(string name, InitialSessionState initialSessionState, IClient universalClient, HostState hostState, ExecutionEnvironment environment, string moduleContent)
+            : this(name, initialSessionState, universalClient, () => new UniversalDashboard.Execution.UDHost(hostState), environment)
+        {
+            _moduleContent = moduleContent;
         }
 
         /// <summary>
@@ -175,6 +186,14 @@ namespace UniversalDashboard.Services
             runspace.Name = _name;
             runspace.Open();
             _all[runspace.InstanceId] = (runspace, _generation);
+
+            if (!string.IsNullOrWhiteSpace(_moduleContent))
+            {
+                using var powerShell = PowerShell.Create();
+                powerShell.Runspace = runspace;
+                powerShell.AddCommand("New-Module").AddParameter("ScriptBlock", ScriptBlock.Create(_moduleContent)).AddCommand("Import-Module").AddParameter("Global");
+                powerShell.Invoke();
+            }
 
             RunStartupScripts(runspace);
             return runspace;
