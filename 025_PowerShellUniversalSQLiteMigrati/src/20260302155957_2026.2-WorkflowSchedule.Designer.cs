@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260302155957_2026.2-WorkflowSchedule")]
     public partial class WorkflowScheduleMigration : Migration
     {
         /// <inheritdoc />

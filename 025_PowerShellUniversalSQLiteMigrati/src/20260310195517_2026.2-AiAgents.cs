@@ -9,7 +9,7 @@ namespace PowerShellUniversal.SQLite.Migrations
     /// <inheritdoc />
     [DbContext(typeof(PsuDbContext))]
     [Migration("20260310195517_2026.2-AiAgents")]
-    public class AddAiAgentsMigration : Migration
+    public partial class AddAiAgentsMigration : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

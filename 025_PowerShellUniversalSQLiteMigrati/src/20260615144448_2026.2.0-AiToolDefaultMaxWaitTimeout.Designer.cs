@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260615144448_2026.2.0-AiToolDefaultMaxWaitTimeout")]
     public partial class AddDefaultMaxWaitTimeoutSecondsToAiTools : Migration
     {
         public AddDefaultMaxWaitTimeoutSecondsToAiTools()

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260715143419_2026.3.0-McpToolRunTargets")]
     /// <inheritdoc />
     public partial class McpToolRunTargets : Migration
     {

@@ -2,14 +2,11 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using PowerShellUniversal.Database;
 
 #nullable disable
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260806154548_2026.3.0-ContainerJobOutputSections")]
     public partial class _202630ContainerJobOutputSections : Migration
     {
     }

@@ -5,8 +5,6 @@ using Microsoft.AspNetCore.DataProtection.EntityFrameworkCore;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260826174253_2026.3.0-JobScriptIndexes")]
     public partial class _202630JobScriptIndexes : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

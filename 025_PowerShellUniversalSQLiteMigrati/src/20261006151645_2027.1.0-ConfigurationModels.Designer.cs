@@ -5,12 +5,7 @@ using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Sqlite.Storage.Internal;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
-using PowerShellUniversal.Components.Changelog;
-using PowerShellUniversal.Components.General;
-using PowerShellUniversal.Credentials;
 using PowerShellUniversal.Data;
-using PowerShellUniversal.Extensions;
-using PowerShellUniversal.Hubs;
 using PowerShellUniversal.Security;
 using PowerShellUniversal.SQLite;
 
@@ -18,8 +13,6 @@ using PowerShellUniversal.SQLite;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20261006151645_2027.1.0-ConfigurationModels")]
     public partial class ConfigurationModels : Migration
     {
     }

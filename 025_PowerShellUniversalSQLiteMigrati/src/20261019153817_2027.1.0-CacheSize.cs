@@ -3,9 +3,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20261019153817_2027.1.0-CacheSize")]
-    public class AddDataItemSize : Microsoft.EntityFrameworkCore.Migrations.Migration
+    public partial class AddDataItemSize : Microsoft.EntityFrameworkCore.Migrations.Migration
     {
         protected override void Up(Microsoft.EntityFrameworkCore.Migrations.MigrationBuilder migrationBuilder)
         {

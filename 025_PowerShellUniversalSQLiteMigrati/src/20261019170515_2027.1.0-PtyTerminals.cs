@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace PowerShellUniversal.SQLite.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20261019170515_2027.1.0-PtyTerminals")]
     public partial class AddPtyTerminals : Migration
     {
         /// <inheritdoc />

@@ -6,9 +6,7 @@ using PowerShellUniversal.SQLite;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260424143908_2026.2.0-AiAgentProvider")]
-    public class AddAiAgentProvider : Migration
+    public partial class AddAiAgentProvider : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {

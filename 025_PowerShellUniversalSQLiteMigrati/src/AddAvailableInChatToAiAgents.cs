@@ -7,8 +7,6 @@ using Microsoft.AspNetCore.DataProtection.EntityFrameworkCore;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260617192807_2026.3.0")]
     public partial class AddAvailableInChatToAiAgents : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20261008173913_2027.1.0-ConfigurationFileHashes")]
     public partial class AddConfigurationFileHashes : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

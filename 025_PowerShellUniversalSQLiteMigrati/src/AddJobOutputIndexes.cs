@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20240913201413_5.0.7")]
     public partial class AddJobOutputIndexes : Microsoft.EntityFrameworkCore.Migrations.Migration
     {
          /// <summary>

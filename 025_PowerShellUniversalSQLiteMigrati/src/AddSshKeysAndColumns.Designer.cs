@@ -8,8 +8,6 @@ using PowerShellUniversal.SQLite;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20250702150425_5.6.0")]
     public partial class AddSshKeysAndColumns : Migration
     {
         /// <inheritdoc />

@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260330175323_2026.1.2")]
     public partial class AddToolsAiAgentsColumn : Migration
     {
         /// <inheritdoc />

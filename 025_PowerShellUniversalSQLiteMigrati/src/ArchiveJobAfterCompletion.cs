@@ -12,7 +12,7 @@ namespace PowerShellUniversal.SQLite.Migrations;
 /// </summary>
 [DbContext(typeof(PsuDbContext))]
 [Migration("20261016122101_2027.1.0-ArchiveJobAfterCompletion")]
-public class ArchiveJobAfterCompletion : Migration
+public partial class ArchiveJobAfterCompletion : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {

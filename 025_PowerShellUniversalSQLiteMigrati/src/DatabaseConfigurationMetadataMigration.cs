@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20261007124830_2027.1.0-DatabaseConfigurationMetadata")]
     public partial class DatabaseConfigurationMetadataMigration : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -8,8 +8,6 @@ using PowerShellUniversal.SQLite;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20240618190237_EmbedInPortal")]
     public partial class EmbedInPortal : Migration
     {
     }

@@ -7,8 +7,6 @@ using PowerShellUniversal.SQLite;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20240719130249_JobActionPreferences")]
     /// <inheritdoc />
     public partial class JobActionPreferences : Migration
     {

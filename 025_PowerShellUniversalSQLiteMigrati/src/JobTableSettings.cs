@@ -6,8 +6,6 @@ using PowerShellUniversal.SQLite;
 namespace PowerShellUniversal.SQLite.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20240608210712_JobTableSettings")]
     public partial class JobTableSettings : Migration
     {
         /// <inheritdoc />

@@ -9,8 +9,6 @@ using PowerShellUniversal.SQLite.Migrations;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20250109185750_5.2.0")]
     public partial class Migration520 : Migration
     {
         /// <summary>

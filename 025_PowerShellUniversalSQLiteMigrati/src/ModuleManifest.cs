@@ -1,13 +1,10 @@
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using PowerShellUniversal.SQLite.Providers;
 using PowerShellUniversal.SQLite.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Operations.Builders;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20240425211529_ModuleManifest")]
     public partial class ModuleManifest : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

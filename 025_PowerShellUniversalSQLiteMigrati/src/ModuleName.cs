@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20240712132038_ModuleName")]
     public partial class ModuleName : Migration
     {
         /// <inheritdoc />

@@ -7,8 +7,6 @@ using PowerShellUniversal.SQLite;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20240408225656_ModuleUpdates")]
     public partial class ModuleUpdates : Migration
     {
         /// <inheritdoc />

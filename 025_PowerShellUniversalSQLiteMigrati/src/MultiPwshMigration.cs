@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace PowerShellUniversal.SQLite.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260723193343_2026.3.0-MultiPwsh")]
     public partial class MultiPwshMigration : Migration
     {
         /// <inheritdoc />

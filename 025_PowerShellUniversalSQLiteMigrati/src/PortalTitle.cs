@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20240516191351_PortalTitle")]
     /// <inheritdoc />
     public partial class PortalTitle : Migration
     {

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using PowerShellUniversal.Context;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {

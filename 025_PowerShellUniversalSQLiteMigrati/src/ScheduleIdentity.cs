@@ -5,8 +5,6 @@ using PowerShellUniversal.SQLite;
 namespace PowerShellUniversal.SQLite.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20240411105928_ScheduleIdentity")]
     public partial class ScheduleIdentity : Migration
     {
         /// <inheritdoc />

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260304152624_2026.1-SourceModule")]
     public partial class SourceModuleMigration : Migration
     {
         /// <inheritdoc />

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace PowerShellUniversal.SQLite.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20240617205532_VariableModule")]
     public partial class VariableModule : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
