@@ -23,11 +23,11 @@ internal sealed class Psu : IDisposable
     public string Database { get; }
     public string ConnectionString => $"Data Source={Database}";
 
-    public static void CreateDatabase(string path)
-    {
-        using var context = new SQLiteContext($"Data Source={path}");
-        context.Database.EnsureCreated();
-    }
+    /// <summary>
+    /// A new database as the server makes one: a copy of the SQLite plugin's seed (the schema, with
+    /// every migration recorded as applied).
+    /// </summary>
+    public static void CreateDatabase(string path) => PowerShellUniversal.SQLite.SeedDatabase.CopyTo(path);
 
     /// <summary>
     /// Writes appsettings.json into the folder (or the given path) with the SQLite plugin, and
