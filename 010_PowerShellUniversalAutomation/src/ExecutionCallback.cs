@@ -7,6 +7,7 @@ using System.Threading;
 using UniversalAutomation;
 using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
