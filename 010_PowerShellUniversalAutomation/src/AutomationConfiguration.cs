@@ -63,7 +63,7 @@ namespace PowerShellUniversal.Automation
             services.AddHttpClient();            
             services.AddMemoryCache();
             services.AddTransient<IJobService, JobService>();
-            services.AddTransient<ExecutionService>();
+            services.AddTransient<JobDispatcher>();
             services.AddTransient<ContainerAgentService>();
 
             // Several IExecutionService implementations are registered; resolving an IEnumerable

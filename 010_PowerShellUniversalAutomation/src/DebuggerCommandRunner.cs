@@ -24,7 +24,7 @@ public static class DebuggerCommandRunner
             var activeJob = await database.GetTable<Job>().GetAsync(job.Id);
             // Rechecked on every pass so the wait ends with an exception once the job is no longer
             // paused, instead of polling forever.
-            if (activeJob?.Status != JobStatus.WaitingOnDebugger)
+            if (activeJob?.Status != JobStatus.InBreakpoint)
             {
                 throw new InvalidOperationException("job.no_active_breakpoint");
             }

@@ -21,7 +21,7 @@ public class DefaultParameterValueService : IDisposable
 
         if (defaultValue.IsNullOrEmpty())
         {
-            if (scriptParameter.DisplayType == ParameterType.Switch)
+            if (scriptParameter.DisplayType == ParameterType.Boolean)
             {
                 jobParameter.BoolValue = false;
             }
@@ -42,7 +42,7 @@ public class DefaultParameterValueService : IDisposable
         {
             switch (scriptParameter.DisplayType)
             {
-                case ParameterType.Switch:
+                case ParameterType.Boolean:
                     // FirstOrDefault keeps only the first converted result; no output yields
                     // false, DateTime.MinValue, null or 0 depending on the type.
                     jobParameter.BoolValue = ps.Invoke<bool>().FirstOrDefault();
@@ -91,7 +91,7 @@ public class DefaultParameterValueService : IDisposable
 
         if (defaultValue.IsNullOrEmpty())
         {
-            if (scriptParameter.DisplayType == ParameterType.Switch)
+            if (scriptParameter.DisplayType == ParameterType.Boolean)
             {
                 jobParameter.BoolValue = false;
             }
@@ -110,7 +110,7 @@ public class DefaultParameterValueService : IDisposable
         {
             switch (scriptParameter.DisplayType)
             {
-                case ParameterType.Switch:
+                case ParameterType.Boolean:
                     jobParameter.BoolValue = ps.Invoke<bool>().FirstOrDefault();
                     break;
                 case ParameterType.DateTime:

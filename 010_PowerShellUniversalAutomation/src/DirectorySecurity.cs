@@ -33,7 +33,7 @@ internal static class DirectorySecurity
                 FileSystemRights.FullControl,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None,
-                AccessControlType.Allow));
+                System.Security.AccessControl.AccessControlType.Allow));
 
         directoryInfo.SetAccessControl(security);
     }
@@ -54,7 +54,7 @@ internal static class DirectorySecurity
         var fileInfo = new FileInfo(filePath);
         var security = fileInfo.GetAccessControl();
         // Without inheritance flags this rule covers only the file itself.
-        security.AddAccessRule(new FileSystemAccessRule(identity, FileSystemRights.Read, AccessControlType.Allow));
+        security.AddAccessRule(new FileSystemAccessRule(identity, FileSystemRights.Read, System.Security.AccessControl.AccessControlType.Allow));
         fileInfo.SetAccessControl(security);
     }
 

@@ -51,7 +51,7 @@ namespace PowerShellUniversal.Automation
             // this callback. When no settings row exists, the behavior defaults to WarnAndContinue
             // with no limit.
             var settings = serviceProvider.GetRequiredService<IDatabase>().GetTable<Settings>().FirstOrDefault();
-            _largeJobOutputBehavior = settings?.LargeJobOutputBehavior ?? LargeJobOutputBehavior.WarnAndContinue;
+            _largeJobOutputBehavior = settings?.LargeJobOutputBehavior ?? LargeJobOutputBehavior.Warn;
             _maxJobOutputBytes = settings == null ? 0 : JobOutputGuardrail.GetLimitBytes(settings);
 
             _updateTask = Task.Run(async () =>
@@ -183,10 +183,10 @@ namespace PowerShellUniversal.Automation
                     Secure = request.Secure
                 });
 
-                job.Status = JobStatus.AwaitingUserInput;
+                job.Status = JobStatus.WaitingOnFeedback;
                 database.GetTable<Job>().Update(job, x => x.Status);
 
-                _jobService.TriggerEvent(EventType.JobAwaitingUserInput, job, "data", false);
+                _jobService.TriggerEvent(EventType.JobFeedbackRequested, job, "data", false);
 
                 var notification = new Notification()
                 {
@@ -200,7 +200,7 @@ namespace PowerShellUniversal.Automation
                 // This blocks the calling thread, polling once a second. It ends when the feedback
                 // is completed or the job leaves AwaitingUserInput, for example when it is
                 // cancelled.
-                while (!feedback.Complete && job.Status == JobStatus.AwaitingUserInput)
+                while (!feedback.Complete && job.Status == JobStatus.WaitingOnFeedback)
                 {
                     Thread.Sleep(1000);
                     feedback = database.GetTable<JobFeedback>().Get(feedback.Id);
@@ -211,7 +211,7 @@ namespace PowerShellUniversal.Automation
 
                 // The job is reloaded before being set back to Running, and the notification is
                 // removed. This happens only if the job is still waiting.
-                if (job.Status == JobStatus.AwaitingUserInput)
+                if (job.Status == JobStatus.WaitingOnFeedback)
                 {
                     job = database.GetTable<Job>().GetMinimalJobAsync(_jobId).ToResult();
                     job.Status = JobStatus.Running;
@@ -417,7 +417,7 @@ namespace PowerShellUniversal.Automation
                 return;
             }
 
-            if (_largeJobOutputBehavior == LargeJobOutputBehavior.WarnAndContinue)
+            if (_largeJobOutputBehavior == LargeJobOutputBehavior.Warn)
             {
                 SendOutputGuardrailWarningOnce("Job output exceeded the configured size limit.");
                 // Output is still queued past the limit, and the total keeps growing, so every
@@ -427,7 +427,7 @@ namespace PowerShellUniversal.Automation
                 return;
             }
 
-            if (_largeJobOutputBehavior == LargeJobOutputBehavior.WarnAndCompress)
+            if (_largeJobOutputBehavior == LargeJobOutputBehavior.Compress)
             {
                 var compressed = Compress(jobOutput, outputBytes);
                 SendOutputGuardrailWarningOnce("Job output was compressed after reaching the configured size limit.");

@@ -332,18 +332,17 @@ public static class NotebookParameterParser
     /// </summary>
     static ParameterType DisplayType(string type, string[] validValues) => type switch
     {
-        "System.String[]" => ParameterType.MultipleText,
+        "System.String[]" => ParameterType.StringArray,
         _ when validValues.Length > 0 => ParameterType.Select,
-        "System.Int32" => ParameterType.Number,
-        "System.Boolean" or "System.Management.Automation.SwitchParameter" => ParameterType.Switch,
+        "System.Int32" => ParameterType.Integer,
+        "System.Boolean" or "System.Management.Automation.SwitchParameter" => ParameterType.Boolean,
         "System.DateTime" => ParameterType.DateTime,
         "System.DateOnly" => ParameterType.Date,
-        "System.TimeOnly" => ParameterType.Time,
+        "System.TimeOnly" => ParameterType.TimeOnly,
         "System.Security.SecureString" => ParameterType.SecureString,
         "System.Management.Automation.PSCredential" => ParameterType.Credential,
-        _ => ParameterType.Text
+        _ => ParameterType.String
     };
 
 }
 
-public sealed record NotebookParameterMetadata(bool HasParamBlock, ScriptParameters Parameters);

@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Extensions.Logging;
 using Microsoft.PowerShell;
-using UniversalAutomation.Commands;
 
 namespace PowerShellUniversal.Automation
 {

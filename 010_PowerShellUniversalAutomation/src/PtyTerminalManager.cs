@@ -150,7 +150,7 @@ public sealed partial class PtyTerminalManager : IPtyTerminalManager, IHostedSer
             {
                 instance = await database.GetTable<TerminalInstance>().InsertAsync(new()
                 {
-                    Identity = start.Identity, Terminal = definition.Name, StartTime = info.CreatedAt, IdleTime = info.CreatedAt, Status = TerminalStatus.Starting, IsPty = true
+                    Identity = start.Identity, Terminal = definition.Name, StartTime = info.CreatedAt, IdleTime = info.CreatedAt, Status = TerminalStatus.Connecting, IsPty = true
                 });
                 info.InstanceId = instance.Id;
                 // When a definition exists, the session id is the instance id in invariant text,
@@ -215,7 +215,7 @@ public sealed partial class PtyTerminalManager : IPtyTerminalManager, IHostedSer
             }
             if (instance is not null)
             {
-                instance.ProcessId = info.ProcessId; instance.Status = TerminalStatus.Running;
+                instance.ProcessId = info.ProcessId; instance.Status = TerminalStatus.Connected;
                 await database.GetTable<TerminalInstance>().UpdateAsync(instance);
             }
             // The session is only registered after the process runs, so readers never see one
@@ -421,7 +421,7 @@ public sealed partial class PtyTerminalManager : IPtyTerminalManager, IHostedSer
             job = await database.GetTable<Job>().GetAsync(session.Info.JobId ?? throw new InvalidOperationException("job.not_found")) ?? throw new InvalidOperationException("job.not_found");
             if (job.Status.IsFinished())
                 return new() { Finished = true, Output = ReadDebugOutput(database, session, job.Id) + job.Status + "\r\n" };
-            if (job.Status == JobStatus.Waiting)
+            if (job.Status == JobStatus.InBreakpoint)
                 break;
             await Task.Delay(100, cancellationToken).ConfigureAwait(false);
         }

@@ -12,7 +12,7 @@ namespace PowerShellUniversal.Automation;
 /// Tracks agent connections held by this node in memory and records in Hangfire storage which node
 /// and connection currently own each agent id.
 /// </summary>
-public class RemoteAgentConnectionRegistry
+public partial class RemoteAgentConnectionRegistry
 {
     private readonly IServiceScopeFactory serviceScopeFactory;
     private readonly JobStorage jobStorage;
@@ -168,7 +168,7 @@ public class RemoteAgentConnectionRegistry
 
         using var scope = serviceScopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<IDatabase>();
-        var computer = await db.GetTable<Computer>().FirstOrDefaultAsync(m => m.Name == connection.AgentId && m.Type == ComputerType.ContainerAgent);
+        var computer = await db.GetTable<Computer>().FirstOrDefaultAsync(m => m.Name == connection.AgentId && m.Type == ComputerType.Container);
 
         if (computer is not null)
         {
@@ -238,8 +238,8 @@ public class RemoteAgentConnectionRegistry
             {
                 Name = connection.AgentId,
                 HeartBeat = DateTime.UtcNow,
-                Status = ComputerStatus.Available,
-                Type = ComputerType.ContainerAgent,
+                Status = ComputerStatus.Online,
+                Type = ComputerType.Container,
                 Version = registration.AgentVersion,
                 LoadingInfo = "Connected from " + registration.MachineName,
                 Maintenance = false,
@@ -250,8 +250,8 @@ public class RemoteAgentConnectionRegistry
         }
 
         computer.HeartBeat = DateTime.UtcNow;
-        computer.Status = ComputerStatus.Available;
-        computer.Type = ComputerType.ContainerAgent;
+        computer.Status = ComputerStatus.Online;
+        computer.Type = ComputerType.Container;
         computer.Version = registration.AgentVersion;
         computer.LoadingInfo = "Connected from " + registration.MachineName;
         // ReadOnly is not updated, so an existing value survives reconnects.

@@ -102,7 +102,7 @@ public class RemoteAgentExecutionService : IExecutionService, IDisposable
                     _logger.LogDebug(ex, "Timed out waiting for process started message for remote agent job {JobId} on {AgentName}.", job.Id, job.ComputerName);
                 }
 
-                var jobService = new JobService(protocol, _universalClient, new PSULogger(_logger), runspace, null, null, allowRequires: true);
+                var jobService = new JobService(protocol, _universalClient, new PSULogger(_logger), runspace, null, null, runEnvironmentStartupScripts: true);
                 RemoteAgentScriptCopy? remoteScript = null;
                 RemoteAgentStartupScriptCopy? remoteStartupScripts = null;
                 try

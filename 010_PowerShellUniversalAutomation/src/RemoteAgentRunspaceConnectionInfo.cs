@@ -286,6 +286,11 @@ namespace PowerShellUniversal.Automation
                 }
             }
 
+            // The transport has ended: the client's close is finished by reporting the ended transport.
+            private void CompleteClose() => RaiseErrorHandler(new TransportErrorOccuredEventArgs(new PSRemotingTransportException("The remote agent transport closed."), TransportMethodEnum.CloseShellOperationEx));
+
+            private void ReportTransportError(Exception exception, TransportMethodEnum method) => RaiseErrorHandler(new TransportErrorOccuredEventArgs(new PSRemotingTransportException(exception.Message, exception), method));
+
             private void ReportTransportError(Exception exception)
             {
                 bool shouldCompleteClose;

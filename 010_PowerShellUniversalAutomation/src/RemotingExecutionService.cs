@@ -15,7 +15,6 @@ using UniversalAutomation;
 using UniversalAutomation.Common;
 using UniversalAutomation.Host;
 using UniversalDashboard;
-using UniversalDashboard.Common;
 using UniversalDashboard.Services;
 
 namespace PowerShellUniversal.Automation
@@ -32,9 +31,9 @@ namespace PowerShellUniversal.Automation
         private readonly ISecretManagerService _secretManagerService;
         private readonly INodeNameService _nodeNameService;
         private ManualResetEvent _openAsync;
-        private JobService _jobService;
+        private UniversalAutomation.Host.JobService _jobService;
 
-        public ExecutionServiceType ExecutionServiceType => ExecutionServiceType.PowerShellRemoting;
+        public ExecutionServiceType ExecutionServiceType => ExecutionServiceType.Remoting;
 
         public RemotingExecutionService(IDatabase database, IConfigurationService configurationService, IClient universalClient, ILogger<RemotingExecutionService> logger, ISecretManagerService secretManagerService, INodeNameService nodeNameService)
         {
@@ -138,7 +137,7 @@ namespace PowerShellUniversal.Automation
 
                 var settings = request.Environment;
                 EnvironmentConfigService.ConfigureRunspace(settings, runspace, new PSULogger(_logger));
-                _jobService = new JobService(protocol, _universalClient, new PSULogger(_logger), runspace);
+                _jobService = new UniversalAutomation.Host.JobService(protocol, _universalClient, new PSULogger(_logger), runspace);
 
                 return await _jobService.ExecuteScript(request);
             }
@@ -156,7 +155,7 @@ namespace PowerShellUniversal.Automation
             // The configured value 30 is treated as "not overridden" and falls back to the
             // database setting, if positive; e.g. config 30 with database 90 waits 90 seconds,
             // config 45 waits 45.
-            var seconds = int.Parse(_configurationService.GetSetting(ConfigurationSetting.PSJobHandshakeTimeout));
+            var seconds = int.Parse(_configurationService.GetSetting(ConfigurationSetting.JobHandshakeTimeout));
             if (seconds == 30)
             {
                 var settings = _database.GetTable<Settings>().FirstOrDefault();
@@ -172,7 +171,7 @@ namespace PowerShellUniversal.Automation
             if (request.ComputerName == null || request.ComputerName == _nodeNameService.GetNodeName())
             {
                 var executable = "powershell.exe";
-                if (request.Environment?.Environment?.Type == EnvironmentType.PowerShellCore)
+                if (request.Environment?.Environment?.Type == EnvironmentType.PowerShell7)
                 {
                     // Uses the located pwsh path, else relies on pwsh being on PATH.
                     executable = PSHostClientInfo.GetPwshPath() ??

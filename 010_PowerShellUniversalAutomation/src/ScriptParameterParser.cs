@@ -11,7 +11,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.PowerShell;
 using PowerShellUniversal;
-using PowerShellUniversal.Authentication;
 using PowerShellUniversal.Platform;
 using UniversalDashboard;
 using System.Security;
@@ -397,7 +396,7 @@ namespace PowerShellUniversal.Automation
                             continue;
 
                         args.Add("-" + parameter.Name);
-                        if (parameter.DisplayType == ParameterType.CredentialObject)
+                        if (parameter.DisplayType == ParameterType.Credential)
                         {
                             // For credentials, the deserialized value is sent with a leading "$",
                             // so Get-Command receives text such as "$name" and not the credential
@@ -605,7 +604,7 @@ namespace PowerShellUniversal.Automation
                     simpleType = ParameterType.Boolean;
                     break;
                 case "System.Management.Automation.PSCredential":
-                    simpleType = ParameterType.CredentialObject;
+                    simpleType = ParameterType.Credential;
                     break;
                 case "System.String[]":
                     simpleType = ParameterType.StringArray;

@@ -3,7 +3,7 @@ using UniversalAutomation;
 
 namespace PowerShellUniversal.Automation
 {
-    public class VariableLocatorService : UniversalAutomation.IVariableLocatorService
+    public class VariableLocatorService : IVariableLocatorService
     {
         private readonly PowerShellUniversal.IDatabase _database;
         private readonly Microsoft.Extensions.Logging.ILogger _logger;

@@ -174,7 +174,7 @@ namespace PowerShellUniversal.Automation
                     out var ownedToken,
                     0,
                     false,
-                    (int)DuplicateHandleOptions.DUPLICATE_SAME_ACCESS))
+                    Native.DUPLICATE_SAME_ACCESS))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }

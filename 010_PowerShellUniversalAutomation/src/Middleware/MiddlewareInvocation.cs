@@ -22,7 +22,7 @@ internal sealed class MiddlewareInvocation
     private readonly Func<CancellationToken, Task<object>> _operation;
     private readonly MiddlewareRunspacePool _pool;
     private readonly ILogger _logger;
-    private readonly ExecutionContext _executionContext;
+    private readonly System.Threading.ExecutionContext _executionContext;
     private object _result;
 
     public MiddlewareInvocation(
@@ -40,7 +40,7 @@ internal sealed class MiddlewareInvocation
 
         // The operation runs under the caller's execution context so that it observes the
         // caller's AsyncLocal values.
-        _executionContext = ExecutionContext.Capture();
+        _executionContext = System.Threading.ExecutionContext.Capture();
     }
 
     public async Task<object> RunAsync ()
@@ -222,7 +222,7 @@ internal sealed class MiddlewareInvocation
         }
 
         // Once a script has set Deny or Skip on the context, the operation cannot be reached.
-        if (_context.Outcome is MiddlewareOutcome.Deny or MiddlewareOutcome.Skip)
+        if (_context.Outcome is MiddlewareOutcome.Denied or MiddlewareOutcome.Skipped)
         {
             throw new InvalidOperationException("$Next cannot be called after the operation was denied or skipped.");
         }
@@ -266,7 +266,7 @@ internal sealed class MiddlewareInvocation
         {
             // Task.Run inside ExecutionContext.Run makes the operation's task inherit the captured
             // context rather than the script thread's.
-            ExecutionContext.Run(_executionContext, _ => task = Task.Run(() => _operation(_context.CancellationToken)), null);
+            System.Threading.ExecutionContext.Run(_executionContext, _ => task = Task.Run(() => _operation(_context.CancellationToken)), null);
         }
 
         try
@@ -280,7 +280,7 @@ internal sealed class MiddlewareInvocation
             // The outcome is recorded on the context before rethrowing, so upstream scripts see
             // Faulted when their $Next throws.
             _context.Exception = exception;
-            _context.Outcome = MiddlewareOutcome.Faulted;
+            _context.Outcome = MiddlewareOutcome.Failed;
             System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception).Throw();
         }
     }
@@ -332,9 +332,9 @@ internal sealed class MiddlewareInvocation
 
         // A script that returned without calling $Next rejects the operation; any outcome other
         // than Skip counts as Deny.
-        throw Reject(script, _context.Outcome == MiddlewareOutcome.Skip
-            ? MiddlewareOutcome.Skip
-            : MiddlewareOutcome.Deny);
+        throw Reject(script, _context.Outcome == MiddlewareOutcome.Skipped
+            ? MiddlewareOutcome.Skipped
+            : MiddlewareOutcome.Denied);
     }
 
     /// <summary>
@@ -366,7 +366,7 @@ internal sealed class MiddlewareInvocation
                 http.ResponseHandled = true;
             }
 
-            throw Reject(script, MiddlewareOutcome.Deny);
+            throw Reject(script, MiddlewareOutcome.Denied);
         }
 
         return true;
@@ -377,7 +377,7 @@ internal sealed class MiddlewareInvocation
     /// </summary>
     private MiddlewareFailedException Fail (MiddlewareScript script, string reason, Exception innerException = null)
     {
-        _context.Outcome = MiddlewareOutcome.Faulted;
+        _context.Outcome = MiddlewareOutcome.Failed;
         _context.Reason = reason;
 
         _logger.LogError(

@@ -19,4 +19,10 @@ public static class Constants
     /// Holds the JobSource that jobs started from this runspace are recorded with.
     /// </summary>
     public const string JobSourceVariable = "PSUJobSource";
+
+    /// <summary>
+    /// The parameters PowerShell adds to every advanced script (Verbose, ErrorAction, WhatIf...);
+    /// they are no parameters of the script itself.
+    /// </summary>
+    public static readonly string[] BuiltInParameters = System.Management.Automation.PSCmdlet.CommonParameters.Concat(System.Management.Automation.PSCmdlet.OptionalCommonParameters).ToArray();
 }

@@ -23,6 +23,12 @@ public static class StringExtensions
     public static bool IsNotNullOrEmpty(this string value) => !string.IsNullOrEmpty(value);
 
     /// <summary>
+    /// Puts a space before each capital that follows a lower-case letter or digit ("FirstName" is
+    /// "First Name"), for names shown to users.
+    /// </summary>
+    public static string SplitOnCamelCase(this string value) => value == null ? null : System.Text.RegularExpressions.Regex.Replace(value, "(?<=[a-z0-9])(?=[A-Z])", " ");
+
+    /// <summary>
     /// Uses the platform's directory separator throughout and drops a trailing separator (but
     /// keeps a root such as "/"). Null stays null.
     /// </summary>

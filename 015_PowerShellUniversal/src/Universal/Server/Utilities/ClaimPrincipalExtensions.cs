@@ -1,13 +1,13 @@
 using System.Linq;
 using System.Security.Claims;
 using PowerShellUniversal;
-using Security = PowerShellUniversal.Security;
+using PsuSecurity = PowerShellUniversal.Security;
 
 namespace Universal.Server.Utilities;
 
 /// <summary>
 /// Helpers for converting the ASP.NET <see cref="ClaimsPrincipal"/> into
-/// the proto-serializable <see cref="Security.ClaimsPrincipal"/>.
+/// the proto-serializable <see cref="PsuSecurity.ClaimsPrincipal"/>.
 /// </summary>
 public static class ClaimPrincipalExtensions
 {
@@ -16,9 +16,9 @@ public static class ClaimPrincipalExtensions
     /// every claim and each claim's <c>Properties</c> bag. The identity name is taken from
     /// <c>preferred_username</c> or the NameIdentifier claim when the primary identity name isn't set.
     /// </summary>
-    public static Security.ClaimsPrincipal ToSerializableClaimPrincipal(this ClaimsPrincipal claimsPrincipal)
+    public static PsuSecurity.ClaimsPrincipal ToSerializableClaimPrincipal(this ClaimsPrincipal claimsPrincipal)
     {
-        var princ = new Security.ClaimsPrincipal();
+        var princ = new PsuSecurity.ClaimsPrincipal();
 
         princ.Identity.Name = claimsPrincipal.Identity?.Name;
 
@@ -37,7 +37,7 @@ public static class ClaimPrincipalExtensions
         // ClaimsPrincipal.Claims yields the claims of every identity, not only the primary one.
         foreach (var claim in claimsPrincipal.Claims)
         {
-            var serializedClaim = new Security.Claim
+            var serializedClaim = new PsuSecurity.Claim
             {
                 Issuer = claim.Issuer,
                 Type = claim.Type,
