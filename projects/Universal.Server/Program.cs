@@ -6,6 +6,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
+using Hangfire;
+using PowerShellUniversal.Automation;
+using PowerShellUniversal.Automation.Middleware;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Services;
 using ProtoBuf.Grpc.Configuration;
@@ -62,11 +65,19 @@ public class Program
             feature.AddServices(builder.Services, configuration);
         }
 
-        pluginService.ConfigureHangfire(builder.Services, configuration);
+        // Automation: Hangfire (its storage from the database plugin), the execution services and
+        // the job chain; the Hangfire server works this node's queue and the default one; the
+        // integrated gRPC host child processes call back on (IClient.InstancePort).
+        builder.Services.AddAutomationServices(configuration, pluginService);
+        builder.Services.AddHangfireServer(options => options.Queues = new[] { new NodeNameService(configuration).GetQueueName(), "default" });
+        builder.Services.AddSingleton<IntegratedClient>();
+        builder.Services.AddSingleton<IClient>(services => services.GetRequiredService<IntegratedClient>());
+        builder.Services.AddHostedService(services => services.GetRequiredService<IntegratedClient>());
 
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
         builder.Services.AddServices();
+        builder.Services.AddModelServiceMiddleware();
         builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
         builder.Services.AddCodeFirstGrpc();
 
@@ -83,6 +94,8 @@ public class Program
 
         app.UseRouting();
         pluginService.Configure(app);
+        ServiceProviderHangfireFilter.ScopeFactory = app.Services.GetRequiredService<IServiceScopeFactory>();
+        app.UseAutomationServices();
 
         foreach (var feature in pluginService.GetFeatures<IEndpointRouterBuilderFeature>())
         {
