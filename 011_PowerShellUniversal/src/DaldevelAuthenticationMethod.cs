@@ -15,8 +15,6 @@ using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Interfaces;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
-using UniversalAutomation.Extensions;
-using UniversalAutomation.Identities;
 
 namespace PowerShellUniversal
 {
@@ -177,7 +175,7 @@ namespace PowerShellUniversal
             if (count == 1)
             {
                 identity.RoleName = "Administrator";
-                claimsPrincipal = claimsPrincipal.AddRoles("Administrator");
+                claimsPrincipal = claimsPrincipal.AddRoles(new[] { "Administrator" });
             }
 
             await identityService.UpdateIdentityAsync(identity);

@@ -9,6 +9,7 @@ using PowerShellUniversal;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Services;
 using System;
+using System.Security.Cryptography.X509Certificates;
 using System.Linq;
 using System.Threading.Tasks;
 using UniversalAutomation;
@@ -44,7 +45,7 @@ namespace PowerShellUniversal
                 var authMethodCache = scope.ServiceProvider.GetRequiredService<PowerShellUniversal.Services.IAuthMethodCache>();
                 var secretManagerService = scope.ServiceProvider.GetRequiredService<UniversalAutomation.ISecretManagerService>();
 
-                var method = database.Get<AuthenticationMethod>().FirstOrDefault(m => m.Type == AuthenticationMethodType.OpenIdConnect);
+                var method = database.Get<AuthenticationMethod>().FirstOrDefault(m => m.Type == AuthenticationMethodType.OpenIDConnect);
 
                 if (method == null)
                 {

@@ -7,7 +7,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using PowerShellUniversal.Extensibility;
-using PowerShellUniversal.Features;
 using PowerShellUniversal.Services;
 using System.Security.Claims;
 using System.Threading.Tasks;
@@ -42,7 +41,7 @@ namespace PowerShellUniversal
             var db = scope.ServiceProvider.GetRequiredService<IDatabase>();
             // Only the first WS-Federation method is used; when none is stored, a disabled
             // placeholder stands in so the state below is still cached.
-            var method = db.Get<AuthenticationMethod>().FirstOrDefault(m => m.Type == AuthenticationMethodType.WsFederation);
+            var method = db.Get<AuthenticationMethod>().FirstOrDefault(m => m.Type == AuthenticationMethodType.WSFederation);
 
             if (method == null)
             {
@@ -141,7 +140,7 @@ namespace PowerShellUniversal
         public bool IsEnabled(IServiceProvider serviceProvider)
         {
             var database = serviceProvider.GetRequiredService<IDatabase>();
-            return database.Get<AuthenticationMethod>().Where(m => m.Type == AuthenticationMethodType.WsFederation).Any(a => !a.Disabled);
+            return database.Get<AuthenticationMethod>().Where(m => m.Type == AuthenticationMethodType.WSFederation).Any(a => !a.Disabled);
         }
 
     }

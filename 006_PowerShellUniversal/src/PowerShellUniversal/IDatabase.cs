@@ -158,6 +158,11 @@ namespace PowerShellUniversal
         ITable<T> GetTable<T>() where T : IModel;
 
         /// <summary>
+        /// Gets the access controls (configuration, accessControls.ps1)
+        /// </summary>
+        ITable<AccessControl> AccessControls { get; }
+
+        /// <summary>
         /// Gets the current API keys
         /// </summary>
         ITable<AppToken> AppTokens { get; }

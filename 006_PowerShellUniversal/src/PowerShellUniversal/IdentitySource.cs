@@ -11,6 +11,12 @@ namespace PowerShellUniversal
         /// <summary>
         /// Marks identities created inside the server itself.
         /// </summary>
-        Internal
+        Internal,
+        /// <summary>
+        /// Signed in through an outside identity provider, a directory (LDAP/Windows) or the vendor account.
+        /// </summary>
+        AzureAD,
+        LDAP,
+        Daldevel
     }
 }

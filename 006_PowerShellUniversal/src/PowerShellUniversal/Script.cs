@@ -187,6 +187,15 @@ namespace PowerShellUniversal
             set => Role = value as List<string> ?? value?.ToList();
         }
 
+        /// <summary>
+        /// Runs without sign-in, and the caller's access computed by the access-control filter.
+        /// </summary>
+        [NotMapped]
+        public bool Anonymous { get; set; }
+
+        [NotMapped]
+        public AccessControlType AccessControls { get; set; }
+
         [DataMember(Order = 41)]
         public string Documentation { get; set; }
 

@@ -235,7 +235,7 @@ public class AppTokenService : UniversalAutomation.Common.Interfaces.IAppTokenSe
             var rejectedToken = cached?.Id ?? _database.AppTokens.FirstOrDefault(x => x.Token == token)?.Id ??
                                 _database.AppTokens.FirstOrDefault(x => x.Revoked && (x.Token == tokenFingerprint || x.Token == storedTokenFingerprint))?.Id;
 
-            _jobService.TriggerEvent(UniversalAutomation.EventType.InvalidAppToken, rejectedToken, "AppTokenId", false);
+            _jobService.TriggerEvent(EventType.RevokedAppTokenUsage, rejectedToken, "AppTokenId", false);
             return false;
         }
 
@@ -423,7 +423,7 @@ public class AppTokenService : UniversalAutomation.Common.Interfaces.IAppTokenSe
                 }
             };
 
-            _auditingService.WriteSynchronously(record);
+            _auditingService.WriteSynchronously(record, CancellationToken.None);
         }
         catch (Exception ex)
         {

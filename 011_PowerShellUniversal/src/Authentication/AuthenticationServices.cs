@@ -25,6 +25,7 @@ using Microsoft.Extensions.Logging;
 using Universal;
 using PowerShellUniversal.Extensibility;
 using UniversalAutomation;
+using Invio.Extensions.Authentication.JwtBearer;
 
 public static class AuthenticationServices
 {

@@ -113,7 +113,7 @@ namespace PowerShellUniversal.Authentication
                 "PSU"
             };
 
-            if (_database.GetTable<AuthenticationMethod>().ToArray().Any(m => !m.Disabled && m.Type == AuthenticationMethodType.ActiveDirectory))
+            if (_database.GetTable<AuthenticationMethod>().ToArray().Any(m => !m.Disabled && m.Type == AuthenticationMethodType.Windows))
             {
                 // Under IIS the Windows scheme is used; otherwise Negotiate handles Active
                 // Directory sign-in.

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal.Services;
+using PowerShellUniversal.Extensibility.Persistence.Extensions;
 using Universal.Server.Utilities;
 using UniversalAutomation.Common.Interfaces;
 
@@ -198,7 +199,7 @@ namespace PowerShellUniversal.Authentication
 
                         identity.Roles = validRolesBag.ToList();
 
-                        JobService.TriggerEvent(Persistence.EventType.UserCreated, identity, "User", false);
+                        JobService.TriggerEvent(EventType.NewUserLogin, identity, "User", false);
                     }
                     else
                     {
@@ -230,7 +231,7 @@ namespace PowerShellUniversal.Authentication
 
                 try
                 {
-                    JobService.TriggerEvent(Persistence.EventType.UserLogin, new { username = identity.Name, remoteAddress = lastEndpoint, localAddress = lastEndpointLocal, localPort = localPortString, remotePort = remotePortString }, "data", false);
+                    JobService.TriggerEvent(EventType.UserLogin, new { username = identity.Name, remoteAddress = lastEndpoint, localAddress = lastEndpointLocal, localPort = localPortString, remotePort = remotePortString }, "data", false);
                 }
                 catch (Exception ex)
                 {

@@ -41,7 +41,7 @@ namespace PowerShellUniversal.Authentication
             }
             var httpContext = httpContextAccessor.HttpContext;
 
-            if (!database.GetTable<AuthenticationMethod>().Exists(m => m.Type == AuthenticationMethodType.BuiltIn && m.Disabled == false))
+            if (!database.GetTable<AuthenticationMethod>().Exists(m => m.Type == AuthenticationMethodType.Form && m.Disabled == false))
             {
                 return new Security.AuthenticationResult { Success = false };
             }
@@ -132,7 +132,7 @@ namespace PowerShellUniversal.Authentication
             endpoint.Add("LocalPort", httpContext.Connection.LocalPort.ToString());
             endpoint.Add("RemotePort", httpContext.Connection.RemotePort.ToString());
 
-            if (ConfigService.GetSetting(ConfigurationSetting.AdGroups) == "Demo")
+            if (ConfigService.GetSetting(ConfigurationSetting.Mode) == "Demo")
             {
                 return new Security.AuthenticationResult { UserName = "Admin", Success = true, Claims = new List<Security.Claim>(new Security.Claim[] {
                     new Security.Claim() { Type = ClaimTypes.Role, Value = "Administrator", ValueType = ClaimValueTypes.String },

@@ -69,12 +69,12 @@ public class IdentityService : UniversalAutomation.IIdentityService
         return settings;
     }
 
-    public Identity GetOrCreateIdentity(string name, UniversalAutomation.IdentitySource source)
+    public Identity GetOrCreateIdentity(string name, IdentitySource source)
     {
         return ManagementModelMutation.Run(() => GetOrCreateIdentityCore(name, source));
     }
 
-    private Identity GetOrCreateIdentityCore(string name, UniversalAutomation.IdentitySource source)
+    private Identity GetOrCreateIdentityCore(string name, IdentitySource source)
     {
         if(String.IsNullOrEmpty(name))
         {
@@ -91,13 +91,13 @@ public class IdentityService : UniversalAutomation.IIdentityService
         if (created)
         {
             WriteAudit(AuditActionType.Create, identity);
-            _jobService.TriggerEvent(UniversalAutomation.EventType.IdentityLogin, identity, "User", false);
+            _jobService.TriggerEvent(EventType.NewUserLogin, identity, "User", false);
         }
 
         return identity;
     }
 
-    public async Task<UniversalAutomation.Identity?> GetIdentityAsync()
+    public async Task<Identity?> GetIdentityAsync()
     {
         await Task.CompletedTask;
         HttpContext httpContext = _httpContextAccessor.HttpContext;
@@ -119,7 +119,7 @@ public class IdentityService : UniversalAutomation.IIdentityService
             return _database.GetTable<Identity>().GetByName(securityContext.Identity.Name) ?? securityContext.Identity;
         }
 
-        return new UniversalAutomation.Identity()
+        return new Identity()
         {
             Name = "System"
         };
@@ -147,12 +147,12 @@ public class IdentityService : UniversalAutomation.IIdentityService
         return null;
     }
 
-    public Identity CreateIdentity(UniversalAutomation.Identity identity)
+    public Identity CreateIdentity(Identity identity)
     {
         return ManagementModelMutation.Run(() => CreateIdentityCore(identity));
     }
 
-    private Identity CreateIdentityCore(UniversalAutomation.Identity identity)
+    private Identity CreateIdentityCore(Identity identity)
     {
         ArgumentNullException.ThrowIfNull(identity);
 
@@ -192,18 +192,18 @@ public class IdentityService : UniversalAutomation.IIdentityService
 
         if (externalIdentity)
         {
-            _jobService.TriggerEvent(UniversalAutomation.EventType.IdentityLogin, identity, "User", false);
+            _jobService.TriggerEvent(EventType.NewUserLogin, identity, "User", false);
         }
 
         return identity;
     }
 
-    public void UpdateIdentity(UniversalAutomation.Identity identity)
+    public void UpdateIdentity(Identity identity)
     {
         ManagementModelMutation.Run(() => UpdateIdentityCore(identity));
     }
 
-    private void UpdateIdentityCore(UniversalAutomation.Identity identity)
+    private void UpdateIdentityCore(Identity identity)
     {
         using (_database.AcquireIdentityCreationLock())
         {
@@ -225,12 +225,12 @@ public class IdentityService : UniversalAutomation.IIdentityService
         }
     }
 
-    public Task UpdateIdentityAsync(UniversalAutomation.Identity identity)
+    public Task UpdateIdentityAsync(Identity identity)
     {
         return ManagementModelMutation.RunAsync(() => UpdateIdentityCoreAsync(identity));
     }
 
-    private async Task UpdateIdentityCoreAsync(UniversalAutomation.Identity identity)
+    private async Task UpdateIdentityCoreAsync(Identity identity)
     {
         using (_database.AcquireIdentityCreationLock())
         {
@@ -252,7 +252,7 @@ public class IdentityService : UniversalAutomation.IIdentityService
         }
     }
 
-    private Identity FindIdentityForUpdate(UniversalAutomation.Identity identity)
+    private Identity FindIdentityForUpdate(Identity identity)
     {
         var identities = _database.GetTable<Identity>();
         var current = identity.Id > 0 ? identities.Get(identity.Id) : null;
@@ -340,12 +340,12 @@ public class IdentityService : UniversalAutomation.IIdentityService
         return true;
     }
 
-    public void UpdatePassword(UniversalAutomation.Identity identity)
+    public void UpdatePassword(Identity identity)
     {
         ManagementModelMutation.Run(() => UpdatePasswordCore(identity));
     }
 
-    private void UpdatePasswordCore(UniversalAutomation.Identity identity)
+    private void UpdatePasswordCore(Identity identity)
     {
         var existing = _database.GetTable<Identity>().GetByName(identity.Name);
 
@@ -424,12 +424,12 @@ public class IdentityService : UniversalAutomation.IIdentityService
         return true;
     }
 
-    public void UpdateIdentitySettings(UniversalAutomation.Identity identity, IdentitySettings settings)
+    public void UpdateIdentitySettings(Identity identity, IdentitySettings settings)
     {
         ManagementModelMutation.Run(() => UpdateIdentitySettingsCore(identity, settings));
     }
 
-    private void UpdateIdentitySettingsCore(UniversalAutomation.Identity identity, IdentitySettings settings)
+    private void UpdateIdentitySettingsCore(Identity identity, IdentitySettings settings)
     {
         identity.Settings = System.Text.Json.JsonSerializer.Serialize(settings);
         _database.GetTable<Identity>().Update(identity);
@@ -459,7 +459,7 @@ public class IdentityService : UniversalAutomation.IIdentityService
         }
     }
 
-    public IdentitySettings GetIdentitySettings(UniversalAutomation.Identity identity)
+    public IdentitySettings GetIdentitySettings(Identity identity)
     {
         if (identity.Settings.IsNullOrEmpty())
         {
@@ -512,7 +512,7 @@ public class IdentityService : UniversalAutomation.IIdentityService
         }
     }
 
-    public UniversalAutomation.Identity ValidatePassword(string userName, string password)
+    public Identity ValidatePassword(string userName, string password)
     {
         var identity = _database.GetTable<Identity>().GetByName(userName);
         if (identity == null)

@@ -86,7 +86,7 @@ public class IntegratedAuthCache : IIntegratedAuthCache
         // empty array when additional roles are given, and null otherwise.
         if (claimsPrincipal is not { Identity.IsAuthenticated: true })
         {
-            var system = _identityService.GetOrCreateIdentity("System", IdentitySource.AD);
+            var system = _identityService.GetOrCreateIdentity("System", IdentitySource.Internal);
             return new SecurityContext(system, additionalRoles, null, additionalRoles is null ? null : Array.Empty<string>());
         }
 

@@ -128,7 +128,7 @@ namespace PowerShellUniversal.Authentication
                 AuthenticationMethodType.Windows => "Negotiate",
                 AuthenticationMethodType.Certificate => "Certificate",
                 AuthenticationMethodType.Saml2 => "Saml2",
-                AuthenticationMethodType.WsFederation => "WsFederation",
+                AuthenticationMethodType.WSFederation => "WsFederation",
                 AuthenticationMethodType.OpenIDConnect => "OpenIdConnect",
                 AuthenticationMethodType.Daldevel => DaldevelAuthenticationMethod.AuthenticationScheme,
                 
@@ -228,7 +228,7 @@ namespace PowerShellUniversal.Authentication
                 };
             }
 
-            if (type == AuthenticationMethodType.WsFederation)
+            if (type == AuthenticationMethodType.WSFederation)
             {
                 return schemeType switch
                 {

@@ -59,7 +59,7 @@ public static class RolePermissions
         ArgumentNullException.ThrowIfNull(database);
         ArgumentNullException.ThrowIfNull(logger);
 
-        var roleEntity = database.GetTable<Persistence.Role>().GetByName(role);
+        var roleEntity = database.GetTable<Role>().GetByName(role);
         // Only the built-in Agent role skips stored permissions, so a custom role named Agent
         // still gets them.
         var isAgentRole = (roleEntity?.BuiltIn ?? false) &&
@@ -91,7 +91,7 @@ public static class RolePermissions
         }
 
         // Uses the stored name when the role exists, otherwise the name passed in.
-        foreach (var customPermission in database.GetTable<Persistence.Permission>().GetByRole(roleEntity?.Name ?? role!))
+        foreach (var customPermission in database.GetTable<Permission>().GetByRole(roleEntity?.Name ?? role!))
         {
             var identifierRegex = customPermission.IdentifierRegex;
 

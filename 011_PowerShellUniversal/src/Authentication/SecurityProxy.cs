@@ -5,7 +5,7 @@ using PowerShellUniversal.Config;
 using PowerShellUniversal.Extensibility.Persistence;
 using PowerShellUniversal.Security;
 using PowerShellUniversal.Services;
-using PowerShellUniversal.Universal.Server.Services;
+using PowerShellUniversal.Extensibility.Persistence.Extensions;
 using ProtoBuf.Grpc;
 using ProtoBuf.Grpc.Client;
 using ProtoBuf.Grpc.Configuration;
@@ -31,9 +31,9 @@ namespace PowerShellUniversal.Authentication
         private IDatabase database;
 
         private Universal.Server.Services.IEnvironmentService environmentService;
-        private Universal.IClient universalClient;
+        private IClient universalClient;
         private IProcessManagerFactory processManagerFactory;
-        private Services.IConfigurationService configurationService;
+        private IConfigurationService configurationService;
         private IIntegratedAuthCache integratedAuthCache;
         private UniversalAutomation.IIdentityService identityService;
 
@@ -45,15 +45,15 @@ namespace PowerShellUniversal.Authentication
         private Channel _channel;
 
         private readonly ILogger _logger;
-        private Security.SecurityProcessor _securityProcessor;
+        private global::Security.SecurityProcessor _securityProcessor;
 
         public SecurityProxy(UniversalAutomation.IJobProcessManager jobProcessManager,
                                   IDatabase database,
                                   ILogger<SecurityProxy> logger,
                                   Universal.Server.Services.IEnvironmentService environmentService,
-                                  Universal.IClient universalClient,
+                                  IClient universalClient,
                                   IProcessManagerFactory processManagerFactory,
-                                  Services.IConfigurationService configurationService,
+                                  IConfigurationService configurationService,
                                   IIntegratedAuthCache integratedAuthCache,
                                   UniversalAutomation.IIdentityService identityService)
         {
@@ -90,7 +90,7 @@ namespace PowerShellUniversal.Authentication
 
             var settings = await database.GetTable<Settings>().FirstOrDefaultAsync() ?? new Settings();
 
-            var factory = ClientFactory.Create(BinderConfiguration.Create(serviceBinder: new UniversalServiceBinder()));
+            var factory = ClientFactory.Create(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
 
             if (!string.IsNullOrEmpty(settings.SecurityEnvironment))
             {
@@ -118,7 +118,7 @@ namespace PowerShellUniversal.Authentication
                     _server.Services.AddCodeFirst<IAgent>(this, factory);
                     _server.Start();
 
-                    var environment = database.GetExecutionEnvironment(settings.SecurityEnvironment, throwOnNotFound: false);
+                    var environment = database.GetExecutionEnvironment(settings.SecurityEnvironment, throwIfNotFound: false);
                     var env = await environmentService.GetEnvironmentConfigAsync(String.Empty, environment);
 
                     _process = jobProcessManager.StartSecurityProxy(_server.Ports.First().BoundPort, environment);
@@ -174,7 +174,7 @@ namespace PowerShellUniversal.Authentication
 
                         // _client stays set here, and AuthenticateAsync checks _securityProcessor
                         // first, so logins run in-process after this fallback.
-                        _securityProcessor = new SecurityProcessor(environmentConfig, universalClient);
+                        _securityProcessor = new global::Security.SecurityProcessor(environmentConfig, universalClient);
                     }
                     // Returning here keeps the in-process setup below from also running when a
                     // separate host was configured.
@@ -191,7 +191,7 @@ namespace PowerShellUniversal.Authentication
                     }
             });
 
-            _securityProcessor = new SecurityProcessor(environmentConfig2, universalClient);
+            _securityProcessor = new global::Security.SecurityProcessor(environmentConfig2, universalClient);
         }
 
         public async Task StopAsync()
@@ -216,7 +216,7 @@ namespace PowerShellUniversal.Authentication
         {
             // Only the first forms method whose Settings is non-empty is used; Settings holds the
             // login script text.
-            var method = database.AuthenticationMethods.Where(m => m.Type == AuthenticationType.Forms && !string.IsNullOrEmpty(m.Settings)).FirstOrDefault();
+            var method = database.AuthenticationMethods.Where(m => m.Type == AuthenticationMethodType.Form && !string.IsNullOrEmpty(m.Settings)).FirstOrDefault();
 
             if (method == null)
             {
@@ -230,7 +230,7 @@ namespace PowerShellUniversal.Authentication
                 // The script runs as the "System" identity with the Administrator role and a
                 // "(.*)" pattern. The scope lasts until the end of the try block, so it covers the
                 // whole call, and its id travels in the request.
-                var identity = identityService.GetOrCreateIdentity("System", IdentitySource.Anonymous);
+                var identity = identityService.GetOrCreateIdentity("System", IdentitySource.Internal);
                 using var context = integratedAuthCache.CreateContextScope(identity,
                     new string[] { "Administrator" },
                     new string[] { "(.*)" });

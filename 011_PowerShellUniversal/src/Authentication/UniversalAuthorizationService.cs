@@ -39,19 +39,19 @@ namespace PowerShellUniversal.Authentication
 			if (context.User.Identity?.IsAuthenticated == false)
 			{
 				var openIdConnectEnabled = database.GetTable<AuthenticationMethod>()
-					.Where(m => m.Type == Common.AuthenticationType.OpenIdConnect && m.Disabled == false)
+					.Where(m => m.Type == AuthenticationMethodType.OpenIDConnect && m.Disabled == false)
 					.Exists();
 				var wsFedEnabled = database.GetTable<AuthenticationMethod>()
-					.Where(m => m.Type == Common.AuthenticationType.WsFederation && m.Disabled == false)
+					.Where(m => m.Type == AuthenticationMethodType.WSFederation && m.Disabled == false)
 					.Exists();
 				var saml2Enabled = database.GetTable<AuthenticationMethod>()
-					.Where(m => m.Type == Common.AuthenticationType.Saml2 && m.Disabled == false)
+					.Where(m => m.Type == AuthenticationMethodType.Saml2 && m.Disabled == false)
 					.Exists();
 				var negotiate = database.GetTable<AuthenticationMethod>()
-					.Where(m => m.Type == Common.AuthenticationType.Negotiate && m.Disabled == false)
+					.Where(m => m.Type == AuthenticationMethodType.Windows && m.Disabled == false)
 					.Exists();
 				var certificate = database.GetTable<AuthenticationMethod>()
-					.Where(m => m.Type == Common.AuthenticationType.Certificate && m.Disabled == false)
+					.Where(m => m.Type == AuthenticationMethodType.Certificate && m.Disabled == false)
 					.Exists();
 				// Case-insensitive substring match on any Authorization value, so "Bearer x" and
 				// "bearer x" both count. This flag only suppresses the SSO challenge below.
@@ -233,7 +233,7 @@ namespace PowerShellUniversal.Authentication
 				};
 
 				await database.Identities.InsertAsync(result.Identity);
-				jobService.TriggerEvent(EventType.IdentityCreated, result.Identity, "User", false);
+				jobService.TriggerEvent(EventType.NewUserLogin, result.Identity, "User", false);
 			}
 
 			_logger.LogDebug("Successful authentication.");

@@ -19,7 +19,7 @@ namespace PowerShellUniversal.Authentication
             var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
             // Only the first enabled Windows method is used. When none exists, a placeholder with
             // Disabled = true stands in, so the rest of the code treats Windows sign-in as off.
-            var windows = database.GetTable<AuthenticationMethod>().FirstOrDefault(m => m.Type == AuthMethodType.Windows && !m.Disabled);
+            var windows = database.GetTable<AuthenticationMethod>().FirstOrDefault(m => m.Type == AuthenticationMethodType.Windows && !m.Disabled);
 
             if (windows is null)
             {

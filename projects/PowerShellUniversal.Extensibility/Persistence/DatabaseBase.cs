@@ -183,6 +183,7 @@ public abstract class DatabaseBase : IDatabase
 
     public bool Any<T>(Expression<Func<T, bool>> predicate) where T : IModel => GetTable<T>().Any(predicate);
 
+    public ITable<AccessControl> AccessControls => GetTable<AccessControl>();
     public ITable<AppToken> AppTokens => GetTable<AppToken>();
     public ITable<AuthenticationMethod> AuthenticationMethods => GetTable<AuthenticationMethod>();
     public ITable<Computer> Computers => GetTable<Computer>();

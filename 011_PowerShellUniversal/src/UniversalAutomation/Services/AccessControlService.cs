@@ -71,7 +71,7 @@ namespace UniversalAutomation.Services
 
           // A per-object entry must match the id case-insensitively, the object type, and include
           // the requested flag.
-          return validRoles.Any(x => _database.AccessControls.Where(m => m.Role.Equals(x, StringComparison.OrdinalIgnoreCase) && m.ObjectId != null && m.ObjectId.Equals(resourceId, StringComparison.OrdinalIgnoreCase) && m.ObjectType == (int)objectType && m.Type.HasFlag((AccessControlType)accessControlType)).Exists());
+          return validRoles.Any(x => _database.AccessControls.Where(m => m.Role.Equals(x, StringComparison.OrdinalIgnoreCase) && m.ObjectId != null && m.ObjectId.Equals(resourceId, StringComparison.OrdinalIgnoreCase) && m.ObjectType == objectType && m.Type.HasFlag((AccessControlType)accessControlType)).Exists());
       }
       
       public bool IsAccessible(IEnumerable<string> roles, AccessControlType accessControlType)
@@ -109,7 +109,7 @@ namespace UniversalAutomation.Services
 
           // Only type-wide entries count here. Tagged and per-object entries are handled by the
           // other overloads.
-          return validRoles.Any(x => _database.AccessControls.Where(m => m.Role.Equals(x, StringComparison.OrdinalIgnoreCase) && m.Tag == null && m.ObjectId == null && m.ObjectType == (int)objectType && m.Type.HasFlag((AccessControlType)accessControlType)).Exists());
+          return validRoles.Any(x => _database.AccessControls.Where(m => m.Role.Equals(x, StringComparison.OrdinalIgnoreCase) && m.Tag == null && m.ObjectId == null && m.ObjectType == objectType && m.Type.HasFlag((AccessControlType)accessControlType)).Exists());
       }
 
       private bool IsAccessibleViaTags(IEnumerable<string> roles, string resourceId, AccessControlType accessControlType, AccessControlObjectType objectType)
@@ -130,13 +130,13 @@ namespace UniversalAutomation.Services
           {
               // An anonymous script passes whatever its tags are. Scripts are identified by
               // FullPath and compared case-insensitively.
-              return _database.Scripts.Where(m => (m.Anonymous || (m.Tag != null && m.Tag.Select(x => x.Name).Intersect(tags).Any())) && m.FullPath.Equals(resourceId, StringComparison.OrdinalIgnoreCase)).Exists();
+              return _database.Scripts.Where(m => (m.Anonymous || (m.Tag != null && m.Tag.Intersect(tags).Any())) && m.FullPath.Equals(resourceId, StringComparison.OrdinalIgnoreCase)).Exists();
           }
           else if(objectType == AccessControlObjectType.App)
           {
               // A dashboard that does not require authentication passes whatever its tags are.
               // Apps are identified by Name.
-              return _database.Dashboards.Where(m => (!m.Authenticated || (m.Tag != null && m.Tag.Select(x => x.Name).Intersect(tags).Any())) && m.Name.Equals(resourceId, StringComparison.OrdinalIgnoreCase)).Exists();
+              return _database.Dashboards.Where(m => (!m.Authenticated || (m.Tag != null && m.Tag.Intersect(tags).Any())) && m.Name.Equals(resourceId, StringComparison.OrdinalIgnoreCase)).Exists();
           }
                 
           return false;
@@ -155,21 +155,21 @@ namespace UniversalAutomation.Services
               // The result is the OR of the type-wide grant and the per-item grant. Example:
               // type-wide Read plus tag Execute gives Read|Execute. AccessControls is written onto
               // each item as the sequence is enumerated, because Select is lazy.
-              return items.Cast<Dashboard>().Select(m => { m.AccessControls = pageAccessControlType | AllowedAccess(roles, m, tags); return m; }).Where(m => !m.Authenticated || m.AccessControls.HasFlag(AccessControlType.Read)).Cast<T>();
+              return items.Cast<Dashboard>().Select(m => { m.AccessControls = pageAccessControlType | AllowedAccess(roles, m, tags); return m; }).Where(m => !m.Authenticated || m.AccessControls.HasFlag(AccessControlType.View)).Cast<T>();
           }
           
           if (typeof(T) == typeof(Script))
           {
               var pageAccessControlType = AllowedAccess(roles, AccessControlObjectType.Script);
               // Anonymous scripts are always kept, whatever their computed flags are.
-              return items.Cast<Script>().Select(m => { m.AccessControls = pageAccessControlType | AllowedAccess(roles, m, tags); return m; }).Where(m => m.Anonymous || m.AccessControls.HasFlag(AccessControlType.Read)).Cast<T>();
+              return items.Cast<Script>().Select(m => { m.AccessControls = pageAccessControlType | AllowedAccess(roles, m, tags); return m; }).Where(m => m.Anonymous || m.AccessControls.HasFlag(AccessControlType.View)).Cast<T>();
           }
 
           if (typeof(T) == typeof(Page))
           {
               var pageAccessControlType = AllowedAccess(roles, AccessControlObjectType.Page);
               // Pages have no tag entries, so only page flags, page roles and object ACLs count.
-              return items.Cast<Page>().Select(m => { m.AccessControls = pageAccessControlType | AllowedAccess(roles, m); return m; }).Where(m => !m.Authenticated || m.AccessControls.HasFlag(AccessControlType.Read)).Cast<T>();
+              return items.Cast<Page>().Select(m => { m.AccessControls = pageAccessControlType | AllowedAccess(roles, m); return m; }).Where(m => !m.Authenticated || m.AccessControls.HasFlag(AccessControlType.View)).Cast<T>();
           }
 
           return items;
@@ -181,12 +181,12 @@ namespace UniversalAutomation.Services
           try {
               if(!page.Authenticated)
               {
-                  type |= AccessControlType.Read;
+                  type |= AccessControlType.View;
               }
 
               if(page.Roles != null && page.Roles.Any(x => roles.Select(m => m.ToLower()).Contains(x.ToLower())))
               {
-                  type |= AccessControlType.Read;
+                  type |= AccessControlType.View;
               }
           } catch {
               
@@ -208,13 +208,13 @@ namespace UniversalAutomation.Services
       {
           if(script.Anonymous)
           {
-              return AccessControlType.Execute | AccessControlType.Read;
+              return AccessControlType.Execute | AccessControlType.View;
           }
 
           AccessControlType type = AccessControlType.None;
           if(script.Tag != null)
           {
-              foreach(var tag in tagAccessControls.Where(m => script.Tag.Any(x => x.Name.Equals(m.Tag, StringComparison.OrdinalIgnoreCase))))
+              foreach(var tag in tagAccessControls.Where(m => script.Tag.Any(x => x.Equals(m.Tag, StringComparison.OrdinalIgnoreCase))))
               {
                   type |= tag.Type;
               }
@@ -235,7 +235,7 @@ namespace UniversalAutomation.Services
           AccessControlType type = AccessControlType.None;
           if(dashboard.Tag != null)
           {
-              foreach(var tag in tagAccessControls.Where(m => dashboard.Tag.Any(x => x.Name.Equals(m.Tag, StringComparison.OrdinalIgnoreCase))))
+              foreach(var tag in tagAccessControls.Where(m => dashboard.Tag.Any(x => x.Equals(m.Tag, StringComparison.OrdinalIgnoreCase))))
               {
                   type |= tag.Type;
               }
@@ -253,7 +253,7 @@ namespace UniversalAutomation.Services
 
       private AccessControlType AllowedAccess(IEnumerable<string> roles, string resourceId, AccessControlObjectType objectType)
       {
-          var accessControls = _database.AccessControls.Where(m => roles.Any(x => x.Equals(m.Role, StringComparison.OrdinalIgnoreCase)) && m.ObjectId != null && m.ObjectId.Equals(resourceId, StringComparison.OrdinalIgnoreCase) && m.ObjectType == (int)objectType).ToArray();
+          var accessControls = _database.AccessControls.Where(m => roles.Any(x => x.Equals(m.Role, StringComparison.OrdinalIgnoreCase)) && m.ObjectId != null && m.ObjectId.Equals(resourceId, StringComparison.OrdinalIgnoreCase) && m.ObjectType == objectType).ToArray();
 
           AccessControlType doomedPermissions = AccessControlType.None;
           foreach(var accessControl in accessControls)
@@ -270,22 +270,22 @@ namespace UniversalAutomation.Services
           // Reader and Execute gets only Read, because Reader is tested first.
           if(roles.Any(m => m.Equals("Administrator", StringComparison.OrdinalIgnoreCase)))
           {
-              return AccessControlType.Anonymous | AccessControlType.Approver | AccessControlType.Construct | AccessControlType.Deconstruct | AccessControlType.Execute | AccessControlType.Read;
+              return AccessControlType.Anonymous | AccessControlType.Edit | AccessControlType.Create | AccessControlType.Delete | AccessControlType.Execute | AccessControlType.View;
           }
 
           if(roles.Any(m => m.Equals("Operator", StringComparison.OrdinalIgnoreCase)))
           {
-              return AccessControlType.Anonymous | AccessControlType.Approver | AccessControlType.Construct | AccessControlType.Deconstruct | AccessControlType.Execute | AccessControlType.Read;
+              return AccessControlType.Anonymous | AccessControlType.Edit | AccessControlType.Create | AccessControlType.Delete | AccessControlType.Execute | AccessControlType.View;
           }
 
           if(roles.Any(m => m.Equals("Reader", StringComparison.OrdinalIgnoreCase)))
           {
-              return AccessControlType.Read;
+              return AccessControlType.View;
           }
 
           if(roles.Any(m => m.Equals("Execute", StringComparison.OrdinalIgnoreCase)))
           {
-              return AccessControlType.Execute | AccessControlType.Read;
+              return AccessControlType.Execute | AccessControlType.View;
           }
 
           // ACLs are require a license
@@ -296,7 +296,7 @@ namespace UniversalAutomation.Services
 
           // Type-wide entries are those with neither a Tag nor an ObjectId. All matching entries
           // are ORed together, and none yields None.
-          var accessControls = _database.AccessControls.Where(m => roles.Any(x => x.Equals(m.Role, StringComparison.OrdinalIgnoreCase)) && m.Tag == null && m.ObjectId == null && m.ObjectType == (int)accessControlObjectType).ToArray();
+          var accessControls = _database.AccessControls.Where(m => roles.Any(x => x.Equals(m.Role, StringComparison.OrdinalIgnoreCase)) && m.Tag == null && m.ObjectId == null && m.ObjectType == accessControlObjectType).ToArray();
           AccessControlType permissions = AccessControlType.None;
           foreach(var accessControl in accessControls)
           {
@@ -321,13 +321,13 @@ namespace UniversalAutomation.Services
 
           // Reader grants only when exactly Read is requested. A combined request such as
           // Read|Execute is not equal to Read, so it fails here.
-          if(roles.Any(m => m.Equals("Reader", StringComparison.OrdinalIgnoreCase) && accessControlType == AccessControlType.Read))
+          if(roles.Any(m => m.Equals("Reader", StringComparison.OrdinalIgnoreCase) && accessControlType == AccessControlType.View))
           {
               return true;
           }
 
           // Execute also implies Read, but again only for a single-flag request.
-          if(roles.Any(m => m.Equals("Execute", StringComparison.OrdinalIgnoreCase) && (accessControlType == AccessControlType.Execute || accessControlType == AccessControlType.Read)))
+          if(roles.Any(m => m.Equals("Execute", StringComparison.OrdinalIgnoreCase) && (accessControlType == AccessControlType.Execute || accessControlType == AccessControlType.View)))
           {
               return true;
           }

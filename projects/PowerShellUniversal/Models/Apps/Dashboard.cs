@@ -139,6 +139,10 @@ namespace PowerShellUniversal
         /// <summary>
         /// The template the app is created from; used only when the app is created.
         /// </summary>
+        /// <summary>The caller's access, computed by the access-control filter.</summary>
+        [NotMapped]
+        public AccessControlType AccessControls { get; set; }
+
         [NotMapped]
         [DataMember(Order = 37)]
         public string Template { get; set; }
