@@ -29,7 +29,7 @@ namespace PowerShellUniversal.Windows
         /// </summary>
         public async Task<Security.AuthenticationResult> LoginAsync(string username, string password)
         {
-            var authentication = await _database.GetTable<AuthenticationMethod>().FirstOrDefaultAsync(m => m.Type == AuthenticationMethodTypes.NTLM && !m.Disabled && m.Native);
+            var authentication = await _database.GetTable<AuthenticationMethod>().FirstOrDefaultAsync(m => m.Type == AuthenticationMethodType.Form && !m.Disabled && m.Native);
             if (authentication == null)
                 return new Security.AuthenticationResult { Success = false };
 
