@@ -173,7 +173,7 @@ namespace PowerShellUniversal
                             var logger = context.HttpContext.RequestServices.GetRequiredService<ILogger<OpenIdConnectAuthenticationMethod>>();
                             logger.LogError(context.Failure, "OpenID Connect authentication failed.");
 
-                            context.Response.Redirect($"/failed-login=?error_id={errorId}");
+                            context.Response.Redirect($"/failed-login?error_id={errorId}");
                             // Marks the response handled so the handler does not rethrow the
                             // failure.
                             context.HandleResponse();

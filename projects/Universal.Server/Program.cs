@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
+using PowerShellUniversal.Authentication;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Services;
 using ProtoBuf.Grpc.Configuration;
@@ -76,12 +77,22 @@ public class Program
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();
 
+        // Sign-in and permissions (011): the sign-in methods as plug-in features, then the
+        // schemes (cookie "Cookies", app-token bearer, PSU integrated, Basic...), identities, app
+        // tokens and the permission policies.
+        pluginService.RegisterPlugin(new AuthenticationPlugin());
+        builder.Services.AddHttpContextAccessor();
+        builder.Services.AddAuthenticationServices(configuration, pluginService);
+
         var app = builder.Build();
         app.Lifetime.ApplicationStopped.Register(loggerFactory.Dispose);
 
         pluginService.InitializePlugins(app.Services);
 
         app.UseRouting();
+        // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
+        app.UseAuthentication();
+        app.UseAuthorization();
         pluginService.Configure(app);
 
         foreach (var feature in pluginService.GetFeatures<IEndpointRouterBuilderFeature>())

@@ -164,7 +164,7 @@ public static class AuthenticationServices
                     }
                 };
             })
-            .AddCookie("Identity.External", x => {
+            .AddCookie(CookieAuthenticationDefaults.AuthenticationScheme, x => {
                 // A null store keeps the whole ticket in the cookie; when
                 // StoreAuthSessionsOnServer is true the ticket is held in server memory and the
                 // cookie carries only a key.

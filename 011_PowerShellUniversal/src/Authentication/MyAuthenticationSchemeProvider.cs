@@ -125,6 +125,7 @@ namespace PowerShellUniversal.Authentication
             }
             return type switch {
                 AuthenticationMethodType.None => "Cookies",
+                AuthenticationMethodType.Form => "Cookies",
                 AuthenticationMethodType.Windows => "Negotiate",
                 AuthenticationMethodType.Certificate => "Certificate",
                 AuthenticationMethodType.Saml2 => "Saml2",
@@ -196,7 +197,7 @@ namespace PowerShellUniversal.Authentication
             if (type == AuthenticationMethodType.Daldevel)
                 return schemeType == SchemeType.Challenge ? DaldevelAuthenticationMethod.AuthenticationScheme : "Cookies";
 
-            if (type == AuthenticationMethodType.None)
+            if (type == AuthenticationMethodType.None || type == AuthenticationMethodType.Form)
                 return "Cookies";
 
             if (type == AuthenticationMethodType.Certificate)

@@ -90,7 +90,7 @@ public class AuthenticationMethodsConfigurationScript :
             Disabled = false,
             Settings =
                 $"{defaultFormAuth}",
-            Type = AuthenticationMethodType.PowerShellScript
+            Type = AuthenticationMethodType.Form
         };
     }
 
