@@ -9,7 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Nito.AsyncEx;
-using PowerShellUniversal.Admin.Protocol;
 using PowerShellUniversal.Platform;
 
 namespace PowerShellUniversal.Configuration

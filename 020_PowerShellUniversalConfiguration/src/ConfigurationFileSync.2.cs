@@ -19,7 +19,7 @@ namespace PowerShellUniversal.Configuration {
         /// </summary>
         async Task<List<string>> ValidateDirectoryDeletionAsync(string directory, IEnumerable<string> ownedPaths, CancellationToken cancellationToken) {
             var owned = ownedPaths.ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var manifest = Path.Combine(ajg.RepositoryDirectory, ManifestPath);
+            var manifest = Path.Combine(_configurationService.RepositoryDirectory, ManifestPath);
             GetRelativePath(Path.Combine(".universal", "ownership-check"));
             // A linked manifest is rejected before it is read.
             if (File.Exists(manifest) && (File.GetAttributes(manifest) & FileAttributes.ReparsePoint) != 0) {
@@ -103,7 +103,7 @@ namespace PowerShellUniversal.Configuration {
             }
 
             await ExecuteWriteAsync(async () => {
-                using var scope = ajf.CreateScope();
+                using var scope = _services.CreateScope();
                 var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
                 // Descending ordinal order lists "a/b" before "a", so children come ahead of their
                 // parent.
@@ -139,32 +139,32 @@ namespace PowerShellUniversal.Configuration {
                     descriptors.Add((relative, ConfigurationType(file.Path), copy ? ConfigurationChangeHash.ComputeSha(file.Content) : null));
                 }
 
-                await ajf.GetRequiredService<IConfigurationArtifactProvider>().ValidateDestinationAsync(destination, cancellationToken);
+                await _services.GetRequiredService<IConfigurationArtifactProvider>().ValidateDestinationAsync(destination, cancellationToken);
                 // The watcher stays paused until the lambda returns, so the move's own disk writes
                 // are not treated as outside edits.
-                using var pause = ajf.GetRequiredService<IConfigurationSystemWatcher>().Pause();
+                using var pause = _services.GetRequiredService<IConfigurationSystemWatcher>().Pause();
                 // Existing destination bytes are kept so a failed move can write them back.
                 var restore = new List<(string Path, byte[] Bytes)>();
                 try {
                     if (caseOnlyMove) {
                         // Every source file must exist on disk before a case-only rename.
                         foreach (var file in sourceFiles) {
-                            if (!File.Exists(Path.Combine(ajg.RepositoryDirectory, file.Path))) {
+                            if (!File.Exists(Path.Combine(_configurationService.RepositoryDirectory, file.Path))) {
                                 throw new ConfigurationSynchronizationException(ConfigurationTextEncoding.ProtectedError("Write", file.Path, file.Path));
                             }
                         }
 
-                        await ConfigurationManifest.MoveCaseOnlyAsync(ajg.RepositoryDirectory, source, destination, descriptors, cancellationToken);
+                        await ConfigurationManifest.MoveCaseOnlyAsync(_configurationService.RepositoryDirectory, source, destination, descriptors, cancellationToken);
                     }
                     else {
                         foreach (var file in destinationFiles) {
-                            var target = Path.Combine(ajg.RepositoryDirectory, file.Path);
+                            var target = Path.Combine(_configurationService.RepositoryDirectory, file.Path);
                             if (File.Exists(target)) {
                                 restore.Add((file.Path, await File.ReadAllBytesAsync(target, cancellationToken)));
                             }
                         }
 
-                        await ConfigurationManifest.MoveAsync(ajg.RepositoryDirectory, source, destination, descriptors, copy, cancellationToken);
+                        await ConfigurationManifest.MoveAsync(_configurationService.RepositoryDirectory, source, destination, descriptors, copy, cancellationToken);
                     }
 
                     // SQLite defers foreign key checks to commit, so rows may reference each other
@@ -207,8 +207,8 @@ namespace PowerShellUniversal.Configuration {
                         destinationAfter[path] = current == null ? null : ConfigurationChangeHash.ComputeSha(current.Content);
                     }
                     await database.SaveChangesAsync();
-                    using var scanLease = ajf.GetRequiredService<IConfigurationScanLease>();
-                    await ajg.ScanAsync();
+                    using var scanLease = _services.GetRequiredService<IConfigurationScanLease>();
+                    await _configurationService.ScanAsync();
                     if (sourceAfter.Any(pair => !sourceExpected.TryGetValue(pair.Key, out var expected) || !EqualityComparer<string>.Default.Equals(pair.Value, expected)) ||
                         destinationAfter.Any(pair => !destinationExpected.TryGetValue(pair.Key, out var expected) || !EqualityComparer<string>.Default.Equals(pair.Value, expected))) {
                         throw new InvalidOperationException("Source or destination changed during move.");
@@ -237,7 +237,7 @@ namespace PowerShellUniversal.Configuration {
                     var rollbackPath = ConfigurationTextEncoding.InternalDirectory + "/move-rollback-$(guid).json";
                     var moveDestinations = destinationExpected.Keys.Select(path => $"source/{path}").ToArray();
                     try {
-                        await ConfigurationManifest.MoveAsync(ajg.RepositoryDirectory, destination, rollbackPath,
+                        await ConfigurationManifest.MoveAsync(_configurationService.RepositoryDirectory, destination, rollbackPath,
                             moveDestinations.Select(path => (path, ConfigurationType(path["source/".Length..]), (string)null)).ToArray(), false, cancellationToken);
                         var deleteDescriptors = new List<(string Path, string Type, string Expected)>();
                         var rollbackPaths = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -246,18 +246,18 @@ namespace PowerShellUniversal.Configuration {
                         foreach (var path in destinationExpected.Keys.Except(sourceFiles.Select(file => file.Path), StringComparer.OrdinalIgnoreCase).OrderByDescending(item => item.Length)) {
                             var rollback = $"{ConfigurationTextEncoding.InternalDirectory}/move-rollback-$(guid).json/{ConfigurationId.NewId():N}";
                             rollbackPaths[path] = rollback;
-                            await ConfigurationManifest.MoveAsync(ajg.RepositoryDirectory, path, rollback,
+                            await ConfigurationManifest.MoveAsync(_configurationService.RepositoryDirectory, path, rollback,
                                 new[] { (path, ConfigurationType(path), (string)null) }, false, cancellationToken);
-                            await ConfigurationManifest.MoveAsync(ajg.RepositoryDirectory, rollback, path,
+                            await ConfigurationManifest.MoveAsync(_configurationService.RepositoryDirectory, rollback, path,
                                 new[] { (path, ConfigurationType(path), destinationExpected[path]) }, false, cancellationToken);
                             deleteDescriptors.Add((path, ConfigurationType(path), destinationExpected[path]));
                         }
 
-                        await ConfigurationManifest.DeleteAsync(ajg.RepositoryDirectory, deleteDescriptors.ToArray(), cancellationToken);
-                        await ConfigurationManifest.DeleteAsync(ajg.RepositoryDirectory, moveDestinations, cancellationToken);
+                        await ConfigurationManifest.DeleteAsync(_configurationService.RepositoryDirectory, deleteDescriptors.ToArray(), cancellationToken);
+                        await ConfigurationManifest.DeleteAsync(_configurationService.RepositoryDirectory, moveDestinations, cancellationToken);
                         // Shortest first, so parent paths are restored before their children.
                         foreach (var path in rollbackPaths.Keys.OrderBy(item => item.Length)) {
-                            await ConfigurationManifest.MoveAsync(ajg.RepositoryDirectory, rollbackPaths[path], path,
+                            await ConfigurationManifest.MoveAsync(_configurationService.RepositoryDirectory, rollbackPaths[path], path,
                                 new[] { (path, ConfigurationType(path), destinationExpected[path]) }, false, cancellationToken);
                         }
                     }
@@ -268,7 +268,7 @@ namespace PowerShellUniversal.Configuration {
                     // Missing parent folders are recreated before the saved bytes are written
                     // back.
                     foreach (var restored in restore) {
-                        var path = Path.Combine(ajg.RepositoryDirectory, restored.Path);
+                        var path = Path.Combine(_configurationService.RepositoryDirectory, restored.Path);
                         Directory.CreateDirectory(Path.GetDirectoryName(path));
                         await File.WriteAllBytesAsync(path, restored.Bytes, cancellationToken);
                     }
@@ -303,12 +303,12 @@ namespace PowerShellUniversal.Configuration {
             // Relative paths are resolved against the repository only when Enabled. A fully
             // qualified path is returned unchanged.
             return Enabled && !Path.IsPathFullyQualified(module.Path)
-                ? Path.Combine(ajg.RepositoryDirectory, GetRelativePath(module.Path))
+                ? Path.Combine(_configurationService.RepositoryDirectory, GetRelativePath(module.Path))
                 : module.Path;
         }
 
         public async Task<IReadOnlyDictionary<long, string>> GetModuleRevisionsAsync(CancellationToken cancellationToken = default) {
-            using var scope = ajf.CreateScope();
+            using var scope = _services.CreateScope();
             var files = await scope.ServiceProvider.GetRequiredService<IDatabase>().GetTable<ConfigurationFile>()
                 .WhereAsync(file => file.Path.StartsWith(ModulePackages + "/")).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
@@ -319,7 +319,7 @@ namespace PowerShellUniversal.Configuration {
         }
 
         public async Task PopulateModuleContentAsync(Module module, CancellationToken cancellationToken = default) {
-            using var scope = ajf.CreateScope();
+            using var scope = _services.CreateScope();
             var file = await GetPackageAsync(scope.ServiceProvider.GetRequiredService<IDatabase>(), module.Id).ConfigureAwait(false)
                 ?? throw ModuleError("External");
             var package = ReadPackage(file);
@@ -341,7 +341,7 @@ namespace PowerShellUniversal.Configuration {
             if (!IsWithin(relative, root))
                 throw ModuleError("External");
 
-            using var scope = ajf.CreateScope();
+            using var scope = _services.CreateScope();
             var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
             var files = await database.GetTable<ConfigurationFile>().WhereAsync(file => file.Path.StartsWith(ModulePackages + "/")).ConfigureAwait(false);
             // The module name is the second segment of "Modules/Name/...". Two active packages
@@ -394,7 +394,7 @@ namespace PowerShellUniversal.Configuration {
             }
 
             await ExecuteWriteAsync(async () => {
-                var manifests = Directory.EnumerateDirectories(Path.Combine(ajg.RepositoryDirectory, ConfigurationData.ModulesFolder))
+                var manifests = Directory.EnumerateDirectories(Path.Combine(_configurationService.RepositoryDirectory, ConfigurationData.ModulesFolder))
                     .OrderBy(path => path, StringComparer.OrdinalIgnoreCase).ToArray();
                 // Only one folder may exist under the modules folder. None means there is nothing
                 // to import.
@@ -416,13 +416,13 @@ namespace PowerShellUniversal.Configuration {
         /// </summary>
         async Task<Module> ImportModuleCoreAsync(string manifestPath, bool transition, CancellationToken cancellationToken) {
             var (manifest, root) = ValidateModuleManifest(manifestPath);
-            var rootPath = Path.Combine(ajg.RepositoryDirectory, root);
+            var rootPath = Path.Combine(_configurationService.RepositoryDirectory, root);
             var package = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
             await ReadLocalModuleDirectoryAsync(rootPath, package, cancellationToken).ConfigureAwait(false);
 
-            using var scope = ajf.CreateScope();
+            using var scope = _services.CreateScope();
             var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
-            var localManifest = Path.Combine(ajg.RepositoryDirectory, manifest.Replace('/', Path.DirectorySeparatorChar));
+            var localManifest = Path.Combine(_configurationService.RepositoryDirectory, manifest.Replace('/', Path.DirectorySeparatorChar));
             // Matches a stored path in either its repository-relative or its absolute form.
             var existing = await database.Modules.FirstOrDefaultAsync(module => module.Path == manifest || module.Path == localManifest).ConfigureAwait(false);
             var descriptor = existing == null ? null : await GetPackageAsync(database, existing.Id).ConfigureAwait(false);
@@ -491,7 +491,7 @@ namespace PowerShellUniversal.Configuration {
 
             var (manifest, root) = ValidateModuleManifest(module.Path ?? throw ModuleError("Layout"));
 
-            using var scope = ajf.CreateScope();
+            using var scope = _services.CreateScope();
             using var pause = scope.ServiceProvider.GetRequiredService<IConfigurationSystemWatcher>().Pause();
             var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
             // An Id of 0 means the module has no stored package yet.

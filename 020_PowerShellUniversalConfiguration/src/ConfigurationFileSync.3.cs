@@ -6,7 +6,6 @@ using System.Text.Json;
 using PowerShellUniversal.Services;
 using PowerShellUniversal.Utilities;
 using Nito.AsyncEx;
-using PowerShellUniversal.Admin.Protocol;
 using UniversalAutomation.Common.Interfaces;
 
 namespace PowerShellUniversal.Configuration;
@@ -74,7 +73,7 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
     private async Task ValidateActiveModuleSelectionAsync(IDatabase database, System.IServiceProvider serviceProvider, Module module, System.Threading.CancellationToken cancellationToken)
     {
         var revisions = await GetModuleRevisionsAsync(cancellationToken).ConfigureAwait(false);
-        ModuleConfigService.GetActiveModules((await database.Modules.GetAsync().ConfigureAwait(false)).Where((item) => item.Id != module.Id && revisions.ContainsKey(item.Id)).Append(module), this.ajg.GetSettings().Data.Module, Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<UniversalAutomation.Common.Interfaces.ILicenseService>(serviceProvider));
+        ModuleConfigService.GetActiveModules((await database.Modules.GetAsync().ConfigureAwait(false)).Where((item) => item.Id != module.Id && revisions.ContainsKey(item.Id)).Append(module), this._configurationService.GetSettings().Data.Module, Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<UniversalAutomation.Common.Interfaces.ILicenseService>(serviceProvider));
     }
 
     private static async Task<Module> CommitModulePackageAsync(IDatabase database, Module module, string manifest, string root, string name, IReadOnlyDictionary<string, byte[]> package, Dictionary<string, string> hashes, ConfigurationFile oldFile, ModulePackage? old, CancellationToken cancellationToken)
@@ -268,7 +267,7 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
     {
         return await ExecuteWriteAsync(async () =>
         {
-            using var scope = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(this.ajf);
+            using var scope = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(this._services);
             var database = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<IDatabase>(scope.ServiceProvider);
             var oldFile = module.Id == 0L ? null : await GetPackageAsync(database, module.Id).ConfigureAwait(false);
             // An existing module without a package descriptor is not managed here.
@@ -408,7 +407,7 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
 
     private async Task<bool> IsModuleFileAsync(string path)
     {
-        using var scope = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(this.ajf);
+        using var scope = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(this._services);
         // Removed descriptors have empty Files, so they never match.
         foreach (var item in (await Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<IDatabase>(scope.ServiceProvider).GetTable<ConfigurationFile>().WhereAsync((@file) => @file.Path.StartsWith(".universal/.database-modules/")).ConfigureAwait(continueOnCapturedContext: false)).ToArray())
         {
@@ -423,7 +422,7 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
 
     private async Task SaveModuleFileAsync(string path, byte[] content, CancellationToken cancellationToken)
     {
-        using var scope = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(this.ajf);
+        using var scope = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(this._services);
         var database = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<IDatabase>(scope.ServiceProvider);
         // Exactly one descriptor may list the path. None means the file is not module-owned, and
         // two make SingleOrDefault throw.
@@ -453,7 +452,7 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
     {
         await ExecuteWriteAsync(async () =>
         {
-            using var scope = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(this.ajf);
+            using var scope = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(this._services);
             var database = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<IDatabase>(scope.ServiceProvider);
             var descriptor = await GetPackageAsync(database, module.Id).ConfigureAwait(continueOnCapturedContext: false) ?? throw ModuleError("External");
             if (module.Revision != ConfigurationChangeHash.ComputeSha(descriptor.Content))

@@ -79,7 +79,7 @@ namespace PowerShellUniversal.Configuration
         {
             await ExecuteWriteAsync(async () =>
             {
-                using var scope = ajf.CreateScope();
+                using var scope = _services.CreateScope();
                 var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
                 // The descriptors are copied into an array before the loop, so rows deleted inside
                 // it don't change what is being enumerated.

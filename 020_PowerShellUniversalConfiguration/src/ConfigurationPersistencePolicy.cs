@@ -8,10 +8,6 @@ using Microsoft.Extensions.Logging;
 using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Models;
 using PowerShellUniversal.Models.Testing;
-using PowerShellUniversal.Models.Execution;
-using PowerShellUniversal.Models.Mimics;
-using PowerShellUniversal.Models.Scripts;
-using PowerShellUniversal.System;
 
 namespace PowerShellUniversal.Configuration
 {

@@ -1,8 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Features;
 using Microsoft.Extensions.Logging;
-using PowerShellUniversal.Configuration.Data;
 using UniversalAutomation.Services;
 
 namespace PowerShellUniversal.Configuration;

@@ -327,7 +327,7 @@ public class SettingsService : ISettingsService, IModelService<Settings>, ISetti
         // Folders move before scripts. A script carried along with its folder is then found at the
         // new path and is not moved again.
         var folders = _database.GetTable<Folder>()
-            .Where(m => m.Type == FolderType.Automation)
+            .Where(m => m.Type == FolderType.Script)
             .ToArray();
 
         foreach (var folder in folders)
@@ -504,6 +504,12 @@ public class SettingsService : ISettingsService, IModelService<Settings>, ISetti
             directory.Delete(true);
     }
 
+
+    /// <summary>
+    /// The settings are one record, which is never deleted.
+    /// </summary>
+    [Permission("settings", "delete")]
+    public Task DeleteAsync(ModelOperationContext<Settings> context) => throw new NotSupportedException("The settings cannot be deleted.");
 
     [Permission("settings", "read")]
     public async Task<Settings> Get(LongRequest id)

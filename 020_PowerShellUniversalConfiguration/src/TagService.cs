@@ -7,7 +7,7 @@ using UniversalAutomation;
 
 namespace PowerShellUniversal.Configuration
 {
-    [Service(typeof(IModelService<Tag>), Lifetime = ServiceLifetime.Transient, RequiresDatabase = true)]
+    [Service(typeof(IModelService<Tag>), ServiceLifetime.Transient, true, RequiresDatabase = true)]
     public class TagService : IModelService<Tag>
     {
         private readonly IDatabase _database;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Extensions.Logging;
-using UniversalAutomation.Core.Logging;
-using UniversalAutomation.Services.Formatters;
 using UniversalAutomation.Services;
 
 namespace PowerShellUniversal.Configuration

@@ -6,8 +6,10 @@ using System.Linq;
 
 namespace PowerShellUniversal.Configuration
 {
-    [Service(typeof(ITemplateService), Lifetime = ServiceLifetime.Transient, RequiresDatabase = false)]
-    public class TemplateService : ITemplateService
+    using Template = PowerShellUniversal.Interfaces.Template;
+
+    [Service(typeof(Interfaces.ITemplateService), Lifetime = ServiceLifetime.Transient, RequiresDatabase = false)]
+    public class TemplateService : Interfaces.ITemplateService
     {
 
         private readonly IConfigurationService _configurationService;
@@ -29,8 +31,8 @@ namespace PowerShellUniversal.Configuration
             // Only these four resource types have a template folder. Any other type throws.
             var folder = type switch
             {
-                ResourceType.AppEditor => Path.Combine(templates, "App"),
-                ResourceType.AppPageEditor => Path.Combine(templates, "AppPage"),
+                ResourceType.App => Path.Combine(templates, "App"),
+                ResourceType.AppPage => Path.Combine(templates, "AppPage"),
                 ResourceType.Endpoint => Path.Combine(templates, "Endpoint"),
                 ResourceType.Script => Path.Combine(templates, "Script"),
                 _ => throw new System.NotImplementedException()
@@ -48,7 +50,7 @@ namespace PowerShellUniversal.Configuration
             return Directory.GetFiles(folder, "*.ps1").Select(file => new Template
             {
                 Name = Path.GetFileNameWithoutExtension(file),
-                Content = _policy?.IsDatabase<Script>() == true ? ConfigurationTextEncoding.Decode(File.ReadAllBytes(file), file).text : File.ReadAllText(file)
+                Content = _policy?.IsDatabase<Script>() == true ? ConfigurationTextEncoding.Decode(File.ReadAllBytes(file), file).Text : File.ReadAllText(file)
             });
         }
     }

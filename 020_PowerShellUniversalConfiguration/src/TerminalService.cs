@@ -7,7 +7,7 @@ using UniversalAutomation;
 
 namespace PowerShellUniversal.Configuration
 {
-    [Service(typeof(IModelService<Terminal>), Lifetime = ServiceLifetime.Transient, RequiresDatabase = true)]
+    [Service(typeof(IModelService<Terminal>), ServiceLifetime.Transient, true, RequiresDatabase = true)]
     public class TerminalService : IModelService<Terminal>
     {
         private readonly IDatabase _database;

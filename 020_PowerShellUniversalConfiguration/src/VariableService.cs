@@ -330,7 +330,7 @@ namespace PowerShellUniversal.Configuration
             {
                 var currentDashboard = _dashboardManager.GetDashboard(dashboard.Id);
                 // Only auto-deployed dashboards that are currently running are refreshed.
-                if (currentDashboard?.Status == UniversalDashboard.Models.DashboardStatus.Running)
+                if (currentDashboard?.Status == DashboardStatus.Started)
                     await _dashboardManager.Refresh(dashboard);
             }
         }

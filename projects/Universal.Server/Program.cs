@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Services;
+using Universal.Server.Configuration;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
 using UniversalAutomation.Common;
@@ -70,11 +71,20 @@ public class Program
         builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
         builder.Services.AddCodeFirstGrpc();
 
+        // The configuration repository: serializer, configuration scripts, the watcher that reads
+        // .universal/*.ps1 at start and on change.
+        builder.Services.AddConfigurationServices();
+
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
         builder.Services.AddControllers();
         builder.Services.AddSignalR();
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();
+
+        // Configuration scripts whose services no part registers yet are left out, so the others are read.
+        var startLogger = loggerFactory.CreateLogger<Program>();
+        builder.Services.RemoveUnsatisfiedConfigurationScripts((script, missing) =>
+            startLogger.LogWarning("{Script} is not read: nothing provides its {Service}.", script.Name, missing.Name));
 
         var app = builder.Build();
         app.Lifetime.ApplicationStopped.Register(loggerFactory.Dispose);

@@ -89,6 +89,8 @@ namespace PowerShellUniversal
             return _tables[typeof(T)] as ITable<T>;
         }
 
+        public bool Contains(Type type) => _tables.ContainsKey(type);
+
         public void ClearCache()
         {
             // Only tables that implement ICacheable are cleared; the others are skipped.

@@ -55,6 +55,17 @@ public interface IConfigurationFileSync
     Task SynchronizeAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
+    /// Writes the whole configuration into the repository, backing up the files it replaces;
+    /// returns the backup folder.
+    /// </summary>
+    Task<string> ExportToRepositoryAsync(string backupPath = null, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Ends a pending repository import with the first projection of the database.
+    /// </summary>
+    Task CompleteRepositoryImportAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
     /// Reads the text of a synced configuration file given its path.
     /// </summary>
     Task<string> ReadTextAsync(string path, CancellationToken cancellationToken = default);

@@ -7,6 +7,10 @@ namespace UniversalAutomation
 		public string Type { get; set; }
 		public bool Success { get; set; }
 		public string Error { get; set; }
+		/// <summary>
+		/// True when a newer sync replaced this one before it finished.
+		/// </summary>
+		public bool Superseded { get; set; }
 
 		/// <summary>
 		/// Returns a new instance on each get, so callers can change it without affecting others.
@@ -25,7 +29,7 @@ namespace UniversalAutomation
 		/// </summary>
 		public static implicit operator ConfigurationResult(ConfigurationResult<T> result)
 		{
-			return new ConfigurationResult() { Success = result.Success, Error = result.Error };
+			return new ConfigurationResult() { Success = result.Success, Error = result.Error, Superseded = result.Superseded };
 		}
 
 		public ConfigurationResult()
@@ -51,5 +55,6 @@ namespace UniversalAutomation
 		public bool Success { get; set; } = true;
 		public IEnumerable<T> Items { get; set; } = new T[] { };
 		public string Error { get; set; }
+		public bool Superseded { get; set; }
 	}
 }

@@ -4,7 +4,7 @@ namespace PowerShellUniversal
 {
     public static class CronUtils
     {
-        public static string ToCron(int minutes)
+        public static string ToCron(this int minutes)
         {
             if (minutes <= 1) { return "* * * * *"; }
 

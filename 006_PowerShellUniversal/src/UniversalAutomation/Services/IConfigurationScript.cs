@@ -37,5 +37,11 @@ namespace UniversalAutomation.Services
         /// filter defaults to null.
         /// </summary>
         IEnumerable<IModel> GetExistingModels(string filter = null);
+
+        /// <summary>
+        /// The text of the configuration file as the stored items give it; null for scripts that
+        /// keep no single file.
+        /// </summary>
+        string GetText() => null;
     }
 }

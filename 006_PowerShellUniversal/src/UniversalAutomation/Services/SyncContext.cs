@@ -15,5 +15,10 @@ namespace UniversalAutomation.Services
         public System.Management.Automation.Runspaces.Runspace Runspace { get; set; }
         public System.Collections.Generic.ICollection<ConfigurationResult> Statuses { get; set; }
         public bool SkipMiddleware { get; set; }
+        /// <summary>
+        /// False once a newer sync of the same files has started; the check is set by the sync.
+        /// </summary>
+        public System.Func<bool> CurrentCheck { get; set; }
+        public bool IsCurrent => CurrentCheck?.Invoke() ?? true;
     }
 }

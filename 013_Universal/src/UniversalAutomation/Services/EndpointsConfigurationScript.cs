@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Management.Automation.Runspaces;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
-using YamlDotNet.Core.Tokens;
+using Endpoint = PowerShellUniversal.Endpoint;
 using System.IO;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -24,13 +24,13 @@ namespace UniversalAutomation.Services
     {
         private readonly IApiService _apiService;
         private readonly IPathService _pathService;
-        public EndpointsConfigurationScript(IApiService apiService, IConfigurationService configurationService, IDatabase database, IGitService gitService, ILogger<ConfigurationScript<Endpoint>> logger, IServiceProvider serviceProvider, IPathService pathService) : base(configurationService, database, gitService, logger, serviceProvider) 
+        public EndpointsConfigurationScript(IApiService apiService, IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<Endpoint>> logger, IServiceProvider serviceProvider, IPathService pathService) : base(configurationService, database, logger, serviceProvider) 
         { 
             _apiService = apiService;
             _pathService = pathService;
         }
 
-        protected override Features? Feature => Features.Apis;
+        protected override Features? Feature => Features.Api;
         protected override async Task OnReadAfterDeleteAsync(Endpoint endpoint)
         {
             await _apiService.RemoveEndpointAsync(endpoint);
@@ -76,7 +76,7 @@ namespace UniversalAutomation.Services
         /// After all items are read, endpoints backed by a file get their ScriptBlock reloaded from
         /// disk and written to the database.
         /// </summary>
-        protected override async Task OnReadAfterAllAsync(bool initialSync)
+        protected override async Task OnReadAfterAllAsync(SyncContext syncContext)
         {
             await Task.CompletedTask;
             var endpoints = Database.Endpoints.Get();
@@ -137,7 +137,7 @@ namespace UniversalAutomation.Services
 
         public override string FileName => "endpoints.ps1";
 
-        protected override IEnumerable<Endpoint> GetExistingItems()
+        public override IEnumerable<Endpoint> GetExistingItems()
         {
             return Database.Endpoints.ToArray();
         }

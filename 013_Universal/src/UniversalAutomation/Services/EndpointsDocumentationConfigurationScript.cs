@@ -9,13 +9,13 @@ namespace UniversalAutomation.Services;
 
 public class EndpointsDocumentationConfigurationScript : ConfigurationScript<EndpointDocumentation>
 {
-    public EndpointsDocumentationConfigurationScript(IConfigurationService configurationService, IDatabase database, IGitService gitService, ILogger<ConfigurationScript<EndpointDocumentation>> logger, IServiceProvider serviceProvider) : base(configurationService, database, gitService, logger, serviceProvider)
+    public EndpointsDocumentationConfigurationScript(IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<EndpointDocumentation>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
     {
     }
 
-    protected override Features? Feature => Features.Endpoints;
+    protected override Features? Feature => Features.Api;
     
-    protected override Task OnReadAfterAllAsync(bool initialSync)
+    protected override Task OnReadAfterAllAsync(SyncContext syncContext)
     {
         using var scope = ServiceProvider.CreateScope();
         var docService = scope.ServiceProvider.GetRequiredService<IEndpointDocService>();
@@ -25,8 +25,8 @@ public class EndpointsDocumentationConfigurationScript : ConfigurationScript<End
 
     public override string FileName => "endpointDocumentation.ps1";
     
-    protected override IEnumerable<EndpointDocumentation> GetExistingItems()
+    public override IEnumerable<EndpointDocumentation> GetExistingItems()
     {
-        return Database.EndpointDocumentation.ToArray();
+        return Database.GetTable<EndpointDocumentation>().ToArray();
     }
 }

@@ -14,6 +14,7 @@ using UniversalAutomation;
 using System.Management.Automation;
 using System.Runtime.InteropServices;
 using Universal;
+using Endpoint = PowerShellUniversal.Endpoint;
 
 namespace UniversalAutomation.Services
 {
@@ -26,13 +27,13 @@ namespace UniversalAutomation.Services
         private IDashboardManager _dashboardManager;
         private ISecurityProxy _securityProxy;
 
-        public EnvironmentsConfigurationScript(IDashboardManager dashboardManager, IConfigurationService configurationService, IDatabase database, IGitService gitService, ILogger<ConfigurationScript<ExecutionEnvironment>> logger, IServiceProvider serviceProvider, ISecurityProxy securityProxy) : base(configurationService, database, gitService, logger, serviceProvider) 
+        public EnvironmentsConfigurationScript(IDashboardManager dashboardManager, IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<ExecutionEnvironment>> logger, IServiceProvider serviceProvider, ISecurityProxy securityProxy) : base(configurationService, database, logger, serviceProvider) 
         { 
             _dashboardManager = dashboardManager;
             _securityProxy = securityProxy;
         }
 
-        protected override async Task OnReadAfterAllAsync(bool initialSync)
+        protected override async Task OnReadAfterAllAsync(SyncContext syncContext)
         {
             await Task.CompletedTask;
             using var scope = ServiceProvider.CreateScope();
@@ -50,7 +51,7 @@ namespace UniversalAutomation.Services
 
             // On reloads after start-up, every endpoint is updated without serializing so it picks
             // up changed environments without rewriting files.
-            if (!initialSync)
+            if (!syncContext.InitialSync)
             {
                 var apiService = ServiceProvider.GetRequiredService<IModelService<Endpoint>>();
                 var endpoints = await Database.GetTable<Endpoint>().GetAsync();
@@ -64,7 +65,7 @@ namespace UniversalAutomation.Services
 
                 // Only running dashboards are refreshed; the list is copied first so refreshing
                 // does not change the query while it is enumerated.
-                foreach (var dashboard in Database.Dashboards.Where(m => m.Status == DashboardStatus.Running).ToArray())
+                foreach (var dashboard in Database.Dashboards.Where(m => m.Status == DashboardStatus.Started).ToArray())
                 {
                     _dashboardManager.Refresh(dashboard);
                 }
@@ -138,7 +139,7 @@ namespace UniversalAutomation.Services
             };
         }
 
-        protected override IEnumerable<ExecutionEnvironment> GetExistingItems()
+        public override IEnumerable<ExecutionEnvironment> GetExistingItems()
         {
             return Database.ExecutionEnvironments.ToArray();
         }

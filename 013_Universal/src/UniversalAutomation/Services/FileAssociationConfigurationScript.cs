@@ -28,7 +28,7 @@ namespace UniversalAutomation.Services
         [DllImport("Shell32.dll")]
         private static extern int SHChangeNotify(int eventId, int flags, IntPtr item1, IntPtr item2);
 
-        public FileAssociationConfigurationScript(IConfigurationService configurationService, IDatabase database, IGitService gitService, ILogger<ConfigurationScript<FileAssociation>> logger, IServiceProvider serviceProvider) : base(configurationService, database, gitService, logger, serviceProvider)
+        public FileAssociationConfigurationScript(IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<FileAssociation>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
         {
         }
 
@@ -70,9 +70,9 @@ namespace UniversalAutomation.Services
             return Task.CompletedTask;
         }
 
-        protected override IEnumerable<FileAssociation> GetExistingItems()
+        public override IEnumerable<FileAssociation> GetExistingItems()
         {
-            return Database.FileAssociations.ToArray();
+            return Database.GetTable<FileAssociation>().ToArray();
         }
     }
 }

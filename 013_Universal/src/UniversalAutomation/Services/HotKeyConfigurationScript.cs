@@ -19,14 +19,14 @@ namespace UniversalAutomation.Services
     {
         private readonly IHubContext<DesktopHub> _hub;
 
-        public HotKeyConfigurationScript(IHubContext<DesktopHub> hub, IConfigurationService configurationService, IDatabase database, IGitService gitService, ILogger<ConfigurationScript<HotKey>> logger, IServiceProvider serviceProvider) : base(configurationService, database, gitService, logger, serviceProvider)
+        public HotKeyConfigurationScript(IHubContext<DesktopHub> hub, IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<HotKey>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
         {
             _hub = hub;
         }
 
         public override string FileName => "hotkeys.ps1";
 
-        protected override async Task OnReadAfterAllAsync(bool initialSync)
+        protected override async Task OnReadAfterAllAsync(SyncContext syncContext)
         {
             // Clients are cleared first and then sent the full list, so removed hotkeys disappear
             // and none are sent twice.
@@ -39,7 +39,7 @@ namespace UniversalAutomation.Services
             }
         }
 
-        protected override IEnumerable<HotKey> GetExistingItems()
+        public override IEnumerable<HotKey> GetExistingItems()
         {
             return Database.HotKeys.ToArray();
         }

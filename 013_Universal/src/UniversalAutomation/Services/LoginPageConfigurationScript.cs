@@ -9,16 +9,16 @@ namespace UniversalAutomation.Services;
 
 public class LoginPageConfigurationScript : ConfigurationScript<LoginPage>
 {
-	public LoginPageConfigurationScript(IConfigurationService configurationService, IDatabase database, IGitService gitService,
+	public LoginPageConfigurationScript(IConfigurationService configurationService, IDatabase database,
 		ILogger<ConfigurationScript<LoginPage>> logger, IServiceProvider serviceProvider) : base(
-		configurationService, database, gitService, logger, serviceProvider)
+		configurationService, database, logger, serviceProvider)
 	{
 	}
 	
 	public override string FileName => "loginPage.ps1";
 	
-	protected override IEnumerable<LoginPage>? GetExistingItems()
+	public override IEnumerable<LoginPage>? GetExistingItems()
 	{
-		return Database.LoginPages.ToArray();
+		return Database.GetTable<LoginPage>().ToArray();
 	}
 }

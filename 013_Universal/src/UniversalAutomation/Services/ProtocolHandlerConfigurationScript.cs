@@ -22,7 +22,7 @@ namespace UniversalAutomation.Services
         [DllImport("Shell32.dll")]
         private static extern int SHChangeNotify(int eventId, int flags, IntPtr item1, IntPtr item2);
 
-        public ProtocolHandlerConfigurationScript(IConfigurationService configurationService, IDatabase database, IGitService gitService, ILogger<ConfigurationScript<ProtocolHandler>> logger, IServiceProvider serviceProvider) : base(configurationService, database, gitService, logger, serviceProvider)
+        public ProtocolHandlerConfigurationScript(IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<ProtocolHandler>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
         {
         }
 
@@ -62,9 +62,9 @@ namespace UniversalAutomation.Services
             return Task.CompletedTask;
         }
 
-        protected override IEnumerable<ProtocolHandler> GetExistingItems()
+        public override IEnumerable<ProtocolHandler> GetExistingItems()
         {
-            return Database.ProtocolHandlers.ToArray();
+            return Database.GetTable<ProtocolHandler>().ToArray();
         }
     }
 }

@@ -12,12 +12,12 @@ public class RateLimitsConfigurationScript : ConfigurationScript<RateLimitRule>
 {
 	private readonly IRateLimitOptions _rateLimitOptions;
 
-	public RateLimitsConfigurationScript(IRateLimitOptions rateLimitOptions, IConfigurationService configurationService, IDatabase database, IGitService gitService, ILogger<ConfigurationScript<RateLimitRule>> logger, IServiceProvider serviceProvider) : base(configurationService, database, gitService, logger, serviceProvider)
+	public RateLimitsConfigurationScript(IRateLimitOptions rateLimitOptions, IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<RateLimitRule>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
 	{
 		_rateLimitOptions = rateLimitOptions;
 	}
 
-	protected override Task OnReadAfterAllAsync(bool initialSync)
+	protected override Task OnReadAfterAllAsync(SyncContext syncContext)
 	{
 		_rateLimitOptions.Refresh();
 		return Task.CompletedTask;
@@ -25,8 +25,8 @@ public class RateLimitsConfigurationScript : ConfigurationScript<RateLimitRule>
 
 	public override string FileName => "ratelimits.ps1";
 
-	protected override IEnumerable<RateLimitRule> GetExistingItems()
+	public override IEnumerable<RateLimitRule> GetExistingItems()
 	{
-		return Database.RateLimitRules.ToArray();
+		return Database.GetTable<RateLimitRule>().ToArray();
 	}
 }

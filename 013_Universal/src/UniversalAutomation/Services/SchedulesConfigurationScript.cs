@@ -20,14 +20,14 @@ namespace UniversalAutomation.Services
    {
       IJobService _jobService;
 
-      public SchedulesConfigurationScript(IJobService jobService, IConfigurationService configurationService, IDatabase database, IGitService gitService, ILogger<ConfigurationScript<Schedule>> logger, IServiceProvider serviceProvider) : base(configurationService, database, gitService, logger, serviceProvider)
+      public SchedulesConfigurationScript(IJobService jobService, IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<Schedule>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
       {
          _jobService = jobService;
       }
 
       public override string FileName => "schedules.ps1";
 
-      protected override IEnumerable<Schedule> GetExistingItems()
+      public override IEnumerable<Schedule> GetExistingItems()
       {
          return Database.Schedules.Include(m => m.Parameters).ToArray();
       }

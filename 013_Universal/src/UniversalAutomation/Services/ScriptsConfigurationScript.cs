@@ -11,7 +11,7 @@ namespace UniversalAutomation.Services
 {
    public class ScriptsConfigurationScript : ConfigurationScript<Script>
    {
-      public ScriptsConfigurationScript(IConfigurationService configurationService, IDatabase database, IGitService gitService, ILogger<ConfigurationScript<Script>> logger, IServiceProvider serviceProvider) : base(configurationService, database, gitService, logger, serviceProvider)
+      public ScriptsConfigurationScript(IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<Script>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
       {
       }
       /// <summary>
@@ -31,7 +31,7 @@ namespace UniversalAutomation.Services
       }
       public override string FileName => "scripts.ps1";
 
-      protected override IEnumerable<Script> GetExistingItems()
+      public override IEnumerable<Script> GetExistingItems()
       {
          return Database.Scripts.ToArray();
       }

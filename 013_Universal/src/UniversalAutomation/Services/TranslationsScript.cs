@@ -29,11 +29,28 @@ namespace UniversalAutomation.Services
 
         public Type Type => typeof(PowerShellUniversal.Translation);
 
+        public string Description => Type.GetResourceDescription();
+
+        public string CommandName => Type.GetResourceCommandName();
+
+        public IEnumerable<PowerShellUniversal.IModel> GetExistingModels(string filter = null) => _database.Translations.Get().Where(m => ModelFilter.MatchesFilter(m, filter));
+
+        /// <summary>
+        /// Writes every stored translation to its file.
+        /// </summary>
+        public async Task ExportToRepositoryAsync()
+        {
+            foreach (var translation in _database.Translations.Get())
+            {
+                await WriteAsync(translation, null);
+            }
+        }
+
         private string GetTranslationFolder(string rootPath = null)
         {
             if (rootPath == null)
             {
-                rootPath = _configurationService.GetSetting(PowerShellUniversal.ConfigurationSetting.ConfigurationPath);
+                rootPath = _configurationService.GetSetting(PowerShellUniversal.ConfigurationSetting.RepositoryPath);
             }
 
             return Path.Combine(rootPath, "translations");
@@ -44,7 +61,7 @@ namespace UniversalAutomation.Services
         /// before the parsed ones are inserted. A missing folder counts as success and leaves the
         /// database untouched.
         /// </summary>
-        public async Task<UniversalAutomation.ConfigurationResult> ReadAsync(UniversalAutomation.SyncContext context)
+        public async Task<UniversalAutomation.ConfigurationResult> ReadAsync(SyncContext context, System.Threading.CancellationToken cancellationToken = default)
         {
             await Task.CompletedTask;
 

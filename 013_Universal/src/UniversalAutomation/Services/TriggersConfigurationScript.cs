@@ -11,13 +11,13 @@ namespace UniversalAutomation.Services
     /// </summary>
     public class TriggersConfigurationScript : ConfigurationScript<PowerShellUniversal.Trigger>
     {
-        public TriggersConfigurationScript(IConfigurationService configurationService, IDatabase database, IGitService gitService, Microsoft.Extensions.Logging.ILogger<ConfigurationScript<Trigger>> logger, IServiceProvider serviceProvider) : base(configurationService, database, gitService, logger, serviceProvider)
+        public TriggersConfigurationScript(IConfigurationService configurationService, IDatabase database, Microsoft.Extensions.Logging.ILogger<ConfigurationScript<Trigger>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
         {
         }
 
         public override string FileName => "triggers.ps1";
 
-        protected override IEnumerable<Trigger> GetExistingItems()
+        public override IEnumerable<Trigger> GetExistingItems()
         {
             return Database.Triggers.ToArray();
         }

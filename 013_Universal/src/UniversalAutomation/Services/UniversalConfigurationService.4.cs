@@ -8,8 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Hangfire;
 using Hangfire.Server;
-using LinqToDB;
-using LinqToDB.Data;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -35,7 +33,7 @@ namespace UniversalAutomation.Services
                 using (PowerShellUniversal.LogContext.Feature("Configuration"))
                 {
                     // Only a root path the caller did not supply is taken from settings.
-                    syncContext.RootPath ??= _configService.GetSetting(ConfigurationSetting.RootPath);
+                    syncContext.RootPath ??= _configService.GetSetting(ConfigurationSetting.RepositoryPath);
 
                     IConfigurationFileSync configfileSync = _serviceProvider.GetRequiredService<IConfigurationFileSync>();
                     if (configfileSync.Enabled)
@@ -61,7 +59,7 @@ namespace UniversalAutomation.Services
 
                     // The manifest is loaded only when no module is set on the context. Otherwise
                     // it stays null.
-                    var repositoryManifest = syncContext.Module == null ? _repositoryManifest.GetRepositoryManifest() : null;
+                    var repositoryManifest = syncContext.Module == null ? _repositoryManifest?.GetRepositoryManifest() : null;
 
                     await this.EnsureRequiredModulesInstalledAsync(repositoryManifest!, cancellationToken);
 

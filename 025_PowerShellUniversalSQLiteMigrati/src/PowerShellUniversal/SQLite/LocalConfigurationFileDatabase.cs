@@ -229,6 +229,8 @@ public class LocalConfigurationFileDatabase : IConfigurationFileDatabase, ICache
         return null;
     }
 
+    public bool Contains(Type type) => MemoryTables.ContainsKey(type) || _tables.ContainsKey(type);
+
     /// <summary>
     /// Duplicate registrations are silently skipped, so the first table added for a type wins.
     /// </summary>

@@ -14,7 +14,7 @@ namespace PowerShellUniversal
     /// </summary>
     [DataContract, SerializerHint("New-PSUApp")]
     [ModelDescription("An app: a web user interface written in PowerShell, with its pages, hosted in its own process.")]
-    public class Dashboard : IConfigurationNameModel
+    public class Dashboard : IConfigurationNameModel, ITaggable
     {
         [DataMember(Order = 1)]
         public long Id { get; set; }
@@ -60,6 +60,11 @@ namespace PowerShellUniversal
 
         [DataMember(Order = 12), SerializerHint("Tag")]
         public List<string> Tag { get; set; }
+
+        /// <summary>
+        /// The tags as the tag service renames and removes them (the same list as Tag).
+        /// </summary>
+        IList<string> ITaggable.Tags { get => Tag; set => Tag = value == null ? null : new List<string>(value); }
 
         [DataMember(Order = 13), SerializerHint("Authenticated", typeof(SwitchParameter))]
         public bool Authenticated { get; set; }

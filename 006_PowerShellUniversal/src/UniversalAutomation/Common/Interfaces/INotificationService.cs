@@ -18,7 +18,7 @@ namespace UniversalAutomation.Common.Interfaces
 
         Task UpdateNotification(Notification notification);
 
-        Task ConfigurationError(string fileName, string message, string stackTrace);
+        Task ConfigurationError(string fileName, string message, string stackTrace = null);
 
         Task ClearNotificationsAsync();
 
