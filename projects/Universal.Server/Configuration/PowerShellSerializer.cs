@@ -152,6 +152,7 @@ public class PowerShellSerializer<T> : IPowerShellSerializer<T>
 /// <summary>
 /// The serializer for any model type: writes the whole table of T to its configuration file.
 /// </summary>
+[Service(typeof(IPowerShellSerializer), Microsoft.Extensions.DependencyInjection.ServiceLifetime.Transient)]
 public class PowerShellSerializer : IPowerShellSerializer
 {
     private readonly IServiceProvider _services;
