@@ -9,8 +9,10 @@ using PowerShellUniversal;
 using Hangfire;
 using PowerShellUniversal.Automation;
 using PowerShellUniversal.Automation.Middleware;
+using PowerShellUniversal.Authentication;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Services;
+using Universal.Server.Configuration;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
 using UniversalAutomation.Common;
@@ -77,9 +79,12 @@ public class Program
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
         builder.Services.AddServices();
-        builder.Services.AddModelServiceMiddleware();
         builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
         builder.Services.AddCodeFirstGrpc();
+
+        // The configuration repository: serializer, configuration scripts, the watcher that reads
+        // .universal/*.ps1 at start and on change.
+        builder.Services.AddConfigurationServices();
 
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
         builder.Services.AddControllers();
@@ -87,12 +92,30 @@ public class Program
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();
 
+        // Sign-in and permissions (011): the sign-in methods as plug-in features, then the
+        // schemes (cookie "Cookies", app-token bearer, PSU integrated, Basic...), identities, app
+        // tokens and the permission policies.
+        pluginService.RegisterPlugin(new AuthenticationPlugin());
+        builder.Services.AddHttpContextAccessor();
+        builder.Services.AddAuthenticationServices(configuration, pluginService);
+
+        // Configuration scripts whose services no part registers yet are left out, so the others are read.
+        var startLogger = loggerFactory.CreateLogger<Program>();
+        builder.Services.RemoveUnsatisfiedConfigurationScripts((script, missing) =>
+            startLogger.LogWarning("{Script} is not read: nothing provides its {Service}.", script.Name, missing.Name));
+
+        // Wraps every model service registered above in the middleware pipeline, so it comes last.
+        builder.Services.AddModelServiceMiddleware();
+
         var app = builder.Build();
         app.Lifetime.ApplicationStopped.Register(loggerFactory.Dispose);
 
         pluginService.InitializePlugins(app.Services);
 
         app.UseRouting();
+        // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
+        app.UseAuthentication();
+        app.UseAuthorization();
         pluginService.Configure(app);
         ServiceProviderHangfireFilter.ScopeFactory = app.Services.GetRequiredService<IServiceScopeFactory>();
         app.UseAutomationServices();
