@@ -23,10 +23,23 @@ public class ExecutionServiceFactory : IExecutionServiceFactory
     public Task<IExecutionService> CreateExecutionServiceAsync(Job job, Computer computer, ExecutionEnvironment environment)
     {
         var type = GetExecutionServiceType(job, computer, environment);
-        var service = _serviceProvider.GetServices<IExecutionService>().FirstOrDefault(m => m.ExecutionServiceType == type)
-            ?? throw new InvalidOperationException($"No execution service runs {type} jobs.");
+        // Only the service the job needs is built (each has dependencies of its own); kinds that
+        // other parts add (workflows, AI agents) come from their IExecutionService registrations.
+        var service = Implementations.TryGetValue(type, out var implementation)
+            ? (IExecutionService)ActivatorUtilities.CreateInstance(_serviceProvider, implementation)
+            : _serviceProvider.GetServices<IExecutionService>().FirstOrDefault(m => m.ExecutionServiceType == type)
+              ?? throw new InvalidOperationException($"No execution service runs {type} jobs.");
         return Task.FromResult(service);
     }
+
+    private static readonly Dictionary<ExecutionServiceType, Type> Implementations = new()
+    {
+        [ExecutionServiceType.Grpc] = typeof(GrpcExecutionService),
+        [ExecutionServiceType.Integrated] = typeof(IntegratedExecutionService),
+        [ExecutionServiceType.Minimal] = typeof(MinimalExecutionService),
+        [ExecutionServiceType.Remoting] = typeof(RemotingExecutionService),
+        [ExecutionServiceType.RemoteAgent] = typeof(RemoteAgentExecutionService)
+    };
 
     public static ExecutionServiceType GetExecutionServiceType(Job job, Computer computer, ExecutionEnvironment environment)
     {
