@@ -53,6 +53,7 @@ namespace PowerShellUniversal.Services
             return _resourcePermissions.TryGetValue($"{NormalizeGrpcServiceName(serviceName)}/{methodName}", out var permission) ? permission : null;
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void RegisterAssembly(Assembly assembly)
         {
             // A repeated call for the same assembly returns here, so its services are never
