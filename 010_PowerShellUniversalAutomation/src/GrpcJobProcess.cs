@@ -343,8 +343,8 @@ public sealed class GrpcJobProcess : IAsyncDisposable, IDisposable
         // Throws if the setting is missing or not an integer.
         int handshakeTimeout = Int32.Parse(configurationService.GetSetting(ConfigurationSetting.JobHandshakeTimeout));
 
-        // Legacy compatibility
-        if (handshakeTimeout == 30)
+        // Legacy compatibility: 30 defers to the database setting, where 0 means unset.
+        if (handshakeTimeout == 30 && database.Settings.First().JobHandshakeTimeout > 0)
             handshakeTimeout = database.Settings.First().JobHandshakeTimeout;
 
         using var handshakeWaitCancellation = new CancellationTokenSource();

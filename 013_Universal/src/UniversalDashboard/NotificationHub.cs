@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using PowerShellUniversal;
 using Microsoft.AspNetCore.Authorization;
 using System.Security.Claims;
-using PowerShellUniversal.Properties;
 using UniversalAutomation;
 
 namespace UniversalDashboard

@@ -25,12 +25,10 @@ namespace UniversalAutomation.Services
     public class EnvironmentsConfigurationScript : ConfigurationScript<ExecutionEnvironment>
     {
         private IDashboardManager _dashboardManager;
-        private ISecurityProxy _securityProxy;
 
-        public EnvironmentsConfigurationScript(IDashboardManager dashboardManager, IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<ExecutionEnvironment>> logger, IServiceProvider serviceProvider, ISecurityProxy securityProxy) : base(configurationService, database, logger, serviceProvider) 
+        public EnvironmentsConfigurationScript(IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<ExecutionEnvironment>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider) 
         { 
-            _dashboardManager = dashboardManager;
-            _securityProxy = securityProxy;
+            _dashboardManager = serviceProvider.GetService<IDashboardManager>();
         }
 
         protected override async Task OnReadAfterAllAsync(SyncContext syncContext)
@@ -61,13 +59,13 @@ namespace UniversalAutomation.Services
                 }
 
                 // The restart is not awaited, so it runs on while the dashboards refresh.
-                _securityProxy.RestartAsync();
+                ServiceProvider.GetRequiredService<ISecurityProxy>().RestartAsync();
 
                 // Only running dashboards are refreshed; the list is copied first so refreshing
                 // does not change the query while it is enumerated.
                 foreach (var dashboard in Database.Dashboards.Where(m => m.Status == DashboardStatus.Started).ToArray())
                 {
-                    _dashboardManager.Refresh(dashboard);
+                    _dashboardManager?.Refresh(dashboard);
                 }
 
                 var environmentService = scope.ServiceProvider.GetRequiredService<Universal.Server.Services.IEnvironmentService>();
