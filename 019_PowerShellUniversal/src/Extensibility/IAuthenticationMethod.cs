@@ -19,5 +19,9 @@ namespace PowerShellUniversal.Extensibility
         /// Registers the scheme with ASP.NET Core authentication using application configuration.
         /// </summary>
         void AddAuthentication(AuthenticationBuilder builder, IConfiguration configuration);    
+        /// <summary>
+        /// Whether the method's scheme is configured when authentication.ps1 is read.
+        /// </summary>
+        bool IsEnabled(IServiceProvider serviceProvider) => true;
     }
 }

@@ -29,6 +29,8 @@ public static class ConfigurationServices
         typeof(EndpointsConfigurationScript), typeof(SchedulesConfigurationScript), typeof(RateLimitsConfigurationScript),
         typeof(TriggersConfigurationScript), typeof(LoginPageConfigurationScript),
         typeof(ProtocolHandlerConfigurationScript), typeof(FileAssociationConfigurationScript),
+        // Sign-in and permissions (011, 020): authentication.ps1, accessControls.ps1, roles.ps1.
+        typeof(AuthenticationMethodsConfigurationScript), typeof(AccessControlConfigurationScript), typeof(PowerShellUniversal.Configuration.RolesConfigurationScript),
     };
 
     public static IServiceCollection AddConfigurationServices(this IServiceCollection services)

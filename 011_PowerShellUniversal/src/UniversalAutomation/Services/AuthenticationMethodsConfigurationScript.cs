@@ -17,8 +17,8 @@ public class AuthenticationMethodsConfigurationScript :
     ConfigurationScript<AuthenticationMethod>
 {
     public AuthenticationMethodsConfigurationScript(IConfigurationService configurationService,
-        IDatabase database, IGitService gitService, ILogger<ConfigurationScript<AuthenticationMethod>> logger,
-        IServiceProvider serviceProvider) : base(configurationService, database, gitService, logger, serviceProvider)
+        IDatabase database, ILogger<ConfigurationScript<AuthenticationMethod>> logger,
+        IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
     {
     }
 
@@ -72,7 +72,7 @@ public class AuthenticationMethodsConfigurationScript :
 
         // The desktop edition gets only a reverse proxy method. All other editions get a form
         // login script that rejects every credential until it is edited.
-        var isDesktop = configurationService.GetSetting(ConfigurationSetting.PowerShellUniversalEdition) == "Desktop";
+        var isDesktop = configurationService.GetSetting(ConfigurationSetting.Mode) == "Desktop";
 
         if (isDesktop)
         {
@@ -109,7 +109,7 @@ public class AuthenticationMethodsConfigurationScript :
         }
 
         // Passes true as initialSync after a failed read.
-        await OnReadAfterAllAsync(true);
+        await OnReadAfterAllAsync(new SyncContext { InitialSync = true });
     }
 
     protected Task ConfigAuthScheme()
@@ -122,12 +122,12 @@ public class AuthenticationMethodsConfigurationScript :
         var proxy = scope.ServiceProvider.GetRequiredService<Universal.ISecurityProxy>();
         var pluginService = scope.ServiceProvider.GetRequiredService<IPluginService>();
 
-        var isDesktop = configurationService.GetSetting(ConfigurationSetting.PowerShellUniversalEdition) == "desktop";
+        var isDesktop = configurationService.GetSetting(ConfigurationSetting.Mode) == "desktop";
 
         // Always add the Deny scheme
         schemeProvider.TryAddScheme(new AuthenticationScheme("Deny", "Deny", typeof(DenyAuthHandler)));
         // The proxy is started before the desktop check, so it runs in every edition.
-        proxy.Start();
+        proxy.StartAsync();
 
         if (isDesktop)
         {
@@ -195,7 +195,7 @@ public class AuthenticationMethodsConfigurationScript :
         return Task.CompletedTask;
     }
 
-    protected override async Task OnReadAfterAllAsync(bool initialSync)
+    protected override async Task OnReadAfterAllAsync(SyncContext syncContext)
     {
         try
         {
@@ -212,7 +212,7 @@ public class AuthenticationMethodsConfigurationScript :
         }
     }
     
-    protected override IEnumerable<AuthenticationMethod> GetExistingItems()
+    public override IEnumerable<AuthenticationMethod> GetExistingItems()
     {
         return Database.AuthenticationMethods.ToArray();
     }
