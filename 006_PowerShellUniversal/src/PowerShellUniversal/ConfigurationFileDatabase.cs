@@ -55,6 +55,7 @@ namespace PowerShellUniversal
             AddTable<Variable>(new MemoryTable<Variable>());
             AddTable<Vault>(new MemoryTable<Vault>());
             AddTable<Workflow>(new MemoryTable<Workflow>());
+            AddTable<AccessControl>(new MemoryTable<AccessControl>());
         }
 
         /// <summary>

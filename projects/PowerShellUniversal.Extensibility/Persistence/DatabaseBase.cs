@@ -63,12 +63,13 @@ public abstract class DatabaseBase : IDatabase
     }
 
     /// <summary>
-    /// Returns null for a model type that has no table.
+    /// A type the provider stores nowhere (configuration only, e.g. access controls) is kept in
+    /// the configuration-file database's memory table; null for a model type that has no table.
     /// </summary>
     public ITable<T> GetTable<T>() where T : IModel
     {
         _ = _initialized.Value;
-        return _tables.TryGetValue(typeof(T), out var table) ? table as ITable<T> : null;
+        return _tables.TryGetValue(typeof(T), out var table) ? table as ITable<T> : (ServiceProvider?.GetService(typeof(IConfigurationFileDatabase)) as IConfigurationFileDatabase)?.GetTable<T>();
     }
 
     public void ClearCache()

@@ -10,6 +10,7 @@ using UniversalAutomation.Common.Interfaces;
 
 namespace UniversalAutomation.Services
 {
+  [Service(typeof(IAccessControlService), Microsoft.Extensions.DependencyInjection.ServiceLifetime.Transient)]
   public class AccessControlService : IAccessControlService
   {
       private readonly IDatabase _database;
