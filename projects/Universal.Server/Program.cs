@@ -6,6 +6,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
+using Hangfire;
+using PowerShellUniversal.Automation;
+using PowerShellUniversal.Automation.Middleware;
 using PowerShellUniversal.Authentication;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Services;
@@ -64,7 +67,14 @@ public class Program
             feature.AddServices(builder.Services, configuration);
         }
 
-        pluginService.ConfigureHangfire(builder.Services, configuration);
+        // Automation: Hangfire (its storage from the database plugin), the execution services and
+        // the job chain; the Hangfire server works this node's queue and the default one; the
+        // integrated gRPC host child processes call back on (IClient.InstancePort).
+        builder.Services.AddAutomationServices(configuration, pluginService);
+        builder.Services.AddHangfireServer(options => options.Queues = new[] { new NodeNameService(configuration).GetQueueName(), "default" });
+        builder.Services.AddSingleton<IntegratedClient>();
+        builder.Services.AddSingleton<IClient>(services => services.GetRequiredService<IntegratedClient>());
+        builder.Services.AddHostedService(services => services.GetRequiredService<IntegratedClient>());
 
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
@@ -94,6 +104,9 @@ public class Program
         builder.Services.RemoveUnsatisfiedConfigurationScripts((script, missing) =>
             startLogger.LogWarning("{Script} is not read: nothing provides its {Service}.", script.Name, missing.Name));
 
+        // Wraps every model service registered above in the middleware pipeline, so it comes last.
+        builder.Services.AddModelServiceMiddleware();
+
         var app = builder.Build();
         app.Lifetime.ApplicationStopped.Register(loggerFactory.Dispose);
 
@@ -104,6 +117,8 @@ public class Program
         app.UseAuthentication();
         app.UseAuthorization();
         pluginService.Configure(app);
+        ServiceProviderHangfireFilter.ScopeFactory = app.Services.GetRequiredService<IServiceScopeFactory>();
+        app.UseAutomationServices();
 
         foreach (var feature in pluginService.GetFeatures<IEndpointRouterBuilderFeature>())
         {
