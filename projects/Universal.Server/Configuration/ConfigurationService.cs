@@ -26,6 +26,12 @@ public class ConfigurationService : IConfigurationService
         [ConfigurationSetting.JwtAudience] = "Jwt:Audience",
         [ConfigurationSetting.JwtIssuer] = "Jwt:Issuer",
         [ConfigurationSetting.JwtSigningKey] = "Jwt:SigningKey",
+        // The Database vault's key, under the names the CLI (psu admin, psu db) reads too.
+        [ConfigurationSetting.DatabaseEncryptionKeyFile] = "Secrets:Database:EncryptionKey_File",
+        [ConfigurationSetting.DatabaseEncryptionKeyB64] = "Secrets:Database:EncryptionKey_B64",
+        [ConfigurationSetting.DatabaseEncryptionKeyAkv] = "Secrets:Database:EncryptionKey_AKV",
+        [ConfigurationSetting.DatabaseEncryptionKey] = "Secrets:Database:EncryptionKey",
+        [ConfigurationSetting.DatabaseEncryptionPassword] = "Secrets:Database:Password",
     };
 
     private readonly IConfiguration _configuration;
