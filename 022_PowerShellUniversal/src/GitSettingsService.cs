@@ -3,8 +3,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal.Git;
-using PowerShellUniversal.Logging;
-using PowerShellUniversal.Mapping;
 using PowerShellUniversal.Models;
 using PowerShellUniversal.Platform;
 using UniversalAutomation;
@@ -315,21 +313,21 @@ public class GitSettingsService : IGitSettingsService, IModelService<GitSettings
         // Set the default sync behavior
         if (!Enum.TryParse<GitSyncBehavior>(_configurationService.GetSetting(ConfigurationSetting.GitSyncBehavior)!, true, out var syncBehavior))
         {
-            // A missing or unknown value falls back to None. Case is ignored, so "pull" and "Pull"
+            // A missing or unknown value falls back to TwoWay. Case is ignored, so "pull" and "Pull"
             // both parse.
-            syncBehavior = GitSyncBehavior.None;
+            syncBehavior = GitSyncBehavior.TwoWay;
         }
 
         settings.SyncBehavior = syncBehavior;
 
         if (!Enum.TryParse<GitMode>(_configurationService.GetSetting(ConfigurationSetting.GitMode)!, true, out var mode))
         {
-            mode = GitMode.Simple;
+            mode = GitMode.Automatic;
         }
 
         settings.Mode = mode;
 
-        if (int.TryParse(_configurationService.GetSetting(ConfigurationSetting.GitInterval)!, out var interval))
+        if (int.TryParse(_configurationService.GetSetting(ConfigurationSetting.GitSyncInterval)!, out var interval))
         {
             settings.Interval = interval;
         }
@@ -340,7 +338,7 @@ public class GitSettingsService : IGitSettingsService, IModelService<GitSettings
         }
 
         // When the value is missing or not a boolean, ExternalGit keeps its default.
-        if (bool.TryParse(_configurationService.GetSetting(ConfigurationSetting.GitExternalGit)!, out var externalGit))
+        if (bool.TryParse(_configurationService.GetSetting(ConfigurationSetting.ExternalGitClient)!, out var externalGit))
         {
             settings.ExternalGit = externalGit;
         }

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
 using PowerShellUniversal.Extensibility;
+using PowerShellUniversal.Git;
 using PowerShellUniversal.Services;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
@@ -69,6 +70,11 @@ public class Program
         builder.Services.AddServices();
         builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
         builder.Services.AddCodeFirstGrpc();
+
+        // Git sync of the repository folder: the settings service carries no [Service] (the CLI
+        // registers it the same way); the sync service clones at start and syncs on its interval.
+        builder.Services.AddTransient<IGitSettingsService, GitSettingsService>();
+        builder.Services.AddHostedService(provider => (GitSyncService)provider.GetRequiredService<UniversalAutomation.IGitSyncService>());
 
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
         builder.Services.AddControllers();
