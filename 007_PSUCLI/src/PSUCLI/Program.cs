@@ -52,10 +52,10 @@ namespace PSUCLI
             var serviceCollection = new ServiceCollection();
             serviceCollection.AddSingleton<IConfiguration>(configuration);
             serviceCollection.AddSingleton<DynamicConfigurationProvider>(provider);
-            // Both the transient context and the pooled factory use the same named shared-cache
+            // Both the transient context and the context factory use the same named shared-cache
             // database, so every context sees the schema and rows written by the others.
             serviceCollection.AddTransient<PsuDbContext>((_) => new PsuDbContext($"Data Source={_datasource};Mode=Memory;Cache=Shared"));
-            serviceCollection.AddPooledDbContextFactory<PsuDbContext>(options => options.UseSqlite($"Data Source={_datasource};Mode=Memory;Cache=Shared"));
+            serviceCollection.AddDbContextFactory<PsuDbContext>(options => options.UseSqlite($"Data Source={_datasource};Mode=Memory;Cache=Shared"));
             serviceCollection.AddSingleton<IDatabase, Database>();
 #if SERVER_GIT // GitService and GitSettingsService come with the server's git part, SecretManagerService with its secrets part
             serviceCollection.AddTransient<IGitService, GitService>();

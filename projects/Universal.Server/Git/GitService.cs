@@ -85,10 +85,10 @@ public class GitService : IGitService
         }
 
         Directory.CreateDirectory(path);
-        Repository.Init(path);
-        using var repo = new Repository(path);
         var branch = BranchOf(settings);
-        repo.Refs.UpdateTarget(repo.Refs.Head, $"refs/heads/{branch}");
+        // HEAD names the configured branch before it has a commit, as "git init -b" makes it.
+        File.WriteAllText(Path.Combine(Repository.Init(path), "HEAD"), $"ref: refs/heads/{branch}\n");
+        using var repo = new Repository(path);
         if (string.IsNullOrEmpty(settings?.Remote))
         {
             return;
