@@ -19,8 +19,8 @@ namespace PowerShellUniversal
     /// Registered transient, so each resolution gets fresh references to the injected services; the
     /// class is also an MVC controller, so the routed methods below are HTTP endpoints.
     /// </summary>
-    [Service(typeof(IDeploymentService), Microsoft.Extensions.DependencyInjection.ServiceLifetime.Transient, true)]
-    public class DeploymentService : Controller, IDeploymentService
+    [Service(typeof(Platform.IDeploymentService), Microsoft.Extensions.DependencyInjection.ServiceLifetime.Transient, true)]
+    public class DeploymentService : Controller, Platform.IDeploymentService
     {
         private UniversalAutomation.IUniversalConfigurationService _universalConfigurationService;
         private IConfigurationService _configurationService;
@@ -164,17 +164,22 @@ namespace PowerShellUniversal
         [HttpPut]
         [Route("/api/v1/deployment/{name}/{version}")]
         [Permission("settings.deployments", "execute")]
-        public void DeployVersion([FromRoute] string name, [FromRoute] string version, [FromQuery] bool pin)
+        public async Task DeployVersion([FromRoute] string name, [FromRoute] string version, [FromQuery] bool pin, [FromQuery] bool synchronous)
         {
-            // The work is handed to RunMethod rather than awaited here, so the response does not
-            // wait for extraction to finish.
+            // Unless synchronous, the work is handed to RunMethod rather than awaited here, so the
+            // response does not wait for extraction to finish.
+            if (synchronous)
+            {
+                await DeployInternal(name, version, pin);
+                return;
+            }
             _computerService.RunMethod<DeploymentService>(m => m.DeployInternal(name, version, pin));
         }
 
         [HttpPut]
         [Route("/api/v1/deployment")]
         [Permission("settings.deployments", "execute")]
-        public async Task<Deployment> Deploy()
+        public async Task<Deployment> Deploy([FromQuery] bool asModule, [FromQuery] bool unpinned)
         {
             using (var memStream = new MemoryStream())
             {
@@ -188,8 +193,8 @@ namespace PowerShellUniversal
                 var deployment = new Deployment()
                 {
                     Date = DateTime.UtcNow,
-                    Storage = DeploymentStorage.Database,
-                    Pinned = true
+                    Storage = asModule ? DeploymentStorage.Repository : DeploymentStorage.Database,
+                    Pinned = !unpinned
                 };
 
                 var resolvedRepositoryDirectory = Environment.ExpandEnvironmentVariables(_configurationService.GetSettings().Data.RepositoryPath);
@@ -219,7 +224,7 @@ namespace PowerShellUniversal
                 
                 // The old pin is cleared first, so the new pinned row does not sit beside a stale
                 // one.
-                await ClearPinnedDeploymentAsync();
+                if (!unpinned) await ClearPinnedDeploymentAsync();
                 deployment = await deployments.InsertAsync(deployment);
 
                 var deploymentContent = new DeploymentContent()
@@ -283,11 +288,16 @@ namespace PowerShellUniversal
         }
 
         [HttpPut]
-        [Route("/api/v1/deployment/{module}/{version}")]
+        [Route("/api/v1/deployment/module/{module}/{version}")]
         [Permission("settings.deployments", "execute")]
-        public void DeployModule([FromRoute]string module, [FromRoute]string version)
+        public async Task DeployModuleAsync([FromRoute]string module, [FromRoute]string version, [FromQuery] string repository, [FromQuery] bool synchronous)
         {
-            _computerService.RunMethod<DeploymentService>(m => m.DeployModuleInternal(module, version));
+            if (synchronous)
+            {
+                await DeployModuleInternal(module, version, repository);
+                return;
+            }
+            _computerService.RunMethod<DeploymentService>(m => m.DeployModuleInternal(module, version, repository));
         }
 
         [HttpGet]
@@ -319,7 +329,7 @@ namespace PowerShellUniversal
             await table.DeleteAsync(entity);
         }
 
-        public async Task DeployModuleInternal(string module, string version)
+        public async Task DeployModuleInternal(string module, string version, string repository)
         {
             using (_configurationSystemWatcher.Pause())
             {
@@ -349,6 +359,7 @@ namespace PowerShellUniversal
                         .AddParameter("Name", module)
                         .AddParameter("Version", version)
                         .AddParameter("Path", tempDirectory);
+                    if (repository != null) ps.AddParameter("Repository", repository);
 
                     await ps.InvokeAsync();
 
@@ -365,7 +376,7 @@ namespace PowerShellUniversal
                         Name = module,
                         Date = DateTime.UtcNow,
                         Version = version,
-                        Storage = DeploymentStorage.Module,
+                        Storage = DeploymentStorage.Repository,
                         Pinned = true
                     };
 

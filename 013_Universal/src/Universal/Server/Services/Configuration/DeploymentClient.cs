@@ -18,7 +18,7 @@ namespace Universal.Server.Services.Configuration
         /// Every public method here only checks its permission attribute and forwards to this
         /// service.
         /// </summary>
-        private IDeploymentService service;
+        private PowerShellUniversal.Platform.IDeploymentService service;
 
         public DeploymentClient(
             PowerShellUniversal.Platform.IDeploymentService service)
@@ -45,16 +45,14 @@ namespace Universal.Server.Services.Configuration
         }
 
         [Permission("settings.deployments", "execute")]
-        public async Task DeployModule(IDeploymentClient.DeployRequest request)
+        public async Task DeployModuleAsync(IDeploymentClient.DeployRequest request)
         {
-            // The module deploy call is not awaited by this method; it returns once the service
-            // call has been started.
-            await Task.CompletedTask;
-            service.DeployModule(request.Name, request.Version);
+            // The service runs the deploy in the background unless Synchronous is set.
+            await service.DeployModuleAsync(request.Name, request.Version, request.Repository, request.Synchronous);
         }
 
         [Permission("settings.deployments", "execute")]
-        public async Task DeployVersion(IDeploymentClient.DeployRequest request)
+        public async Task DeployVersionAsync(IDeploymentClient.DeployRequest request)
         {
             // Pin and Synchronous are passed through unchanged; their effect is decided by the
             // service.
