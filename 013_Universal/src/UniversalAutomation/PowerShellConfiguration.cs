@@ -29,14 +29,14 @@ namespace UniversalAutomation
             var serializer = serviceProvider.GetRequiredService<IPowerShellSerializer<ServerSettings>>();
             // Only the first deserialized settings object is used. FirstOrDefault gives null when
             // there is none, and that null is then dereferenced below.
-            var settings = serializer.Deserialize(_filePath).FirstOrDefault();
+            var settings = serializer.Deserialize(_filePath, Path.GetDirectoryName(_filePath)).Items.FirstOrDefault();
 
             // A new dictionary each time, so keys for settings that are now null disappear.
             Data = new Dictionary<string, string>();
 
             if (settings.RepositoryPath != null)
             {
-                Data.Add("Data:Repository", settings.RepositoryPath);
+                Data.Add("Data:RepositoryPath", settings.RepositoryPath);
             }
 
             if (settings.ConnectionString != null)

@@ -307,7 +307,7 @@ public class PowerShellSerializer : IPowerShellSerializer
                 continue;
             }
 
-            if (hint.DefaultValue != null ? ValueEquals(value, hint.DefaultValue) : IsEmpty(value))
+            if (hint.DefaultValue != null ? ConfigurationValues.ValueEquals(value, hint.DefaultValue) : ConfigurationValues.IsEmpty(value))
             {
                 continue;
             }
@@ -342,54 +342,6 @@ public class PowerShellSerializer : IPowerShellSerializer
 
             yield return (hint.Name, SerializeValue(value, 1));
         }
-    }
-
-    private static bool IsEmpty(object value)
-    {
-        return value switch
-        {
-            null => true,
-            string s => s.Length == 0,
-            bool b => !b,
-            Enum e => Convert.ToInt64(e, CultureInfo.InvariantCulture) == 0,
-            IConvertible c when value.GetType().IsPrimitive || value is decimal => Convert.ToDouble(c, CultureInfo.InvariantCulture) == 0,
-            IEnumerable e => !e.Cast<object>().Any(),
-            _ => false
-        };
-    }
-
-    /// <summary>
-    /// Equality as the configuration file sees it: collections by their items, enums and
-    /// numbers by value, whatever their declared types.
-    /// </summary>
-    public static bool ValueEquals(object left, object right)
-    {
-        if (IsEmpty(left) && IsEmpty(right))
-        {
-            return true;
-        }
-
-        if (left == null || right == null)
-        {
-            return false;
-        }
-
-        if (left is string || right is string || left is Enum || right is Enum)
-        {
-            return left.ToString() == right.ToString();
-        }
-
-        if (left is IEnumerable l && right is IEnumerable r)
-        {
-            return l.Cast<object>().SequenceEqual(r.Cast<object>());
-        }
-
-        if (left.GetType().IsPrimitive && right.GetType().IsPrimitive)
-        {
-            return Convert.ToDouble(left, CultureInfo.InvariantCulture) == Convert.ToDouble(right, CultureInfo.InvariantCulture);
-        }
-
-        return Equals(left, right);
     }
 
     private static string Quote(string text) => "'" + text.Replace("'", "''") + "'";

@@ -120,7 +120,7 @@ public abstract class ConfigurationScript<T> : IConfigurationScript where T : IM
     /// </summary>
     protected virtual bool RepositoryContentEquals(T item, T existingItem)
     {
-        return HintedProperties.All(property => PowerShellSerializer.ValueEquals(property.GetValue(item), property.GetValue(existingItem)));
+        return HintedProperties.All(property => ConfigurationValues.ValueEquals(property.GetValue(item), property.GetValue(existingItem)));
     }
 
     /// <summary>

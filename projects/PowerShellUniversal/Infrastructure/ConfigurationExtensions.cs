@@ -1,4 +1,7 @@
 using System;
+using System.Collections;
+using System.Globalization;
+using System.Linq;
 using System.Management.Automation;
 using System.Reflection;
 
@@ -50,5 +53,60 @@ public static class ConfigurationFileExtensions
     {
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(filePath)));
         await System.IO.File.WriteAllTextAsync(filePath, contents, new System.Text.UTF8Encoding(true));
+    }
+}
+
+/// <summary>
+/// Values as a configuration file sees them: what a cmdlet parameter left out stands for, and
+/// equality across the declared types a file and the database give a value.
+/// </summary>
+public static class ConfigurationValues
+{
+    public static bool IsEmpty(object value)
+    {
+        return value switch
+        {
+            null => true,
+            string s => s.Length == 0,
+            bool b => !b,
+            Enum e => Convert.ToInt64(e, CultureInfo.InvariantCulture) == 0,
+            IConvertible c when value.GetType().IsPrimitive || value is decimal => Convert.ToDouble(c, CultureInfo.InvariantCulture) == 0,
+            IEnumerable e => !e.Cast<object>().Any(),
+            _ => false
+        };
+    }
+
+    /// <summary>
+    /// Equality as the configuration file sees it: collections by their items, enums and
+    /// numbers by value, whatever their declared types.
+    /// </summary>
+    public static bool ValueEquals(object left, object right)
+    {
+        if (IsEmpty(left) && IsEmpty(right))
+        {
+            return true;
+        }
+
+        if (left == null || right == null)
+        {
+            return false;
+        }
+
+        if (left is string || right is string || left is Enum || right is Enum)
+        {
+            return left.ToString() == right.ToString();
+        }
+
+        if (left is IEnumerable l && right is IEnumerable r)
+        {
+            return l.Cast<object>().SequenceEqual(r.Cast<object>());
+        }
+
+        if (left.GetType().IsPrimitive && right.GetType().IsPrimitive)
+        {
+            return Convert.ToDouble(left, CultureInfo.InvariantCulture) == Convert.ToDouble(right, CultureInfo.InvariantCulture);
+        }
+
+        return Equals(left, right);
     }
 }
