@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
+using PowerShellUniversal.Authentication;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Services;
 using Universal.Server.Configuration;
@@ -81,6 +82,13 @@ public class Program
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();
 
+        // Sign-in and permissions (011): the sign-in methods as plug-in features, then the
+        // schemes (cookie "Cookies", app-token bearer, PSU integrated, Basic...), identities, app
+        // tokens and the permission policies.
+        pluginService.RegisterPlugin(new AuthenticationPlugin());
+        builder.Services.AddHttpContextAccessor();
+        builder.Services.AddAuthenticationServices(configuration, pluginService);
+
         // Configuration scripts whose services no part registers yet are left out, so the others are read.
         var startLogger = loggerFactory.CreateLogger<Program>();
         builder.Services.RemoveUnsatisfiedConfigurationScripts((script, missing) =>
@@ -92,6 +100,9 @@ public class Program
         pluginService.InitializePlugins(app.Services);
 
         app.UseRouting();
+        // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
+        app.UseAuthentication();
+        app.UseAuthorization();
         pluginService.Configure(app);
 
         foreach (var feature in pluginService.GetFeatures<IEndpointRouterBuilderFeature>())
