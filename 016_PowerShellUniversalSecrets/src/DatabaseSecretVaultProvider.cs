@@ -188,7 +188,7 @@ namespace PowerShellUniversal.Secrets
                 return _key;
             }
 
-            var filePath = _configurationService.GetSetting(ConfigurationSetting.SecretsDatabaseEncryptionKeyFile);
+            var filePath = _configurationService.GetSetting(ConfigurationSetting.DatabaseEncryptionKeyFile);
 
             if (!string.IsNullOrWhiteSpace(filePath))
             {
@@ -196,7 +196,7 @@ namespace PowerShellUniversal.Secrets
                 return _key;
             }
 
-            var base64 = _configurationService.GetSetting(ConfigurationSetting.SecretsDatabaseEncryptionKey);
+            var base64 = _configurationService.GetSetting(ConfigurationSetting.DatabaseEncryptionKeyB64);
 
             if (!string.IsNullOrWhiteSpace(base64))
             {
@@ -204,7 +204,7 @@ namespace PowerShellUniversal.Secrets
                 return _key;
             }
 
-            var keyVaultSecret = _configurationService.GetSetting(ConfigurationSetting.SecretsDatabaseEncryptionKeyKeyVault);
+            var keyVaultSecret = _configurationService.GetSetting(ConfigurationSetting.DatabaseEncryptionKeyAkv);
 
             if (!string.IsNullOrWhiteSpace(keyVaultSecret))
             {
@@ -212,13 +212,13 @@ namespace PowerShellUniversal.Secrets
                 return _key;
             }
 
-            var databaseKey = _configurationService.GetSetting(ConfigurationSetting.DataProtectionKey);
+            var databaseKey = _configurationService.GetSetting(ConfigurationSetting.DatabaseEncryptionKey);
 
             // A configured data protection key is used as its raw UTF-8 bytes; only a password
             // goes through key derivation.
             if (databaseKey == null)
             {
-                var passwordKey = _configurationService.GetSetting(ConfigurationSetting.DataProtectionPasswordKey);
+                var passwordKey = _configurationService.GetSetting(ConfigurationSetting.DatabaseEncryptionPassword);
                 // Key size comes from Secrets:Database:KeySize, with 32 bytes used when it is
                 // missing or not an integer.
                 if (!int.TryParse(_configuration["Secrets:Database:KeySize"], out var keySize))

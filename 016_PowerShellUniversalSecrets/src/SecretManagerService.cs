@@ -64,7 +64,7 @@ public partial class SecretManagerService
 
         var iss = InitialSessionState.CreateDefault2();
         iss.AuthorizationManager = new AuthorizationManager("Microsoft.PowerShell");
-        iss.PSModulePath = GetPowerShellModulePath();
+        iss.EnvironmentVariables.Add(new SessionStateVariableEntry("PSModulePath", GetPowerShellModulePath(), null));
 
         // Execution policy is set only on Windows.
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))

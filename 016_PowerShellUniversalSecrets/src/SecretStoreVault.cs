@@ -16,7 +16,7 @@ public class SecretStoreVault : ISecretVault
     /// </summary>
     public void Unlock(PowerShell powerShell, IConfigurationService configurationService)
     {
-        var vaultPassword = configurationService.GetSetting(ConfigurationSetting.SecretVaultPassword);
+        var vaultPassword = configurationService.GetSetting(ConfigurationSetting.SecretStorePassword);
 
         powerShell.AddStatement()
             .AddCommand("Import-Module")
@@ -38,7 +38,7 @@ public class SecretStoreVault : ISecretVault
 
     public void Configure(PowerShell powerShell, IConfigurationService configurationService)
     {
-        var vaultPassword = configurationService.GetSetting(ConfigurationSetting.SecretVaultPassword);
+        var vaultPassword = configurationService.GetSetting(ConfigurationSetting.SecretStorePassword);
 
         // Confirm false keeps the cmdlet from prompting in a non-interactive runspace.
         powerShell.AddStatement()

@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using System.Reflection;
+using Hangfire;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -10,8 +11,8 @@ namespace PowerShellUniversal;
 /// This node's row in the Computer table, and methods run on a computer. The row is found by the
 /// node name (INodeNameService when registered, else the NodeName setting, else the machine
 /// name) and created on first use. A method for this computer runs in the background on a scope
-/// of its own; this build has no transport to other nodes, so a method named for another
-/// computer is logged and not run.
+/// of its own; one for another computer is queued as a Hangfire job on that computer's queue (its
+/// name in lower case, letters and digits only, as NodeNameService names the queue a node works).
 /// </summary>
 [Service(typeof(IComputerService), ServiceLifetime.Transient)]
 public class ComputerService : IComputerService
@@ -71,7 +72,7 @@ public class ComputerService : IComputerService
     {
         if (!string.Equals(computerName, NodeName, StringComparison.OrdinalIgnoreCase))
         {
-            _logger.LogWarning("{Method} was not run: computer {ComputerName} is not this node and no node transport is configured.", method, computerName);
+            _serviceProvider.GetRequiredService<IBackgroundJobClient>().Enqueue(QueueOf(computerName), method);
             return;
         }
 
@@ -97,8 +98,18 @@ public class ComputerService : IComputerService
         });
     }
 
-    // Computer groups, random group members and scheduled methods have no caller in the server's
-    // build; the group and schedule services that would answer them are not part of it.
+    /// <summary>
+    /// A recurring Hangfire job on this node's queue.
+    /// </summary>
+    public void ScheduleMethod<T>(string id, string cron, Expression<Action<T>> method) =>
+        _serviceProvider.GetRequiredService<IRecurringJobManager>().AddOrUpdate(id, QueueOf(NodeName), method, cron);
+
+    public void UnscheduleMethod<T>(string id) => _serviceProvider.GetRequiredService<IRecurringJobManager>().RemoveIfExists(id);
+
+    private static string QueueOf(string computerName) => new(computerName.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
+
+    // Computer groups and random group members have no caller in the server's build; the group
+    // services that would answer them are not part of it.
     public bool ComputerInAnyGroup(IEnumerable<string> groupNames) => throw new NotSupportedException();
 
     public bool ComputerInGroup(string groupName) => throw new NotSupportedException();
@@ -108,8 +119,4 @@ public class ComputerService : IComputerService
     public Task<string> GetRandomComputerFromGroupAsync(string group) => throw new NotSupportedException();
 
     public Task<IEnumerable<string>> GetAllComputerGroupAsync(string group) => throw new NotSupportedException();
-
-    public void ScheduleMethod<T>(string id, string cron, Expression<Action<T>> method) => throw new NotSupportedException();
-
-    public void UnscheduleMethod<T>(string id) => throw new NotSupportedException();
 }
