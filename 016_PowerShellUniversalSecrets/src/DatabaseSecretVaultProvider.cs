@@ -216,7 +216,7 @@ namespace PowerShellUniversal.Secrets
 
             // A configured data protection key is used as its raw UTF-8 bytes; only a password
             // goes through key derivation.
-            if (databaseKey == null)
+            if (string.IsNullOrEmpty(databaseKey))
             {
                 var passwordKey = _configurationService.GetSetting(ConfigurationSetting.DatabaseEncryptionPassword);
                 // Key size comes from Secrets:Database:KeySize, with 32 bytes used when it is
@@ -226,7 +226,7 @@ namespace PowerShellUniversal.Secrets
                     keySize = 32;
                 }
 
-                if (passwordKey == null)
+                if (string.IsNullOrEmpty(passwordKey))
                 {
                     throw new Exception("Encryption key is not configured. Please verify your appsettings.json file.");
                 }

@@ -289,7 +289,7 @@ public class GitSettingsService : IGitSettingsService, IModelService<GitSettings
         settings.Remote = _configurationService.GetSetting(ConfigurationSetting.GitRemote)!;
         settings.UserName = _configurationService.GetSetting(ConfigurationSetting.GitUserName)!;
         settings.Password = _configurationService.GetSetting(ConfigurationSetting.GitPassword)!;
-        if (settings.Password is not null)
+        if (!string.IsNullOrEmpty(settings.Password))
         {
             settings.Password = _secretManagerService.EncryptString(settings.Password);
         }
