@@ -20,6 +20,10 @@ namespace PowerShellUniversal.Configuration
     public class RolesConfigurationScript : ConfigurationScript<Role>
     {      
         ILogger<ConfigurationScript<Role>> logger;
+
+        public RolesConfigurationScript(IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<Role>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
+        {
+        }
         
         /// <summary>
         /// This is a string.Format template, so "{0}" becomes the script's final expression. For

@@ -254,8 +254,16 @@ public abstract class ConfigurationScript<T> : IConfigurationScript where T : IM
         }
         catch (Exception ex)
         {
-            await OnReadFailed();
             Logger.LogError(ex, "Failed to read configuration file. {FileName}", FileName);
+            try
+            {
+                await OnReadFailed();
+            }
+            catch (Exception failed)
+            {
+                Logger.LogError(failed, "Recovering from the failed read of {FileName} failed.", FileName);
+            }
+
             var notificationService = ServiceProvider.GetService<INotificationService>();
             if (notificationService != null)
             {

@@ -23,7 +23,7 @@ public static class ConfigurationServices
     private static readonly Type[] Scripts =
     {
         typeof(SettingsConfigurationScript), typeof(TagsConfigurationScript), typeof(VariablesConfigurationScript),
-        typeof(TerminalsConfigurationScript), typeof(PublishedFoldersConfigurationScript),
+        typeof(RolesConfigurationScript), typeof(TerminalsConfigurationScript), typeof(PublishedFoldersConfigurationScript),
         typeof(NotebooksConfigurationScript), typeof(TranslationsScript),
         typeof(EnvironmentsConfigurationScript), typeof(ScriptsConfigurationScript), typeof(EndpointsDocumentationConfigurationScript),
         typeof(EndpointsConfigurationScript), typeof(SchedulesConfigurationScript), typeof(RateLimitsConfigurationScript),

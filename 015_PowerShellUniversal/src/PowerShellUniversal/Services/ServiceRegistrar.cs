@@ -55,6 +55,13 @@ namespace PowerShellUniversal.Services
 
         public static void RegisterAssembly(Assembly assembly)
         {
+            // Servers started side by side in one process (tests) register at the same time.
+            lock (_assemblies)
+                RegisterAssemblyCore(assembly);
+        }
+
+        private static void RegisterAssemblyCore(Assembly assembly)
+        {
             // A repeated call for the same assembly returns here, so its services are never
             // registered twice.
             if (_assemblies.ContainsKey(assembly))
