@@ -22,9 +22,17 @@ namespace Universal.Server;
 /// </summary>
 public class Program
 {
-    public static void Main(string[] args)
+    public static int Main(string[] args)
     {
-        CreateApplication(args).Run();
+        var app = CreateApplication(args);
+        // psu db switch-to-repository starts the server with --switch-to-repository=true.
+        if (ConfigurationServices.IsRepositorySwitch(app.Configuration))
+        {
+            return ConfigurationServices.SwitchToRepository(app.Services, app.Configuration);
+        }
+
+        app.Run();
+        return 0;
     }
 
     public static WebApplication CreateApplication(string[] args)
@@ -33,6 +41,12 @@ public class Program
         // directory. Relative data paths in it resolve against the working directory.
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         var configuration = builder.Configuration;
+
+        // --appsettings <file> (passed by psu) adds a settings file; the command line still wins.
+        if (configuration["appsettings"] is { Length: > 0 } settingsFile)
+        {
+            configuration.AddJsonFile(Path.GetFullPath(settingsFile), optional: false).AddCommandLine(args);
+        }
 
         // Plugins are loaded before the service provider exists, so they log through a factory of
         // their own.

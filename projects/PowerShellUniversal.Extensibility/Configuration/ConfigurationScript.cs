@@ -199,7 +199,12 @@ public abstract class ConfigurationScript<T> : IConfigurationScript where T : IM
     /// <summary>
     /// The file's text as the stored items give it.
     /// </summary>
-    public string GetText() => Serializer.Serialize(GetExistingItems());
+    public string GetText() => HasTable ? Serializer.Serialize(GetExistingItems()) : null;
+
+    /// <summary>
+    /// False when the database keeps no table of T, so there is nothing to read into or write from.
+    /// </summary>
+    private bool HasTable => Database.GetTable<T>() != null;
 
     public async Task ExportToRepositoryAsync()
     {
@@ -233,6 +238,11 @@ public abstract class ConfigurationScript<T> : IConfigurationScript where T : IM
         if (notFeature)
         {
             return new ConfigurationResult { Success = true, Type = typeof(T).Name };
+        }
+
+        if (!HasTable)
+        {
+            return new ConfigurationResult { Success = false, Error = $"The database keeps no {typeof(T).Name}.", Type = typeof(T).Name };
         }
 
         try

@@ -43,7 +43,35 @@ public static class ConfigurationServices
         }
 
         services.AddHostedService(provider => provider.GetRequiredService<IConfigurationSystemWatcher>());
+        // Database mode: projects the database into the repository and brings the running apps,
+        // endpoints and modules in line with it.
+        services.AddHostedService<ConfigurationFileSyncWorker>();
         return services;
+    }
+
+    /// <summary>
+    /// The start arguments of "psu db switch-to-repository": the server moves the configuration
+    /// from the database into the repository and ends, with 0 on success.
+    /// </summary>
+    public static bool IsRepositorySwitch(Microsoft.Extensions.Configuration.IConfiguration configuration)
+        => Microsoft.Extensions.Configuration.ConfigurationBinder.GetValue<bool>(configuration, "switch-to-repository");
+
+    public static int SwitchToRepository(IServiceProvider services, Microsoft.Extensions.Configuration.IConfiguration configuration)
+    {
+        try
+        {
+            var backup = services.GetRequiredService<PowerShellUniversal.Interfaces.IRepositoryModeSwitch>()
+                .SwitchToRepositoryAsync(configuration["switch-to-repository-backup-path"],
+                    Microsoft.Extensions.Configuration.ConfigurationBinder.GetValue<bool>(configuration, "switch-to-repository-force"))
+                .GetAwaiter().GetResult();
+            Console.WriteLine($"The configuration is stored in the repository now. Files it replaced were backed up to {backup}.");
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine(ex.Message);
+            return 1;
+        }
     }
 
     /// <summary>

@@ -56,7 +56,42 @@ public partial class UniversalConfigurationService : IUniversalConfigurationServ
         using var runspace = _serviceProvider.GetRequiredService<IPowerShellSerializer<Tag>>().GetRunspace(GetRepositoryDirectory());
         context.Runspace = runspace;
         await SynchronizeAsync(false, context, cancellationToken);
+        if (initialSync && FileSync is { } fileSync)
+        {
+            await CompleteDatabaseInitializationAsync(fileSync, context.Statuses, cancellationToken);
+        }
+
         return context.Statuses;
+    }
+
+    /// <summary>
+    /// Database mode, after the first read at start: a pending repository import ends (once every
+    /// file was imported), the database counts as initialized, and the repository gets the
+    /// database's state.
+    /// </summary>
+    private async Task CompleteDatabaseInitializationAsync(IConfigurationFileSync fileSync, ICollection<ConfigurationResult> statuses, CancellationToken cancellationToken)
+    {
+        var table = _database.GetTable<SystemSettings>();
+        if (table.FirstOrDefault()?.RepositoryImportPending == true)
+        {
+            if (statuses.Any(m => !m.Success))
+            {
+                _logger.LogError("The repository import is not complete: some configuration failed to read. It is retried at the next start.");
+                return;
+            }
+
+            await fileSync.CompleteRepositoryImportAsync(cancellationToken);
+        }
+
+        var settings = table.FirstOrDefault();
+        if (settings is { DatabaseInitialized: false })
+        {
+            settings.DatabaseInitialized = true;
+            await table.UpdateAsync(settings, nameof(SystemSettings.DatabaseInitialized));
+        }
+
+        _serviceProvider.GetService<IStartupStateService>()?.MarkDatabaseInitialized();
+        await fileSync.SynchronizeAsync(cancellationToken);
     }
 
     /// <summary>

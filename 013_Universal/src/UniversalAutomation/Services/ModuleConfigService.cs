@@ -11,6 +11,7 @@ using PowerShellUniversal;
 using PowerShellUniversal.Platform;
 using UniversalAutomation.Common.Interfaces;
 using UniversalDashboard.Interfaces;
+using Endpoint = PowerShellUniversal.Endpoint;
 
 namespace UniversalAutomation.Services;
 
@@ -52,7 +53,7 @@ public class ModuleConfigService : PowerShellUniversal.Platform.IModelService<Mo
 		
 		if (context.Serialize)
 		{
-			var root = _configService.GetSetting(ConfigurationSetting.Root);
+			var root = _configService.GetSetting(ConfigurationSetting.RepositoryPath);
 			var modulesDir = Path.Combine(root, "Modules");
 				
 			module.Path = Path.Combine(modulesDir, module.Name, module.Version, $"{module.Name}.psm1");
@@ -138,7 +139,7 @@ public class ModuleConfigService : PowerShellUniversal.Platform.IModelService<Mo
 			return;
 		}
 
-		foreach (var dashboard in (await _database.GetTable<T>().WhereAsync(r => r.Module.Name == module.Name)).ToList())
+		foreach (var dashboard in (await _database.GetTable<T>().WhereAsync(r => r.Module == module.Name)).ToList())
 		{
 			dashboard.ReadOnly = false;
 			await configService.DeleteAsync(new ModelOperationContext<T>(dashboard)
@@ -156,7 +157,7 @@ public class ModuleConfigService : PowerShellUniversal.Platform.IModelService<Mo
 		var universalConfigService = _serviceProvider.GetService<IUniversalConfigurationService>();
 		if (context.Serialize)
 		{
-			var root = _configService.GetSetting(ConfigurationSetting.Root);
+			var root = _configService.GetSetting(ConfigurationSetting.RepositoryPath);
 			var modulesDir = Path.Combine(root, "Modules");
 			
 			// Rebuild the path just in case if the object passed from client haven't set it
@@ -210,6 +211,69 @@ public class ModuleConfigService : PowerShellUniversal.Platform.IModelService<Mo
 	public async Task<IEnumerable<Module>> GetAll()
 	{
 		return await _database.GetTable<Module>().GetAsync();
+	}
+
+	/// <summary>
+	/// The modules whose configuration is read: the extensions (modules with a .universal folder)
+	/// and the root module, with the stored modules they require. A licensed module without its
+	/// licence is left out. A cycle in the requirements is refused with a ValidationException.
+	/// </summary>
+	public static IReadOnlyList<Module> GetActiveModules(IEnumerable<Module> modules, string rootModule, ILicenseService licenseService)
+	{
+		var byName = modules.GroupBy(m => m.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(m => m.Key, m => m.First(), StringComparer.OrdinalIgnoreCase);
+		var active = new List<Module>();
+		var visiting = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+		var done = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+		void Visit(Module module)
+		{
+			if (done.Contains(module.Name))
+				return;
+			if (!visiting.Add(module.Name))
+				throw new System.ComponentModel.DataAnnotations.ValidationException($"The module {module.Name} requires itself through its dependencies.");
+			foreach (var dependency in module.Dependencies ?? new List<string>())
+			{
+				if (byName.TryGetValue(dependency, out var required))
+					Visit(required);
+			}
+			visiting.Remove(module.Name);
+			done.Add(module.Name);
+			if (!module.Licensed || licenseService.IsModuleLicensed(module))
+				active.Add(module);
+		}
+
+		foreach (var module in byName.Values.Where(m => m.Extension || m.Name.Equals(rootModule, StringComparison.OrdinalIgnoreCase)))
+			Visit(module);
+
+		return active;
+	}
+
+	/// <summary>
+	/// Removes the resources of modules that are no longer stored.
+	/// </summary>
+	public static async Task ReconcileInactiveModulesAsync(IServiceProvider serviceProvider, System.Threading.CancellationToken cancellationToken)
+	{
+		using var scope = serviceProvider.CreateScope();
+		var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
+		var names = (await database.GetTable<Module>().GetAsync()).Select(m => m.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+		async Task RemoveAsync<T>() where T : class, IConfigurationModel
+		{
+			foreach (var item in (await database.GetTable<T>().GetAsync()).Where(m => !string.IsNullOrEmpty(m.Module) && !names.Contains(m.Module)).ToList())
+			{
+				cancellationToken.ThrowIfCancellationRequested();
+				await database.GetTable<T>().DeleteAsync(item);
+			}
+		}
+
+		await RemoveAsync<Endpoint>();
+		await RemoveAsync<PortalComponent>();
+		await RemoveAsync<Script>();
+		await RemoveAsync<Schedule>();
+		await RemoveAsync<Trigger>();
+		await RemoveAsync<Variable>();
+		await RemoveAsync<Dashboard>();
+		await RemoveAsync<ExecutionEnvironment>();
 	}
 
 	private async Task<bool> ShouldQueueModuleAsync(Module module)
