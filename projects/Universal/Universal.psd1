@@ -146,6 +146,7 @@
         'Set-PSUSchedule',
         'Set-PSUScript',
         'Set-PSUSecretVault',
+        'Set-PSUSetting',
         'Set-PSUTag',
         'Set-PSUTrigger',
         'Set-PSUVariable',
