@@ -28,7 +28,7 @@ public static class ConfigurationServices
         typeof(EnvironmentsConfigurationScript), typeof(ScriptsConfigurationScript), typeof(EndpointsDocumentationConfigurationScript),
         typeof(EndpointsConfigurationScript), typeof(SchedulesConfigurationScript), typeof(RateLimitsConfigurationScript),
         typeof(TriggersConfigurationScript), typeof(LoginPageConfigurationScript),
-        typeof(ProtocolHandlerConfigurationScript), typeof(FileAssociationConfigurationScript),
+        typeof(ProtocolHandlerConfigurationScript), typeof(FileAssociationConfigurationScript), typeof(ComputerGroupConfigurationScript),
     };
 
     public static IServiceCollection AddConfigurationServices(this IServiceCollection services)

@@ -80,13 +80,13 @@ public class ComputerGroupService : IModelService<ComputerGroup>
 
 public class ComputerGroupConfigurationScript : ConfigurationScript<ComputerGroup>
 {
-    public ComputerGroupConfigurationScript(IConfigurationService configurationService, IDatabase database, IGitService gitService, ILogger<ConfigurationScript<ComputerGroup>> logger, IServiceProvider serviceProvider) : base(configurationService, database, gitService, logger, serviceProvider)
+    public ComputerGroupConfigurationScript(IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<ComputerGroup>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
     {
     }
 
     public override string FileName => "computerGroups.ps1";
 
-    protected override IEnumerable<ComputerGroup> GetExistingItems()
+    public override IEnumerable<ComputerGroup> GetExistingItems()
     {
         return Database.Get<ComputerGroup>().ToArray();
     }

@@ -17,8 +17,6 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Authorization;
-using YamlDotNet.Core.Tokens;
-using UniversalAutomation.Controllers;
 using System.Net.WebSockets;
 using System.Management.Automation.Runspaces;
 using UniversalAutomation.Common.Interfaces;

@@ -7,6 +7,7 @@ using System.IO;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
 using PowerShellUniversal.Platform;
+using Endpoint = PowerShellUniversal.Endpoint;
 
 namespace UniversalAutomation.Services
 {

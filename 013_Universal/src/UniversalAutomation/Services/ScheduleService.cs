@@ -35,6 +35,7 @@ namespace UniversalAutomation.Services
          _logger = logger;
       }
 
+      [Permission("automation.schedules", "create")]
       public async Task<Schedule> CreateAsync(ModelOperationContext<Schedule> context)
       {
          // Pausing the watcher stops the file write below from being read back as an external
@@ -66,12 +67,13 @@ namespace UniversalAutomation.Services
          {
             // If no script matches the path, this passes null to ScheduleJob.
             var script = _database.Scripts.Where(m => m.FullPath == schedule.Script).FirstOrDefault();
-            _jobService.ScheduleJob(script, schedule);
+            _jobService.ScheduleScriptJob(script, schedule);
          }
          
          return schedule;
       }
 
+      [Permission("automation.schedules", "delete")]
       public async Task DeleteAsync(ModelOperationContext<Schedule> context)
       {
          using var scope = _watcher.Pause();
@@ -109,6 +111,7 @@ namespace UniversalAutomation.Services
          }
       }
 
+      [Permission("automation.schedules", "update")]
       public async Task<Schedule> UpdateAsync(ModelOperationContext<Schedule> context)
       {
          using var scope = _watcher.Pause();
@@ -183,7 +186,7 @@ namespace UniversalAutomation.Services
          
          if (!schedule.Paused)
          {
-            _jobService.ScheduleJob(scheduledScript, schedule);
+            _jobService.ScheduleScriptJob(scheduledScript, schedule);
          }
          
          if (context.Serialize)
@@ -198,18 +201,31 @@ namespace UniversalAutomation.Services
          return schedule;
       }
 
+      [Permission("automation.schedules", "read")]
       public async Task<Schedule> Get(LongRequest id)
       {
          var schedule = await _database.GetTable<Schedule>().GetAsync(id);
          return schedule;
       }
 
+      [Permission("automation.schedules", "read")]
       public async Task<IEnumerable<Schedule>> GetAll()
       {
          var schedules = await _database.GetTable<Schedule>().GetAsync();
          return schedules;
       }
 
+      /// <summary>
+      /// Runs the schedule's work now, as if it were due.
+      /// </summary>
+      [Permission("automation.schedules", "execute")]
+      public async Task TriggerAsync(LongRequest id)
+      {
+         var schedule = await _database.GetTable<Schedule>().GetAsync(id) ?? throw new InvalidOperationException("Schedule not found.");
+         _jobService.TriggerSchedule(schedule);
+      }
+
+      [Permission("automation.schedules", "read")]
       public async Task<IEnumerable<Schedule>> GetScheduleWithExecutionTimeAsync()
       {
          var schedules = (await GetAll()).ToList();
