@@ -29,6 +29,7 @@ public static class ConfigurationServices
         typeof(EndpointsConfigurationScript), typeof(SchedulesConfigurationScript), typeof(RateLimitsConfigurationScript),
         typeof(TriggersConfigurationScript), typeof(LoginPageConfigurationScript),
         typeof(ProtocolHandlerConfigurationScript), typeof(FileAssociationConfigurationScript), typeof(ComputerGroupConfigurationScript),
+        typeof(AccessControlConfigurationScript),
     };
 
     public static IServiceCollection AddConfigurationServices(this IServiceCollection services)

@@ -11,7 +11,7 @@ namespace UniversalAutomation.Services
     /// </summary>
     public class AccessControlConfigurationScript : ConfigurationScript<AccessControl>
     {
-        public AccessControlConfigurationScript(IConfigurationService configurationService, IDatabase database, IGitService gitService, ILogger<ConfigurationScript<AccessControl>> logger, IServiceProvider serviceProvider) : base(configurationService, database, gitService, logger, serviceProvider)
+        public AccessControlConfigurationScript(IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<AccessControl>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
         {
         }
 
@@ -21,7 +21,7 @@ namespace UniversalAutomation.Services
         /// Takes a snapshot of the rules currently in the database as the existing items for the
         /// script.
         /// </summary>
-        protected override IEnumerable<AccessControl> GetExistingItems()
+        public override IEnumerable<AccessControl> GetExistingItems()
         {
             return Database.AccessControls.ToArray();
         }
