@@ -199,7 +199,12 @@ public abstract class ConfigurationScript<T> : IConfigurationScript where T : IM
     /// <summary>
     /// The file's text as the stored items give it.
     /// </summary>
-    public string GetText() => Serializer.Serialize(GetExistingItems());
+    public string GetText() => HasTable ? Serializer.Serialize(GetExistingItems()) : null;
+
+    /// <summary>
+    /// False when the database keeps no table of T, so there is nothing to read into or write from.
+    /// </summary>
+    private bool HasTable => Database.GetTable<T>() != null;
 
     public async Task ExportToRepositoryAsync()
     {
@@ -235,6 +240,11 @@ public abstract class ConfigurationScript<T> : IConfigurationScript where T : IM
             return new ConfigurationResult { Success = true, Type = typeof(T).Name };
         }
 
+        if (!HasTable)
+        {
+            return new ConfigurationResult { Success = false, Error = $"The database keeps no {typeof(T).Name}.", Type = typeof(T).Name };
+        }
+
         try
         {
             if (IsDatabaseConfiguration)
@@ -254,8 +264,16 @@ public abstract class ConfigurationScript<T> : IConfigurationScript where T : IM
         }
         catch (Exception ex)
         {
-            await OnReadFailed();
             Logger.LogError(ex, "Failed to read configuration file. {FileName}", FileName);
+            try
+            {
+                await OnReadFailed();
+            }
+            catch (Exception failed)
+            {
+                Logger.LogError(failed, "Recovering from the failed read of {FileName} failed.", FileName);
+            }
+
             var notificationService = ServiceProvider.GetService<INotificationService>();
             if (notificationService != null)
             {
