@@ -41,7 +41,7 @@ namespace PowerShellUniversal.Health
             var logger = serviceProvider.GetRequiredService<ILogger<BlockedFileCheck>>();
             var healthCheck = new HealthCheck()
             {
-                Status = HealthCheckLevel.Healthy
+                Status = HealthCheckLevel.Ok
             };
 
             ps.Commands.Clear();
@@ -60,7 +60,7 @@ namespace PowerShellUniversal.Health
                 {
                     return new HealthCheck
                     {
-                        Status = HealthCheckLevel.Critical,
+                        Status = HealthCheckLevel.Error,
                         Message = "Deleted blocked files in the PowerShell Universal installation directory. Run Unblock-File against the installation media and restart the service."
                     };
                 }
@@ -80,7 +80,7 @@ namespace PowerShellUniversal.Health
 
             // Any stored Healthy row for this name turns the check off, so once it has passed it
             // is not run again while that row exists.
-            return database.GetTable<HealthCheck>().Exists(m => m.Name == Name && m.Status == HealthCheckLevel.Healthy) == false;
+            return database.GetTable<HealthCheck>().Exists(m => m.Name == Name && m.Status == HealthCheckLevel.Ok) == false;
         }
     }
 }

@@ -56,7 +56,7 @@ namespace PowerShellUniversal.Health
                 {
                     return new HealthCheck()
                     {
-                        Status = HealthCheckLevel.Critical,
+                        Status = HealthCheckLevel.Error,
                         Message = $"The module {module.Name} is installed at {module.Path}. This module conflicts with PowerShell Universal. Please uninstall this module."
                     };
                 }
@@ -66,7 +66,7 @@ namespace PowerShellUniversal.Health
                 {
                     return new HealthCheck()
                     {
-                        Status = HealthCheckLevel.Critical,
+                        Status = HealthCheckLevel.Error,
                         Message = $"The Universal module with version {module.Version} installed at {module.Path} does not match the version of PowerShell Universal and may cause issues. Please uninstall this module."
                     };
                 }
@@ -74,7 +74,7 @@ namespace PowerShellUniversal.Health
 
             return new HealthCheck()
             {
-                Status = HealthCheckLevel.Healthy,
+                Status = HealthCheckLevel.Ok,
                 Message = "No conflicting modules found."
             };
         }

@@ -104,7 +104,7 @@ namespace PowerShellUniversal.Health {
             }
 
             return new HealthCheck {
-                Status = warnings.Count == 0 ? HealthCheckLevel.Passed : HealthCheckLevel.Warning,
+                Status = warnings.Count == 0 ? HealthCheckLevel.Ok : HealthCheckLevel.Warning,
                 Message = warnings.Count == 0 ? Text("NoDeprecations") :
                     string.Join(" ", warnings)
             };

@@ -55,7 +55,7 @@ namespace PowerShellUniversal.Health
                     double freeSpacePercentage = (double)disk.TotalFreeSpace / disk.TotalSize;
                     var level = thresholds.Evaluate((1 - freeSpacePercentage) * 100);
                     // Warning and Critical both stop the loop, so later drives are not reported.
-                    if (level != HealthCheckLevel.Healthy)
+                    if (level != HealthCheckLevel.Ok)
                     {
                         return new HealthCheck
                         {
@@ -69,7 +69,7 @@ namespace PowerShellUniversal.Health
 
             return new HealthCheck
             {
-                Status = HealthCheckLevel.Healthy,
+                Status = HealthCheckLevel.Ok,
                 Message = "Disk space is sufficient."
             };
         }

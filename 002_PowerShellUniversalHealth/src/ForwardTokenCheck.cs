@@ -38,18 +38,18 @@ namespace PowerShellUniversal.Health
 
             // Only the exact string "false" fails. A missing key or any other value, including
             // "False", passes.
-            if (ConfigurationManager.AppSettings["forwardWindowsAuthToken"] == "false")
+            if (System.Configuration.ConfigurationManager.AppSettings["forwardWindowsAuthToken"] == "false")
             {
                 return new HealthCheck
                 {
-                    Status = HealthCheckLevel.Critical,
+                    Status = HealthCheckLevel.Error,
                     Message = "The forwardWindowsAuthToken is required to be set to true when using Windows Authentication in IIS."
                 };
             }
 
             return new HealthCheck
             {
-                Status = HealthCheckLevel.Healthy,
+                Status = HealthCheckLevel.Ok,
                 Message = "forwardWindowsAuthToken set correctly."
             };
         }

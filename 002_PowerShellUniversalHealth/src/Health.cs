@@ -25,7 +25,7 @@ public class MissingEnvironment : IHealthCheck
         var database = scope.ServiceProvider.GetRequiredService<PowerShellUniversal.IDatabase>();
         // Only standalone environments are checked. The built-in ones, matched by name or path,
         // are excluded because they have no separate executable to find.
-        var environments = database.GetTable<ExecutionEnvironment>().Query(m => m.Type == ExecutionEnvironmentType.Standalone && m.Name != "Integrated" && m.Path != "PowerShell 7" && m.Name != "PowerShell 7" && m.Name != "Windows PowerShell 5.1" && m.Path != "Universal.Agent");
+        var environments = database.GetTable<ExecutionEnvironment>().Query(m => m.Type == EnvironmentType.Custom && m.Name != "Integrated" && m.Path != "PowerShell 7" && m.Name != "PowerShell 7" && m.Name != "Windows PowerShell 5.1" && m.Path != "Universal.Agent");
 
         foreach (var environment in environments)
         {

@@ -122,7 +122,7 @@ namespace PowerShellUniversal.Health
                     // A throwing check is stored as Critical and also raises the failure event
                     // below.
                     _logger.LogError(ex, "Health check failed: " + ex.Message);
-                    check = new HealthCheck() { Status = HealthCheckLevel.Critical, Message = "Health check failed: " + ex.Message };
+                    check = new HealthCheck() { Status = HealthCheckLevel.Error, Message = "Health check failed: " + ex.Message };
                 }
 
                 // Built-in and script checks share one name space here, so a script check with a
@@ -144,10 +144,10 @@ namespace PowerShellUniversal.Health
 
                 // Only built-in checks raise OnHealthCheckFailure. Script checks below are stored
                 // without an event.
-                if (check.Status == HealthCheckLevel.Critical)
+                if (check.Status == HealthCheckLevel.Error)
                 {
                     scope.ServiceProvider.GetRequiredService<UniversalAutomation.IJobService>()
-                        .TriggerEvent(EventType.OnHealthCheckFailure, check, "data", false);
+                        .TriggerEvent(EventType.HealthCheckFailed, check, "data", false);
                 }
             }
 
@@ -179,7 +179,7 @@ namespace PowerShellUniversal.Health
                     // check.
                     check = customHealthPs.Invoke<HealthCheck>().FirstOrDefault() ?? new HealthCheck()
                     {
-                        Status = HealthCheckLevel.Healthy,
+                        Status = HealthCheckLevel.Ok,
                         Message = "Health check succeeded."
                     };
                 }
@@ -187,7 +187,7 @@ namespace PowerShellUniversal.Health
                 {
                     // Only terminating errors reach here and become Critical.
                     _logger.LogError(ex, "Health check failed: " + ex.Message);
-                    check = new HealthCheck() { Status = HealthCheckLevel.Critical, Message = "Health check failed: " + ex.Message };
+                    check = new HealthCheck() { Status = HealthCheckLevel.Error, Message = "Health check failed: " + ex.Message };
                 }
 
                 var existing = db.GetTable<HealthCheck>().Where(m => m.Name == customHealthCheck.Name && m.Computer == nodeNameService.GetNodeName() && m.Current == true).FirstOrDefault();

@@ -36,7 +36,7 @@ public class IisWebSocketCheck : IHealthCheck
                     {
                         return new HealthCheck()
                         {
-                            Status = HealthCheckLevel.OK,
+                            Status = HealthCheckLevel.Ok,
                             Message = "IIS WebSocket feature is enabled."
                         };
                     }
@@ -44,7 +44,7 @@ public class IisWebSocketCheck : IHealthCheck
                     {
                         return new HealthCheck()
                         {
-                            Status = HealthCheckLevel.Critical,
+                            Status = HealthCheckLevel.Error,
                             Message = "IIS WebSocket feature is not enabled."
                         };
                     }

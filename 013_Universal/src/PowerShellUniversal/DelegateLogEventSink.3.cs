@@ -3,11 +3,15 @@ using Microsoft.Extensions.Configuration;
 using Serilog;
 using Serilog.Events;
 using Serilog.Configuration;
+using ILogger = Serilog.ILogger;
 
 namespace PowerShellUniversal
 {
     public partial class DelegateLogEventSink : ILogger
     {
+        private static DelegateLogEventSink _instance;
+        private ILogger _inner;
+
         /// <summary>
         /// Disposes the previous logger, if disposable, before swapping, so the caller must not
         /// keep using the old one.
