@@ -14,6 +14,7 @@ namespace PowerShellUniversal.Health
     /// Runs the built-in checks and then the script-defined checks on the current node, keeping
     /// exactly one Current row per check name and node.
     /// </summary>
+    [Service(typeof(IHealthCheckService), ServiceLifetime.Singleton)]
     public class HealthCheckService : IHealthCheckService
     {
         private readonly IServiceProvider _serviceProvider;

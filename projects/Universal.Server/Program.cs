@@ -1,15 +1,21 @@
 using System;
 using System.IO;
+using Hangfire;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
+using PowerShellUniversal.Diagnostics;
 using PowerShellUniversal.Extensibility;
+using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Services;
+using Serilog;
+using StackExchange.Profiling;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
+using UniversalAutomation;
 using UniversalAutomation.Common;
 
 namespace Universal.Server;
@@ -31,6 +37,8 @@ public class Program
         // directory. Relative data paths in it resolve against the working directory.
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         var configuration = builder.Configuration;
+        // Run-time log levels (Logging:LogLevel:Default/Microsoft), over the settings files.
+        ((IConfigurationBuilder)configuration).Add(new PS1ConfigurationSource());
 
         // Plugins are loaded before the service provider exists, so they log through a factory of
         // their own.
@@ -64,6 +72,17 @@ public class Program
 
         pluginService.ConfigureHangfire(builder.Services, configuration);
 
+        // Logging: every ILogger<T> and Serilog's static Log write to the delegate sink, into which
+        // LogConfigService swaps the logger it builds (system log file, console, logging targets).
+        Log.Logger = DelegateLogEventSink.Instance;
+        builder.Services.AddSerilog(DelegateLogEventSink.Instance);
+        // Diagnostics: audit log, log export, log viewer; Application Insights when configured.
+        builder.Services.AddDiagnosticServices(configuration);
+        // Profiling: MiniProfiler.Current in the request pipeline (results under /profiler).
+        builder.Services.AddMiniProfiler();
+        // Health monitoring: records each minute's activity while the server runs.
+        builder.Services.AddHostedService(services => services.GetRequiredService<Universal.Server.Services.HealthMonitoringService>());
+
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
         builder.Services.AddServices();
@@ -81,6 +100,12 @@ public class Program
 
         pluginService.InitializePlugins(app.Services);
 
+        // The logging pipeline, from the stored logging targets and the system log settings.
+        app.Services.GetRequiredService<ILogConfigService>().Configure();
+        // Health checks: rerun every hour on every node (each stores its current result per node).
+        RecurringJob.AddOrUpdate<IHealthCheckService>("HealthChecks", m => m.RunChecksOnAllNodes(), Cron.Hourly());
+
+        app.UseMiniProfiler();
         app.UseRouting();
         pluginService.Configure(app);
 
@@ -90,6 +115,7 @@ public class Program
         }
 
         app.MapControllers();
+        app.MapHub<SystemLogHub>(SystemLogHub.Path);
         app.AddGrpcServices();
 
         return app;
