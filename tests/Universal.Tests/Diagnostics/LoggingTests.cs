@@ -1,0 +1,51 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using PowerShellUniversal;
+using PowerShellUniversal.Interfaces;
+using UniversalAutomation.ViewModels;
+using Xunit;
+
+namespace Universal.Tests.Diagnostics;
+
+public class LoggingTests
+{
+    [Fact]
+    public async Task RaisingTheLogLevelAtRunTimeWritesDebugLinesToTheSystemLog()
+    {
+        await using var server = await TestServer.StartAsync();
+        var logger = server.App.Services.GetRequiredService<ILogger<LoggingTests>>();
+        logger.LogDebug("debug line before the change");
+
+        // What the settings service does when LogLevel changes: store it, then reconfigure.
+        server.App.Services.GetRequiredService<IDatabase>().Insert(new Settings { LogLevel = "Debug" });
+        server.App.Services.GetRequiredService<ILogConfigService>().Configure();
+        logger.LogDebug("debug line after the change");
+
+        var log = server.ReadSystemLog();
+        Assert.Contains("[DBG][Universal.Tests.Diagnostics.LoggingTests] debug line after the change", log);
+        Assert.DoesNotContain("debug line before the change", log);
+    }
+
+    [Fact]
+    public async Task DatabaseTargetStoresUserLogsThatTheLogViewerReads()
+    {
+        await using var server = await TestServer.StartAsync();
+        var database = server.App.Services.GetRequiredService<IDatabase>();
+        database.Insert(new LoggingTarget { Type = "Database", Level = "Information", Scope = "User", Feature = "Api", Resource = "/hello" });
+        server.App.Services.GetRequiredService<ILogConfigService>().Configure();
+
+        using (LogContext.UserScope())
+        using (LogContext.Feature("Api"))
+        using (LogContext.Resource("/hello"))
+        {
+            Serilog.Log.Information("Hello from {Endpoint}", "/hello");
+        }
+        Serilog.Log.Information("A system line that the target does not take");
+
+        var page = new LogEntryPagedViewModel { Scope = "User", Feature = "Api", Resource = "/hello", Take = 10 };
+        var text = await server.App.Services.GetRequiredService<ILogViewerService>().GetLogTextAsync(page);
+        Assert.Contains("[Information] Hello from \"/hello\"", text);
+        Assert.Equal(1, page.Total);
+        Assert.Equal(Environment.MachineName, page.Page.Single().NodeName);
+    }
+}
