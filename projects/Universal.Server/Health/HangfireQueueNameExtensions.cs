@@ -5,12 +5,12 @@ namespace PowerShellUniversal
     public static class HangfireQueueNameExtensions
     {
         /// <summary>
-        /// Hangfire queue names hold only lower-case letters, digits, underscores and dashes, so a
-        /// computer name such as "WEB.01" becomes the queue "web_01".
+        /// A node's job queue, as MachineQueueAttribute and the node name service name it: lower
+        /// case, letters and digits only, e.g. "Web-01.Local" becomes "web01local".
         /// </summary>
         public static string ToHangfireQueueName(this string name)
         {
-            return new string(name.ToLowerInvariant().Select(c => char.IsAsciiLetterOrDigit(c) || c == '_' || c == '-' ? c : '_').ToArray());
+            return new string(name.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
         }
     }
 }

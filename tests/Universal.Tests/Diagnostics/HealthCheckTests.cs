@@ -1,0 +1,31 @@
+using Microsoft.Extensions.DependencyInjection;
+using PowerShellUniversal;
+using Xunit;
+
+namespace Universal.Tests.Diagnostics;
+
+public class HealthCheckTests
+{
+    [Fact]
+    public async Task RunningTheChecksStoresTheCurrentResultPerNodeAndAFailingScriptIsAnError()
+    {
+        await using var server = await TestServer.StartAsync();
+        var database = server.App.Services.GetRequiredService<IDatabase>();
+        database.Insert(new CustomHealthCheck { Name = "Failing script", ScriptBlock = "throw 'the service is down'" });
+        database.Insert(new CustomHealthCheck { Name = "Passing script", ScriptBlock = "New-Object PowerShellUniversal.HealthCheck -Property @{ Status = 'Warning'; Message = 'almost full' }" });
+
+        var checks = server.App.Services.GetRequiredService<IHealthCheckService>();
+        checks.RunChecks();
+        checks.RunChecks();
+
+        var current = database.Get<HealthCheck>().Where(m => m.Current).ToDictionary(m => m.Name);
+        Assert.All(current.Values, m => Assert.Equal(Environment.MachineName, m.Computer));
+        Assert.Equal(HealthCheckLevel.Error, current["Failing script"].Status);
+        Assert.Contains("the service is down", current["Failing script"].Message);
+        Assert.Equal(HealthCheckLevel.Warning, current["Passing script"].Status);
+        Assert.Contains("Memory Utilization", current.Keys);
+        Assert.Equal("Disk Space", current["Disk Space"].Name);
+        // The second run demoted the first run's rows.
+        Assert.Equal(2, database.Get<HealthCheck>().Count(m => m.Name == "Failing script"));
+    }
+}
