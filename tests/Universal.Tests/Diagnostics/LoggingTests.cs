@@ -17,7 +17,10 @@ public class LoggingTests
         logger.LogDebug("debug line before the change");
 
         // What the settings service does when LogLevel changes: store it, then reconfigure.
-        server.App.Services.GetRequiredService<IDatabase>().Insert(new Settings { LogLevel = "Debug" });
+        var database = server.App.Services.GetRequiredService<IDatabase>();
+        var settings = database.Get<Settings>().FirstOrDefault() ?? database.InsertAsync(new Settings()).Result;
+        settings.LogLevel = "Debug";
+        database.Update(settings);
         server.App.Services.GetRequiredService<ILogConfigService>().Configure();
         logger.LogDebug("debug line after the change");
 
