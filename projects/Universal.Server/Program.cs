@@ -8,6 +8,9 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
 using PowerShellUniversal.Diagnostics;
+using PowerShellUniversal.Automation;
+using PowerShellUniversal.Automation.Middleware;
+using PowerShellUniversal.Authentication;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Services;
@@ -71,8 +74,6 @@ public class Program
             feature.AddServices(builder.Services, configuration);
         }
 
-        pluginService.ConfigureHangfire(builder.Services, configuration);
-
         // Logging: every ILogger<T> and Serilog's static Log write to the delegate sink, into which
         // LogConfigService swaps the logger it builds (system log file, console, logging targets).
         Log.Logger = DelegateLogEventSink.Instance;
@@ -83,6 +84,15 @@ public class Program
         builder.Services.AddMiniProfiler();
         // Health monitoring: records each minute's activity while the server runs.
         builder.Services.AddHostedService(services => services.GetRequiredService<Universal.Server.Services.HealthMonitoringService>());
+
+        // Automation: Hangfire (its storage from the database plugin), the execution services and
+        // the job chain; the Hangfire server works this node's queue and the default one; the
+        // integrated gRPC host child processes call back on (IClient.InstancePort).
+        builder.Services.AddAutomationServices(configuration, pluginService);
+        builder.Services.AddHangfireServer(options => options.Queues = new[] { new NodeNameService(configuration).GetQueueName(), "default" });
+        builder.Services.AddSingleton<IntegratedClient>();
+        builder.Services.AddSingleton<IClient>(services => services.GetRequiredService<IntegratedClient>());
+        builder.Services.AddHostedService(services => services.GetRequiredService<IntegratedClient>());
 
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
@@ -100,10 +110,20 @@ public class Program
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();
 
+        // Sign-in and permissions (011): the sign-in methods as plug-in features, then the
+        // schemes (cookie "Cookies", app-token bearer, PSU integrated, Basic...), identities, app
+        // tokens and the permission policies.
+        pluginService.RegisterPlugin(new AuthenticationPlugin());
+        builder.Services.AddHttpContextAccessor();
+        builder.Services.AddAuthenticationServices(configuration, pluginService);
+
         // Configuration scripts whose services no part registers yet are left out, so the others are read.
         var startLogger = loggerFactory.CreateLogger<Program>();
         builder.Services.RemoveUnsatisfiedConfigurationScripts((script, missing) =>
             startLogger.LogWarning("{Script} is not read: nothing provides its {Service}.", script.Name, missing.Name));
+
+        // Wraps every model service registered above in the middleware pipeline, so it comes last.
+        builder.Services.AddModelServiceMiddleware();
 
         var app = builder.Build();
         app.Lifetime.ApplicationStopped.Register(loggerFactory.Dispose);
@@ -117,7 +137,12 @@ public class Program
 
         app.UseMiniProfiler();
         app.UseRouting();
+        // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
+        app.UseAuthentication();
+        app.UseAuthorization();
         pluginService.Configure(app);
+        ServiceProviderHangfireFilter.ScopeFactory = app.Services.GetRequiredService<IServiceScopeFactory>();
+        app.UseAutomationServices();
 
         foreach (var feature in pluginService.GetFeatures<IEndpointRouterBuilderFeature>())
         {
