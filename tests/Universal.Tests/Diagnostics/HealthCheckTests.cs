@@ -11,6 +11,7 @@ public class HealthCheckTests
     {
         await using var server = await TestServer.StartAsync();
         var database = server.App.Services.GetRequiredService<IDatabase>();
+        database.Insert(new ExecutionEnvironment { Name = "Moved pwsh", Path = "/nowhere/pwsh", Type = EnvironmentType.Custom });
         database.Insert(new CustomHealthCheck { Name = "Failing script", ScriptBlock = "throw 'the service is down'" });
         database.Insert(new CustomHealthCheck { Name = "Passing script", ScriptBlock = "New-Object PowerShellUniversal.HealthCheck -Property @{ Status = 'Warning'; Message = 'almost full' }" });
 
@@ -23,6 +24,7 @@ public class HealthCheckTests
         Assert.Equal(HealthCheckLevel.Error, current["Failing script"].Status);
         Assert.Contains("the service is down", current["Failing script"].Message);
         Assert.Equal(HealthCheckLevel.Warning, current["Passing script"].Status);
+        Assert.Equal(HealthCheckLevel.Error, current["Missing Environment"].Status);
         Assert.Contains("Memory Utilization", current.Keys);
         Assert.Equal("Disk Space", current["Disk Space"].Name);
         // The second run demoted the first run's rows.
