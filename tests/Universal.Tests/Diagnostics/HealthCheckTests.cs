@@ -9,11 +9,13 @@ public class HealthCheckTests
     [Fact]
     public async Task RunningTheChecksStoresTheCurrentResultPerNodeAndAFailingScriptIsAnError()
     {
-        await using var server = await TestServer.StartAsync();
+        // The custom checks, as New-PSUHealthCheck writes them in the repository.
+        await using var server = await TestServer.StartAsync(("healthChecks.ps1", """
+            New-PSUHealthCheck -Name 'Failing script' -ScriptBlock { throw 'the service is down' }
+            New-PSUHealthCheck -Name 'Passing script' -ScriptBlock { [PowerShellUniversal.HealthCheck]@{ Status = 'Warning'; Message = 'almost full' } }
+            """));
         var database = server.App.Services.GetRequiredService<IDatabase>();
         database.Insert(new ExecutionEnvironment { Name = "Moved pwsh", Path = "/nowhere/pwsh", Type = EnvironmentType.Custom });
-        database.Insert(new CustomHealthCheck { Name = "Failing script", ScriptBlock = "throw 'the service is down'" });
-        database.Insert(new CustomHealthCheck { Name = "Passing script", ScriptBlock = "New-Object PowerShellUniversal.HealthCheck -Property @{ Status = 'Warning'; Message = 'almost full' }" });
 
         var checks = server.App.Services.GetRequiredService<IHealthCheckService>();
         checks.RunChecks();

@@ -17,16 +17,24 @@ internal sealed class TestServer : IAsyncDisposable
     public WebApplication App { get; private set; }
     public string LogFolder => Path.Combine(Folder, "Logs");
 
-    public static async Task<TestServer> StartAsync(params string[] args)
+    /// <summary>
+    /// Starts the server; configurationFiles are written to the repository's .universal folder first.
+    /// </summary>
+    public static async Task<TestServer> StartAsync(params (string Name, string Text)[] configurationFiles)
     {
         var server = new TestServer();
+        var universal = Directory.CreateDirectory(Path.Combine(server.Folder, "Repository", ".universal")).FullName;
+        foreach (var (name, text) in configurationFiles)
+        {
+            File.WriteAllText(Path.Combine(universal, name), text);
+        }
         server.App = Universal.Server.Program.CreateApplication(new[]
         {
             "--urls", "http://127.0.0.1:0",
             $"--Data:ConnectionString=Data Source={Path.Combine(server.Folder, "psu.db")}",
             $"--Data:RepositoryPath={Path.Combine(server.Folder, "Repository")}",
             $"--SystemLogPath={Path.Combine(server.LogFolder, "systemLog.txt")}"
-        }.Concat(args).ToArray());
+        });
         await server.App.StartAsync();
         return server;
     }
