@@ -4,16 +4,13 @@ using Xunit;
 
 namespace Universal.Tests.Diagnostics;
 
-public class HealthCheckTests
+[Collection("Diagnostics")]
+public class HealthCheckTests(TestServer server)
 {
     [Fact]
     public async Task RunningTheChecksStoresTheCurrentResultPerNodeAndAFailingScriptIsAnError()
     {
-        // The custom checks, as New-PSUHealthCheck writes them in the repository.
-        await using var server = await TestServer.StartAsync(("healthChecks.ps1", """
-            New-PSUHealthCheck -Name 'Failing script' -ScriptBlock { throw 'the service is down' }
-            New-PSUHealthCheck -Name 'Passing script' -ScriptBlock { [PowerShellUniversal.HealthCheck]@{ Status = 'Warning'; Message = 'almost full' } }
-            """));
+        // The custom checks come from the repository's healthChecks.ps1 (TestServer.HealthChecks).
         var database = server.App.Services.GetRequiredService<IDatabase>();
         database.Insert(new ExecutionEnvironment { Name = "Moved pwsh", Path = "/nowhere/pwsh", Type = EnvironmentType.Custom });
 

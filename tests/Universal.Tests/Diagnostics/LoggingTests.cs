@@ -7,12 +7,12 @@ using Xunit;
 
 namespace Universal.Tests.Diagnostics;
 
-public class LoggingTests
+[Collection("Diagnostics")]
+public class LoggingTests(TestServer server)
 {
     [Fact]
     public async Task RaisingTheLogLevelAtRunTimeWritesDebugLinesToTheSystemLog()
     {
-        await using var server = await TestServer.StartAsync();
         var logger = server.App.Services.GetRequiredService<ILogger<LoggingTests>>();
         logger.LogDebug("debug line before the change");
 
@@ -32,7 +32,6 @@ public class LoggingTests
     [Fact]
     public async Task DatabaseTargetStoresUserLogsThatTheLogViewerReads()
     {
-        await using var server = await TestServer.StartAsync();
         var database = server.App.Services.GetRequiredService<IDatabase>();
         database.Insert(new LoggingTarget { Type = "Database", Level = "Information", Scope = "User", Feature = "Api", Resource = "/hello" });
         server.App.Services.GetRequiredService<ILogConfigService>().Configure();

@@ -6,12 +6,12 @@ using Xunit;
 
 namespace Universal.Tests.Diagnostics;
 
-public class ProfilerTests
+[Collection("Diagnostics")]
+public class ProfilerTests(TestServer server)
 {
     [Fact]
     public async Task EachRequestIsProfiledAndTheProfilerStepsTimeTheirWork()
     {
-        await using var server = await TestServer.StartAsync();
         using var client = new HttpClient();
         var response = await client.GetAsync(server.App.Urls.Single() + "/anything");
         Assert.True(response.Headers.Contains("X-MiniProfiler-Ids"));

@@ -8,35 +8,32 @@ using Xunit;
 namespace Universal.Tests.Diagnostics;
 
 /// <summary>
-/// The real server (Program.CreateApplication) on a temporary data folder, with its system log in
-/// that folder.
+/// One real server (Program.CreateApplication) for the diagnostics tests, on a temporary data
+/// folder with its system log in that folder and the custom health checks in the repository.
 /// </summary>
-internal sealed class TestServer : IAsyncDisposable
+public sealed class TestServer : IAsyncLifetime
 {
+    public const string HealthChecks = """
+        New-PSUHealthCheck -Name 'Failing script' -ScriptBlock { throw 'the service is down' }
+        New-PSUHealthCheck -Name 'Passing script' -ScriptBlock { [PowerShellUniversal.HealthCheck]@{ Status = 'Warning'; Message = 'almost full' } }
+        """;
+
     public string Folder { get; } = Directory.CreateTempSubdirectory("psu-diag-").FullName;
     public WebApplication App { get; private set; }
     public string LogFolder => Path.Combine(Folder, "Logs");
 
-    /// <summary>
-    /// Starts the server; configurationFiles are written to the repository's .universal folder first.
-    /// </summary>
-    public static async Task<TestServer> StartAsync(params (string Name, string Text)[] configurationFiles)
+    public async Task InitializeAsync()
     {
-        var server = new TestServer();
-        var universal = Directory.CreateDirectory(Path.Combine(server.Folder, "Repository", ".universal")).FullName;
-        foreach (var (name, text) in configurationFiles)
-        {
-            File.WriteAllText(Path.Combine(universal, name), text);
-        }
-        server.App = Universal.Server.Program.CreateApplication(new[]
+        var universal = Directory.CreateDirectory(Path.Combine(Folder, "Repository", ".universal")).FullName;
+        File.WriteAllText(Path.Combine(universal, "healthChecks.ps1"), HealthChecks);
+        App = Universal.Server.Program.CreateApplication(new[]
         {
             "--urls", "http://127.0.0.1:0",
-            $"--Data:ConnectionString=Data Source={Path.Combine(server.Folder, "psu.db")}",
-            $"--Data:RepositoryPath={Path.Combine(server.Folder, "Repository")}",
-            $"--SystemLogPath={Path.Combine(server.LogFolder, "systemLog.txt")}"
+            $"--Data:ConnectionString=Data Source={Path.Combine(Folder, "psu.db")}",
+            $"--Data:RepositoryPath={Path.Combine(Folder, "Repository")}",
+            $"--SystemLogPath={Path.Combine(LogFolder, "systemLog.txt")}"
         });
-        await server.App.StartAsync();
-        return server;
+        await App.StartAsync();
     }
 
     /// <summary>The text of the system log files (daily files: systemLogYYYYMMDD.txt).</summary>
@@ -46,10 +43,15 @@ internal sealed class TestServer : IAsyncDisposable
         return new StreamReader(stream).ReadToEnd();
     }));
 
-    public async ValueTask DisposeAsync()
+    public async Task DisposeAsync()
     {
         await App.StopAsync();
         await App.DisposeAsync();
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
+}
+
+[CollectionDefinition("Diagnostics")]
+public class DiagnosticsCollection : ICollectionFixture<TestServer>
+{
 }
