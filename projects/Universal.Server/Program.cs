@@ -1,21 +1,26 @@
 using System;
 using System.IO;
+using Hangfire;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
-using Hangfire;
+using PowerShellUniversal.Diagnostics;
 using PowerShellUniversal.Automation;
 using PowerShellUniversal.Automation.Middleware;
 using PowerShellUniversal.Authentication;
 using PowerShellUniversal.Extensibility;
+using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Git;
 using PowerShellUniversal.Services;
+using Serilog;
+using StackExchange.Profiling;
 using Universal.Server.Configuration;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
+using UniversalAutomation;
 using UniversalAutomation.Common;
 
 namespace Universal.Server;
@@ -45,6 +50,8 @@ public class Program
         // directory. Relative data paths in it resolve against the working directory.
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         var configuration = builder.Configuration;
+        // Run-time log levels (Logging:LogLevel:Default/Microsoft), over the settings files.
+        ((IConfigurationBuilder)configuration).Add(new PS1ConfigurationSource());
 
         // --appsettings <file> (passed by psu) adds a settings file; the command line still wins.
         if (configuration["appsettings"] is { Length: > 0 } settingsFile)
@@ -81,6 +88,17 @@ public class Program
         {
             feature.AddServices(builder.Services, configuration);
         }
+
+        // Logging: every ILogger<T> and Serilog's static Log write to the delegate sink, into which
+        // LogConfigService swaps the logger it builds (system log file, console, logging targets).
+        Log.Logger = DelegateLogEventSink.Instance;
+        builder.Services.AddSerilog(DelegateLogEventSink.Instance);
+        // Diagnostics: audit log, log export, log viewer; Application Insights when configured.
+        builder.Services.AddDiagnosticServices(configuration);
+        // Profiling: MiniProfiler.Current in the request pipeline (results under /profiler).
+        builder.Services.AddMiniProfiler();
+        // Health monitoring: records each minute's activity while the server runs.
+        builder.Services.AddHostedService(services => services.GetRequiredService<Universal.Server.Services.HealthMonitoringService>());
 
         // Automation: Hangfire (its storage from the database plugin), the execution services and
         // the job chain; the Hangfire server works this node's queue and the default one; the
@@ -132,6 +150,12 @@ public class Program
 
         pluginService.InitializePlugins(app.Services);
 
+        // The logging pipeline, from the stored logging targets and the system log settings.
+        app.Services.GetRequiredService<ILogConfigService>().Configure();
+        // Health checks: rerun every hour on every node (each stores its current result per node).
+        RecurringJob.AddOrUpdate<IHealthCheckService>("HealthChecks", m => m.RunChecksOnAllNodes(), Cron.Hourly());
+
+        app.UseMiniProfiler();
         app.UseRouting();
         // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
         app.UseAuthentication();
@@ -146,6 +170,7 @@ public class Program
         }
 
         app.MapControllers();
+        app.MapHub<SystemLogHub>(SystemLogHub.Path);
         app.AddGrpcServices();
 
         return app;
