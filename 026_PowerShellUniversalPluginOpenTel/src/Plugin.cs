@@ -17,6 +17,7 @@ public class Plugin : IPlugin
     /// Built fresh on every read, so each enumeration yields a new ServiceConfigFeature instance.
     /// </summary>
     public IEnumerable<IFeature> Features => new IFeature[] {
-            new ServiceConfigFeature()
+            new ServiceConfigFeature(),
+            new Metrics.EndpointMetricsFeature()
         };
 }
