@@ -6,8 +6,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
+using PowerShellUniversal.Authentication;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Services;
+using Universal.Server.Configuration;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
 using UniversalAutomation.Common;
@@ -70,11 +72,27 @@ public class Program
         builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
         builder.Services.AddCodeFirstGrpc();
 
+        // The configuration repository: serializer, configuration scripts, the watcher that reads
+        // .universal/*.ps1 at start and on change.
+        builder.Services.AddConfigurationServices();
+
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
         builder.Services.AddControllers();
         builder.Services.AddSignalR();
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();
+
+        // Sign-in and permissions (011): the sign-in methods as plug-in features, then the
+        // schemes (cookie "Cookies", app-token bearer, PSU integrated, Basic...), identities, app
+        // tokens and the permission policies.
+        pluginService.RegisterPlugin(new AuthenticationPlugin());
+        builder.Services.AddHttpContextAccessor();
+        builder.Services.AddAuthenticationServices(configuration, pluginService);
+
+        // Configuration scripts whose services no part registers yet are left out, so the others are read.
+        var startLogger = loggerFactory.CreateLogger<Program>();
+        builder.Services.RemoveUnsatisfiedConfigurationScripts((script, missing) =>
+            startLogger.LogWarning("{Script} is not read: nothing provides its {Service}.", script.Name, missing.Name));
 
         var app = builder.Build();
         app.Lifetime.ApplicationStopped.Register(loggerFactory.Dispose);
@@ -82,6 +100,9 @@ public class Program
         pluginService.InitializePlugins(app.Services);
 
         app.UseRouting();
+        // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
+        app.UseAuthentication();
+        app.UseAuthorization();
         pluginService.Configure(app);
 
         foreach (var feature in pluginService.GetFeatures<IEndpointRouterBuilderFeature>())

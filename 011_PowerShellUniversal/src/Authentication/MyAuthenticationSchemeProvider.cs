@@ -125,10 +125,11 @@ namespace PowerShellUniversal.Authentication
             }
             return type switch {
                 AuthenticationMethodType.None => "Cookies",
+                AuthenticationMethodType.Form => "Cookies",
                 AuthenticationMethodType.Windows => "Negotiate",
                 AuthenticationMethodType.Certificate => "Certificate",
                 AuthenticationMethodType.Saml2 => "Saml2",
-                AuthenticationMethodType.WsFederation => "WsFederation",
+                AuthenticationMethodType.WSFederation => "WsFederation",
                 AuthenticationMethodType.OpenIDConnect => "OpenIdConnect",
                 AuthenticationMethodType.Daldevel => DaldevelAuthenticationMethod.AuthenticationScheme,
                 
@@ -196,7 +197,7 @@ namespace PowerShellUniversal.Authentication
             if (type == AuthenticationMethodType.Daldevel)
                 return schemeType == SchemeType.Challenge ? DaldevelAuthenticationMethod.AuthenticationScheme : "Cookies";
 
-            if (type == AuthenticationMethodType.None)
+            if (type == AuthenticationMethodType.None || type == AuthenticationMethodType.Form)
                 return "Cookies";
 
             if (type == AuthenticationMethodType.Certificate)
@@ -228,7 +229,7 @@ namespace PowerShellUniversal.Authentication
                 };
             }
 
-            if (type == AuthenticationMethodType.WsFederation)
+            if (type == AuthenticationMethodType.WSFederation)
             {
                 return schemeType switch
                 {
