@@ -7,12 +7,14 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
 using PowerShellUniversal.Authentication;
+using PowerShellUniversal.Desktop.Server;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Services;
 using Universal.Server.Configuration;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
 using UniversalAutomation.Common;
+using UniversalAutomation.Services;
 
 namespace Universal.Server;
 
@@ -39,6 +41,8 @@ public class Program
         var loggerFactory = LoggerFactory.Create(logging => logging.AddConfiguration(configuration.GetSection("Logging")).AddConsole());
         var pluginService = new PluginService(configuration, loggerFactory.CreateLogger<PluginService>());
         pluginService.LoadPlugins();
+        // The desktop features (021) are the server's own plug-in: hot keys, protocol handlers, system events.
+        pluginService.RegisterPlugin(new DesktopPlugin());
 
         builder.Services.AddSingleton<PowerShellUniversal.Extensibility.IPluginService>(pluginService);
         builder.Services.AddSingleton<ISystemPluginService>(pluginService);
@@ -75,6 +79,11 @@ public class Program
         // The configuration repository: serializer, configuration scripts, the watcher that reads
         // .universal/*.ps1 at start and on change.
         builder.Services.AddConfigurationServices();
+        // Plug-in resources kept in configuration files (the desktop's hotkeys.ps1, protocolHandlers.ps1, systemEvents.ps1).
+        foreach (var resource in pluginService.GetFeatures<IResourceFeature>().Where(m => m.Type == ResourceType.Script))
+        {
+            builder.Services.AddTransient<IConfigurationScript>(resource.GetScript);
+        }
 
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
         builder.Services.AddControllers();

@@ -163,6 +163,14 @@ namespace PowerShellUniversal
         ITable<AccessControl> AccessControls { get; }
 
         /// <summary>
+        /// Gets the desktop configuration (hotkeys.ps1, fileAssociations.ps1, protocolHandlers.ps1, systemEvents.ps1)
+        /// </summary>
+        ITable<HotKey> HotKeys { get; }
+        ITable<FileAssociation> FileAssociations { get; }
+        ITable<ProtocolHandler> ProtocolHandlers { get; }
+        ITable<SystemEvent> SystemEvents { get; }
+
+        /// <summary>
         /// Gets the current API keys
         /// </summary>
         ITable<AppToken> AppTokens { get; }

@@ -27,9 +27,9 @@ public static class DesktopHubExtensions
 public class DesktopHub : Hub
 {
     private readonly IDatabase _database;
-    private readonly UniversalAutomation.IClient _universalClient;
+    private readonly IClient _universalClient;
 
-    public DesktopHub(IDatabase database, UniversalAutomation.IClient universalClient)
+    public DesktopHub(IDatabase database, IClient universalClient)
     {
         _database = database;
         _universalClient = universalClient;
@@ -52,18 +52,18 @@ public class DesktopHub : Hub
             return;
         }
 
-        var context = new UniversalAutomation.JobContext
+        var context = new JobContext
         {
             Roles = new[] { "Administrator"},
                 ScriptFullPath = assoc.Script,
                 Environment = assoc.Environment,
                 Credential = assoc.Credential,
                 ParentJobId = -1,
-                JobParameters = new List<UniversalAutomation.JobParameter> {
-                new UniversalAutomation.JobParameter {
+                JobParameters = new List<JobParameter> {
+                new JobParameter {
                     Name = "FileAssocation", Value = System.Management.Automation.PSSerializer.Serialize(assoc), Type = typeof(FileAssociation).Name
                         } ,
-                        new UniversalAutomation.JobParameter {
+                        new JobParameter {
                     Name = "File", Value = System.Management.Automation.PSSerializer.Serialize(file), Type = typeof(string).Name
                         }
                 }
@@ -71,7 +71,7 @@ public class DesktopHub : Hub
 
         foreach (var p in assoc.Parameters)
         {
-            context.JobParameters.Add(new UniversalAutomation.JobParameter
+            context.JobParameters.Add(new JobParameter
             {
                 Name = p.Name,
                     Value = p.Value,
@@ -90,18 +90,18 @@ public class DesktopHub : Hub
             return;
         }
 
-        var context = new UniversalAutomation.JobContext
+        var context = new JobContext
         {
             Roles = new[] { "Administrator"},
                 ScriptFullPath = assoc.Script,
                 Environment = assoc.Environment,
                 Credential = assoc.Credential,
                 ParentJobId = -1,
-                JobParameters = new List<UniversalAutomation.JobParameter> {
-                new UniversalAutomation.JobParameter {
+                JobParameters = new List<JobParameter> {
+                new JobParameter {
                     Name = "ProtocolHandler", Value = System.Management.Automation.PSSerializer.Serialize(assoc), Type = typeof(ProtocolHandler).Name
                         } ,
-                        new UniversalAutomation.JobParameter {
+                        new JobParameter {
                     Name = "ProtocolUri", Value = System.Management.Automation.PSSerializer.Serialize(protocolArg), Type = typeof(string).Name
                         }
                 }
@@ -109,7 +109,7 @@ public class DesktopHub : Hub
 
         foreach (var p in assoc.Parameters)
         {
-            context.JobParameters.Add(new UniversalAutomation.JobParameter
+            context.JobParameters.Add(new JobParameter
             {
                 Name = p.Name,
                     Value = p.Value,
@@ -125,15 +125,15 @@ public class DesktopHub : Hub
     public void HotKeyInvoked(long id)
     {
         var hotKey = _database.HotKeys.Get(id);
-        var context = new UniversalAutomation.JobContext
+        var context = new JobContext
         {
             Roles = new[] { "Administrator"},
                 ScriptFullPath = hotKey.Script,
                 Environment = hotKey.Environment,
                 Credential = hotKey.Credential,
                 ParentJobId = -1,
-                JobParameters = new List<UniversalAutomation.JobParameter> {
-                new UniversalAutomation.JobParameter {
+                JobParameters = new List<JobParameter> {
+                new JobParameter {
                     Name = "HotKey", Value = System.Management.Automation.PSSerializer.Serialize(hotKey), Type = typeof(HotKey).Name
                         }
                 }
@@ -141,7 +141,7 @@ public class DesktopHub : Hub
 
         foreach (var p in hotKey.Parameters)
         {
-            context.JobParameters.Add(new UniversalAutomation.JobParameter
+            context.JobParameters.Add(new JobParameter
             {
                 Name = p.Name,
                     Value = p.Value,

@@ -35,22 +35,22 @@ public abstract class ResourceFeature<T> : IResourceFeature where T : class, IMo
         Properties.AccessControls.Add(new AccessControl()
         {
             Role = "Administrator",
-            Type = AccessControlType.Read | AccessControlType.Link | AccessControlType.WriteOnCreate | AccessControlType.Write | AccessControlType.Delete
+            Type = AccessControlType.View | AccessControlType.Execute | AccessControlType.Create | AccessControlType.Edit | AccessControlType.Delete
         });
         Properties.AccessControls.Add(new AccessControl()
         {
             Role = "Operator",
-            Type = AccessControlType.Read | AccessControlType.Link | AccessControlType.WriteOnCreate | AccessControlType.Write | AccessControlType.Delete
+            Type = AccessControlType.View | AccessControlType.Execute | AccessControlType.Create | AccessControlType.Edit | AccessControlType.Delete
         });
         Properties.AccessControls.Add(new AccessControl()
         {
             Role = "Executor",
-            Type = AccessControlType.Read | AccessControlType.Link
+            Type = AccessControlType.View | AccessControlType.Execute
         });
         Properties.AccessControls.Add(new AccessControl()
         {
             Role = "Reader",
-            Type = AccessControlType.Read
+            Type = AccessControlType.View
         });
     }
 
@@ -77,13 +77,12 @@ public abstract class ResourceFeature<T> : IResourceFeature where T : class, IMo
         {
             type = ResourceFieldType.Enum;
             // Values the caller already put in EnumValues keep their labels; only missing ones are
-            // filled from the enum names. The int cast throws for enums whose underlying type is
-            // not int.
+            // filled from the enum names, keyed by their numeric value.
             foreach(var item in Enum.GetValues(prop.PropertyType))
             {
-                if(options.EnumValues.ContainsKey((int)item) == false)
+                if(options.EnumValues.ContainsKey(Convert.ToInt32(item)) == false)
                 {
-                    options.EnumValues.Add((int)item, item.ToString());
+                    options.EnumValues.Add(Convert.ToInt32(item), item.ToString());
                 }
             }
         }

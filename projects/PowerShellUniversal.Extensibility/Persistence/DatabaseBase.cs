@@ -63,12 +63,13 @@ public abstract class DatabaseBase : IDatabase
     }
 
     /// <summary>
-    /// Returns null for a model type that has no table.
+    /// Returns null for a model type that has no table, neither the provider's nor a plug-in's.
     /// </summary>
     public ITable<T> GetTable<T>() where T : IModel
     {
         _ = _initialized.Value;
-        return _tables.TryGetValue(typeof(T), out var table) ? table as ITable<T> : null;
+        // Then the tables plug-ins added (IPersistenceExtension), e.g. the desktop's in-memory ones.
+        return (_tables.TryGetValue(typeof(T), out var table) ? table : (ServiceProvider?.GetService(typeof(IPluginTableService)) as IPluginTableService)?.GetTables().GetValueOrDefault(typeof(T))) as ITable<T>;
     }
 
     public void ClearCache()
@@ -184,6 +185,10 @@ public abstract class DatabaseBase : IDatabase
     public bool Any<T>(Expression<Func<T, bool>> predicate) where T : IModel => GetTable<T>().Any(predicate);
 
     public ITable<AccessControl> AccessControls => GetTable<AccessControl>();
+    public ITable<HotKey> HotKeys => GetTable<HotKey>();
+    public ITable<FileAssociation> FileAssociations => GetTable<FileAssociation>();
+    public ITable<ProtocolHandler> ProtocolHandlers => GetTable<ProtocolHandler>();
+    public ITable<SystemEvent> SystemEvents => GetTable<SystemEvent>();
     public ITable<AppToken> AppTokens => GetTable<AppToken>();
     public ITable<AuthenticationMethod> AuthenticationMethods => GetTable<AuthenticationMethod>();
     public ITable<Computer> Computers => GetTable<Computer>();

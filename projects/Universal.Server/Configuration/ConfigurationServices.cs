@@ -28,7 +28,8 @@ public static class ConfigurationServices
         typeof(EnvironmentsConfigurationScript), typeof(ScriptsConfigurationScript), typeof(EndpointsDocumentationConfigurationScript),
         typeof(EndpointsConfigurationScript), typeof(SchedulesConfigurationScript), typeof(RateLimitsConfigurationScript),
         typeof(TriggersConfigurationScript), typeof(LoginPageConfigurationScript),
-        typeof(ProtocolHandlerConfigurationScript), typeof(FileAssociationConfigurationScript),
+        // protocolHandlers.ps1 comes with the desktop plug-in's ProtocolHandlerResource.
+        typeof(FileAssociationConfigurationScript),
     };
 
     public static IServiceCollection AddConfigurationServices(this IServiceCollection services)

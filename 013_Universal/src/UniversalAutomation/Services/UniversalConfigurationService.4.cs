@@ -96,6 +96,10 @@ namespace UniversalAutomation.Services
                     _ = await this.Read<TestFile>(syncContext, cancellationToken);
                     _ = await this.Read<AiTool>(syncContext, cancellationToken);
                     _ = await this.Read<McpServer>(syncContext, cancellationToken);
+                    _ = await this.Read<HotKey>(syncContext, cancellationToken);
+                    _ = await this.Read<ProtocolHandler>(syncContext, cancellationToken);
+                    _ = await this.Read<FileAssociation>(syncContext, cancellationToken);
+                    _ = await this.Read<SystemEvent>(syncContext, cancellationToken);
 
                     // Now make sure our graph is rooted, so any PowerShell functions needed are discovered
                     var settings = _configService.GetSettings();

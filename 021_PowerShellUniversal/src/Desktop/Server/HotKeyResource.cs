@@ -14,7 +14,7 @@ namespace PowerShellUniversal.Desktop.Server
     /// </summary>
     public class HotKeyResource : ResourceFeature<HotKey>
     {
-        public override ResourceType Type => ResourceType.Feature;
+        public override ResourceType Type => ResourceType.Script;
 
         public HotKeyResource()
         {
@@ -38,12 +38,11 @@ namespace PowerShellUniversal.Desktop.Server
             var hubContext = serviceProvider.GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<DesktopHub>>();
             var configurationService = serviceProvider.GetRequiredService<IConfigurationService>();
             var database = serviceProvider.GetRequiredService<IDatabase>();
-            var gitService = serviceProvider.GetRequiredService<IGitService>();
             var logger = serviceProvider.GetRequiredService<ILogger<ConfigurationScript<HotKey>>>();
 
             // Only hotkeys get the SignalR hub context, which the configuration script receives
             // for use with DesktopHub.
-            return new HotKeyConfigurationScript(hubContext, configurationService, database, gitService, logger, serviceProvider);
+            return new HotKeyConfigurationScript(hubContext, configurationService, database, logger, serviceProvider);
         }
 
     }

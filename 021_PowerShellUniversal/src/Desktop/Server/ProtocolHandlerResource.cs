@@ -12,7 +12,7 @@ namespace PowerShellUniversal.Desktop.Server
     /// </summary>
     public class ProtocolHandlerResource : ResourceFeature<ProtocolHandler>
     {
-        public override ResourceType Type => ResourceType.Feature;
+        public override ResourceType Type => ResourceType.Script;
 
         public ProtocolHandlerResource()
         {
@@ -31,12 +31,11 @@ namespace PowerShellUniversal.Desktop.Server
         {
             var configurationService = serviceProvider.GetRequiredService<IConfigurationService>();
             var database = serviceProvider.GetRequiredService<IDatabase>();
-            var gitService = serviceProvider.GetRequiredService<IGitService>();
             var logger = serviceProvider.GetRequiredService<ILogger<ConfigurationScript<ProtocolHandler>>>();
 
             // Unlike hotkeys and system events, this script receives neither a hub context nor the
             // system event service.
-            return new ProtocolHandlerConfigurationScript(configurationService, database, gitService, logger, serviceProvider);
+            return new ProtocolHandlerConfigurationScript(configurationService, database, logger, serviceProvider);
         }
     }
 }

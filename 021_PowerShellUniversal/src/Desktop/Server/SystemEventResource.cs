@@ -13,7 +13,7 @@ namespace PowerShellUniversal.Desktop.Server
     /// </summary>
     public class SystemEventResource : ResourceFeature<SystemEvent>
     {
-        public override ResourceType Type => ResourceType.Feature;
+        public override ResourceType Type => ResourceType.Script;
 
         public SystemEventResource()
         {
@@ -35,10 +35,9 @@ namespace PowerShellUniversal.Desktop.Server
             var systemEventService = serviceProvider.GetRequiredService<ISystemEventService>();
             var configurationService = serviceProvider.GetRequiredService<IConfigurationService>();
             var database = serviceProvider.GetRequiredService<IDatabase>();
-            var gitService = serviceProvider.GetRequiredService<IGitService>();
             var logger = serviceProvider.GetRequiredService<ILogger<ConfigurationScript<SystemEvent>>>();
 
-            return new SystemEventConfigurationScript(systemEventService, configurationService, database, gitService, logger, serviceProvider);
+            return new SystemEventConfigurationScript(systemEventService, configurationService, database, logger, serviceProvider);
         }
     }
 }

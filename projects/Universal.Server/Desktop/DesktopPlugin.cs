@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using PowerShellUniversal.Extensibility;
+
+namespace PowerShellUniversal.Desktop.Server;
+
+/// <summary>
+/// The desktop features (021) as plug-in features, registered with the plug-in loader at start:
+/// the system event service, hot keys, protocol handlers and system events as resources whose
+/// configuration scripts the server reads, and the in-memory tables those files are read into.
+/// </summary>
+public class DesktopPlugin : IPlugin
+{
+    private static readonly HotKeyResource HotKeys = new();
+    private static readonly ProtocolHandlerResource ProtocolHandlers = new();
+    private static readonly SystemEventResource SystemEvents = new();
+
+    public string Name => "Desktop";
+    public string Identifier => "PowerShellUniversal.Desktop";
+    public string Version => "1.0";
+    public string Description => "Hot keys, URL protocol handlers, file associations and system events of the desktop client.";
+
+    public IEnumerable<IFeature> Features { get; } = new IFeature[]
+    {
+        new ServiceConfigFeature(),
+        HotKeys,
+        ProtocolHandlers,
+        SystemEvents,
+        new Tables()
+    };
+
+    /// <summary>
+    /// The desktop configuration lives in the repository's files, not in the database: each type
+    /// gets an in-memory table (the resources supply theirs; file associations have no resource).
+    /// </summary>
+    private class Tables : IPersistenceExtension
+    {
+        public void AddTables(IPluginTableService tableService, IServiceProvider serviceProvider)
+        {
+            tableService.AddTable(HotKeys.GetTable());
+            tableService.AddTable(ProtocolHandlers.GetTable());
+            tableService.AddTable(SystemEvents.GetTable());
+            tableService.AddTable(new MemoryTable<FileAssociation>());
+        }
+    }
+}
