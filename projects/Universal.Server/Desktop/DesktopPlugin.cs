@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Routing;
 using PowerShellUniversal.Extensibility;
 
 namespace PowerShellUniversal.Desktop.Server;
@@ -7,7 +9,8 @@ namespace PowerShellUniversal.Desktop.Server;
 /// <summary>
 /// The desktop features (021) as plug-in features, registered with the plug-in loader at start:
 /// the system event service, hot keys, protocol handlers and system events as resources whose
-/// configuration scripts the server reads, and the in-memory tables those files are read into.
+/// configuration scripts the server reads, the in-memory tables those files are read into, and
+/// the desktop client's hub.
 /// </summary>
 public class DesktopPlugin : IPlugin
 {
@@ -26,7 +29,8 @@ public class DesktopPlugin : IPlugin
         HotKeys,
         ProtocolHandlers,
         SystemEvents,
-        new Tables()
+        new Tables(),
+        new HubRoute()
     };
 
     /// <summary>
@@ -42,5 +46,15 @@ public class DesktopPlugin : IPlugin
             tableService.AddTable(SystemEvents.GetTable());
             tableService.AddTable(new MemoryTable<FileAssociation>());
         }
+    }
+
+    /// <summary>
+    /// The hub the desktop client connects to: it receives the hot keys (hotkeyAdded, clearHotkeys)
+    /// and calls HotKeyInvoked, ProtocolHandler and FileAssociation. No file names its path; it
+    /// sits beside the server's other hubs.
+    /// </summary>
+    private class HubRoute : IEndpointRouterBuilderFeature
+    {
+        public void Configure(IEndpointRouteBuilder builder) => builder.MapHub<DesktopHub>("/desktophub");
     }
 }
