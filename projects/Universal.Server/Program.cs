@@ -12,6 +12,7 @@ using PowerShellUniversal.Automation.Middleware;
 using PowerShellUniversal.Authentication;
 using PowerShellUniversal.Desktop.Server;
 using PowerShellUniversal.Extensibility;
+using PowerShellUniversal.Git;
 using PowerShellUniversal.Services;
 using Universal.Server.Configuration;
 using ProtoBuf.Grpc.Configuration;
@@ -94,6 +95,11 @@ public class Program
         {
             builder.Services.AddTransient<IConfigurationScript>(resource.GetScript);
         }
+
+        // Git sync of the repository folder: the settings service carries no [Service] (the CLI
+        // registers it the same way); the sync service clones at start and syncs on its interval.
+        builder.Services.AddTransient<IGitSettingsService, GitSettingsService>();
+        builder.Services.AddHostedService(provider => (GitSyncService)provider.GetRequiredService<UniversalAutomation.IGitSyncService>());
 
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
         builder.Services.AddControllers();

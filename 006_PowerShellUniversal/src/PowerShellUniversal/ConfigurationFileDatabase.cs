@@ -55,6 +55,11 @@ namespace PowerShellUniversal
             AddTable<Variable>(new MemoryTable<Variable>());
             AddTable<Vault>(new MemoryTable<Vault>());
             AddTable<Workflow>(new MemoryTable<Workflow>());
+            AddTable<AccessControl>(new MemoryTable<AccessControl>());
+            AddTable<HotKey>(new MemoryTable<HotKey>());
+            AddTable<ProtocolHandler>(new MemoryTable<ProtocolHandler>());
+            AddTable<FileAssociation>(new MemoryTable<FileAssociation>());
+            AddTable<SystemEvent>(new MemoryTable<SystemEvent>());
         }
 
         /// <summary>

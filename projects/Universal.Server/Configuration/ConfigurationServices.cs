@@ -30,6 +30,8 @@ public static class ConfigurationServices
         typeof(TriggersConfigurationScript), typeof(LoginPageConfigurationScript),
         // protocolHandlers.ps1 comes with the desktop plug-in's ProtocolHandlerResource.
         typeof(FileAssociationConfigurationScript),
+        // Sign-in and permissions (011, 020): authentication.ps1, accessControls.ps1, roles.ps1.
+        typeof(AuthenticationMethodsConfigurationScript), typeof(AccessControlConfigurationScript), typeof(PowerShellUniversal.Configuration.RolesConfigurationScript),
     };
 
     public static IServiceCollection AddConfigurationServices(this IServiceCollection services)

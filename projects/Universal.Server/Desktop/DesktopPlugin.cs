@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
@@ -9,15 +8,10 @@ namespace PowerShellUniversal.Desktop.Server;
 /// <summary>
 /// The desktop features (021) as plug-in features, registered with the plug-in loader at start:
 /// the system event service, hot keys, protocol handlers and system events as resources whose
-/// configuration scripts the server reads, the in-memory tables those files are read into, and
-/// the desktop client's hub.
+/// configuration scripts the server reads, and the desktop client's hub.
 /// </summary>
 public class DesktopPlugin : IPlugin
 {
-    private static readonly HotKeyResource HotKeys = new();
-    private static readonly ProtocolHandlerResource ProtocolHandlers = new();
-    private static readonly SystemEventResource SystemEvents = new();
-
     public string Name => "Desktop";
     public string Identifier => "PowerShellUniversal.Desktop";
     public string Version => "1.0";
@@ -26,27 +20,11 @@ public class DesktopPlugin : IPlugin
     public IEnumerable<IFeature> Features { get; } = new IFeature[]
     {
         new ServiceConfigFeature(),
-        HotKeys,
-        ProtocolHandlers,
-        SystemEvents,
-        new Tables(),
+        new HotKeyResource(),
+        new ProtocolHandlerResource(),
+        new SystemEventResource(),
         new HubRoute()
     };
-
-    /// <summary>
-    /// The desktop configuration lives in the repository's files, not in the database: each type
-    /// gets an in-memory table (the resources supply theirs; file associations have no resource).
-    /// </summary>
-    private class Tables : IPersistenceExtension
-    {
-        public void AddTables(IPluginTableService tableService, IServiceProvider serviceProvider)
-        {
-            tableService.AddTable(HotKeys.GetTable());
-            tableService.AddTable(ProtocolHandlers.GetTable());
-            tableService.AddTable(SystemEvents.GetTable());
-            tableService.AddTable(new MemoryTable<FileAssociation>());
-        }
-    }
 
     /// <summary>
     /// The hub the desktop client connects to: it receives the hot keys (hotkeyAdded, clearHotkeys)
