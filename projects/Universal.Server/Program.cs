@@ -11,6 +11,7 @@ using PowerShellUniversal.Diagnostics;
 using PowerShellUniversal.Automation;
 using PowerShellUniversal.Automation.Middleware;
 using PowerShellUniversal.Authentication;
+using PowerShellUniversal.Desktop.Server;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Git;
@@ -22,6 +23,7 @@ using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
 using UniversalAutomation;
 using UniversalAutomation.Common;
+using UniversalAutomation.Services;
 
 namespace Universal.Server;
 
@@ -64,6 +66,8 @@ public class Program
         var loggerFactory = LoggerFactory.Create(logging => logging.AddConfiguration(configuration.GetSection("Logging")).AddConsole());
         var pluginService = new PluginService(configuration, loggerFactory.CreateLogger<PluginService>());
         pluginService.LoadPlugins();
+        // The desktop features (021) are the server's own plug-in: hot keys, protocol handlers, system events.
+        pluginService.RegisterPlugin(new DesktopPlugin());
 
         builder.Services.AddSingleton<PowerShellUniversal.Extensibility.IPluginService>(pluginService);
         builder.Services.AddSingleton<ISystemPluginService>(pluginService);
@@ -118,6 +122,11 @@ public class Program
         // The configuration repository: serializer, configuration scripts, the watcher that reads
         // .universal/*.ps1 at start and on change.
         builder.Services.AddConfigurationServices();
+        // Plug-in resources kept in configuration files (the desktop's hotkeys.ps1, protocolHandlers.ps1, systemEvents.ps1).
+        foreach (var resource in pluginService.GetFeatures<IResourceFeature>().Where(m => m.Type == ResourceType.Script))
+        {
+            builder.Services.AddTransient<IConfigurationScript>(resource.GetScript);
+        }
 
         // Git sync of the repository folder: the settings service carries no [Service] (the CLI
         // registers it the same way); the sync service clones at start and syncs on its interval.

@@ -56,6 +56,10 @@ namespace PowerShellUniversal
             AddTable<Vault>(new MemoryTable<Vault>());
             AddTable<Workflow>(new MemoryTable<Workflow>());
             AddTable<AccessControl>(new MemoryTable<AccessControl>());
+            AddTable<HotKey>(new MemoryTable<HotKey>());
+            AddTable<ProtocolHandler>(new MemoryTable<ProtocolHandler>());
+            AddTable<FileAssociation>(new MemoryTable<FileAssociation>());
+            AddTable<SystemEvent>(new MemoryTable<SystemEvent>());
         }
 
         /// <summary>

@@ -185,6 +185,10 @@ public abstract class DatabaseBase : IDatabase
     public bool Any<T>(Expression<Func<T, bool>> predicate) where T : IModel => GetTable<T>().Any(predicate);
 
     public ITable<AccessControl> AccessControls => GetTable<AccessControl>();
+    public ITable<HotKey> HotKeys => GetTable<HotKey>();
+    public ITable<FileAssociation> FileAssociations => GetTable<FileAssociation>();
+    public ITable<ProtocolHandler> ProtocolHandlers => GetTable<ProtocolHandler>();
+    public ITable<SystemEvent> SystemEvents => GetTable<SystemEvent>();
     public ITable<AppToken> AppTokens => GetTable<AppToken>();
     public ITable<AuthenticationMethod> AuthenticationMethods => GetTable<AuthenticationMethod>();
     public ITable<Computer> Computers => GetTable<Computer>();

@@ -28,7 +28,8 @@ public static class ConfigurationServices
         typeof(EnvironmentsConfigurationScript), typeof(ScriptsConfigurationScript), typeof(EndpointsDocumentationConfigurationScript),
         typeof(EndpointsConfigurationScript), typeof(SchedulesConfigurationScript), typeof(RateLimitsConfigurationScript),
         typeof(TriggersConfigurationScript), typeof(LoginPageConfigurationScript),
-        typeof(ProtocolHandlerConfigurationScript), typeof(FileAssociationConfigurationScript), typeof(ComputerGroupConfigurationScript),
+        // protocolHandlers.ps1 comes with the desktop plug-in's ProtocolHandlerResource.
+        typeof(FileAssociationConfigurationScript), typeof(ComputerGroupConfigurationScript),
         // Sign-in and permissions (011, 020): authentication.ps1, accessControls.ps1, roles.ps1.
         typeof(AuthenticationMethodsConfigurationScript), typeof(AccessControlConfigurationScript), typeof(PowerShellUniversal.Configuration.RolesConfigurationScript),
     };
