@@ -123,7 +123,7 @@ public class Program
         // .universal/*.ps1 at start and on change.
         builder.Services.AddConfigurationServices();
         // Plug-in resources kept in configuration files (the desktop's hotkeys.ps1, protocolHandlers.ps1, systemEvents.ps1).
-        foreach (var resource in pluginService.GetFeatures<IResourceFeature>().Where(m => m.Type == ResourceType.Script))
+        foreach (var resource in pluginService.GetFeatures<IResourceFeature>().Where(m => m.Type == PowerShellUniversal.Extensibility.ResourceType.Script))
         {
             builder.Services.AddTransient<IConfigurationScript>(resource.GetScript);
         }
