@@ -216,6 +216,7 @@ public abstract class ConfigurationScript<T> : IConfigurationScript where T : IM
     /// </summary>
     public virtual async Task ResetAsync()
     {
+        if (!HasTable) return;
         foreach (var item in GetExistingItems())
         {
             await Database.DeleteAsync(item);
