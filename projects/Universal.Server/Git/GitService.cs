@@ -610,10 +610,10 @@ public class GitService : IGitService
             repo.Network.Remotes.Update(Origin, m => m.Url = settings.Remote);
         }
 
-        var keyFile = WriteSshKey();
-        if (keyFile is not null)
+        var sshCommand = WriteSshKey();
+        if (sshCommand is not null)
         {
-            repo.Config.Set("core.sshCommand", $"ssh -i \"{keyFile}\" -o IdentitiesOnly=yes -o StrictHostKeyChecking=accept-new");
+            repo.Config.Set("core.sshCommand", sshCommand);
         }
         else
         {
@@ -622,8 +622,9 @@ public class GitService : IGitService
     }
 
     /// <summary>
-    /// The SSH key of this computer (or of its settings) in a file only this user reads, or null
-    /// when none is set.
+    /// The SSH key of this computer (or of its settings) in a file only this user reads, and the
+    /// ssh command that uses it, or null when no key is set. libgit2 runs core.sshCommand as one
+    /// program without a shell, so outside Windows the command is a script beside the key.
     /// </summary>
     private string WriteSshKey()
     {
@@ -636,13 +637,27 @@ public class GitService : IGitService
         var folder = Path.Combine(Path.GetDirectoryName(RepositoryBasePath)!, ".ssh");
         Directory.CreateDirectory(folder);
         var file = Path.Combine(folder, $"{string.Concat(key.Name.Split(Path.GetInvalidFileNameChars()))}.key");
-        File.WriteAllText(file, Decrypt(key.PrivateKey).ReplaceLineEndings("\n").TrimEnd('\n') + "\n");
+        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
         if (!OperatingSystem.IsWindows())
         {
-            File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
         }
 
-        return file.Replace('\\', '/');
+        using (var writer = new StreamWriter(file, options))
+        {
+            writer.Write(Decrypt(key.PrivateKey).ReplaceLineEndings("\n").TrimEnd('\n') + "\n");
+        }
+
+        var command = $"ssh -i \"{file.Replace('\\', '/')}\" -o IdentitiesOnly=yes -o StrictHostKeyChecking=accept-new";
+        if (OperatingSystem.IsWindows())
+        {
+            return command;
+        }
+
+        var script = Path.ChangeExtension(file, ".sh");
+        File.WriteAllText(script, $"#!/bin/sh\nexec {command} \"$@\"\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return script;
     }
 
     private FetchOptions FetchOptions(GitSettings settings)
