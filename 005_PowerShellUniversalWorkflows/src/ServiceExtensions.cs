@@ -44,7 +44,7 @@ namespace PowerShellUniversal.Workflows
         /// </summary>
         public const string PreviousActivityOutputExpression = "$PreviousActivity.Output | Select-Object -First 1";
 
-        private static bool ShouldRunElsaMigrations(IConfiguration configuration)
+        internal static bool ShouldRunElsaMigrations(IConfiguration configuration)
         {
             // An explicit, parsable Data:RunElsaMigrations value wins over the general setting.
             if (bool.TryParse(configuration["Data:RunElsaMigrations"], out var specificSetting))

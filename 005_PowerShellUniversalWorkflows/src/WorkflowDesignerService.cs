@@ -12,6 +12,8 @@ using Parallel = Elsa.Workflows.Activities.Parallel;
 
 namespace PowerShellUniversal.Workflows;
 
+using Endpoint = Elsa.Workflows.Activities.Flowchart.Models.Endpoint;
+
 /// <summary>
 /// Builds and loads workflow definitions (sequences or flowcharts) from designer steps
 /// against Elsa's activity model, so the workflow designer page can render a list
@@ -653,8 +655,8 @@ public class WorkflowDesignerService
 
         return parameter.DisplayType switch
         {
-            ParameterType.CheckBox => typeof(bool),
-            ParameterType.Numeric => typeof(int),
+            ParameterType.Boolean => typeof(bool),
+            ParameterType.Integer => typeof(int),
             ParameterType.Date => typeof(DateTime),
             ParameterType.DateOnly => typeof(DateOnly),
             ParameterType.TimeOnly => typeof(TimeOnly),
@@ -685,7 +687,7 @@ public class WorkflowDesignerService
     }
 
     private static string? GetUIHint(ScriptParameter parameter) =>
-        parameter.DisplayType == ParameterType.CheckBox ? "checkbox" : "singleline";
+        parameter.DisplayType == ParameterType.Boolean ? "checkbox" : "singleline";
 
     private static void MarkParallelChildrenAsAsynchronous(IEnumerable<IActivity> activities)
     {

@@ -45,7 +45,7 @@ public class WorkflowExecutionService : PowerShellUniversal.Automation.IExecutio
         return Task.CompletedTask;
     }
 
-    public async Task<UniversalAutomation.Models.ExecuteScriptResponse> ExecuteScript(Extensibility.Api.Models.Job job, UniversalAutomation.ExecutionEnvironment environment, UniversalAutomation.Models.ExecuteScriptRequest request, UniversalAutomation.IJobAgent executionCallback)
+    public async Task<ExecuteScriptResponse> ExecuteScript(Job job, ExecutionEnvironment environment, ExecuteScriptRequest request, IJobAgent executionCallback)
     {
         // 1. Localiza o workflow gerenciado pelo PSU
         var workflowName = job.ScriptFullPath;
@@ -88,7 +88,7 @@ public class WorkflowExecutionService : PowerShellUniversal.Automation.IExecutio
                 }
             }
         }
-        var parameters = await _database.GetTable<Extensibility.Api.Models.Job>().GetJobParameters(job.Id);
+        var parameters = await _database.GetTable<Job>().GetJobParameters(job.Id);
         if (parameters != null)
         {
             // O Value é deserializado via PSSerializer. Parâmetros sem correspondência
@@ -133,13 +133,13 @@ public class WorkflowExecutionService : PowerShellUniversal.Automation.IExecutio
         if (startResponse.SubStatus == Elsa.Workflows.WorkflowSubStatus.Faulted) {
             // Only Faulted is reported as failure; any other sub-status, including a suspended
             // run, returns Success=true.
-            return new UniversalAutomation.Models.ExecuteScriptResponse {
+            return new ExecuteScriptResponse {
                 Success = false,
                 Error = $"Workflow '{workflowName}' faulted (instance: {startResponse.WorkflowInstanceId})."
             };
         }
 
-        return new UniversalAutomation.Models.ExecuteScriptResponse {
+        return new ExecuteScriptResponse {
             Success = true
         };
     }

@@ -6,7 +6,6 @@ using Elsa.Workflows.Management.Mappers;
 using Elsa.Workflows.Management.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using PowerShellUniversal.Auth;
 using PowerShellUniversal.Models.Workflows;
 using PowerShellUniversal.Platform;
 using PowerShellUniversal.Services;

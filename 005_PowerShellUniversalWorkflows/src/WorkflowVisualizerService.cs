@@ -19,7 +19,6 @@ using Elsa.Workflows.Runtime.Filters;
 using Elsa.Workflows.State;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal.Models.Workflows;
-using PowerShellUniversal.Repositories;
 using PowerShellUniversal.Utilities;
 using PowerShellUniversal.Workflows.Activities;
 
@@ -719,7 +718,7 @@ public class WorkflowVisualizerService : IWorkflowVisualizerService
             JobStatus.Completed or JobStatus.Warning => ActivityStatus.Completed,
             JobStatus.Failed or JobStatus.TimedOut or JobStatus.Error => ActivityStatus.Faulted,
             JobStatus.Canceled => ActivityStatus.Canceled,
-            JobStatus.Queued or JobStatus.Running or JobStatus.WaitingOnFeedback or JobStatus.Canceling or JobStatus.Active or JobStatus.Paused => ActivityStatus.Running,
+            JobStatus.Queued or JobStatus.Running or JobStatus.WaitingOnFeedback or JobStatus.Canceling or JobStatus.Active or JobStatus.Suspended => ActivityStatus.Running,
             _ => ActivityStatus.Pending
         };
     }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Elsa.Persistence.EFCore;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -8,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Services;
+using PowerShellUniversal.Workflows;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
 using UniversalAutomation.Common;
@@ -63,6 +65,16 @@ public class Program
         }
 
         pluginService.ConfigureHangfire(builder.Services, configuration);
+
+        // Workflows (005): the engine on the server's database (its own "workflows" schema and
+        // migrations history), the designer, the palette's activities and the workflow job back end.
+        var plugins = configuration.GetSection("Plugins").Get<string[]>() ?? [];
+        var workflowDatabase = PowerShellUniversal.Database.FromPlugins(plugins);
+        builder.Services.ConfigureElsa(workflowDatabase, configuration["Data:ConnectionString"], new ElsaDbContextOptions
+        {
+            MigrationsHistoryTableName = "__EFMigrationsHistory_Workflows",
+            SchemaName = workflowDatabase.Type.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? null : "workflows"
+        }, plugins, PowerShellUniversal.Workflows.ServiceExtensions.ShouldRunElsaMigrations(configuration));
 
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);

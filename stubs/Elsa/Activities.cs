@@ -23,6 +23,11 @@ namespace Elsa.Workflows
         IDictionary<string, object> SyntheticProperties { get; set; }
     }
 
+    /// <summary>An activity that starts workflows (see AddFilterBasedTriggersFromAssembly).</summary>
+    public interface ITrigger : IActivity
+    {
+    }
+
     /// <summary>Base of every activity. The runner calls <see cref="ExecuteAsync"/>; an activity that
     /// returns without completing stays Running (there are no bookmarks to resume it).</summary>
     public abstract class Activity : IActivity

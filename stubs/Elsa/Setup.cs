@@ -156,6 +156,20 @@ namespace Elsa.Extensions
         }
     }
 
+    public static class TriggerServiceCollectionExtensions
+    {
+        /// <summary>
+        /// Adds to the registry each concrete activity type of the assembly that is a trigger (starts
+        /// workflows when an event passes its filter).
+        /// </summary>
+        public static IServiceCollection AddFilterBasedTriggersFromAssembly(this IServiceCollection services, System.Reflection.Assembly assembly)
+        {
+            foreach (var type in assembly.GetTypes().Where(t => t is { IsClass: true, IsAbstract: false } && typeof(ITrigger).IsAssignableFrom(t)))
+                services.AddSingleton(new ActivityTypeRegistration(type));
+            return services;
+        }
+    }
+
     public static class DictionaryExtensions
     {
         /// <summary>Gets the value of the key when it is present and of the type asked for.</summary>

@@ -51,7 +51,7 @@ public class AiPromptActivity : Activity
             ]
         };
 
-        var db = context.GetRequiredService<PowerShellUniversal.Extensibility.Persistence.IDatabase>();
+        var db = context.GetRequiredService<PowerShellUniversal.IDatabase>();
         var jobDataService = context.GetRequiredService<IJobDataService>();
 
         // Pass the most recent child job's first pipeline output as PSUItem.

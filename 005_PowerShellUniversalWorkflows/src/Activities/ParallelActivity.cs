@@ -15,8 +15,7 @@ public class ParallelActivity : Elsa.Workflows.Activities.Parallel
     private static readonly JobStatus[] FailedStatuses = new[]
     {
         JobStatus.Error,
-        JobStatus.Cancelled,
-        JobStatus.Stopped
+        JobStatus.Canceled
     };
 
     /// <summary>
@@ -105,7 +104,7 @@ public class ParallelActivity : Elsa.Workflows.Activities.Parallel
         var db = context.GetRequiredService<IDatabase>();
         var jobResult = await jobInvokerService.InvokeScript(jobContext).ConfigureAwait(false);
 
-        var job = await db.GetTable<global::UniversalAutomation.Job>()
+        var job = await db.GetTable<global::PowerShellUniversal.Job>()
                              .GetMinimalJobAsync(jobResult.JobId)
                              .ConfigureAwait(false)
                          ?? throw new InvalidOperationException($"Job with ID {jobResult.JobId} not found.");
@@ -141,7 +140,7 @@ public class ParallelActivity : Elsa.Workflows.Activities.Parallel
         var db = context.GetRequiredService<IDatabase>();
         var jobResult = await jobInvokerService.InvokeAiPrompt(jobContext).ConfigureAwait(false);
 
-        var job = await db.GetTable<global::UniversalAutomation.Job>()
+        var job = await db.GetTable<global::PowerShellUniversal.Job>()
                              .GetMinimalJobAsync(jobResult.JobId)
                              .ConfigureAwait(false)
                          ?? throw new InvalidOperationException($"AI Prompt job {jobResult.JobId} not found.");
@@ -159,9 +158,9 @@ public class ParallelActivity : Elsa.Workflows.Activities.Parallel
     /// status decides failure.
     /// </summary>
     private sealed record ParallelChildJob(
-        global::UniversalAutomation.Job Job,
+        global::PowerShellUniversal.Job Job,
         bool FailOnError,
-        Func<Task<global::UniversalAutomation.Job>> WaitForCompletionAsync);
+        Func<Task<global::PowerShellUniversal.Job>> WaitForCompletionAsync);
 }
 
 /// <summary>

@@ -30,7 +30,7 @@ namespace PowerShellUniversal.Workflows.Activities
         {
             JobStatus.Failed,
             JobStatus.Error,
-            JobStatus.Timeout,
+            JobStatus.TimedOut,
         };
 
         /// <summary>

@@ -196,11 +196,11 @@ namespace PowerShellUniversal.Workflows.Activities
 
             return parameter.DisplayType switch
             {
-                ParameterType.SwitchParameter => typeof(bool),
+                ParameterType.Boolean => typeof(bool),
                 ParameterType.Integer => typeof(int),
                 ParameterType.DateTime => typeof(DateTime),
                 ParameterType.Date => typeof(DateOnly),
-                ParameterType.Time => typeof(TimeOnly),
+                ParameterType.TimeOnly => typeof(TimeOnly),
                 _ => typeof(string),
             };
         }
@@ -229,7 +229,7 @@ namespace PowerShellUniversal.Workflows.Activities
 
         private static string GetUIHint(ScriptParameter parameter)
         {
-            return parameter.DisplayType == ParameterType.SwitchParameter
+            return parameter.DisplayType == ParameterType.Boolean
                 ? InputUIHints.Checkbox
                 : InputUIHints.SingleLine;
         }

@@ -33,9 +33,9 @@ public static class ScriptParameterInputNames
         "failOnScriptError"
     };
 
-    public static string ToInputName(string parameterName) => NeedsPrefix(parameterName) ? CollisionPrefix + parameterName : parameterName;
+    public static string ToInputName(this string parameterName) => NeedsPrefix(parameterName) ? CollisionPrefix + parameterName : parameterName;
 
-    public static string ToParameterName(string inputName)
+    public static string ToParameterName(this string inputName)
     {
         if (!inputName.StartsWith(CollisionPrefix, StringComparison.OrdinalIgnoreCase))
         {

@@ -38,6 +38,13 @@ public static class StringExtensions
     }
 
     /// <summary>
+    /// True when two script paths name the same file: either separator, a leading separator and
+    /// case make no difference. A null path matches nothing.
+    /// </summary>
+    public static bool MatchesPath(this string path, string other) => path != null && other != null
+        && path.NormalizePath().TrimStart(Path.DirectorySeparatorChar).EqualsIgnoreCase(other.NormalizePath().TrimStart(Path.DirectorySeparatorChar));
+
+    /// <summary>
     /// Copies the string into a read-only SecureString. Null stays null.
     /// </summary>
     public static SecureString ToSecureString(this string value)
