@@ -35,7 +35,7 @@ public class WorkflowModelService : IModelService<Models.Workflows.Workflow>
     }
 
     // Upsert da definição (mantém o DefinitionId fixo; publica nova versão).
-    private async Task UpsertAndPublishToElsaAsync(Models.Workflows.Workflow item, CancellationToken ct = default)
+    internal async Task UpsertAndPublishToElsaAsync(Models.Workflows.Workflow item, CancellationToken ct = default)
     {
         // A workflow with no definition is never published; it is stored only in the database.
         if (string.IsNullOrEmpty(item.Definition))
@@ -109,7 +109,7 @@ public class WorkflowModelService : IModelService<Models.Workflows.Workflow>
         }
     }
 
-    private async Task DeleteFromElsaAsync(Models.Workflows.Workflow item, CancellationToken ct = default)
+    internal async Task DeleteFromElsaAsync(Models.Workflows.Workflow item, CancellationToken ct = default)
     {
         // Mirrors the publish guard: a workflow without a definition was never published, so there
         // is nothing to remove.

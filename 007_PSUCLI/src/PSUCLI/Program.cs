@@ -56,7 +56,7 @@ namespace PSUCLI
             // database, so every context sees the schema and rows written by the others.
             serviceCollection.AddTransient<PsuDbContext>((_) => new PsuDbContext($"Data Source={_datasource};Mode=Memory;Cache=Shared"));
             serviceCollection.AddPooledDbContextFactory<PsuDbContext>(options => options.UseSqlite($"Data Source={_datasource};Mode=Memory;Cache=Shared"));
-            serviceCollection.AddSingleton<IDatabase, Database>();
+            serviceCollection.AddSingleton<IDatabase, PowerShellUniversal.SQLite.Database>();
 #if SERVER_GIT // GitService and GitSettingsService come with the server's git part, SecretManagerService with its secrets part
             serviceCollection.AddTransient<IGitService, GitService>();
             serviceCollection.AddTransient<IGitSettingsService, GitSettingsService>();

@@ -4,13 +4,14 @@ using Elsa.Workflows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using PowerShellUniversal.Workflows.Activities;
+using UniversalAutomation.Services;
 
 namespace PowerShellUniversal.Workflows;
 
 /// <summary>
 /// What ConfigureElsa adds on top of the engine: the activities of the workflow palette (scripts,
-/// AI prompts, the PSU Parallel), the PowerShell expression language, the workflow job back end
-/// and the run visualizer.
+/// AI prompts, the PSU Parallel), the PowerShell expression language, the workflow job back end,
+/// the run visualizer and the workflows.ps1 configuration file.
 /// </summary>
 public static class PowerShellWorkflowServiceExtensions
 {
@@ -23,6 +24,7 @@ public static class PowerShellWorkflowServiceExtensions
         services.TryAddTransient<PowerShellExpressionHandler>();
         services.TryAddTransient<WorkflowExecutionService>();
         services.TryAddScoped<IWorkflowVisualizerService, WorkflowVisualizerService>();
+        services.AddTransient<IConfigurationScript, WorkflowsConfigurationScript>();
         return services;
     }
 }

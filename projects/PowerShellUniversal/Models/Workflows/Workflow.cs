@@ -26,8 +26,15 @@ namespace PowerShellUniversal.Models.Workflows
         /// <summary>
         /// The serialized workflow definition.
         /// </summary>
-        [DataMember(Order = 4), SerializerHint("Definition")]
+        [DataMember(Order = 4), SerializerHint("Definition"), SerializerIgnore]
         public string Definition { get; set; }
+
+        /// <summary>
+        /// The definition as a configuration file gives it: New-PSUWorkflow's -Definition is a script
+        /// block, which returns the definition text.
+        /// </summary>
+        [NotMapped, SerializerHint("Definition", typeof(System.Management.Automation.ScriptBlock))]
+        public string DefinitionScript => string.IsNullOrEmpty(Definition) ? null : "'" + System.Management.Automation.Language.CodeGeneration.EscapeSingleQuotedStringContent(Definition) + "'";
 
         [DataMember(Order = 5), SerializerHint("WorkflowParameters")]
         public List<WorkflowParameter> WorkflowParameters { get; set; } = new List<WorkflowParameter>();
