@@ -1,6 +1,8 @@
 using Elsa.Expressions.Contracts;
 using Elsa.Extensions;
 using Elsa.Workflows;
+using Elsa.Workflows.Runtime;
+using PowerShellUniversal.Automation;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using PowerShellUniversal.Workflows.Activities;
@@ -22,7 +24,10 @@ public static class PowerShellWorkflowServiceExtensions
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IActivityProvider, ParallelActivityProvider>());
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IExpressionDescriptorProvider, PowerShellExpressionDescriptorProvider>());
         services.TryAddTransient<PowerShellExpressionHandler>();
-        services.TryAddTransient<WorkflowExecutionService>();
+        // The back end ExecutionServiceFactory picks for Workflow jobs, where ConfigureElsa registered
+        // the engine it starts them on.
+        if (services.Any(m => m.ServiceType == typeof(IWorkflowStarter)))
+            services.TryAddEnumerable(ServiceDescriptor.Transient<IExecutionService, WorkflowExecutionService>());
         services.TryAddScoped<IWorkflowVisualizerService, WorkflowVisualizerService>();
         services.AddTransient<IConfigurationScript, WorkflowsConfigurationScript>();
         return services;

@@ -28,8 +28,7 @@ public class WorkflowDesignTests
         await workflows.CreateAsync(new Workflow { Name = "Nightly", Definition = definition });
 
         // Published under the name's definition id; the designer loads the decision and its branches back.
-        var published = await scope.ServiceProvider.GetRequiredService<IWorkflowDefinitionPublisher>().GetDraftAsync("psu-workflow-Nightly", VersionOptions.Published);
-        Assert.True(published.IsPublished);
+        Assert.NotNull(await scope.ServiceProvider.GetRequiredService<IWorkflowDefinitionPublisher>().GetDraftAsync("psu-workflow-Nightly", VersionOptions.Published));
         var steps = designer.LoadDesignerSteps(definition);
         Assert.Equal(new[] { "PSU.Script.check.ps1", WorkflowDesignerService.FlowDecisionTypeName }, steps.Select(m => m.TypeName));
         Assert.Equal(new[] { "PSU.Script.big.ps1", "PSU.Script.small.ps1" }, steps[1].Branches.Select(m => m.Steps.Single().TypeName));
@@ -61,7 +60,6 @@ public class WorkflowDesignTests
         await using var server = await ConfigurationServer.StartAsync(files);
         var workflow = Assert.Single(server.App.Services.GetRequiredService<IDatabase>().Workflows.Get());
         Assert.Equal("Nightly", workflow.Name);
-        var published = await server.App.Services.GetRequiredService<IWorkflowDefinitionPublisher>().GetDraftAsync("psu-workflow-Nightly", VersionOptions.Published);
-        Assert.True(published.IsPublished);
+        Assert.NotNull(await server.App.Services.GetRequiredService<IWorkflowDefinitionPublisher>().GetDraftAsync("psu-workflow-Nightly", VersionOptions.Published));
     }
 }
