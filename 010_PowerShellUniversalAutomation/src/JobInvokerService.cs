@@ -63,12 +63,12 @@ namespace PowerShellUniversal.Automation
             var workflow = await _database.GetTable<Workflow>().FirstOrDefaultAsync(m => m.Name == jobContext.ScriptFullPath);
 
             if (workflow == null)
-                return new InvokeScriptResponse { ResultType = ResponseType.ScriptOrModuleNotFound };
+                return new InvokeScriptResponse { ResultType = ResponseType.NotFound };
 
             var trustedSecurityContext = ResolveTrustedSecurityContext(jobContext, out var invalidSecurityContextId);
 
             if (invalidSecurityContextId)
-                return new InvokeScriptResponse { ResultType = ResponseType.SecurityFailure };
+                return new InvokeScriptResponse { ResultType = ResponseType.NotAuthorized };
 
             var (identity, appToken) = ResolveIdentity(jobContext, trustedSecurityContext);
 
@@ -264,12 +264,12 @@ namespace PowerShellUniversal.Automation
             }
 
             if (script == null)
-                return new InvokeScriptResponse { ResultType = ResponseType.ScriptOrModuleNotFound };
+                return new InvokeScriptResponse { ResultType = ResponseType.NotFound };
 
             var trustedSecurityContext = ResolveTrustedSecurityContext(jobContext, out var invalidSecurityContextId);
 
             if (invalidSecurityContextId)
-                return new InvokeScriptResponse { ResultType = ResponseType.SecurityFailure };
+                return new InvokeScriptResponse { ResultType = ResponseType.NotAuthorized };
 
             var (identity, appToken) = ResolveIdentity(jobContext, trustedSecurityContext);
 
@@ -369,7 +369,7 @@ namespace PowerShellUniversal.Automation
             // This check runs after the job object is built but before anything is stored, so a
             // script with no content produces no job record.
             if (string.IsNullOrEmpty(script.Content) && script.Module.IsNullOrEmpty())
-                return new InvokeScriptResponse { ResultType = ResponseType.NoScriptContent };
+                return new InvokeScriptResponse { ResultType = ResponseType.BadRequest };
 
             // A script-level environment overrides the caller's. A caller value of "default" (any
             // case) leaves Environment unset.
@@ -603,7 +603,7 @@ namespace PowerShellUniversal.Automation
             var job = await _database.Jobs.FirstOrDefaultAsync(m => m.Id == retryRequest.JobId || (runId != null && m.RunId == runId));
 
             if (job == null)
-                return new InvokeScriptResponse { ResultType = ResponseType.ScriptOrModuleNotFound };
+                return new InvokeScriptResponse { ResultType = ResponseType.NotFound };
 
             // The script may no longer exist. Its path and read permission then become null, and
             // the commit id falls back to the original job's.
@@ -760,12 +760,12 @@ namespace PowerShellUniversal.Automation
             var aiAgent = await _database.GetTable<Models.Intelligence.AiAgent>().FirstOrDefaultAsync(m => m.Name == jobContext.Environment);
 
             if (aiAgent == null)
-                return new InvokeScriptResponse { ResultType = ResponseType.ScriptOrModuleNotFound };
+                return new InvokeScriptResponse { ResultType = ResponseType.NotFound };
 
             var trustedSecurityContext = ResolveTrustedSecurityContext(jobContext, out var invalidSecurityContextId);
 
             if (invalidSecurityContextId)
-                return new InvokeScriptResponse { ResultType = ResponseType.SecurityFailure };
+                return new InvokeScriptResponse { ResultType = ResponseType.NotAuthorized };
 
             var (identity, appToken) = ResolveIdentity(jobContext, trustedSecurityContext);
 
@@ -775,7 +775,7 @@ namespace PowerShellUniversal.Automation
             // no roles is refused.
             if (aiAgent.Roles.Count > 0 && !HasRequiredRole(aiAgent.Roles, roles))
             {
-                return new InvokeScriptResponse { ResultType = ResponseType.SecurityFailure };
+                return new InvokeScriptResponse { ResultType = ResponseType.NotAuthorized };
             }
 
             var securityContext = _authCache.CreateContext(identity, roles?.Split(","), permissions, null);
@@ -796,7 +796,7 @@ namespace PowerShellUniversal.Automation
                 SecurityContextId = securityContext.Id,
                 Tags = jobContext.Tags,
                 Source = jobContext.Source,
-                Type = JobType.AiPrompt
+                Type = JobType.Prompt
             };
 
             var settings = _database.GetTable<Settings>().FirstOrDefault();
@@ -855,12 +855,12 @@ namespace PowerShellUniversal.Automation
             catch (MiddlewareRejectedException ex) when (ex.Type == MiddlewareType.JobInvoke)
             {
                 _logger.LogWarning("Middleware {Middleware} rejected the job: {Message}", ex.MiddlewareName, ex.Message);
-                return new InvokeScriptResponse { ResultType = ResponseType.SecurityFailure, Message = ex.Message };
+                return new InvokeScriptResponse { ResultType = ResponseType.NotAuthorized, Message = ex.Message };
             }
             catch (MiddlewareFailedException ex) when (ex.Type == MiddlewareType.JobInvoke)
             {
                 _logger.LogError(ex, "Middleware {Middleware} failed while creating the job.", ex.MiddlewareName);
-                return new InvokeScriptResponse { ResultType = ResponseType.InternalException, Message = ex.Message };
+                return new InvokeScriptResponse { ResultType = ResponseType.InternalServerError, Message = ex.Message };
             }
         }
 

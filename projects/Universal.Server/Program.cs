@@ -91,7 +91,6 @@ public class Program
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
         builder.Services.AddServices();
-        builder.Services.AddModelServiceMiddleware();
         builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
         builder.Services.AddCodeFirstGrpc();
 
@@ -116,6 +115,9 @@ public class Program
         var startLogger = loggerFactory.CreateLogger<Program>();
         builder.Services.RemoveUnsatisfiedConfigurationScripts((script, missing) =>
             startLogger.LogWarning("{Script} is not read: nothing provides its {Service}.", script.Name, missing.Name));
+
+        // Wraps every model service registered above in the middleware pipeline, so it comes last.
+        builder.Services.AddModelServiceMiddleware();
 
         var app = builder.Build();
         app.Lifetime.ApplicationStopped.Register(loggerFactory.Dispose);
