@@ -61,12 +61,6 @@ namespace PowerShellUniversal
         [DataMember(Order = 12)]
         public bool BuiltIn { get; set; }
 
-        /// <summary>
-        /// The roles every server has (seeded as built in), whose permissions are restored when
-        /// they are found empty.
-        /// </summary>
-        public static readonly string[] BuiltInRoles = { "Administrator", "Operator", "Reader", "Execute" };
-
         [DataMember(Order = 13)]
         public bool ReadOnly { get; set; }
 
