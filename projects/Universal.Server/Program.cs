@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Hangfire;
+using Elsa.Persistence.EFCore;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -18,6 +19,7 @@ using PowerShellUniversal.Git;
 using PowerShellUniversal.Services;
 using Serilog;
 using StackExchange.Profiling;
+using PowerShellUniversal.Workflows;
 using Universal.Server.Configuration;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
@@ -112,6 +114,16 @@ public class Program
         builder.Services.AddSingleton<IntegratedClient>();
         builder.Services.AddSingleton<IClient>(services => services.GetRequiredService<IntegratedClient>());
         builder.Services.AddHostedService(services => services.GetRequiredService<IntegratedClient>());
+
+        // Workflows (005): the engine on the server's database (its own "workflows" schema and
+        // migrations history), the designer, the palette's activities and the workflow job back end.
+        var plugins = configuration.GetSection("Plugins").Get<string[]>() ?? [];
+        var workflowDatabase = PowerShellUniversal.Database.FromPlugins(plugins);
+        builder.Services.ConfigureElsa(workflowDatabase, configuration["Data:ConnectionString"], new ElsaDbContextOptions
+        {
+            MigrationsHistoryTableName = "__EFMigrationsHistory_Workflows",
+            SchemaName = workflowDatabase.Type.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? null : "workflows"
+        }, plugins, PowerShellUniversal.Workflows.ServiceExtensions.ShouldRunElsaMigrations(configuration));
 
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
