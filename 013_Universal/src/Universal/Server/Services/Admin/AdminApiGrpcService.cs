@@ -14,7 +14,6 @@ using System.Text.RegularExpressions;
 using System.Security.AccessControl;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
-using UniversalAutomation.Extensions;
 using UniversalAutomation.ViewModels;
 
 using PowerShellUniversal.Interfaces;

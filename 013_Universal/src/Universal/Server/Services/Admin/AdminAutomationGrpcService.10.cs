@@ -8,17 +8,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using PowerShellUniversal;
 using PowerShellUniversal.Authentication;
-using PowerShellUniversal.Checks;
-using PowerShellUniversal.Controllers;
-using PowerShellUniversal.DTO;
-using PowerShellUniversal.Functions;
-using PowerShellUniversal.Models.Repositories;
 using PowerShellUniversal.Models.Testing;
 using PowerShellUniversal.Models.Workflows;
 using PowerShellUniversal.Platform;
-using PowerShellUniversal.Pode;
 using PowerShellUniversal.Services;
-using Universal.Server.Services.Secrets;
 using Workflow = Daldevel.PowerShellUniversal.Admin.V1.Workflow;
 using WorkflowModel = PowerShellUniversal.Models.Workflows.Workflow;
 

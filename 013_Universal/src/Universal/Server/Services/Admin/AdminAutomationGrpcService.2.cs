@@ -17,32 +17,32 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     /// the revision check, and only then the delete. A read-only schedule is refused before its
     /// revision is compared.
     /// </summary>
-    public override async Task<DeleteResourceResponse> DeleteSchedule(DeleteResourceRequest request, Grpc.Core.ServerCallContext context) { context.CancellationToken.ThrowIfCancellationRequested(); await EnsureEditableAsync(); var schedule = await RequireScheduleAsync(request.Id, "delete", context); if (schedule.ReadOnly) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.FailedPrecondition, "This schedule is read-only.")); CheckRevision(request.ExpectedRevision, Revision(schedule)); await lab.DeleteAsync(schedule); return new() { Deleted = true }; }
+    public override async Task<DeleteResourceResponse> DeleteSchedule(DeleteResourceRequest request, Grpc.Core.ServerCallContext context) { context.CancellationToken.ThrowIfCancellationRequested(); await EnsureEditableAsync(); var schedule = await RequireScheduleAsync(request.Id, "delete", context); if (schedule.ReadOnly) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.FailedPrecondition, "This schedule is read-only.")); CheckRevision(request.ExpectedRevision, Revision(schedule)); await scheduleService.DeleteAsync(schedule); return new() { Deleted = true }; }
     /// <summary>
     /// At most the first 200 ids are processed. Any ids beyond that are dropped without an item
     /// result. An RpcException for one id becomes a failed item and the loop goes on. Any other
     /// exception ends the whole batch, and updates already saved stay saved. Enabled is stored
     /// inverted as Paused. This path does no revision check.
     /// </summary>
-    public override async Task<BatchResult> SetSchedulesEnabled(SetSchedulesEnabledRequest request, Grpc.Core.ServerCallContext context) { context.CancellationToken.ThrowIfCancellationRequested(); await EnsureEditableAsync(); var result = new BatchResult(); foreach (var id in request.ScheduleIds.Take(200)) { context.CancellationToken.ThrowIfCancellationRequested(); try { var schedule = await RequireScheduleAsync(id, "update", context); if (schedule.ReadOnly) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.FailedPrecondition, "This schedule is read-only.")); schedule.Paused = !request.Enabled; await lab.UpdateAsync(schedule); result.Items.Add(new ItemResult { Id = id, Succeeded = true }); } catch (Grpc.Core.RpcException exception) { result.Items.Add(new ItemResult { Id = id, ErrorCode = exception.StatusCode.ToString(), MessageKey = exception.Status.Detail }); } } return result; }
+    public override async Task<BatchResult> SetSchedulesEnabled(SetSchedulesEnabledRequest request, Grpc.Core.ServerCallContext context) { context.CancellationToken.ThrowIfCancellationRequested(); await EnsureEditableAsync(); var result = new BatchResult(); foreach (var id in request.ScheduleIds.Take(200)) { context.CancellationToken.ThrowIfCancellationRequested(); try { var schedule = await RequireScheduleAsync(id, "update", context); if (schedule.ReadOnly) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.FailedPrecondition, "This schedule is read-only.")); schedule.Paused = !request.Enabled; await scheduleService.UpdateAsync(schedule); result.Items.Add(new ItemResult { Id = id, Succeeded = true }); } catch (Grpc.Core.RpcException exception) { result.Items.Add(new ItemResult { Id = id, ErrorCode = exception.StatusCode.ToString(), MessageKey = exception.Status.Detail }); } } return result; }
     /// <summary>
     /// This path skips the editability check, so schedules can still be run while the console is
     /// read-only. The license is checked after the lookup and permission check. An unknown id
     /// therefore fails with NotFound before a missing license is reported.
     /// </summary>
-    public override async Task<ScriptInvocation> RunSchedule(RunScheduleRequest request, Grpc.Core.ServerCallContext context) { var schedule = await RequireScheduleAsync(request.ScheduleId, "execute", context); RequireScheduleLicense(context); await lac.TriggerAsync(new(schedule.Id)); var operation = lao.Complete("schedule.run", new ResourceRef { Id = request.ScheduleId, Name = schedule.Name ?? string.Empty }); return new() { OperationId = operation.Id }; }
+    public override async Task<ScriptInvocation> RunSchedule(RunScheduleRequest request, Grpc.Core.ServerCallContext context) { var schedule = await RequireScheduleAsync(request.ScheduleId, "execute", context); RequireScheduleLicense(context); await scheduleTriggerService.TriggerAsync(new(schedule.Id)); var operation = operationRegistry.Complete("schedule.run", new ResourceRef { Id = request.ScheduleId, Name = schedule.Name ?? string.Empty }); return new() { OperationId = operation.Id }; }
     public override Task<BatchResult> MoveScripts(MoveScriptsRequest request, Grpc.Core.ServerCallContext context) => Missing<BatchResult>("MoveScripts");
-    public override Task<JobRunOptions> GetScriptRunOptions(GetScriptRequest request, Grpc.Core.ServerCallContext context) => lap.GetScriptRunOptionsAsync(request.Id, context);
-    public override Task<JobRunOptions> ResolveScriptRunParameters(ScriptRunParametersRequest request, Grpc.Core.ServerCallContext context) => lap.ResolveScriptRunParametersAsync(request, context);
-    public override Task<UploadJobParameterResponse> UploadScriptParameter(UploadScriptParameterRequest request, Grpc.Core.ServerCallContext context) => lap.UploadScriptParameterAsync(request, context);
-    public override Task<RerunJobResponse> RunScript(RunScriptRequest request, Grpc.Core.ServerCallContext context) => lap.RunScriptAsync(request, context);
+    public override Task<JobRunOptions> GetScriptRunOptions(GetScriptRequest request, Grpc.Core.ServerCallContext context) => scriptRuns.GetScriptRunOptionsAsync(request.Id, context);
+    public override Task<JobRunOptions> ResolveScriptRunParameters(ScriptRunParametersRequest request, Grpc.Core.ServerCallContext context) => scriptRuns.ResolveScriptRunParametersAsync(request, context);
+    public override Task<UploadJobParameterResponse> UploadScriptParameter(UploadScriptParameterRequest request, Grpc.Core.ServerCallContext context) => scriptRuns.UploadScriptParameterAsync(request, context);
+    public override Task<RerunJobResponse> RunScript(RunScriptRequest request, Grpc.Core.ServerCallContext context) => scriptRuns.RunScriptAsync(request, context);
     public override Task<ValidationResult> ValidateScript(ValidateScriptRequest request, Grpc.Core.ServerCallContext context) => Missing<ValidationResult>("ValidateScript");
     /// <summary>
     /// A whitespace-only computer or environment is sent as null rather than as a value. The
     /// caller's name and roles travel with the job context. A JobId of zero or less comes back as
     /// an empty string.
     /// </summary>
-    public override async Task<ScriptInvocation> InvokeScript(InvokeScriptRequest request, Grpc.Core.ServerCallContext context) { var id = AdminGrpc.ParseId(request.ScriptId, "script_id"); context.CancellationToken.ThrowIfCancellationRequested(); var user = context.GetHttpContext().User; var response = await lad.InvokeScript(new PowerShellUniversal.JobContext { ScriptId = id, Computer = string.IsNullOrWhiteSpace(request.ComputerId) ? null : request.ComputerId, Environment = string.IsNullOrWhiteSpace(request.Environment) ? null : request.Environment, UserName = user.Identity?.Name, Roles = user.GetRoles().ToArray(), AdditionalParameters = new(request.Parameters) }); context.CancellationToken.ThrowIfCancellationRequested(); if (response.ResultType == PowerShellUniversal.ResponseType.NotFound) throw AdminGrpc.NotFound("Script"); if (response.ResultType == PowerShellUniversal.ResponseType.PermissionDenied) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.PermissionDenied, "PermissionDenied")); return new() { JobId = response.JobId > 0 ? response.JobId.ToString() : string.Empty }; }
+    public override async Task<ScriptInvocation> InvokeScript(InvokeScriptRequest request, Grpc.Core.ServerCallContext context) { var id = AdminGrpc.ParseId(request.ScriptId, "script_id"); context.CancellationToken.ThrowIfCancellationRequested(); var user = context.GetHttpContext().User; var response = await client.InvokeScript(new PowerShellUniversal.JobContext { ScriptId = id, Computer = string.IsNullOrWhiteSpace(request.ComputerId) ? null : request.ComputerId, Environment = string.IsNullOrWhiteSpace(request.Environment) ? null : request.Environment, UserName = user.Identity?.Name, Roles = user.GetRoles().ToArray(), AdditionalParameters = new(request.Parameters) }); context.CancellationToken.ThrowIfCancellationRequested(); if (response.ResultType == PowerShellUniversal.ResponseType.NotFound) throw AdminGrpc.NotFound("Script"); if (response.ResultType == PowerShellUniversal.ResponseType.PermissionDenied) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.PermissionDenied, "PermissionDenied")); return new() { JobId = response.JobId > 0 ? response.JobId.ToString() : string.Empty }; }
     public override Task<ListScriptFoldersResponse> ListScriptFolders(ListScriptFoldersRequest request, Grpc.Core.ServerCallContext context) => Missing<ListScriptFoldersResponse>("ListScriptFolders");
     public override Task<ScriptFolder> SaveScriptFolder(SaveScriptFolderRequest request, Grpc.Core.ServerCallContext context) => Missing<ScriptFolder>("SaveScriptFolder");
     public override Task<DeleteResourceResponse> DeleteScriptFolder(DeleteResourceRequest request, Grpc.Core.ServerCallContext context) => Missing<DeleteResourceResponse>("DeleteScriptFolder");
@@ -67,7 +67,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     /// Every mutating path calls this first, so a read-only console rejects the request before any
     /// lookup or permission check runs.
     /// </summary>
-    private async Task EnsureEditableAsync() { var editable = await AdminConsoleEditability.CanEditAsync(laf, lag, lah, lai, laj); if (!editable) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.FailedPrecondition, "Admin console is read-only.")); }
+    private async Task EnsureEditableAsync() { var editable = await AdminConsoleEditability.CanEditAsync(configurationService, gitSyncService, gitSettingsService, nodeNameService, database); if (!editable) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.FailedPrecondition, "Admin console is read-only.")); }
     /// <summary>
     /// The continuation token is the next skip offset, or empty when no rows remain. With skip 20,
     /// take 10 and total 35 the token is "30". With a total of 30 it is empty.
@@ -126,18 +126,18 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     /// With access "update" and name "Nightly" the permission checked is
     /// "automation.schedules.Nightly/update". Without a name it is "automation.schedules/update".
     /// </summary>
-    private Task<bool> ScheduleAuthorizedAsync(System.Security.Claims.ClaimsPrincipal principal, string access, string? name = null) => lan.IsAuthorized(principal, $"automation.schedules{(string.IsNullOrWhiteSpace(name) ? "" : $".{name}")}/{access}", null);
+    private Task<bool> ScheduleAuthorizedAsync(System.Security.Claims.ClaimsPrincipal principal, string access, string? name = null) => permissionHandler.IsAuthorized(principal, $"automation.schedules{(string.IsNullOrWhiteSpace(name) ? "" : $".{name}")}/{access}", null);
     private async Task RequireSchedulePermissionAsync(string access, Grpc.Core.ServerCallContext context, string? name = null) { context.CancellationToken.ThrowIfCancellationRequested(); var authorized = await ScheduleAuthorizedAsync(context.GetHttpContext().User, access, name); if (!authorized) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.PermissionDenied, "PermissionDenied")); }
     /// <summary>
-    /// When lar is null, the license service is resolved from the request's services on every call.
+    /// When licenseService is null, the license service is resolved from the request's services on every call.
     /// </summary>
-    private bool ScheduleLicensed(Grpc.Core.ServerCallContext context) => (lar ?? context.GetHttpContext().RequestServices.GetRequiredService<UniversalAutomation.Common.Interfaces.ILicenseService>()).IsLicensed();
+    private bool ScheduleLicensed(Grpc.Core.ServerCallContext context) => (licenseService ?? context.GetHttpContext().RequestServices.GetRequiredService<UniversalAutomation.Common.Interfaces.ILicenseService>()).IsLicensed();
     private void RequireScheduleLicense(Grpc.Core.ServerCallContext context) { if (!ScheduleLicensed(context)) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.FailedPrecondition, "ScheduleLicenseRequired")); }
     /// <summary>
     /// Unlike the schedule lookup, a script hidden by the branch filter is reported as
     /// PermissionDenied, not NotFound.
     /// </summary>
-    private async Task<PowerShellUniversal.Script> RequireScheduleScriptAsync(string scriptId, Grpc.Core.ServerCallContext context) { var script = await laa.Get(new(AdminGrpc.ParseId(scriptId, "script_id"))) ?? throw AdminGrpc.NotFound("Script"); var allowed = await lan.IsAuthorized(context.GetHttpContext().User, $"{script.Resource}/read", null); if (!allowed || !ScheduleBranchFilter(context).Filter([script]).Any()) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.PermissionDenied, "PermissionDenied")); return script; }
+    private async Task<PowerShellUniversal.Script> RequireScheduleScriptAsync(string scriptId, Grpc.Core.ServerCallContext context) { var script = await scriptService.Get(new(AdminGrpc.ParseId(scriptId, "script_id"))) ?? throw AdminGrpc.NotFound("Script"); var allowed = await permissionHandler.IsAuthorized(context.GetHttpContext().User, $"{script.Resource}/read", null); if (!allowed || !ScheduleBranchFilter(context).Filter([script]).Any()) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.PermissionDenied, "PermissionDenied")); return script; }
     /// <summary>
     /// The branch filter check reports NotFound, not PermissionDenied, so a schedule hidden from
     /// the caller's branch looks the same as one that does not exist. Permission is checked first,
@@ -145,9 +145,9 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     /// reloaded from the table with Parameters included, falling back to the first lookup if the
     /// reload finds nothing.
     /// </summary>
-    private async Task<PowerShellUniversal.Schedule> RequireScheduleAsync(string id, string access, Grpc.Core.ServerCallContext context) { var schedule = await lab.Get(new(AdminGrpc.ParseId(id, "schedule_id"))) ?? throw AdminGrpc.NotFound("Schedule"); await RequireSchedulePermissionAsync(access, context, schedule.Name); if (!ScheduleBranchFilter(context).IsAllowed(schedule)) throw AdminGrpc.NotFound("Schedule"); var persisted = laj.GetTable<PowerShellUniversal.Schedule>().Include((Expression<Func<PowerShellUniversal.Schedule, List<PowerShellUniversal.ScheduleParameter>>>)(item => item.Parameters)).FirstOrDefault(item => item.Id == schedule.Id); return persisted ?? schedule; }
+    private async Task<PowerShellUniversal.Schedule> RequireScheduleAsync(string id, string access, Grpc.Core.ServerCallContext context) { var schedule = await scheduleService.Get(new(AdminGrpc.ParseId(id, "schedule_id"))) ?? throw AdminGrpc.NotFound("Schedule"); await RequireSchedulePermissionAsync(access, context, schedule.Name); if (!ScheduleBranchFilter(context).IsAllowed(schedule)) throw AdminGrpc.NotFound("Schedule"); var persisted = database.GetTable<PowerShellUniversal.Schedule>().Include((Expression<Func<PowerShellUniversal.Schedule, List<PowerShellUniversal.ScheduleParameter>>>)(item => item.Parameters)).FirstOrDefault(item => item.Id == schedule.Id); return persisted ?? schedule; }
     /// <summary>
     /// A blank resource is denied outright, without calling the authorizer.
     /// </summary>
-    private async Task RequireScheduleTargetExecuteAsync(string resource, Grpc.Core.ServerCallContext context) { if (string.IsNullOrWhiteSpace(resource) || !await lan.IsAuthorized(context.GetHttpContext().User, $"{resource}/execute", null)) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.PermissionDenied, "PermissionDenied")); }
+    private async Task RequireScheduleTargetExecuteAsync(string resource, Grpc.Core.ServerCallContext context) { if (string.IsNullOrWhiteSpace(resource) || !await permissionHandler.IsAuthorized(context.GetHttpContext().User, $"{resource}/execute", null)) throw new Grpc.Core.RpcException(new(Grpc.Core.StatusCode.PermissionDenied, "PermissionDenied")); }
 }

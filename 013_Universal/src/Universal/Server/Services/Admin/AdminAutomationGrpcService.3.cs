@@ -32,7 +32,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
 {
     private async Task<Script[]> RequireScheduledScriptsAsync(IEnumerable<string> paths, ServerCallContext context, bool requireExecute = false)
     {
-        var all = (await laa.GetAll()).ToArray();
+        var all = (await scriptService.GetAll()).ToArray();
         List<Script> selected = [];
 
         // Paths are deduplicated without case, so the same script listed twice is authorized and
@@ -58,7 +58,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         var workflow = string.IsNullOrWhiteSpace(request.WorkflowName) ? null : await RequireScheduleWorkflowAsync(request.WorkflowName, context);
         // The branch filter runs before the script and workflow filters; script paths match
         // without case, while the workflow name match is exact.
-        var values = ScheduleBranchFilter(context).Filter(laj.GetTable<Schedule>().Include(item => item.Parameters).ToList()).Where(item => script is null || item.GetScriptPaths().Contains(script.FullPath, StringComparer.OrdinalIgnoreCase)).Where(item => workflow is null || item.ScheduleActionType == ScheduleActionType.Workflow && item.Workflow == workflow.Name).OrderBy(item => item.Name).ToArray();
+        var values = ScheduleBranchFilter(context).Filter(database.GetTable<Schedule>().Include(item => item.Parameters).ToList()).Where(item => script is null || item.GetScriptPaths().Contains(script.FullPath, StringComparer.OrdinalIgnoreCase)).Where(item => workflow is null || item.ScheduleActionType == ScheduleActionType.Workflow && item.Workflow == workflow.Name).OrderBy(item => item.Name).ToArray();
         List<Schedule> readable = [];
         // Read rights are checked per schedule before paging, so page totals count only schedules
         // this user can read.
@@ -76,14 +76,14 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
 
     private async Task<AdminSchedule> ProjectScheduleAsync(Schedule schedule, ServerCallContext context, bool includeParameters = false)
     {
-        var scripts = (await laa.GetAll()).ToArray();
+        var scripts = (await scriptService.GetAll()).ToArray();
         // The description is set on a copy so the schedule passed in is not altered by the
         // description service.
         var copy = CopySchedule(schedule);
         context.GetHttpContext().RequestServices.GetRequiredService<IScheduleDescriptionService>().SetDescription(new[] { copy });
         var result = Map(copy, scripts);
         var principal = context.GetHttpContext().User;
-        var canEdit = await AdminConsoleEditability.CanEditAsync(laf, lag, lah, lai, laj);
+        var canEdit = await AdminConsoleEditability.CanEditAsync(configurationService, gitSyncService, gitSettingsService, nodeNameService, database);
         // Update needs a license as well as edit rights; delete is allowed without a license
         // check.
         result.CanUpdate = !schedule.ReadOnly && canEdit && ScheduleLicensed(context) && await ScheduleAuthorizedAsync(principal, "update", schedule.Name);
@@ -91,12 +91,12 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         // Manual execution is offered only for recurring schedules, never for one-time or
         // continuous ones, and is checked without a schedule name.
         result.CanExecute = ScheduleLicensed(context) && schedule.OneTime is null && !schedule.Continuous && await ScheduleAuthorizedAsync(principal, "execute");
-        result.CanViewJobs = await lan.IsAuthorized(principal, "automation.jobs/read");
+        result.CanViewJobs = await permissionHandler.IsAuthorized(principal, "automation.jobs/read");
         // The last run is looked up only when the user may read jobs, so LastRun stays unset
         // otherwise.
         if (result.CanViewJobs)
         {
-            var latest = await laj.GetTable<Job>().GetLastRunForScheduleAsync(schedule);
+            var latest = await database.GetTable<Job>().GetLastRunForScheduleAsync(schedule);
             context.CancellationToken.ThrowIfCancellationRequested();
             if (latest is not null) result.LastRun = AdminGrpc.Timestamp(latest.StartTime);
         }
@@ -108,7 +108,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
             if (paths is { Length: 1 })
             {
                 var script = (await RequireScheduledScriptsAsync(paths, context))[0];
-                result.RunOptions = await lap.GetScheduleParameterOptionsAsync(script, schedule, [], [], cancellationToken: context.CancellationToken);
+                result.RunOptions = await scriptRuns.GetScheduleParameterOptionsAsync(script, schedule, [], [], cancellationToken: context.CancellationToken);
             }
         }
         if (includeParameters && schedule.ScheduleActionType == ScheduleActionType.Workflow)
@@ -127,55 +127,55 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         var script = string.IsNullOrWhiteSpace(request.ScriptId) ? null : await RequireScheduleScriptAsync(request.ScriptId, context);
         var canCreate = await ScheduleAuthorizedAsync(context.GetHttpContext().User, "create");
         var canRead = await ScheduleAuthorizedAsync(context.GetHttpContext().User, "read");
-        var canEdit = await AdminConsoleEditability.CanEditAsync(laf, lag, lah, lai, laj);
+        var canEdit = await AdminConsoleEditability.CanEditAsync(configurationService, gitSyncService, gitSettingsService, nodeNameService, database);
         var result = new ScheduleFormOptions
         {
             CanCreate = canCreate,
             CanEditConsole = canEdit,
-            GitEnabled = lag.IsEnabled,
+            GitEnabled = gitSyncService.IsEnabled,
             Licensed = ScheduleLicensed(context)
         };
         // Users who can neither read nor create get only the flags above, with no lists of
         // scripts, secrets or computers.
         if (!canRead && !canCreate) return result;
-        var identity = await lae.GetIdentityAsync();
+        var identity = await identityService.GetIdentityAsync();
         if (identity?.Id > 0)
         {
-            var current = await laj.GetTable<Identity>().GetAsync(identity.Id);
+            var current = await database.GetTable<Identity>().GetAsync(identity.Id);
             // Falls back to the folder view when the identity record or its setting is absent.
-            result.ViewType = current is null ? "Folder" : lae.GetIdentitySettings(current)?.SchedulesListView ?? "Folder";
+            result.ViewType = current is null ? "Folder" : identityService.GetIdentitySettings(current)?.SchedulesListView ?? "Folder";
         }
         result.DefaultTimeZone = DateTimeZoneProviders.Tzdb.GetSystemDefault().Id;
-        result.RunOptions = script is null ? new JobRunOptions() : await lap.GetScheduleParameterOptionsAsync(script, cancellationToken: context.CancellationToken);
+        result.RunOptions = script is null ? new JobRunOptions() : await scriptRuns.GetScheduleParameterOptionsAsync(script, cancellationToken: context.CancellationToken);
         var roles = context.GetHttpContext().User.GetRoles().ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Secrets are listed only when stored in a vault, typed as string, and either open to all
         // roles or shared with one of the caller's roles.
-        result.StringSecrets.Add(laj.Get<Variable>().Where(item => item.Secret && item.Type == typeof(string).FullName && !string.IsNullOrWhiteSpace(item.Vault) && (item.Roles is null || !item.Roles.Any() || item.Roles.Any(roles.Contains))).Select(item => item.Name).OfType<string>().Order());
+        result.StringSecrets.Add(database.Get<Variable>().Where(item => item.Secret && item.Type == typeof(string).FullName && !string.IsNullOrWhiteSpace(item.Vault) && (item.Roles is null || !item.Roles.Any() || item.Roles.Any(roles.Contains))).Select(item => item.Name).OfType<string>().Order());
         // Variables and credentials are filled here only without a script; with a script they come
         // from the script's parameter options.
         if (script is null)
         {
-            foreach (var variable in laj.Get<Variable>().Where(item => item.Roles is null || !item.Roles.Any() || item.Roles.Any(roles.Contains)))
+            foreach (var variable in database.Get<Variable>().Where(item => item.Roles is null || !item.Roles.Any() || item.Roles.Any(roles.Contains)))
             {
                 result.RunOptions.Variables.Add(new ResourceRef { Id = variable.Id.ToString(), Name = variable.Name ?? "" });
                 if (variable.Type == "PSCredential" && !variable.DisableRunAsSupport) result.RunOptions.Credentials.Add(variable.Name ?? "");
             }
         }
         var scriptFilter = ScheduleBranchFilter(context);
-        foreach (var script_ in scriptFilter.Filter(await laa.GetAll()).OrderBy(item => item.FullPath))
-            if (await lan.IsAuthorized(context.GetHttpContext().User, $"{script_.Resource}/read")) result.Scripts.Add(new ResourceRef { Id = script_.Id.ToString(), Name = script_.FullPath ?? "" });
-        foreach (var workflow in laj.Get<Workflow>().OrderBy(item => item.Name))
+        foreach (var script_ in scriptFilter.Filter(await scriptService.GetAll()).OrderBy(item => item.FullPath))
+            if (await permissionHandler.IsAuthorized(context.GetHttpContext().User, $"{script_.Resource}/read")) result.Scripts.Add(new ResourceRef { Id = script_.Id.ToString(), Name = script_.FullPath ?? "" });
+        foreach (var workflow in database.Get<Workflow>().OrderBy(item => item.Name))
             if (await ScheduleWorkloadAuthorizedAsync(workflow.Resource, workflow.ReadPermission, context)) result.Workflows.Add(workflow.Name);
-        if (await lan.IsAuthorized(context.GetHttpContext().User, "automation.tests/read"))
-            result.TestPaths.Add(laj.Get<TestFile>().Select(item => item.Path).OfType<string>().Where(path => !string.IsNullOrWhiteSpace(path)).Order());
+        if (await permissionHandler.IsAuthorized(context.GetHttpContext().User, "automation.tests/read"))
+            result.TestPaths.Add(database.Get<TestFile>().Select(item => item.Path).OfType<string>().Where(path => !string.IsNullOrWhiteSpace(path)).Order());
         result.TimeZones.Add(DateTimeZoneProviders.Tzdb.Ids);
         // "Default" is always appended, after the enabled environments.
-        result.Environments.Add(laj.Get<ExecutionEnvironment>().Where(item => !item.Disabled).Select(item => item.Name).OfType<string>().Append("Default"));
+        result.Environments.Add(database.Get<ExecutionEnvironment>().Where(item => !item.Disabled).Select(item => item.Name).OfType<string>().Append("Default"));
         // Credentials are copied after the run options are final, so both branches above are
         // reflected.
         result.Credentials.Add(result.RunOptions.Credentials);
-        result.Computers.Add(laj.Get<Computer>().Where(item => item.Type == ComputerType.RemoteHost).Select(item => item.Name).OfType<string>());
-        foreach (var group in laj.Get<ComputerGroup>())
+        result.Computers.Add(database.Get<Computer>().Where(item => item.Type == ComputerType.RemoteHost).Select(item => item.Name).OfType<string>());
+        foreach (var group in database.Get<ComputerGroup>())
         {
             // Each computer group is offered twice, as an all-members target and an any-member
             // target.
@@ -184,10 +184,10 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         }
         var folders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // A folder is offered only if the user can read at least one schedule inside it.
-        foreach (var schedule in await lab.GetAll())
+        foreach (var schedule in await scheduleService.GetAll())
             if (!string.IsNullOrWhiteSpace(schedule.Folder) && await ScheduleAuthorizedAsync(context.GetHttpContext().User, "read", schedule.Name)) folders.Add(schedule.Folder);
         result.Folders.Add(folders.Order());
-        if (lag.IsEnabled) result.Branches.Add(lam.GetBranches(false).Select(branch => branch.Name));
+        if (gitSyncService.IsEnabled) result.Branches.Add(gitService.GetBranches(false).Select(branch => branch.Name));
         return result;
     }
 
@@ -196,33 +196,33 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         if (context.GetHttpContext().User.Identity?.IsAuthenticated != true) throw new RpcException(new Grpc.Core.Status(StatusCode.Unauthenticated, "Unauthenticated"));
         // Only the two view names the form understands are stored.
         if (request.ViewType is not ("List" or "Folder")) throw AdminGrpc.Invalid("ScheduleInvalidView");
-        var identity = await lae.GetIdentityAsync();
+        var identity = await identityService.GetIdentityAsync();
         // Anonymous or unsaved identities have no settings record to update.
         if (identity is null || identity.Id <= 0) throw AdminGrpc.NotFound("Identity");
         context.CancellationToken.ThrowIfCancellationRequested();
-        await lae.UpdateIdentitySettingsAsync(identity.Id, settings => settings.SchedulesListView = request.ViewType);
+        await identityService.UpdateIdentitySettingsAsync(identity.Id, settings => settings.SchedulesListView = request.ViewType);
         return new ScheduleViewPreference { ViewType = request.ViewType };
     }
 
     private async Task<bool> ScheduleWorkloadAuthorizedAsync(string resource, string readPermission, ServerCallContext context)
     {
-        var authorized = await lan.IsAuthorized(context.GetHttpContext().User, $"{resource}/read");
+        var authorized = await permissionHandler.IsAuthorized(context.GetHttpContext().User, $"{resource}/read");
         // A workflow needs both resource read access and, when set, its own extra read permission.
-        return authorized && (string.IsNullOrWhiteSpace(readPermission) || await lan.IsAuthorized(context.GetHttpContext().User, readPermission));
+        return authorized && (string.IsNullOrWhiteSpace(readPermission) || await permissionHandler.IsAuthorized(context.GetHttpContext().User, readPermission));
     }
 
     private async Task<Workflow> RequireScheduleWorkflowAsync(string name, ServerCallContext context)
     {
-        var workflow = await laj.GetTable<Workflow>().FirstOrDefaultAsync(item => item.Name == name) ?? throw AdminGrpc.NotFound("Workflow");
+        var workflow = await database.GetTable<Workflow>().FirstOrDefaultAsync(item => item.Name == name) ?? throw AdminGrpc.NotFound("Workflow");
         if (!await ScheduleWorkloadAuthorizedAsync(workflow.Resource, workflow.ReadPermission, context)) throw new RpcException(new Grpc.Core.Status(StatusCode.PermissionDenied, "PermissionDenied"));
         return workflow;
     }
 
     private async Task RequireScheduleTestAsync(IReadOnlyList<string> paths, ServerCallContext context)
     {
-        if (!await lan.IsAuthorized(context.GetHttpContext().User, "automation.tests/read")) throw new RpcException(new Grpc.Core.Status(StatusCode.PermissionDenied, "PermissionDenied"));
+        if (!await permissionHandler.IsAuthorized(context.GetHttpContext().User, "automation.tests/read")) throw new RpcException(new Grpc.Core.Status(StatusCode.PermissionDenied, "PermissionDenied"));
         // Exactly one test path is allowed, and it must match a stored test file exactly.
-        if (paths.Count != 1 || !laj.Get<TestFile>().Any(item => item.Path == paths[0])) throw AdminGrpc.Invalid("ScheduleTestRequired");
+        if (paths.Count != 1 || !database.Get<TestFile>().Any(item => item.Path == paths[0])) throw AdminGrpc.Invalid("ScheduleTestRequired");
     }
 
     private static JobRunOptions WorkflowParameterOptions(Workflow workflow, Schedule existing, IEnumerable<JobRunParameterValue> supplied, IEnumerable<string> changedNames)

@@ -48,19 +48,19 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
             var names = workflow.WorkflowParameters?.Select(parameter => parameter.Name).OfType<string>().ToHashSet(StringComparer.OrdinalIgnoreCase) ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             return WorkflowParameterOptions(workflow, existing, request.Parameters.Where(parameter => names.Contains(parameter.Name)), request.ChangedParameterNames.Where(names.Contains));
         }
-        var (script, schedule) = await AuthorizeScheduleFormAsync(request, context); return await lap.GetScheduleParameterOptionsAsync(script, schedule, request.Parameters, request.ChangedParameterNames, request.ParameterSet, context.CancellationToken, false);
+        var (script, schedule) = await AuthorizeScheduleFormAsync(request, context); return await scriptRuns.GetScheduleParameterOptionsAsync(script, schedule, request.Parameters, request.ChangedParameterNames, request.ParameterSet, context.CancellationToken, false);
     }
 
     public override async Task<UploadJobParameterResponse> UploadScheduleParameter(UploadScheduleParameterRequest request, ServerCallContext context)
     {
-        var form = request.Form ?? throw AdminGrpc.Invalid("ScheduleFormRequired"); var (script, schedule) = await AuthorizeScheduleFormAsync(form, context); return await lap.UploadScheduleParameterAsync(script, schedule, request, context, false);
+        var form = request.Form ?? throw AdminGrpc.Invalid("ScheduleFormRequired"); var (script, schedule) = await AuthorizeScheduleFormAsync(form, context); return await scriptRuns.UploadScheduleParameterAsync(script, schedule, request, context, false);
     }
 
     /// <summary>
     /// A target is either a plain computer matched by exact name, or a group name with an " (All)"
     /// or " (Any)" suffix. For example, "Web (Any)" is valid when a group named "Web" exists.
     /// </summary>
-    private bool ValidScheduleComputer(string computer) => laj.Get<Computer>().Any(item => item.Type == ComputerType.Computer && item.Name == computer) || laj.Get<ComputerGroup>().Any(group => computer == group.Name + " (All)" || computer == group.Name + " (Any)");
+    private bool ValidScheduleComputer(string computer) => database.Get<Computer>().Any(item => item.Type == ComputerType.Computer && item.Name == computer) || database.Get<ComputerGroup>().Any(group => computer == group.Name + " (All)" || computer == group.Name + " (Any)");
     private static string? EmptyScheduleValue(string value) => string.IsNullOrWhiteSpace(value) ? null : value;
     /// <summary>
     /// "Default", in any case, and blank values both map to null. Mapped output therefore shows an
@@ -127,7 +127,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         // Names are unique case-insensitively across all schedules, excluding the schedule's own
         // Id, so renaming a schedule to itself in another case is allowed. This reports
         // AlreadyExists rather than InvalidArgument.
-        if (laj.Get<Schedule>().Any(item => item.Id != model.Id && string.Equals(item.Name, model.Name, StringComparison.OrdinalIgnoreCase))) throw new RpcException(new Status(StatusCode.AlreadyExists, "ScheduleNameExists"));
+        if (database.Get<Schedule>().Any(item => item.Id != model.Id && string.Equals(item.Name, model.Name, StringComparison.OrdinalIgnoreCase))) throw new RpcException(new Status(StatusCode.AlreadyExists, "ScheduleNameExists"));
         context.CancellationToken.ThrowIfCancellationRequested();
     }
     private static Daldevel.PowerShellUniversal.Admin.V1.Schedule MapScriptSchedule(PowerShellUniversal.Schedule schedule, IReadOnlyCollection<Script> scripts)

@@ -16,8 +16,8 @@ using PowerShellUniversal.Platform;
 using PowerShellUniversal.Services;
 using Universal.Server;
 using UniversalAutomation;
-using UniversalAutomation.Common.Commands;
 using UniversalAutomation.Common.Interfaces;
+using Script = PowerShellUniversal.Script;
 
 namespace Universal.Server.Services.Admin;
 
@@ -27,23 +27,23 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     {
         var token = context.CancellationToken;
         token.ThrowIfCancellationRequested();
-        var model = await laa.Get(new LongRequest(AdminGrpc.ParseId(request.Id, "script_id")));
+        var model = await scriptService.Get(new LongRequest(AdminGrpc.ParseId(request.Id, "script_id")));
         var script = model ?? throw AdminGrpc.NotFound("Script");
         var scriptUser = context.GetHttpContext().User;
-        if (!await lan.IsAuthorized(scriptUser, script.Resource + "/read"))
+        if (!await permissionHandler.IsAuthorized(scriptUser, script.Resource + "/read"))
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
 
         var details = new ScriptDetails
         {
             Script = Map(script, true),
-            Licensed = lar?.IsLicensed() ?? false,
-            CanReadJobs = await lan.IsAuthorized(scriptUser, "automation.jobs/read"),
-            CanReadSchedules = await lan.IsAuthorized(scriptUser, "automation.schedules/read"),
-            CanReadTriggers = await lan.IsAuthorized(scriptUser, "automation.triggers/read")
+            Licensed = licenseService?.IsLicensed() ?? false,
+            CanReadJobs = await permissionHandler.IsAuthorized(scriptUser, "automation.jobs/read"),
+            CanReadSchedules = await permissionHandler.IsAuthorized(scriptUser, "automation.schedules/read"),
+            CanReadTriggers = await permissionHandler.IsAuthorized(scriptUser, "automation.triggers/read")
         };
         // Execute is refused when manual invocation is disabled, whatever the caller's
         // permissions; the permission check then does not run.
-        details.Script.CanExecute = !script.DisableManualInvocation && await lan.IsAuthorized(scriptUser, script.Resource + "/execute");
+        details.Script.CanExecute = !script.DisableManualInvocation && await permissionHandler.IsAuthorized(scriptUser, script.Resource + "/execute");
         details.Parameters.Add((script.ScriptParameters ?? []).Select(parameter =>
         {
             var displayType = parameter.DisplayType;
@@ -66,7 +66,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         {
             // A trigger is linked if any of its script paths or its trigger script equals this
             // script's full path, ignoring case.
-            var triggers = (await laj.Triggers.GetAsync()).Where(trigger => trigger.GetScriptPaths().Contains(script.FullPath, StringComparer.OrdinalIgnoreCase) || string.Equals(trigger.TriggerScript, script.FullPath, StringComparison.OrdinalIgnoreCase));
+            var triggers = (await database.Triggers.GetAsync()).Where(trigger => trigger.GetScriptPaths().Contains(script.FullPath, StringComparer.OrdinalIgnoreCase) || string.Equals(trigger.TriggerScript, script.FullPath, StringComparison.OrdinalIgnoreCase));
             foreach (var trigger in triggers)
             {
                 token.ThrowIfCancellationRequested();
@@ -81,7 +81,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         {
             // A script with both a module and a command needs the help reader; without one the
             // call fails rather than returning empty help.
-            var reader = las ?? throw new InvalidOperationException("Command help reader is unavailable.");
+            var reader = helpReader ?? throw new InvalidOperationException("Command help reader is unavailable.");
             // Help is read on the thread pool, and null help becomes an empty string.
             details.CommandHelp = await Task.Run(() => reader.GetFullHelpText(script.Module, script.Command), token) ?? "";
         }
@@ -93,14 +93,14 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     {
         var result = new ScriptStatistics();
         // Either metric set may be null; the matching fields then keep their proto defaults.
-        var success = await laj.Jobs.GetScriptSuccessMetricsAsync(script);
+        var success = await database.Jobs.GetScriptSuccessMetricsAsync(script);
         token.ThrowIfCancellationRequested();
         if (success != null)
         {
             result.SuccessRate = success.SuccessRate;
             result.AverageExecutionMilliseconds = success.AverageExecutionTime.TotalMilliseconds;
         }
-        var counts = await laj.Jobs.GetScriptCountMetricsAsync(script);
+        var counts = await database.Jobs.GetScriptCountMetricsAsync(script);
         token.ThrowIfCancellationRequested();
         if (counts != null)
         {
@@ -114,7 +114,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     private async Task RequireTestingAsync(string access, ServerCallContext context)
     {
         context.CancellationToken.ThrowIfCancellationRequested();
-        if (!await lan.IsAuthorized(context.GetHttpContext().User, "automation.tests/" + access))
+        if (!await permissionHandler.IsAuthorized(context.GetHttpContext().User, "automation.tests/" + access))
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
         // Permission is checked before the licence, so an unauthorized caller gets
         // PermissionDenied even on an unlicensed server.
@@ -126,18 +126,18 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         await RequireTestingAsync("read", context);
         var result = new TestingOptions
         {
-            CanExecute = await lan.IsAuthorized(context.GetHttpContext().User, "automation.tests/execute"),
-            CanSchedule = await ScheduleAuthorizedAsync(context.GetHttpContext().User, "create") && await AdminConsoleEditability.CanEditAsync(laf, lag, lah, lai, laj),
+            CanExecute = await permissionHandler.IsAuthorized(context.GetHttpContext().User, "automation.tests/execute"),
+            CanSchedule = await ScheduleAuthorizedAsync(context.GetHttpContext().User, "create") && await AdminConsoleEditability.CanEditAsync(configurationService, gitSyncService, gitSettingsService, nodeNameService, database),
             View = "Folder",
             PageSize = 20
         };
         // Defaults of "Folder" and 20 stay when there is no identity, its Id is not positive, or
         // it has no stored settings.
-        var user = await lae.GetIdentityAsync();
+        var user = await identityService.GetIdentityAsync();
         if (user != null && user.Id > 0)
         {
-            var model = await laj.GetTable<Identity>().GetAsync(user.Id);
-            var settings = model == null ? null : lae.GetIdentitySettings(model);
+            var model = await database.GetTable<Identity>().GetAsync(user.Id);
+            var settings = model == null ? null : identityService.GetIdentitySettings(model);
             result.View = settings?.TestListView ?? "Folder";
             result.PageSize = settings?.PageSize ?? 20;
         }
@@ -148,13 +148,13 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         if (!result.CanExecute) return result;
         // "Default" is always appended after the enabled environments, and disabled ones are left
         // out.
-        result.Environments.Add(laj.Get<ExecutionEnvironment>().Where(item => !item.Disabled).Select(item => item.Name).OfType<string>().Append("Default"));
+        result.Environments.Add(database.Get<ExecutionEnvironment>().Where(item => !item.Disabled).Select(item => item.Name).OfType<string>().Append("Default"));
         var roles = context.GetHttpContext().User.GetRoles().ToHashSet(StringComparer.OrdinalIgnoreCase);
         // A credential is listed when it allows run-as and either has no roles or shares at least
         // one role with the caller, compared case-insensitively.
-        result.Credentials.Add(laj.Get<Variable>().Where(item => item.Type == "PSCredential" && !item.DisableRunAsSupport && (item.Roles == null || !item.Roles.Any() || item.Roles.Any(roles.Contains))).Select(item => item.Name).OfType<string>());
-        result.Computers.Add(laj.Get<Computer>().Where(item => item.Type != ComputerType.Global).Select(item => item.Name).OfType<string>());
-        foreach (var group in laj.Get<ComputerGroup>())
+        result.Credentials.Add(database.Get<Variable>().Where(item => item.Type == "PSCredential" && !item.DisableRunAsSupport && (item.Roles == null || !item.Roles.Any() || item.Roles.Any(roles.Contains))).Select(item => item.Name).OfType<string>());
+        result.Computers.Add(database.Get<Computer>().Where(item => item.Type != ComputerType.Global).Select(item => item.Name).OfType<string>());
+        foreach (var group in database.Get<ComputerGroup>())
         {
             // Each computer group appears twice, as "(All)" and "(Any)", after the non-global
             // computers.
@@ -170,9 +170,9 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         // Only "List" and "Folder" are stored; any other value, including empty, is rejected
         // before the identity lookup.
         if (request.View is not ("List" or "Folder")) throw AdminGrpc.Invalid("Invalid test view.");
-        var user = await lae.GetIdentityAsync();
+        var user = await identityService.GetIdentityAsync();
         if (user == null || user.Id <= 0) throw AdminGrpc.NotFound("Identity");
-        await lae.UpdateIdentitySettingsAsync(user.Id, settings => settings.TestListView = request.View);
+        await identityService.UpdateIdentitySettingsAsync(user.Id, settings => settings.TestListView = request.View);
         return new TestingOptions { View = request.View };
     }
 
@@ -180,7 +180,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     {
         await RequireTestingAsync("read", context);
         var (skip, take) = AdminGrpc.Page(request.Page);
-        var result = await laj.GetTable<TestFile>().QuerySingleAsync<TestingFiles>(async query =>
+        var result = await database.GetTable<TestFile>().QuerySingleAsync<TestingFiles>(async query =>
         {
             // The count is taken before Skip/Take so paging reports the full total, not just the
             // page size.
@@ -195,12 +195,12 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         var paths = result.Items.Select(file => file.Path).ToArray();
         // Activity covers only the paths on the current page and only runs from the last 30 days;
         // a file with no entry keeps its empty LastRun and SuccessRate.
-        var activity = await laj.GetTable<TestRun>().GetTestActivitySummariesAsync(paths, DateTime.UtcNow.AddDays(-30));
+        var activity = await database.GetTable<TestRun>().GetTestActivitySummariesAsync(paths, DateTime.UtcNow.AddDays(-30));
         var schedules = new List<Schedule>();
         if (await ScheduleAuthorizedAsync(context.GetHttpContext().User, "read"))
         {
             var filter = ScheduleBranchFilter(context);
-            var taskSchedules = await laj.GetTable<Schedule>().WhereAsync(item => item.ScheduleActionType == ScheduleActionType.Task);
+            var taskSchedules = await database.GetTable<Schedule>().WhereAsync(item => item.ScheduleActionType == ScheduleActionType.Task);
             // Schedules are first narrowed by the branch filter, then each one is checked for
             // per-name read access, so the list only holds schedules this caller may read.
             foreach (var schedule in filter.Filter(taskSchedules.ToList()))
@@ -273,7 +273,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         // allowed and falls through to StartTime ordering in the switch below.
         if (request.Sort is not ("EndTime" or "Path" or "Total" or "ErrorCount" or "FailureCount" or "SkippedCount" or "IgnoredCount" or "")) throw AdminGrpc.Invalid("Invalid test result sort.");
         var descending = request.Descending;
-        return await laj.GetTable<TestRun>().QuerySingleAsync<TestingRuns>(async query =>
+        return await database.GetTable<TestRun>().QuerySingleAsync<TestingRuns>(async query =>
         {
             // The path filter is applied before counting so the total matches the filtered rows.
             if (!string.IsNullOrWhiteSpace(request.Path)) query = query.Where(item => item.Path == request.Path);
@@ -299,7 +299,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     public override async Task<TestingRun> GetTestingRun(TestingRequest request, ServerCallContext context)
     {
         await RequireTestingAsync("read", context);
-        var testRun = await laj.GetTable<TestRun>().GetAsync(AdminGrpc.ParseId(request.Id, "id"));
+        var testRun = await database.GetTable<TestRun>().GetAsync(AdminGrpc.ParseId(request.Id, "id"));
         var model = testRun ?? throw AdminGrpc.NotFound("TestRun");
         var result = MapTestingRun(model);
         // The full suite is loaded only for runs that point to one; other runs return without

@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
 using UniversalAutomation;
 using WorkflowModel = PowerShellUniversal.Models.Workflows.Workflow;
+using InvokeWorkflowRequest = Daldevel.PowerShellUniversal.Admin.V1.InvokeWorkflowRequest;
 
 namespace Universal.Server.Services.Admin;
 
@@ -54,7 +55,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     }
 
     private Task<bool> WorkflowAuthorizedAsync(string access, ServerCallContext context) =>
-        lan.IsAuthorized(context.GetHttpContext().User, $"automation.workflows/{access}");
+        permissionHandler.IsAuthorized(context.GetHttpContext().User, $"automation.workflows/{access}");
     /// <summary>
     /// Workflow access depends on the same license check as schedules.
     /// </summary>
@@ -69,7 +70,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         // The id is parsed before any lookup. A workflow that is not found throws NotFound, and
         // one the caller cannot read throws PermissionDenied.
         var workflowId = AdminGrpc.ParseId(id, "workflow_id");
-        var workflow = laj.GetTable<WorkflowModel>().Include(item => item.WorkflowParameters)
+        var workflow = database.GetTable<WorkflowModel>().Include(item => item.WorkflowParameters)
             .FirstOrDefault(item => item.Id == workflowId) ?? throw AdminGrpc.NotFound("Workflow");
         if (!await CanReadWorkflowPermissionAsync(workflow, context))
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
@@ -81,7 +82,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     /// </summary>
     private Task<bool> CanReadWorkflowPermissionAsync(WorkflowModel workflow, ServerCallContext context) =>
         string.IsNullOrWhiteSpace(workflow.ReadPermission) ? Task.FromResult(true)
-            : lan.IsAuthorized(context.GetHttpContext().User, workflow.ReadPermission);
+            : permissionHandler.IsAuthorized(context.GetHttpContext().User, workflow.ReadPermission);
 
     public override async Task<ListWorkflowsResponse> ListWorkflows(ListWorkflowsRequest request, ServerCallContext context)
     {
@@ -90,7 +91,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         // The whole table is loaded and then filtered per item by read permission. Sorting and
         // paging happen afterwards, so the page totals count only the workflows this caller can
         // read.
-        foreach (var item in laj.GetTable<WorkflowModel>().Include(item => item.WorkflowParameters).ToList())
+        foreach (var item in database.GetTable<WorkflowModel>().Include(item => item.WorkflowParameters).ToList())
             if (await CanReadWorkflowPermissionAsync(item, context)) readable.Add(item);
         var items = readable.OrderBy(item => item.Name).ToArray();
         var (skip, take) = AdminGrpc.Page(request.Page);
@@ -110,8 +111,8 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         var result = new WorkflowDesignerOptions
         {
             CanCreate = await WorkflowAuthorizedAsync("create", context),
-            CanEditConsole = await AdminConsoleEditability.CanEditAsync(laf, lag, lah, lai, laj),
-            CanRunLater = !laj.Get<PowerShellUniversal.Settings>().First().HideRunLater
+            CanEditConsole = await AdminConsoleEditability.CanEditAsync(configurationService, gitSyncService, gitSettingsService, nodeNameService, database),
+            CanRunLater = !database.Get<PowerShellUniversal.Settings>().First().HideRunLater
                 && await ScheduleAuthorizedAsync(context.GetHttpContext().User, "create"),
             CanCreateSchedules = await ScheduleAuthorizedAsync(context.GetHttpContext().User, "create")
         };
@@ -124,7 +125,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
                 // palette.
                 if (descriptor.TypeName.StartsWith("PSU.Script.", StringComparison.Ordinal))
                 {
-                    var script = laj.Get<PowerShellUniversal.Script>().FirstOrDefault(item =>
+                    var script = database.Get<PowerShellUniversal.Script>().FirstOrDefault(item =>
                         "PSU.Script." + item.FullPath?.Replace('\\', '.').Replace('/', '.').TrimStart('.') == descriptor.TypeName);
                     if (script is null || !await ScheduleWorkloadAuthorizedAsync(script.Resource, script.ReadPermission, context)) continue;
                 }
@@ -145,8 +146,8 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
                     });
                 result.Activities.Add(activity);
             }
-        if (await lan.IsAuthorized(context.GetHttpContext().User, "intelligence.agents/read"))
-            result.AiAgents.Add(laj.Get<PowerShellUniversal.Models.Intelligence.AiAgent>().Select(item => item.Name));
+        if (await permissionHandler.IsAuthorized(context.GetHttpContext().User, "intelligence.agents/read"))
+            result.AiAgents.Add(database.Get<PowerShellUniversal.Models.Intelligence.AiAgent>().Select(item => item.Name));
         return result;
     }
     public override async Task<ValidationResult> ValidateWorkflow(ValidateWorkflowRequest request, ServerCallContext context)
@@ -198,7 +199,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     {
         RequireWorkflowLicense(context);
         var workflow = await RequireWorkflowAsync(request.WorkflowId, context);
-        var identity = await lae.GetIdentityAsync()
+        var identity = await identityService.GetIdentityAsync()
             ?? throw new RpcException(new Status(StatusCode.Unauthenticated, "Unauthenticated"));
         var definitions = workflow.WorkflowParameters ?? [];
         // Any input name that is not a defined parameter rejects the whole call. Undefined names
@@ -224,12 +225,12 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
             await EnsureEditableAsync();
             // RunAt is rejected when run-later is hidden in the settings, or when the time is not
             // strictly later than the current UTC time.
-            if (laj.Get<PowerShellUniversal.Settings>().First().HideRunLater
+            if (database.Get<PowerShellUniversal.Settings>().First().HideRunLater
                 || request.RunAt.ToDateTime() <= DateTime.UtcNow)
                 throw AdminGrpc.Invalid("job.invalid_run_at");
             // The GUID suffix gives each one-time schedule its own name, even for repeated runs of
             // the same workflow.
-            await lab.CreateAsync(new PowerShellUniversal.Schedule { Name = "One Time " + Guid.NewGuid().ToString("N"), Workflow = workflow.Name,
+            await scheduleService.CreateAsync(new PowerShellUniversal.Schedule { Name = "One Time " + Guid.NewGuid().ToString("N"), Workflow = workflow.Name,
                 ScheduleActionType = PowerShellUniversal.ScheduleActionType.Workflow, OneTime = request.RunAt.ToDateTime(),
                 Identity = identity.Name, Parameters = parameters.Select(item => new PowerShellUniversal.ScheduleParameter
                 { Name = item.Name, Type = item.Type, StringValue = item.StringValue }).ToList() });

@@ -22,7 +22,7 @@ private async Task<Workflow> ProjectWorkflowAsync(PowerShellUniversal.Models.Wor
     // Read-only workflows are never editable, whatever the console setting; execute and read
     // rights below do not depend on this.
     var editable = !item.ReadOnly && await AdminConsoleEditability.CanEditAsync(
-        laf, lag, lah, lai, laj);
+        configurationService, gitSyncService, gitSettingsService, nodeNameService, database);
     var result = new Workflow
     {
         Resource = new() { Id = item.Id.ToString(), Name = item.Name },
@@ -34,7 +34,7 @@ private async Task<Workflow> ProjectWorkflowAsync(PowerShellUniversal.Models.Wor
         CanUpdate = editable && await WorkflowAuthorizedAsync("update", context),
         CanDelete = editable && await WorkflowAuthorizedAsync("delete", context),
         CanExecute = await WorkflowAuthorizedAsync("execute", context),
-        CanReadJobs = await lan.IsAuthorized(context.GetHttpContext().User, "automation.jobs/read", null),
+        CanReadJobs = await permissionHandler.IsAuthorized(context.GetHttpContext().User, "automation.jobs/read", null),
         CanReadSchedules = await ScheduleAuthorizedAsync(context.GetHttpContext().User, "read", null),
     };
     result.Parameters.Add((item.WorkflowParameters ?? []).Select(value => new WorkflowInputParameter

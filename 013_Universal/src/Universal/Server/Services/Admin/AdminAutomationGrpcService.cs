@@ -5,11 +5,11 @@ using PowerShellUniversal;
 using PowerShellUniversal.Configuration;
 using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Platform;
-using PowerShellUniversal.Platform.Primitives;
 using PowerShellUniversal.Services;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
 using V1 = Daldevel.PowerShellUniversal.Admin.V1;
+using ITemplateService = PowerShellUniversal.Interfaces.ITemplateService;
 
 namespace Universal.Server.Services.Admin;
 

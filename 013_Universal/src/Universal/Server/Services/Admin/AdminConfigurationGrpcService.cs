@@ -17,7 +17,6 @@ using PowerShellUniversal.Services;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
 using Daldevel.PowerShellUniversal.Admin.V1;
-using Universal.Server.Shared.Platform;
 using Variable = PowerShellUniversal.Variable;
 using VariableMessage = Daldevel.PowerShellUniversal.Admin.V1.Variable;
 

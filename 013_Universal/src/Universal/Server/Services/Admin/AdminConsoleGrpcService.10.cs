@@ -16,7 +16,7 @@ namespace Universal.Server.Services.Admin;
 /// </summary>
 internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleServiceBase
 {
-    public override async Task<AdminToolbar> GetToolbar(Empty request, ServerCallContext context)
+    public override async Task<AdminToolbar> GetToolbar(GetToolbarRequest request, ServerCallContext context)
     {
         var nodeName = _nodeService.GetNodeName();
 
@@ -166,7 +166,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         return (settings?.DisableAutoReload ?? false) || gitSettings?.SyncBehavior == GitSyncBehavior.OneWay;
     }
 
-    public override async Task<OpenSourceNotices> GetThirdPartyNotices(Empty request, ServerCallContext context)
+    public override async Task<OpenSourceNotices> GetOpenSource(SupportRequest request, ServerCallContext context)
     {
         var hostEnvironment = context.GetHttpContext().RequestServices.GetRequiredService<IWebHostEnvironment>();
         var contentRoot = ResolveNoticesDirectory(hostEnvironment.ContentRootPath);

@@ -7,30 +7,6 @@ namespace Universal.Server.Services.Admin;
 
 internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleServiceBase
 {
-    public override async Task<ListJobsResponse> ListJobs(ListJobsRequest request, ServerCallContext context)
-    {
-        var identity = await GetEditorIdentityAsync(context);
-        var result = await lbs.GetJobsAsync(identity, new JobPageOptions
-        {
-            PageNumber = Math.Max(request.PageNumber, 1),
-            PageSize = AdminGrpc.CapPageSize(request.PageSize),
-            Filter = request.Filter ?? string.Empty,
-            DateFrom = MarkdownReceiptGrpcService.ToDateTimeOffset(request.DateFrom),
-            DateTo = MarkdownReceiptGrpcService.ToDateTimeOffset(request.DateTo),
-            States = request.States.ToArray()
-        });
-        // Only the row formatting uses this zone; the job query's date bounds are passed through
-        // unchanged.
-        var zone = ResolveUserTimeZone(request.TimeZone);
-
-        var response = new ListJobsResponse
-        {
-            TotalCount = result.TotalCount
-        };
-        response.Data.AddRange(result.Data.Select(job => ToRow(job, request.ScriptId, HostIdOf(context), request.ResultIndex, zone, identity)));
-        return response;
-    }
-
     public override async Task<UserSettingsSnapshot> SaveUserSettings(SaveUserSettingsRequest request, ServerCallContext context)
     {
         var identity = await GetEditorIdentityAsync(context);
@@ -75,7 +51,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // The menu is parsed outside the update callback, so a bad menu throws before anything is
         // stored; the null-forgiving use below relies on the same mask check.
         var menu = fields.Contains("menu") ? ReadUserMenu(value.Menu) : null;
-        await lbs.UpdateIdentitySettingsAsync(identity.Id, current =>
+        await _identityService.UpdateIdentitySettingsAsync(identity.Id, current =>
         {
             if (fields.Contains("app_code_by_default"))
             {

@@ -14,6 +14,7 @@ using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
 using UniversalAutomation.ViewModels;
 using Universal.Server.Translations;
+using ConfigurationFile = Daldevel.PowerShellUniversal.Admin.V1.ConfigurationFile;
 
 namespace Universal.Server.Services.Admin;
 
@@ -46,16 +47,16 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     public override async Task<AdminNavigation> GetNavigation(GetNavigationRequest request, ServerCallContext context)
     {
         var principal = context.GetHttpContext().User;
-        var identity = await lbs.GetIdentityAsync();
+        var identity = await _identityService.GetIdentityAsync();
         // Settings are loaded only for a stored identity (Id above zero); otherwise the menu is
         // built without per-user settings.
-        var identitySettings = identity?.Id > 0 ? lbs.GetIdentitySettings(identity) : null;
+        var identitySettings = identity?.Id > 0 ? _identityService.GetIdentitySettings(identity) : null;
         return await AdminMenuProjection.BuildAsync(
-            lbt.GetTable<Settings>().First(),
+            _database.GetTable<Settings>().First(),
             identitySettings,
-            lbu.GetLicenseState().Licensed,
-            lbw,
-            async definition => (await lbr.AuthorizeAsync(principal, PermissionPolicy.GetPolicyName(definition.Resource, definition.Access))).Succeeded);
+            _licenseService.GetLicenseState().Licensed,
+            _localizer,
+            async definition => (await _authorizationService.AuthorizeAsync(principal, PermissionPolicy.GetPolicyName(definition.Resource, definition.Access))).Succeeded);
     }
 
     public override async Task<EffectivePermissions> GetEffectivePermissions(GetEffectivePermissionsRequest request, ServerCallContext context)
@@ -80,7 +81,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
                 var policy = string.IsNullOrWhiteSpace(permissionResource)
                     ? $"{resourceType}/{action}"
                     : $"{resourceType}.{permissionResource}/{action}";
-                if (await lbm.IsAuthorized(context.GetHttpContext().User, policy, null))
+                if (await _permissionHandler.IsAuthorized(context.GetHttpContext().User, policy, null))
                     permission.Actions.Add(action);
             }
             result.Permissions.Add(permission);
@@ -96,14 +97,14 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // to the type-wide policy.
         if (resourceType == "automation.scripts" && long.TryParse(resourceId, out var scriptId))
         {
-            var script = await lbx.Get(new LongRequest(scriptId));
+            var script = await _scriptService.Get(new LongRequest(scriptId));
             // Script paths are normalized to forward slashes with no leading or trailing slash, so
             // the permission key is the same whichever separator the stored path uses.
             return script?.FullPath?.Replace('\\', '/').Trim('/');
         }
         if (resourceType == "automation.schedules" && long.TryParse(resourceId, out var scheduleId))
         {
-            var schedule = await lby.Get(new LongRequest(scheduleId));
+            var schedule = await _scheduleService.Get(new LongRequest(scheduleId));
             return schedule?.Name;
         }
         // Other types, or ids that do not parse as a number, are used as given for the permission
@@ -115,14 +116,14 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     {
         var overview = new ConsoleOverview();
         var principal = context.GetHttpContext().User;
-        if (await lbm.IsAuthorized(principal, "automation.scripts/read", null))
-            overview.Metrics.Add(new OverviewMetric { Key = "scripts", Value = (await lbx.GetAll()).LongCount(), Capability = "automation.scripts" });
-        if (await lbm.IsAuthorized(principal, "automation.schedules/read", null))
-            overview.Metrics.Add(new OverviewMetric { Key = "schedules", Value = (await lby.GetAll()).LongCount(), Capability = "automation.schedules" });
-        if (await lbm.IsAuthorized(principal, "automation.jobs/read", null))
+        if (await _permissionHandler.IsAuthorized(principal, "automation.scripts/read", null))
+            overview.Metrics.Add(new OverviewMetric { Key = "scripts", Value = (await _scriptService.GetAll()).LongCount(), Capability = "automation.scripts" });
+        if (await _permissionHandler.IsAuthorized(principal, "automation.schedules/read", null))
+            overview.Metrics.Add(new OverviewMetric { Key = "schedules", Value = (await _scheduleService.GetAll()).LongCount(), Capability = "automation.schedules" });
+        if (await _permissionHandler.IsAuthorized(principal, "automation.jobs/read", null))
         {
             // Take = 1 is enough here, since only Total is read; a null Total counts as zero.
-            var recentJobs = await lca.GetJobs(new JobPagedViewModel { Take = 1, Skip = 0 });
+            var recentJobs = await _jobDataService.GetJobs(new JobPagedViewModel { Take = 1, Skip = 0 });
             overview.Metrics.Add(new OverviewMetric { Key = "jobs", Value = recentJobs.Total ?? 0, Capability = "automation.jobs" });
         }
         return overview;
@@ -134,11 +135,11 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         var principal = context.GetHttpContext().User;
         var state = new RepositoryState
         {
-            CanCreate = await lbm.IsAuthorized(principal, "settings.files/create", null),
-            CanUpdate = await lbm.IsAuthorized(principal, "settings.files/update", null),
-            CanDelete = await lbm.IsAuthorized(principal, "settings.files/delete", null),
-            CanEdit = await AdminConsoleEditability.CanEditAsync(lbn, lbo, lbp, lbl, lbt),
-            Licensed = lbu.IsLicensed(),
+            CanCreate = await _permissionHandler.IsAuthorized(principal, "settings.files/create", null),
+            CanUpdate = await _permissionHandler.IsAuthorized(principal, "settings.files/update", null),
+            CanDelete = await _permissionHandler.IsAuthorized(principal, "settings.files/delete", null),
+            CanEdit = await AdminConsoleEditability.CanEditAsync(_configurationService, _gitSyncService, _gitSettingsService, _nodeNameService, _database),
+            Licensed = _licenseService.IsLicensed(),
             MaximumUploadBytes = MaximumConfigurationUploadBytes
         };
         // Cancellation is checked after the work is done so that a cancelled call does not send
@@ -300,7 +301,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     {
         await RequireFilesReadOrUpdateAsync(context);
         var response = new ListConfigurationReloadOptionsResponse();
-        response.Options.Add(ReloadOptions.Select(option => new ConfigurationReloadOption { Id = option.Id, Name = lbw[option.Name]! }));
+        response.Options.Add(ReloadOptions.Select(option => new ConfigurationReloadOption { Id = option.Id, Name = _localizer[option.Name]! }));
         return response;
     }
 
@@ -312,7 +313,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // null Load when no Id matches, and that null is the not-found signal.
         if (option.Load is null)
             throw AdminGrpc.NotFound("Reload option");
-        var name = lbw[option.Name]!;
+        var name = _localizer[option.Name]!;
         var results = await option.Load(ConfigurationFiles(context), context.CancellationToken);
         var failed = results.FirstOrDefault(result => !result.Success);
         if (failed is not null)
@@ -320,10 +321,10 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             // Option 1 reports the type of the item that failed, when one is known; every other
             // option reports its own localized name.
             var resultName = option.Id == 1 ? failed.Type ?? name : name;
-            throw new RpcException(new Status(StatusCode.Aborted, string.IsNullOrWhiteSpace(failed.Error) ? string.Format(lbw["ConfigurationReloadFailed"]!, resultName) : failed.Error));
+            throw new RpcException(new Status(StatusCode.Aborted, string.IsNullOrWhiteSpace(failed.Error) ? string.Format(_localizer["ConfigurationReloadFailed"]!, resultName) : failed.Error));
         }
         context.CancellationToken.ThrowIfCancellationRequested();
-        return new() { Message = string.Format(lbw["ConfigurationReloadComplete"]!, name) };
+        return new() { Message = string.Format(_localizer["ConfigurationReloadComplete"]!, name) };
     }
 
     public override async Task<ConfigurationChanges> GetConfigurationChanges(GetConfigurationChangesRequest request, ServerCallContext context)

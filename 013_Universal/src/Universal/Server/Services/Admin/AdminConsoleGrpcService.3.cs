@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using Daldevel.PowerShellUniversal.Admin.V1;
 using Grpc.Core;
 using Humanizer;
-using Open.Linq.AsyncExtensions;
 using PowerShellUniversal;
 using PowerShellUniversal.Dtos;
 using PowerShellUniversal.Extensibility.Persistence.Extensions;
@@ -12,8 +11,6 @@ using PowerShellUniversal.Services;
 using PowerShellUniversal.Utilities;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
-using UniversalAutomation.Extensions;
-using UniversalAutomation.Models;
 using UniversalAutomation.Services;
 using ConfigurationChangeGroup = Daldevel.PowerShellUniversal.Admin.V1.ConfigurationChangeGroup;
 using ConfigurationChangeRecord = Daldevel.PowerShellUniversal.Admin.V1.ConfigurationChangeRecord;
@@ -122,8 +119,8 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             diskPath = UniversalConfigurationService.ResolveConfigurationFilePath(
                 relativePath,
                 allowEmpty: false,
-                lbn.RepositoryDirectory,
-                lbt);
+                _configurationService.RepositoryDirectory,
+                _database);
         }
         catch (ArgumentException)
         {
@@ -144,7 +141,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // An empty path is resolved as ".", which is the repository directory itself.
         var pathToResolve = string.IsNullOrEmpty(relativePath) ? "." : relativePath;
         if (!Universal.Server.Utilities.FileSystemPathUtilities.TryResolveUnlinkedContainedPath(
-                lbn.RepositoryDirectory,
+                _configurationService.RepositoryDirectory,
                 pathToResolve,
                 out var path) ||
             path is null)
@@ -238,7 +235,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
     private async Task RequireFilesAccessAsync(string access, ServerCallContext context)
     {
-        var authorized = await lbm.IsAuthorized(context.GetHttpContext().User, $"settings.files/{access}");
+        var authorized = await _permissionHandler.IsAuthorized(context.GetHttpContext().User, $"settings.files/{access}");
         if (!authorized)
         {
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
@@ -252,8 +249,8 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     private async Task RequireFilesReadOrUpdateAsync(ServerCallContext context)
     {
         var principal = context.GetHttpContext().User;
-        if (!(await lbm.IsAuthorized(principal, "settings.files/read")) &&
-            !(await lbm.IsAuthorized(principal, "settings.files/update")))
+        if (!(await _permissionHandler.IsAuthorized(principal, "settings.files/read")) &&
+            !(await _permissionHandler.IsAuthorized(principal, "settings.files/update")))
         {
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
         }
@@ -261,7 +258,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
     private async Task EnsureFilesEditableAsync()
     {
-        if (!await AdminConsoleEditability.CanEditAsync(lbn, lbo, lbp, lbl, lbt))
+        if (!await AdminConsoleEditability.CanEditAsync(_configurationService, _gitSyncService, _gitSettingsService, _nodeNameService, _database))
         {
             throw new RpcException(new Status(StatusCode.FailedPrecondition, "AdminConsoleReadOnly"));
         }
@@ -269,7 +266,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
     private void RequireLicense()
     {
-        if (!lbu.IsLicensed())
+        if (!_licenseService.IsLicensed())
         {
             throw new RpcException(new Status(StatusCode.PermissionDenied, "LicenseRequired"));
         }
@@ -289,14 +286,14 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     /// </summary>
     private bool ChangeTrackingEnabled()
     {
-        return lbn.GetSetting(ConfigurationSetting.EnableConfigurationTracking) != "false";
+        return _configurationService.GetSetting(ConfigurationSetting.EnableConfigurationTracking) != "false";
     }
 
     private Task<bool> AutoReloadDisabledAsync()
     {
         return UniversalAutomation.Extensions.ServiceCollectionExtensions.IsEnabledGlobally(
-            lbt.GetSetting(ConfigurationSetting.AutomaticConfigurationReloadDisabled),
-            lbn.RepositoryDirectory,
+            _database.GetSetting(ConfigurationSetting.AutomaticConfigurationReloadDisabled),
+            _configurationService.RepositoryDirectory,
             Environment.MachineName);
     }
 
@@ -400,14 +397,14 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         var editorIdentity = await GetEditorIdentityAsync(context);
         var result = new HomeDashboard
         {
-            ShowGallery = lbs.GetIdentitySettings(editorIdentity)?.HideModuleHomePageCard != true,
-            Licensed = lbu.GetLicenseState().Licensed,
+            ShowGallery = _identityService.GetIdentitySettings(editorIdentity)?.HideModuleHomePageCard != true,
+            Licensed = _licenseService.GetLicenseState().Licensed,
             CanViewJobs = await AuthorizedAsync("automation.jobs"),
             CanViewSessions = await AuthorizedAsync("platform.usersessions"),
             CanViewPlatform = await AuthorizedAsync("platform"),
             CanViewHealthChecks = await AuthorizedAsync("platform.healthchecks"),
             CanViewNotifications = await AuthorizedAsync("platform.notifications"),
-            CanViewComputers = await lbm.IsAuthorized(principal, "platform.computers/view")
+            CanViewComputers = await _permissionHandler.IsAuthorized(principal, "platform.computers/view")
         };
 
         // utcHour is the start of the current hour, and the charts cover the 24 whole hours before
@@ -415,20 +412,20 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // current partial hour is left out.
         var utcNow = DateTime.UtcNow;
         var utcHour = utcNow.TruncateToHour();
-        var localHour = lcd.ToLocalDateTime(utcHour);
+        var localHour = _timeProvider.ToLocalDateTime(utcHour);
         // since is 24 hours before now, not before utcHour. Jobs queued in the earliest slot
         // before the minute of now therefore fall outside the query.
         var since = utcNow.AddHours(-24);
 
         if (result.CanViewComputers)
         {
-            result.NodeName = lbl.GetNodeName();
+            result.NodeName = _nodeNameService.GetNodeName();
             result.Uptime = (utcNow - Stats._uptime).Humanize();
         }
 
         if (result.CanViewJobs)
         {
-            var jobs = await lbt.GetTable<Job>()
+            var jobs = await _database.GetTable<Job>()
                 .QueryAsync(q => q
                     .Where(j => j.Queued >= since && j.Queued < utcHour)
                     .GroupBy(j => new { j.Queued.Year, j.Queued.Month, j.Queued.Day, j.Queued.Hour, j.Status })
@@ -469,7 +466,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
         if (result.CanViewSessions)
         {
-            var sessions = await lbt.GetTable<UserSession>()
+            var sessions = await _database.GetTable<UserSession>()
                 .QueryAsync(q => q
                     .Where(s => (s.Status == (int)PowerShellUniversal.Security.SessionStatus.Online ||
                                  s.Status == (int)PowerShellUniversal.Security.SessionStatus.Authenticated) &&
@@ -502,7 +499,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             // Only apps that are not hidden are counted, and the App entry is added only when that
             // count is above zero. The other resource types are always listed, even when their
             // count is zero.
-            var appCount = await lbt.GetTable<Dashboard>().Where(app => !app.Hidden).CountAsync();
+            var appCount = await _database.GetTable<Dashboard>().Where(app => !app.Hidden).CountAsync();
             if (appCount > 0)
             {
                 result.Resources.Add(new HomeResourceCount { Type = "App", Count = appCount });
@@ -514,11 +511,11 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             await AddResourceCountAsync<PortalPage>("Portal Page");
             await AddResourceCountAsync<Script>("Script");
             await AddResourceCountAsync<Trigger>("Trigger");
-            result.ProcessCount = await lbt.GetTable<ChildProcess>().CountAsync();
+            result.ProcessCount = await _database.GetTable<ChildProcess>().CountAsync();
             result.LicenseDescription = "Unlicensed";
-            if (lbu.IsLicensed())
+            if (_licenseService.IsLicensed())
             {
-                var license = (await lbu.Get()).FirstOrDefault();
+                var license = (await _licenseService.Get()).FirstOrDefault();
                 // A licensed server with no licence record is described as an account licence;
                 // otherwise the first record's end date is shown.
                 result.LicenseDescription = license == null
@@ -528,14 +525,14 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
             async Task AddResourceCountAsync<T>(string type) where T : ModelObject
             {
-                var count = await lbt.GetTable<T>().CountAsync();
+                var count = await _database.GetTable<T>().CountAsync();
                 result.Resources.Add(new HomeResourceCount { Type = type, Count = count });
             }
         }
 
         if (result.CanViewHealthChecks)
         {
-            result.HealthChecks.Add(lbt.Get<HealthCheck>()
+            result.HealthChecks.Add(_database.Get<HealthCheck>()
                 .Where(check => check.Current)
                 .OrderByDescending(check => check.TimeStamp)
                 .Select(check => new HomeHealthCheck
@@ -548,7 +545,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
         if (result.CanViewNotifications)
         {
-            var notifications = await lbt.GetTable<Notification>().GetLast20NotificationsAsync();
+            var notifications = await _database.GetTable<Notification>().GetLast20NotificationsAsync();
             result.Notifications.Add(notifications.Select(notification => new HomeNotification
             {
                 Id = notification.Id,
@@ -564,14 +561,14 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
         async Task<bool> AuthorizedAsync(string permission)
         {
-            return await lbm.IsAuthorized(principal, permission);
+            return await _permissionHandler.IsAuthorized(principal, permission);
         }
     }
 
     public override async Task<HomeGalleryPreference> DismissHomeGallery(GetHomeRequest request, ServerCallContext context)
     {
         var identity = await GetEditorIdentityAsync(context);
-        await lbs.UpdateIdentitySettingsAsync(identity.Id, settings =>
+        await _identityService.UpdateIdentitySettingsAsync(identity.Id, settings =>
         {
             settings.HideModuleHomePageCard = true;
         });
@@ -595,7 +592,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         {
             // GroupBy on a constant folds the whole table into one group, so both counts come from
             // a single query.
-            var counts = await lbt.GetTable<Notification>()
+            var counts = await _database.GetTable<Notification>()
                 .QuerySingleAsync(q => q
                     .GroupBy(n => 1)
                     .Select(g => new NotificationCounts
@@ -639,14 +636,14 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
         var cancellationToken = context.CancellationToken;
 
-        var result = await lbt.GetTable<Notification>().QuerySingleAsync(async query =>
+        var result = await _database.GetTable<Notification>().QuerySingleAsync(async query =>
         {
             var records = await query
                 .Where(q => !request.HasLevel || q.Level == (NotificationLevel)request.Level)
                 .ToAsyncEnumerable()
                 .WhereAwaitWithCancellation(async (notification, _) =>
                 {
-                    var computer = await lbt.GetTable<Computer>()
+                    var computer = await _database.GetTable<Computer>()
                         .Where(c => c.Id == notification.ComputerId)
                         .FirstOrDefaultAsync();
                     return !request.HasServer || computer?.Name == request.Server;
@@ -672,7 +669,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             {
                 // The computer is looked up again per row to fill Server; a missing computer gives
                 // an empty server name.
-                var computer = await lbt.GetTable<Computer>()
+                var computer = await _database.GetTable<Computer>()
                     .Where(c => c.Id == notification.ComputerId)
                     .FirstOrDefaultAsync();
                 notifications.Add(new Daldevel.PowerShellUniversal.Admin.V1.Notification
@@ -704,7 +701,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
                     .ToAsyncEnumerable()
                     .WhereAwaitWithCancellation(async (notification, _) =>
                     {
-                        var computer = await lbt.GetTable<Computer>()
+                        var computer = await _database.GetTable<Computer>()
                             .Where(c => c.Id == notification.ComputerId)
                             .FirstOrDefaultAsync();
                         return !request.HasServer || computer?.Name == request.Server;
@@ -716,7 +713,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
         // CanClear is set outside the query and reflects the caller's delete permission on
         // notifications.
-        result.CanClear = await lbm.IsAuthorized(context.GetHttpContext().User, "platform.notifications/delete");
+        result.CanClear = await _permissionHandler.IsAuthorized(context.GetHttpContext().User, "platform.notifications/delete");
         return result;
     }
 }

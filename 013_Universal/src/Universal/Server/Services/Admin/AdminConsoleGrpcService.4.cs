@@ -19,7 +19,7 @@ using PowerShellUniversal.Services;
 using Universal.Server.Translations;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
-using UniversalAutomation.Resources.Resources;
+using Identity = PowerShellUniversal.Identity;
 
 namespace Universal.Server.Services.Admin;
 

@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Localization;
 using PowerShellUniversal.Authentication;
 using Task = System.Threading.Tasks.Task;
-using UniversalAutomation.Interfaces;
 using UniversalAutomation.Common.Interfaces;
 using UniversalAutomation.ViewModels;
 using Universal.Server.Translations;
@@ -19,18 +18,6 @@ using PowerShellUniversal.Windows;
 using UniversalAutomation;
 using DirectoryNotFoundException = System.IO.DirectoryNotFoundException;
 using FileNotFoundException = System.IO.FileNotFoundException;
-using AdminClaim = Daldevel.PowerShellUniversal.Admin.V1.Claim;
-using AdminDataSource = Daldevel.PowerShellUniversal.Admin.V1.DataSource;
-using AdminDataSourceGroup = Daldevel.PowerShellUniversal.Admin.V1.DataSourceGroup;
-using AdminGitHistory = Daldevel.PowerShellUniversal.Admin.V1.GitHistory;
-using AdminGitRepository = Daldevel.PowerShellUniversal.Admin.V1.GitRepository;
-using AdminGitStatus = Daldevel.PowerShellUniversal.Admin.V1.GitStatus;
-using AdminGitStatusFile = Daldevel.PowerShellUniversal.Admin.V1.GitStatusFile;
-using AdminGitStatusKind = Daldevel.PowerShellUniversal.Admin.V1.GitStatusKind;
-using AdminParameter = Daldevel.PowerShellUniversal.Admin.V1.Parameter;
-using AdminSettings = Daldevel.PowerShellUniversal.Admin.V1.Settings;
-using AdminUserAccount = Daldevel.PowerShellUniversal.Admin.V1.UserAccount;
-using AdminUserGroup = Daldevel.PowerShellUniversal.Admin.V1.UserGroup;
 
 namespace Universal.Server.Services.Admin
 {

@@ -3,15 +3,10 @@ using Grpc.Core;
 using Microsoft.AspNetCore.SignalR;
 using PowerShellUniversal;
 using PowerShellUniversal.Dtos;
-using PowerShellUniversal.Hubs;
 using PowerShellUniversal.Models.Workflows;
 using PowerShellUniversal.Services;
-using PowerShellUniversal.Services.ReportServices;
-using PowerShellUniversal.Utility;
 using UniversalAutomation;
-using WorkflowRenderer;
 using IUniversalConfigurationService = UniversalAutomation.IUniversalConfigurationService;
-using PapyrusReport = PowerShellUniversal.Services.Report;
 using PowerShellUniversal.Models.Testing;
 
 namespace Universal.Server.Services.Admin;
@@ -19,7 +14,7 @@ namespace Universal.Server.Services.Admin;
 internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleServiceBase
 {
     bool ScriptExists(string candidate) =>
-        lbt.GetTable<Script>().Any(script => script.Name == $"{candidate}.ps1");
+        _database.GetTable<Script>().Any(script => script.Name == $"{candidate}.ps1");
 
     static readonly string[] KnownResources = ["automation.scripts", "automation.schedules", "automation.jobs", "apis.endpoints", "apps", "security.authentication"];
     static readonly string[] KnownActions = ["read", "create", "update", "delete", "execute"];
@@ -54,12 +49,12 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         (27, "Workflows", ReloadTypeAsync<Workflow>)
     ];
 
-    static bool IsMenuVisible(PinnedMenuItemDefinition page, ref readResult a)
+    static bool IsMenuVisible(PinnedMenuItemDefinition page, Settings server)
     {
-        if (page.HideWhenAppFeaturesHidden && a.server.HideDashboard) return false;
-        if (page.HideWhenAutomationFeaturesHidden && a.server.HideAutomation) return false;
-        if (page.HideWhenApiFeaturesHidden && a.server.HideApi) return false;
-        return !(page.HideWhenAiFeaturesHidden && a.server.DisabledFeatures.HasFlag(Features.Ai));
+        if (page.HideWhenAppFeaturesHidden && server.HideDashboard) return false;
+        if (page.HideWhenAutomationFeaturesHidden && server.HideAutomation) return false;
+        if (page.HideWhenApiFeaturesHidden && server.HideApi) return false;
+        return !(page.HideWhenAiFeaturesHidden && server.DisabledFeatures.HasFlag(Features.Intelligence));
     }
 
     sealed record NotificationCount(NotificationLevel Level, int Count);

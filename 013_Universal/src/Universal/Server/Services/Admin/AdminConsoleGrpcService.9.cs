@@ -11,7 +11,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     /// read it. Otherwise it throws an RpcException carrying InvalidArgument-style,
     /// FailedPrecondition, NotFound or PermissionDenied status from the helpers used.
     /// </summary>
-    private async Task AuthorizeEditorRequestAsync(EditorRequest request, ServerCallContext context)
+    private async Task AuthorizeCodeAsync(CodeAssistanceRequest request, ServerCallContext context)
     {
         // Only the listed item kinds get past this gate, and a null Resource fails it too. Offset
         // may equal Content.Length so the cursor can sit after the last character.
@@ -35,10 +35,10 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
                 throw AdminGrpc.Invalid("Unsupported code editor request.");
 
             // Vault editing requires a licence, and this is checked before permissions.
-            if (!_license.IsLicensed())
+            if (!_licenseService.IsLicensed())
                 throw new RpcException(new Status(StatusCode.FailedPrecondition, "LicenseRequired"));
 
-            if (!await _authorization.IsAuthorized(context.GetHttpContext().User, "platform.vaults/read", null))
+            if (!await _permissionHandler.IsAuthorized(context.GetHttpContext().User, "platform.vaults/read", null))
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
 
             // Checked last so that a call cancelled during the awaited checks stops here instead
@@ -51,52 +51,52 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             // The id is parsed before the licence check, so a malformed id is reported as invalid
             // even on an unlicensed server.
             var portalId = AdminGrpc.ParseId(request.Resource.Id, "id");
-            if (!_license.IsLicensed())
+            if (!_licenseService.IsLicensed())
                 throw new RpcException(new Status(StatusCode.FailedPrecondition, "LicenseRequired"));
             if (request.Resource.Name == "portal.pages")
             {
                 // Existence is checked before permission, so an unknown id gives NotFound even to
                 // a caller who lacks read access.
-                if (await _repo.GetTable<PortalPage>().GetAsync(portalId) == null)
+                if (await _database.GetTable<PortalPage>().GetAsync(portalId) == null)
                     throw AdminGrpc.NotFound("Resource");
             }
-            else if (await _repo.GetTable<PortalComponent>().GetAsync(portalId) == null)
+            else if (await _database.GetTable<PortalComponent>().GetAsync(portalId) == null)
             {
                 throw AdminGrpc.NotFound("Resource");
             }
-            if (!await _authorization.IsAuthorized(context.GetHttpContext().User, $"{request.Resource.Name}/read", null))
+            if (!await _permissionHandler.IsAuthorized(context.GetHttpContext().User, $"{request.Resource.Name}/read", null))
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
             context.CancellationToken.ThrowIfCancellationRequested();
             return;
         }
         if (request.Resource.Name == "apis.docs")
         {
-            if (!_license.IsLicensed())
+            if (!_licenseService.IsLicensed())
                 throw new RpcException(new Status(StatusCode.FailedPrecondition, "LicenseRequired"));
-            var document = await _repo.GetTable<EndpointDocumentation>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
+            var document = await _database.GetTable<EndpointDocumentation>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
             if (document == null)
                 throw AdminGrpc.NotFound("Resource");
-            if (!await _authorization.IsAuthorized(context.GetHttpContext().User, "apis.docs/read", null))
+            if (!await _permissionHandler.IsAuthorized(context.GetHttpContext().User, "apis.docs/read", null))
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
             context.CancellationToken.ThrowIfCancellationRequested();
             return;
         }
         if (request.Resource.Name == "platform.middleware")
         {
-            var middleware = await _repo.GetTable<PowerShellMiddleware>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
+            var middleware = await _database.GetTable<PowerShellMiddleware>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
             if (middleware == null)
                 throw AdminGrpc.NotFound("Resource");
-            if (!await _authorization.IsAuthorized(context.GetHttpContext().User, "platform.middleware/read", null))
+            if (!await _permissionHandler.IsAuthorized(context.GetHttpContext().User, "platform.middleware/read", null))
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
             context.CancellationToken.ThrowIfCancellationRequested();
             return;
         }
         if (request.Resource.Name == "platform.modules")
         {
-            var module = await _repo.GetTable<Module>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
+            var module = await _database.GetTable<Module>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
             if (module == null)
                 throw AdminGrpc.NotFound("Module");
-            if (!await _authorization.IsAuthorized(context.GetHttpContext().User, "platform.modules/read", null))
+            if (!await _permissionHandler.IsAuthorized(context.GetHttpContext().User, "platform.modules/read", null))
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
             context.CancellationToken.ThrowIfCancellationRequested();
             return;
@@ -112,55 +112,55 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         }
         if (request.Resource.Name == "security.authentication")
         {
-            if (!_license.IsLicensed())
+            if (!_licenseService.IsLicensed())
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "LicenseRequired"));
-            var method = await _repo.GetTable<AuthenticationMethod>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
+            var method = await _database.GetTable<AuthenticationMethod>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
             // Only Windows authentication methods have editable code. Methods of any other type
             // are reported exactly like missing ones.
             if (method == null || method.Type != AuthenticationMethodType.Windows)
                 throw AdminGrpc.NotFound("Authentication");
-            if (!await _authorization.IsAuthorized(context.GetHttpContext().User, "security.authentication/read", null))
+            if (!await _permissionHandler.IsAuthorized(context.GetHttpContext().User, "security.authentication/read", null))
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
             context.CancellationToken.ThrowIfCancellationRequested();
             return;
         }
         if (request.Resource.Name == "apps")
         {
-            var app = await _repo.GetTable<Dashboard>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
+            var app = await _database.GetTable<Dashboard>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
             if (app == null)
                 throw AdminGrpc.NotFound("App");
-            if (!await _authorization.IsAuthorized(context.GetHttpContext().User, "apps/read", null))
+            if (!await _permissionHandler.IsAuthorized(context.GetHttpContext().User, "apps/read", null))
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
             return;
         }
         if (request.Resource.Name == "security.roles")
         {
-            var role = await _repo.GetTable<Role>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
+            var role = await _database.GetTable<Role>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
             if (role == null)
                 throw AdminGrpc.NotFound("Role");
-            if (!await _authorization.IsAuthorized(context.GetHttpContext().User, "security.roles/read", null))
+            if (!await _permissionHandler.IsAuthorized(context.GetHttpContext().User, "security.roles/read", null))
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
             context.CancellationToken.ThrowIfCancellationRequested();
             return;
         }
         if (request.Resource.Name == "platform.publishedfolders")
         {
-            if (!_license.IsLicensed())
+            if (!_licenseService.IsLicensed())
                 throw new RpcException(new Status(StatusCode.FailedPrecondition, "LicenseRequired"));
-            var folder = await _repo.GetTable<PublishedFolder>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
+            var folder = await _database.GetTable<PublishedFolder>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
             if (folder == null)
                 throw AdminGrpc.NotFound("Published folder");
-            if (!await _authorization.IsAuthorized(context.GetHttpContext().User, "platform.publishedfolders/read", null))
+            if (!await _permissionHandler.IsAuthorized(context.GetHttpContext().User, "platform.publishedfolders/read", null))
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
             context.CancellationToken.ThrowIfCancellationRequested();
             return;
         }
         if (request.Resource.Name == "apis.endpoints")
         {
-            var endpoint = await _repo.GetTable<Endpoint>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
+            var endpoint = await _database.GetTable<Endpoint>().GetAsync(AdminGrpc.ParseId(request.Resource.Id, "id"));
             if (endpoint == null)
                 throw AdminGrpc.NotFound("Endpoint");
-            if (!await _authorization.IsAuthorized(context.GetHttpContext().User, "apis.endpoints/read", null))
+            if (!await _permissionHandler.IsAuthorized(context.GetHttpContext().User, "apis.endpoints/read", null))
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
             context.CancellationToken.ThrowIfCancellationRequested();
             return;
@@ -176,7 +176,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // "\Reports\Daily.ps1" yields the permission "automation.scripts.Reports/Daily.ps1/read".
         // Read access is therefore checked per script path, not for the scripts area as a whole.
         var scriptPath = $"automation.scripts.{script.FullPath.Replace('\\', '/').Trim('/')}/read";
-        if (!await _authorization.IsAuthorized(context.GetHttpContext().User, scriptPath, null))
+        if (!await _permissionHandler.IsAuthorized(context.GetHttpContext().User, scriptPath, null))
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
         context.CancellationToken.ThrowIfCancellationRequested();
     }

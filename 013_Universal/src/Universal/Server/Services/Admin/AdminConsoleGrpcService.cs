@@ -13,6 +13,9 @@ using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
 using Universal.Server.Services.Admin;
 using Universal.Server.Translations;
+using Script = PowerShellUniversal.Script;
+using Schedule = PowerShellUniversal.Schedule;
+using Identity = PowerShellUniversal.Identity;
 
 namespace Universal.Server.Services.Admin
 {

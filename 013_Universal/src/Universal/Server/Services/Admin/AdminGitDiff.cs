@@ -11,10 +11,10 @@ namespace Universal.Server.Services.Admin;
 
 internal static class AdminGitDiff
 {
-    private const FileStatus NewFlags = FileStatus.IndexNew | FileStatus.WorkingTreeNew;
-    private const FileStatus DeletedFlags = FileStatus.IndexDeleted | FileStatus.WorkingTreeDeleted;
-    private const FileStatus ModifiedFlags = FileStatus.IndexModified | FileStatus.IndexRenamed | FileStatus.IndexTypeChanged
-        | FileStatus.WorkingTreeModified | FileStatus.WorkingTreeRenamed | FileStatus.WorkingTreeTypeChanged;
+    private const FileStatus NewFlags = FileStatus.NewInIndex | FileStatus.NewInWorkdir;
+    private const FileStatus DeletedFlags = FileStatus.DeletedFromIndex | FileStatus.DeletedFromWorkdir;
+    private const FileStatus ModifiedFlags = FileStatus.ModifiedInIndex | FileStatus.RenamedInIndex | FileStatus.TypeChangeInIndex
+        | FileStatus.ModifiedInWorkdir | FileStatus.RenamedInWorkdir | FileStatus.TypeChangeInWorkdir;
     /// <summary>
     /// Conflict wins over every other flag, and a path that is both new and deleted across index
     /// and working tree counts as modified. With no flag from the known groups set, the result is

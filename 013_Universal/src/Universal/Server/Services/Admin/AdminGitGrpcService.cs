@@ -8,6 +8,8 @@ using PowerShellUniversal.Platform;
 using PowerShellUniversal.Services;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
+using IDeploymentService = PowerShellUniversal.Platform.IDeploymentService;
+using SshKey = PowerShellUniversal.Models.SshKey;
 
 namespace Universal.Server.Services.Admin;
 

@@ -4,7 +4,6 @@ using PowerShellUniversal;
 using PowerShellUniversal.Models.Workflows;
 using PowerShellUniversal.Platform;
 using UniversalAutomation;
-using UniversalAutomation.Scheduling;
 using UniversalAutomation.ViewModels;
 using Job = PowerShellUniversal.Job;
 using JobType = PowerShellUniversal.JobType;

@@ -7,15 +7,10 @@ using Hangfire;
 using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
 using PowerShellUniversal;
-using PowerShellUniversal.Caching.Memory;
-using PowerShellUniversal.Hubs;
-using PowerShellUniversal.Module;
 using PowerShellUniversal.Services;
-using PowerShellUniversal.Warehouse;
 using Enum = System.Enum;
 using File = System.IO.File;
 using Job = PowerShellUniversal.Job;
-using LogLevel = PowerShellUniversal.LogLevel;
 using Path = System.IO.Path;
 using Script = PowerShellUniversal.Script;
 using Computer = PowerShellUniversal.Computer;
@@ -61,12 +56,12 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
             throw new RpcException(new Status(StatusCode.ResourceExhausted, "job.invalid_upload_size"));
         }
         // Only a named caller may upload, since the grant records who may use the file.
-        var requester = led?.Current?.Identity?.Name;
+        var requester = _requestAccessor?.Current?.Identity?.Name;
         if (string.IsNullOrWhiteSpace(requester))
         {
             throw new RpcException(new Status(StatusCode.Unauthenticated, "Unauthenticated"));
         }
-        if (lee == null)
+        if (_cache == null)
         {
             throw new InvalidOperationException("Upload authorization cache is unavailable.");
         }
@@ -81,7 +76,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         var scriptId = job.Id == 0 ? Database.Scripts.GetScript(job.ScriptFullPath)?.Id ?? 0 : 0;
         // The grant ties the stored file to this job (or, for a job with Id 0, to the script found
         // by path), to this parameter name and to the caller, and expires after one hour.
-        lee.Set(UploadKey(file.Id), new UploadGrant(job.Id, scriptId, parameter.Name, requester), TimeSpan.FromHours(1));
+        _cache.Set(UploadKey(file.Id), new UploadGrant(job.Id, scriptId, parameter.Name, requester), TimeSpan.FromHours(1));
         // The file row and grant already exist when cancellation is observed here.
         context.CancellationToken.ThrowIfCancellationRequested();
         return new UploadJobParameterResponse { FileId = file.Id.ToString(CultureInfo.InvariantCulture) };

@@ -106,7 +106,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         await RequirePermissionAsync(context, "automation.terminals/execute");
         if (job.Status != JobStatus.WaitingForInteractiveCommand || string.IsNullOrWhiteSpace(request.Command))
             throw new RpcException(new Status(StatusCode.FailedPrecondition, "job.no_active_breakpoint"));
-        if (ldy is null) throw new InvalidOperationException("Debugger service is unavailable.");
+        if (_debuggerService is null) throw new InvalidOperationException("Debugger service is unavailable.");
 
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken);
         // Without a client deadline the command gets 30 seconds. Otherwise it gets the time left,
@@ -123,7 +123,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         try
         {
             var output = await PowerShellUniversal.Automation.DebuggerCommandRunner.ExecuteAsync(
-                Database, ldy, job, request.Command, cancellation.Token);
+                Database, _debuggerService, job, request.Command, cancellation.Token);
             return new ExecuteJobDebugCommandResponse { Output = output };
         }
         catch (InvalidOperationException exception) when (exception.Message.StartsWith("job.", StringComparison.Ordinal))
@@ -151,21 +151,21 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         IIntegratedRequestContextAccessor? securityContexts = null,
         IMemoryCache? uploadCache = null)
     {
-        lds = dataService;
-        ldt = jobService;
-        ldu = logger;
-        // Optional dependencies are stored with null-forgiving assignments. Code that uses ldv or
-        // ldy checks them for null first.
-        ldv = database!;
-        ldw = jobInvoker!;
-        ldx = schedules!;
-        ldy = debugger!;
-        ldz = visualizer!;
-        lea = defaultValues!;
-        leb = parameterParser!;
-        lec = permissions!;
-        led = securityContexts!;
-        lee = uploadCache!;
+        _data = dataService;
+        _jobs = jobService;
+        _logger = logger;
+        // Optional dependencies are stored with null-forgiving assignments. Code that uses _database or
+        // _debuggerService checks them for null first.
+        _database = database!;
+        _jobInvoker = jobInvoker!;
+        _scheduleService = schedules!;
+        _debuggerService = debugger!;
+        _workflowVisualizerService = visualizer!;
+        _parameterValues = defaultValues!;
+        _parameterParser = parameterParser!;
+        _pipelinePermissionHandler = permissions!;
+        _requestAccessor = securityContexts!;
+        _cache = uploadCache!;
     }
 
     private async Task<ListJobsResponse> ListIdentityJobsAsync(
@@ -280,16 +280,16 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         int maximum = request.MaximumRecords <= 0 ? 100 : Math.Min(request.MaximumRecords, 500);
         // Only the data-service path converts AfterSequence to an int Skip, so only that path also
         // caps it at int.MaxValue; the database path filters on a long Id.
-        if (request.AfterSequence > long.MaxValue || ldv is null && request.AfterSequence > int.MaxValue)
+        if (request.AfterSequence > long.MaxValue || _database is null && request.AfterSequence > int.MaxValue)
             throw AdminGrpc.Invalid("after_sequence is too large.");
 
         long afterId = (long)request.AfterSequence;
-        var output = ldv is null
-            ? await lds.GetJobOutput(new JobIdRequest(jobId)
+        var output = _database is null
+            ? await _data.GetJobOutput(new JobIdRequest(jobId)
             {
                 Skip = (int)request.AfterSequence, Take = maximum + 1
             })
-            : await ldv.GetTable<JobOutput>().PageAsync(
+            : await _database.GetTable<JobOutput>().PageAsync(
                 record => record.JobId == jobId && record.Id > afterId,
                 record => record.Id, OrderDirection.Ascending, 0, maximum + 1);
         var values = output.ToArray();
@@ -297,13 +297,13 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         var response = new ReadJobOutputResponse();
         // The database page is reordered by Timestamp only after it is cut to the maximum. That
         // keeps the cut on Id order and matches the Id > afterId filter.
-        var page = ldv is null ? values.Take(maximum).ToArray()
+        var page = _database is null ? values.Take(maximum).ToArray()
             : values.Take(maximum).OrderBy(record => record.Timestamp).ThenBy(record => record.Id).ToArray();
         for (int i = 0; i < page.Length; i++)
-            response.Records.Add(Map(page[i], ldv is null ? (ulong)request.AfterSequence + (ulong)i + 1 : (ulong)page[i].Id));
+            response.Records.Add(Map(page[i], _database is null ? (ulong)request.AfterSequence + (ulong)i + 1 : (ulong)page[i].Id));
         // NextSequence is what the caller sends back as AfterSequence. An empty page repeats the
         // old value, so polling a running job resumes at the same point.
-        response.NextSequence = ldv is null ? request.AfterSequence + (ulong)page.Length
+        response.NextSequence = _database is null ? request.AfterSequence + (ulong)page.Length
             : page.Length == 0 ? request.AfterSequence : page.Max(record => (ulong)record.Id);
         // The extra record fetched beyond the maximum shows whether more output exists. Output
         // ends only when the job is terminal and nothing overflowed the page.

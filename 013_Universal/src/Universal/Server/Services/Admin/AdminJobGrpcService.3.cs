@@ -50,7 +50,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
             }
             if (job.Status == JobStatus.WaitingForInput)
             {
-                var prompt = (await lds.GetJobFeedback(new PowerShellUniversal.JobIdRequest(job.Id))).Value?.FirstOrDefault(x => !x.Complete);
+                var prompt = (await _data.GetJobFeedback(new PowerShellUniversal.JobIdRequest(job.Id))).Value?.FirstOrDefault(x => !x.Complete);
                 if (prompt is not null && emittedPromptIds.Add(prompt.Id))
                 {
                     var mapped = MapPrompt(job, prompt);
@@ -78,13 +78,13 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
         // Answers are accepted only while the job waits for input, and only for a prompt that is
         // still incomplete and whose id matches the text form of the request id.
         if (job.Status != JobStatus.WaitingForInput) throw new RpcException(new Status(StatusCode.FailedPrecondition, "Job is not waiting for input."));
-        var prompt = (await lds.GetJobFeedback(new PowerShellUniversal.JobIdRequest(job.Id))).Value?.FirstOrDefault(x => x.Id.ToString() == request.PromptId && !x.Complete) ?? throw AdminGrpc.NotFound("Job prompt");
+        var prompt = (await _data.GetJobFeedback(new PowerShellUniversal.JobIdRequest(job.Id))).Value?.FirstOrDefault(x => x.Id.ToString() == request.PromptId && !x.Complete) ?? throw AdminGrpc.NotFound("Job prompt");
         // The response is checked against the type before anything is written, so an invalid
         // answer leaves the prompt incomplete.
         ValidatePromptResponse(ResolvePromptType(job, prompt), request.Response);
         prompt.Data = request.Response;
         prompt.Complete = true;
-        await lds.UpdateJobFeedback(prompt);
+        await _data.UpdateJobFeedback(prompt);
         // The job is re-read so the returned record reflects any status change after the answer
         // was stored.
         return Map(await FindJobAsync(request.JobId));
@@ -101,8 +101,8 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
             // A false result from CancelJobAsync is reported as a precondition failure rather than
             // an error; any other exception except cancellation becomes an INTERNAL item so one
             // bad id does not stop the batch.
-            try { var job = await FindJobAsync(value); var cancelled = await ldt.CancelJobAsync(job.Id); result.Items.Add(new ItemResult { Id = value, Succeeded = cancelled, ErrorCode = cancelled ? string.Empty : "FAILED_PRECONDITION", MessageKey = cancelled ? string.Empty : "job.cannot_cancel" }); }
-            catch (Exception ex) when (ex is not OperationCanceledException) { ldu.LogWarning(ex, "Failed to cancel admin gRPC job {JobId}.", value); result.Items.Add(new ItemResult { Id = value, ErrorCode = "INTERNAL", MessageKey = "job.cancel_failed" }); }
+            try { var job = await FindJobAsync(value); var cancelled = await _jobs.CancelJobAsync(job.Id); result.Items.Add(new ItemResult { Id = value, Succeeded = cancelled, ErrorCode = cancelled ? string.Empty : "FAILED_PRECONDITION", MessageKey = cancelled ? string.Empty : "job.cannot_cancel" }); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { _logger.LogWarning(ex, "Failed to cancel admin gRPC job {JobId}.", value); result.Items.Add(new ItemResult { Id = value, ErrorCode = "INTERNAL", MessageKey = "job.cancel_failed" }); }
         }
         return result;
     }
@@ -115,14 +115,14 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
             context.CancellationToken.ThrowIfCancellationRequested();
             // Only RpcException, such as NotFound or an invalid id, is turned into a per-item
             // result here; other exceptions end the whole call.
-            try { var job = await FindJobAsync(value); await ldt.ArchiveJobAsync(job); result.Items.Add(new ItemResult { Id = value, Succeeded = true }); }
+            try { var job = await FindJobAsync(value); await _jobs.ArchiveJobAsync(job); result.Items.Add(new ItemResult { Id = value, Succeeded = true }); }
             catch (RpcException rpc) { result.Items.Add(new ItemResult { Id = value, ErrorCode = rpc.StatusCode.ToString(), MessageKey = rpc.Status.Detail }); }
         }
         return result;
     }
     public override Task<BatchResult> RetryJobs(JobActionRequest request, ServerCallContext context) => Task.FromException<BatchResult>(AdminGrpc.Unimplemented("RetryJobs"));
 
-    private async Task<PowerShellUniversal.Job> FindJobAsync(string value) => (await lds.GetJob(ParseJobId(value))).Value ?? throw AdminGrpc.NotFound("Job");
+    private async Task<PowerShellUniversal.Job> FindJobAsync(string value) => (await _data.GetJob(ParseJobId(value))).Value ?? throw AdminGrpc.NotFound("Job");
     private static void ValidateBatch(JobActionRequest request) { if (request.JobIds.Count == 0 || request.JobIds.Count > 200) throw AdminGrpc.Invalid("job.invalid_batch_size"); }
     /// <summary>
     /// ExitCode is derived, 1 only for Failed and 0 otherwise, and Revision is the status name, so
@@ -158,7 +158,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
     /// </summary>
     private static bool IsTerminal(JobStatus status) => status is JobStatus.Failed or JobStatus.Completed or JobStatus.Terminated or JobStatus.Deleted or JobStatus.Complete or JobStatus.Failure;
 
-    private IDatabase Database => ldv ?? throw new InvalidOperationException("Job database is unavailable.");
+    private IDatabase Database => _database ?? throw new InvalidOperationException("Job database is unavailable.");
 
     /// <summary>
     /// A non-empty GUID selects lookup by GUID; anything else, including the empty GUID, must parse
@@ -170,7 +170,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
     {
         // Without the database the child list comes from the job service unfiltered; with it each
         // child is checked against the caller's permission.
-        if (ldv is null) return (await lds.GetChildJobs(new PowerShellUniversal.JobIdRequest(id))).ToArray();
+        if (_database is null) return (await _data.GetChildJobs(new PowerShellUniversal.JobIdRequest(id))).ToArray();
         var children = (await Database.GetTable<PowerShellUniversal.Job>().WhereAsync(job => job.ParentJobId == id)).ToArray();
         // The read-all permission is looked up once and passed to each per-child check.
         var canReadAllJobs = await HasPermissionAsync(context, "automation.jobs/read");
@@ -186,7 +186,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
     {
         // Secure prompts are treated as credentials without consulting the script.
         if (prompt.Secure) return PowerShellUniversal.ParameterType.Credential;
-        var script = ldv?.Scripts.GetScript(job.ScriptFullPath);
+        var script = _database?.Scripts.GetScript(job.ScriptFullPath);
         // The prompt message is matched, ignoring case, against the script's parameter names; no
         // match or no script gives Unknown, which accepts any answer.
         return script?.ScriptParameters?.FirstOrDefault(parameter => string.Equals(parameter.Name, prompt.Message, StringComparison.OrdinalIgnoreCase))?.DisplayType ?? PowerShellUniversal.ParameterType.Unknown;

@@ -6,6 +6,7 @@ using Grpc.Core;
 using PowerShellUniversal;
 using ResourceRef = Daldevel.PowerShellUniversal.Admin.V1.ResourceRef;
 using Job = Daldevel.PowerShellUniversal.Admin.V1.Job;
+using Script = PowerShellUniversal.Script;
 
 namespace Universal.Server.Services.Admin;
 
@@ -227,7 +228,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 
         // Only the first feedback entry that is not complete is shown as the prompt. When no entry
         // is pending, the result is null even though the job is in the Prompt state.
-        var pending = (await this.lds.GetJobFeedback(new JobIdRequest(job.Id))).Value?
+        var pending = (await this._data.GetJobFeedback(new JobIdRequest(job.Id))).Value?
             .FirstOrDefault(entry => !entry.Complete);
         return pending is null ? null : MapPrompt(job, pending);
     }
@@ -283,7 +284,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         // A variable with no roles (null or empty) is open to every portal user. A name with no
         // matching variable row is always refused.
         return variable is not null && (variable.Role is null || !variable.Role.Any() ||
-               variable.Role.Any(role => this.led?.Current?.Roles?.Contains(role)
+               variable.Role.Any(role => this._requestAccessor?.Current?.Roles?.Contains(role)
                    ?? context.GetHttpContext().User.IsInRole(role)));
     }
 

@@ -4,6 +4,9 @@ using Grpc.Core;
 using Microsoft.Extensions.Caching.Memory;
 using PowerShellUniversal;
 using PowerShellUniversal.Automation;
+using Job = PowerShellUniversal.Job;
+using Script = PowerShellUniversal.Script;
+using Schedule = PowerShellUniversal.Schedule;
 
 namespace Universal.Server.Services.Admin;
 
@@ -55,12 +58,12 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 		);
 		cancellationToken.ThrowIfCancellationRequested();
 		ScriptParameter[] dynamicDefinitions = [];
-		if (leb != null)
+		if (_parameterParser != null)
 		{
 			// Dynamic parameters are discovered from the static values already bound, so the
 			// static pass must finish first; the values chosen for static parameters can change
 			// which dynamic parameters appear.
-			ScriptParameters dynamic = leb.GetDynamicParameters(
+			ScriptParameters dynamic = _parameterParser.GetDynamicParameters(
 				script,
 				ParserParameters(staticParameters)
 			);
@@ -147,9 +150,9 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 			return true;
 		// A cached upload grant only counts when the job, script, parameter name and the uploading
 		// identity all match the current caller.
-		if (lee != null && lee.TryGetValue(UploadKey(fileId), out UploadGrant? grant) && grant != null &&
+		if (_cache != null && _cache.TryGetValue(UploadKey(fileId), out UploadGrant? grant) && grant != null &&
 			grant.JobId == jobId && grant.ScriptId == scriptId && string.Equals(grant.Name, name, StringComparison.OrdinalIgnoreCase))
-			return grant.Identity == led?.Current?.Identity?.Name;
+			return grant.Identity == _requestAccessor?.Current?.Identity?.Name;
 		return false;
 	}
 
@@ -214,7 +217,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 		IEnumerable<JobParameter> staticParameters = forTrigger
 			? parameters.Where(parameter => staticDefinitions.Any(definition => string.Equals(definition.Name, parameter.Name, StringComparison.OrdinalIgnoreCase)))
 			: parameters;
-		ScriptParameters? dynamic = leb?.GetDynamicParameters(script, ParserParameters(staticParameters));
+		ScriptParameters? dynamic = _parameterParser?.GetDynamicParameters(script, ParserParameters(staticParameters));
 		if (dynamic != null)
 			options.ParameterSets.Add(dynamic.ParameterSets.Where(name => !options.ParameterSets.Contains(name)));
 		if (!string.IsNullOrWhiteSpace(effectiveSet) && !options.ParameterSets.Contains(effectiveSet))

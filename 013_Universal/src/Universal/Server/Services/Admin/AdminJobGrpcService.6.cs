@@ -4,6 +4,9 @@ using Grpc.Core;
 using Microsoft.Extensions.Caching.Memory;
 using PowerShellUniversal;
 using Universal.Server;
+using Job = PowerShellUniversal.Job;
+using Script = PowerShellUniversal.Script;
+using Schedule = PowerShellUniversal.Schedule;
 
 namespace Universal.Server.Services.Admin;
 
@@ -125,7 +128,7 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
             if (definition.DisplayType == "SecureString" && (!string.IsNullOrEmpty(value.Value) || !string.IsNullOrEmpty(value.Variable)))
             {
                 var variable = Database.GetTable<Variable>().FirstOrDefault(item => item.Name == value.Variable);
-                var roles = led?.Current?.Roles ?? [];
+                var roles = _requestAccessor?.Current?.Roles ?? [];
                 if (!value.IsVariable || variable == null || !variable.Secret || variable.Type != "System.String" ||
                     string.IsNullOrWhiteSpace(variable.Vault) || (variable.Roles?.Any() == true &&
                     !variable.Roles.Any(role => roles.Contains(role, StringComparer.OrdinalIgnoreCase))))
@@ -210,11 +213,11 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
         // Without a stored match, only an upload grant can authorize the file. It must match the
         // script, the schedule id (0 for a new one), the trigger flag and the parameter name
         // (case-insensitive), and it must belong to the same caller identity.
-        return lee != null && lee.TryGetValue(ScheduleUploadKey(fileId), out ScheduleUploadGrant? grant) &&
+        return _cache != null && _cache.TryGetValue(ScheduleUploadKey(fileId), out ScheduleUploadGrant? grant) &&
             grant is { ScriptId: var grantScriptId, ScheduleId: var grantScheduleId, ForTrigger: var grantForTrigger, Name: var grantName }
             && grantScriptId == scriptId && grantScheduleId == scheduleId && grantForTrigger == forTrigger &&
             string.Equals(grantName, name, StringComparison.OrdinalIgnoreCase)
-            && grant.Identity == led?.Current?.Identity?.Name;
+            && grant.Identity == _requestAccessor?.Current?.Identity?.Name;
     }
 
     internal async Task<UploadJobParameterResponse> UploadScheduleParameterAsync(Script script, Schedule? existing,
@@ -244,19 +247,19 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
         }
         // The grant is bound to this identity, so anonymous calls are refused before any file row
         // is written.
-        var identity = led?.Current?.Identity?.Name;
+        var identity = _requestAccessor?.Current?.Identity?.Name;
         if (string.IsNullOrWhiteSpace(identity))
         {
             throw new RpcException(new Status(StatusCode.Unauthenticated, "Unauthenticated"));
         }
-        if (lee == null)
+        if (_cache == null)
         {
             throw new InvalidOperationException("Upload authorization cache is unavailable.");
         }
         // The file row is written before the grant. Once the grant expires after one hour, the
         // file is accepted only where a schedule or trigger already stores it.
         var file = await Database.GetTable<PSUFile>().InsertAsync(new PSUFile { FileName = request.FileName, Content = request.Data.ToByteArray() });
-        lee.Set(ScheduleUploadKey(file.Id),
+        _cache.Set(ScheduleUploadKey(file.Id),
             new ScheduleUploadGrant(script.Id, existing?.Id ?? 0, parameter.Name, identity, forTrigger), TimeSpan.FromHours(1));
         return new() { FileId = file.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) };
     }

@@ -7,16 +7,10 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Caching.Memory;
 using PowerShellUniversal;
 using PowerShellUniversal.Automation;
-using PowerShellUniversal.Filters;
-using PowerShellUniversal.Hubs;
 using PowerShellUniversal.Models;
 using PowerShellUniversal.Models.Workflows;
 using Universal.Server;
-using Universal.Server.ApiModels;
-using Universal.Server.Extensions;
-using JobStart = Daldevel.PowerShellUniversal.Admin.V1.JobStart;
-using JobWarningOnly = Daldevel.PowerShellUniversal.Admin.V1.JobWarningOnly;
-using UUID = PowerShellUniversal.UUID;
+using Job = PowerShellUniversal.Job;
 
 namespace Universal.Server.Services.Admin;
 
@@ -92,7 +86,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
         // load.
         var jobParameters = job.Id == 0
             ? Array.Empty<JobParameter>()
-            : (await lds.GetJobParameter(new JobIdRequest(job.Id))).ToArray();
+            : (await _data.GetJobParameter(new JobIdRequest(job.Id))).ToArray();
 
         var scriptParameters = (script.ScriptParameters ?? new List<ScriptParameter>()).ToList();
         if (parserParameters != null)

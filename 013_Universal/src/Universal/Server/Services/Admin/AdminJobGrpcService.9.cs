@@ -16,7 +16,7 @@ namespace Universal.Server.Services.Admin
 {
     sealed partial class AdminJobGrpcService : JobService.JobServiceBase
     {
-        public override async Task<JobDetails> Detail(JobIdRequest request, ServerCallContext context)
+        public override async Task<JobDetails> GetJobDetails(GetJobDetailsRequest request, ServerCallContext context)
         {
             context.CancellationToken.ThrowIfCancellationRequested();
 

@@ -17,6 +17,7 @@ using UniversalAutomation;
 using UniversalAutomation.ViewModels;
 using AdminV1 = Daldevel.PowerShellUniversal.Admin.V1;
 using Timestamp = Google.Protobuf.WellKnownTypes.Timestamp;
+using IDatabase = PowerShellUniversal.IDatabase;
 
 namespace Universal.Server.Services.Admin;
 

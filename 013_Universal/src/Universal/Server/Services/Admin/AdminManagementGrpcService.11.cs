@@ -3,6 +3,7 @@ using Daldevel.PowerShellUniversal.Admin.V1;
 using Grpc.Core;
 using PowerShellUniversal;
 using PowerShellUniversal.Platform;
+using ComputerGroup = PowerShellUniversal.ComputerGroup;
 
 namespace Universal.Server.Services.Admin;
 

@@ -1,6 +1,9 @@
 using Daldevel.PowerShellUniversal.Admin.V1;
 using Grpc.Core;
 using PowerShellUniversal;
+using PortalPage = PowerShellUniversal.PortalPage;
+using PortalComponent = PowerShellUniversal.PortalComponent;
+using PublishedFolder = PowerShellUniversal.PublishedFolder;
 
 namespace Universal.Server.Services.Admin;
 

@@ -3,6 +3,8 @@ using Daldevel.PowerShellUniversal.Admin.V1;
 using Grpc.Core;
 using PowerShellUniversal;
 using PowerShellUniversal.Platform;
+using Role = PowerShellUniversal.Role;
+using Trigger = PowerShellUniversal.Trigger;
 
 namespace Universal.Server.Services.Admin;
 

@@ -11,6 +11,7 @@ using PowerShellUniversal.Platform;
 using PowerShellUniversal.Services;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
+using Script = PowerShellUniversal.Script;
 
 namespace Universal.Server.Services.Admin;
 

@@ -6,8 +6,6 @@ using Microsoft.AspNetCore.Authentication;
 using PowerShellUniversal;
 using PowerShellUniversal.Authentication;
 using PowerShellUniversal.Git;
-using PowerShellUniversal.Module;
-using PowerShellUniversal.Routing;
 using PowerShellUniversal.Security;
 using PowerShellUniversal.Services;
 using PowerShellUniversal.Utilities;

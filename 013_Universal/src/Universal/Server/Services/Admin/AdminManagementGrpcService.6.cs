@@ -33,9 +33,17 @@ using PowerShellUniversal.Git;
 using PowerShellUniversal.Platform;
 
 using Universal.Server.Middleware;
-using Universal.Server.Pages.Base;
 using Universal.Server.Utilities;
 using UniversalAutomation;
+using ExecutionEnvironment = PowerShellUniversal.ExecutionEnvironment;
+using Role = PowerShellUniversal.Role;
+using Identity = PowerShellUniversal.Identity;
+using Trigger = PowerShellUniversal.Trigger;
+using Computer = PowerShellUniversal.Computer;
+using ComputerGroup = PowerShellUniversal.ComputerGroup;
+using PublishedFolder = PowerShellUniversal.PublishedFolder;
+using Permission = PowerShellUniversal.Permission;
+using Tag = PowerShellUniversal.Tag;
 
 namespace Universal.Server.Services.Admin;
 

@@ -16,6 +16,9 @@ using Daldevel.PowerShellUniversal.Admin.V1;
 using PowerShellUniversal.Configuration;
 using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Services;
+using Permission = PowerShellUniversal.Permission;
+using PortalPage = PowerShellUniversal.PortalPage;
+using PortalComponent = PowerShellUniversal.PortalComponent;
 
 namespace Universal.Server.Services.Admin;
 

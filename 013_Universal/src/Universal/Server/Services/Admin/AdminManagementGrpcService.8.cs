@@ -15,6 +15,8 @@ using PowerShellUniversal;
 using PowerShellUniversal.Configuration;
 using PowerShellUniversal.Platform;
 using UniversalAutomation;
+using Variable = PowerShellUniversal.Variable;
+using Vault = PowerShellUniversal.Vault;
 
 namespace Universal.Server.Services.Admin;
 

@@ -11,6 +11,7 @@ using System.Security.Claims;
 using StatusCode = Grpc.Core.StatusCode;
 using Identity = PowerShellUniversal.Identity;
 using Tag = PowerShellUniversal.Tag;
+using AppToken = PowerShellUniversal.AppToken;
 
 namespace Universal.Server.Services.Admin;
 

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Caching.Memory;
-using PowerShellUniversal.Types;
 using System.Collections;
 using System.Linq.Expressions;
 using System.Management.Automation;

@@ -11,7 +11,6 @@ using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using PowerShellUniversal;
-using PowerShellUniversal.Auth;
 using PowerShellUniversal.Configuration;
 using PowerShellUniversal.Services;
 using UniversalAutomation;

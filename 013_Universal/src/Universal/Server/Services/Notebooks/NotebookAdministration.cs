@@ -11,6 +11,7 @@ using PowerShellUniversal.Platform;
 using PowerShellUniversal.Services;
 using Universal.Server.Services.Admin;
 using UniversalAutomation;
+using Identity = PowerShellUniversal.Identity;
 
 namespace Universal.Server.Services.Notebooks;
 

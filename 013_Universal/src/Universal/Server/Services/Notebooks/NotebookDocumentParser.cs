@@ -10,7 +10,7 @@ using Daldevel.PowerShellUniversal.Admin.V1;
 
 namespace Universal.Server.Services.Notebooks;
 
-public static class NotebookDocumentParser
+public static partial class NotebookDocumentParser
 {
     private static bool IsPowerShellFence(FencedCodeBlock block)
         => string.Equals(block.Info, "powershell", StringComparison.OrdinalIgnoreCase)
