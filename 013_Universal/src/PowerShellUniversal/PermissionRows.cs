@@ -227,7 +227,7 @@ public static class PermissionRows
         // Sort models apply in Priority order. The first becomes the primary key and later ones
         // break ties. Fields other than Assignee, Identifier and Source are ignored.
         foreach (var sortModel in model.SortModel
-                     .Where(x => x.Direction != OrderDirection.Unsorted)
+                     .Where(x => x.Direction != OrderDirection.None)
                      .OrderBy(x => x.Priority))
         {
             Func<PermissionRow, string>? selector = sortModel.FieldName switch

@@ -11,6 +11,8 @@ using PowerShellUniversal;
 using PowerShellUniversal.Config;
 using UniversalAutomation.Common.Interfaces;
 using Universal.Server.Translations;
+using Role = PowerShellUniversal.Role;
+using Identity = PowerShellUniversal.Identity;
 
 namespace Universal.Server.Controllers
 {
@@ -75,7 +77,7 @@ namespace Universal.Server.Controllers
 			// Setup is required when no identity has a role name containing "administrator" in any
 			// case, so an empty identity list also counts as needing setup.
 			options.SetupRequired = _database.Identities.ToList().All(identity => identity.RoleName?.Contains("administrator", StringComparison.CurrentCultureIgnoreCase) != true);
-			options.FormsEnabled = authenticationMethods.Any(method => method.Type == AuthenticationMethodType.Forms);
+			options.FormsEnabled = authenticationMethods.Any(method => method.Type == AuthenticationMethodType.Form);
 			// The login error cookie is shown once: it is deleted in the same response that
 			// returns its text.
 			options.LoginError = Request.Cookies["login-error"];
@@ -117,7 +119,7 @@ namespace Universal.Server.Controllers
 
 			options.Providers = providers.ToArray();
 			options.Information = _license.IsLicensed() ? null : localizer["FirstRunDaldevelLoginDescription"];
-			options.DemoInformation = _configurationService.GetSetting(ConfigurationSetting.PowerShellUniversalMode) == "Demo" ? localizer["DemoModeLoginInfo"] : null;
+			options.DemoInformation = _configurationService.GetSetting(ConfigurationSetting.Mode) == "Demo" ? localizer["DemoModeLoginInfo"] : null;
 
 			options.Branding = new AdminSignInBranding
 			{

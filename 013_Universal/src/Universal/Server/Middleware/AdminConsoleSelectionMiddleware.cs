@@ -64,7 +64,7 @@ internal sealed class AdminConsoleSelectionMiddleware
             var widgetName = widgetNameValue?.ToString() ?? "";
             var database = context.RequestServices.GetRequiredService<IDatabase>();
             var hasWidget = database.Get<PortalComponent>().Any(widget =>
-                widget.Type == PortalContentType.Widget &&
+                widget.Type == PortalContentType.Avalonia &&
                 string.Equals(widget.Name, widgetName, StringComparison.OrdinalIgnoreCase));
 
             if (!hasWidget)
@@ -88,7 +88,7 @@ internal sealed class AdminConsoleSelectionMiddleware
             var pageName = pagePath.Value?.TrimStart('/') ?? "";
             var database = context.RequestServices.GetRequiredService<IDatabase>();
             return database.Get<PortalPage>().Any(page =>
-                page.Type == PortalContentType.Widget &&
+                page.Type == PortalContentType.Avalonia &&
                 string.Equals(page.Name, pageName, StringComparison.OrdinalIgnoreCase));
         }
 

@@ -71,7 +71,7 @@ internal sealed class AvaloniaGrpcResourcePermissionInterceptor : Interceptor
         var integrated = IsIntegratedRequest(context);
         var securityContext = await GetSecurityContextAsync(context, integrated);
         using var systemContextScope = integrated && securityContext is null
-            ? integratedAuthCache.CreateContextScope(identityService.GetOrCreateIdentity("System", IdentitySource.Local), ["Administrator"], ["(.*)"])
+            ? integratedAuthCache.CreateContextScope(identityService.GetOrCreateIdentity("System", IdentitySource.Internal), ["Administrator"], ["(.*)"])
             : null;
         securityContext ??= systemContextScope?.Context;
         using var securityContextScope = integratedRequestContextAccessor.Push(securityContext);
@@ -90,7 +90,7 @@ internal sealed class AvaloniaGrpcResourcePermissionInterceptor : Interceptor
         var integrated = IsIntegratedRequest(context);
         var securityContext = await GetSecurityContextAsync(context, integrated);
         using var systemContextScope = integrated && securityContext is null
-            ? integratedAuthCache.CreateContextScope(identityService.GetOrCreateIdentity("System", IdentitySource.Local), ["Administrator"], ["(.*)"])
+            ? integratedAuthCache.CreateContextScope(identityService.GetOrCreateIdentity("System", IdentitySource.Internal), ["Administrator"], ["(.*)"])
             : null;
         securityContext ??= systemContextScope?.Context;
         using var securityContextScope = integratedRequestContextAccessor.Push(securityContext);
@@ -446,7 +446,7 @@ internal sealed class AvaloniaGrpcResourcePermissionInterceptor : Interceptor
                         .FirstOrDefaultAsync(value => value.Name == job.ScriptFullPath);
                     sourceResource = workflow?.Resource;
                 }
-                else if (job.Type != JobType.Inline)
+                else if (job.Type != JobType.ScriptBlock)
                 {
                     sourceResource = database.Scripts.GetScript(job.ScriptFullPath)?.Resource;
                 }
@@ -688,7 +688,7 @@ internal sealed class AvaloniaGrpcResourcePermissionInterceptor : Interceptor
             return permissionMetadata.Permission ?? throw new InvalidOperationException("gRPC fixed permission metadata did not include a permission.");
         }
 
-        if (permissionMetadata.Kind != GrpcPermissionKind.Scoped)
+        if (permissionMetadata.Kind != GrpcPermissionKind.Resource)
         {
             throw new InvalidOperationException($"Unsupported gRPC permission kind {permissionMetadata.Kind}.");
         }
@@ -802,7 +802,7 @@ internal sealed class AvaloniaGrpcResourcePermissionInterceptor : Interceptor
         ServerCallContext context,
         SecurityContext? securityContext)
     {
-        if (permissionMetadata.Kind != GrpcPermissionKind.Scoped || request is not ModelOperationContext<Script> item || !(context.Method.EndsWith("/UpdateAsync", StringComparison.Ordinal) || context.Method.EndsWith("/DeleteAsync", StringComparison.Ordinal)))
+        if (permissionMetadata.Kind != GrpcPermissionKind.Resource || request is not ModelOperationContext<Script> item || !(context.Method.EndsWith("/UpdateAsync", StringComparison.Ordinal) || context.Method.EndsWith("/DeleteAsync", StringComparison.Ordinal)))
         {
             return true;
         }

@@ -57,7 +57,7 @@ internal static class PublishedFolderFiles
         {
             // With sync enabled and set to Deny, local edits to repository files are refused
             // before any content is read.
-            if (gitSync.IsEnabled && gitSync.Behavior == GitSyncBehavior.Deny)
+            if (gitSync.IsEnabled && gitSync.Behavior == GitSyncBehavior.OneWay)
                 return PublishedFolderWriteResult.ReadOnly;
 
             await configurationService.WriteFileSystemItemAsync(

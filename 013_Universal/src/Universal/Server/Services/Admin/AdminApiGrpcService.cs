@@ -22,6 +22,9 @@ using PowerShellUniversal.Services;
 using PowerShellUniversal;
 using Endpoint = PowerShellUniversal.Endpoint;
 using EndpointMessage = Daldevel.PowerShellUniversal.Admin.V1.Endpoint;
+using ExecutionEnvironment = PowerShellUniversal.ExecutionEnvironment;
+using Role = PowerShellUniversal.Role;
+using Variable = PowerShellUniversal.Variable;
 
 namespace Universal.Server.Services.Admin;
 
@@ -370,7 +373,7 @@ internal sealed class AdminApiGrpcService : ApiAdministrationService.ApiAdminist
                     ?? throw new RpcException(new Status(StatusCode.Aborted, "Endpoint.RevisionChanged"));
             }
         }
-        catch (MiddlewareRejectedException ex) when (ex.Type == MiddlewareType.FailOnError)
+        catch (MiddlewareRejectedException ex) when (ex.Type == MiddlewareType.ConfigurationChange)
         {
             throw new RpcException(new Status(StatusCode.PermissionDenied, ex.Message));
         }
@@ -400,7 +403,7 @@ internal sealed class AdminApiGrpcService : ApiAdministrationService.ApiAdminist
                 throw new RpcException(new Status(StatusCode.Aborted, "Endpoint.RevisionChanged"));
             }
         }
-        catch (MiddlewareRejectedException ex) when (ex.Type == MiddlewareType.FailOnError)
+        catch (MiddlewareRejectedException ex) when (ex.Type == MiddlewareType.ConfigurationChange)
         {
             throw new RpcException(new Status(StatusCode.PermissionDenied, ex.Message));
         }
@@ -533,7 +536,7 @@ internal sealed class AdminApiGrpcService : ApiAdministrationService.ApiAdminist
             Resource = endpoint.GetLogId(),
             Skip = skip,
             Take = take,
-            OrderDirection = OrderDirection.Desc
+            OrderDirection = OrderDirection.Descending
         };
 
         // The log text is rendered in the request locale when one is given, otherwise in the

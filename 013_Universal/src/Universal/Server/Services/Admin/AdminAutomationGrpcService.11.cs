@@ -18,7 +18,7 @@ sealed partial class AdminAutomationGrpcService : AutomationService.AutomationSe
         // A missing earlier run is reported as not found; an empty id means a fresh run with no
         // reused settings.
         var previous = string.IsNullOrEmpty(request.PreviousRunId) ? null : await database.GetTable<TestRun>().GetAsync(AdminGrpc.ParseId(request.PreviousRunId, "id")) ?? throw AdminGrpc.NotFound("TestRun");
-        if (previous is not null && previous.Status is not (TestResultStatus.Passed or TestResultStatus.Failed)) throw AdminGrpc.Invalid("The test run has not finished.");
+        if (previous is not null && previous.Status is not (TestResultStatus.Finished or TestResultStatus.Failed)) throw AdminGrpc.Invalid("The test run has not finished.");
         var path = previous?.Path ?? request.Path;
         // The path of a reused run is not checked against existing test files, and "." is accepted
         // without a lookup.

@@ -174,7 +174,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         // Credentials are copied after the run options are final, so both branches above are
         // reflected.
         result.Credentials.Add(result.RunOptions.Credentials);
-        result.Computers.Add(database.Get<Computer>().Where(item => item.Type == ComputerType.RemoteHost).Select(item => item.Name).OfType<string>());
+        result.Computers.Add(database.Get<Computer>().Where(item => item.Type == ComputerType.PsRemoting).Select(item => item.Name).OfType<string>());
         foreach (var group in database.Get<ComputerGroup>())
         {
             // Each computer group is offered twice, as an all-members target and an any-member

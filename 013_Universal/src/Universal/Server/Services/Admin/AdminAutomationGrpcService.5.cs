@@ -18,6 +18,12 @@ using Universal.Server;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
 using Script = PowerShellUniversal.Script;
+using Computer = PowerShellUniversal.Computer;
+using ComputerGroup = PowerShellUniversal.ComputerGroup;
+using ExecutionEnvironment = PowerShellUniversal.ExecutionEnvironment;
+using Identity = PowerShellUniversal.Identity;
+using Schedule = PowerShellUniversal.Schedule;
+using Variable = PowerShellUniversal.Variable;
 
 namespace Universal.Server.Services.Admin;
 
@@ -153,7 +159,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         // A credential is listed when it allows run-as and either has no roles or shares at least
         // one role with the caller, compared case-insensitively.
         result.Credentials.Add(database.Get<Variable>().Where(item => item.Type == "PSCredential" && !item.DisableRunAsSupport && (item.Roles == null || !item.Roles.Any() || item.Roles.Any(roles.Contains))).Select(item => item.Name).OfType<string>());
-        result.Computers.Add(database.Get<Computer>().Where(item => item.Type != ComputerType.Global).Select(item => item.Name).OfType<string>());
+        result.Computers.Add(database.Get<Computer>().Where(item => item.Type != ComputerType.ComputerOnly).Select(item => item.Name).OfType<string>());
         foreach (var group in database.Get<ComputerGroup>())
         {
             // Each computer group appears twice, as "(All)" and "(Any)", after the non-global
@@ -200,7 +206,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         if (await ScheduleAuthorizedAsync(context.GetHttpContext().User, "read"))
         {
             var filter = ScheduleBranchFilter(context);
-            var taskSchedules = await database.GetTable<Schedule>().WhereAsync(item => item.ScheduleActionType == ScheduleActionType.Task);
+            var taskSchedules = await database.GetTable<Schedule>().WhereAsync(item => item.ScheduleActionType == ScheduleActionType.Test);
             // Schedules are first narrowed by the branch filter, then each one is checked for
             // per-name read access, so the list only holds schedules this caller may read.
             foreach (var schedule in filter.Filter(taskSchedules.ToList()))

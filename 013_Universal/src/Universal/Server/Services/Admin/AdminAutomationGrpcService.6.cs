@@ -245,7 +245,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         // AccessDenied from the invoker maps to PermissionDenied. Every other failure maps to
         // FailedPrecondition.
         if (started.ResultType != PowerShellUniversal.ResponseType.Success)
-            throw new RpcException(new Status(started.ResultType == PowerShellUniversal.ResponseType.AccessDenied
+            throw new RpcException(new Status(started.ResultType == PowerShellUniversal.ResponseType.NotAuthorized
                 ? StatusCode.PermissionDenied : StatusCode.FailedPrecondition, "WorkflowRunFailed"));
         // RunId is preferred over JobId when the invoker returns one.
         return new ScriptInvocation { JobId = started.RunId?.ToString() ?? started.JobId.ToString() };

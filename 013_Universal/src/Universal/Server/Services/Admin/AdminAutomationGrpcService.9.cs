@@ -3,11 +3,9 @@ using Daldevel.PowerShellUniversal.Admin.V1;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Newtonsoft.Json;
-using PowerShellUniversal.Abstractions.Search;
 using PowerShellUniversal.Models;
 using PowerShellUniversal.Models.Workflows;
 using PowerShellUniversal.Platform;
-using PowerShellUniversal.Search.ModelBinding;
 using pshost = PowerShellUniversal;
 
 namespace Universal.Server.Services.Admin;
@@ -19,7 +17,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
     /// Only fields named in the update mask are copied from the request, and the target and timing
     /// checks come before the save.
     /// </summary>
-    public override async Task<Schedule> UpdateSchedule(ScheduleUpdate request, ServerCallContext context)
+    private async Task<Schedule> SaveScriptScheduleAsync(SaveScheduleRequest request, ServerCallContext context)
     {
         var hub = request.Schedule ?? throw AdminGrpc.Invalid("ScheduleRequired");
         if (hub.Resource is null) throw AdminGrpc.Invalid("ScheduleRequired");

@@ -10,6 +10,7 @@ using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
 using V1 = Daldevel.PowerShellUniversal.Admin.V1;
 using ITemplateService = PowerShellUniversal.Interfaces.ITemplateService;
+using Grpc.Core;
 
 namespace Universal.Server.Services.Admin;
 
@@ -79,8 +80,16 @@ internal sealed partial class AdminAutomationGrpcService : V1.AutomationService.
 
     public override async Task<V1.ListScriptsResponse> ListScripts(V1.ListScriptsRequest request, Grpc.Core.ServerCallContext context)
     {
-        var scripts = await scriptService.GetAll();
-        return new V1.ListScriptsResponse { Scripts = { scripts.OrderBy(x => x.FullPath).Select(script => Map(script, request.IncludeContent)) } };
+        // Scripts of one folder when folder_id is given, in path order, one page at a time.
+        var scripts = (await scriptService.GetAll())
+            .Where(script => string.IsNullOrEmpty(request.FolderId) || script.FolderId?.ToString() == request.FolderId)
+            .OrderBy(x => x.FullPath).ToList();
+        var (offset, limit) = AdminGrpc.Page(request.Page);
+        return new V1.ListScriptsResponse
+        {
+            Scripts = { scripts.Skip(offset).Take(limit).Select(script => Map(script, false)) },
+            Page = new V1.PageInfo { TotalCount = scripts.Count, TotalCountIsExact = true, ContinuationToken = offset + limit < scripts.Count ? (offset + limit).ToString() : "" }
+        };
     }
 
     public override async Task<V1.SearchScriptContentResponse> SearchScriptContent(V1.SearchScriptContentRequest request, Grpc.Core.ServerCallContext context)

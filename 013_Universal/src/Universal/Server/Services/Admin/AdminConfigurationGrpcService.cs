@@ -19,6 +19,8 @@ using UniversalAutomation.Common.Interfaces;
 using Daldevel.PowerShellUniversal.Admin.V1;
 using Variable = PowerShellUniversal.Variable;
 using VariableMessage = Daldevel.PowerShellUniversal.Admin.V1.Variable;
+using Computer = PowerShellUniversal.Computer;
+using Role = PowerShellUniversal.Role;
 
 namespace Universal.Server.Services.Admin;
 
@@ -294,11 +296,11 @@ internal sealed class AdminConfigurationGrpcService(
         if (await CanEditAsync()) return true;
         // Without console editing, values can still be set only under git sync in protected mode,
         // on a non-demo, non-read-only instance.
-        if (!gitSync.IsEnabled || configuration.GetSetting(ConfigurationSetting.InstanceDeployment) == "Demo" || configuration.GetSetting(ConfigurationSetting.ReadOnly) == "true") return false;
+        if (!gitSync.IsEnabled || configuration.GetSetting(ConfigurationSetting.Mode) == "Demo" || configuration.GetSetting(ConfigurationSetting.ReadOnly) == "true") return false;
         var settings = await gitSettings.GetSettingsForComputerAsync(null);
         var computer = database.First<Computer>(item => item.Name == nodeName.GetNodeName());
         // The local computer record must exist, be writable and have no deployment version pinned.
-        return settings?.SyncBehavior == GitSyncBehavior.Protected && computer is { ReadOnly: false, DeploymentVersion: null };
+        return settings?.SyncBehavior == GitSyncBehavior.OneWay && computer is { ReadOnly: false, DeploymentVersion: null };
     }
 
     private IEnumerable<string> AvailableVaults() => !license.IsLicensed() ? ["Database"] : secrets.GetVaults().Select(item => item.Name).OfType<string>();

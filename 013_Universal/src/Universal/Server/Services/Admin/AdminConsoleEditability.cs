@@ -11,7 +11,7 @@ internal static class AdminConsoleEditability
     {
         // Settings are compared as exact strings, so other casings or values do not enable demo or
         // read-only mode.
-        bool demoMode = configuration.GetSetting(ConfigurationSetting.DemoModeAccess) == "Demo";
+        bool demoMode = configuration.GetSetting(ConfigurationSetting.Mode) == "Demo";
         bool readOnlyUntilGitSync = configuration.GetSetting(ConfigurationSetting.ReadOnlyUntilGitSync) == "true";
 
         if (demoMode || readOnlyUntilGitSync)
@@ -46,8 +46,8 @@ internal static class AdminConsoleEditability
 
         // Git sync that fires on all events always blocks editing; in read-write mode, editing
         // additionally requires the sync service to report an active edit session.
-        return settings?.SyncBehavior != GitSyncBehavior.AllEvents &&
-               (settings?.Mode != GitMode.ReadWrite || (bool)((IPublicGitSyncService)gitSync).IsEditing());
+        return settings?.SyncBehavior != GitSyncBehavior.OneWay &&
+               (settings?.Mode != GitMode.Manual || (bool)((IPublicGitSyncService)gitSync).IsEditing());
     }
 
 }

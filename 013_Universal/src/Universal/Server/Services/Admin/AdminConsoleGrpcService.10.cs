@@ -8,6 +8,8 @@ using UniversalAutomation;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Computer = PowerShellUniversal.Computer;
+using Notification = PowerShellUniversal.Notification;
 
 namespace Universal.Server.Services.Admin;
 
@@ -18,7 +20,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 {
     public override async Task<AdminToolbar> GetToolbar(GetToolbarRequest request, ServerCallContext context)
     {
-        var nodeName = _nodeService.GetNodeName();
+        var nodeName = _nodeNameService.GetNodeName();
 
         var settings = _database.GetTable<Settings>().FirstOrDefault();
 
@@ -27,11 +29,11 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
         // Chat is offered only to an authenticated user, and only when the feature is not
         // disabled. A missing settings row leaves chat enabled.
-        if (user.Identity?.IsAuthenticated == true && settings?.DisabledFeatures.HasFlag(Features.AdminConsoleChat) != true)
+        if (user.Identity?.IsAuthenticated == true && settings?.DisabledFeatures.HasFlag(Features.Intelligence) != true)
         {
             toolbar.ChatAvailable = AgentEditChatAvailability.HasAvailableAgents(
                 _database,
-                _authorizationService,
+                _permissionHandler,
                 user.Identity.Name,
                 user.Claims.Where(claim => claim.Type == "PSUPermission").Select(claim => claim.Value).ToArray(),
                 user.GetRoles().ToArray());
@@ -41,10 +43,10 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // Counts only live server nodes, never fewer than one, so a node whose own row is deleted
         // or absent still reports a count of one.
         toolbar.NodeCount = Math.Max(1, _database.GetTable<Computer>().Get().Count(node => node.Type == ComputerType.Server && !node.Deleted));
-        toolbar.DemoMode = _configuration.GetSetting(ConfigurationSetting.Mode) == "Demo";
+        toolbar.DemoMode = _configurationService.GetSetting(ConfigurationSetting.Mode) == "Demo";
         // A missing or non-numeric timeout setting falls back to 25 minutes. A parsed value is
         // passed on as it is, zero or negative included.
-        toolbar.SessionTimeoutMinutes = int.TryParse(_configuration.GetSetting(ConfigurationSetting.SessionTimeout), out var timeoutMinutes)
+        toolbar.SessionTimeoutMinutes = int.TryParse(_configurationService.GetSetting(ConfigurationSetting.SessionTimeout), out var timeoutMinutes)
             ? timeoutMinutes
             : 25;
 
@@ -74,7 +76,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             }
         }
 
-        toolbar.CanViewGit = await _authorizationService.IsAuthorized(user, "settings.gitstatus/read");
+        toolbar.CanViewGit = await _permissionHandler.IsAuthorized(user, "settings.gitstatus/read");
 
         if (toolbar.CanViewGit)
         {
@@ -88,9 +90,9 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             // Edit rights need sync enabled and two-way, as well as the update permission. Commit
             // and file-read rights are checked on permission alone.
             toolbar.CanEditGit = toolbar.GitEnabled && !toolbar.GitOneWay
-                && await _authorizationService.IsAuthorized(user, "settings.gitstatus/update");
-            toolbar.CanCommitGit = await _authorizationService.IsAuthorized(user, "settings.git.commit/update");
-            toolbar.CanReadGitFiles = await _authorizationService.IsAuthorized(user, "settings.files/read");
+                && await _permissionHandler.IsAuthorized(user, "settings.gitstatus/update");
+            toolbar.CanCommitGit = await _permissionHandler.IsAuthorized(user, "settings.git.commit/update");
+            toolbar.CanReadGitFiles = await _permissionHandler.IsAuthorized(user, "settings.files/read");
 
             toolbar.GitPaused = gitSettings?.Paused ?? false;
             toolbar.GitEditing = _gitSyncService.IsEditing();
@@ -100,7 +102,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             {
                 // A merge still in progress counts as conflicted, the same as an unresolved
                 // conflict.
-                toolbar.GitConflicted = _gitRepository.IsConflicted() || _gitRepository.IsMerging();
+                toolbar.GitConflicted = _gitService.IsConflicted() || _gitService.IsMerging();
 
                 // Rows for this node are loaded first and only then ordered, so the newest status
                 // is chosen in memory. With no rows, status is null and GitFailed stays false.
@@ -110,16 +112,16 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
                     .OrderByDescending(status => status.Timestamp)
                     .FirstOrDefault();
 
-                toolbar.GitFailed = status?.Result is GitStatusResult.SyncFailed
+                toolbar.GitFailed = status?.Result is GitStatusResult.Failed
                     or GitStatusResult.ConfigurationError
-                    or GitStatusResult.PullFailed
-                    or GitStatusResult.FetchFailed
-                    or GitStatusResult.MergeConflict
-                    or GitStatusResult.PushFailed
-                    or GitStatusResult.PushFailedRejected
-                    or GitStatusResult.CheckoutRestoreFailed
-                    or GitStatusResult.IgnorePolicyViolation
-                    or GitStatusResult.LargeFilePolicyViolation;
+                    or GitStatusResult.NetworkError
+                    or GitStatusResult.InvalidCredentials
+                    or GitStatusResult.Conflict
+                    or GitStatusResult.InvalidSshKey
+                    or GitStatusResult.LocalAndRemoteChanges
+                    or GitStatusResult.UnmanagedRepository
+                    or GitStatusResult.Timeout
+                    or GitStatusResult.AuthenticationPromptHang;
 
                 // A blank message leaves GitFailureReason at its default, so a failure can be
                 // reported without a reason.
@@ -130,7 +132,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             }
         }
 
-        toolbar.CanViewNotifications = await _authorizationService.IsAuthorized(user, "platform.notifications/read");
+        toolbar.CanViewNotifications = await _permissionHandler.IsAuthorized(user, "platform.notifications/read");
         if (toolbar.CanViewNotifications)
         {
             // Set when any configuration file reports an unsuccessful status.
@@ -175,7 +177,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // Both files are required. If either is absent the result is Missing and nothing is read.
         if (!File.Exists(jsonPath) || !File.Exists(textPath))
         {
-            return new OpenSourceNotices { State = OpenSourceNoticesState.Missing };
+            return new OpenSourceNotices { State = OpenSourceNoticesState.NotGenerated };
         }
 
         try
@@ -184,7 +186,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             // returns a fresh Failed result, so this partially filled result is discarded.
             var result = new OpenSourceNotices
             {
-                State = OpenSourceNoticesState.Available,
+                State = OpenSourceNoticesState.Ready,
                 Notices = await File.ReadAllTextAsync(textPath, context.CancellationToken).ConfigureAwait(false),
             };
 

@@ -60,7 +60,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
             if (fields.Contains("menu"))
             {
-                current.Menu = menu!;
+                current.MenuLayout = menu!;
             }
 
             if (fields.Contains("show_get_started"))

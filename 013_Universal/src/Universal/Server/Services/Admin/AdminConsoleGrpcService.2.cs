@@ -15,6 +15,7 @@ using UniversalAutomation.Common.Interfaces;
 using UniversalAutomation.ViewModels;
 using Universal.Server.Translations;
 using ConfigurationFile = Daldevel.PowerShellUniversal.Admin.V1.ConfigurationFile;
+using Permission = Daldevel.PowerShellUniversal.Admin.V1.Permission;
 
 namespace Universal.Server.Services.Admin;
 
@@ -301,26 +302,26 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     {
         await RequireFilesReadOrUpdateAsync(context);
         var response = new ListConfigurationReloadOptionsResponse();
-        response.Options.Add(ReloadOptions.Select(option => new ConfigurationReloadOption { Id = option.Id, Name = _localizer[option.Name]! }));
+        response.Options.Add(ReloadOptions.Select(option => new ConfigurationReloadOption { Id = option.Selection, Name = _localizer[option.Name]! }));
         return response;
     }
 
     public override async Task<ReloadConfigurationResponse> ReloadConfiguration(ReloadConfigurationRequest request, ServerCallContext context)
     {
         await RequireFilesAccessAsync("update", context);
-        var option = ReloadOptions.FirstOrDefault(item => item.Id == request.Id);
+        var option = ReloadOptions.FirstOrDefault(item => item.Selection == request.Id);
         // ReloadOptions holds value-type entries, so FirstOrDefault returns a default entry with a
         // null Load when no Id matches, and that null is the not-found signal.
-        if (option.Load is null)
+        if (option.Run is null)
             throw AdminGrpc.NotFound("Reload option");
         var name = _localizer[option.Name]!;
-        var results = await option.Load(ConfigurationFiles(context), context.CancellationToken);
+        var results = await option.Run(ConfigurationFiles(context), context.CancellationToken);
         var failed = results.FirstOrDefault(result => !result.Success);
         if (failed is not null)
         {
             // Option 1 reports the type of the item that failed, when one is known; every other
             // option reports its own localized name.
-            var resultName = option.Id == 1 ? failed.Type ?? name : name;
+            var resultName = option.Selection == 1 ? failed.Type ?? name : name;
             throw new RpcException(new Status(StatusCode.Aborted, string.IsNullOrWhiteSpace(failed.Error) ? string.Format(_localizer["ConfigurationReloadFailed"]!, resultName) : failed.Error));
         }
         context.CancellationToken.ThrowIfCancellationRequested();
@@ -345,7 +346,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         var computer = await computers.GetThisComputerAsync();
         // Turning auto-reload off sets the mode to Immutable rather than to some earlier mode, so
         // whatever mode was in place before enabling it is not restored.
-        computer.EditMode = request.Enabled ? EditMode.AutoReload : EditMode.Immutable;
+        computer.EditMode = request.Enabled ? EditMode.Code : EditMode.Gui;
         await computers.UpdateComputerAsync(computer);
         // Changes that were pending before auto-reload was turned on are applied here at once;
         // changes made afterwards are picked up by the auto-reload mode itself.

@@ -15,6 +15,15 @@ using UniversalAutomation.Services;
 using ConfigurationChangeGroup = Daldevel.PowerShellUniversal.Admin.V1.ConfigurationChangeGroup;
 using ConfigurationChangeRecord = Daldevel.PowerShellUniversal.Admin.V1.ConfigurationChangeRecord;
 using Notification = PowerShellUniversal.Notification;
+using Computer = PowerShellUniversal.Computer;
+using Endpoint = PowerShellUniversal.Endpoint;
+using HealthCheck = PowerShellUniversal.HealthCheck;
+using Job = PowerShellUniversal.Job;
+using PortalPage = PowerShellUniversal.PortalPage;
+using Schedule = PowerShellUniversal.Schedule;
+using Script = PowerShellUniversal.Script;
+using Terminal = PowerShellUniversal.Terminal;
+using Trigger = PowerShellUniversal.Trigger;
 
 namespace Universal.Server.Services.Admin;
 
@@ -116,11 +125,9 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         string diskPath;
         try
         {
-            diskPath = UniversalConfigurationService.ResolveConfigurationFilePath(
-                relativePath,
-                allowEmpty: false,
-                _configurationService.RepositoryDirectory,
-                _database);
+            if (string.IsNullOrWhiteSpace(relativePath))
+                throw new ArgumentException("A configuration path is required.", nameof(relativePath));
+            diskPath = Path.GetFullPath(Path.Combine(_configurationService.RepositoryDirectory, relativePath));
         }
         catch (ArgumentException)
         {
@@ -286,15 +293,12 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     /// </summary>
     private bool ChangeTrackingEnabled()
     {
-        return _configurationService.GetSetting(ConfigurationSetting.EnableConfigurationTracking) != "false";
+        return _configurationService.GetSetting(ConfigurationSetting.ConfigurationChangeTrackingEnabled) != "false";
     }
 
     private Task<bool> AutoReloadDisabledAsync()
     {
-        return UniversalAutomation.Extensions.ServiceCollectionExtensions.IsEnabledGlobally(
-            _database.GetSetting(ConfigurationSetting.AutomaticConfigurationReloadDisabled),
-            _configurationService.RepositoryDirectory,
-            Environment.MachineName);
+        return IsAutoReloadDisabledAsync();
     }
 
     /// <summary>
@@ -319,7 +323,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // Auto reload is reported only when it is not globally disabled and this computer's edit
         // mode is ObserveChanges.
         result.AutoReload = !result.AutoReloadDisabled &&
-                            computer.EditMode == EditMode.ObserveChanges;
+                            computer.EditMode == EditMode.Code;
         result.Pending.Add(tracker.GetPendingGroups().Select(MapChangeGroup));
         result.History.Add(tracker.GetHistory().Select(MapChangeRecord));
         context.CancellationToken.ThrowIfCancellationRequested();
@@ -377,7 +381,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         IUniversalConfigurationService service,
         CancellationToken cancellationToken)
     {
-        await service.SyncAsync(force: false, cancellationToken: cancellationToken);
+        await service.SyncAsync(initialSync: false, cancellationToken: cancellationToken);
         return service.GetStatus().ToArray();
     }
 
@@ -420,24 +424,18 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         if (result.CanViewComputers)
         {
             result.NodeName = _nodeNameService.GetNodeName();
-            result.Uptime = (utcNow - Stats._uptime).Humanize();
+            result.Uptime = (utcNow - System.Diagnostics.Process.GetCurrentProcess().StartTime.ToUniversalTime()).Humanize();
         }
 
         if (result.CanViewJobs)
         {
-            var jobs = await _database.GetTable<Job>()
-                .QueryAsync(q => q
-                    .Where(j => j.Queued >= since && j.Queued < utcHour)
-                    .GroupBy(j => new { j.Queued.Year, j.Queued.Month, j.Queued.Day, j.Queued.Hour, j.Status })
-                    .Select(g => new JobChartGroup
-                    {
-                        Year = g.Key.Year,
-                        Month = g.Key.Month,
-                        Day = g.Key.Day,
-                        Hour = g.Key.Hour,
-                        Status = g.Key.Status,
-                        Count = g.Count()
-                    }))
+            var jobs = (await _database.GetTable<Job>()
+                .QuerySingleAsync(q => Task.FromResult(q
+                    .Where(j => j.CreatedTime >= since && j.CreatedTime < utcHour)
+                    .GroupBy(j => new { j.CreatedTime.Year, j.CreatedTime.Month, j.CreatedTime.Day, j.CreatedTime.Hour, j.Status })
+                    .Select(g => new { g.Key.Year, g.Key.Month, g.Key.Day, g.Key.Hour, g.Key.Status, Count = g.Count() })
+                    .ToList())))
+                .Select(g => new JobChartGroup(new DateTime(g.Year, g.Month, g.Day, g.Hour, 0, 0, DateTimeKind.Utc), g.Count, g.Status))
                 .ToList();
 
             // Builds 24 slots from oldest (hour 23) to newest (hour 0). Each slot matches groups
@@ -445,9 +443,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             for (var hour = 23; hour >= 0; hour--)
             {
                 var groups = jobs
-                    .Where(group =>
-                        group.Year == utcHour.AddHours(-hour).Year && group.Month == utcHour.AddHours(-hour).Month &&
-                        group.Day == utcHour.AddHours(-hour).Day && group.Hour == utcHour.AddHours(-hour).Hour)
+                    .Where(group => group.EndTime == utcHour.AddHours(-hour))
                     .ToList();
                 var total = groups.Sum(group => group.Count);
                 var failed = groups.FirstOrDefault(group => group.Status == JobStatus.Failed)?.Count ?? 0;
@@ -466,20 +462,13 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
         if (result.CanViewSessions)
         {
-            var sessions = await _database.GetTable<UserSession>()
-                .QueryAsync(q => q
-                    .Where(s => (s.Status == (int)PowerShellUniversal.Security.SessionStatus.Online ||
-                                 s.Status == (int)PowerShellUniversal.Security.SessionStatus.Authenticated) &&
-                                s.LastRequest >= since && s.LastRequest <= utcHour)
-                    .GroupBy(s => new { s.LastRequest.Year, s.LastRequest.Month, s.LastRequest.Day, s.LastRequest.Hour })
-                    .Select(g => new UserSessionChartGroup
-                    {
-                        Year = g.Key.Year,
-                        Month = g.Key.Month,
-                        Day = g.Key.Day,
-                        Hour = g.Key.Hour,
-                        Count = g.Count()
-                    }))
+            var sessions = (await _database.GetTable<UserSession>()
+                .QuerySingleAsync(q => Task.FromResult(q
+                    .Where(s => s.DisconnectedTime == null && s.ConnectedTime >= since && s.ConnectedTime <= utcHour)
+                    .GroupBy(s => new { s.ConnectedTime.Year, s.ConnectedTime.Month, s.ConnectedTime.Day, s.ConnectedTime.Hour })
+                    .Select(g => new { g.Key.Year, g.Key.Month, g.Key.Day, g.Key.Hour, Count = g.Count() })
+                    .ToList())))
+                .Select(g => new UserSessionChartGroup(new DateTime(g.Year, g.Month, g.Day, g.Hour, 0, 0, DateTimeKind.Utc), g.Count))
                 .ToList();
 
             for (var hour = 23; hour >= 0; hour--)
@@ -487,9 +476,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
                 result.Sessions.Add(new HomeSessionHour
                 {
                     Hour = localHour.AddHours(-hour).ToChartHourString(),
-                    Count = sessions.FirstOrDefault(session =>
-                        session.Year == utcHour.AddHours(-hour).Year && session.Month == utcHour.AddHours(-hour).Month &&
-                        session.Day == utcHour.AddHours(-hour).Day && session.Hour == utcHour.AddHours(-hour).Hour)?.Count ?? 0
+                    Count = sessions.FirstOrDefault(session => session.ConnectedTime == utcHour.AddHours(-hour))?.Count ?? 0
                 });
             }
         }
@@ -523,7 +510,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
                     : $"Licensed until {license.EndDate.ToShortDateString()}";
             }
 
-            async Task AddResourceCountAsync<T>(string type) where T : ModelObject
+            async Task AddResourceCountAsync<T>(string type) where T : IModel
             {
                 var count = await _database.GetTable<T>().CountAsync();
                 result.Resources.Add(new HomeResourceCount { Type = type, Count = count });
@@ -545,15 +532,9 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
         if (result.CanViewNotifications)
         {
-            var notifications = await _database.GetTable<Notification>().GetLast20NotificationsAsync();
-            result.Notifications.Add(notifications.Select(notification => new HomeNotification
-            {
-                Id = notification.Id,
-                Level = (int)notification.Level,
-                Title = notification.Title ?? "",
-                Description = notification.Description ?? "",
-                Timestamp = AdminGrpc.Timestamp(notification.CreatedTime)
-            }));
+            var notifications = await _database.GetTable<Notification>().QuerySingleAsync(query =>
+                Task.FromResult(query.OrderByDescending(notification => notification.CreatedTime).Take(20).ToList()));
+            result.Notifications.Add(notifications.Select(MapNotification));
         }
 
         cancellationToken.ThrowIfCancellationRequested();
@@ -577,33 +558,28 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     }
 
     /// <summary>
-    /// Long poll: it returns as soon as both counts differ from the ones the client sent. A count
-    /// the client did not send always counts as changed. The query runs every 1.5 seconds until the
-    /// call is cancelled, which returns empty counts.
+    /// Long poll: it returns as soon as the counts of unviewed notifications per level differ from
+    /// the ones the client sent (at once when it sent none). The query runs every 1.5 seconds
+    /// until the call is cancelled, which returns empty counts.
     /// </summary>
     public override async Task<NotificationCounts> WatchNotificationCounts(
         WatchNotificationCountsRequest request,
         ServerCallContext context)
     {
-        long? previousPending = request.HasPendingCount ? request.PendingCount : null;
-        long? previousUnread = request.HasUnreadCount ? request.UnreadCount : null;
-
         while (!context.CancellationToken.IsCancellationRequested)
         {
-            // GroupBy on a constant folds the whole table into one group, so both counts come from
-            // a single query.
-            var counts = await _database.GetTable<Notification>()
-                .QuerySingleAsync(q => q
-                    .GroupBy(n => 1)
-                    .Select(g => new NotificationCounts
-                    {
-                        Pending = g.Count(n => n.State == (int)NotificationState.New ||
-                                               n.State == (int)NotificationState.InProgress),
-                        Unread = g.Count(n => n.Dismissed == null)
-                    }));
+            var levels = await _database.GetTable<Notification>().QuerySingleAsync(query => Task.FromResult(query
+                .Where(notification => !notification.Viewed)
+                .Select(notification => notification.Level)
+                .ToList()));
+            var counts = new NotificationCounts
+            {
+                Information = levels.Count(level => level == NotificationLevel.Information),
+                Warning = levels.Count(level => level == NotificationLevel.Warning),
+                Error = levels.Count(level => level == NotificationLevel.Error)
+            };
 
-            if ((previousPending == null || counts.Pending != previousPending) &&
-                (previousUnread == null || counts.Unread != previousUnread))
+            if (request.Previous == null || !counts.Equals(request.Previous))
             {
                 return counts;
             }
@@ -617,11 +593,11 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     public override async Task<ConsoleNotificationsResponse> ListNotifications(ConsoleNotificationsRequest request, ServerCallContext context)
     {
         // Page must be at least 1, PageSize from 1 to 200, Level (when given) from 0 to 2, and
-        // Sort one of the four notification property names.
+        // Sort empty or one of the four notification property names.
         if (request.Page < 1 ||
             request.PageSize is < 1 or > 200 ||
             (request.HasLevel && request.Level is < 0 or > 2) ||
-            request.Sort is not (nameof(Notification.Level) or nameof(Notification.Title) or nameof(Notification.Description) or nameof(Notification.CreatedTime)))
+            request.Sort is not ("" or nameof(Notification.Level) or nameof(Notification.Title) or nameof(Notification.Description) or nameof(Notification.CreatedTime)))
         {
             throw AdminGrpc.Invalid("Invalid notification query.");
         }
@@ -634,86 +610,39 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             throw AdminGrpc.Invalid("Invalid notification page.");
         }
 
-        var cancellationToken = context.CancellationToken;
+        var matches = (await _database.GetTable<Notification>().QuerySingleAsync(query => Task.FromResult(query
+                .Where(notification => !request.HasLevel || notification.Level == (NotificationLevel)request.Level)
+                .ToList())))
+            .Where(notification => string.IsNullOrWhiteSpace(request.Search)
+                || (notification.Title ?? "").Contains(request.Search, StringComparison.OrdinalIgnoreCase)
+                || (notification.Description ?? "").Contains(request.Search, StringComparison.OrdinalIgnoreCase))
+            .ToList();
 
-        var result = await _database.GetTable<Notification>().QuerySingleAsync(async query =>
+        Func<Notification, object> key = request.Sort switch
         {
-            var records = await query
-                .Where(q => !request.HasLevel || q.Level == (NotificationLevel)request.Level)
-                .ToAsyncEnumerable()
-                .WhereAwaitWithCancellation(async (notification, _) =>
-                {
-                    var computer = await _database.GetTable<Computer>()
-                        .Where(c => c.Id == notification.ComputerId)
-                        .FirstOrDefaultAsync();
-                    return !request.HasServer || computer?.Name == request.Server;
-                })
-                .OrderBy(q => new object?[]
-                {
-                    request.Sort == nameof(Notification.Level) && request.Descending == false ? q.Level : null,
-                    request.Sort == nameof(Notification.Title) && request.Descending == false ? q.Title : null,
-                    request.Sort == nameof(Notification.Description) && request.Descending == false ? q.Description : null,
-                    request.Sort == nameof(Notification.CreatedTime) && request.Descending == false ? q.CreatedTime : null,
-                    request.Sort == nameof(Notification.Level) && request.Descending == true ? q.Level : null,
-                    request.Sort == nameof(Notification.Title) && request.Descending == true ? q.Title : null,
-                    request.Sort == nameof(Notification.Description) && request.Descending == true ? q.Description : null,
-                    request.Sort == nameof(Notification.CreatedTime) && request.Descending == true ? q.CreatedTime : null,
-                    q.CreatedTime
-                })
-                .Skip((int)offset)
-                .Take(request.PageSize)
-                .ToListAsync(cancellationToken);
+            nameof(Notification.Level) => notification => notification.Level,
+            nameof(Notification.Title) => notification => notification.Title ?? "",
+            nameof(Notification.Description) => notification => notification.Description ?? "",
+            _ => notification => notification.CreatedTime
+        };
+        var ordered = request.Descending || request.Sort == "" ? matches.OrderByDescending(key) : matches.OrderBy(key);
 
-            var notifications = new List<Daldevel.PowerShellUniversal.Admin.V1.Notification>();
-            foreach (var notification in records)
-            {
-                // The computer is looked up again per row to fill Server; a missing computer gives
-                // an empty server name.
-                var computer = await _database.GetTable<Computer>()
-                    .Where(c => c.Id == notification.ComputerId)
-                    .FirstOrDefaultAsync();
-                notifications.Add(new Daldevel.PowerShellUniversal.Admin.V1.Notification
-                {
-                    Id = notification.Id,
-                    Level = (int)notification.Level,
-                    State = (int)notification.State,
-                    Title = notification.Title ?? "",
-                    Description = notification.Description ?? "",
-                    Error = notification.Error ?? "",
-                    Url = notification.Url ?? "",
-                    Resolution = notification.Resolution ?? "",
-                    Read = notification.Dismissed != null,
-                    Created = AdminGrpc.Timestamp(notification.CreatedTime),
-                    Source = notification.Source ?? "",
-                    Server = computer?.Name ?? "",
-                    Username = notification.Username ?? "",
-                    Hash = notification.Hash ?? "",
-                    RecordId = notification.RecordId ?? ""
-                });
-            }
-
-            // Total applies the same level and server filters as the page query but without Skip
-            // and Take, so it counts every match and not just this page.
-            return new ConsoleNotificationsResponse
-            {
-                Total = await query
-                    .Where(q => !request.HasLevel || q.Level == (NotificationLevel)request.Level)
-                    .ToAsyncEnumerable()
-                    .WhereAwaitWithCancellation(async (notification, _) =>
-                    {
-                        var computer = await _database.GetTable<Computer>()
-                            .Where(c => c.Id == notification.ComputerId)
-                            .FirstOrDefaultAsync();
-                        return !request.HasServer || computer?.Name == request.Server;
-                    })
-                    .CountAsync(cancellationToken),
-                Notifications = { notifications }
-            };
-        });
-
-        // CanClear is set outside the query and reflects the caller's delete permission on
-        // notifications.
+        // Total counts every match, not just this page. CanClear reflects the caller's delete
+        // permission on notifications.
+        var result = new ConsoleNotificationsResponse { TotalCount = matches.Count };
+        result.Notifications.Add(ordered.Skip((int)offset).Take(request.PageSize).Select(MapNotification));
         result.CanClear = await _permissionHandler.IsAuthorized(context.GetHttpContext().User, "platform.notifications/delete");
         return result;
     }
+
+    private static HomeNotification MapNotification(Notification notification) => new()
+    {
+        Id = notification.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+        Level = (int)notification.Level,
+        Title = notification.Title ?? "",
+        Description = notification.Description ?? "",
+        CreatedAt = AdminGrpc.Timestamp(notification.CreatedTime),
+        Destination = notification.TargetUrl ?? "",
+        StackTrace = notification.StackTrace ?? ""
+    };
 }

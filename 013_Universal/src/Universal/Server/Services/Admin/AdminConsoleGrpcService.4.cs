@@ -20,6 +20,9 @@ using Universal.Server.Translations;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
 using Identity = PowerShellUniversal.Identity;
+using Notification = PowerShellUniversal.Notification;
+using Script = PowerShellUniversal.Script;
+using Terminal = PowerShellUniversal.Terminal;
 
 namespace Universal.Server.Services.Admin;
 
@@ -77,7 +80,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // read-only console can still show support.
         bool supportFilesAvailable = await OnboardingAuthorizedAsync(context, "settings.files", "read");
         // A user without stored identity settings gets ShowGetStarted false.
-        bool showGetStarted = identityService.GetIdentitySettings(identity)?.ShowGetStarted ?? false;
+        bool showGetStarted = _identityService.GetIdentitySettings(identity)?.ShowGetStarted ?? false;
 
         return new Onboarding
         {
@@ -104,7 +107,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         var identity = await RequireOnboardingIdentityAsync(context);
         var terminal = new Terminal
         {
-            Name = UniqueOnboardingName("Getting Started Terminal", name => database.GetTable<Terminal>()
+            Name = UniqueOnboardingName("Getting Started Terminal", name => _database.GetTable<Terminal>()
                 .Any(item => item.Name == name)),
             Description = "Created from Get Started.",
             KeepHistory = true,
@@ -134,7 +137,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         var identity = await RequireOnboardingIdentityAsync(context);
         // Uniqueness is tested on the name without ".ps1", and the extension is added afterwards,
         // so the stored script names are only unique if they were created the same way.
-        string name = UniqueOnboardingName("Getting Started Script", exists => scriptService.GetTable()
+        string name = UniqueOnboardingName("Getting Started Script", exists => _database.GetTable<Script>()
             .Any(item => item.Name == exists)) + ".ps1";
         var script = new Script
         {
@@ -144,7 +147,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             CreatedTime = DateTime.UtcNow
         };
 
-        await scriptService.CreateAsync(script);
+        await _scriptService.CreateAsync(script);
         // Script.Id is read after CreateAsync, which is expected to assign it.
         return new OnboardingResult { Path = $"./admin/scripts/id/{script.Id}" };
     }
@@ -153,8 +156,8 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     {
         // The checks short-circuit left to right, so the async permission checks only run when the
         // license and feature allow terminals.
-        return licenseService.IsLicensed()
-            && !featuresService.IsFeatureDisabled(Features.Terminals)
+        return _licenseService.IsLicensed()
+            && !_features.IsFeatureDisabled(Features.Terminals)
             && await OnboardingAuthorizedAsync(context, "automation.terminals", "create")
             && await OnboardingAuthorizedAsync(context, "automation.terminals", "execute");
     }
@@ -162,11 +165,11 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     private Task<bool> CanEditOnboardingAsync()
     {
         return AdminConsoleEditability.CanEditAsync(
-            configurationService,
-            gitSyncService,
-            gitSettingsService,
-            nodeNameService,
-            database);
+            _configurationService,
+            _gitSyncService,
+            _gitSettingsService,
+            _nodeNameService,
+            _database);
     }
 
     private async Task EnsureOnboardingEditableAsync()
@@ -182,7 +185,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         context.CancellationToken.ThrowIfCancellationRequested();
         // The permission string is the resource and access joined by a slash, for example
         // "automation.scripts/create".
-        return permissionHandler.IsAuthorized(
+        return _permissionHandler.IsAuthorized(
             context.GetHttpContext().User,
             resource + "/" + access);
     }
@@ -196,7 +199,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             throw new RpcException(new Status(StatusCode.Unauthenticated, "Unauthenticated"));
         }
 
-        return await identityService.GetIdentityAsync() ??
+        return await _identityService.GetIdentityAsync() ??
             throw new RpcException(new Status(StatusCode.Unauthenticated, "Unauthenticated"));
     }
 
@@ -243,9 +246,9 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     {
         return Task.FromResult(new SupportInfo
         {
-            Version = updateCheckService.GetCurrentVersion() ?? string.Empty,
-            ConnectionString = configurationService.GetSetting(ConfigurationSetting.DatabaseConnectionString) ?? string.Empty,
-            RepositoryFolder = configurationService.GetSetting(ConfigurationSetting.RepositoryFolder) ?? string.Empty
+            Version = _updateCheckService.GetCurrentVersion() ?? string.Empty,
+            ConnectionString = _configurationService.GetSetting(ConfigurationSetting.ConnectionString) ?? string.Empty,
+            RepositoryFolder = _configurationService.GetSetting(ConfigurationSetting.RepositoryPath) ?? string.Empty
         });
     }
 
@@ -282,7 +285,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // cancellation still propagates.
         try
         {
-            int rows = await database.ExecuteAsync(request.Command);
+            int rows = await _database.ExecuteAsync(request.Command);
             return new SupportDatabaseExecuteResult { Message = $"{rows} rows affected." };
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
@@ -298,12 +301,12 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         var response = new SupportDatabaseQueryResult();
         try
         {
-            using DataTable table = database.Query(request.Command, request.Configuration);
+            using DataTable table = _database.Query(request.Command, request.Configuration);
             response.Columns.Add(table.Columns.Cast<DataColumn>().Select(column => column.ColumnName));
             foreach (DataRow source in table.Rows)
             {
                 var row = new SupportDatabaseRow();
-                // Each value becomes a string and null becomes empty; database null values are
+                // Each value becomes a string and null becomes empty; _database null values are
                 // converted by their own ToString.
                 row.Values.Add(source.ItemArray.Select(value => value?.ToString() ?? string.Empty));
                 response.Rows.Add(row);
@@ -325,7 +328,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
     public override async Task<SupportGit> GetSupportGit(SupportRequest request, ServerCallContext context)
     {
-        var result = new SupportGit { Enabled = gitSyncService.IsEnabled };
+        var result = new SupportGit { Enabled = _gitSyncService.IsEnabled };
         // With Git sync disabled only Enabled=false is returned and the Git service is not
         // queried.
         if (!result.Enabled)
@@ -333,15 +336,15 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             return result;
         }
 
-        result.Status = gitService.GetStatus() ?? string.Empty;
-        result.Conflicted = gitService.IsConflicted();
-        result.Sha = gitService.HeadSha ?? string.Empty;
+        result.Status = _gitService.GetStatus() ?? string.Empty;
+        result.Conflicted = _gitService.IsConflicted();
+        result.Sha = _gitService.HeadSha ?? string.Empty;
         // Branch comes from the async settings lookup and Remote from the synchronous one, both
         // for a null computer name.
-        var settings = await gitSettingsService.GetSettingsForComputerAsync(null);
+        var settings = await _gitSettingsService.GetSettingsForComputerAsync(null);
         result.Branch = settings?.Branch ?? string.Empty;
-        result.Remote = gitSettingsService.GetSettingsForComputer(null)?.Remote ?? string.Empty;
-        result.Branches.Add(gitService.GetBranches(false).Select(branch => new SupportGitBranch
+        result.Remote = _gitSettingsService.GetSettingsForComputer(null)?.Remote ?? string.Empty;
+        result.Branches.Add(_gitService.GetBranches(false).Select(branch => new SupportGitBranch
         {
             Name = branch.Name ?? string.Empty,
             Remote = branch.Remote ?? string.Empty,
@@ -354,7 +357,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         SupportGitCommandRequest request,
         ServerCallContext context)
     {
-        if (!gitSyncService.IsEnabled)
+        if (!_gitSyncService.IsEnabled)
         {
             throw new RpcException(new Status(StatusCode.FailedPrecondition, "Git isn't enabled"));
         }
@@ -371,19 +374,19 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
                         throw AdminGrpc.Invalid("Remote name and URL are required.");
                     }
 
-                    gitService.AddRemote(request.Name, request.Url);
+                    _gitService.AddRemote(request.Name, request.Url);
                     break;
                 case SupportGitCommand.ResetHard:
-                    gitService.ResetHard();
+                    _gitService.ResetHard();
                     break;
                 case SupportGitCommand.Pull:
-                    await gitService.PullAsync();
+                    await _gitService.PullAsync();
                     break;
                 case SupportGitCommand.Push:
-                    await gitService.PushAsync();
+                    await _gitService.PushAsync();
                     break;
                 case SupportGitCommand.ForcePush:
-                    await gitService.ForcePushAsync();
+                    await _gitService.ForcePushAsync();
                     break;
                 default:
                     throw AdminGrpc.Invalid("Unsupported Git command.");
@@ -463,7 +466,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     {
         Identity identity = await GetEditorIdentityAsync(context);
         // A user without stored settings sees the defaults of a new IdentitySettings.
-        var settings = identityService.GetIdentitySettings(identity) ?? new IdentitySettings();
+        var settings = _identityService.GetIdentitySettings(identity) ?? new IdentitySettings();
         var consoleHost = context.GetHttpContext().RequestServices.GetRequiredService<WasmAdminConsoleHost>();
         var principal = context.GetHttpContext().User;
         string authenticationType = principal.Identity?.AuthenticationType ?? "";
@@ -475,7 +478,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             AuthenticationMethod = authenticationType == "Cookies"
                 ? "Form"
                 : authenticationType.Split('.').Last(),
-            LocalAccount = identityService.IsLocalAccount(identity.Name),
+            LocalAccount = _identityService.IsLocalAccount(identity.Name),
             AppCodeByDefault = settings.AppCodeByDefault,
             ShowGetStarted = settings.ShowGetStarted,
             Menu = MapUserMenu(MenuLayouts.Resolve(settings)),
@@ -499,33 +502,33 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             Value = claim.Value
         }));
 
-        var server = database.GetTable<Settings>().FirstOrDefault() ?? new Settings();
+        var server = _database.GetTable<Settings>().FirstOrDefault() ?? new Settings();
         // Pages without a router link are skipped, so they appear in neither Pages nor Tabs.
         foreach (var page in PinnedMenuCatalog.All.Where(page => page.RouterLink != null))
         {
             result.Pages.Add(new UserMenuPage
             {
                 Key = page.Key,
-                Label = PageLabels.Qualified(page, localizer),
+                Label = PageLabels.Qualified(page, _localizer),
                 IconPath = AdminMenuIcons.GetPath(page.Icon),
                 Path = page.RouterLink,
                 Group = page.TabGroup ?? page.Section ?? "",
-                Available = page.IsVisible(identityService, securitySettings: null, server)
+                Available = page.IsVisible(_identityService, securitySettings: null, server)
                     && PinnedMenuCatalog.TryResolveKey(page.RouterLink, out string? routedKey)
                     && string.Equals(page.Key, routedKey, StringComparison.OrdinalIgnoreCase)
             });
 
             // The visibility check runs before the policy authorization, so hidden pages never
             // cause an authorization call.
-            if (page.TabGroup == "user-settings" && page.IsVisible(identityService, securitySettings: null, server) &&
-                await authorizationService.AuthorizeAsync(
+            if (page.TabGroup == "user-settings" && page.IsVisible(_identityService, securitySettings: null, server) &&
+                await _authorizationService.AuthorizeAsync(
                     principal,
                     PermissionPolicy.GetPolicyName(page.Resource, page.Access)) is { Succeeded: true })
             {
                 result.Tabs.Add(new UserSettingsTab
                 {
                     Key = page.Key["user-".Length..],
-                    Label = localizer[page.LocKey ?? page.Label],
+                    Label = _localizer[page.LocKey ?? page.Label],
                     IconPath = AdminMenuIcons.GetPath(page.Icon)
                 });
             }
@@ -543,7 +546,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // The time zone is resolved before the reset, so a time zone that fails to resolve stops
         // the call before any settings are reset.
         ResolveUserTimeZone(request.TimeZone);
-        await identityService.ResetIdentitySettingsAsync(identity.Id);
+        await _identityService.ResetIdentitySettingsAsync(identity.Id);
         // The snapshot is rebuilt after the reset, so the response shows the settings as they are
         // now stored.
         return await GetUserSettings(request, context);

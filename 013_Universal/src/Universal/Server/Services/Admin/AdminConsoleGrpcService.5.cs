@@ -30,18 +30,18 @@ namespace Universal.Server.Services.Admin
             var editor = await GetEditorIdentityAsync(context);
             // Only local accounts keep a password here, so other identities are refused before any
             // checks run.
-            if (!identityService.IsLocalAccount(editor.Name))
+            if (!_identityService.IsLocalAccount(editor.Name))
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
 
             // An empty password is rejected together with a mismatch, so both surface as
             // PasswordsDoNotMatch.
             if (string.IsNullOrEmpty(request.Password) || request.Password != request.VerifyPassword)
                 throw AdminGrpc.Invalid("PasswordsDoNotMatch");
-            if (!identityService.ValidatePasswordComplexity(request.Password))
+            if (!_identityService.ValidatePasswordComplexity(request.Password))
                 throw AdminGrpc.Invalid("PasswordsNotComplexEnough");
             // The current password is checked inside ResetPassword. A wrong current password fails
             // only after the match and complexity checks have passed.
-            if (!identityService.ResetPassword(editor.Name, request.CurrentPassword, request.Password))
+            if (!_identityService.ResetPassword(editor.Name, request.CurrentPassword, request.Password))
                 throw AdminGrpc.Invalid("InvalidPasswordSpecified");
 
             return new Daldevel.PowerShellUniversal.Admin.V1.UserSettingsResult();
@@ -52,13 +52,13 @@ namespace Universal.Server.Services.Admin
             Daldevel.PowerShellUniversal.Admin.V1.ResetUserPasswordRequest request, ServerCallContext context)
         {
             var editor = await GetEditorIdentityAsync(context);
-            if (!identityService.IsLocalAccount(editor.Name))
+            if (!_identityService.IsLocalAccount(editor.Name))
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
 
             return new Daldevel.PowerShellUniversal.Admin.V1.UserPasswordValidation
             {
-                CurrentPasswordValid = identityService.ValidatePassword(editor.Name, request.CurrentPassword) != null,
-                PasswordComplex = !string.IsNullOrEmpty(request.Password) && identityService.ValidatePasswordComplexity(request.Password),
+                CurrentPasswordValid = _identityService.ValidatePassword(editor.Name, request.CurrentPassword) != null,
+                PasswordComplex = !string.IsNullOrEmpty(request.Password) && _identityService.ValidatePasswordComplexity(request.Password),
                 PasswordsMatch = request.Password == request.VerifyPassword,
             };
         }
@@ -115,54 +115,52 @@ namespace Universal.Server.Services.Admin
             if (page > int.MaxValue / size)
                 throw AdminGrpc.Invalid("Invalid page.");
 
-            return await database.GetTable<AppToken>().QuerySingleAsync(async query =>
+            return await _database.GetTable<AppToken>().QuerySingleAsync(query =>
             {
                 // The owner filter is applied first, so search, ordering and the count only ever
-                // see the caller's own tokens.
-                query = query.Where(tok => tok.Identity.Id == identity.Id);
+                // see the caller's own tokens; revoked tokens are listed only on request.
+                query = query.Where(tok => tok.Identity != null && tok.Identity.Id == identity.Id);
+                if (!request.ShowRevoked)
+                    query = query.Where(tok => !tok.Revoked);
 
                 if (!string.IsNullOrWhiteSpace(request.Search))
                 {
                     query = query.Where(tok =>
-                        tok.Description.Contains(request.Search) || tok.Name.Contains(request.Search));
+                        (tok.Description != null && tok.Description.Contains(request.Search)) || (tok.Role != null && tok.Role.Contains(request.Search)));
                 }
 
-                if (!string.IsNullOrWhiteSpace(request.OrderBy))
+                // Unknown or empty sort names fall back to Id order, so paging runs over a defined
+                // order.
+                query = request.Sort switch
                 {
-                    query = AdminGrpc.OrderAppTokens(query, request.OrderBy, request.OrderDirection);
-                }
+                    "Created" => request.Descending ? query.OrderByDescending(tok => tok.Created) : query.OrderBy(tok => tok.Created),
+                    "Expiration" => request.Descending ? query.OrderByDescending(tok => tok.Expiration) : query.OrderBy(tok => tok.Expiration),
+                    "LastUsed" => request.Descending ? query.OrderByDescending(tok => tok.LastUsed) : query.OrderBy(tok => tok.LastUsed),
+                    "Role" => request.Descending ? query.OrderByDescending(tok => tok.Role) : query.OrderBy(tok => tok.Role),
+                    _ => request.Descending ? query.OrderByDescending(tok => tok.Id) : query.OrderBy(tok => tok.Id)
+                };
 
                 // The count runs on the filtered query before paging, so TotalCount is the full
-                // match count and can be reported as exact.
-                var total = await query.LongCountAsync();
-                // Page 3 at size 20 skips 40 rows and takes the next 20.
-                var pageRows = await query
-                    .Skip((page - 1) * size).Take(size).ToListAsync();
-
-                // A continuation token is issued only while rows remain past this page. With 45
-                // matches, page 2 at size 20 ends at row 40, so the token is "3"; page 3 ends at
-                // 45 and gets an empty token.
+                // match count. Page 3 at size 20 skips 40 rows and takes the next 20. Copying is
+                // allowed unless enhanced app token security is on.
                 var response = new Daldevel.PowerShellUniversal.Admin.V1.UserTokensResponse
                 {
-                    Tokens =
-                    {
-                        pageRows.Select(token => new Daldevel.PowerShellUniversal.Admin.V1.UserTokenListItem
-                        {
-                            Id = token.Id.ToString(),
-                            Name = token.Name ?? "",
-                            Description = token.Description ?? "",
-                            Expiration = token.Expiration == null
-                                ? null : Timestamp.FromDateTime(DateTime.SpecifyKind(token.Expiration.Value, DateTimeKind.Utc)),
-                        }),
-                    },
-                    Page = new Daldevel.PowerShellUniversal.Admin.V1.PageInfo
-                    {
-                        TotalCount = total,
-                        TotalCountIsExact = true,
-                        ContinuationToken = (page - 1) * size + pageRows.Count < total ? (page + 1).ToString() : "",
-                    },
+                    TotalCount = query.Count(),
+                    CanCopy = _database.GetTable<Settings>().FirstOrDefault()?.EnhancedAppTokenSecurity != true
                 };
-                return response;
+                response.Tokens.Add(query.Skip((page - 1) * size).Take(size).ToList().Select(token => new Daldevel.PowerShellUniversal.Admin.V1.UserToken
+                {
+                    Id = token.Id.ToString(),
+                    Identity = identity.Name ?? "",
+                    Description = token.Description ?? "",
+                    Created = AdminGrpc.Timestamp(token.Created),
+                    Expiration = AdminGrpc.Timestamp(token.Expiration),
+                    Revoked = token.Revoked,
+                    RevokedDate = AdminGrpc.Timestamp(token.RevokedDate),
+                    LastUsed = token.LastUsed == null ? null : AdminGrpc.Timestamp(token.LastUsed.Value),
+                    Role = token.Role ?? ""
+                }));
+                return Task.FromResult(response);
             });
         }
 
@@ -173,7 +171,7 @@ namespace Universal.Server.Services.Admin
             var id = AdminGrpc.ParseId(request.Id, "id");
             // The lookup requires both the id and the caller's identity to match, so another
             // user's token id gives the same NotFound as an id that does not exist.
-            return await database.GetTable<AppToken>().FirstOrDefaultAsync(token =>
+            return await _database.GetTable<AppToken>().FirstOrDefaultAsync(token =>
                 token.Id == id && token.Identity != null && token.Identity.Id == identity.Id)
             ?? throw AdminGrpc.NotFound("Token");
         }
@@ -184,7 +182,7 @@ namespace Universal.Server.Services.Admin
             var token = await GetOwnTokenAsync(request, context);
             // Ownership still enforced above; reveal only when enhanced app token
             // security is off.
-            if (database.GetTable<Settings>().FirstOrDefault()?.EnhancedAppTokenSecurity ?? false)
+            if (_database.GetTable<Settings>().FirstOrDefault()?.EnhancedAppTokenSecurity ?? false)
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
 
             // An empty stored value gives TokenValueUnavailable.
@@ -221,14 +219,14 @@ namespace Universal.Server.Services.Admin
         {
             var identity = await GetEditorIdentityAsync(context);
             // A missing settings row falls back to default settings.
-            var settings = database.GetTable<Settings>().FirstOrDefault() ?? new Settings();
+            var settings = _database.GetTable<Settings>().FirstOrDefault() ?? new Settings();
             if (settings.HideAutomation)
                 throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
 
             // Jobs are listed newest first by id and filtered by the caller's name and
             // PSUPermission claims.
             var (skip, take) = AdminGrpc.Page(request.Page);
-            var result = await jobDataService.GetJobs(new JobPagedViewModel
+            var result = await _jobDataService.GetJobs(new JobPagedViewModel
             {
                 Skip = skip,
                 Take = take,
@@ -263,7 +261,7 @@ namespace Universal.Server.Services.Admin
                 {
                     Key = group.Key ?? "",
                     Label = group.Label ?? "",
-                    DefaultLabel = localizer[MenuLayouts.SectionLocKey(group.Key ?? "") ?? "NewGroup"],
+                    DefaultLabel = _localizer[MenuLayouts.SectionLocKey(group.Key ?? "") ?? "NewGroup"],
                     Icon = group.Icon ?? "",
                     IconPath = AdminMenuIcons.GetPath(MenuLayouts.IconFor(group)),
                     Items = { group.Items ?? new List<string>() },

@@ -8,6 +8,22 @@ using PowerShellUniversal.Services;
 using UniversalAutomation;
 using IUniversalConfigurationService = UniversalAutomation.IUniversalConfigurationService;
 using PowerShellUniversal.Models.Testing;
+using ComputerGroup = PowerShellUniversal.ComputerGroup;
+using Endpoint = PowerShellUniversal.Endpoint;
+using EventHub = PowerShellUniversal.EventHub;
+using ExecutionEnvironment = PowerShellUniversal.ExecutionEnvironment;
+using Module = PowerShellUniversal.Module;
+using PortalComponent = PowerShellUniversal.PortalComponent;
+using PortalPage = PowerShellUniversal.PortalPage;
+using PublishedFolder = PowerShellUniversal.PublishedFolder;
+using Role = PowerShellUniversal.Role;
+using Schedule = PowerShellUniversal.Schedule;
+using Script = PowerShellUniversal.Script;
+using Terminal = PowerShellUniversal.Terminal;
+using Trigger = PowerShellUniversal.Trigger;
+using Variable = PowerShellUniversal.Variable;
+using Vault = PowerShellUniversal.Vault;
+using Workflow = PowerShellUniversal.Models.Workflows.Workflow;
 
 namespace Universal.Server.Services.Admin;
 

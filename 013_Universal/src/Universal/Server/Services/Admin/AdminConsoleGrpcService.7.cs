@@ -245,8 +245,8 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             result.SuccessCount = await jobLogs.CountAsync(job => job.EndState != null && job.EndState.State == 2);
             result.FailedCount = await jobLogs.CountAsync(job => job.EndState != null && job.EndState.State == 3);
             result.RunningCount = await jobLogs.CountAsync(job => job.State == JobState.Running && job.EndTime == null);
-            result.QueuedCount = await jobLogs.CountAsync(job => job.State == JobState.Pending && job.EndTime == null);
-            result.BlockedCount = await jobLogs.CountAsync(job => job.State == JobState.AwaitingInput && job.EndTime == null);
+            result.QueuedCount = await jobLogs.CountAsync(job => job.State == JobState.Queued && job.EndTime == null);
+            result.BlockedCount = await jobLogs.CountAsync(job => job.State == JobState.Waiting && job.EndTime == null);
             result.ErrorCount = await jobLogs.CountAsync(job => job.EndState != null && job.EndState.State == 3);
 
             var jobGroups = await GetJobChartData(jobLogs);

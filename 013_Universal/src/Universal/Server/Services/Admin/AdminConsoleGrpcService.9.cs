@@ -1,6 +1,12 @@
 using Daldevel.PowerShellUniversal.Admin.V1;
 using Grpc.Core;
 using PowerShellUniversal;
+using Endpoint = PowerShellUniversal.Endpoint;
+using Module = PowerShellUniversal.Module;
+using PortalComponent = PowerShellUniversal.PortalComponent;
+using PortalPage = PowerShellUniversal.PortalPage;
+using PublishedFolder = PowerShellUniversal.PublishedFolder;
+using Role = PowerShellUniversal.Role;
 
 namespace Universal.Server.Services.Admin;
 

@@ -48,7 +48,7 @@ internal static class AdminGitDiff
         ArgumentNullException.ThrowIfNull(change);
         // An unaltered status carries no kind, so the change type is used instead whenever it is
         // known; the raw flags are still reported as they are.
-        if (change.Status == FileStatus.Unaltered && change.Type != ChangeType.Unknown)
+        if (change.Status == FileStatus.Unaltered && change.Type != ChangeType.Unmodified)
         {
             return new GitFileChangeRecord
             {
@@ -74,7 +74,7 @@ internal static class AdminGitDiff
         ChangeType.Conflicted => "conflict",
         ChangeType.Added => "added",
         ChangeType.Deleted => "deleted",
-        ChangeType.Modified or ChangeType.Renamed or ChangeType.TypeChange => "modified",
+        ChangeType.Modified or ChangeType.Renamed or ChangeType.TypeChanged => "modified",
         _ => "other"
     };
 

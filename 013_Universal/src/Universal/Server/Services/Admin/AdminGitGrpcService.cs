@@ -10,6 +10,7 @@ using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
 using IDeploymentService = PowerShellUniversal.Platform.IDeploymentService;
 using SshKey = PowerShellUniversal.Models.SshKey;
+using Computer = PowerShellUniversal.Computer;
 
 namespace Universal.Server.Services.Admin;
 
@@ -72,7 +73,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
         var oneWayEditable = await CanEditOneWayAsync();
         var settings = _gitSync.IsEnabled ? await _gitSettings.GetSettingsForComputerAsync() : null;
         var canCommit = settings is not null
-            && settings.Mode == GitMode.Standard
+            && settings.Mode == GitMode.Manual
             && settings.SyncBehavior != GitSyncBehavior.OneWay
             && CanEditBase()
             && await AuthorizedAsync("settings.git.commit", "update", context);
@@ -212,7 +213,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
 
     private Task<bool> CanEditAsync() => AdminConsoleEditability.CanEditAsync(_configuration, _gitSync, _gitSettings, _nodeName, _database);
 
-    private bool IsDemo() => _configuration.GetSetting(ConfigurationSetting.RunMode) == nameof(AppRunMode.Demo);
+    private bool IsDemo() => _configuration.GetSetting(ConfigurationSetting.Mode) == nameof(AppRunMode.Demo);
 
     /// <summary>
     /// Editing needs all of the following: not demo mode, ReadOnlyMode not set to the exact string
@@ -221,7 +222,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
     /// </summary>
     private bool CanEditBase()
     {
-        if (IsDemo() || _configuration.GetSetting(ConfigurationSetting.ReadOnlyMode) == "true")
+        if (IsDemo() || _configuration.GetSetting(ConfigurationSetting.ReadOnly) == "true")
         {
             return false;
         }
@@ -514,7 +515,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
     /// </summary>
     private bool CanClearPinnedDeploymentBase()
     {
-        if (IsDemo() || _configuration.GetSetting(ConfigurationSetting.ReadOnlyMode) == "true")
+        if (IsDemo() || _configuration.GetSetting(ConfigurationSetting.ReadOnly) == "true")
         {
             return false;
         }
@@ -644,11 +645,11 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
             context.CancellationToken.ThrowIfCancellationRequested();
             // The author is the caller's identity name, or empty when the caller has none.
             var result = await _gitSync.CompleteEditingAsync(new GitCommit { Message = request.Message, Author = UserName(context), Changes = changes });
-            if (result.Status == CompleteEditingStatus.Failure)
+            if (result.Status == CompleteEditingStatus.CommitFailure)
             {
                 throw Precondition("GitCommitFailed");
             }
-            if (result.Status == CompleteEditingStatus.TimedOut)
+            if (result.Status == CompleteEditingStatus.CommitTimeout)
             {
                 throw Precondition("GitCommitTimedOut");
             }
@@ -664,7 +665,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
             {
                 CompleteEditingStatus.PullFailure => "PullFailure",
                 CompleteEditingStatus.PushFailure => "PushFailure",
-                CompleteEditingStatus.NoChanges => "NoChanges",
+                CompleteEditingStatus.None => "NoChanges",
                 _ => "Success",
             });
         }
@@ -976,7 +977,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
             Branch = branch,
             Remote = remote,
             SyncBehavior = ParseEnum(definition.SyncBehavior, GitSyncBehavior.TwoWay, "SyncBehavior"),
-            Mode = ParseEnum(definition.Mode, GitMode.Standard, "Mode"),
+            Mode = ParseEnum(definition.Mode, GitMode.Manual, "Mode"),
             ExternalGit = definition.ExternalGit,
             Interval = ValidateInterval(definition.Interval),
             GitEnvironmentVariable = ValidateEnvironmentVariables(definition.EnvironmentVariables),

@@ -193,6 +193,6 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         // whether manual runs are disabled.
         if (script.DisableManualInvocation)
             throw new RpcException(new global::Grpc.Core.Status(StatusCode.FailedPrecondition, "job.manual_execution_disabled"));
-        return new Job { ScriptFullPath = script.FullPath, Type = JobType.PowerShell };
+        return new Job { ScriptFullPath = script.FullPath, Type = JobType.Script };
     }
 }

@@ -105,7 +105,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
                     "System.Boolean" or "System.Management.Automation.SwitchParameter" => PowerShellUniversal.ParameterType.Boolean,
                     "System.Int32" => PowerShellUniversal.ParameterType.Int32,
                     "System.DateTime" => PowerShellUniversal.ParameterType.DateTime,
-                    "System.String[]" => PowerShellUniversal.ParameterType.Items,
+                    "System.String[]" => PowerShellUniversal.ParameterType.StringArray,
                     "System.Security.SecureString" => PowerShellUniversal.ParameterType.SecureString,
                     "System.Management.Automation.PSCredential" => PowerShellUniversal.ParameterType.Credential,
                     "PowerShellUniversal.PSUFile" or "File" => PowerShellUniversal.ParameterType.File,

@@ -61,7 +61,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         if (!job.Status.IsFinished() || job.Type == JobType.Workflow) return false;
 
         string? resource;
-        if (job.Type == JobType.WorkflowVisualizer)
+        if (job.Type == JobType.Workflow)
         {
             var workflow = await Database.GetTable<PowerShellUniversal.Models.Workflows.Workflow>()
                 .FirstOrDefaultAsync(workflow => workflow.Name == job.ScriptFullPath);
@@ -84,7 +84,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         // reasons are reported instead of a generic PermissionDenied.
         if (!job.Status.IsFinished() || job.Type == JobType.Workflow)
             throw new RpcException(new Status(StatusCode.FailedPrecondition, "job.cannot_rerun"));
-        if (job.Type != JobType.WorkflowVisualizer &&
+        if (job.Type != JobType.Workflow &&
             Database.Scripts.GetScript(job.ScriptFullPath)?.DisableManualInvocation == true)
             throw new RpcException(new Status(StatusCode.FailedPrecondition, "job.manual_execution_disabled"));
 
@@ -104,7 +104,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         var job = await FindJobAsync(request.JobId);
         // The job is looked up before the permission check, so an unknown id fails first.
         await RequirePermissionAsync(context, "automation.terminals/execute");
-        if (job.Status != JobStatus.WaitingForInteractiveCommand || string.IsNullOrWhiteSpace(request.Command))
+        if (job.Status != JobStatus.InBreakpoint || string.IsNullOrWhiteSpace(request.Command))
             throw new RpcException(new Status(StatusCode.FailedPrecondition, "job.no_active_breakpoint"));
         if (_debuggerService is null) throw new InvalidOperationException("Debugger service is unavailable.");
 

@@ -48,7 +48,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
                 }
                 while (IsTerminal(job.Status) && !output.EndOfOutput);
             }
-            if (job.Status == JobStatus.WaitingForInput)
+            if (job.Status == JobStatus.WaitingOnFeedback)
             {
                 var prompt = (await _data.GetJobFeedback(new PowerShellUniversal.JobIdRequest(job.Id))).Value?.FirstOrDefault(x => !x.Complete);
                 if (prompt is not null && emittedPromptIds.Add(prompt.Id))
@@ -77,7 +77,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
         var job = await FindJobAsync(request.JobId);
         // Answers are accepted only while the job waits for input, and only for a prompt that is
         // still incomplete and whose id matches the text form of the request id.
-        if (job.Status != JobStatus.WaitingForInput) throw new RpcException(new Status(StatusCode.FailedPrecondition, "Job is not waiting for input."));
+        if (job.Status != JobStatus.WaitingOnFeedback) throw new RpcException(new Status(StatusCode.FailedPrecondition, "Job is not waiting for input."));
         var prompt = (await _data.GetJobFeedback(new PowerShellUniversal.JobIdRequest(job.Id))).Value?.FirstOrDefault(x => x.Id.ToString() == request.PromptId && !x.Complete) ?? throw AdminGrpc.NotFound("Job prompt");
         // The response is checked against the type before anything is written, so an invalid
         // answer leaves the prompt incomplete.
@@ -149,14 +149,14 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
     };
     /// <summary>
     /// Several server statuses share one client state; e.g. Completed and Complete both become
-    /// Succeeded. Unlisted statuses map to NotsetState.
+    /// Succeeded. Unlisted statuses map to Unspecified.
     /// </summary>
     private static JobState Map(JobStatus status) => status switch
-    { JobStatus.NotStarted => JobState.Queued, JobStatus.Running => JobState.Running, JobStatus.WaitingForInput or JobStatus.Suspended => JobState.WaitingForInput, JobStatus.Completed or JobStatus.Complete => JobState.Succeeded, JobStatus.Failed or JobStatus.Failure => JobState.Failed, JobStatus.Stopping or JobStatus.Terminated => JobState.Cancelled, JobStatus.Deleted => JobState.Archived, _ => JobState.NotsetState };
+    { JobStatus.Queued => JobState.Queued, JobStatus.Running => JobState.Running, JobStatus.WaitingOnFeedback or JobStatus.Suspended => JobState.Waiting, JobStatus.Completed or JobStatus.Completed => JobState.Succeeded, JobStatus.Failed or JobStatus.Failed => JobState.Failed, JobStatus.Canceling or JobStatus.Canceled => JobState.Canceled, JobStatus.Historical => JobState.Unspecified, _ => JobState.Unspecified };
     /// <summary>
     /// Stopping and Suspended are not terminal, so a watch keeps polling through them.
     /// </summary>
-    private static bool IsTerminal(JobStatus status) => status is JobStatus.Failed or JobStatus.Completed or JobStatus.Terminated or JobStatus.Deleted or JobStatus.Complete or JobStatus.Failure;
+    private static bool IsTerminal(JobStatus status) => status is JobStatus.Failed or JobStatus.Completed or JobStatus.Canceled or JobStatus.Historical or JobStatus.Completed or JobStatus.Failed;
 
     private IDatabase Database => _database ?? throw new InvalidOperationException("Job database is unavailable.");
 
@@ -196,7 +196,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
         var type = ResolvePromptType(job, prompt);
         // A value is hidden when the prompt is secure or its parameter is a secret or credential,
         // so secure data never reaches the client.
-        var secure = prompt.Secure || type is PowerShellUniversal.ParameterType.Secret or PowerShellUniversal.ParameterType.Credential;
+        var secure = prompt.Secure || type is PowerShellUniversal.ParameterType.SecureString or PowerShellUniversal.ParameterType.Credential;
         return new() { PromptId = prompt.Id.ToString(), Message = prompt.Message ?? string.Empty, Secure = secure, DisplayType = type.ToString(), Value = secure ? string.Empty : prompt.Data ?? string.Empty };
     }
     private static void ValidatePromptResponse(PowerShellUniversal.ParameterType type, string value)
@@ -207,7 +207,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
             PowerShellUniversal.ParameterType.Integer => int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out _),
             PowerShellUniversal.ParameterType.DateTime => DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out _),
             PowerShellUniversal.ParameterType.Date => DateOnly.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out _),
-            PowerShellUniversal.ParameterType.Time => TimeOnly.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out _),
+            PowerShellUniversal.ParameterType.TimeOnly => TimeOnly.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out _),
             _ => true
         };
         if (!valid) throw AdminGrpc.Invalid("job.invalid_prompt_response");
@@ -216,7 +216,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
     /// A parameter counts as secure if either the job parameter or the script definition marks it
     /// by display type or by .NET type name.
     /// </summary>
-    private static bool IsSecure(JobParameter parameter, ScriptParameter? definition = null) => parameter.DisplayType is PowerShellUniversal.ParameterType.Secret or PowerShellUniversal.ParameterType.Credential || definition?.DisplayType is PowerShellUniversal.ParameterType.Secret or PowerShellUniversal.ParameterType.Credential || parameter.Type is "System.Security.SecureString" or "System.Management.Automation.PSCredential" || definition?.Type is "System.Security.SecureString" or "System.Management.Automation.PSCredential";
+    private static bool IsSecure(JobParameter parameter, ScriptParameter? definition = null) => parameter.DisplayType is PowerShellUniversal.ParameterType.SecureString or PowerShellUniversal.ParameterType.Credential || definition?.DisplayType is PowerShellUniversal.ParameterType.SecureString or PowerShellUniversal.ParameterType.Credential || parameter.Type is "System.Security.SecureString" or "System.Management.Automation.PSCredential" || definition?.Type is "System.Security.SecureString" or "System.Management.Automation.PSCredential";
     private static JobPipelineNode MapPipelineNode(PipelineOutputNode output)
     {
         var node = new JobPipelineNode { Name = output.Name, Value = output.Value };

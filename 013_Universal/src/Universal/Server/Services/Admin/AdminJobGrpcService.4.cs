@@ -75,7 +75,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 
         // A script parameter that is not serialized stores a file reference. The editable form is
         // the file id, or the raw value when no id exists.
-        if (parameter.DisplayType == ParameterType.Script && !IsSerializedValue(parameter.Value))
+        if (parameter.DisplayType == ParameterType.ScriptBlock && !IsSerializedValue(parameter.Value))
         {
             return parameter.FileId?.ToString(CultureInfo.InvariantCulture)
                 ?? parameter.File?.Id.ToString(CultureInfo.InvariantCulture)
@@ -113,7 +113,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
                 ? value.ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture)
                 : parameter.TimeOnly?.ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture)
                   ?? string.Empty,
-            ParameterType.Array => JsonSerializer.Serialize(parameter.StringArrayValue ?? Array.Empty<string>()),
+            ParameterType.StringArray => JsonSerializer.Serialize(parameter.StringArrayValue ?? Array.Empty<string>()),
             _ => parameter.StringValue ?? parameter.DisplayValue ?? string.Empty
         };
     }
@@ -122,8 +122,8 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
     {
         // Blank input clears only text-like types. A blank value for a boolean, integer or date
         // type falls through and is rejected as invalid.
-        if (string.IsNullOrWhiteSpace(value) && parameter.DisplayType is ParameterType.String or ParameterType.Script
-            or ParameterType.Array)
+        if (string.IsNullOrWhiteSpace(value) && parameter.DisplayType is ParameterType.String or ParameterType.ScriptBlock
+            or ParameterType.StringArray)
         {
             parameter.Value = null;
             return;
@@ -171,7 +171,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
                 }
                 parameter.StringValue = time.ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
                 return;
-            case ParameterType.Array:
+            case ParameterType.StringArray:
                 try
                 {
                     var values = string.IsNullOrWhiteSpace(value)
@@ -221,7 +221,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 
     internal async Task<JobDetailPrompt?> GetPortalPromptAsync(PowerShellUniversal.Job job)
     {
-        if (job.Status != PowerShellUniversal.JobStatus.Prompt)
+        if (job.Status != PowerShellUniversal.JobStatus.WaitingOnFeedback)
         {
             return null;
         }

@@ -21,7 +21,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 		// request is rejected rather than one value being silently dropped.
 		if (values.Select(p => p.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count() != values.Length)
 			throw AdminGrpc.Invalid("job.invalid_parameter");
-		Script? script = job.Type == JobType.Powerlet
+		Script? script = job.Type == JobType.ScriptBlock
 			? null
 			: Database.Scripts.GetScript(job.ScriptFullPath);
 		// Powerlet jobs and scripts that no longer exist take this path, which validates against

@@ -7,6 +7,8 @@ using Universal.Server;
 using Job = PowerShellUniversal.Job;
 using Script = PowerShellUniversal.Script;
 using Schedule = PowerShellUniversal.Schedule;
+using Trigger = PowerShellUniversal.Trigger;
+using Variable = PowerShellUniversal.Variable;
 
 namespace Universal.Server.Services.Admin;
 
@@ -103,7 +105,7 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
             // A PSCredential-typed credential parameter is shown as Text.
             if (displayType == ParameterType.Credential && type.IsPSCredential)
             {
-                displayType = ParameterType.Text;
+                displayType = ParameterType.String;
             }
             yield return new()
             {

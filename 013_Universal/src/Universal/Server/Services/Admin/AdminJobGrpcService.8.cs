@@ -11,6 +11,11 @@ using PowerShellUniversal.Models;
 using PowerShellUniversal.Models.Workflows;
 using Universal.Server;
 using Job = PowerShellUniversal.Job;
+using Computer = PowerShellUniversal.Computer;
+using ComputerGroup = PowerShellUniversal.ComputerGroup;
+using ExecutionEnvironment = PowerShellUniversal.ExecutionEnvironment;
+using Variable = PowerShellUniversal.Variable;
+using Workflow = PowerShellUniversal.Models.Workflows.Workflow;
 
 namespace Universal.Server.Services.Admin;
 
@@ -109,7 +114,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
         // "Default" is always offered after the enabled environments, even when none exist in the
         // table.
         options.Environments.Add(new Daldevel.PowerShellUniversal.Admin.V1.JobRunEnvironment { Name = "Default" });
-        options.Computers.Add((await Database.GetTable<Computer>().WhereAsync(computer => computer.Type == ComputerType.Computer || computer.Type == ComputerType.Api || computer.Type == ComputerType.ApiKey)).ToEnumerable().Select(computer => computer.Name ?? string.Empty));
+        options.Computers.Add((await Database.GetTable<Computer>().WhereAsync(computer => computer.Type == ComputerType.Computer || computer.Type == ComputerType.Agent || computer.Type == ComputerType.LegacyAgent)).ToEnumerable().Select(computer => computer.Name ?? string.Empty));
         foreach (var group in await Database.GetTable<ComputerGroup>().GetAsync())
         {
             // Each group gives two targets, all members or any one member, told apart by the

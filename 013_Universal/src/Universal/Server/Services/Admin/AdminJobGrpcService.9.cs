@@ -11,6 +11,7 @@ using PowerShellUniversal.Models.Intelligence;
 using PowerShellUniversal.Workflows;
 using Universal.Server.Services.Automation;
 using TriggerModel = PowerShellUniversal.Trigger;
+using AiAgent = PowerShellUniversal.Models.Intelligence.AiAgent;
 
 namespace Universal.Server.Services.Admin
 {
@@ -79,7 +80,7 @@ namespace Universal.Server.Services.Admin
 
             response.Errors.Add(orderedErrors.Select((output, index) => Map(output, (ulong)index + 1)));
 
-            if (job.Status == JobStatus.Waiting)
+            if (job.Status == JobStatus.WaitingOnFeedback)
             {
                 // Only the first incomplete feedback request becomes the prompt; answered ones are
                 // skipped.
@@ -151,7 +152,7 @@ namespace Universal.Server.Services.Admin
                         : string.Empty;
             }
 
-            if (job.Type == JobType.LLMTool)
+            if (job.Type == JobType.Prompt)
             {
                 // For tool jobs the agent is looked up by the job's environment name; an unknown
                 // agent yields empty name and model.

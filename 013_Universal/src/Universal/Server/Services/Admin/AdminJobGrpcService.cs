@@ -116,7 +116,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
         // For arrays without declared valid values, the earlier array items become the choices.
         // Secure parameters get no choices, so their content never leaks through this list.
         result.ValidValues.Add(parameter.ValidValues ??
-          (definition.DisplayType == ParameterType.Array ? parameter.StringArrayValue : null) ??
+          (definition.DisplayType == ParameterType.StringArray ? parameter.StringArrayValue : null) ??
           []);
       }
 
@@ -263,7 +263,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
       ? await _jobInvoker.InvokeWorkflow(execution)
       : await _jobInvoker.InvokeScript(execution);
     context.CancellationToken.ThrowIfCancellationRequested();
-    if (response.ResultType == PowerShellUniversal.ResponseType.Unauthorized)
+    if (response.ResultType == PowerShellUniversal.ResponseType.NotAuthorized)
     {
       throw new Grpc.Core.RpcException(new Grpc.Core.Status(Grpc.Core.StatusCode.PermissionDenied, "PermissionDenied"));
     }
@@ -479,12 +479,12 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
     // are bound through the file branch instead.
     var valid = parameter.DisplayType switch
     {
-      ParameterType.Int => value is int,
-      ParameterType.Bool => value is bool or System.Management.Automation.SwitchParameter,
+      ParameterType.Integer => value is int,
+      ParameterType.Boolean => value is bool or System.Management.Automation.SwitchParameter,
       ParameterType.DateTime => value is DateTime,
       ParameterType.Date => value is string text && DateOnly.TryParse(text, out _),
-      ParameterType.Time => value is string text && TimeOnly.TryParse(text, out _),
-      ParameterType.Array => value is System.Collections.IEnumerable and not string,
+      ParameterType.TimeOnly => value is string text && TimeOnly.TryParse(text, out _),
+      ParameterType.StringArray => value is System.Collections.IEnumerable and not string,
       ParameterType.File => false,
       _ => value is string
     };

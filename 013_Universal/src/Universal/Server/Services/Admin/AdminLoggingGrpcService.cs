@@ -18,6 +18,7 @@ using UniversalAutomation.ViewModels;
 using AdminV1 = Daldevel.PowerShellUniversal.Admin.V1;
 using Timestamp = Google.Protobuf.WellKnownTypes.Timestamp;
 using IDatabase = PowerShellUniversal.IDatabase;
+using Enum = System.Enum;
 
 namespace Universal.Server.Services.Admin;
 

@@ -4,6 +4,8 @@ using Grpc.Core;
 using PowerShellUniversal;
 using PowerShellUniversal.Platform;
 using ComputerGroup = PowerShellUniversal.ComputerGroup;
+using Computer = PowerShellUniversal.Computer;
+using Role = PowerShellUniversal.Role;
 
 namespace Universal.Server.Services.Admin;
 
@@ -21,9 +23,9 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
 
         // With a read-only Git sync, these kinds stay editable on a writable computer that has no deployed version.
-        if (kind is not (ManagementKind.Script or ManagementKind.ScriptApp or ManagementKind.Trigger or ManagementKind.Schedule or ManagementKind.MonitoringSettings)
+        if (kind is not ManagementKind.Triggers
             || !this.authorization.IsEnabled
-            || this.configuration.GetSetting(ConfigurationSetting.InstanceType) == "Demo"
+            || this.configuration.GetSetting(ConfigurationSetting.Mode) == "Demo"
             || this.configuration.GetSetting(ConfigurationSetting.NoAdmin) == "true")
         {
             return false;
@@ -35,7 +37,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         // Matches the computer record by the current node name; no match leaves computer null and
         // the pattern below returns false.
         var computer = this.database.First<Computer>(item => item.Name == this.nodeNameService.GetNodeName());
-        return settings?.SyncBehavior == GitSyncBehavior.Readonly
+        return settings?.SyncBehavior == GitSyncBehavior.OneWay
             && computer is { ReadOnly: false }
             && computer.DeploymentVersion is null;
     }

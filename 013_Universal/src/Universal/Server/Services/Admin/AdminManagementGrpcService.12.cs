@@ -4,6 +4,7 @@ using PowerShellUniversal;
 using PortalPage = PowerShellUniversal.PortalPage;
 using PortalComponent = PowerShellUniversal.PortalComponent;
 using PublishedFolder = PowerShellUniversal.PublishedFolder;
+using Role = PowerShellUniversal.Role;
 
 namespace Universal.Server.Services.Admin;
 
@@ -35,7 +36,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             AvailableInBranch = existing?.AvailableInBranch?.ToList(),
             Component = ClonePortalInstances(existing?.Component),
             ReadOnly = existing?.ReadOnly ?? false,
-            Type = existing?.Type ?? PortalContentType.Razor,
+            Type = existing?.Type ?? PortalContentType.Blazor,
             XamlContent = portalPageXaml,
             PowerShellContent = portalPagePowerShell,
             XamlPath = existing?.XamlPath,
@@ -104,7 +105,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             PowerShellContent = widgetPowerShell,
             RazorPath = existing?.RazorPath,
             PowerShellPath = existing?.PowerShellPath,
-            Type = existing?.Type ?? PortalContentType.Razor,
+            Type = existing?.Type ?? PortalContentType.Blazor,
             XamlContent = widgetXaml,
             XamlPath = existing?.XamlPath,
             AvailableInBranch = existing?.AvailableInBranch?.ToList(),

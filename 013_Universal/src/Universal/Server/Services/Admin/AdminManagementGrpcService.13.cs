@@ -5,6 +5,8 @@ using PowerShellUniversal;
 using PowerShellUniversal.Platform;
 using Role = PowerShellUniversal.Role;
 using Trigger = PowerShellUniversal.Trigger;
+using Permission = PowerShellUniversal.Permission;
+using Schedule = PowerShellUniversal.Schedule;
 
 namespace Universal.Server.Services.Admin;
 
@@ -321,12 +323,7 @@ internal sealed class AdminManagementWriteGate
     /// </summary>
     internal Task<T> RunAsync<T>(ManagementKind kind, Func<Task<T>> mutation, CancellationToken cancellationToken) => kind switch
     {
-        ManagementKind.Trigger or
-        ManagementKind.WebHook or
-        ManagementKind.ConfigurationRule or
-        ManagementKind.GitHubWebhookAction or
-        ManagementKind.GitHubWorkflowAction or
-        ManagementKind.GitHubPullRequestAction => ManagementModelMutation.RunWithConfigurationAsync(mutation, cancellationToken),
+        ManagementKind.Triggers => ManagementModelMutation.RunWithConfigurationAsync(mutation, cancellationToken),
         _ => RunAsync(mutation, cancellationToken)
     };
 }

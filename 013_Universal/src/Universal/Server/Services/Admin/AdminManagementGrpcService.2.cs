@@ -10,6 +10,19 @@ using PowerShellUniversal.Platform;
 using PowerShellUniversal.Services;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
+using AppToken = PowerShellUniversal.AppToken;
+using Computer = PowerShellUniversal.Computer;
+using ComputerGroup = PowerShellUniversal.ComputerGroup;
+using ExecutionEnvironment = PowerShellUniversal.ExecutionEnvironment;
+using Identity = PowerShellUniversal.Identity;
+using Permission = PowerShellUniversal.Permission;
+using PortalComponent = PowerShellUniversal.PortalComponent;
+using PortalPage = PowerShellUniversal.PortalPage;
+using PublishedFolder = PowerShellUniversal.PublishedFolder;
+using Role = PowerShellUniversal.Role;
+using Script = PowerShellUniversal.Script;
+using Trigger = PowerShellUniversal.Trigger;
+using Vault = PowerShellUniversal.Vault;
 
 namespace Universal.Server.Services.Admin;
 
@@ -22,7 +35,7 @@ await RequireAsync(request.Kind, "read", context);
 // more than 200 rows into the reply.
 if (request.PageIndex < 0 || request.PageSize is < 1 or > 200) throw AdminGrpc.Invalid("RequiredFields");
 var options = await CapabilitiesAsync(request.Kind, context);
-if (request.Kind == ManagementKind.ApiKeys) return await ListAppTokensAsync(request, context, options);
+if (request.Kind == ManagementKind.AppTokens) return await ListAppTokensAsync(request, context, options);
 if (request.Kind == ManagementKind.Permissions) return await ListPermissionsAsync(request, context, options);
 // Cache entries are fetched with the search text here, and the same text is filtered again below
 // against the mapped values.
@@ -53,7 +66,7 @@ IEnumerable<ManagementItem> values = rows;
 // Filters run after mapping because they read mapped fields such as Role.BuiltIn and
 // Identity.Roles.
 if (request.Kind == ManagementKind.Roles && !request.DisplayBuiltIn) values = values.Where(item => !item.Role.BuiltIn);
-if (request.Kind == ManagementKind.Variables && !string.IsNullOrWhiteSpace(request.Role)) values = values.Where(item => item.Identity.Roles.Contains(request.Role));
+if (request.Kind == ManagementKind.Identities && !string.IsNullOrWhiteSpace(request.Role)) values = values.Where(item => item.Identity.Roles.Contains(request.Role));
 if (!string.IsNullOrWhiteSpace(request.Search))
 values = values.Where(item => SearchValues(item).Any(value => value.Contains(request.Search, StringComparison.OrdinalIgnoreCase)));
 if (!string.IsNullOrWhiteSpace(request.Sort))
@@ -85,7 +98,7 @@ public override async Task<ManagementOptions> GetOptions(ManagementReference req
 await RequireAsync(request.Kind, "read", context);
 var result = new ManagementOptions
 {
-CanCreate = request.Kind is not (ManagementKind.Sessions or ManagementKind.Cache or ManagementKind.Log) && await AuthorizedAsync(request.Kind, "create", context),
+CanCreate = request.Kind is not (ManagementKind.Processes or ManagementKind.Cache) && await AuthorizedAsync(request.Kind, "create", context),
 CanEdit = await CanEditAsync(request.Kind),
 CanUpdate = await AuthorizedAsync(request.Kind, "update", context),
 CanDelete = await AuthorizedAsync(request.Kind, "delete", context),
@@ -104,11 +117,11 @@ var settings = JsonConvert.DeserializeObject<IdentitySettings>(identity.Settings
 if (settings.PageSize is 10 or 20 or 50 or 100) result.PageSize = settings.PageSize;
 result.HideLegacyAgentDeprecationWarning = settings.HideLegacyAgentDeprecationWarning;
 }
-if (request.Kind is ManagementKind.Identities or ManagementKind.Roles or ManagementKind.Variables or ManagementKind.Documentation)
+if (request.Kind is ManagementKind.Identities or ManagementKind.Roles or ManagementKind.ApiDocumentation)
 {
 Add(result, "roles", lew.Get<Role>().Select(item => item.Name));
 }
-if (request.Kind is ManagementKind.Endpoints or ManagementKind.Documentation)
+if (request.Kind is ManagementKind.RateLimits or ManagementKind.ApiDocumentation)
 {
 var tabs = new List<string>();
 foreach (var item in new (string Tab, string Operation)[] {("endpoints", "apis.endpoints"), ("docs", "apis.docs"), ("ratelimits", "platform.ratelimits")})
@@ -120,7 +133,7 @@ var list = new ManagementChoiceList();
 list.Values.Add(tabs);
 result.Choices["api_tabs"] = list;
 }
-if (request.Kind == ManagementKind.ApiKeys)
+if (request.Kind == ManagementKind.AppTokens)
 {
 var settings = lew.GetTable<Settings>().First();
 result.EnhancedAppTokenSecurity = settings.EnhancedAppTokenSecurity;
@@ -136,8 +149,8 @@ Add(result, "roles", lew.Get<Role>().Select(item => item.Name));
 Add(result, "identities", lew.Get<Identity>().Where(item => item.Name != "System" && !item.System).Select(item => item.Name));
 }
 }
-if (request.Kind == ManagementKind.Variables) Add(result, "vaults", lfh.GetVaults().Select(item => item.Name));
-if (request.Kind == ManagementKind.VaultSecrets) Add(result, "secret_variables", VaultSecretVariables(context).Select(item => item.Name));
+if (request.Kind == ManagementKind.Identities) Add(result, "vaults", lfh.GetVaults().Select(item => item.Name));
+if (request.Kind == ManagementKind.Vaults) Add(result, "secret_variables", VaultSecretVariables(context).Select(item => item.Name));
 if (request.Kind is ManagementKind.Environments or ManagementKind.Triggers)
 {
 var tabs = new List<string>();
@@ -173,7 +186,7 @@ Add(result, "tags", lew.Get<ComputerTag>().Select(item => item.Value)
 }
 if (request.Kind == ManagementKind.PublishedFolders) Add(result, "roles", lew.Get<Role>().Select(item => item.Name));
 if (request.Kind == ManagementKind.Permissions && (result.CanCreate || result.CanUpdate)) await AddPermissionChoicesAsync(result, context);
-if (request.Kind == ManagementKind.PowerShellMiddleware)
+if (request.Kind == ManagementKind.Middleware)
 {
 var list = new ManagementChoiceList();
 list.Values.Add(Enum.GetNames<MiddlewareType>());
@@ -188,7 +201,7 @@ public override async Task<ManagementItem> Save(SaveManagementRequest request, S
 var input = request.Item ?? throw AdminGrpc.Invalid("RequiredFields");
 // A missing resource is rejected before the create/update choice, because that choice reads
 // Resource.Id.
-if (input.Kind is ManagementKind.Sessions or ManagementKind.Cache or ManagementKind.Log || input.Resource == null) throw AdminGrpc.Invalid("RequiredFields");
+if (input.Kind is ManagementKind.Processes or ManagementKind.Cache || input.Resource == null) throw AdminGrpc.Invalid("RequiredFields");
 // An empty Id means a create, so the create permission is checked rather than update.
 var create = string.IsNullOrWhiteSpace(input.Resource.Id);
 await RequireAsync(input.Kind, create ? "create" : "update", context);

@@ -12,6 +12,16 @@ using PowerShellUniversal.Services;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
 using Script = PowerShellUniversal.Script;
+using AppToken = PowerShellUniversal.AppToken;
+using Computer = PowerShellUniversal.Computer;
+using ComputerGroup = PowerShellUniversal.ComputerGroup;
+using ExecutionEnvironment = PowerShellUniversal.ExecutionEnvironment;
+using Identity = PowerShellUniversal.Identity;
+using PortalComponent = PowerShellUniversal.PortalComponent;
+using PortalPage = PowerShellUniversal.PortalPage;
+using PublishedFolder = PowerShellUniversal.PublishedFolder;
+using Role = PowerShellUniversal.Role;
+using Trigger = PowerShellUniversal.Trigger;
 
 namespace Universal.Server.Services.Admin;
 
@@ -24,23 +34,23 @@ internal sealed partial class AdminManagementGrpcService : Daldevel.PowerShellUn
         // ordered by type, then order, then name ignoring case. Unlisted kinds are rejected.
         return kind switch
         {
-            ManagementKind.Environment => lew.Get<ExecutionEnvironment>(),
-            ManagementKind.Tag => lew.Get<Tag>(),
-            ManagementKind.Trigger => lew.GetTable<Trigger>().Include(item => item.Parameters).ToList(),
-            ManagementKind.Process => lew.Get<ChildProcess>(),
-            ManagementKind.Role => lew.Get<Role>(),
-            ManagementKind.Identity => lew.Get<Identity>(),
-            ManagementKind.Permission => PermissionModels(),
-            ManagementKind.Token => lew.GetTable<AppToken>().Include(item => item.Identity).Include(item => item.CreatedBy).ToList(),
-            ManagementKind.Vault => lfh.GetVaults(),
-            ManagementKind.RateLimit => lew.Get<RateLimitRule>(),
-            ManagementKind.EndpointDoc => lew.Get<EndpointDocumentation>(),
-            ManagementKind.Computer => lew.GetTable<Computer>().Include(item => item.Tags).ToList(),
-            ManagementKind.ComputerGroup => lew.Get<ComputerGroup>(),
-            ManagementKind.PublishedFolder => lew.Get<PublishedFolder>(),
-            ManagementKind.PortalPage => lew.Get<PortalPage>(),
-            ManagementKind.Component => lew.Get<PortalComponent>(),
-            ManagementKind.PortalResource => lgj.GetResources(null),
+            ManagementKind.Environments => lew.Get<ExecutionEnvironment>(),
+            ManagementKind.Tags => lew.Get<Tag>(),
+            ManagementKind.Triggers => lew.GetTable<Trigger>().Include(item => item.Parameters).ToList(),
+            ManagementKind.Processes => lew.Get<ChildProcess>(),
+            ManagementKind.Roles => lew.Get<Role>(),
+            ManagementKind.Identities => lew.Get<Identity>(),
+            ManagementKind.Permissions => PermissionModels(),
+            ManagementKind.AppTokens => lew.GetTable<AppToken>().Include(item => item.Identity).Include(item => item.CreatedBy).ToList(),
+            ManagementKind.Vaults => lfh.GetVaults(),
+            ManagementKind.RateLimits => lew.Get<RateLimitRule>(),
+            ManagementKind.ApiDocumentation => lew.Get<EndpointDocumentation>(),
+            ManagementKind.Computers => lew.GetTable<Computer>().Include(item => item.Tags).ToList(),
+            ManagementKind.ComputerGroups => lew.Get<ComputerGroup>(),
+            ManagementKind.PublishedFolders => lew.Get<PublishedFolder>(),
+            ManagementKind.PortalPages => lew.Get<PortalPage>(),
+            ManagementKind.PortalWidgets => lew.Get<PortalComponent>(),
+            ManagementKind.PortalResources => lgj.GetResources(null),
             ManagementKind.Middleware => lew.Get<PowerShellMiddleware>().OrderBy(item => item.Type).ThenBy(item => item.Order).ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase).ToList(),
             _ => throw AdminGrpc.Invalid("RequiredFields")
         };
@@ -64,7 +74,7 @@ internal sealed partial class AdminManagementGrpcService : Daldevel.PowerShellUn
 
     object Find(ManagementReference reference)
     {
-        if (reference.Kind == ManagementKind.Vault)
+        if (reference.Kind == ManagementKind.Vaults)
         {
             // Vaults are matched only by name, with Id taken first when present, because vault
             // models have no numeric id here. The comparison ignores case.
@@ -109,24 +119,24 @@ internal sealed partial class AdminManagementGrpcService : Daldevel.PowerShellUn
 
     static string ResourceName(ManagementKind kind) => kind switch
     {
-        ManagementKind.Environment => "settings.environments",
-        ManagementKind.Tag => "settings.tags",
-        ManagementKind.Trigger => "automation.triggers",
-        ManagementKind.Process => "platform.processes",
-        ManagementKind.Role => "security.roles",
-        ManagementKind.Identity => "security.identities",
-        ManagementKind.Permission => "security.permissions",
-        ManagementKind.Token => "security.tokens",
-        ManagementKind.Computer => "platform.computers",
-        ManagementKind.ComputerGroup => "platform.computergroups",
+        ManagementKind.Environments => "settings.environments",
+        ManagementKind.Tags => "settings.tags",
+        ManagementKind.Triggers => "automation.triggers",
+        ManagementKind.Processes => "platform.processes",
+        ManagementKind.Roles => "security.roles",
+        ManagementKind.Identities => "security.identities",
+        ManagementKind.Permissions => "security.permissions",
+        ManagementKind.AppTokens => "security.tokens",
+        ManagementKind.Computers => "platform.computers",
+        ManagementKind.ComputerGroups => "platform.computergroups",
         ManagementKind.Cache => "platform.cache",
-        ManagementKind.PublishedFolder => "platform.publishedfolders",
-        ManagementKind.Vault => "platform.vaults",
-        ManagementKind.RateLimit => "platform.ratelimits",
-        ManagementKind.EndpointDoc => "apis.docs",
-        ManagementKind.PortalPage => "portal.pages",
-        ManagementKind.Component => "portal.components",
-        ManagementKind.PortalResource => "portal",
+        ManagementKind.PublishedFolders => "platform.publishedfolders",
+        ManagementKind.Vaults => "platform.vaults",
+        ManagementKind.RateLimits => "platform.ratelimits",
+        ManagementKind.ApiDocumentation => "apis.docs",
+        ManagementKind.PortalPages => "portal.pages",
+        ManagementKind.PortalWidgets => "portal.components",
+        ManagementKind.PortalResources => "portal",
         ManagementKind.Middleware => "platform.middleware",
         _ => throw AdminGrpc.Invalid("RequiredFields")
     };
@@ -143,9 +153,9 @@ internal sealed partial class AdminManagementGrpcService : Daldevel.PowerShellUn
         // The license check runs after the permission check, so an unauthorized caller sees
         // PermissionDenied rather than LicenseRequired. Kinds outside this list, such as
         // Environment, Identity, Token and portal kinds, stay usable without a license.
-        if ((kind is ManagementKind.Tag or ManagementKind.Trigger or ManagementKind.Process or ManagementKind.Role
-                or ManagementKind.Vault or ManagementKind.RateLimit or ManagementKind.EndpointDoc or ManagementKind.Computer
-                or ManagementKind.ComputerGroup or ManagementKind.Cache or ManagementKind.PublishedFolder or ManagementKind.Permission)
+        if ((kind is ManagementKind.Tags or ManagementKind.Triggers or ManagementKind.Processes or ManagementKind.Roles
+                or ManagementKind.Vaults or ManagementKind.RateLimits or ManagementKind.ApiDocumentation or ManagementKind.Computers
+                or ManagementKind.ComputerGroups or ManagementKind.Cache or ManagementKind.PublishedFolders or ManagementKind.Permissions)
             && !lfo.IsLicensed())
             throw new RpcException(new Status(StatusCode.FailedPrecondition, "LicenseRequired"));
     }
@@ -168,7 +178,7 @@ internal sealed partial class AdminManagementGrpcService : Daldevel.PowerShellUn
         var delete = await AuthorizedAsync(kind, "delete", context);
         // Only environments have a run action, and it is gated by the same update permission as
         // patch.
-        var run = kind == ManagementKind.Environment && await AuthorizedAsync(kind, "update", context);
+        var run = kind == ManagementKind.Environments && await AuthorizedAsync(kind, "update", context);
         return new ManagementCapabilities(write, patch, delete, run);
     }
 }

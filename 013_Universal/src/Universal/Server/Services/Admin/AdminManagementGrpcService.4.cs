@@ -299,11 +299,9 @@ internal sealed partial class AdminManagementGrpcService : ManagementServiceBase
             modelEditable = false;
         }
         item.CanUpdate = modelEditable && ambientCapabilities.Update;
-        // Module items with a source module cannot be updated, but may still be deleted.
-        if (kind == Daldevel.PowerShellUniversal.Admin.V1.ManagementKind.Module && !string.IsNullOrEmpty(item.SourceModule)) item.CanUpdate = false;
-        // Built-in roles and repositories are never deletable. Using != true treats non-role
+        // Built-in roles are never deletable. Using != true treats non-role
         // items, where Role is null, as not built-in.
-        item.CanDelete = modelEditable && item.Role?.BuiltIn != true && kind != Daldevel.PowerShellUniversal.Admin.V1.ManagementKind.Repository && ambientCapabilities.Delete;
+        item.CanDelete = modelEditable && item.Role?.BuiltIn != true && ambientCapabilities.Delete;
         // App tokens are never updatable, and a revoked token can no longer be deleted.
         if (item.AppToken != null)
         {

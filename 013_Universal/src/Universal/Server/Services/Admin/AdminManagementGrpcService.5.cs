@@ -4,6 +4,18 @@ using System.Text.Json;
 using Daldevel.PowerShellUniversal.Admin.V1;
 using PowerShellUniversal;
 using Timestamp = Google.Protobuf.WellKnownTypes.Timestamp;
+using AppToken = PowerShellUniversal.AppToken;
+using Computer = PowerShellUniversal.Computer;
+using ComputerGroup = PowerShellUniversal.ComputerGroup;
+using ExecutionEnvironment = PowerShellUniversal.ExecutionEnvironment;
+using Identity = PowerShellUniversal.Identity;
+using Permission = PowerShellUniversal.Permission;
+using PortalComponent = PowerShellUniversal.PortalComponent;
+using PortalPage = PowerShellUniversal.PortalPage;
+using PublishedFolder = PowerShellUniversal.PublishedFolder;
+using Role = PowerShellUniversal.Role;
+using Trigger = PowerShellUniversal.Trigger;
+using Vault = PowerShellUniversal.Vault;
 
 namespace Universal.Server.Services.Admin;
 
@@ -157,7 +169,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 					// on disk, so for a widget the Razor file is hashed as an empty string; other
 					// component types read both files, which makes edits to those files change the
 					// revision.
-					serialized = JsonSerializer.Serialize(new { component.Id, component.Name, component.Description, component.RazorContent, component.PowerShellContent, component.Type, RazorFile = (component.Type == PortalContentType.Widget) ? "" : ReadPortalFile(component.RazorPath, component.RazorContent), XamlContent = mapped.PortalWidget?.XamlContent ?? "", PowerShellFile = (component.Type != PortalContentType.Widget) ? ReadPortalFile(component.PowerShellPath, component.PowerShellContent) : (mapped.PortalWidget?.PowershellContent ?? ""), component.AvailableInBranch, component.ReadOnly, component.Module, component.SourceModule, component.SourceModuleBase, component.Command });
+					serialized = JsonSerializer.Serialize(new { component.Id, component.Name, component.Description, component.RazorContent, component.PowerShellContent, component.Type, RazorFile = (component.Type == PortalContentType.Avalonia) ? "" : ReadPortalFile(component.RazorPath, component.RazorContent), XamlContent = mapped.PortalWidget?.XamlContent ?? "", PowerShellFile = (component.Type != PortalContentType.Avalonia) ? ReadPortalFile(component.PowerShellPath, component.PowerShellContent) : (mapped.PortalWidget?.PowershellContent ?? ""), component.AvailableInBranch, component.ReadOnly, component.Module, component.SourceModule, component.SourceModuleBase, component.Command });
 				}
 			}
 			else
@@ -190,32 +202,32 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 		IEnumerable<string> values;
 		switch (item.Kind)
 		{
-		case ManagementKind.WorkerProcess:
+		case ManagementKind.Processes:
 			// Worker processes are found by arguments and host computer as well as by name.
 			values = [item.Resource.Name, item.Process.Arguments, item.Process.Computer];
 			break;
-		case ManagementKind.Trigger:
+		case ManagementKind.Triggers:
 			values = [item.Resource.Name, item.Trigger.Script, item.Trigger.Environment];
 			break;
-		case ManagementKind.AppIdentity:
+		case ManagementKind.Identities:
 			values = [item.Resource.Name];
 			break;
-		case ManagementKind.Agent:
+		case ManagementKind.Computers:
 			values = [item.Resource.Name, item.Computer.Version];
 			break;
-		case ManagementKind.PublishedFolder:
+		case ManagementKind.PublishedFolders:
 			values = [item.Resource.Name, item.PublishedFolder.Path, item.PublishedFolder.RequestPath];
 			break;
 		case ManagementKind.Cache:
 			values = [item.Resource.Name];
 			break;
-		case ManagementKind.Vault:
+		case ManagementKind.Vaults:
 			values = [item.Resource.Name];
 			break;
-		case ManagementKind.RateLimitRule:
+		case ManagementKind.RateLimits:
 			values = [item.Resource.Name, item.RateLimit.Method, item.RateLimit.Url];
 			break;
-		case ManagementKind.EndpointDocumentation:
+		case ManagementKind.ApiDocumentation:
 			values = [item.Resource.Name, item.ApiDocumentation.Url, item.Description];
 			break;
 		case ManagementKind.Middleware:
@@ -575,47 +587,47 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 		IEnumerable<string> fields;
 		switch (kind)
 		{
-		case ManagementKind.AgentPool:
+		case ManagementKind.Environments:
 			fields = ["type", "powershell_version", "virtual", "minimal", "disabled", "path", "arguments", "container_image_url", "container_image_tag", "container_pull", "modules", "variables", "module_paths", "disable_implicit_win_compat", "max_runspaces", "saturation_threshold", "saturation_duration", "max_virtual_memory", "persistent_runspace", "startup_scripts", "process_startup_script", "credential", "verb", "recycle_schedule"];
 			break;
-		case ManagementKind.Tag:
+		case ManagementKind.Tags:
 			fields = ["color", "font_color", "icon", "display_in_portal", "roles"];
 			break;
-		case ManagementKind.Trigger:
+		case ManagementKind.Triggers:
 			fields = ["script", "event_type", "environment", "computer", "dashboard", "scripts", "delay", "archive_job_after_completion", "parameters"];
 			break;
-		case ManagementKind.Role:
+		case ManagementKind.Roles:
 			fields = ["claim_type", "claim_value", "default_route", "priority", "permissions", "child_roles", "policy"];
 			break;
-		case ManagementKind.AppIdentity:
+		case ManagementKind.Identities:
 			fields = ["roles", "local_account", "vault", "password"];
 			break;
-		case ManagementKind.Vault:
+		case ManagementKind.Vaults:
 			fields = ["vault_uri", "authentication_type", "tenant_id", "client_id", "client_secret_variable", "managed_identity_client_id"];
 			break;
-		case ManagementKind.RateLimitRule:
+		case ManagementKind.RateLimits:
 			fields = ["method", "url", "limit", "period_seconds"];
 			break;
-		case ManagementKind.EndpointDocumentation:
+		case ManagementKind.ApiDocumentation:
 			fields = ["url", "authentication", "roles", "definition", "version", "contact_name", "contact_email", "contact_url", "license_name", "license_url", "terms_of_service_url"];
 			break;
-		case ManagementKind.Agent:
+		case ManagementKind.Computers:
 			// Agents accept no kind-specific fields; only the name added below remains editable.
 			fields = [];
 			break;
-		case ManagementKind.CredentialSetting:
+		case ManagementKind.ComputerGroups:
 			fields = ["tags"];
 			break;
-		case ManagementKind.PublishedFolder:
+		case ManagementKind.PublishedFolders:
 			fields = ["path", "request_path", "authentication", "default_documents", "roles"];
 			break;
-		case ManagementKind.Permission:
+		case ManagementKind.Permissions:
 			fields = ["assignee_type", "role", "identity", "resource", "access", "folder"];
 			break;
-		case ManagementKind.PortalPage:
+		case ManagementKind.PortalPages:
 			fields = ["authentication", "roles", "tags", "renderer", "xaml_content", "powershell_content"];
 			break;
-		case ManagementKind.PortalComponent:
+		case ManagementKind.PortalWidgets:
 			fields = ["renderer", "xaml_content", "powershell_content"];
 			break;
 		case ManagementKind.Middleware:
@@ -626,7 +638,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 		}
 		IEnumerable<string> source = fields;
 		// Permissions return early so they get neither name nor description.
-		if (kind == ManagementKind.Permission)
+		if (kind == ManagementKind.Permissions)
 		{
 			return source.ToHashSet(StringComparer.Ordinal);
 		}
@@ -634,14 +646,14 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 		// name alone.
 		bool hasDescription = kind switch
 		{
-			ManagementKind.AgentPool => true, 
-			ManagementKind.Tag => true, 
-			ManagementKind.Role => true, 
-			ManagementKind.Vault => true, 
-			ManagementKind.EndpointDocumentation => true, 
-			ManagementKind.CredentialSetting => true, 
-			ManagementKind.PortalPage => true, 
-			ManagementKind.PortalComponent => true, 
+			ManagementKind.Environments => true, 
+			ManagementKind.Tags => true, 
+			ManagementKind.Roles => true, 
+			ManagementKind.Vaults => true, 
+			ManagementKind.ApiDocumentation => true, 
+			ManagementKind.ComputerGroups => true, 
+			ManagementKind.PortalPages => true, 
+			ManagementKind.PortalWidgets => true, 
 			_ => false, 
 		};
 		return source.Concat(hasDescription ? new[] { "name", "description" } : new[] { "name" }).ToHashSet(StringComparer.Ordinal);

@@ -19,6 +19,9 @@ using PowerShellUniversal.Services;
 using Permission = PowerShellUniversal.Permission;
 using PortalPage = PowerShellUniversal.PortalPage;
 using PortalComponent = PowerShellUniversal.PortalComponent;
+using Identity = PowerShellUniversal.Identity;
+using Role = PowerShellUniversal.Role;
+using Script = PowerShellUniversal.Script;
 
 namespace Universal.Server.Services.Admin;
 
@@ -126,7 +129,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         var user = context.GetHttpContext().User;
         var canEditRole = await lfi.IsAuthorized(user, "security.roles/read");
         var canUpdateRole = await lfi.IsAuthorized(user, "security.roles/update");
-        var rolesEditable = await CanEditAsync(ManagementKind.Role);
+        var rolesEditable = await CanEditAsync(ManagementKind.Roles);
         var result = new ManagementPage { TotalCount = filtered.TotalCount, PageIndex = page };
         // Rows without a stored permission come from roles. They are read-only and carry their own
         // revision. Removal needs both the row's flag and role update rights.
@@ -135,7 +138,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             context.CancellationToken.ThrowIfCancellationRequested();
             if (row.Permission is not null)
             {
-                var item = await MapAsync(row.Permission, ManagementKind.Permission, context, capabilities);
+                var item = await MapAsync(row.Permission, ManagementKind.Permissions, context, capabilities);
                 // MapAsync fills Source from the database row, so it is replaced with the label
                 // computed for this listing.
                 item.Permission.Source = row.Source;
@@ -145,7 +148,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             {
                 result.Items.Add(new ManagementItem
                 {
-                    Kind = ManagementKind.Permission,
+                    Kind = ManagementKind.Permissions,
                     Resource = new ResourceRef { Id = row.Key, Name = row.Assignee, Revision = PermissionRevision(row) },
                     ReadOnly = true,
                     CanDelete = rolesEditable,
@@ -308,7 +311,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                 Role = role,
                 Identifier = identifier,
                 Resource = composed,
-                Scope = PermissionScope.Identity
+                Scope = PermissionScope.Resource
             });
             id = inserted.Id;
         }
@@ -342,7 +345,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
         }
-        if (!await CanEditAsync(ManagementKind.Role))
+        if (!await CanEditAsync(ManagementKind.Roles))
         {
             throw ReadOnly();
         }
@@ -350,7 +353,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             throw AdminGrpc.Invalid("RequiredFields");
         }
-        await lgo.RunAsync(ManagementKind.Role, () =>
+        await lgo.RunAsync(ManagementKind.Roles, () =>
         {
             // Protected rows are never deleted; the result reports whether a row was removed.
             using var command = lew.CreateCommand(
@@ -370,8 +373,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
     }
 
-    private static bool IsPortalKind(ManagementKind kind) => kind is ManagementKind.PortalPage
-        or ManagementKind.Widget or ManagementKind.Resource;
+    private static bool IsPortalKind(ManagementKind kind) => kind is ManagementKind.PortalPages
+        or ManagementKind.PortalWidgets or ManagementKind.PortalResources;
 
     private async Task AddPortalOptionsAsync(ManagementOptions options, ManagementKind kind,
         ServerCallContext context)
@@ -379,9 +382,9 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         var tabs = new ManagementChoiceList();
         foreach (var tab in new[]
                  {
-                     ManagementKind.PortalPage,
-                     ManagementKind.Widget,
-                     ManagementKind.Resource
+                     ManagementKind.PortalPages,
+                     ManagementKind.PortalWidgets,
+                     ManagementKind.PortalResources
                  })
         {
             if (await AuthorizedAsync(tab, "read", context))
@@ -400,7 +403,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                 IconPath = string.IsNullOrWhiteSpace(tagStyle.Icon) ? "" : AdminMenuIcons.GetPath(tagStyle.Icon)
             });
         }
-        if (kind != ManagementKind.PortalPage)
+        if (kind != ManagementKind.PortalPages)
         {
             return;
         }

@@ -82,17 +82,17 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
 	public override async Task<PowerShellVersionsPage> GetPowerShellVersions(PowerShellVersionsRequest request, ServerCallContext context)
 	{
-		await RequireAsync(ManagementKind.Powershell, "read", context);
+		await RequireAsync(ManagementKind.Environments, "read", context);
 		bool canInstall = await lfg.CanInstallAsync(request.Refresh, context.CancellationToken);
 		IReadOnlyList<PowerShellVersionInfo> versions = await lfg.GetPowerShellVersionsAsync(request.Refresh, context.CancellationToken);
 		MultiPwshAvailability availability = await lfg.GetAvailabilityAsync(false, context.CancellationToken);
-		bool canDelete = await AuthorizedAsync(ManagementKind.Powershell, "delete", context);
+		bool canDelete = await AuthorizedAsync(ManagementKind.Environments, "delete", context);
 		PowerShellVersionsPage page = new PowerShellVersionsPage
 		{
 			Available = availability.IsAvailable,
 			AvailabilityError = (availability.Error ?? ""),
 			CanInstall = (canInstall && availability.IsAvailable),
-			CanCreate = await AuthorizedAsync(ManagementKind.Powershell, "create", context)
+			CanCreate = await AuthorizedAsync(ManagementKind.Environments, "create", context)
 		};
 		page.Versions.Add(from version in versions
 			select new ManagedPowerShellVersion
@@ -115,7 +115,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
 	public override async Task<PowerShellVersionMutationResponse> InstallPowerShellVersion(InstallPowerShellVersionRequest request, ServerCallContext context)
 	{
-		await RequireAsync(ManagementKind.Powershell, "create", context);
+		await RequireAsync(ManagementKind.Environments, "create", context);
 		if (string.IsNullOrWhiteSpace(request.Selector))
 		{
 			throw AdminGrpc.Invalid("RequiredFields");
@@ -132,7 +132,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
 	public override async Task<PowerShellVersionMutationResponse> RemovePowerShellVersion(RemovePowerShellVersionRequest request, ServerCallContext context)
 	{
-		await RequireAsync(ManagementKind.Powershell, "delete", context);
+		await RequireAsync(ManagementKind.Environments, "delete", context);
 		if (string.IsNullOrWhiteSpace(request.Version))
 		{
 			throw AdminGrpc.Invalid("RequiredFields");
@@ -245,20 +245,20 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 	{
 		// Reading the script requires update permission, not read, because the content configures
 		// credentials.
-		await RequireAsync(ManagementKind.Vault, "update", context);
+		await RequireAsync(ManagementKind.Vaults, "update", context);
 		FileSystemItem fileContent = await lgf.GetFileContentAsync(Path.Combine(".universal", "vaults.ps1"));
 		return new VaultConfiguration
 		{
 			Content = fileContent.Content,
 			Revision = fileContent.ETag,
-			CanUpdate = await CanEditAsync(ManagementKind.Vault)
+			CanUpdate = await CanEditAsync(ManagementKind.Vaults)
 		};
 	}
 
 	public override async Task<VaultConfiguration> SaveVaultConfiguration(SaveVaultConfigurationRequest request, ServerCallContext context)
 	{
-		await RequireAsync(ManagementKind.Vault, "update", context);
-		if (!(await CanEditAsync(ManagementKind.Vault)))
+		await RequireAsync(ManagementKind.Vaults, "update", context);
+		if (!(await CanEditAsync(ManagementKind.Vaults)))
 		{
 			throw ReadOnly();
 		}

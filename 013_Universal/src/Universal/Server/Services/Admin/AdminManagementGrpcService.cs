@@ -12,6 +12,7 @@ using StatusCode = Grpc.Core.StatusCode;
 using Identity = PowerShellUniversal.Identity;
 using Tag = PowerShellUniversal.Tag;
 using AppToken = PowerShellUniversal.AppToken;
+using Role = PowerShellUniversal.Role;
 
 namespace Universal.Server.Services.Admin;
 
@@ -245,8 +246,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     {
         // The create permission is checked first, then whether tokens are editable at all. Both
         // must pass before the write gate is entered.
-        await this.RequireAsync(ManagementKind.Token, "create", context);
-        bool flag = await this.CanEditAsync(ManagementKind.Token);
+        await this.RequireAsync(ManagementKind.AppTokens, "create", context);
+        bool flag = await this.CanEditAsync(ManagementKind.AppTokens);
         if (!flag)
             throw AdminManagementGrpcService.ReadOnly();
         // The whole grant runs inside the write gate, so the settings read, identity creation and
@@ -307,7 +308,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                 Name = request.Identity,
                 System = true
             });
-            this.lfw.TriggerEvent(EventType.IdentityCreated, (object) identity1, "User", false);
+            this.lfw.TriggerEvent(EventType.NewUserLogin, (object) identity1, "User", false);
         }
         // This is the last cancellation point before the token is generated and stored. An
         // identity inserted above stays in place if the call is cancelled here.
@@ -354,7 +355,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             cancellationToken.ThrowIfCancellationRequested();
             RepeatedField<ManagementItem> items2 = result.Items;
-            ManagementItem item = await this.MapAsync(appToken, ManagementKind.Token, context, capabilities, getCopyAuthorization, (int?) null);
+            ManagementItem item = await this.MapAsync(appToken, ManagementKind.AppTokens, context, capabilities, getCopyAuthorization, (int?) null);
             items2.Add(item);
         }
         return result;

@@ -55,4 +55,26 @@ internal static class AdminMenuIcons
         // coordinate system.
         return $"M0 0 M1024 1024 {string.Join(" ", paths)}";
     });
+
+    /// <summary>
+    /// Like GetPath, but a blank name or an icon the library lacks gives false instead of throwing.
+    /// </summary>
+    internal static bool TryGetPath(string name, out string path)
+    {
+        path = "";
+        if (string.IsNullOrWhiteSpace(name))
+        {
+            return false;
+        }
+
+        try
+        {
+            path = GetPath(name);
+            return true;
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or TargetInvocationException or System.Xml.XmlException)
+        {
+            return false;
+        }
+    }
 }

@@ -113,6 +113,6 @@ internal static class AdminMenuProjection
             (!definition.HideWhenAutomationFeaturesHidden || !settings.HideAutomation) &&
             (!definition.HideWhenApiFeaturesHidden || !settings.HideApi) &&
             (!definition.HideWhenAiFeaturesHidden ||
-                !settings.DisabledFeatures.HasFlag(Features.AI));
+                !settings.DisabledFeatures.HasFlag(Features.Intelligence));
     }
 }

@@ -87,7 +87,7 @@ internal sealed class AdminOperationRegistry
 
             // Stops after one write once the operation is terminal, which is always the case for
             // entries created by Complete.
-            if (snapshot.State is OperationState.Succeeded or OperationState.Failed or OperationState.Cancelled)
+            if (snapshot.State is OperationState.Succeeded or OperationState.Failed or OperationState.Canceled)
             {
                 break;
             }

@@ -126,11 +126,11 @@ internal sealed class AdminPortalGrpcService(IDatabase database,
             : (await _database.Scripts.FirstOrDefaultAsync(item => item.FullPath == path))?.Id.ToString() ?? throw AdminGrpc.NotFound("Script");
         var script = await RequireScriptAsync(id, context);
         var identity = await RequireIdentityAsync(context);
-        var behaviorUsesLastRun = script.PortalBehavior is ScriptPortalBehavior.ResultsHistory or ScriptPortalBehavior.Execution;
+        var behaviorUsesLastRun = script.PortalBehavior is ScriptPortalBehavior.LastRun or ScriptPortalBehavior.LastRunForUser;
         // For Execution the last run is limited to the caller's own jobs. For ResultsHistory it is
         // the latest portal run by anyone.
         var lastJob = behaviorUsesLastRun
-            ? await LastJobAsync(script, script.PortalBehavior == ScriptPortalBehavior.Execution ? identity.Id : null)
+            ? await LastJobAsync(script, script.PortalBehavior == ScriptPortalBehavior.LastRunForUser ? identity.Id : null)
             : null;
         var options = await _jobs.GetPortalParametersAsync(script, [], "", context);
         return new V1.PortalScriptDetails
@@ -328,7 +328,7 @@ internal sealed class AdminPortalGrpcService(IDatabase database,
             }
             throw Denied();
         }
-        if (scriptId != script.Id.ToString() || script.PortalBehavior != ScriptPortalBehavior.ResultsHistory
+        if (scriptId != script.Id.ToString() || script.PortalBehavior != ScriptPortalBehavior.LastRun
             || (await LastJobAsync(script, null))?.Id != job.Id)
         {
             throw Denied();
@@ -444,7 +444,7 @@ internal sealed class AdminPortalGrpcService(IDatabase database,
         {
             var widget = _database.Get<PortalComponent>().FirstOrDefault(item => string.Equals(item.Name, reference.Name, StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidOperationException($"The portal widget '{reference.Name}' was not found.");
-            if (widget.Type != PortalContentType.AvaloniaXaml || !_branches.IsAllowed(widget.AvailableInBranch)) throw new InvalidOperationException($"The portal widget '{reference.Name}' is not an available Avalonia widget.");
+            if (widget.Type != PortalContentType.Avalonia || !_branches.IsAllowed(widget.AvailableInBranch)) throw new InvalidOperationException($"The portal widget '{reference.Name}' is not an available Avalonia widget.");
             result.Add(await DefinitionAsync(widget, widget.XamlContent, widget.PowerShellContent, "widgets", true, reference.Parameters, context.CancellationToken));
         }
         return result;

@@ -37,7 +37,7 @@ internal static class AdminSettingsFields
             Flag(nameof(Settings.HideApi), "AdminConsole", s => s.HideApi, (s, v) => s.HideApi = v, "HideAPIFeatures", ""),
             Flag(nameof(Settings.HideAutomation), "AdminConsole", s => s.HideAutomation, (s, v) => s.HideAutomation = v, "HideAutomationFeatures", ""),
             Flag(nameof(Settings.HideDashboard), "AdminConsole", s => s.HideDashboard, (s, v) => s.HideDashboard = v, "HideUserInterfaceFeatures", ""),
-            Flag("DisableAiFeatures", "AdminConsole", s => s.DisabledFeatures.HasFlag(Features.DisableAIFeatures), (s, v) => s.DisabledFeatures = v ? s.DisabledFeatures | Features.DisableAIFeatures : s.DisabledFeatures & ~Features.DisableAIFeatures, "DisableAIFeatures", null),
+            Flag("DisableAiFeatures", "AdminConsole", s => s.DisabledFeatures.HasFlag(Features.Intelligence), (s, v) => s.DisabledFeatures = v ? s.DisabledFeatures | Features.Intelligence : s.DisabledFeatures & ~Features.Intelligence, "DisableAIFeatures", null),
             Flag(nameof(Settings.HideHomePage), "AdminConsole", s => s.HideHomePage, (s, v) => s.HideHomePage = v, help: ""),
             Flag(nameof(Settings.DisableDaldevelAccountLogin), "AdminConsole", s => s.DisableDaldevelAccountLogin, (s, v) => s.DisableDaldevelAccountLogin = v),
             Flag(nameof(Settings.PortalDisabled), "Portal", s => s.PortalDisabled, (s, v) => s.PortalDisabled = v, "Disabled", ""),

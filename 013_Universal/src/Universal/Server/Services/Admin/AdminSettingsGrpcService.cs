@@ -13,6 +13,11 @@ using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
 using SettingsService = Daldevel.PowerShellUniversal.Admin.V1.SettingsService;
 using ValidationResult = Daldevel.PowerShellUniversal.Admin.V1.ValidationResult;
+using Computer = PowerShellUniversal.Computer;
+using ComputerGroup = PowerShellUniversal.ComputerGroup;
+using ExecutionEnvironment = PowerShellUniversal.ExecutionEnvironment;
+using Role = PowerShellUniversal.Role;
+using Variable = PowerShellUniversal.Variable;
 
 namespace Universal.Server.Services.Admin;
 
@@ -77,7 +82,7 @@ internal sealed class AdminSettingsGrpcService(
                     item.Type == "PSCredential" && !item.DisableRunAsSupport && (context.GetHttpContext().User.IsInRole("Administrator") ||
                     item.Role == null || item.Role.Count == 0 || item.Role.Any(context.GetHttpContext().User.IsInRole))).Select(item => item.Name).OfType<string>(),
                 "PortalRole" => database.Get<Role>().Select(item => item.Name).OfType<string>(),
-                "DefaultRunOn" => database.Get<Computer>().Where(item => item.Type != ComputerType.Dynamic)
+                "DefaultRunOn" => database.Get<Computer>().Where(item => item.Type != ComputerType.ComputerOnly)
                     .Select(item => item.Name).OfType<string>().Concat(database.Get<ComputerGroup>().SelectMany(item => new[] { item + " (All)", item + " (Any)" })),
                 "SensitiveJobOutputKeys" => SensitiveDataRedactor.DefaultKeys,
                 _ => null
@@ -229,7 +234,7 @@ internal sealed class AdminSettingsGrpcService(
                                              value.IntegerValue is >= int.MinValue and <= int.MaxValue &&
                                             (!definition.HasMinimum ||
                                              value.IntegerValue >= definition.Minimum),
-                SettingValueType.Boolean => value.ValueCase == SettingValue.ValueOneofCase.BoolValue,
+                SettingValueType.Boolean => value.ValueCase == SettingValue.ValueOneofCase.BooleanValue,
                 _ => false
             };
             // Redacted values are placeholders returned on read and cannot be written back.
@@ -327,7 +332,7 @@ internal sealed class AdminSettingsGrpcService(
         if (canEdit) return;
         if (allowOneWay && gitSync.IsEnabled &&
             (await gitSettings.GetSettingsForComputerAsync(null))?.SyncBehavior == GitSyncBehavior.OneWay &&
-            configuration.GetSetting(ConfigurationSetting.HANodeId) != "Demo" &&
+            configuration.GetSetting(ConfigurationSetting.Mode) != "Demo" &&
             configuration.GetSetting(ConfigurationSetting.IsPSU) != "true" &&
             database.First<Computer>(item => item.Name == nodeName.GetNodeName()) is { ReadOnly: false } node &&
             node.DeploymentVersion == null)
@@ -592,7 +597,7 @@ internal sealed class AdminSettingsGrpcService(
     private async Task<bool> CanEditLicensesAsync() =>
         await CanEditAsync() || gitSync.IsEnabled &&
         (await gitSettings.GetSettingsForComputerAsync(null))?.SyncBehavior == GitSyncBehavior.OneWay &&
-        configuration.GetSetting(ConfigurationSetting.HANodeId) != "Demo" &&
+        configuration.GetSetting(ConfigurationSetting.Mode) != "Demo" &&
         configuration.GetSetting(ConfigurationSetting.IsPSU) != "true" &&
         database.First<Computer>(item => item.Name == nodeName.GetNodeName()) is { ReadOnly: false } node &&
         node.DeploymentVersion == null;
@@ -607,11 +612,11 @@ internal sealed class AdminSettingsGrpcService(
         string.IsNullOrEmpty(item.Version) ? item.Online ? "Online" : "Offline" :
         item.Type switch
         {
-            PowerShellUniversal.Models.LicenseType.Enterprise => "Enterprise",
-            PowerShellUniversal.Models.LicenseType.Trial => "Trial",
-            PowerShellUniversal.Models.LicenseType.Server => "Server",
-            PowerShellUniversal.Models.LicenseType.Global => "Global",
-            PowerShellUniversal.Models.LicenseType.Site => "Site",
+            PowerShellUniversal.Models.LicenseType.PowerShellUniversalEnterprise => "Enterprise",
+            PowerShellUniversal.Models.LicenseType.PowerShellUniversalTrial => "Trial",
+            PowerShellUniversal.Models.LicenseType.PowerShellUniversalServer => "Server",
+            PowerShellUniversal.Models.LicenseType.PowerShellUniversalGlobal => "Global",
+            PowerShellUniversal.Models.LicenseType.PowerShellUniversalSite => "Site",
             _ => "Unknown"
         };
 

@@ -395,7 +395,7 @@ internal sealed class AdminTerminalGrpcService(
     private async Task RequireAsync(string action, ServerCallContext context)
     {
         context.CancellationToken.ThrowIfCancellationRequested();
-        if (!license.IsLicensed() || features.IsFeatureDisabled(Features.Terminal)) throw Denied();
+        if (!license.IsLicensed() || features.IsFeatureDisabled(Features.Terminals)) throw Denied();
         if (!await AuthorizedAsync(action, context)) throw Denied();
     }
 

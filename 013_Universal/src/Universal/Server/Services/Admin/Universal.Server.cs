@@ -55,7 +55,7 @@ namespace Universal.Server.Services.Admin
                     if (!context.GetHttpContext().User.IsInRole("Administrator")) throw Denied();
                     options.Administrator = true;
                     break;
-                case Daldevel.PowerShellUniversal.Admin.V1.TerminalPurpose.DebugJob:
+                case Daldevel.PowerShellUniversal.Admin.V1.TerminalPurpose.Debugger:
                     var reference = AdminJobGrpcService.ParseJobId(request.JobId);
                     // The job can be found by numeric id or by run id. A zero id means the
                     // reference carried a run id instead.
@@ -64,7 +64,7 @@ namespace Universal.Server.Services.Admin
                     await RequireDebugAsync(job, context);
                     options.JobId = job.Id;
                     break;
-                case Daldevel.PowerShellUniversal.Admin.V1.TerminalPurpose.Definition:
+                case Daldevel.PowerShellUniversal.Admin.V1.TerminalPurpose.Automation:
                     await RequireAutomationAsync(context);
                     var definition = await _database.GetTable<PowerShellUniversal.Terminal>().GetAsync(AdminGrpc.ParseId(request.DefinitionId, "id")) ?? throw AdminGrpc.NotFound("Terminal");
                     if (!Allowed(definition, context)) throw Denied();
@@ -109,7 +109,7 @@ namespace Universal.Server.Services.Admin
             else if (info.InstanceId != null)
             {
                 var instance = await _database.GetTable<PowerShellUniversal.TerminalInstance>().GetAsync(info.InstanceId.Value);
-                if (instance != null && instance.Status != PowerShellUniversal.TerminalStatus.Completed)
+                if (instance != null && instance.Status != PowerShellUniversal.TerminalStatus.Terminated)
                 {
                     instance.Status = PowerShellUniversal.TerminalStatus.Idle;
                     instance.IdleTime = System.DateTime.UtcNow;
@@ -178,7 +178,7 @@ namespace Universal.Server.Services.Admin
                 // reports Failed and ends.
                 if (page.Truncated)
                 {
-                    await responseStream.WriteAsync(new Daldevel.PowerShellUniversal.Admin.V1.TerminalServerMessage { TerminalId = info.Id, StateChanged = new Daldevel.PowerShellUniversal.Admin.V1.TerminalStateChanged { State = sequence == 0 ? Daldevel.PowerShellUniversal.Admin.V1.TerminalState.Input : Daldevel.PowerShellUniversal.Admin.V1.TerminalState.Failed, ReasonCode = sequence == 0 ? "Terminal.PtyOutputTruncated" : "Terminal.PtyOutputExpired" } });
+                    await responseStream.WriteAsync(new Daldevel.PowerShellUniversal.Admin.V1.TerminalServerMessage { TerminalId = info.Id, StateChanged = new Daldevel.PowerShellUniversal.Admin.V1.TerminalStateChanged { State = sequence == 0 ? Daldevel.PowerShellUniversal.Admin.V1.TerminalState.Connected : Daldevel.PowerShellUniversal.Admin.V1.TerminalState.Failed, ReasonCode = sequence == 0 ? "Terminal.PtyOutputTruncated" : "Terminal.PtyOutputExpired" } });
                     if (sequence != 0) return;
                 }
                 foreach (var output in page.Output)
@@ -204,7 +204,7 @@ namespace Universal.Server.Services.Admin
                         Sequence = sequence,
                         StateChanged = new Daldevel.PowerShellUniversal.Admin.V1.TerminalStateChanged
                         {
-                            State = page.Failure == null ? Daldevel.PowerShellUniversal.Admin.V1.TerminalState.Completed : Daldevel.PowerShellUniversal.Admin.V1.TerminalState.Failed,
+                            State = page.Failure == null ? Daldevel.PowerShellUniversal.Admin.V1.TerminalState.Closed : Daldevel.PowerShellUniversal.Admin.V1.TerminalState.Failed,
                             ReasonCode = page.Failure ?? "",
                         },
                     });
@@ -253,7 +253,7 @@ namespace Universal.Server.Services.Admin
         {
             // An unlicensed server or a disabled terminal engine denies with PermissionDenied
             // before any permission lookup.
-            if (!_license.IsLicensed() || _features.IsFeatureDisabled(PowerShellUniversal.Features.TerminalEngine)) throw Denied();
+            if (!_license.IsLicensed() || _features.IsFeatureDisabled(PowerShellUniversal.Features.Terminals)) throw Denied();
             if (!await AuthorizedAsync("automation.terminals/execute", context)) throw Denied();
         }
 
@@ -288,7 +288,7 @@ namespace Universal.Server.Services.Admin
             => new Daldevel.PowerShellUniversal.Admin.V1.Terminal
             {
                 Resource = new Daldevel.PowerShellUniversal.Admin.V1.ResourceRef { Id = info.Id },
-                State = info.Closed ? Daldevel.PowerShellUniversal.Admin.V1.TerminalState.Completed : Daldevel.PowerShellUniversal.Admin.V1.TerminalState.Input,
+                State = info.Closed ? Daldevel.PowerShellUniversal.Admin.V1.TerminalState.Closed : Daldevel.PowerShellUniversal.Admin.V1.TerminalState.Connected,
                 Owner = info.Owner,
                 Environment = info.Environment,
                 CreatedAt = AdminGrpc.Timestamp(info.CreatedAt),

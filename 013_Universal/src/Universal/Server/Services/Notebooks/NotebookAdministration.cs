@@ -12,6 +12,10 @@ using PowerShellUniversal.Services;
 using Universal.Server.Services.Admin;
 using UniversalAutomation;
 using Identity = PowerShellUniversal.Identity;
+using Computer = PowerShellUniversal.Computer;
+using ExecutionEnvironment = PowerShellUniversal.ExecutionEnvironment;
+using Role = PowerShellUniversal.Role;
+using Variable = PowerShellUniversal.Variable;
 
 namespace Universal.Server.Services.Notebooks;
 
@@ -37,7 +41,7 @@ internal sealed class NotebookAdministration(IDatabase database, PowerShellUnive
 		// unrestricted variables, or a matching role.
 		options.Credentials.Add(database.Get<Variable>().Where(item => item.Type == "PSCredential" && !item.DisableRunAsSupport && (IsInRole(caller, "Administrator") || item.Role?.Any() != true || item.Role.Any(role => IsInRole(caller, role)))).Select(item => item.Name).OfType<string>());
 		// Offers nodes, gateways and the current node's own entry, which may have another type.
-		options.Computers.Add(database.Get<Computer>().Where(item => item.Type is ComputerType.Node or ComputerType.Gateway || item.Name == nodeName.GetNodeName()).Select(item => item.Name).OfType<string>());
+		options.Computers.Add(database.Get<Computer>().Where(item => item.Type is ComputerType.Server or ComputerType.Agent || item.Name == nodeName.GetNodeName()).Select(item => item.Name).OfType<string>());
 		options.Identities.Add(database.Get<Identity>().Select(item => item.Name).OfType<string>());
 		options.Roles.Add(database.Get<Role>().Select(item => item.Name).OfType<string>());
 		options.Tags.Add(database.Get<Tag>().Select(item => item.Name).OfType<string>());
@@ -308,7 +312,7 @@ internal sealed class NotebookAdministration(IDatabase database, PowerShellUnive
 					value = definition.DisplayType switch
 					{
 						ParameterType.Integer => int.Parse(supplied.Value, CultureInfo.InvariantCulture),
-						ParameterType.Bool => bool.Parse(supplied.Value),
+						ParameterType.Boolean => bool.Parse(supplied.Value),
 						ParameterType.DateTime => DateTime.Parse(supplied.Value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
 						ParameterType.StringArray => JsonSerializer.Deserialize<string[]>(supplied.Value) ?? throw new FormatException(),
 						ParameterType.SecureString => supplied.Value.ToSecureString(),
@@ -354,7 +358,7 @@ internal sealed class NotebookAdministration(IDatabase database, PowerShellUnive
 	/// </summary>
 	internal static string EditableParameter(JobParameter parameter) => parameter.DisplayType switch
 	{
-		ParameterType.Bool => parameter.BoolValue ? "true" : "false",
+		ParameterType.Boolean => parameter.BoolValue ? "true" : "false",
 		ParameterType.Integer => parameter.IntegerValue.ToString(CultureInfo.InvariantCulture),
 		ParameterType.DateTime => parameter.Value is null ? "" : parameter.DateValue.ToString("O", CultureInfo.InvariantCulture),
 		ParameterType.StringArray => JsonSerializer.Serialize(parameter.StringArrayValue?.ToArray() ?? []),
