@@ -77,7 +77,7 @@ public static class PinnedMenuCatalog
         Page("platform", "vaults", "Vaults", "platform/vaults", "lock", "platform.vaults") with { RequiresLicense = true },
         Page("platform", "modules", "Modules", "platform/modules", "build", "platform.modules"),
         Page("platform", "environments", "Environments", "platform/environments", "cloud-server", "platform.environments"),
-        Page("platform", "computers", "Computers", "platform/computers", "cluster", "platform.computers", "view"),
+        Page("platform", "computers", "Computers", "platform/computers", "cluster", "platform.computers") with { Access = "view" },
         Page("platform", "published-folders", "PublishedFolders", "platform/published-folders", "folder-open", "platform.publishedfolders") with { RequiresLicense = true },
         Page("platform", "middleware", "Middleware", "platform/middleware", "filter", "platform.middleware"),
         Page("platform", "tags", "Tags", "platform/tags", "tag", "platform.tags"),

@@ -108,7 +108,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
             if (paths is { Length: 1 })
             {
                 var script = (await RequireScheduledScriptsAsync(paths, context))[0];
-                result.RunOptions = await scriptRuns.GetScheduleParameterOptionsAsync(script, schedule, [], [], cancellationToken: context.CancellationToken);
+                result.RunOptions = await scriptRuns.GetScheduleParameterOptionsAsync(script, schedule, [], [], "", context.CancellationToken);
             }
         }
         if (includeParameters && schedule.ScheduleActionType == ScheduleActionType.Workflow)
@@ -146,7 +146,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
             result.ViewType = current is null ? "Folder" : identityService.GetIdentitySettings(current)?.SchedulesListView ?? "Folder";
         }
         result.DefaultTimeZone = DateTimeZoneProviders.Tzdb.GetSystemDefault().Id;
-        result.RunOptions = script is null ? new JobRunOptions() : await scriptRuns.GetScheduleParameterOptionsAsync(script, cancellationToken: context.CancellationToken);
+        result.RunOptions = script is null ? new JobRunOptions() : await scriptRuns.GetScheduleParameterOptionsAsync(script, null, [], [], "", context.CancellationToken);
         var roles = context.GetHttpContext().User.GetRoles().ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Secrets are listed only when stored in a vault, typed as string, and either open to all
         // roles or shared with one of the caller's roles.

@@ -57,34 +57,34 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         if (existing is not null && actionType != existing.ScheduleActionType)
             throw AdminGrpc.Invalid("ScheduleInvalidFields");
         var model = existing is null ? new pshost.Schedule { ScheduleActionType = actionType } : CopySchedule(existing);
-        if (Path(request, "resource.name")) model.Name = hub.Resource.Name;
+        if (ShouldUpdate(existing, request.UpdateMask, "resource.name")) model.Name = hub.Resource.Name;
         if (existing is null || model.Name != existing.Name)
             await RequireSchedulePermissionAsync(existing is null ? "create" : "update", context, model.Name);
-        if (Path(request, "description")) model.Description = hub.Description;
-        if (Path(request, "folder")) model.Folder = EmptyScheduleValue(hub.Folder);
-        if (Path(request, "available_in_branches")) model.AvailableInBranch = hub.AvailableInBranches.ToList();
+        if (ShouldUpdate(existing, request.UpdateMask, "description")) model.Description = hub.Description;
+        if (ShouldUpdate(existing, request.UpdateMask, "folder")) model.Folder = EmptyScheduleValue(hub.Folder);
+        if (ShouldUpdate(existing, request.UpdateMask, "available_in_branches")) model.AvailableInBranch = hub.AvailableInBranches.ToList();
         // An empty script_paths list in the mask leaves the script fields alone and lets script_id
         // apply instead. One path goes to Script and several go to Scripts, and the other field is
         // always nulled.
-        if (Path(request, "script_paths") && hub.ScriptPaths.Count > 0)
+        if (ShouldUpdate(existing, request.UpdateMask, "script_paths") && hub.ScriptPaths.Count > 0)
         {
             model.Script = hub.ScriptPaths.Count == 1 ? hub.ScriptPaths[0] : null;
             model.Scripts = hub.ScriptPaths.Count > 1 ? hub.ScriptPaths.ToList() : null;
         }
-        else if (Path(request, "script_id") && !string.IsNullOrWhiteSpace(hub.ScriptId))
+        else if (ShouldUpdate(existing, request.UpdateMask, "script_id") && !string.IsNullOrWhiteSpace(hub.ScriptId))
         {
             model.Script = (await RequireScheduleScriptAsync(hub.ScriptId, context)).FullPath;
             model.Scripts = null;
         }
-        if (Path(request, "workflow")) model.Workflow = EmptyScheduleValue(hub.Workflow);
+        if (ShouldUpdate(existing, request.UpdateMask, "workflow")) model.Workflow = EmptyScheduleValue(hub.Workflow);
         pshost.Script[] scripts = [];
-        Workflow? workflow = null;
+        PowerShellUniversal.Models.Workflows.Workflow? workflow = null;
         if (model.ScheduleActionType == pshost.ScheduleActionType.Script)
         {
             // Paths are written again from the resolved scripts, so the saved value uses each
             // script's FullPath rather than the client's spelling.
             scripts = await RequireScheduledScriptsAsync(model.GetScriptPaths(), context, true);
-            if (Path(request, "script_paths"))
+            if (ShouldUpdate(existing, request.UpdateMask, "script_paths"))
             {
                 model.Script = scripts.Length == 1 ? scripts[0].FullPath : null;
                 model.Scripts = scripts.Length > 1 ? scripts.Select(item => item.FullPath ?? "").ToList() : null;
@@ -103,23 +103,23 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
             await RequireScheduleTestAsync(model.GetScriptPaths(), context);
             model.Workflow = null;
         }
-        if (Path(request, "time_zone")) model.TimeZoneString = EmptyScheduleValue(hub.TimeZone);
-        if (Path(request, "enabled")) model.Paused = !hub.Enabled;
-        if (Path(request, "archive_job_after_completion")) model.ArchiveJobAfterCompletion = hub.ArchiveJobAfterCompletion;
-        if (Path(request, "environment")) model.Environment = DefaultScheduleValue(hub.Environment);
-        if (Path(request, "credential")) model.Credential = DefaultScheduleValue(hub.Credential);
-        if (Path(request, "computer_id")) model.Computer = EmptyScheduleValue(hub.ComputerId);
-        if (Path(request, "computer_group_id")) model.ComputerGroup = EmptyScheduleValue(hub.ComputerGroupId);
-        if (Path(request, "timeout")) model.Timeout = hub.Timeout;
-        if (Path(request, "condition")) model.Condition = EmptyScheduleValue(hub.Condition);
-        if (Path(request, "random_delay")) model.RandomDelay = hub.RandomDelay;
-        if (Path(request, "random_delay_maximum")) model.RandomDelayMaximum = hub.RandomDelayMaximum;
+        if (ShouldUpdate(existing, request.UpdateMask, "time_zone")) model.TimeZoneString = EmptyScheduleValue(hub.TimeZone);
+        if (ShouldUpdate(existing, request.UpdateMask, "enabled")) model.Paused = !hub.Enabled;
+        if (ShouldUpdate(existing, request.UpdateMask, "archive_job_after_completion")) model.ArchiveJobAfterCompletion = hub.ArchiveJobAfterCompletion;
+        if (ShouldUpdate(existing, request.UpdateMask, "environment")) model.Environment = DefaultScheduleValue(hub.Environment);
+        if (ShouldUpdate(existing, request.UpdateMask, "credential")) model.Credential = DefaultScheduleValue(hub.Credential);
+        if (ShouldUpdate(existing, request.UpdateMask, "computer_id")) model.Computer = EmptyScheduleValue(hub.ComputerId);
+        if (ShouldUpdate(existing, request.UpdateMask, "computer_group_id")) model.ComputerGroup = EmptyScheduleValue(hub.ComputerGroupId);
+        if (ShouldUpdate(existing, request.UpdateMask, "timeout")) model.Timeout = hub.Timeout;
+        if (ShouldUpdate(existing, request.UpdateMask, "condition")) model.Condition = EmptyScheduleValue(hub.Condition);
+        if (ShouldUpdate(existing, request.UpdateMask, "random_delay")) model.RandomDelay = hub.RandomDelay;
+        if (ShouldUpdate(existing, request.UpdateMask, "random_delay_maximum")) model.RandomDelayMaximum = hub.RandomDelayMaximum;
         // Timing is rebuilt only when a timing field is in the mask. A time_zone change also
         // counts for a one-time schedule, because its local run time depends on the zone.
-        if (existing is not null && !Path(request, "kind") && !Path(request, "cron_expression") &&
-            !Path(request, "delay_seconds") && !Path(request, "one_time_local") && !Path(request, "simple_frequency") &&
-            !Path(request, "minute") && !Path(request, "hour") && !Path(request, "day_of_month") &&
-            !Path(request, "days") && !Path(request, "months") && (existing?.OneTime is null || !Path(request, "time_zone")))
+        if (existing is not null && !ShouldUpdate(existing, request.UpdateMask, "kind") && !ShouldUpdate(existing, request.UpdateMask, "cron_expression") &&
+            !ShouldUpdate(existing, request.UpdateMask, "delay_seconds") && !ShouldUpdate(existing, request.UpdateMask, "one_time_local") && !ShouldUpdate(existing, request.UpdateMask, "simple_frequency") &&
+            !ShouldUpdate(existing, request.UpdateMask, "minute") && !ShouldUpdate(existing, request.UpdateMask, "hour") && !ShouldUpdate(existing, request.UpdateMask, "day_of_month") &&
+            !ShouldUpdate(existing, request.UpdateMask, "days") && !ShouldUpdate(existing, request.UpdateMask, "months") && (existing?.OneTime is null || !ShouldUpdate(existing, request.UpdateMask, "time_zone")))
         {
             // No schedule timing fields in the canonical update mask; reuse existing timing values.
         }
@@ -128,11 +128,11 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
             // A new schedule starts from the request. An update starts from the stored timing, so
             // unmasked timing fields keep their values.
             var current = existing is null ? hub.Clone() : MapScriptSchedule(existing, []);
-            if (Path(request, "kind")) current.Kind = hub.Kind;
-            if (Path(request, "cron_expression")) current.CronExpression = hub.CronExpression;
-            if (Path(request, "delay_seconds")) current.DelaySeconds = hub.DelaySeconds;
-            if (Path(request, "one_time_local")) current.OneTimeLocal = hub.OneTimeLocal;
-            if (Path(request, "simple_frequency"))
+            if (ShouldUpdate(existing, request.UpdateMask, "kind")) current.Kind = hub.Kind;
+            if (ShouldUpdate(existing, request.UpdateMask, "cron_expression")) current.CronExpression = hub.CronExpression;
+            if (ShouldUpdate(existing, request.UpdateMask, "delay_seconds")) current.DelaySeconds = hub.DelaySeconds;
+            if (ShouldUpdate(existing, request.UpdateMask, "one_time_local")) current.OneTimeLocal = hub.OneTimeLocal;
+            if (ShouldUpdate(existing, request.UpdateMask, "simple_frequency"))
             {
                 current.SimpleFrequency = hub.SimpleFrequency;
                 // Switching to a simple frequency raises DayOfMonth to at least 1, so a cleared
@@ -140,13 +140,13 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
                 // still overrides it below.
                 if (current.DayOfMonth < 1) current.DayOfMonth = 1;
             }
-            if (Path(request, "minute")) current.Minute = hub.Minute;
-            if (Path(request, "hour")) current.Hour = hub.Hour;
-            if (Path(request, "day_of_month")) current.DayOfMonth = hub.DayOfMonth;
+            if (ShouldUpdate(existing, request.UpdateMask, "minute")) current.Minute = hub.Minute;
+            if (ShouldUpdate(existing, request.UpdateMask, "hour")) current.Hour = hub.Hour;
+            if (ShouldUpdate(existing, request.UpdateMask, "day_of_month")) current.DayOfMonth = hub.DayOfMonth;
             // Repeated fields are replaced, not merged, so an empty list in the mask clears the
             // days.
-            if (Path(request, "days")) { current.Days.Clear(); current.Days.Add(hub.Days); }
-            if (Path(request, "months")) { current.Months.Clear(); current.Months.Add(hub.Months); }
+            if (ShouldUpdate(existing, request.UpdateMask, "days")) { current.Days.Clear(); current.Days.Add(hub.Days); }
+            if (ShouldUpdate(existing, request.UpdateMask, "months")) { current.Months.Clear(); current.Months.Add(hub.Months); }
             ApplyScheduleTiming(model, current);
         }
         // This normalises environment and credential even when they are not in the mask, so stored
@@ -157,17 +157,17 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         ValidateScriptSchedule(model, existing, context);
         // Names are looked up only when the field was in the mask. Values that are unchanged or
         // defaulted to null skip the database check.
-        if (Path(request, "environment") && model.Environment is not null &&
-            !_database.Get<pshost.ExecutionEnvironment>().Any(item => item.Name == model.Environment))
+        if (ShouldUpdate(existing, request.UpdateMask, "environment") && model.Environment is not null &&
+            !database.Get<pshost.ExecutionEnvironment>().Any(item => item.Name == model.Environment))
             throw AdminGrpc.Invalid("ScheduleInvalidEnvironment");
-        if (Path(request, "credential") && model.Credential is not null &&
-            !_database.Get<pshost.Variable>().Where(item => item.VariableType == pshost.VariableType.PSCredential).Any(item => item.Name == model.Credential))
+        if (ShouldUpdate(existing, request.UpdateMask, "credential") && model.Credential is not null &&
+            !database.Get<pshost.Variable>().Where(item => item.Type == "PSCredential").Any(item => item.Name == model.Credential))
             throw AdminGrpc.Invalid("ScheduleInvalidCredential");
-        if (Path(request, "computer_id") && model.Computer is not null && !ValidScheduleComputer(model.Computer))
+        if (ShouldUpdate(existing, request.UpdateMask, "computer_id") && model.Computer is not null && !ValidScheduleComputer(model.Computer))
             throw AdminGrpc.Invalid("ScheduleInvalidComputer");
         // Parameters are processed on create, or on update only when the mask includes
         // "parameters".
-        if (Path(request, "parameters") || existing is null)
+        if (ShouldUpdate(existing, request.UpdateMask, "parameters") || existing is null)
         {
             if (workflow is not null)
             {
@@ -203,7 +203,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
                     throw AdminGrpc.Invalid("ScheduleParametersWouldBeLost");
             }
             else if (hub.RunOptions is not null)
-                model.Parameters = await _scheduleParameterService.MergeScheduleParametersAsync(scripts[0], existing, hub.RunOptions.Parameters.Select(parameter => new JobRunParameterValue { Name = parameter.Name, Value = parameter.Value, Variable = parameter.Variable, IsVariable = parameter.IsVariable }), request.ChangedParameterNames, hub.RunOptions.ParameterSet, context.CancellationToken, false);
+                model.Parameters = await scriptRuns.MergeScheduleParametersAsync(scripts[0], existing, hub.RunOptions.Parameters.Select(parameter => new JobRunParameterValue { Name = parameter.Name, Value = parameter.Value, Variable = parameter.Variable, IsVariable = parameter.IsVariable }), request.ChangedParameterNames, hub.RunOptions.ParameterSet, context.CancellationToken, false);
             else if (hub.Parameters.Count > 0)
             {
                 // The untyped map can only express string values, so it is refused when stored
@@ -217,10 +217,10 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         // from the copy also cause a rejection.
         if (scripts.Length > 1 && model.Parameters?.Count > 0)
             throw AdminGrpc.Invalid("ScheduleParametersWouldBeLost");
-        var identity = await _identityService.GetIdentityAsync();
+        var identity = await identityService.GetIdentityAsync();
         // Every save records the calling identity, whether it is a create or an update.
         model.Identity = identity.Name;
-        var saved = existing is null ? await _scheduleService.CreateAsync(model) : await _scheduleService.UpdateAsync(model);
+        var saved = existing is null ? await scheduleService.CreateAsync(model) : await scheduleService.UpdateAsync(model);
         return await ProjectScheduleAsync(saved, context, true);
     }
 }

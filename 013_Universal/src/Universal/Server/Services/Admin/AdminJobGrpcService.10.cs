@@ -11,13 +11,13 @@ namespace Universal.Server.Services.Admin
         /// Grants access only if the authorization provider says so: a missing provider always
         /// denies, and the security context is preferred over the web identity.
         /// </summary>
-        private async Task<bool> IsJobAuthorized(string permission, ServerCallContext context)
+        private async Task<bool> HasPermissionAsync(ServerCallContext context, string permission)
         {
-            if (authorizationProvider == null)
+            if (_pipelinePermissionHandler == null)
             {
                 return false;
             }
-            SecurityContext? current = securityContextAccessor?.Current;
+            SecurityContext? current = _requestAccessor?.Current;
             if (current != null)
             {
                 var identity = current.Identity;
@@ -30,14 +30,14 @@ namespace Universal.Server.Services.Admin
                         if (permissions != null)
                         {
                             // Synchronous check against the context's own permission set.
-                            return authorizationProvider.IsAuthorized(name, permissions, permission);
+                            return _pipelinePermissionHandler.IsAuthorized(name, permissions, permission);
                         }
                     }
                 }
             }
             // Any missing context, identity, name or permission set falls back here to the
             // caller's HTTP user.
-            return await authorizationProvider.IsAuthorized(context.GetHttpContext().User, permission, null);
+            return await _pipelinePermissionHandler.IsAuthorized(context.GetHttpContext().User, permission, null);
         }
     }
 }

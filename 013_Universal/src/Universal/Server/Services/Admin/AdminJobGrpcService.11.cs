@@ -65,8 +65,8 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
             var paged = AdminGrpc.Page(request.Page);
             JobPagedViewModel model = new()
             {
-                Skip = paged.Skip,
-                Take = paged.Take,
+                Skip = paged.Offset,
+                Take = paged.Limit,
                 OrderBy = nameof(Job.Id),
                 OrderDirection = OrderDirection.Descending,
                 Archived = true
@@ -83,8 +83,8 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
                 {
                     TotalCount = totalCount,
                     TotalCountIsExact = isExact,
-                    ContinuationToken = items.Length == paged.Take && totalCount > (long)paged.Skip + paged.Take
-                        ? (paged.Skip + paged.Take).ToString()
+                    ContinuationToken = items.Length == paged.Limit && totalCount > (long)paged.Offset + paged.Limit
+                        ? (paged.Offset + paged.Limit).ToString()
                         : ""
                 },
                 Jobs = { items.Select(Map) }

@@ -20,10 +20,10 @@ namespace Universal.Server.Services.Admin;
 
 internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 {
-    public async Task<UploadJobParameterResponse> UploadJobParameter(
+    private async Task<UploadJobParameterResponse> UploadParameterAsync(
+        Job job,
         UploadJobParameterRequest request,
-        ServerCallContext context,
-        Job job
+        ServerCallContext context
     )
     {
         if (job.Type != JobType.Script)
@@ -103,7 +103,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
                 : parameter.Type switch
                 {
                     "System.Boolean" or "System.Management.Automation.SwitchParameter" => PowerShellUniversal.ParameterType.Boolean,
-                    "System.Int32" => PowerShellUniversal.ParameterType.Int32,
+                    "System.Int32" => PowerShellUniversal.ParameterType.Integer,
                     "System.DateTime" => PowerShellUniversal.ParameterType.DateTime,
                     "System.String[]" => PowerShellUniversal.ParameterType.StringArray,
                     "System.Security.SecureString" => PowerShellUniversal.ParameterType.SecureString,

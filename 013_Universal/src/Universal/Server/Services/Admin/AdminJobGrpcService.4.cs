@@ -236,7 +236,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
     internal async Task<JobRunOptions> GetPortalParametersAsync(Script script,
         IEnumerable<JobRunParameterValue> values, string parameterSet, ServerCallContext context)
     {
-        var defaults = await this.BuildRunOptionsAsync(new PowerShellUniversal.Job
+        var defaults = await this.GetJobRunOptionsAsync(new PowerShellUniversal.Job
         {
             ScriptFullPath = script.FullPath
         }, context.CancellationToken);
@@ -345,7 +345,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         {
             ScriptFullPath = script.FullPath
         };
-        var defaults = await this.BuildRunOptionsAsync(job, context.CancellationToken);
+        var defaults = await this.GetJobRunOptionsAsync(job, context.CancellationToken);
         // This call runs only for its permission checks and throws when a reference is not
         // allowed. Its trimmed result is discarded, and the run instead takes environment and
         // credential from the unfiltered defaults.

@@ -14,7 +14,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 {
 	private async Task<JobRunOptions> ResolveRunParametersAsync(Job job, IEnumerable<JobRunParameterValue> supplied, string requestedSet, CancellationToken cancellationToken)
 	{
-		JobRunOptions options = await BuildRunOptionsAsync(job, cancellationToken);
+		JobRunOptions options = await GetJobRunOptionsAsync(job, cancellationToken);
 		options.ParameterSet = string.IsNullOrWhiteSpace(requestedSet) ? options.DefaultParameterSet : requestedSet;
 		JobRunParameterValue[] values = supplied.ToArray();
 		// Names are compared without case, so "Path" and "path" count as a duplicate and the whole
@@ -42,7 +42,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 		}
 		ScriptParameter[] staticDefinitions = SelectDefinitions(script.ScriptParameters ?? [], options.ParameterSet);
 		JobRunOptions staticOptions = new JobRunOptions { ParameterSet = options.ParameterSet };
-		AddParameterDescriptors(staticOptions, staticDefinitions, [], staticOnly: true);
+		AddParameterDescriptors(staticOptions, staticDefinitions, [], evaluateDefaults: true);
 		HashSet<string> staticNames = staticDefinitions.Select(parameter => parameter.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
 		List<JobRunParameterValue> staticValues = values.Where(parameter => staticNames.Contains(parameter.Name)).ToList();
 		AddMissingDefaults(staticValues, staticOptions.Parameters);
@@ -52,9 +52,9 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 			options.ParameterSet,
 			staticDefinitions,
 			job.Id,
-			skipPsConsoleSwitches: false,
-			decryptSecureString: false,
-			scriptId: job.Id == 0 ? script.Id : 0
+			validateRequired: false,
+			validateValues: false,
+			sourceScriptId: job.Id == 0 ? script.Id : 0
 		);
 		cancellationToken.ThrowIfCancellationRequested();
 		ScriptParameter[] dynamicDefinitions = [];
@@ -78,7 +78,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 			throw AdminGrpc.Invalid("job.invalid_parameter_set");
 		ScriptParameter[] definitions = staticDefinitions.Concat(dynamicDefinitions).ToArray();
 		JobRunOptions resolvedOptions = new JobRunOptions { ParameterSet = options.ParameterSet };
-		AddParameterDescriptors(resolvedOptions, definitions, staticParameters, staticOnly: true);
+		AddParameterDescriptors(resolvedOptions, definitions, staticParameters, evaluateDefaults: true);
 		HashSet<string> names = definitions.Select(parameter => parameter.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
 		List<JobRunParameterValue> filteredValues = values.Where(parameter => names.Contains(parameter.Name)).ToList();
 		AddMissingDefaults(filteredValues, resolvedOptions.Parameters);
@@ -88,14 +88,14 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 			options.ParameterSet,
 			definitions,
 			job.Id,
-			skipPsConsoleSwitches: false,
-			decryptSecureString: false,
-			scriptId: job.Id == 0 ? script.Id : 0
+			validateRequired: false,
+			validateValues: false,
+			sourceScriptId: job.Id == 0 ? script.Id : 0
 		);
 		// The descriptors are rebuilt from the combined static and dynamic definitions so the
 		// response carries the resolved values rather than the initial ones.
 		options.Parameters.Clear();
-		AddParameterDescriptors(options, definitions, jobParameters, staticOnly: true);
+		AddParameterDescriptors(options, definitions, jobParameters, evaluateDefaults: true);
 		cancellationToken.ThrowIfCancellationRequested();
 		return options;
 	}
@@ -199,7 +199,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 		CancellationToken cancellationToken,
 		bool forTrigger = false)
 	{
-		JobRunOptions options = await BuildRunOptionsAsync(new Job { ScriptFullPath = script.FullPath, Type = JobType.Script }, cancellationToken);
+		JobRunOptions options = await GetJobRunOptionsAsync(new Job { ScriptFullPath = script.FullPath, Type = JobType.Script }, cancellationToken);
 		string effectiveSet = string.IsNullOrWhiteSpace(parameterSet) ? options.DefaultParameterSet : parameterSet;
 		List<JobParameter> parameters = ScheduleJobParameters(script, existing).ToList();
 		JobRunParameterValue[] values = supplied.ToArray();

@@ -86,36 +86,8 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
         return result;
     }
 
-    private IEnumerable<JobParameter> ScheduleJobParameters(Script script, Schedule? existing)
-    {
-        var changedAt = existing?.ParametersChangedAt ?? existing?.DateCreated ?? new DateTime(1753, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-        foreach (var parameter in existing?.Parameters ?? [])
-        {
-            yield return new() { Name = parameter.Name, Type = parameter.Type,
-                DisplayType = Enum.Parse<ParameterType>(parameter.DisplayType),
-                Value = parameter.IsLocked ? parameter.Value : ScheduleParameterRunValue.Require(changedAt,
-                    parameter.ValueChangedAt, parameter.ValueChangedTimestamp, parameter.Value)?.Value,
-                FileId = long.TryParse(parameter.Value, out var fileId) && Database.GetTable<PSUFile>().Get(fileId) != null ? fileId : null,
-                IsVariable = parameter.Variable };
-        }
-        foreach (var parameter in script.ScriptParameters)
-        {
-            var type = PowerShellUniversal.ScriptParameterType.Get(parameter.Type);
-            var displayType = ScriptParameterType.Get(type);
-            // A PSCredential-typed credential parameter is shown as Text.
-            if (displayType == ParameterType.Credential && type.IsPSCredential)
-            {
-                displayType = ParameterType.String;
-            }
-            yield return new()
-            {
-                Name = parameter.Name,
-                Type = type.Name,
-                DisplayType = displayType,
-                Value = parameter.DefaultValue
-            };
-        }
-    }
+    private IEnumerable<JobParameter> ScheduleJobParameters(Script script, Schedule? existing) => ToJobParameters(existing, script);
+
     private List<JobParameter> MergeEditableScheduleValues(List<JobParameter> saved, IEnumerable<JobRunParameterValue> values,
         IEnumerable<JobRunParameter> definitions, long scriptId, long scheduleId, bool validateValues, bool forTrigger = false)
     {
@@ -160,7 +132,7 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
             }
             else
             {
-                parameter = BuildParameters(value, definition, "", null, 0, false, validateValues).FirstOrDefault() ?? new()
+                parameter = BuildParameters([value], [definition], "", null, 0, false, validateValues).FirstOrDefault() ?? new()
                     { Name = definition.Name, Type = definition.Type, DisplayType = Enum.Parse<ParameterType>(definition.DisplayType) };
             }
             // Every same-named entry is dropped, whether from the stored schedule or the script
@@ -266,21 +238,7 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
         return new() { FileId = file.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) };
     }
 
-    private async Task<Job> RequireScriptRunAsync(string scriptId, ServerCallContext context)
-    {
-        if (!long.TryParse(scriptId, out var id))
-        {
-            throw AdminGrpc.Invalid("job.invalid_script");
-        }
-        var job = Database.Jobs.FirstOrDefault(job => job.ScriptId == id);
-        // Unknown scripts and scripts the caller may not run both report NotFound, so the two
-        // cases look the same.
-        if (job == null || !await Scripts.GetScriptCanRunAsync(job.ScriptFullPath, context.GetHttpContext().User))
-        {
-            throw AdminGrpc.NotFound("Script");
-        }
-        return job;
-    }
+    private Task<Job> RequireScriptRunAsync(string scriptId, ServerCallContext context) => ManualJobAsync(scriptId, context);
 
     private JobRunOptions AddScriptDescription(JobRunOptions options, Job job)
     {
@@ -299,7 +257,7 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
     internal async Task<JobRunOptions> GetScriptRunOptionsAsync(string scriptId, ServerCallContext context)
     {
         var job = await RequireScriptRunAsync(scriptId, context);
-        return AddScriptDescription(await BuildRunOptionsAsync(job, context.CancellationToken), job);
+        return AddScriptDescription(await GetJobRunOptionsAsync(job, context.CancellationToken), job);
     }
 
     internal async Task<JobRunOptions> ResolveScriptRunParametersAsync(ScriptRunParametersRequest request, ServerCallContext context)

@@ -94,16 +94,16 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
             : (await _data.GetJobParameter(new JobIdRequest(job.Id))).ToArray();
 
         var scriptParameters = (script.ScriptParameters ?? new List<ScriptParameter>()).ToList();
-        if (parserParameters != null)
+        if (_parameterParser != null)
         {
             // Dynamic parameters are resolved against the job's stored values, so the sets offered
             // can depend on what was entered before. Only sets the script accepts are added.
-            var dynamic = parserParameters.GetDynamicParameters(script, ParserParameters(jobParameters));
+            var dynamic = _parameterParser.GetDynamicParameters(script, ParserParameters(jobParameters));
             scriptParameters.AddRange(dynamic.Parameters);
             options.ParameterSets.Add(dynamic.ParameterSets.Where(name => script.IsValidParameterSet(name)));
         }
 
-        AddParameterDescriptors(options, scriptParameters, jobParameters, includeValues: true);
+        AddParameterDescriptors(options, scriptParameters, jobParameters, evaluateDefaults: true);
 
         var environments = (await Database.GetTable<ExecutionEnvironment>().WhereAsync(environment => !environment.Disabled)).ToArray();
         options.Environments.Add(environments.Select(environment => new Daldevel.PowerShellUniversal.Admin.V1.JobRunEnvironment

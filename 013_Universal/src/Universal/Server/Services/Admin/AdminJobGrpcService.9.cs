@@ -52,7 +52,7 @@ namespace Universal.Server.Services.Admin
                 }
                 : null;
 
-            foreach (var parameter in await dataService.GetJobParameter(new JobIdRequest(job.Id)))
+            foreach (var parameter in await _data.GetJobParameter(new JobIdRequest(job.Id)))
             {
                 // Script parameter names match case-insensitively, and the script's declared type
                 // wins over the stored one. A missing script leaves only the stored values.
@@ -71,7 +71,7 @@ namespace Universal.Server.Services.Admin
             // Error numbers are 1-based positions after sorting by timestamp, with id breaking
             // ties, so the same error keeps the same number on every call.
             var errors = await Database.GetTable<JobOutput>()
-                .WhereAsync(output => output.JobId == job.Id && output.Type == OutputType.Error);
+                .WhereAsync(output => output.JobId == job.Id && output.Type == JobOutputType.Error);
 
             var orderedErrors = errors.ToEnumerable()
                 .OrderBy(output => output.Timestamp)
@@ -84,7 +84,7 @@ namespace Universal.Server.Services.Admin
             {
                 // Only the first incomplete feedback request becomes the prompt; answered ones are
                 // skipped.
-                var feedback = (await dataService.GetJobFeedback(new JobIdRequest(job.Id))).Value?.FirstOrDefault(p => !p.Complete);
+                var feedback = (await _data.GetJobFeedback(new JobIdRequest(job.Id))).Value?.FirstOrDefault(p => !p.Complete);
 
                 if (feedback != null)
                     response.Prompt = MapPrompt(job, feedback);
@@ -117,7 +117,7 @@ namespace Universal.Server.Services.Admin
 
             if (request.IncludePipeline)
             {
-                foreach (var output in await dataService.GetJobPipelineOutput(new JobIdRequest(job.Id)))
+                foreach (var output in await _data.GetJobPipelineOutput(new JobIdRequest(job.Id)))
                 {
                     // A failure in one pipeline record sets an error code but keeps nodes already
                     // added and lets later records be parsed; cancellation is not caught and still
@@ -134,7 +134,7 @@ namespace Universal.Server.Services.Admin
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        logger.LogWarning(ex, "Failed to parse pipeline output for admin job {JobId}.", job.Id);
+                        _logger.LogWarning(ex, "Failed to parse pipeline output for admin job {JobId}.", job.Id);
                         response.PipelineError = "job.pipeline_parse_error";
                     }
                 }
@@ -161,9 +161,9 @@ namespace Universal.Server.Services.Admin
                 response.AgentModel = agent?.Model ?? string.Empty;
             }
 
-            if (request.IncludeWorkflow && job.Type == JobType.Workflow && workflowVisualizationService != null)
+            if (request.IncludeWorkflow && job.Type == JobType.Workflow && _workflowVisualizerService != null)
             {
-                response.Workflow = MapWorkflow(await workflowVisualizationService.GetVisualizationAsync(job.ScriptFullPath ?? string.Empty, job.Id, context.CancellationToken));
+                response.Workflow = MapWorkflow(await _workflowVisualizerService.GetVisualizationAsync(job.ScriptFullPath ?? string.Empty, job.Id, context.CancellationToken));
             }
 
             // Checked again so a call cancelled during the lookups does not return a partial

@@ -37,7 +37,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
   {
     var job = await FindJobAsync(request.Id);
     await RequireRerunAsync(job, context);
-    var options = await BuildRunOptionsAsync(job, context.CancellationToken);
+    var options = await GetJobRunOptionsAsync(job, context.CancellationToken);
     return options;
   }
 
