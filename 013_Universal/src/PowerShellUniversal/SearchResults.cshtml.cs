@@ -60,7 +60,7 @@ namespace PowerShellUniversal
             // compared against the upper-cased script name, so it must already be upper-case to
             // match.
             Expression<Func<Job, bool>> jobFilter = job =>
-                (search == null || Normalize(job.ScriptName).Contains(search)) &&
+                (search == null || job.ScriptFullPath.ToUpper().Contains(search)) &&
                 (
                     canReadAllScripts ||
                     (job.ReadPermission != null && job.ReadPermission != string.Empty && readableCustomPermissions.Contains(job.ReadPermission)) ||

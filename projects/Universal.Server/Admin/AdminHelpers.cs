@@ -87,3 +87,18 @@ namespace Universal.Server.Services.Admin
         internal const string AdminConsoleChoiceUnavailable = nameof(AdminConsoleChoiceUnavailable);
     }
 }
+
+namespace PowerShellUniversal
+{
+    /// <summary>Whole-table queries in the form the search code runs them.</summary>
+    public static class DatabaseQueryExtensions
+    {
+        /// <summary>Runs a query over the table of T that gives a list of values.</summary>
+        public static Task<IEnumerable<string>> All<T>(this IDatabase database, Func<IQueryable<T>, Task<IEnumerable<string>>> query) where T : IModel =>
+            database.GetTable<T>().QuerySingleAsync(query);
+
+        /// <summary>Runs a query over the table of T and returns the rows it selects.</summary>
+        public static Task<List<T>> All<T>(this IDatabase database, Func<IQueryable<T>, IQueryable<T>> query) where T : IModel =>
+            database.GetTable<T>().QuerySingleAsync(rows => Task.FromResult(query(rows).ToList()));
+    }
+}

@@ -14,8 +14,8 @@ namespace PowerShellUniversal.Services;
 public sealed record GrpcResourcePermission(
     GrpcPermissionKind Kind,
     string Permission,
-    string? ResourceResolver,
-    string? FineGrainedPermissionCheck)
+    string? ResourceResolver = null,
+    string? FineGrainedPermissionCheck = null)
 {
     /// <summary>The "no permission" sentinel.</summary>
     public static GrpcResourcePermission None { get; } =

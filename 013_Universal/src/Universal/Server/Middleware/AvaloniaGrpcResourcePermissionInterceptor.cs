@@ -525,7 +525,7 @@ internal sealed class AvaloniaGrpcResourcePermissionInterceptor : Interceptor
     private static HashSet<string> CreateExplicitlyUnrestrictedGrpcServices()
     {
         var services = new HashSet<string>(StringComparer.Ordinal);
-        var binder = new GrpcServiceBinder();
+        var binder = new UniversalServiceBinder();
 
         foreach (var contractType in new[] { typeof(IClientGrpc), typeof(IModuleService), typeof(IGitSettingsService) })
         {

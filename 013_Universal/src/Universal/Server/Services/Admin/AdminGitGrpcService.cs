@@ -213,7 +213,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
 
     private Task<bool> CanEditAsync() => AdminConsoleEditability.CanEditAsync(_configuration, _gitSync, _gitSettings, _nodeName, _database);
 
-    private bool IsDemo() => _configuration.GetSetting(ConfigurationSetting.Mode) == nameof(AppRunMode.Demo);
+    private bool IsDemo() => _configuration.GetSetting(ConfigurationSetting.Mode) == "Demo";
 
     /// <summary>
     /// Editing needs all of the following: not demo mode, ReadOnlyMode not set to the exact string
@@ -701,7 +701,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
 
         using (BeginAuditScope(context))
         {
-            await _files.WriteAllTextAsync(fullPath, content, append: false);
+            await _files.WriteAllTextAsync(fullPath, content);
         }
         // Reads the file back so the returned revision matches what is on disk.
         var written = await ReadConflictContentAsync(fullPath);
@@ -826,7 +826,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
                     Name = GitIgnorePath,
                     IsLeaf = true,
                     Content = content,
-                }, file.ETag, allowAdditionalExtensions: true);
+                }, file.ETag, allowCreate: true);
                 if (result is null)
                 {
                     throw new RpcException(new Status(StatusCode.Aborted, "EditorConflict"));
@@ -1469,8 +1469,8 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
         var page = _gitService.GetCommits(new() { Skip = skip, Take = take });
         context.CancellationToken.ThrowIfCancellationRequested();
         // The count comes from the returned data, so the continuation token stops at a short page.
-        var response = new GitCommitList { Page = Paging(skip, page.Data?.Count() ?? 0, page.Total) };
-        foreach (var commit in page.Data ?? [])
+        var response = new GitCommitList { Page = Paging(skip, page.Results?.Count() ?? 0, page.TotalCount) };
+        foreach (var commit in page.Results ?? [])
         {
             response.Items.Add(new GitCommitRecord
             {
@@ -1657,7 +1657,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
         {
             try
             {
-                await _gitService.InitializeAsync(error: false);
+                await _gitService.InitializeAsync(force: false);
             }
             catch (ArgumentException)
             {

@@ -26,7 +26,7 @@ internal static class AdminGrpc
             });
     }
 
-    internal static RpcException Invalid(string message)
+    internal static RpcException Invalid(string message = nameof(AdminMessageIds.RequiredFields))
     {
         return new RpcException(new Status(StatusCode.InvalidArgument, message));
     }

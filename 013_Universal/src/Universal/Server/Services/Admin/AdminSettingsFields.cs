@@ -298,7 +298,7 @@ internal static class AdminSettingsFields
         foreach (var value in values)
         {
             definition.AllowedValues.Add(value);
-            definition.Choices.Add(new() { Value = value, Label = value, Localize = localize });
+            definition.Choices.Add(new SettingChoice { Value = value, Label = value, Localize = localize });
         }
     }
 }
