@@ -76,3 +76,29 @@ internal static class ModuleVariableValueEditor
         return new ModelOperationContext<Variable>(item) { ModifiedProperties = [nameof(Variable.Value)] };
     }
 }
+
+/// <summary>The environment variables the support page shows.</summary>
+internal static class SupportEnvironmentVariables
+{
+    internal sealed record Entry(string Name, string Value, bool Set, string Description, string PossibleValues);
+
+    private static readonly string[] Known = ["PSModulePath", "ASPNETCORE_ENVIRONMENT", "ASPNETCORE_URLS", "DOTNET_ROOT"];
+    private static readonly string[] Sections = ["Data__", "Kestrel__", "Logging__", "Authentication__", "Jwt__", "Plugins", "NodeName", "AdminConsole__"];
+    private static readonly string[] Secrets = ["PASSWORD", "SECRET", "KEY", "TOKEN", "CONNECTIONSTRING"];
+
+    /// <summary>
+    /// The well-known variables (set or not) and every variable that configures the server (PSU*
+    /// and the configuration sections), by name. Values of names that look secret are masked.
+    /// </summary>
+    internal static IEnumerable<Entry> Get()
+    {
+        var set = Environment.GetEnvironmentVariables().Keys.OfType<string>()
+            .Where(name => name.StartsWith("PSU", StringComparison.OrdinalIgnoreCase) || Sections.Any(prefix => name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)));
+        return Known.Concat(set).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(name => name, StringComparer.OrdinalIgnoreCase).Select(name =>
+        {
+            var value = Environment.GetEnvironmentVariable(name);
+            var secret = Secrets.Any(part => name.Contains(part, StringComparison.OrdinalIgnoreCase));
+            return new Entry(name, value is null ? null : secret ? "********" : value, value is not null, "", "");
+        });
+    }
+}

@@ -264,7 +264,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     public override Task<SupportEnvironment> GetSupportEnvironment(SupportRequest request, ServerCallContext context)
     {
         var response = new SupportEnvironment();
-        response.Variables.Add(EnvironmentVariableService.GetEnvironmentVariables().Select(variable =>
+        response.Variables.Add(SupportEnvironmentVariables.Get().Select(variable =>
             new SupportEnvironmentVariable
             {
                 Set = variable.Set,

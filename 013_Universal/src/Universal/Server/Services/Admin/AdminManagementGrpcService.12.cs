@@ -64,20 +64,20 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         if (changes("roles"))
         {
             // Requested roles and tags must each be a name already known to the repositories.
-            ValidatePortalChoices(portalPage.Roles, _repositories.Get<Role>().Select(role => role.Name));
+            ValidatePortalChoices(portalPage.Roles, lew.Get<Role>().Select(role => role.Name));
             // An empty role list is stored as null rather than an empty list.
             page.Role = portalPage.Roles.Count == 0 ? null : portalPage.Roles.ToList();
         }
         if (changes("tags"))
         {
-            ValidatePortalChoices(portalPage.Tags, _repositories.Get<Tag>().Select(tag => tag.Name));
+            ValidatePortalChoices(portalPage.Tags, lew.Get<Tag>().Select(tag => tag.Name));
             page.Tags = [.. portalPage.Tags];
         }
         // Cancellation is checked last, after all validation, so a cancelled call stores nothing.
         context.CancellationToken.ThrowIfCancellationRequested();
         return existing == null
-            ? await _portalPages.CreateAsync(page)
-            : await _portalPages.UpdateAsync(page);
+            ? await lgh.CreateAsync(page)
+            : await lgh.UpdateAsync(page);
     }
     private async Task<PortalComponent> UpsertPortalComponent(ManagementItem input, PortalComponent existing, Func<string, bool> changes,
         ServerCallContext context)
@@ -138,8 +138,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
         context.CancellationToken.ThrowIfCancellationRequested();
         return existing == null
-            ? await _portalComponents.CreateAsync(component)
-            : await _portalComponents.UpdateAsync(component);
+            ? await lgi.CreateAsync(component)
+            : await lgi.UpdateAsync(component);
     }
     private async Task<PublishedFolder> UpsertFolder(ManagementItem input, PublishedFolder existing, Func<string, bool> changes)
     {
@@ -176,14 +176,14 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         if (string.IsNullOrWhiteSpace(item.Path) || string.IsNullOrWhiteSpace(item.RequestPath)) throw AdminGrpc.Invalid("RequiredFields");
         try
         {
-            _publishedFolderValidator.Validate(item);
+            lgk.Validate(item);
         }
         catch (Exception ex) when (ex is not RpcException and not OperationCanceledException)
         {
             throw AdminGrpc.Invalid(ex.Message);
         }
         return existing == null
-            ? await _publishedFolders.CreateAsync(item)
-            : await _publishedFolders.UpdateAsync(item);
+            ? await lfy.CreateAsync(item)
+            : await lfy.UpdateAsync(item);
     }
 }

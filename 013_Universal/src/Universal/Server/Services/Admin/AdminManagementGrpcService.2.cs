@@ -210,7 +210,7 @@ await RequireAsync(input.Kind, create ? "create" : "update", context);
 if (!await CanEditAsync(input.Kind))
 throw ReadOnly();
 // The save runs inside the write gate for this kind.
-return await lgo.RunAsync(input.Kind, () => SaveCoreAsync(input, context), context.CancellationToken);
+return await lgo.RunAsync(input.Kind, () => SaveCoreAsync(request, context), context.CancellationToken);
 }
 public override async Task<DeleteResourceResponse> Delete(ManagementReference request, ServerCallContext context)
 {

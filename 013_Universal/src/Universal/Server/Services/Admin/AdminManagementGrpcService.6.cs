@@ -219,126 +219,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
 
         return existing == null
-            ? await Environments.CreateAsync(environment)
-            : await Environments.UpdateAsync(environment);
-    }
-
-    async Task<Tag> SaveTagAsync(ManagementItem input, Tag existing, Func<string, bool> changes)
-    {
-        // Only the name and the dashboard flag are rebuilt here. The dashboard flag is kept from
-        // the existing tag, or false for a new one.
-        var tag = new Tag
-        {
-            Name = input.Resource.Name,
-            DashboardTag = existing?.DashboardTag ?? false
-        };
-
-        var persisted = existing == null
-            ? await Repository.InsertAsync(tag)
-            : await Repository.UpdateAsync(tag);
-
-        // Script links are fully replaced: all current links are deleted, then the requested paths
-        // are inserted once each, ignoring case.
-        if (changes("scripts"))
-        {
-            foreach(var item in persisted.ScriptPaths)
-            {
-                await Repository.DeleteAsync(item);
-            }
-
-            foreach(var item in input.Tag.Scripts.Distinct(StringComparer.OrdinalIgnoreCase))
-            {
-                await Repository.InsertAsync(new PowerShellUniversal.ScriptTag
-                {
-                    ScriptTagId = persisted.Id,
-                    Path = item
-                });
-            }
-        }
-
-        return persisted;
-    }
-
-    async Task<Role> SaveRoleAsync(ManagementItem input, Role existing, Func<string, bool> changes)
-    {
-        var role = new Role
-        {
-            Name = input.Resource.Name
-        };
-
-        if (changes("permissions"))
-        {
-            // Script permissions carry the resource prefix. The prefix is removed to get the
-            // script id. Every script id must exist, otherwise the whole role is rejected.
-            // Duplicates are removed case-insensitively before ToDictionary, which would otherwise
-            // throw.
-            var resources = input.Role.Permissions
-                .Select(item => item.Resource)
-                .Where(IsScriptPermissionResource)
-                .Distinct(StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(item => item[PermissionRolePrefix.Length..], StringComparer.OrdinalIgnoreCase);
-            var unknown = resources.Keys
-                .Where(id => !PowerShellUniversal.ScheduledJobUtilities.ScriptExists(id))
-                .ToArray();
-
-            if (unknown.Length != 0)
-            {
-                throw AdminGrpc.Invalid("RequiredFields");
-            }
-
-            // Only the root permission, the script wildcard and known script permissions are kept.
-            // Any other resource is silently dropped. Resources shorter than the prefix reach the
-            // slice and would throw.
-            role.Permissions = input.Role.Permissions
-                .Where(item => item.Resource.Equals("automation.root", StringComparison.OrdinalIgnoreCase)
-                    || item.Resource.Equals("automation.scripts.*", StringComparison.OrdinalIgnoreCase)
-                    || resources.ContainsKey(item.Resource[PermissionRolePrefix.Length..]))
-                .ToList();
-
-            var folders = role.Permissions.Where(item => ScheduledJobUtilities.FolderPathRegex.IsMatch(item.Resource)).ToArray();
-            // The first nine characters of Access are skipped. The rest is lower-cased and becomes
-            // the folder rule's access. Rules with nothing after those nine characters are
-            // skipped.
-            var rules = folders
-                .Select(item => new
-                {
-                    Path = item.Resource,
-                    Access = item.Access[9..].ToLowerInvariant()
-                })
-                .Where(item => item.Access.Length != 0)
-                .ToArray();
-            // Each folder path appears at most once among the errors, with the first invalid
-            // access reported. Valid access values are *, read, create, update, delete and
-            // execute.
-            var errors = rules
-                .Where(item => !IsFolderScopeAccess(item.Access))
-                .GroupBy(item => item.Path, StringComparer.OrdinalIgnoreCase)
-                .Select(item => new
-                {
-                    item.Key,
-                    item.First().Access
-                })
-                .ToArray();
-            var messages = folders.Select(item => PowerShellUniversal.Permission.GetInvalidAccessError(item.Resource, item.Access[9..])).Where(item => item != null).Distinct().ToArray();
-
-            role.FolderScopeRules = rules.Select(item => new PowerShellUniversal.Data.FolderScopeRule { Path = item.Path, Access = item.Access }).ToList();
-            role.FolderScopeRuleErrors = errors.Select(item => (item.Key, item.Access)).ToList();
-            role.FolderScopeRuleMessages = [.. messages];
-        }
-        else
-        {
-            // When permissions are not being changed, everything is copied from the existing role
-            // so that the rebuilt Role keeps its permissions and folder rules. For a new role the
-            // lists are empty, and the error lists are null.
-            role.Permissions = existing?.Permissions?.ToList() ?? [];
-            role.FolderScopeRules = existing?.FolderScopeRules?.ToList() ?? [];
-            role.FolderScopeRuleErrors = existing?.FolderScopeRuleErrors?.ToList();
-            role.FolderScopeRuleMessages = existing?.FolderScopeRuleMessages?.ToList();
-        }
-
-        return existing == null
-            ? await Repository.InsertAsync(role)
-            : await Repository.UpdateAsync(role);
+            ? await lex.CreateAsync(environment)
+            : await lex.UpdateAsync(environment);
     }
 
     Identity SaveIdentity(ManagementItem input, Identity existing, Func<string, bool> changes, SaveManagementRequest request, ServerCallContext context)
@@ -355,7 +237,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             Name = existing?.Name,
             RoleName = existing?.RoleName,
             CredentialVault = existing?.CredentialVault,
-            Source = existing?.Source ?? IdentitySource.PowerShellUniversal,
+            Source = existing?.Source ?? IdentitySource.Internal,
             Settings = existing?.Settings,
             Theme = existing?.Theme,
             JobColumns = existing?.JobColumns,
@@ -376,7 +258,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             // Roles are matched by name, case-sensitively. Unnamed roles are treated as empty
             // strings. An empty role list is stored as null.
-            var roles = Repository.Get<Role>().Select(item => item.Name ?? "").ToHashSet(StringComparer.Ordinal);
+            var roles = lew.Get<Role>().Select(item => item.Name ?? "").ToHashSet(StringComparer.Ordinal);
             if (value.Roles.Any(role => !roles.Contains(role)))
             {
                 throw AdminGrpc.Invalid("RequiredFields");
@@ -391,10 +273,10 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
 
         // The vault is updated only for local accounts. Otherwise CredentialVault keeps its
-        // existing value. The vault name must exactly match a vault known to SecretManager.
+        // existing value. The vault name must exactly match a vault known to lfh.
         if (identity.LocalAccount && changes("vault"))
         {
-            if (!SecretManager.GetVaults().Any(vault => vault.Name == value.Vault))
+            if (!lfh.GetVaults().Any(vault => vault.Name == value.Vault))
             {
                 throw AdminGrpc.Invalid("RequiredFields");
             }
@@ -408,7 +290,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             if (!changes("password")
                 || !identity.LocalAccount
-                || !IdentityService.ValidatePasswordComplexity(request.Password))
+                || !lfc.ValidatePasswordComplexity(request.Password))
             {
                 throw AdminGrpc.Invalid("PasswordsNotComplexEnough");
             }
@@ -433,17 +315,17 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
         if (existing == null)
         {
-            return IdentityService.CreateIdentity(identity);
+            return lfc.CreateIdentity(identity);
         }
 
-        IdentityService.UpdateIdentity(identity);
+        lfc.UpdateIdentity(identity);
         return identity;
     }
 
     void AuthorizeIdentityEdit(ManagementIdentitySettings value, Identity existing, Func<string, bool> changes, SaveManagementRequest request, ServerCallContext context)
     {
         var user = context.GetHttpContext().User;
-        var current = Context.Current;
+        var current = lfd.Current;
         // Integrated calls and administrators skip every check below. For this to be an integrated
         // call, the marker service must be registered and the header must say exactly "true".
         if (IsIntegratedCall(context) || user.IsInRole("Administrator"))
@@ -473,7 +355,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
         // Editing the login name or the local-account flag of an existing identity, or setting its
         // password, is allowed only for the identity itself. The caller matches if the name equals
-        // either the HTTP user's name or the ambient Context user's name, ignoring case.
+        // either the HTTP user's name or the ambient lfd user's name, ignoring case.
         var privilegedEdit = IsCaller(existing?.Name, user.Identity?.Name) || IsCaller(existing?.Name, current?.Identity?.Name);
         if (existing != null && (changes("name") || changes("local_account")) && !privilegedEdit)
         {
@@ -501,7 +383,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         var httpContext = context.GetHttpContext();
         // Both conditions are required. Without the registered marker, a client could claim
         // integrated status just by sending the header.
-        return httpContext.RequestServices.GetService<IntegratedGrpcHostMarker>() != null
+        return httpContext.RequestServices.GetService<PowerShellUniversal.Services.IntegratedGrpcHostMarker>() != null
             && context.RequestHeaders.Any(header => header.Key == "psu-integrated" && header.Value == "true");
     }
 
@@ -510,163 +392,12 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         return new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
     }
 
-    async Task<Trigger> SaveTriggerAsync(ManagementItem input, Trigger existing, Func<string, bool> changes, SaveManagementRequest request, ServerCallContext context)
-    {
-        var value = input.Trigger ?? throw AdminGrpc.Invalid("RequiredFields");
-        var trigger = existing?.Clone() ?? new Trigger { Type = TaskTrigger.Task };
-
-        trigger.Name = input.Resource.Name;
-
-        if (changes("script"))
-        {
-            trigger.ScriptName = PowerShellUniversal.TriggerValidation.NormalizeScriptName(value.Script);
-        }
-
-        // New script parameters discard the stored watcher properties. They are rebuilt below only
-        // when "watchers" also changes.
-        if (changes("script_parameters"))
-        {
-            trigger.ScriptParameters = value.ScriptParameters;
-            trigger.ChangeWatcherProperties = null;
-        }
-
-        if (changes("environment"))
-        {
-            trigger.Environment = Empty(value.Environment);
-        }
-
-        if (changes("run_as_user"))
-        {
-            trigger.RunAsUser = value.RunAsUser;
-        }
-
-        if (changes("script_timeout"))
-        {
-            trigger.ScriptTimeout = value.ScriptTimeout;
-        }
-
-        if (changes("trigger_throttle"))
-        {
-            // A throttle below one falls back to 30. The result must still parse as a TimeSpan or
-            // the request fails.
-            trigger.TriggerThrottle = value.TriggerThrottle >= 1 ? value.TriggerThrottle : 30;
-        }
-
-        if (changes("throttle_limit"))
-        {
-            trigger.ThrottleLimit = value.ThrottleLimit;
-        }
-
-        // If "enabled" is not in the change set, the existing state is kept, or true for a new
-        // trigger.
-        var enabled = changes("enabled") ? value.Enabled : existing?.Enabled ?? true;
-        if (!TimeSpan.TryParse(trigger.TriggerThrottle, out _) || trigger.ThrottleLimit < 1)
-        {
-            throw AdminGrpc.Invalid("RequiredFields");
-        }
-
-        if (changes("type"))
-        {
-            if (!Enum.TryParse(value.Type, out TaskTrigger type) || !Enum.IsDefined(type))
-            {
-                throw AdminGrpc.Invalid("RequiredFields");
-            }
-
-            trigger.Type = type;
-        }
-
-        // Scheduling fields are taken as a group, and only when the client sent them. Change
-        // watchers ignore them.
-        if (trigger.Type != TaskTrigger.ChangeWatcher && request.SchedulingFieldsSent)
-        {
-            trigger.Schedule = Empty(value.Schedule);
-            trigger.Seconds = value.Seconds;
-            trigger.UtcStartDate = value.UtcStartDate.ToDateTime();
-            trigger.UtcEndDate = value.UtcEndDate.ToDateTime();
-            trigger.RepeatDuration = value.RepeatDuration;
-            trigger.RepeatInterval = value.RepeatInterval;
-        }
-
-        if (trigger.Type == TaskTrigger.Schedule && !string.IsNullOrWhiteSpace(trigger.Schedule))
-        {
-            try
-            {
-                CronExpression.Parse(trigger.Schedule);
-            }
-            catch (CronFormatException)
-            {
-                throw AdminGrpc.Invalid("CronInvalidExpression");
-            }
-        }
-
-        if (trigger.Type == TaskTrigger.ChangeWatcher && changes("watchers"))
-        {
-            trigger.ChangeWatcherProperties = new ChangeWatcherProperties
-            {
-                Paths = value.Watchers.Select(item => new PowerShellUniversal.Path
-                {
-                    Environment = Empty(item.Environment),
-                    Filter = Empty(item.Filter),
-                    FilePath = item.FilePath,
-                    IncludeSubdirectories = item.IncludeSubdirectories,
-                    NotifyFilters = item.NotifyFilters
-                }).ToList()
-            };
-        }
-
-        // Schedule, recurring and delay triggers drop their watchers. Change watchers take their
-        // paths from the properties, or none if no properties are set.
-        switch (trigger.Type)
-        {
-            case TaskTrigger.Schedule:
-                trigger.CronExpressionDescriptor = !string.IsNullOrWhiteSpace(trigger.Schedule) ? PowerShellUniversal.CronDescriptor.GetDescription(trigger.Schedule) : "";
-                trigger.BuildArguments = false;
-                Repository.Delete(trigger.Watchers);
-                break;
-            case TaskTrigger.Recurring:
-            case TaskTrigger.Delay:
-                trigger.BuildArguments = false;
-                Repository.Delete(trigger.Watchers);
-                break;
-            case TaskTrigger.ChangeWatcher:
-                trigger.Watchers = trigger.ChangeWatcherProperties?.Paths ?? [];
-                break;
-        }
-
-        if (existing == null)
-        {
-            var created = await Repository.InsertAsync(trigger);
-            PowerShellUniversal.ScheduledJobUtilities.SetTaskTrigger(created, enabled);
-            return created;
-        }
-
-        await Repository.UpdateAsync(trigger);
-        // After an update the trigger is re-read so that scheduling sees the persisted row. If the
-        // re-read finds nothing, the object held in memory is used instead.
-        var updated = Repository.Get<Trigger>().FirstOrDefault(item => item.Id == existing.Id) ?? trigger;
-        // A disabled trigger is paused rather than unscheduled.
-        if (!enabled)
-        {
-            PowerShellUniversal.ScheduledJobUtilities.Pause(updated);
-        }
-        else
-        {
-            PowerShellUniversal.ScheduledJobUtilities.SetTaskTrigger(updated, enabled);
-        }
-
-        return updated;
-    }
-
-    /// <summary>
-    /// Blank or whitespace-only values are stored as null, so a field can be cleared by sending an
-    /// empty string.
-    /// </summary>
     static string Empty(string value) => string.IsNullOrWhiteSpace(value) ? null : value;
 
     async Task<IEnumerable<CacheItem>> CacheModelsAsync(ServerCallContext context, string search)
     {
-        using var scope = IntegratedAuthCache.CreateContextScope(context.GetHttpContext().User);
-        var items = await CacheService.GetCacheDataAsync(new CacheItem
+        using var scope = lgb.CreateContextScope(context.GetHttpContext().User);
+        var items = await lga.GetCacheDataAsync(new CacheItem
         {
             SecurityContextId = scope.Context.Id,
             Key = string.IsNullOrWhiteSpace(search) ? null : $"*{search}*"
@@ -680,87 +411,17 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         var computer = new Computer
         {
             Name = input.Resource.Name,
-            Type = ComputerType.Client,
-            Status = ComputerStatus.Disconnected
+            Type = ComputerType.Computer,
+            Status = ComputerStatus.Offline
         };
 
-        return await Repository.InsertAsync(computer);
-    }
-
-    async Task<ComputerGroup> SaveComputerGroupAsync(ManagementItem input, ComputerGroup existing, Func<string, bool> changes)
-    {
-        var group = existing?.Clone() ?? new ComputerGroup();
-        group.Name = input.Resource.Name;
-
-        if (changes("description"))
-        {
-            group.Description = input.Description;
-        }
-
-        if (changes("parent"))
-        {
-            group.ParentId = input.ComputerGroup.ParentId == 0 ? null : input.ComputerGroup.ParentId;
-        }
-
-        if (changes("build"))
-        {
-            group.Build = input.ComputerGroup.Build;
-        }
-
-        if (changes("default_tag_filter"))
-        {
-            group.DefaultTagFilter = Empty(input.ComputerGroup.DefaultTagFilter);
-        }
-
-        if (changes("default_output_filter"))
-        {
-            group.DefaultOutputFilter = Empty(input.ComputerGroup.DefaultOutputFilter);
-        }
-
-        if (changes("force_default_filter"))
-        {
-            group.ForceDefaultFilter = input.ComputerGroup.ForceDefaultFilter;
-        }
-
-        var parentId = group.ParentId ?? 0;
-        // A group cannot be its own parent. The built-in group name cannot be used, ignoring case.
-        if ((parentId != 0 && group.Id == parentId) || string.Equals(group.Name, ComputerGroup.BuiltInGroup, StringComparison.OrdinalIgnoreCase))
-        {
-            throw AdminGrpc.Invalid("RequiredFields");
-        }
-
-        return existing == null
-            ? await Repository.InsertAsync(group)
-            : await Repository.UpdateAsync(group);
-    }
-
-    async Task<PublishedFolder> SavePublishedFolderAsync(ManagementItem input, PublishedFolder existing, Func<string, bool> changes)
-    {
-        var path = Path.GetFullPath(Configuration.RepositoryPath);
-        // The path is required on every save, including updates. The folder record is rebuilt from
-        // the request and the current full repository root.
-        if (string.IsNullOrWhiteSpace(input.Resource.Name) || !changes("path") || string.IsNullOrWhiteSpace(input.PublishedFolder.Path))
-        {
-            throw AdminGrpc.Invalid("RequiredFields");
-        }
-
-        var folder = new PublishedFolder
-        {
-            Id = existing?.Id ?? 0,
-            Name = input.Resource.Name,
-            Path = input.PublishedFolder.Path,
-            RepositoryPath = path
-        };
-
-        return existing == null
-            ? await Repository.InsertAsync(folder)
-            : await Repository.UpdateAsync(folder);
+        return await lew.InsertAsync(computer);
     }
 
     async Task InvokeComputerAsync(ManagementActionRequest request, ManagementReference reference, ServerCallContext context)
     {
         await RequireAsync(reference.Kind, "update", context);
-        await Writes.RunAsync(async () =>
+        await lgo.RunAsync(async () =>
         {
             var computer = (Computer)Find(reference);
 
@@ -773,9 +434,9 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                     {
                         throw AdminGrpc.Invalid("RequiredFields");
                     }
-                    await Repository.InsertAsync(new ComputerTag { Computer = computer, Name = value, Value = value });
+                    await lew.InsertAsync(new ComputerTag { Computer = computer, Name = value, Value = value });
                     break;
-                case ManagementAction.DeleteComputerTag:
+                case ManagementAction.RemoveComputerTag:
                     var id = AdminGrpc.ParseId(request.Value, "id");
                     var tag = computer.Tags?.FirstOrDefault(item => item.Id == id) ?? throw AdminGrpc.NotFound("Resource");
                     // Static tags cannot be deleted here.
@@ -783,20 +444,20 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                     {
                         throw ReadOnly();
                     }
-                    await Repository.DeleteAsync(tag);
+                    await lew.DeleteAsync(tag);
                     break;
-                case ManagementAction.ComputerMaintenance:
+                case ManagementAction.SetComputerMaintenance:
                     computer.Maintenance = request.Enabled;
-                    await Repository.UpdateAsync(computer);
+                    await lew.UpdateAsync(computer);
                     break;
-                case ManagementAction.ComputerReadOnly:
+                case ManagementAction.SetComputerReadOnly:
                     // The read-only flag only applies to nodes.
-                    if (computer.Type != ComputerType.Node)
+                    if (computer.Type != ComputerType.Server)
                     {
                         throw AdminGrpc.Invalid("RequiredFields");
                     }
                     computer.ReadOnly = request.Enabled;
-                    await Repository.UpdateAsync(computer);
+                    await lew.UpdateAsync(computer);
                     break;
                 default:
                     throw AdminGrpc.Invalid("RequiredFields");
@@ -810,35 +471,31 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     {
         switch (request.Action)
         {
-            case ManagementAction.ListPublishedFolder:
-                await RequireAsync(ManagementModelKind.PublishedFolder, "get", context);
-                // Listing runs from the repository root, outside Writes, so the request path is
+            case ManagementAction.ListFolder:
+                await RequireAsync(ManagementKind.PublishedFolders, "get", context);
+                // Listing runs from the repository root, outside lgo, so the request path is
                 // relative to the root and not to the referenced folder.
-                ListFolder(Configuration.RepositoryPath, request.Value, result);
+                ListFolder(lfj.RepositoryDirectory, request.Value, result);
                 break;
-            case ManagementAction.GetPublishedFolderFile:
-                await RequireAsync(ManagementModelKind.PublishedFolder, "download", context);
-                await Writes.RunAsync(() => ReadPublishedFolderFile(reference, request, result), context.CancellationToken);
+            case ManagementAction.ReadFile:
+                await RequireAsync(ManagementKind.PublishedFolders, "download", context);
+                await lgo.RunAsync(() => ReadPublishedFolderFile(reference, request, result), context.CancellationToken);
                 break;
-            case ManagementAction.SavePublishedFolderFile:
-                await RequireAsync(ManagementModelKind.PublishedFolder, "upload", context);
-                await Writes.RunAsync(() => SavePublishedFolderFile(reference, request), context.CancellationToken);
+            case ManagementAction.UploadFile:
+                await RequireAsync(ManagementKind.PublishedFolders, "upload", context);
+                await lgo.RunAsync(() => SavePublishedFolderFile(reference, request), context.CancellationToken);
                 break;
-            case ManagementAction.CreatePublishedFolderDirectory:
-                await RequireAsync(ManagementModelKind.PublishedFolder, "upload", context);
-                await Writes.RunAsync(() => CreatePublishedFolderDirectory(reference, request), context.CancellationToken);
+            case ManagementAction.CreateFolder:
+                await RequireAsync(ManagementKind.PublishedFolders, "upload", context);
+                await lgo.RunAsync(() => CreatePublishedFolderDirectory(reference, request), context.CancellationToken);
                 break;
-            case ManagementAction.DeletePublishedFolderItem:
-                await RequireAsync(ManagementModelKind.PublishedFolder, "delete", context);
-                await Writes.RunAsync(() => DeletePublishedFolderItem(reference, request), context.CancellationToken);
+            case ManagementAction.DeletePath:
+                await RequireAsync(ManagementKind.PublishedFolders, "delete", context);
+                await lgo.RunAsync(() => DeletePublishedFolderItem(reference, request), context.CancellationToken);
                 break;
-            case ManagementAction.RenamePublishedFolderItem:
-                await RequireAsync(ManagementModelKind.PublishedFolder, "upload", context);
-                await Writes.RunAsync(() => RenamePublishedFolderItem(reference, request), context.CancellationToken);
-                break;
-            case ManagementAction.SyncPublishedFolders:
-                await RequireAsync(ManagementModelKind.PublishedFolder, "execute", context);
-                await Writes.RunAsync(() => SyncPublishedFolders(request, result), context.CancellationToken);
+            case ManagementAction.RenamePath:
+                await RequireAsync(ManagementKind.PublishedFolders, "upload", context);
+                await lgo.RunAsync(() => RenamePublishedFolderItem(reference, request), context.CancellationToken);
                 break;
             default:
                 throw AdminGrpc.Invalid("RequiredFields");
@@ -847,26 +504,26 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
     public override async Task DownloadFolderFiles(DownloadFolderFilesRequest request, IServerStreamWriter<FileChunk> responseStream, ServerCallContext context)
     {
-        await RequireAsync(ManagementModelKind.PublishedFolder, "download", context);
-        var bytes = await Writes.RunAsync(async () =>
+        await RequireAsync(ManagementKind.PublishedFolders, "download", context);
+        var bytes = await lgo.RunAsync(async () =>
         {
             var folder = (PublishedFolder)Find(new ManagementReference
             {
-                Kind = ManagementModelKind.PublishedFolder,
-                Id = request.Id
+                Kind = ManagementKind.PublishedFolders,
+                Id = request.Reference?.Id ?? ""
             });
             // Names are matched ignoring case. At least one name is required, and blank names
             // reject the request.
-            var names = request.Names.ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var names = request.Paths.ToHashSet(StringComparer.OrdinalIgnoreCase);
             if (names.Count == 0 || names.Any(name => string.IsNullOrWhiteSpace(name)))
             {
                 throw AdminGrpc.Invalid("RequiredFields");
             }
 
-            var root = Configuration.RepositoryPath;
+            var root = lfj.RepositoryDirectory;
             // The folder path and the request path are joined, then checked to stay inside the
             // repository root.
-            var full = ResolveFolderPath(root, Path.Combine(folder.Path ?? "", request.Path ?? ""));
+            var full = ResolveFolderPath(root, folder.Path ?? "");
             using var stream = new MemoryStream();
             using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, true))
             {
@@ -959,12 +616,12 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         if (changes("order")) middleware.Order = value.Order;
         if (changes("timeout")) middleware.Timeout = value.Timeout;
         if (changes("script_block")) middleware.ScriptBlock = value.ScriptBlock;
-        var error = MiddlewareValidation.GetError(middleware, Repository.Get<PowerShellMiddleware>());
+        var error = MiddlewareValidation.GetError(middleware, lew.Get<PowerShellMiddleware>());
         if (error != null) throw AdminGrpc.Invalid(error);
         ConfigurationResult result;
         try
         {
-            result = await Configuration.WriteAndSyncAsync(middleware, await IdentityService.GetIdentityAsync());
+            result = await lgf.WriteAndSyncAsync(middleware, await lfc.GetIdentityAsync());
         }
         catch (ArgumentException exception)
         {
@@ -973,25 +630,25 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         if (!result.Success) throw AdminGrpc.Invalid(string.IsNullOrWhiteSpace(result.Error) ? "RequiredFields" : result.Error);
         // After the write, the entry is re-read by name, ignoring case, to return the synced
         // record.
-        return Repository.Get<PowerShellMiddleware>().FirstOrDefault(item => string.Equals(item.Name, middleware.Name, StringComparison.OrdinalIgnoreCase)) ?? throw AdminGrpc.NotFound("Resource");
+        return lew.Get<PowerShellMiddleware>().FirstOrDefault(item => string.Equals(item.Name, middleware.Name, StringComparison.OrdinalIgnoreCase)) ?? throw AdminGrpc.NotFound("Resource");
     }
 
     async Task DeleteMiddlewareAsync(PowerShellMiddleware item)
     {
-        await Configuration.RemoveAndSyncAsync(item, await IdentityService.GetIdentityAsync());
+        await lgf.RemoveAndSyncAsync(item, await lfc.GetIdentityAsync());
     }
 
     static string PermissionSourceLabel(PermissionSourceKind kind) => kind switch
     {
         PermissionSourceKind.Database => "Database",
-        PermissionSourceKind.BuiltInRole => "Built-in",
+        PermissionSourceKind.BuiltIn => "Built-in",
         _ => "roles.ps1"
     };
 
     static string PermissionSourceLabel(PermissionSourceKind kind, CultureInfo culture) => kind switch
     {
         PermissionSourceKind.Database => Universal.Server.Translations.Resources.ResourceManager.GetString("Database", culture) ?? PermissionSourceLabel(kind),
-        PermissionSourceKind.BuiltInRole => Universal.Server.Translations.Resources.ResourceManager.GetString("BuiltIn", culture) ?? PermissionSourceLabel(kind),
+        PermissionSourceKind.BuiltIn => Universal.Server.Translations.Resources.ResourceManager.GetString("BuiltIn", culture) ?? PermissionSourceLabel(kind),
         _ => "roles.ps1"
     };
 
@@ -1001,7 +658,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     /// </summary>
     static PermissionRow PermissionDatabaseRow(Permission value) => PermissionRows.Build([value], [], false, PermissionSourceLabel).Single();
 
-    IEnumerable<Permission> PermissionModels() => Repository.GetTable<Permission>()
+    IEnumerable<Permission> PermissionModels() => lew.GetTable<Permission>()
         .Include(item => item.Identity)
         .Where(item => !item.BuiltIn)
         .ToList();

@@ -353,13 +353,13 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             throw AdminGrpc.Invalid("RequiredFields");
         }
-        await lgo.RunAsync(ManagementKind.Roles, () =>
+        await lgo.RunAsync(ManagementKind.Roles, async () =>
         {
-            // Protected rows are never deleted; the result reports whether a row was removed.
-            using var command = lew.CreateCommand(
-                "DELETE FROM Role WHERE Name = @name AND ProtectedRow = 0", lew.Setting.DatabasePath);
-            command.Parameters.AddWithValue("@name", reference.Id);
-            return Task.FromResult(command.ExecuteNonQuery() > 0);
+            // Protected (built-in) roles are never deleted; the result reports whether a row was removed.
+            var role = lew.Get<Role>().FirstOrDefault(item => item.Name == reference.Id);
+            if (role is null || role.BuiltIn) return false;
+            await lew.DeleteAsync(role);
+            return true;
         }, context.CancellationToken);
     }
 

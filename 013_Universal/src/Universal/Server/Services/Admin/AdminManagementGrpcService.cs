@@ -203,7 +203,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         apiDocumentationSettings.TermsOfServiceUrl = document.TermsOfServiceUrl ?? "";
         // Blank or whitespace-only role names are dropped, and a null role list maps to no roles.
         RepeatedField<string> repeatedField = apiDocumentationSettings.Roles;
-        List<string> source = document.Role ?? new List<string>();
+        IList<string> source = document.Role ?? new List<string>();
         Func<string, bool> predicate = (Func<string, bool>) (role => !string.IsNullOrWhiteSpace(role));
         IEnumerable<string> collection = ((IEnumerable<string>) source).Where<string>(predicate);
         repeatedField.Add(collection);
@@ -254,7 +254,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         // token insert happen under it as one unit.
         GrantAdminAppTokenResponse adminAppTokenResponse = await this.lgo.RunAsync<GrantAdminAppTokenResponse>(async () =>
     {
-        Settings settings = this.lew.GetTable<Settings>().First<Settings>();
+        Settings settings = this.lew.GetTable<Settings>().Get().First<Settings>();
         // A stored lifetime of zero means no configured limit, and this fixed ceiling applies
         // instead. Any non-zero setting replaces it.
         int maximumAppTokenDays = settings.MaximumTokenLifetime == 0 ? 5300 : settings.MaximumTokenLifetime;
@@ -339,7 +339,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     {
         int pageIndex = request.PageIndex;
         CancellationToken cancellationToken = context.CancellationToken;
-        QueryResult<AppToken> page = await this.lew.GetTable<AppToken>().QueryAsync(query => Task.FromResult<QueryResult<AppToken>>(new QueryResult<AppToken>(query.DapperSearch(request.Search, request.PageSize, pageIndex))));
+        QueryResult<AppToken> page = await this.lew.GetTable<AppToken>().QueryResultAsync(query => Task.FromResult(AppTokenPage(query, request.Search, request.PageSize, pageIndex)));
         ManagementPage result = new ManagementPage()
         {
             TotalCount = page.TotalCount,
@@ -372,7 +372,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     {
         // With enhanced app token security on, no token can be copied by anyone, including
         // administrators.
-        if (this.lew.GetTable<Settings>().First<Settings>().EnhancedAppTokenSecurity)
+        if (this.lew.GetTable<Settings>().Get().First<Settings>().EnhancedAppTokenSecurity)
             return (Func<AppToken, bool>) (_ => false);
         ClaimsPrincipal user = context.GetHttpContext().User;
         // Administrators may copy any token that is not revoked and still has its token value.
