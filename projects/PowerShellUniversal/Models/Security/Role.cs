@@ -17,11 +17,6 @@ namespace PowerShellUniversal
     [ModelDescription("A role that grants permissions to identities by a policy script or by a claim.")]
     public class Role : IConfigurationNameModel
     {
-        /// <summary>
-        /// The roles every server has (roles.ps1 defaults), whose permissions come built in.
-        /// </summary>
-        public static readonly IReadOnlyList<string> BuiltInRoles = new[] { "Administrator", "Operator", "Reader", "Execute" };
-
         [DataMember(Order = 1)]
         public long Id { get; set; }
 
