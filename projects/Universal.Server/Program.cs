@@ -14,6 +14,7 @@ using PowerShellUniversal.Automation.Middleware;
 using PowerShellUniversal.Authentication;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Interfaces;
+using PowerShellUniversal.Git;
 using PowerShellUniversal.Services;
 using Serilog;
 using StackExchange.Profiling;
@@ -115,6 +116,11 @@ public class Program
         // The configuration repository: serializer, configuration scripts, the watcher that reads
         // .universal/*.ps1 at start and on change.
         builder.Services.AddConfigurationServices();
+
+        // Git sync of the repository folder: the settings service carries no [Service] (the CLI
+        // registers it the same way); the sync service clones at start and syncs on its interval.
+        builder.Services.AddTransient<IGitSettingsService, GitSettingsService>();
+        builder.Services.AddHostedService(provider => (GitSyncService)provider.GetRequiredService<UniversalAutomation.IGitSyncService>());
 
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
         builder.Services.AddControllers();
