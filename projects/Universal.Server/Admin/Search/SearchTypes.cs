@@ -1,7 +1,8 @@
+using PowerShellUniversal;
 using System.Runtime.CompilerServices;
 using System.Security.Claims;
 
-namespace PowerShellUniversal;
+namespace PowerShellUniversal.Services;
 
 /// <summary>
 /// One global-search query as the providers see it: the text, the caller and the caller's

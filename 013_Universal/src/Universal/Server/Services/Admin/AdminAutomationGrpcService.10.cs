@@ -108,7 +108,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
             // "Deploy" and "deploy" clash.
             if (string.IsNullOrWhiteSpace(item.Name) ||
                 item.Name.IndexOfAny(new[] { '/', '\\', '\0' }) >= 0 ||
-                _database.Get<WorkflowModel>().Any(other =>
+                database.Get<WorkflowModel>().Any(other =>
                     other.Id != item.Id &&
                     string.Equals(other.Name, item.Name, StringComparison.OrdinalIgnoreCase)))
             {

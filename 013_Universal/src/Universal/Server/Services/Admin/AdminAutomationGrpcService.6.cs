@@ -96,7 +96,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
         var items = readable.OrderBy(item => item.Name).ToArray();
         var (skip, take) = AdminGrpc.Page(request.Page);
         var result = new ListWorkflowsResponse { Page = Page(items.Length, skip, take) };
-        foreach (var item in items.Skip(skip).Take(take)) result.Workflows.Add(await ProjectWorkflowAsync(item, context));
+        foreach (var item in items.Skip(skip).Take(take)) result.Workflows.Add(await ProjectWorkflowAsync(item, context, false));
         return result;
     }
     public override async Task<Workflow> GetWorkflow(GetWorkflowRequest request, ServerCallContext context)

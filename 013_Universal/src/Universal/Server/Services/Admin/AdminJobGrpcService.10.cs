@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using Daldevel.PowerShellUniversal.Admin.V1;
 using Grpc.Core;
 using PowerShellUniversal;
+using JobService = Daldevel.PowerShellUniversal.Admin.V1.JobService;
 
 namespace Universal.Server.Services.Admin
 {

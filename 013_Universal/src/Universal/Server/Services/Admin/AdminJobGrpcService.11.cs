@@ -11,6 +11,7 @@ using OrderDirection = PowerShellUniversal.OrderDirection;
 using Schedule = PowerShellUniversal.Schedule;
 using Script = PowerShellUniversal.Script;
 using Workflow = PowerShellUniversal.Models.Workflows.Workflow;
+using JobService = Daldevel.PowerShellUniversal.Admin.V1.JobService;
 
 namespace Universal.Server.Services.Admin;
 

@@ -15,6 +15,7 @@ using Path = System.IO.Path;
 using Script = PowerShellUniversal.Script;
 using Computer = PowerShellUniversal.Computer;
 using Exception = System.Exception;
+using JobService = Daldevel.PowerShellUniversal.Admin.V1.JobService;
 
 namespace Universal.Server.Services.Admin;
 

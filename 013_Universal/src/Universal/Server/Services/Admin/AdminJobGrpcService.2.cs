@@ -17,6 +17,7 @@ using JobStatus = PowerShellUniversal.JobStatus;
 using JobType = PowerShellUniversal.JobType;
 using OrderDirection = PowerShellUniversal.OrderDirection;
 using Schedule = PowerShellUniversal.Schedule;
+using JobService = Daldevel.PowerShellUniversal.Admin.V1.JobService;
 
 namespace Universal.Server.Services.Admin;
 

@@ -7,6 +7,7 @@ using PowerShellUniversal;
 using ResourceRef = Daldevel.PowerShellUniversal.Admin.V1.ResourceRef;
 using Job = Daldevel.PowerShellUniversal.Admin.V1.Job;
 using Script = PowerShellUniversal.Script;
+using JobService = Daldevel.PowerShellUniversal.Admin.V1.JobService;
 
 namespace Universal.Server.Services.Admin;
 

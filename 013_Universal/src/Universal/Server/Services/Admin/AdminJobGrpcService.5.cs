@@ -7,6 +7,7 @@ using PowerShellUniversal.Automation;
 using Job = PowerShellUniversal.Job;
 using Script = PowerShellUniversal.Script;
 using Schedule = PowerShellUniversal.Schedule;
+using JobService = Daldevel.PowerShellUniversal.Admin.V1.JobService;
 
 namespace Universal.Server.Services.Admin;
 

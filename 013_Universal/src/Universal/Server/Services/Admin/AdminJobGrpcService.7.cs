@@ -3,6 +3,7 @@ using Daldevel.PowerShellUniversal.Admin.V1;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using PowerShellUniversal;
+using JobService = Daldevel.PowerShellUniversal.Admin.V1.JobService;
 
 namespace Universal.Server.Services.Admin;
 

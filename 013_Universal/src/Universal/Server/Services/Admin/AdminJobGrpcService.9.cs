@@ -12,6 +12,7 @@ using PowerShellUniversal.Workflows;
 using Universal.Server.Services.Automation;
 using TriggerModel = PowerShellUniversal.Trigger;
 using AiAgent = PowerShellUniversal.Models.Intelligence.AiAgent;
+using JobService = Daldevel.PowerShellUniversal.Admin.V1.JobService;
 
 namespace Universal.Server.Services.Admin
 {
