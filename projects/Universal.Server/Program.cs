@@ -112,6 +112,8 @@ public class Program
         builder.Services.AddServices();
         builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
         builder.Services.AddCodeFirstGrpc();
+        // The admin console's gRPC services (014 protocol) and what they share (Admin/AdminConsoleServices).
+        builder.Services.AddAdminConsoleServices();
 
         // The configuration repository: serializer, configuration scripts, the watcher that reads
         // .universal/*.ps1 at start and on change.
@@ -154,10 +156,14 @@ public class Program
         RecurringJob.AddOrUpdate<IHealthCheckService>("HealthChecks", m => m.RunChecksOnAllNodes(), Cron.Hourly());
 
         app.UseMiniProfiler();
+        // The browser admin console's files under /admin.
+        app.UseAdminConsoleFiles();
         app.UseRouting();
         // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
         app.UseAuthentication();
         app.UseAuthorization();
+        // gRPC-Web, the console selection and the admin gRPC services (authenticated callers only).
+        app.MapAdminConsole();
         pluginService.Configure(app);
         ServiceProviderHangfireFilter.ScopeFactory = app.Services.GetRequiredService<IServiceScopeFactory>();
         app.UseAutomationServices();
