@@ -34,7 +34,7 @@ internal static class AdminConsoleServices
         services.AddSingleton<AdminTerminalGates>();
         services.AddSingleton<AdminManagementWriteGate>();
         services.AddSingleton<PortalPageSessionManager>();
-        services.AddHostedService(provider => provider.GetRequiredService<PortalPageSessionManager>());
+        services.AddHostedService<PortalSessionHosting>();
         // The job service is also a helper of the automation, portal and management services.
         services.AddScoped<AdminJobGrpcService>();
         services.AddScoped<NotebookAdministration>();
@@ -85,4 +85,26 @@ internal static class AdminConsoleServices
         app.UseMiddleware<AdminConsoleSelectionMiddleware>();
         AdminGrpcServiceRegistry.MapServices(app);
     }
+}
+
+/// <summary>
+/// Runs the portal page sessions' idle clean-up once the server can build them: they call pages
+/// through the API address service, which the REST API part provides.
+/// </summary>
+internal sealed class PortalSessionHosting(IServiceProvider provider) : Microsoft.Extensions.Hosting.IHostedService
+{
+    private Microsoft.Extensions.Hosting.IHostedService sessions;
+
+    public Task StartAsync(CancellationToken cancellationToken)
+    {
+        if (provider.GetService<IApiUrlService>() is null)
+        {
+            return Task.CompletedTask;
+        }
+
+        sessions = provider.GetRequiredService<PortalPageSessionManager>();
+        return sessions.StartAsync(cancellationToken);
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken) => sessions?.StopAsync(cancellationToken) ?? Task.CompletedTask;
 }
