@@ -2,7 +2,7 @@ using System.Linq;
 
 namespace PowerShellUniversal
 {
-    public class FeaturesService : IFeaturesService
+    public partial class FeaturesService : IFeaturesService
     {
         private readonly IDatabase _database;
 
