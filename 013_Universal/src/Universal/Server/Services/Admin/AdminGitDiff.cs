@@ -11,10 +11,10 @@ namespace Universal.Server.Services.Admin;
 
 internal static class AdminGitDiff
 {
-    private const FileStatus NewFlags = FileStatus.IndexNew | FileStatus.WorkingTreeNew;
-    private const FileStatus DeletedFlags = FileStatus.IndexDeleted | FileStatus.WorkingTreeDeleted;
-    private const FileStatus ModifiedFlags = FileStatus.IndexModified | FileStatus.IndexRenamed | FileStatus.IndexTypeChanged
-        | FileStatus.WorkingTreeModified | FileStatus.WorkingTreeRenamed | FileStatus.WorkingTreeTypeChanged;
+    private const FileStatus NewFlags = FileStatus.NewInIndex | FileStatus.NewInWorkdir;
+    private const FileStatus DeletedFlags = FileStatus.DeletedFromIndex | FileStatus.DeletedFromWorkdir;
+    private const FileStatus ModifiedFlags = FileStatus.ModifiedInIndex | FileStatus.RenamedInIndex | FileStatus.TypeChangeInIndex
+        | FileStatus.ModifiedInWorkdir | FileStatus.RenamedInWorkdir | FileStatus.TypeChangeInWorkdir;
     /// <summary>
     /// Conflict wins over every other flag, and a path that is both new and deleted across index
     /// and working tree counts as modified. With no flag from the known groups set, the result is
@@ -48,7 +48,7 @@ internal static class AdminGitDiff
         ArgumentNullException.ThrowIfNull(change);
         // An unaltered status carries no kind, so the change type is used instead whenever it is
         // known; the raw flags are still reported as they are.
-        if (change.Status == FileStatus.Unaltered && change.Type != ChangeType.Unknown)
+        if (change.Status == FileStatus.Unaltered && change.Type != ChangeType.Unmodified)
         {
             return new GitFileChangeRecord
             {
@@ -74,7 +74,7 @@ internal static class AdminGitDiff
         ChangeType.Conflicted => "conflict",
         ChangeType.Added => "added",
         ChangeType.Deleted => "deleted",
-        ChangeType.Modified or ChangeType.Renamed or ChangeType.TypeChange => "modified",
+        ChangeType.Modified or ChangeType.Renamed or ChangeType.TypeChanged => "modified",
         _ => "other"
     };
 

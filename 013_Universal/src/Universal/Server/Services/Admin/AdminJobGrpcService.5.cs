@@ -4,6 +4,10 @@ using Grpc.Core;
 using Microsoft.Extensions.Caching.Memory;
 using PowerShellUniversal;
 using PowerShellUniversal.Automation;
+using Job = PowerShellUniversal.Job;
+using Script = PowerShellUniversal.Script;
+using Schedule = PowerShellUniversal.Schedule;
+using JobService = Daldevel.PowerShellUniversal.Admin.V1.JobService;
 
 namespace Universal.Server.Services.Admin;
 
@@ -11,14 +15,14 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 {
 	private async Task<JobRunOptions> ResolveRunParametersAsync(Job job, IEnumerable<JobRunParameterValue> supplied, string requestedSet, CancellationToken cancellationToken)
 	{
-		JobRunOptions options = await BuildRunOptionsAsync(job, cancellationToken);
+		JobRunOptions options = await GetJobRunOptionsAsync(job, cancellationToken);
 		options.ParameterSet = string.IsNullOrWhiteSpace(requestedSet) ? options.DefaultParameterSet : requestedSet;
 		JobRunParameterValue[] values = supplied.ToArray();
 		// Names are compared without case, so "Path" and "path" count as a duplicate and the whole
 		// request is rejected rather than one value being silently dropped.
 		if (values.Select(p => p.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count() != values.Length)
 			throw AdminGrpc.Invalid("job.invalid_parameter");
-		Script? script = job.Type == JobType.Powerlet
+		Script? script = job.Type == JobType.ScriptBlock
 			? null
 			: Database.Scripts.GetScript(job.ScriptFullPath);
 		// Powerlet jobs and scripts that no longer exist take this path, which validates against
@@ -39,7 +43,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 		}
 		ScriptParameter[] staticDefinitions = SelectDefinitions(script.ScriptParameters ?? [], options.ParameterSet);
 		JobRunOptions staticOptions = new JobRunOptions { ParameterSet = options.ParameterSet };
-		AddParameterDescriptors(staticOptions, staticDefinitions, [], staticOnly: true);
+		AddParameterDescriptors(staticOptions, staticDefinitions, [], evaluateDefaults: true);
 		HashSet<string> staticNames = staticDefinitions.Select(parameter => parameter.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
 		List<JobRunParameterValue> staticValues = values.Where(parameter => staticNames.Contains(parameter.Name)).ToList();
 		AddMissingDefaults(staticValues, staticOptions.Parameters);
@@ -49,18 +53,18 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 			options.ParameterSet,
 			staticDefinitions,
 			job.Id,
-			skipPsConsoleSwitches: false,
-			decryptSecureString: false,
-			scriptId: job.Id == 0 ? script.Id : 0
+			validateRequired: false,
+			validateValues: false,
+			sourceScriptId: job.Id == 0 ? script.Id : 0
 		);
 		cancellationToken.ThrowIfCancellationRequested();
 		ScriptParameter[] dynamicDefinitions = [];
-		if (leb != null)
+		if (_parameterParser != null)
 		{
 			// Dynamic parameters are discovered from the static values already bound, so the
 			// static pass must finish first; the values chosen for static parameters can change
 			// which dynamic parameters appear.
-			ScriptParameters dynamic = leb.GetDynamicParameters(
+			ScriptParameters dynamic = _parameterParser.GetDynamicParameters(
 				script,
 				ParserParameters(staticParameters)
 			);
@@ -75,7 +79,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 			throw AdminGrpc.Invalid("job.invalid_parameter_set");
 		ScriptParameter[] definitions = staticDefinitions.Concat(dynamicDefinitions).ToArray();
 		JobRunOptions resolvedOptions = new JobRunOptions { ParameterSet = options.ParameterSet };
-		AddParameterDescriptors(resolvedOptions, definitions, staticParameters, staticOnly: true);
+		AddParameterDescriptors(resolvedOptions, definitions, staticParameters, evaluateDefaults: true);
 		HashSet<string> names = definitions.Select(parameter => parameter.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
 		List<JobRunParameterValue> filteredValues = values.Where(parameter => names.Contains(parameter.Name)).ToList();
 		AddMissingDefaults(filteredValues, resolvedOptions.Parameters);
@@ -85,14 +89,14 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 			options.ParameterSet,
 			definitions,
 			job.Id,
-			skipPsConsoleSwitches: false,
-			decryptSecureString: false,
-			scriptId: job.Id == 0 ? script.Id : 0
+			validateRequired: false,
+			validateValues: false,
+			sourceScriptId: job.Id == 0 ? script.Id : 0
 		);
 		// The descriptors are rebuilt from the combined static and dynamic definitions so the
 		// response carries the resolved values rather than the initial ones.
 		options.Parameters.Clear();
-		AddParameterDescriptors(options, definitions, jobParameters, staticOnly: true);
+		AddParameterDescriptors(options, definitions, jobParameters, evaluateDefaults: true);
 		cancellationToken.ThrowIfCancellationRequested();
 		return options;
 	}
@@ -147,9 +151,9 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 			return true;
 		// A cached upload grant only counts when the job, script, parameter name and the uploading
 		// identity all match the current caller.
-		if (lee != null && lee.TryGetValue(UploadKey(fileId), out UploadGrant? grant) && grant != null &&
+		if (_cache != null && _cache.TryGetValue(UploadKey(fileId), out UploadGrant? grant) && grant != null &&
 			grant.JobId == jobId && grant.ScriptId == scriptId && string.Equals(grant.Name, name, StringComparison.OrdinalIgnoreCase))
-			return grant.Identity == led?.Current?.Identity?.Name;
+			return grant.Identity == _requestAccessor?.Current?.Identity?.Name;
 		return false;
 	}
 
@@ -196,7 +200,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 		CancellationToken cancellationToken,
 		bool forTrigger = false)
 	{
-		JobRunOptions options = await BuildRunOptionsAsync(new Job { ScriptFullPath = script.FullPath, Type = JobType.Script }, cancellationToken);
+		JobRunOptions options = await GetJobRunOptionsAsync(new Job { ScriptFullPath = script.FullPath, Type = JobType.Script }, cancellationToken);
 		string effectiveSet = string.IsNullOrWhiteSpace(parameterSet) ? options.DefaultParameterSet : parameterSet;
 		List<JobParameter> parameters = ScheduleJobParameters(script, existing).ToList();
 		JobRunParameterValue[] values = supplied.ToArray();
@@ -214,7 +218,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 		IEnumerable<JobParameter> staticParameters = forTrigger
 			? parameters.Where(parameter => staticDefinitions.Any(definition => string.Equals(definition.Name, parameter.Name, StringComparison.OrdinalIgnoreCase)))
 			: parameters;
-		ScriptParameters? dynamic = leb?.GetDynamicParameters(script, ParserParameters(staticParameters));
+		ScriptParameters? dynamic = _parameterParser?.GetDynamicParameters(script, ParserParameters(staticParameters));
 		if (dynamic != null)
 			options.ParameterSets.Add(dynamic.ParameterSets.Where(name => !options.ParameterSets.Contains(name)));
 		if (!string.IsNullOrWhiteSpace(effectiveSet) && !options.ParameterSets.Contains(effectiveSet))

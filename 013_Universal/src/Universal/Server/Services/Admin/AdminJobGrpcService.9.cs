@@ -11,12 +11,14 @@ using PowerShellUniversal.Models.Intelligence;
 using PowerShellUniversal.Workflows;
 using Universal.Server.Services.Automation;
 using TriggerModel = PowerShellUniversal.Trigger;
+using AiAgent = PowerShellUniversal.Models.Intelligence.AiAgent;
+using JobService = Daldevel.PowerShellUniversal.Admin.V1.JobService;
 
 namespace Universal.Server.Services.Admin
 {
     sealed partial class AdminJobGrpcService : JobService.JobServiceBase
     {
-        public override async Task<JobDetails> Detail(JobIdRequest request, ServerCallContext context)
+        public override async Task<JobDetails> GetJobDetails(GetJobDetailsRequest request, ServerCallContext context)
         {
             context.CancellationToken.ThrowIfCancellationRequested();
 
@@ -51,7 +53,7 @@ namespace Universal.Server.Services.Admin
                 }
                 : null;
 
-            foreach (var parameter in await dataService.GetJobParameter(new JobIdRequest(job.Id)))
+            foreach (var parameter in await _data.GetJobParameter(new JobIdRequest(job.Id)))
             {
                 // Script parameter names match case-insensitively, and the script's declared type
                 // wins over the stored one. A missing script leaves only the stored values.
@@ -70,7 +72,7 @@ namespace Universal.Server.Services.Admin
             // Error numbers are 1-based positions after sorting by timestamp, with id breaking
             // ties, so the same error keeps the same number on every call.
             var errors = await Database.GetTable<JobOutput>()
-                .WhereAsync(output => output.JobId == job.Id && output.Type == OutputType.Error);
+                .WhereAsync(output => output.JobId == job.Id && output.Type == JobOutputType.Error);
 
             var orderedErrors = errors.ToEnumerable()
                 .OrderBy(output => output.Timestamp)
@@ -79,11 +81,11 @@ namespace Universal.Server.Services.Admin
 
             response.Errors.Add(orderedErrors.Select((output, index) => Map(output, (ulong)index + 1)));
 
-            if (job.Status == JobStatus.Waiting)
+            if (job.Status == JobStatus.WaitingOnFeedback)
             {
                 // Only the first incomplete feedback request becomes the prompt; answered ones are
                 // skipped.
-                var feedback = (await dataService.GetJobFeedback(new JobIdRequest(job.Id))).Value?.FirstOrDefault(p => !p.Complete);
+                var feedback = (await _data.GetJobFeedback(new JobIdRequest(job.Id))).Value?.FirstOrDefault(p => !p.Complete);
 
                 if (feedback != null)
                     response.Prompt = MapPrompt(job, feedback);
@@ -116,7 +118,7 @@ namespace Universal.Server.Services.Admin
 
             if (request.IncludePipeline)
             {
-                foreach (var output in await dataService.GetJobPipelineOutput(new JobIdRequest(job.Id)))
+                foreach (var output in await _data.GetJobPipelineOutput(new JobIdRequest(job.Id)))
                 {
                     // A failure in one pipeline record sets an error code but keeps nodes already
                     // added and lets later records be parsed; cancellation is not caught and still
@@ -133,7 +135,7 @@ namespace Universal.Server.Services.Admin
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        logger.LogWarning(ex, "Failed to parse pipeline output for admin job {JobId}.", job.Id);
+                        _logger.LogWarning(ex, "Failed to parse pipeline output for admin job {JobId}.", job.Id);
                         response.PipelineError = "job.pipeline_parse_error";
                     }
                 }
@@ -151,7 +153,7 @@ namespace Universal.Server.Services.Admin
                         : string.Empty;
             }
 
-            if (job.Type == JobType.LLMTool)
+            if (job.Type == JobType.Prompt)
             {
                 // For tool jobs the agent is looked up by the job's environment name; an unknown
                 // agent yields empty name and model.
@@ -160,9 +162,9 @@ namespace Universal.Server.Services.Admin
                 response.AgentModel = agent?.Model ?? string.Empty;
             }
 
-            if (request.IncludeWorkflow && job.Type == JobType.Workflow && workflowVisualizationService != null)
+            if (request.IncludeWorkflow && job.Type == JobType.Workflow && _workflowVisualizerService != null)
             {
-                response.Workflow = MapWorkflow(await workflowVisualizationService.GetVisualizationAsync(job.ScriptFullPath ?? string.Empty, job.Id, context.CancellationToken));
+                response.Workflow = MapWorkflow(await _workflowVisualizerService.GetVisualizationAsync(job.ScriptFullPath ?? string.Empty, job.Id, context.CancellationToken));
             }
 
             // Checked again so a call cancelled during the lookups does not return a partial

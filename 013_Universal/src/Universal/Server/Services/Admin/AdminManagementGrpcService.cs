@@ -11,6 +11,8 @@ using System.Security.Claims;
 using StatusCode = Grpc.Core.StatusCode;
 using Identity = PowerShellUniversal.Identity;
 using Tag = PowerShellUniversal.Tag;
+using AppToken = PowerShellUniversal.AppToken;
+using Role = PowerShellUniversal.Role;
 
 namespace Universal.Server.Services.Admin;
 
@@ -201,7 +203,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         apiDocumentationSettings.TermsOfServiceUrl = document.TermsOfServiceUrl ?? "";
         // Blank or whitespace-only role names are dropped, and a null role list maps to no roles.
         RepeatedField<string> repeatedField = apiDocumentationSettings.Roles;
-        List<string> source = document.Role ?? new List<string>();
+        IList<string> source = document.Role ?? new List<string>();
         Func<string, bool> predicate = (Func<string, bool>) (role => !string.IsNullOrWhiteSpace(role));
         IEnumerable<string> collection = ((IEnumerable<string>) source).Where<string>(predicate);
         repeatedField.Add(collection);
@@ -244,15 +246,15 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     {
         // The create permission is checked first, then whether tokens are editable at all. Both
         // must pass before the write gate is entered.
-        await this.RequireAsync(ManagementKind.Token, "create", context);
-        bool flag = await this.CanEditAsync(ManagementKind.Token);
+        await this.RequireAsync(ManagementKind.AppTokens, "create", context);
+        bool flag = await this.CanEditAsync(ManagementKind.AppTokens);
         if (!flag)
             throw AdminManagementGrpcService.ReadOnly();
         // The whole grant runs inside the write gate, so the settings read, identity creation and
         // token insert happen under it as one unit.
         GrantAdminAppTokenResponse adminAppTokenResponse = await this.lgo.RunAsync<GrantAdminAppTokenResponse>(async () =>
     {
-        Settings settings = this.lew.GetTable<Settings>().First<Settings>();
+        Settings settings = this.lew.GetTable<Settings>().Get().First<Settings>();
         // A stored lifetime of zero means no configured limit, and this fixed ceiling applies
         // instead. Any non-zero setting replaces it.
         int maximumAppTokenDays = settings.MaximumTokenLifetime == 0 ? 5300 : settings.MaximumTokenLifetime;
@@ -306,7 +308,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                 Name = request.Identity,
                 System = true
             });
-            this.lfw.TriggerEvent(EventType.IdentityCreated, (object) identity1, "User", false);
+            this.lfw.TriggerEvent(EventType.NewUserLogin, (object) identity1, "User", false);
         }
         // This is the last cancellation point before the token is generated and stored. An
         // identity inserted above stays in place if the call is cancelled here.
@@ -337,7 +339,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     {
         int pageIndex = request.PageIndex;
         CancellationToken cancellationToken = context.CancellationToken;
-        QueryResult<AppToken> page = await this.lew.GetTable<AppToken>().QueryAsync(query => Task.FromResult<QueryResult<AppToken>>(new QueryResult<AppToken>(query.DapperSearch(request.Search, request.PageSize, pageIndex))));
+        QueryResult<AppToken> page = await this.lew.GetTable<AppToken>().QueryResultAsync(query => Task.FromResult(AppTokenPage(query, request.Search, request.PageSize, pageIndex)));
         ManagementPage result = new ManagementPage()
         {
             TotalCount = page.TotalCount,
@@ -353,7 +355,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             cancellationToken.ThrowIfCancellationRequested();
             RepeatedField<ManagementItem> items2 = result.Items;
-            ManagementItem item = await this.MapAsync(appToken, ManagementKind.Token, context, capabilities, getCopyAuthorization, (int?) null);
+            ManagementItem item = await this.MapAsync(appToken, ManagementKind.AppTokens, context, capabilities, getCopyAuthorization, (int?) null);
             items2.Add(item);
         }
         return result;
@@ -370,7 +372,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     {
         // With enhanced app token security on, no token can be copied by anyone, including
         // administrators.
-        if (this.lew.GetTable<Settings>().First<Settings>().EnhancedAppTokenSecurity)
+        if (this.lew.GetTable<Settings>().Get().First<Settings>().EnhancedAppTokenSecurity)
             return (Func<AppToken, bool>) (_ => false);
         ClaimsPrincipal user = context.GetHttpContext().User;
         // Administrators may copy any token that is not revoked and still has its token value.
