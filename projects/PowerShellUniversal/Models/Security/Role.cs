@@ -17,6 +17,12 @@ namespace PowerShellUniversal
     [ModelDescription("A role that grants permissions to identities by a policy script or by a claim.")]
     public class Role : IConfigurationNameModel
     {
+        /// <summary>
+        /// The roles every server has (seeded as built in), whose permissions are restored when
+        /// they are found empty.
+        /// </summary>
+        public static readonly IReadOnlyList<string> BuiltInRoles = new[] { "Administrator", "Operator", "Reader", "Execute" };
+
         [DataMember(Order = 1)]
         public long Id { get; set; }
 

@@ -14,6 +14,7 @@ using PowerShellUniversal;
 using PowerShellUniversal.Configuration;
 using PowerShellUniversal.Services;
 using UniversalAutomation;
+using UniversalAutomation.Services;
 using UniversalAutomation.Common.Interfaces;
 using A = PowerShellUniversal;
 
