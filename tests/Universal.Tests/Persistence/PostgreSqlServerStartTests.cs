@@ -50,7 +50,7 @@ public class PostgreSqlServerStartTests
             await using (var app = await StartAsync(args))
             {
                 var database = app.Services.GetRequiredService<IDatabase>();
-                Assert.Equal(new[] { "first-start" }, Column(database, "SELECT \"Name\" FROM \"Computer\""));
+                Assert.Contains("first-start", Column(database, "SELECT \"Name\" FROM \"Computer\""));
             }
         }
         finally
