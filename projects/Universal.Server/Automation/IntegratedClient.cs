@@ -7,6 +7,7 @@ using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
 using Universal.Server.Services;
 using UniversalAutomation;
+using UniversalAutomation.Common.Interfaces;
 
 namespace PowerShellUniversal.Automation;
 
@@ -139,17 +140,45 @@ public class IntegratedClient : IClientGrpc, IClient, IHostedService
 
     public async ValueTask<PSUBreakpoint> GetBreakpointAsync(LongRequest id) => await Get<IDebuggerService>().GetBreakpointAsync(id.Value);
 
+    /// <summary>
+    /// Without a debugger service (debugger sessions come with their part) no debugger is attached.
+    /// </summary>
+    public ValueTask<BoolRequest> IsDebuggerAttachedAsync() => ValueTask.FromResult(new BoolRequest(_serviceProvider.GetService<IDebuggerService>()?.IsDebuggerAttacked() ?? false));
+
+    /// <summary>
+    /// A secret variable's value from its vault (a vault parameter of a job, the Secret: drive):
+    /// a credential as user name and password, anything else as text. A variable limited to roles
+    /// is given only to a caller holding one of them.
+    /// </summary>
+    public async ValueTask<Response<SecretResponse>> GetSecret(SecretRequest request)
+    {
+        using var scope = _serviceProvider.CreateScope();
+        var variable = await scope.ServiceProvider.GetRequiredService<IDatabase>().GetTable<Variable>().FirstOrDefaultAsync(m => m.Name == request.Name);
+        if (variable == null || string.IsNullOrEmpty(variable.Vault))
+            return new Response<SecretResponse>(ResponseType.NotFound);
+        if (variable.Role?.Any() == true && !variable.Role.Any(m => request.Roles?.Contains(m, StringComparer.OrdinalIgnoreCase) == true))
+            return new Response<SecretResponse>(ResponseType.NotAuthorized);
+
+        var value = scope.ServiceProvider.GetRequiredService<ISecretManagerService>().GetSecret<object>(variable.Vault, variable.Name);
+        return value switch
+        {
+            null => new Response<SecretResponse>(ResponseType.NotFound),
+            System.Management.Automation.PSCredential credential => new Response<SecretResponse>(new SecretResponse { UserName = credential.UserName, Password = credential.GetNetworkCredential().Password }),
+            _ => new Response<SecretResponse>(new SecretResponse { Secret = (value as System.Management.Automation.PSObject)?.BaseObject?.ToString() ?? value.ToString() })
+        };
+    }
+
+    public async ValueTask SendNotification(Notification notification)
+    {
+        using var scope = _serviceProvider.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<INotificationService>().SendNotification(notification);
+    }
+
     // The calls below belong to parts that have no server-side counterpart in this build yet
-    // (debugger sessions, secrets, apps, APIs, translations, resources): they answer Unimplemented.
-    public ValueTask<BoolRequest> IsDebuggerAttachedAsync() => throw NotJoined(nameof(IsDebuggerAttachedAsync));
-
-    public ValueTask<Response<SecretResponse>> GetSecret(SecretRequest request) => throw NotJoined(nameof(GetSecret));
-
+    // (apps, APIs, translations, resources): they answer Unimplemented.
     public ValueTask<WebsocketEventResponse> SendWebSocketEvent(WebsocketEvent websocketEvent) => throw NotJoined(nameof(SendWebSocketEvent));
 
     public Task SendWebSocketEventVoid(WebsocketEvent websocketEvent) => throw NotJoined(nameof(SendWebSocketEventVoid));
-
-    public ValueTask SendNotification(Notification notification) => throw NotJoined(nameof(SendNotification));
 
     public ValueTask<Response<string>> GetTranslation(TranslationRequest request) => throw NotJoined(nameof(GetTranslation));
 
