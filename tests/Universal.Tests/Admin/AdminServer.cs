@@ -1,5 +1,6 @@
 using Grpc.Core;
 using Grpc.Net.Client;
+using Grpc.Net.Client.Web;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
@@ -44,9 +45,14 @@ internal sealed class AdminServer : IAsyncDisposable
         return token.Token;
     }
 
-    /// <summary>A channel to the server whose calls carry the app token as a bearer token.</summary>
+    /// <summary>
+    /// A channel to the server whose calls carry the app token as a bearer token. The server's
+    /// cleartext address speaks HTTP/1.1 only (Kestrel offers HTTP/2 there only through TLS), so
+    /// calls go as gRPC-Web, as the admin console and the Universal module send them.
+    /// </summary>
     public GrpcChannel Channel(string token) => GrpcChannel.ForAddress(App.Urls.Single(), new GrpcChannelOptions
     {
+        HttpHandler = new GrpcWebHandler(GrpcWebMode.GrpcWeb, new HttpClientHandler()) { HttpVersion = System.Net.HttpVersion.Version11 },
         Credentials = ChannelCredentials.Create(ChannelCredentials.Insecure, CallCredentials.FromInterceptor((_, metadata) =>
         {
             metadata.Add("Authorization", "Bearer " + token);
