@@ -21,7 +21,7 @@ namespace PowerShellUniversal.Configuration
     {      
         ILogger<ConfigurationScript<Role>> logger;
 
-        public RolesConfigurationScript(IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<Role>> logger, IServiceProvider serviceProvider) : base(configurationService, database, logger, serviceProvider)
+        public RolesConfigurationScript(IServiceProvider serviceProvider) : base(serviceProvider)
         {
         }
         

@@ -1,18 +1,31 @@
 using System;
 using System.IO;
+using Hangfire;
+using Elsa.Persistence.EFCore;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
+using PowerShellUniversal.Diagnostics;
+using PowerShellUniversal.Automation;
+using PowerShellUniversal.Automation.Middleware;
 using PowerShellUniversal.Authentication;
+using PowerShellUniversal.Desktop.Server;
 using PowerShellUniversal.Extensibility;
+using PowerShellUniversal.Interfaces;
+using PowerShellUniversal.Git;
 using PowerShellUniversal.Services;
+using Serilog;
+using StackExchange.Profiling;
+using PowerShellUniversal.Workflows;
 using Universal.Server.Configuration;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
+using UniversalAutomation;
 using UniversalAutomation.Common;
+using UniversalAutomation.Services;
 
 namespace Universal.Server;
 
@@ -41,6 +54,8 @@ public class Program
         // directory. Relative data paths in it resolve against the working directory.
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         var configuration = builder.Configuration;
+        // Run-time log levels (Logging:LogLevel:Default/Microsoft), over the settings files.
+        ((IConfigurationBuilder)configuration).Add(new PS1ConfigurationSource());
 
         // --appsettings <file> (passed by psu) adds a settings file; the command line still wins.
         if (configuration["appsettings"] is { Length: > 0 } settingsFile)
@@ -53,6 +68,8 @@ public class Program
         var loggerFactory = LoggerFactory.Create(logging => logging.AddConfiguration(configuration.GetSection("Logging")).AddConsole());
         var pluginService = new PluginService(configuration, loggerFactory.CreateLogger<PluginService>());
         pluginService.LoadPlugins();
+        // The desktop features (021) are the server's own plug-in: hot keys, protocol handlers, system events.
+        pluginService.RegisterPlugin(new DesktopPlugin());
 
         builder.Services.AddSingleton<PowerShellUniversal.Extensibility.IPluginService>(pluginService);
         builder.Services.AddSingleton<ISystemPluginService>(pluginService);
@@ -78,17 +95,57 @@ public class Program
             feature.AddServices(builder.Services, configuration);
         }
 
-        pluginService.ConfigureHangfire(builder.Services, configuration);
+        // Logging: every ILogger<T> and Serilog's static Log write to the delegate sink, into which
+        // LogConfigService swaps the logger it builds (system log file, console, logging targets).
+        Log.Logger = DelegateLogEventSink.Instance;
+        builder.Services.AddSerilog(DelegateLogEventSink.Instance);
+        // Diagnostics: audit log, log export, log viewer; Application Insights when configured.
+        builder.Services.AddDiagnosticServices(configuration);
+        // Profiling: MiniProfiler.Current in the request pipeline (results under /profiler).
+        builder.Services.AddMiniProfiler();
+        // Health monitoring: records each minute's activity while the server runs.
+        builder.Services.AddHostedService(services => services.GetRequiredService<Universal.Server.Services.HealthMonitoringService>());
+
+        // Automation: Hangfire (its storage from the database plugin), the execution services and
+        // the job chain; the Hangfire server works this node's queue and the default one; the
+        // integrated gRPC host child processes call back on (IClient.InstancePort).
+        builder.Services.AddAutomationServices(configuration, pluginService);
+        builder.Services.AddHangfireServer(options => options.Queues = new[] { new NodeNameService(configuration).GetQueueName(), "default" });
+        builder.Services.AddSingleton<IntegratedClient>();
+        builder.Services.AddSingleton<IClient>(services => services.GetRequiredService<IntegratedClient>());
+        builder.Services.AddHostedService(services => services.GetRequiredService<IntegratedClient>());
+
+        // Workflows (005): the engine on the server's database (its own "workflows" schema and
+        // migrations history), the designer, the palette's activities and the workflow job back end.
+        var plugins = configuration.GetSection("Plugins").Get<string[]>() ?? [];
+        var workflowDatabase = PowerShellUniversal.Database.FromPlugins(plugins);
+        builder.Services.ConfigureElsa(workflowDatabase, configuration["Data:ConnectionString"], new ElsaDbContextOptions
+        {
+            MigrationsHistoryTableName = "__EFMigrationsHistory_Workflows",
+            SchemaName = workflowDatabase.Type.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? null : "workflows"
+        }, plugins, PowerShellUniversal.Workflows.ServiceExtensions.ShouldRunElsaMigrations(configuration));
 
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
         builder.Services.AddServices();
         builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
         builder.Services.AddCodeFirstGrpc();
+        // The admin console's gRPC services (014 protocol) and what they share (Admin/AdminConsoleServices).
+        builder.Services.AddAdminConsoleServices();
 
         // The configuration repository: serializer, configuration scripts, the watcher that reads
         // .universal/*.ps1 at start and on change.
         builder.Services.AddConfigurationServices();
+        // Plug-in resources kept in configuration files (the desktop's hotkeys.ps1, protocolHandlers.ps1, systemEvents.ps1).
+        foreach (var resource in pluginService.GetFeatures<IResourceFeature>().Where(m => m.Type == PowerShellUniversal.Extensibility.ResourceType.Script))
+        {
+            builder.Services.AddTransient<IConfigurationScript>(resource.GetScript);
+        }
+
+        // Git sync of the repository folder: the settings service carries no [Service] (the CLI
+        // registers it the same way); the sync service clones at start and syncs on its interval.
+        builder.Services.AddTransient<IGitSettingsService, GitSettingsService>();
+        builder.Services.AddHostedService(provider => (GitSyncService)provider.GetRequiredService<UniversalAutomation.IGitSyncService>());
 
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
         builder.Services.AddControllers();
@@ -108,16 +165,31 @@ public class Program
         builder.Services.RemoveUnsatisfiedConfigurationScripts((script, missing) =>
             startLogger.LogWarning("{Script} is not read: nothing provides its {Service}.", script.Name, missing.Name));
 
+        // Wraps every model service registered above in the middleware pipeline, so it comes last.
+        builder.Services.AddModelServiceMiddleware();
+
         var app = builder.Build();
         app.Lifetime.ApplicationStopped.Register(loggerFactory.Dispose);
 
         pluginService.InitializePlugins(app.Services);
 
+        // The logging pipeline, from the stored logging targets and the system log settings.
+        app.Services.GetRequiredService<ILogConfigService>().Configure();
+        // Health checks: rerun every hour on every node (each stores its current result per node).
+        RecurringJob.AddOrUpdate<IHealthCheckService>("HealthChecks", m => m.RunChecksOnAllNodes(), Cron.Hourly());
+
+        app.UseMiniProfiler();
+        // The browser admin console's files under /admin.
+        app.UseAdminConsoleFiles();
         app.UseRouting();
         // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
         app.UseAuthentication();
         app.UseAuthorization();
+        // gRPC-Web, the console selection and the admin gRPC services (authenticated callers only).
+        app.MapAdminConsole();
         pluginService.Configure(app);
+        ServiceProviderHangfireFilter.ScopeFactory = app.Services.GetRequiredService<IServiceScopeFactory>();
+        app.UseAutomationServices();
 
         foreach (var feature in pluginService.GetFeatures<IEndpointRouterBuilderFeature>())
         {
@@ -125,6 +197,7 @@ public class Program
         }
 
         app.MapControllers();
+        app.MapHub<SystemLogHub>(SystemLogHub.Path);
         app.AddGrpcServices();
 
         return app;

@@ -23,13 +23,15 @@ public static class ConfigurationServices
     private static readonly Type[] Scripts =
     {
         typeof(SettingsConfigurationScript), typeof(TagsConfigurationScript), typeof(VariablesConfigurationScript),
-        typeof(RolesConfigurationScript), typeof(TerminalsConfigurationScript), typeof(PublishedFoldersConfigurationScript),
+        typeof(TerminalsConfigurationScript), typeof(PublishedFoldersConfigurationScript),
         typeof(NotebooksConfigurationScript), typeof(TranslationsScript),
         typeof(EnvironmentsConfigurationScript), typeof(ScriptsConfigurationScript), typeof(EndpointsDocumentationConfigurationScript),
         typeof(EndpointsConfigurationScript), typeof(SchedulesConfigurationScript), typeof(RateLimitsConfigurationScript),
         typeof(TriggersConfigurationScript), typeof(LoginPageConfigurationScript),
-        typeof(ProtocolHandlerConfigurationScript), typeof(FileAssociationConfigurationScript), typeof(ComputerGroupConfigurationScript),
-        typeof(AccessControlConfigurationScript),
+        // protocolHandlers.ps1 comes with the desktop plug-in's ProtocolHandlerResource.
+        typeof(FileAssociationConfigurationScript), typeof(ComputerGroupConfigurationScript),
+        // Sign-in and permissions (011, 020): authentication.ps1, accessControls.ps1, roles.ps1.
+        typeof(AuthenticationMethodsConfigurationScript), typeof(AccessControlConfigurationScript), typeof(PowerShellUniversal.Configuration.RolesConfigurationScript),
     };
 
     public static IServiceCollection AddConfigurationServices(this IServiceCollection services)

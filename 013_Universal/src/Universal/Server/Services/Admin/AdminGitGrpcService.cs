@@ -8,6 +8,9 @@ using PowerShellUniversal.Platform;
 using PowerShellUniversal.Services;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
+using IDeploymentService = PowerShellUniversal.Platform.IDeploymentService;
+using SshKey = PowerShellUniversal.Models.SshKey;
+using Computer = PowerShellUniversal.Computer;
 
 namespace Universal.Server.Services.Admin;
 
@@ -70,7 +73,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
         var oneWayEditable = await CanEditOneWayAsync();
         var settings = _gitSync.IsEnabled ? await _gitSettings.GetSettingsForComputerAsync() : null;
         var canCommit = settings is not null
-            && settings.Mode == GitMode.Standard
+            && settings.Mode == GitMode.Manual
             && settings.SyncBehavior != GitSyncBehavior.OneWay
             && CanEditBase()
             && await AuthorizedAsync("settings.git.commit", "update", context);
@@ -210,7 +213,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
 
     private Task<bool> CanEditAsync() => AdminConsoleEditability.CanEditAsync(_configuration, _gitSync, _gitSettings, _nodeName, _database);
 
-    private bool IsDemo() => _configuration.GetSetting(ConfigurationSetting.RunMode) == nameof(AppRunMode.Demo);
+    private bool IsDemo() => _configuration.GetSetting(ConfigurationSetting.Mode) == "Demo";
 
     /// <summary>
     /// Editing needs all of the following: not demo mode, ReadOnlyMode not set to the exact string
@@ -219,7 +222,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
     /// </summary>
     private bool CanEditBase()
     {
-        if (IsDemo() || _configuration.GetSetting(ConfigurationSetting.ReadOnlyMode) == "true")
+        if (IsDemo() || _configuration.GetSetting(ConfigurationSetting.ReadOnly) == "true")
         {
             return false;
         }
@@ -512,7 +515,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
     /// </summary>
     private bool CanClearPinnedDeploymentBase()
     {
-        if (IsDemo() || _configuration.GetSetting(ConfigurationSetting.ReadOnlyMode) == "true")
+        if (IsDemo() || _configuration.GetSetting(ConfigurationSetting.ReadOnly) == "true")
         {
             return false;
         }
@@ -642,11 +645,11 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
             context.CancellationToken.ThrowIfCancellationRequested();
             // The author is the caller's identity name, or empty when the caller has none.
             var result = await _gitSync.CompleteEditingAsync(new GitCommit { Message = request.Message, Author = UserName(context), Changes = changes });
-            if (result.Status == CompleteEditingStatus.Failure)
+            if (result.Status == CompleteEditingStatus.CommitFailure)
             {
                 throw Precondition("GitCommitFailed");
             }
-            if (result.Status == CompleteEditingStatus.TimedOut)
+            if (result.Status == CompleteEditingStatus.CommitTimeout)
             {
                 throw Precondition("GitCommitTimedOut");
             }
@@ -662,7 +665,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
             {
                 CompleteEditingStatus.PullFailure => "PullFailure",
                 CompleteEditingStatus.PushFailure => "PushFailure",
-                CompleteEditingStatus.NoChanges => "NoChanges",
+                CompleteEditingStatus.None => "NoChanges",
                 _ => "Success",
             });
         }
@@ -698,7 +701,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
 
         using (BeginAuditScope(context))
         {
-            await _files.WriteAllTextAsync(fullPath, content, append: false);
+            await _files.WriteAllTextAsync(fullPath, content);
         }
         // Reads the file back so the returned revision matches what is on disk.
         var written = await ReadConflictContentAsync(fullPath);
@@ -823,7 +826,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
                     Name = GitIgnorePath,
                     IsLeaf = true,
                     Content = content,
-                }, file.ETag, allowAdditionalExtensions: true);
+                }, file.ETag, allowCreate: true);
                 if (result is null)
                 {
                     throw new RpcException(new Status(StatusCode.Aborted, "EditorConflict"));
@@ -974,7 +977,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
             Branch = branch,
             Remote = remote,
             SyncBehavior = ParseEnum(definition.SyncBehavior, GitSyncBehavior.TwoWay, "SyncBehavior"),
-            Mode = ParseEnum(definition.Mode, GitMode.Standard, "Mode"),
+            Mode = ParseEnum(definition.Mode, GitMode.Manual, "Mode"),
             ExternalGit = definition.ExternalGit,
             Interval = ValidateInterval(definition.Interval),
             GitEnvironmentVariable = ValidateEnvironmentVariables(definition.EnvironmentVariables),
@@ -1466,8 +1469,8 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
         var page = _gitService.GetCommits(new() { Skip = skip, Take = take });
         context.CancellationToken.ThrowIfCancellationRequested();
         // The count comes from the returned data, so the continuation token stops at a short page.
-        var response = new GitCommitList { Page = Paging(skip, page.Data?.Count() ?? 0, page.Total) };
-        foreach (var commit in page.Data ?? [])
+        var response = new GitCommitList { Page = Paging(skip, page.Results?.Count() ?? 0, page.TotalCount) };
+        foreach (var commit in page.Results ?? [])
         {
             response.Items.Add(new GitCommitRecord
             {
@@ -1654,7 +1657,7 @@ internal sealed class AdminGitGrpcService : GitAdministrationService.GitAdminist
         {
             try
             {
-                await _gitService.InitializeAsync(error: false);
+                await _gitService.InitializeAsync(force: false);
             }
             catch (ArgumentException)
             {

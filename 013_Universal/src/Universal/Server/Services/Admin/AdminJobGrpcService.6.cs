@@ -4,6 +4,11 @@ using Grpc.Core;
 using Microsoft.Extensions.Caching.Memory;
 using PowerShellUniversal;
 using Universal.Server;
+using Job = PowerShellUniversal.Job;
+using Script = PowerShellUniversal.Script;
+using Schedule = PowerShellUniversal.Schedule;
+using Trigger = PowerShellUniversal.Trigger;
+using Variable = PowerShellUniversal.Variable;
 
 namespace Universal.Server.Services.Admin;
 
@@ -81,36 +86,8 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
         return result;
     }
 
-    private IEnumerable<JobParameter> ScheduleJobParameters(Script script, Schedule? existing)
-    {
-        var changedAt = existing?.ParametersChangedAt ?? existing?.DateCreated ?? new DateTime(1753, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-        foreach (var parameter in existing?.Parameters ?? [])
-        {
-            yield return new() { Name = parameter.Name, Type = parameter.Type,
-                DisplayType = Enum.Parse<ParameterType>(parameter.DisplayType),
-                Value = parameter.IsLocked ? parameter.Value : ScheduleParameterRunValue.Require(changedAt,
-                    parameter.ValueChangedAt, parameter.ValueChangedTimestamp, parameter.Value)?.Value,
-                FileId = long.TryParse(parameter.Value, out var fileId) && Database.GetTable<PSUFile>().Get(fileId) != null ? fileId : null,
-                IsVariable = parameter.Variable };
-        }
-        foreach (var parameter in script.ScriptParameters)
-        {
-            var type = PowerShellUniversal.ScriptParameterType.Get(parameter.Type);
-            var displayType = ScriptParameterType.Get(type);
-            // A PSCredential-typed credential parameter is shown as Text.
-            if (displayType == ParameterType.Credential && type.IsPSCredential)
-            {
-                displayType = ParameterType.Text;
-            }
-            yield return new()
-            {
-                Name = parameter.Name,
-                Type = type.Name,
-                DisplayType = displayType,
-                Value = parameter.DefaultValue
-            };
-        }
-    }
+    private IEnumerable<JobParameter> ScheduleJobParameters(Script script, Schedule? existing) => ToJobParameters(existing, script);
+
     private List<JobParameter> MergeEditableScheduleValues(List<JobParameter> saved, IEnumerable<JobRunParameterValue> values,
         IEnumerable<JobRunParameter> definitions, long scriptId, long scheduleId, bool validateValues, bool forTrigger = false)
     {
@@ -125,7 +102,7 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
             if (definition.DisplayType == "SecureString" && (!string.IsNullOrEmpty(value.Value) || !string.IsNullOrEmpty(value.Variable)))
             {
                 var variable = Database.GetTable<Variable>().FirstOrDefault(item => item.Name == value.Variable);
-                var roles = led?.Current?.Roles ?? [];
+                var roles = _requestAccessor?.Current?.Roles ?? [];
                 if (!value.IsVariable || variable == null || !variable.Secret || variable.Type != "System.String" ||
                     string.IsNullOrWhiteSpace(variable.Vault) || (variable.Roles?.Any() == true &&
                     !variable.Roles.Any(role => roles.Contains(role, StringComparer.OrdinalIgnoreCase))))
@@ -155,7 +132,7 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
             }
             else
             {
-                parameter = BuildParameters(value, definition, "", null, 0, false, validateValues).FirstOrDefault() ?? new()
+                parameter = BuildParameters([value], [definition], "", null, 0, false, validateValues).FirstOrDefault() ?? new()
                     { Name = definition.Name, Type = definition.Type, DisplayType = Enum.Parse<ParameterType>(definition.DisplayType) };
             }
             // Every same-named entry is dropped, whether from the stored schedule or the script
@@ -210,11 +187,11 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
         // Without a stored match, only an upload grant can authorize the file. It must match the
         // script, the schedule id (0 for a new one), the trigger flag and the parameter name
         // (case-insensitive), and it must belong to the same caller identity.
-        return lee != null && lee.TryGetValue(ScheduleUploadKey(fileId), out ScheduleUploadGrant? grant) &&
+        return _cache != null && _cache.TryGetValue(ScheduleUploadKey(fileId), out ScheduleUploadGrant? grant) &&
             grant is { ScriptId: var grantScriptId, ScheduleId: var grantScheduleId, ForTrigger: var grantForTrigger, Name: var grantName }
             && grantScriptId == scriptId && grantScheduleId == scheduleId && grantForTrigger == forTrigger &&
             string.Equals(grantName, name, StringComparison.OrdinalIgnoreCase)
-            && grant.Identity == led?.Current?.Identity?.Name;
+            && grant.Identity == _requestAccessor?.Current?.Identity?.Name;
     }
 
     internal async Task<UploadJobParameterResponse> UploadScheduleParameterAsync(Script script, Schedule? existing,
@@ -244,38 +221,24 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
         }
         // The grant is bound to this identity, so anonymous calls are refused before any file row
         // is written.
-        var identity = led?.Current?.Identity?.Name;
+        var identity = _requestAccessor?.Current?.Identity?.Name;
         if (string.IsNullOrWhiteSpace(identity))
         {
             throw new RpcException(new Status(StatusCode.Unauthenticated, "Unauthenticated"));
         }
-        if (lee == null)
+        if (_cache == null)
         {
             throw new InvalidOperationException("Upload authorization cache is unavailable.");
         }
         // The file row is written before the grant. Once the grant expires after one hour, the
         // file is accepted only where a schedule or trigger already stores it.
         var file = await Database.GetTable<PSUFile>().InsertAsync(new PSUFile { FileName = request.FileName, Content = request.Data.ToByteArray() });
-        lee.Set(ScheduleUploadKey(file.Id),
+        _cache.Set(ScheduleUploadKey(file.Id),
             new ScheduleUploadGrant(script.Id, existing?.Id ?? 0, parameter.Name, identity, forTrigger), TimeSpan.FromHours(1));
         return new() { FileId = file.Id.ToString(System.Globalization.CultureInfo.InvariantCulture) };
     }
 
-    private async Task<Job> RequireScriptRunAsync(string scriptId, ServerCallContext context)
-    {
-        if (!long.TryParse(scriptId, out var id))
-        {
-            throw AdminGrpc.Invalid("job.invalid_script");
-        }
-        var job = Database.Jobs.FirstOrDefault(job => job.ScriptId == id);
-        // Unknown scripts and scripts the caller may not run both report NotFound, so the two
-        // cases look the same.
-        if (job == null || !await Scripts.GetScriptCanRunAsync(job.ScriptFullPath, context.GetHttpContext().User))
-        {
-            throw AdminGrpc.NotFound("Script");
-        }
-        return job;
-    }
+    private Task<Job> RequireScriptRunAsync(string scriptId, ServerCallContext context) => ManualJobAsync(scriptId, context);
 
     private JobRunOptions AddScriptDescription(JobRunOptions options, Job job)
     {
@@ -294,7 +257,7 @@ sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal.Admin.V1
     internal async Task<JobRunOptions> GetScriptRunOptionsAsync(string scriptId, ServerCallContext context)
     {
         var job = await RequireScriptRunAsync(scriptId, context);
-        return AddScriptDescription(await BuildRunOptionsAsync(job, context.CancellationToken), job);
+        return AddScriptDescription(await GetJobRunOptionsAsync(job, context.CancellationToken), job);
     }
 
     internal async Task<JobRunOptions> ResolveScriptRunParametersAsync(ScriptRunParametersRequest request, ServerCallContext context)

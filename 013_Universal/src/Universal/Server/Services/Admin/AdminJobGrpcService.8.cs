@@ -7,16 +7,15 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Caching.Memory;
 using PowerShellUniversal;
 using PowerShellUniversal.Automation;
-using PowerShellUniversal.Filters;
-using PowerShellUniversal.Hubs;
 using PowerShellUniversal.Models;
 using PowerShellUniversal.Models.Workflows;
 using Universal.Server;
-using Universal.Server.ApiModels;
-using Universal.Server.Extensions;
-using JobStart = Daldevel.PowerShellUniversal.Admin.V1.JobStart;
-using JobWarningOnly = Daldevel.PowerShellUniversal.Admin.V1.JobWarningOnly;
-using UUID = PowerShellUniversal.UUID;
+using Job = PowerShellUniversal.Job;
+using Computer = PowerShellUniversal.Computer;
+using ComputerGroup = PowerShellUniversal.ComputerGroup;
+using ExecutionEnvironment = PowerShellUniversal.ExecutionEnvironment;
+using Variable = PowerShellUniversal.Variable;
+using Workflow = PowerShellUniversal.Models.Workflows.Workflow;
 
 namespace Universal.Server.Services.Admin;
 
@@ -92,19 +91,19 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
         // load.
         var jobParameters = job.Id == 0
             ? Array.Empty<JobParameter>()
-            : (await lds.GetJobParameter(new JobIdRequest(job.Id))).ToArray();
+            : (await _data.GetJobParameter(new JobIdRequest(job.Id))).ToArray();
 
         var scriptParameters = (script.ScriptParameters ?? new List<ScriptParameter>()).ToList();
-        if (parserParameters != null)
+        if (_parameterParser != null)
         {
             // Dynamic parameters are resolved against the job's stored values, so the sets offered
             // can depend on what was entered before. Only sets the script accepts are added.
-            var dynamic = parserParameters.GetDynamicParameters(script, ParserParameters(jobParameters));
+            var dynamic = _parameterParser.GetDynamicParameters(script, ParserParameters(jobParameters));
             scriptParameters.AddRange(dynamic.Parameters);
             options.ParameterSets.Add(dynamic.ParameterSets.Where(name => script.IsValidParameterSet(name)));
         }
 
-        AddParameterDescriptors(options, scriptParameters, jobParameters, includeValues: true);
+        AddParameterDescriptors(options, scriptParameters, jobParameters, evaluateDefaults: true);
 
         var environments = (await Database.GetTable<ExecutionEnvironment>().WhereAsync(environment => !environment.Disabled)).ToArray();
         options.Environments.Add(environments.Select(environment => new Daldevel.PowerShellUniversal.Admin.V1.JobRunEnvironment
@@ -115,7 +114,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
         // "Default" is always offered after the enabled environments, even when none exist in the
         // table.
         options.Environments.Add(new Daldevel.PowerShellUniversal.Admin.V1.JobRunEnvironment { Name = "Default" });
-        options.Computers.Add((await Database.GetTable<Computer>().WhereAsync(computer => computer.Type == ComputerType.Computer || computer.Type == ComputerType.Api || computer.Type == ComputerType.ApiKey)).ToEnumerable().Select(computer => computer.Name ?? string.Empty));
+        options.Computers.Add((await Database.GetTable<Computer>().WhereAsync(computer => computer.Type == ComputerType.Computer || computer.Type == ComputerType.Agent || computer.Type == ComputerType.LegacyAgent)).ToEnumerable().Select(computer => computer.Name ?? string.Empty));
         foreach (var group in await Database.GetTable<ComputerGroup>().GetAsync())
         {
             // Each group gives two targets, all members or any one member, told apart by the
