@@ -1,5 +1,6 @@
 using Grpc.Core;
 using Grpc.Net.Client;
+using Grpc.Net.Client.Web;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
@@ -44,9 +45,13 @@ internal sealed class AdminServer : IAsyncDisposable
         return token.Token;
     }
 
-    /// <summary>A channel to the server whose calls carry the app token as a bearer token.</summary>
+    /// <summary>
+    /// A gRPC-Web channel (over HTTP/1.1, as the browser console calls) to the server whose calls
+    /// carry the app token as a bearer token.
+    /// </summary>
     public GrpcChannel Channel(string token) => GrpcChannel.ForAddress(App.Urls.Single(), new GrpcChannelOptions
     {
+        HttpHandler = new GrpcWebHandler(GrpcWebMode.GrpcWeb, new HttpClientHandler()) { HttpVersion = System.Net.HttpVersion.Version11 },
         Credentials = ChannelCredentials.Create(ChannelCredentials.Insecure, CallCredentials.FromInterceptor((_, metadata) =>
         {
             metadata.Add("Authorization", "Bearer " + token);
