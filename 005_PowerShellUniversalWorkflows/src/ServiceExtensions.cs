@@ -178,10 +178,11 @@ namespace PowerShellUniversal.Workflows
 
         public static Dictionary<string, object> GetWorkflowState(this WorkflowExecutionContext context)
         {
-            // If the workflow does not have Workflow in Properties, create it. Otherwise, return it.
+            // If the workflow does not have Workflow in Properties, take the parameters the run was
+            // started with (input "$Workflow"), else create it. Otherwise, return it.
             if (!context.Properties.TryGetValue(WorkflowVariableKey, out Dictionary<string, object>? workflow))
             {
-                workflow = new Dictionary<string, object>();
+                workflow = context.Input.TryGetValue(WorkflowVariableKey, out Dictionary<string, object>? parameters) ? parameters : new Dictionary<string, object>();
                 // Stores the new dictionary in Properties so later calls return the same instance
                 // and changes made by callers persist.
                 context.Properties[WorkflowVariableKey] = workflow;

@@ -267,11 +267,12 @@ public class JobService : IJobService
     }
 
     /// <summary>
-    /// Polls the job every 500 ms; after the timeout the job is returned as it is then.
+    /// Polls the job every 500 ms; after the timeout the job is returned as it is then. A negative
+    /// timeout waits without limit (the workflow steps wait so for their child jobs).
     /// </summary>
     private async Task<Job> WaitAsync(long jobId, Func<Job, bool> done, int timeoutSeconds)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+        var deadline = timeoutSeconds < 0 ? DateTime.MaxValue : DateTime.UtcNow.AddSeconds(timeoutSeconds);
         var job = await _database.GetTable<Job>().GetAsync(jobId);
         while (job != null && !done(job) && DateTime.UtcNow < deadline)
         {
