@@ -53,6 +53,7 @@ namespace PowerShellUniversal.Services
             return _resourcePermissions.TryGetValue($"{NormalizeGrpcServiceName(serviceName)}/{methodName}", out var permission) ? permission : null;
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void RegisterAssembly(Assembly assembly)
         {
             // Servers started side by side in one process (tests) register at the same time.

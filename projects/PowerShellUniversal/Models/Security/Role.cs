@@ -18,7 +18,8 @@ namespace PowerShellUniversal
     public class Role : IConfigurationNameModel
     {
         /// <summary>
-        /// The roles every server has (roles.ps1 defaults), whose permissions come built in.
+        /// The roles every server has (seeded as built in), whose permissions are restored when
+        /// they are found empty.
         /// </summary>
         public static readonly IReadOnlyList<string> BuiltInRoles = new[] { "Administrator", "Operator", "Reader", "Execute" };
 

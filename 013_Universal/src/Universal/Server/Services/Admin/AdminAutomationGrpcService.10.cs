@@ -8,17 +8,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using PowerShellUniversal;
 using PowerShellUniversal.Authentication;
-using PowerShellUniversal.Checks;
-using PowerShellUniversal.Controllers;
-using PowerShellUniversal.DTO;
-using PowerShellUniversal.Functions;
-using PowerShellUniversal.Models.Repositories;
 using PowerShellUniversal.Models.Testing;
 using PowerShellUniversal.Models.Workflows;
 using PowerShellUniversal.Platform;
-using PowerShellUniversal.Pode;
 using PowerShellUniversal.Services;
-using Universal.Server.Services.Secrets;
 using Workflow = Daldevel.PowerShellUniversal.Admin.V1.Workflow;
 using WorkflowModel = PowerShellUniversal.Models.Workflows.Workflow;
 
@@ -115,7 +108,7 @@ internal sealed partial class AdminAutomationGrpcService : AutomationService.Aut
             // "Deploy" and "deploy" clash.
             if (string.IsNullOrWhiteSpace(item.Name) ||
                 item.Name.IndexOfAny(new[] { '/', '\\', '\0' }) >= 0 ||
-                _database.Get<WorkflowModel>().Any(other =>
+                database.Get<WorkflowModel>().Any(other =>
                     other.Id != item.Id &&
                     string.Equals(other.Name, item.Name, StringComparison.OrdinalIgnoreCase)))
             {

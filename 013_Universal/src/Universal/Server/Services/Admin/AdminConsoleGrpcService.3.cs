@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using Daldevel.PowerShellUniversal.Admin.V1;
 using Grpc.Core;
 using Humanizer;
-using Open.Linq.AsyncExtensions;
 using PowerShellUniversal;
 using PowerShellUniversal.Dtos;
 using PowerShellUniversal.Extensibility.Persistence.Extensions;
@@ -12,12 +11,19 @@ using PowerShellUniversal.Services;
 using PowerShellUniversal.Utilities;
 using UniversalAutomation;
 using UniversalAutomation.Common.Interfaces;
-using UniversalAutomation.Extensions;
-using UniversalAutomation.Models;
 using UniversalAutomation.Services;
 using ConfigurationChangeGroup = Daldevel.PowerShellUniversal.Admin.V1.ConfigurationChangeGroup;
 using ConfigurationChangeRecord = Daldevel.PowerShellUniversal.Admin.V1.ConfigurationChangeRecord;
 using Notification = PowerShellUniversal.Notification;
+using Computer = PowerShellUniversal.Computer;
+using Endpoint = PowerShellUniversal.Endpoint;
+using HealthCheck = PowerShellUniversal.HealthCheck;
+using Job = PowerShellUniversal.Job;
+using PortalPage = PowerShellUniversal.PortalPage;
+using Schedule = PowerShellUniversal.Schedule;
+using Script = PowerShellUniversal.Script;
+using Terminal = PowerShellUniversal.Terminal;
+using Trigger = PowerShellUniversal.Trigger;
 
 namespace Universal.Server.Services.Admin;
 
@@ -119,11 +125,9 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         string diskPath;
         try
         {
-            diskPath = UniversalConfigurationService.ResolveConfigurationFilePath(
-                relativePath,
-                allowEmpty: false,
-                lbn.RepositoryDirectory,
-                lbt);
+            if (string.IsNullOrWhiteSpace(relativePath))
+                throw new ArgumentException("A configuration path is required.", nameof(relativePath));
+            diskPath = Path.GetFullPath(Path.Combine(_configurationService.RepositoryDirectory, relativePath));
         }
         catch (ArgumentException)
         {
@@ -144,7 +148,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // An empty path is resolved as ".", which is the repository directory itself.
         var pathToResolve = string.IsNullOrEmpty(relativePath) ? "." : relativePath;
         if (!Universal.Server.Utilities.FileSystemPathUtilities.TryResolveUnlinkedContainedPath(
-                lbn.RepositoryDirectory,
+                _configurationService.RepositoryDirectory,
                 pathToResolve,
                 out var path) ||
             path is null)
@@ -238,7 +242,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
     private async Task RequireFilesAccessAsync(string access, ServerCallContext context)
     {
-        var authorized = await lbm.IsAuthorized(context.GetHttpContext().User, $"settings.files/{access}");
+        var authorized = await _permissionHandler.IsAuthorized(context.GetHttpContext().User, $"settings.files/{access}");
         if (!authorized)
         {
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
@@ -252,8 +256,8 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     private async Task RequireFilesReadOrUpdateAsync(ServerCallContext context)
     {
         var principal = context.GetHttpContext().User;
-        if (!(await lbm.IsAuthorized(principal, "settings.files/read")) &&
-            !(await lbm.IsAuthorized(principal, "settings.files/update")))
+        if (!(await _permissionHandler.IsAuthorized(principal, "settings.files/read")) &&
+            !(await _permissionHandler.IsAuthorized(principal, "settings.files/update")))
         {
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
         }
@@ -261,7 +265,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
     private async Task EnsureFilesEditableAsync()
     {
-        if (!await AdminConsoleEditability.CanEditAsync(lbn, lbo, lbp, lbl, lbt))
+        if (!await AdminConsoleEditability.CanEditAsync(_configurationService, _gitSyncService, _gitSettingsService, _nodeNameService, _database))
         {
             throw new RpcException(new Status(StatusCode.FailedPrecondition, "AdminConsoleReadOnly"));
         }
@@ -269,7 +273,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
     private void RequireLicense()
     {
-        if (!lbu.IsLicensed())
+        if (!_licenseService.IsLicensed())
         {
             throw new RpcException(new Status(StatusCode.PermissionDenied, "LicenseRequired"));
         }
@@ -289,15 +293,12 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     /// </summary>
     private bool ChangeTrackingEnabled()
     {
-        return lbn.GetSetting(ConfigurationSetting.EnableConfigurationTracking) != "false";
+        return _configurationService.GetSetting(ConfigurationSetting.ConfigurationChangeTrackingEnabled) != "false";
     }
 
     private Task<bool> AutoReloadDisabledAsync()
     {
-        return UniversalAutomation.Extensions.ServiceCollectionExtensions.IsEnabledGlobally(
-            lbt.GetSetting(ConfigurationSetting.AutomaticConfigurationReloadDisabled),
-            lbn.RepositoryDirectory,
-            Environment.MachineName);
+        return IsAutoReloadDisabledAsync();
     }
 
     /// <summary>
@@ -322,7 +323,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // Auto reload is reported only when it is not globally disabled and this computer's edit
         // mode is ObserveChanges.
         result.AutoReload = !result.AutoReloadDisabled &&
-                            computer.EditMode == EditMode.ObserveChanges;
+                            computer.EditMode == EditMode.Code;
         result.Pending.Add(tracker.GetPendingGroups().Select(MapChangeGroup));
         result.History.Add(tracker.GetHistory().Select(MapChangeRecord));
         context.CancellationToken.ThrowIfCancellationRequested();
@@ -380,7 +381,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         IUniversalConfigurationService service,
         CancellationToken cancellationToken)
     {
-        await service.SyncAsync(force: false, cancellationToken: cancellationToken);
+        await service.SyncAsync(initialSync: false, cancellationToken: cancellationToken);
         return service.GetStatus().ToArray();
     }
 
@@ -400,14 +401,14 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         var editorIdentity = await GetEditorIdentityAsync(context);
         var result = new HomeDashboard
         {
-            ShowGallery = lbs.GetIdentitySettings(editorIdentity)?.HideModuleHomePageCard != true,
-            Licensed = lbu.GetLicenseState().Licensed,
+            ShowGallery = _identityService.GetIdentitySettings(editorIdentity)?.HideModuleHomePageCard != true,
+            Licensed = _licenseService.GetLicenseState().Licensed,
             CanViewJobs = await AuthorizedAsync("automation.jobs"),
             CanViewSessions = await AuthorizedAsync("platform.usersessions"),
             CanViewPlatform = await AuthorizedAsync("platform"),
             CanViewHealthChecks = await AuthorizedAsync("platform.healthchecks"),
             CanViewNotifications = await AuthorizedAsync("platform.notifications"),
-            CanViewComputers = await lbm.IsAuthorized(principal, "platform.computers/view")
+            CanViewComputers = await _permissionHandler.IsAuthorized(principal, "platform.computers/view")
         };
 
         // utcHour is the start of the current hour, and the charts cover the 24 whole hours before
@@ -415,32 +416,26 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // current partial hour is left out.
         var utcNow = DateTime.UtcNow;
         var utcHour = utcNow.TruncateToHour();
-        var localHour = lcd.ToLocalDateTime(utcHour);
+        var localHour = _timeProvider.ToLocalDateTime(utcHour);
         // since is 24 hours before now, not before utcHour. Jobs queued in the earliest slot
         // before the minute of now therefore fall outside the query.
         var since = utcNow.AddHours(-24);
 
         if (result.CanViewComputers)
         {
-            result.NodeName = lbl.GetNodeName();
-            result.Uptime = (utcNow - Stats._uptime).Humanize();
+            result.NodeName = _nodeNameService.GetNodeName();
+            result.Uptime = (utcNow - System.Diagnostics.Process.GetCurrentProcess().StartTime.ToUniversalTime()).Humanize();
         }
 
         if (result.CanViewJobs)
         {
-            var jobs = await lbt.GetTable<Job>()
-                .QueryAsync(q => q
-                    .Where(j => j.Queued >= since && j.Queued < utcHour)
-                    .GroupBy(j => new { j.Queued.Year, j.Queued.Month, j.Queued.Day, j.Queued.Hour, j.Status })
-                    .Select(g => new JobChartGroup
-                    {
-                        Year = g.Key.Year,
-                        Month = g.Key.Month,
-                        Day = g.Key.Day,
-                        Hour = g.Key.Hour,
-                        Status = g.Key.Status,
-                        Count = g.Count()
-                    }))
+            var jobs = (await _database.GetTable<Job>()
+                .QuerySingleAsync(q => Task.FromResult(q
+                    .Where(j => j.CreatedTime >= since && j.CreatedTime < utcHour)
+                    .GroupBy(j => new { j.CreatedTime.Year, j.CreatedTime.Month, j.CreatedTime.Day, j.CreatedTime.Hour, j.Status })
+                    .Select(g => new { g.Key.Year, g.Key.Month, g.Key.Day, g.Key.Hour, g.Key.Status, Count = g.Count() })
+                    .ToList())))
+                .Select(g => new JobChartGroup(new DateTime(g.Year, g.Month, g.Day, g.Hour, 0, 0, DateTimeKind.Utc), g.Count, g.Status))
                 .ToList();
 
             // Builds 24 slots from oldest (hour 23) to newest (hour 0). Each slot matches groups
@@ -448,9 +443,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             for (var hour = 23; hour >= 0; hour--)
             {
                 var groups = jobs
-                    .Where(group =>
-                        group.Year == utcHour.AddHours(-hour).Year && group.Month == utcHour.AddHours(-hour).Month &&
-                        group.Day == utcHour.AddHours(-hour).Day && group.Hour == utcHour.AddHours(-hour).Hour)
+                    .Where(group => group.EndTime == utcHour.AddHours(-hour))
                     .ToList();
                 var total = groups.Sum(group => group.Count);
                 var failed = groups.FirstOrDefault(group => group.Status == JobStatus.Failed)?.Count ?? 0;
@@ -469,20 +462,13 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
         if (result.CanViewSessions)
         {
-            var sessions = await lbt.GetTable<UserSession>()
-                .QueryAsync(q => q
-                    .Where(s => (s.Status == (int)PowerShellUniversal.Security.SessionStatus.Online ||
-                                 s.Status == (int)PowerShellUniversal.Security.SessionStatus.Authenticated) &&
-                                s.LastRequest >= since && s.LastRequest <= utcHour)
-                    .GroupBy(s => new { s.LastRequest.Year, s.LastRequest.Month, s.LastRequest.Day, s.LastRequest.Hour })
-                    .Select(g => new UserSessionChartGroup
-                    {
-                        Year = g.Key.Year,
-                        Month = g.Key.Month,
-                        Day = g.Key.Day,
-                        Hour = g.Key.Hour,
-                        Count = g.Count()
-                    }))
+            var sessions = (await _database.GetTable<UserSession>()
+                .QuerySingleAsync(q => Task.FromResult(q
+                    .Where(s => s.DisconnectedTime == null && s.ConnectedTime >= since && s.ConnectedTime <= utcHour)
+                    .GroupBy(s => new { s.ConnectedTime.Year, s.ConnectedTime.Month, s.ConnectedTime.Day, s.ConnectedTime.Hour })
+                    .Select(g => new { g.Key.Year, g.Key.Month, g.Key.Day, g.Key.Hour, Count = g.Count() })
+                    .ToList())))
+                .Select(g => new UserSessionChartGroup(new DateTime(g.Year, g.Month, g.Day, g.Hour, 0, 0, DateTimeKind.Utc), g.Count))
                 .ToList();
 
             for (var hour = 23; hour >= 0; hour--)
@@ -490,9 +476,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
                 result.Sessions.Add(new HomeSessionHour
                 {
                     Hour = localHour.AddHours(-hour).ToChartHourString(),
-                    Count = sessions.FirstOrDefault(session =>
-                        session.Year == utcHour.AddHours(-hour).Year && session.Month == utcHour.AddHours(-hour).Month &&
-                        session.Day == utcHour.AddHours(-hour).Day && session.Hour == utcHour.AddHours(-hour).Hour)?.Count ?? 0
+                    Count = sessions.FirstOrDefault(session => session.ConnectedTime == utcHour.AddHours(-hour))?.Count ?? 0
                 });
             }
         }
@@ -502,7 +486,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             // Only apps that are not hidden are counted, and the App entry is added only when that
             // count is above zero. The other resource types are always listed, even when their
             // count is zero.
-            var appCount = await lbt.GetTable<Dashboard>().Where(app => !app.Hidden).CountAsync();
+            var appCount = await _database.GetTable<Dashboard>().Where(app => !app.Hidden).CountAsync();
             if (appCount > 0)
             {
                 result.Resources.Add(new HomeResourceCount { Type = "App", Count = appCount });
@@ -514,11 +498,11 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             await AddResourceCountAsync<PortalPage>("Portal Page");
             await AddResourceCountAsync<Script>("Script");
             await AddResourceCountAsync<Trigger>("Trigger");
-            result.ProcessCount = await lbt.GetTable<ChildProcess>().CountAsync();
+            result.ProcessCount = await _database.GetTable<ChildProcess>().CountAsync();
             result.LicenseDescription = "Unlicensed";
-            if (lbu.IsLicensed())
+            if (_licenseService.IsLicensed())
             {
-                var license = (await lbu.Get()).FirstOrDefault();
+                var license = (await _licenseService.Get()).FirstOrDefault();
                 // A licensed server with no licence record is described as an account licence;
                 // otherwise the first record's end date is shown.
                 result.LicenseDescription = license == null
@@ -526,16 +510,16 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
                     : $"Licensed until {license.EndDate.ToShortDateString()}";
             }
 
-            async Task AddResourceCountAsync<T>(string type) where T : ModelObject
+            async Task AddResourceCountAsync<T>(string type) where T : IModel
             {
-                var count = await lbt.GetTable<T>().CountAsync();
+                var count = await _database.GetTable<T>().CountAsync();
                 result.Resources.Add(new HomeResourceCount { Type = type, Count = count });
             }
         }
 
         if (result.CanViewHealthChecks)
         {
-            result.HealthChecks.Add(lbt.Get<HealthCheck>()
+            result.HealthChecks.Add(_database.Get<HealthCheck>()
                 .Where(check => check.Current)
                 .OrderByDescending(check => check.TimeStamp)
                 .Select(check => new HomeHealthCheck
@@ -548,15 +532,9 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
         if (result.CanViewNotifications)
         {
-            var notifications = await lbt.GetTable<Notification>().GetLast20NotificationsAsync();
-            result.Notifications.Add(notifications.Select(notification => new HomeNotification
-            {
-                Id = notification.Id,
-                Level = (int)notification.Level,
-                Title = notification.Title ?? "",
-                Description = notification.Description ?? "",
-                Timestamp = AdminGrpc.Timestamp(notification.CreatedTime)
-            }));
+            var notifications = await _database.GetTable<Notification>().QuerySingleAsync(query =>
+                Task.FromResult(query.OrderByDescending(notification => notification.CreatedTime).Take(20).ToList()));
+            result.Notifications.Add(notifications.Select(MapNotification));
         }
 
         cancellationToken.ThrowIfCancellationRequested();
@@ -564,14 +542,14 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
 
         async Task<bool> AuthorizedAsync(string permission)
         {
-            return await lbm.IsAuthorized(principal, permission);
+            return await _permissionHandler.IsAuthorized(principal, permission);
         }
     }
 
     public override async Task<HomeGalleryPreference> DismissHomeGallery(GetHomeRequest request, ServerCallContext context)
     {
         var identity = await GetEditorIdentityAsync(context);
-        await lbs.UpdateIdentitySettingsAsync(identity.Id, settings =>
+        await _identityService.UpdateIdentitySettingsAsync(identity.Id, settings =>
         {
             settings.HideModuleHomePageCard = true;
         });
@@ -580,33 +558,28 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     }
 
     /// <summary>
-    /// Long poll: it returns as soon as both counts differ from the ones the client sent. A count
-    /// the client did not send always counts as changed. The query runs every 1.5 seconds until the
-    /// call is cancelled, which returns empty counts.
+    /// Long poll: it returns as soon as the counts of unviewed notifications per level differ from
+    /// the ones the client sent (at once when it sent none). The query runs every 1.5 seconds
+    /// until the call is cancelled, which returns empty counts.
     /// </summary>
     public override async Task<NotificationCounts> WatchNotificationCounts(
         WatchNotificationCountsRequest request,
         ServerCallContext context)
     {
-        long? previousPending = request.HasPendingCount ? request.PendingCount : null;
-        long? previousUnread = request.HasUnreadCount ? request.UnreadCount : null;
-
         while (!context.CancellationToken.IsCancellationRequested)
         {
-            // GroupBy on a constant folds the whole table into one group, so both counts come from
-            // a single query.
-            var counts = await lbt.GetTable<Notification>()
-                .QuerySingleAsync(q => q
-                    .GroupBy(n => 1)
-                    .Select(g => new NotificationCounts
-                    {
-                        Pending = g.Count(n => n.State == (int)NotificationState.New ||
-                                               n.State == (int)NotificationState.InProgress),
-                        Unread = g.Count(n => n.Dismissed == null)
-                    }));
+            var levels = await _database.GetTable<Notification>().QuerySingleAsync(query => Task.FromResult(query
+                .Where(notification => !notification.Viewed)
+                .Select(notification => notification.Level)
+                .ToList()));
+            var counts = new NotificationCounts
+            {
+                Information = levels.Count(level => level == NotificationLevel.Information),
+                Warning = levels.Count(level => level == NotificationLevel.Warning),
+                Error = levels.Count(level => level == NotificationLevel.Error)
+            };
 
-            if ((previousPending == null || counts.Pending != previousPending) &&
-                (previousUnread == null || counts.Unread != previousUnread))
+            if (request.Previous == null || !counts.Equals(request.Previous))
             {
                 return counts;
             }
@@ -620,11 +593,11 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
     public override async Task<ConsoleNotificationsResponse> ListNotifications(ConsoleNotificationsRequest request, ServerCallContext context)
     {
         // Page must be at least 1, PageSize from 1 to 200, Level (when given) from 0 to 2, and
-        // Sort one of the four notification property names.
+        // Sort empty or one of the four notification property names.
         if (request.Page < 1 ||
             request.PageSize is < 1 or > 200 ||
             (request.HasLevel && request.Level is < 0 or > 2) ||
-            request.Sort is not (nameof(Notification.Level) or nameof(Notification.Title) or nameof(Notification.Description) or nameof(Notification.CreatedTime)))
+            request.Sort is not ("" or nameof(Notification.Level) or nameof(Notification.Title) or nameof(Notification.Description) or nameof(Notification.CreatedTime)))
         {
             throw AdminGrpc.Invalid("Invalid notification query.");
         }
@@ -637,86 +610,39 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             throw AdminGrpc.Invalid("Invalid notification page.");
         }
 
-        var cancellationToken = context.CancellationToken;
+        var matches = (await _database.GetTable<Notification>().QuerySingleAsync(query => Task.FromResult(query
+                .Where(notification => !request.HasLevel || notification.Level == (NotificationLevel)request.Level)
+                .ToList())))
+            .Where(notification => string.IsNullOrWhiteSpace(request.Search)
+                || (notification.Title ?? "").Contains(request.Search, StringComparison.OrdinalIgnoreCase)
+                || (notification.Description ?? "").Contains(request.Search, StringComparison.OrdinalIgnoreCase))
+            .ToList();
 
-        var result = await lbt.GetTable<Notification>().QuerySingleAsync(async query =>
+        Func<Notification, object> key = request.Sort switch
         {
-            var records = await query
-                .Where(q => !request.HasLevel || q.Level == (NotificationLevel)request.Level)
-                .ToAsyncEnumerable()
-                .WhereAwaitWithCancellation(async (notification, _) =>
-                {
-                    var computer = await lbt.GetTable<Computer>()
-                        .Where(c => c.Id == notification.ComputerId)
-                        .FirstOrDefaultAsync();
-                    return !request.HasServer || computer?.Name == request.Server;
-                })
-                .OrderBy(q => new object?[]
-                {
-                    request.Sort == nameof(Notification.Level) && request.Descending == false ? q.Level : null,
-                    request.Sort == nameof(Notification.Title) && request.Descending == false ? q.Title : null,
-                    request.Sort == nameof(Notification.Description) && request.Descending == false ? q.Description : null,
-                    request.Sort == nameof(Notification.CreatedTime) && request.Descending == false ? q.CreatedTime : null,
-                    request.Sort == nameof(Notification.Level) && request.Descending == true ? q.Level : null,
-                    request.Sort == nameof(Notification.Title) && request.Descending == true ? q.Title : null,
-                    request.Sort == nameof(Notification.Description) && request.Descending == true ? q.Description : null,
-                    request.Sort == nameof(Notification.CreatedTime) && request.Descending == true ? q.CreatedTime : null,
-                    q.CreatedTime
-                })
-                .Skip((int)offset)
-                .Take(request.PageSize)
-                .ToListAsync(cancellationToken);
+            nameof(Notification.Level) => notification => notification.Level,
+            nameof(Notification.Title) => notification => notification.Title ?? "",
+            nameof(Notification.Description) => notification => notification.Description ?? "",
+            _ => notification => notification.CreatedTime
+        };
+        var ordered = request.Descending || request.Sort == "" ? matches.OrderByDescending(key) : matches.OrderBy(key);
 
-            var notifications = new List<Daldevel.PowerShellUniversal.Admin.V1.Notification>();
-            foreach (var notification in records)
-            {
-                // The computer is looked up again per row to fill Server; a missing computer gives
-                // an empty server name.
-                var computer = await lbt.GetTable<Computer>()
-                    .Where(c => c.Id == notification.ComputerId)
-                    .FirstOrDefaultAsync();
-                notifications.Add(new Daldevel.PowerShellUniversal.Admin.V1.Notification
-                {
-                    Id = notification.Id,
-                    Level = (int)notification.Level,
-                    State = (int)notification.State,
-                    Title = notification.Title ?? "",
-                    Description = notification.Description ?? "",
-                    Error = notification.Error ?? "",
-                    Url = notification.Url ?? "",
-                    Resolution = notification.Resolution ?? "",
-                    Read = notification.Dismissed != null,
-                    Created = AdminGrpc.Timestamp(notification.CreatedTime),
-                    Source = notification.Source ?? "",
-                    Server = computer?.Name ?? "",
-                    Username = notification.Username ?? "",
-                    Hash = notification.Hash ?? "",
-                    RecordId = notification.RecordId ?? ""
-                });
-            }
-
-            // Total applies the same level and server filters as the page query but without Skip
-            // and Take, so it counts every match and not just this page.
-            return new ConsoleNotificationsResponse
-            {
-                Total = await query
-                    .Where(q => !request.HasLevel || q.Level == (NotificationLevel)request.Level)
-                    .ToAsyncEnumerable()
-                    .WhereAwaitWithCancellation(async (notification, _) =>
-                    {
-                        var computer = await lbt.GetTable<Computer>()
-                            .Where(c => c.Id == notification.ComputerId)
-                            .FirstOrDefaultAsync();
-                        return !request.HasServer || computer?.Name == request.Server;
-                    })
-                    .CountAsync(cancellationToken),
-                Notifications = { notifications }
-            };
-        });
-
-        // CanClear is set outside the query and reflects the caller's delete permission on
-        // notifications.
-        result.CanClear = await lbm.IsAuthorized(context.GetHttpContext().User, "platform.notifications/delete");
+        // Total counts every match, not just this page. CanClear reflects the caller's delete
+        // permission on notifications.
+        var result = new ConsoleNotificationsResponse { TotalCount = matches.Count };
+        result.Notifications.Add(ordered.Skip((int)offset).Take(request.PageSize).Select(MapNotification));
+        result.CanClear = await _permissionHandler.IsAuthorized(context.GetHttpContext().User, "platform.notifications/delete");
         return result;
     }
+
+    private static HomeNotification MapNotification(Notification notification) => new()
+    {
+        Id = notification.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+        Level = (int)notification.Level,
+        Title = notification.Title ?? "",
+        Description = notification.Description ?? "",
+        CreatedAt = AdminGrpc.Timestamp(notification.CreatedTime),
+        Destination = notification.TargetUrl ?? "",
+        StackTrace = notification.StackTrace ?? ""
+    };
 }

@@ -4,7 +4,6 @@ using PowerShellUniversal;
 using PowerShellUniversal.Models.Workflows;
 using PowerShellUniversal.Platform;
 using UniversalAutomation;
-using UniversalAutomation.Scheduling;
 using UniversalAutomation.ViewModels;
 using Job = PowerShellUniversal.Job;
 using JobType = PowerShellUniversal.JobType;
@@ -12,6 +11,7 @@ using OrderDirection = PowerShellUniversal.OrderDirection;
 using Schedule = PowerShellUniversal.Schedule;
 using Script = PowerShellUniversal.Script;
 using Workflow = PowerShellUniversal.Models.Workflows.Workflow;
+using JobService = Daldevel.PowerShellUniversal.Admin.V1.JobService;
 
 namespace Universal.Server.Services.Admin;
 
@@ -66,8 +66,8 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
             var paged = AdminGrpc.Page(request.Page);
             JobPagedViewModel model = new()
             {
-                Skip = paged.Skip,
-                Take = paged.Take,
+                Skip = paged.Offset,
+                Take = paged.Limit,
                 OrderBy = nameof(Job.Id),
                 OrderDirection = OrderDirection.Descending,
                 Archived = true
@@ -84,8 +84,8 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
                 {
                     TotalCount = totalCount,
                     TotalCountIsExact = isExact,
-                    ContinuationToken = items.Length == paged.Take && totalCount > (long)paged.Skip + paged.Take
-                        ? (paged.Skip + paged.Take).ToString()
+                    ContinuationToken = items.Length == paged.Limit && totalCount > (long)paged.Offset + paged.Limit
+                        ? (paged.Offset + paged.Limit).ToString()
                         : ""
                 },
                 Jobs = { items.Select(Map) }
@@ -194,6 +194,6 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         // whether manual runs are disabled.
         if (script.DisableManualInvocation)
             throw new RpcException(new global::Grpc.Core.Status(StatusCode.FailedPrecondition, "job.manual_execution_disabled"));
-        return new Job { ScriptFullPath = script.FullPath, Type = JobType.PowerShell };
+        return new Job { ScriptFullPath = script.FullPath, Type = JobType.Script };
     }
 }

@@ -6,6 +6,8 @@ using Grpc.Core;
 using PowerShellUniversal;
 using ResourceRef = Daldevel.PowerShellUniversal.Admin.V1.ResourceRef;
 using Job = Daldevel.PowerShellUniversal.Admin.V1.Job;
+using Script = PowerShellUniversal.Script;
+using JobService = Daldevel.PowerShellUniversal.Admin.V1.JobService;
 
 namespace Universal.Server.Services.Admin;
 
@@ -74,7 +76,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 
         // A script parameter that is not serialized stores a file reference. The editable form is
         // the file id, or the raw value when no id exists.
-        if (parameter.DisplayType == ParameterType.Script && !IsSerializedValue(parameter.Value))
+        if (parameter.DisplayType == ParameterType.ScriptBlock && !IsSerializedValue(parameter.Value))
         {
             return parameter.FileId?.ToString(CultureInfo.InvariantCulture)
                 ?? parameter.File?.Id.ToString(CultureInfo.InvariantCulture)
@@ -112,7 +114,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
                 ? value.ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture)
                 : parameter.TimeOnly?.ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture)
                   ?? string.Empty,
-            ParameterType.Array => JsonSerializer.Serialize(parameter.StringArrayValue ?? Array.Empty<string>()),
+            ParameterType.StringArray => JsonSerializer.Serialize(parameter.StringArrayValue ?? Array.Empty<string>()),
             _ => parameter.StringValue ?? parameter.DisplayValue ?? string.Empty
         };
     }
@@ -121,8 +123,8 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
     {
         // Blank input clears only text-like types. A blank value for a boolean, integer or date
         // type falls through and is rejected as invalid.
-        if (string.IsNullOrWhiteSpace(value) && parameter.DisplayType is ParameterType.String or ParameterType.Script
-            or ParameterType.Array)
+        if (string.IsNullOrWhiteSpace(value) && parameter.DisplayType is ParameterType.String or ParameterType.ScriptBlock
+            or ParameterType.StringArray)
         {
             parameter.Value = null;
             return;
@@ -170,7 +172,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
                 }
                 parameter.StringValue = time.ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
                 return;
-            case ParameterType.Array:
+            case ParameterType.StringArray:
                 try
                 {
                     var values = string.IsNullOrWhiteSpace(value)
@@ -220,14 +222,14 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
 
     internal async Task<JobDetailPrompt?> GetPortalPromptAsync(PowerShellUniversal.Job job)
     {
-        if (job.Status != PowerShellUniversal.JobStatus.Prompt)
+        if (job.Status != PowerShellUniversal.JobStatus.WaitingOnFeedback)
         {
             return null;
         }
 
         // Only the first feedback entry that is not complete is shown as the prompt. When no entry
         // is pending, the result is null even though the job is in the Prompt state.
-        var pending = (await this.lds.GetJobFeedback(new JobIdRequest(job.Id))).Value?
+        var pending = (await this._data.GetJobFeedback(new JobIdRequest(job.Id))).Value?
             .FirstOrDefault(entry => !entry.Complete);
         return pending is null ? null : MapPrompt(job, pending);
     }
@@ -235,7 +237,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
     internal async Task<JobRunOptions> GetPortalParametersAsync(Script script,
         IEnumerable<JobRunParameterValue> values, string parameterSet, ServerCallContext context)
     {
-        var defaults = await this.BuildRunOptionsAsync(new PowerShellUniversal.Job
+        var defaults = await this.GetJobRunOptionsAsync(new PowerShellUniversal.Job
         {
             ScriptFullPath = script.FullPath
         }, context.CancellationToken);
@@ -283,7 +285,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         // A variable with no roles (null or empty) is open to every portal user. A name with no
         // matching variable row is always refused.
         return variable is not null && (variable.Role is null || !variable.Role.Any() ||
-               variable.Role.Any(role => this.led?.Current?.Roles?.Contains(role)
+               variable.Role.Any(role => this._requestAccessor?.Current?.Roles?.Contains(role)
                    ?? context.GetHttpContext().User.IsInRole(role)));
     }
 
@@ -344,7 +346,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         {
             ScriptFullPath = script.FullPath
         };
-        var defaults = await this.BuildRunOptionsAsync(job, context.CancellationToken);
+        var defaults = await this.GetJobRunOptionsAsync(job, context.CancellationToken);
         // This call runs only for its permission checks and throws when a reference is not
         // allowed. Its trimmed result is discarded, and the run instead takes environment and
         // credential from the unfiltered defaults.

@@ -16,6 +16,12 @@ using Daldevel.PowerShellUniversal.Admin.V1;
 using PowerShellUniversal.Configuration;
 using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Services;
+using Permission = PowerShellUniversal.Permission;
+using PortalPage = PowerShellUniversal.PortalPage;
+using PortalComponent = PowerShellUniversal.PortalComponent;
+using Identity = PowerShellUniversal.Identity;
+using Role = PowerShellUniversal.Role;
+using Script = PowerShellUniversal.Script;
 
 namespace Universal.Server.Services.Admin;
 
@@ -123,7 +129,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         var user = context.GetHttpContext().User;
         var canEditRole = await lfi.IsAuthorized(user, "security.roles/read");
         var canUpdateRole = await lfi.IsAuthorized(user, "security.roles/update");
-        var rolesEditable = await CanEditAsync(ManagementKind.Role);
+        var rolesEditable = await CanEditAsync(ManagementKind.Roles);
         var result = new ManagementPage { TotalCount = filtered.TotalCount, PageIndex = page };
         // Rows without a stored permission come from roles. They are read-only and carry their own
         // revision. Removal needs both the row's flag and role update rights.
@@ -132,7 +138,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             context.CancellationToken.ThrowIfCancellationRequested();
             if (row.Permission is not null)
             {
-                var item = await MapAsync(row.Permission, ManagementKind.Permission, context, capabilities);
+                var item = await MapAsync(row.Permission, ManagementKind.Permissions, context, capabilities);
                 // MapAsync fills Source from the database row, so it is replaced with the label
                 // computed for this listing.
                 item.Permission.Source = row.Source;
@@ -142,7 +148,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             {
                 result.Items.Add(new ManagementItem
                 {
-                    Kind = ManagementKind.Permission,
+                    Kind = ManagementKind.Permissions,
                     Resource = new ResourceRef { Id = row.Key, Name = row.Assignee, Revision = PermissionRevision(row) },
                     ReadOnly = true,
                     CanDelete = rolesEditable,
@@ -305,7 +311,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                 Role = role,
                 Identifier = identifier,
                 Resource = composed,
-                Scope = PermissionScope.Identity
+                Scope = PermissionScope.Resource
             });
             id = inserted.Id;
         }
@@ -339,7 +345,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
         }
-        if (!await CanEditAsync(ManagementKind.Role))
+        if (!await CanEditAsync(ManagementKind.Roles))
         {
             throw ReadOnly();
         }
@@ -347,13 +353,13 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             throw AdminGrpc.Invalid("RequiredFields");
         }
-        await lgo.RunAsync(ManagementKind.Role, () =>
+        await lgo.RunAsync(ManagementKind.Roles, async () =>
         {
-            // Protected rows are never deleted; the result reports whether a row was removed.
-            using var command = lew.CreateCommand(
-                "DELETE FROM Role WHERE Name = @name AND ProtectedRow = 0", lew.Setting.DatabasePath);
-            command.Parameters.AddWithValue("@name", reference.Id);
-            return Task.FromResult(command.ExecuteNonQuery() > 0);
+            // Protected (built-in) roles are never deleted; the result reports whether a row was removed.
+            var role = lew.Get<Role>().FirstOrDefault(item => item.Name == reference.Id);
+            if (role is null || role.BuiltIn) return false;
+            await lew.DeleteAsync(role);
+            return true;
         }, context.CancellationToken);
     }
 
@@ -367,8 +373,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
     }
 
-    private static bool IsPortalKind(ManagementKind kind) => kind is ManagementKind.PortalPage
-        or ManagementKind.Widget or ManagementKind.Resource;
+    private static bool IsPortalKind(ManagementKind kind) => kind is ManagementKind.PortalPages
+        or ManagementKind.PortalWidgets or ManagementKind.PortalResources;
 
     private async Task AddPortalOptionsAsync(ManagementOptions options, ManagementKind kind,
         ServerCallContext context)
@@ -376,9 +382,9 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         var tabs = new ManagementChoiceList();
         foreach (var tab in new[]
                  {
-                     ManagementKind.PortalPage,
-                     ManagementKind.Widget,
-                     ManagementKind.Resource
+                     ManagementKind.PortalPages,
+                     ManagementKind.PortalWidgets,
+                     ManagementKind.PortalResources
                  })
         {
             if (await AuthorizedAsync(tab, "read", context))
@@ -397,7 +403,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                 IconPath = string.IsNullOrWhiteSpace(tagStyle.Icon) ? "" : AdminMenuIcons.GetPath(tagStyle.Icon)
             });
         }
-        if (kind != ManagementKind.PortalPage)
+        if (kind != ManagementKind.PortalPages)
         {
             return;
         }

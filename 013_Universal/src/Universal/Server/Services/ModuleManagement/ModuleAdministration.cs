@@ -11,10 +11,10 @@ using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using PowerShellUniversal;
-using PowerShellUniversal.Auth;
 using PowerShellUniversal.Configuration;
 using PowerShellUniversal.Services;
 using UniversalAutomation;
+using UniversalAutomation.Services;
 using UniversalAutomation.Common.Interfaces;
 using A = PowerShellUniversal;
 
