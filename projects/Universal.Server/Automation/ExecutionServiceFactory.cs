@@ -24,7 +24,7 @@ public class ExecutionServiceFactory : IExecutionServiceFactory
     {
         var type = GetExecutionServiceType(job, computer, environment);
         // Only the service the job needs is built (each has dependencies of its own); kinds that
-        // other parts add (workflows, AI agents) come from their IExecutionService registrations.
+        // other parts add come from their IExecutionService registrations.
         var service = Implementations.TryGetValue(type, out var implementation)
             ? (IExecutionService)ActivatorUtilities.CreateInstance(_serviceProvider, implementation)
             : _serviceProvider.GetServices<IExecutionService>().FirstOrDefault(m => m.ExecutionServiceType == type)
@@ -38,7 +38,8 @@ public class ExecutionServiceFactory : IExecutionServiceFactory
         [ExecutionServiceType.Integrated] = typeof(IntegratedExecutionService),
         [ExecutionServiceType.Minimal] = typeof(MinimalExecutionService),
         [ExecutionServiceType.Remoting] = typeof(RemotingExecutionService),
-        [ExecutionServiceType.RemoteAgent] = typeof(RemoteAgentExecutionService)
+        [ExecutionServiceType.RemoteAgent] = typeof(RemoteAgentExecutionService),
+        [ExecutionServiceType.Workflow] = typeof(PowerShellUniversal.Workflows.WorkflowExecutionService)
     };
 
     public static ExecutionServiceType GetExecutionServiceType(Job job, Computer computer, ExecutionEnvironment environment)

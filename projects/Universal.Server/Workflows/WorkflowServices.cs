@@ -12,8 +12,7 @@ namespace PowerShellUniversal.Workflows;
 
 /// <summary>
 /// What ConfigureElsa adds on top of the engine: the activities of the workflow palette (scripts,
-/// AI prompts, the PSU Parallel), the PowerShell expression language, the workflow job back end,
-/// the run visualizer and the workflows.ps1 configuration file.
+/// AI prompts, the PSU Parallel), the PowerShell expression language, the run visualizer and the workflows.ps1 configuration file.
 /// </summary>
 public static class PowerShellWorkflowServiceExtensions
 {
@@ -24,10 +23,6 @@ public static class PowerShellWorkflowServiceExtensions
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IActivityProvider, ParallelActivityProvider>());
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IExpressionDescriptorProvider, PowerShellExpressionDescriptorProvider>());
         services.TryAddTransient<PowerShellExpressionHandler>();
-        // The back end ExecutionServiceFactory picks for Workflow jobs, where ConfigureElsa registered
-        // the engine it starts them on.
-        if (services.Any(m => m.ServiceType == typeof(IWorkflowStarter)))
-            services.TryAddEnumerable(ServiceDescriptor.Transient<IExecutionService, WorkflowExecutionService>());
         services.TryAddScoped<IWorkflowVisualizerService, WorkflowVisualizerService>();
         services.AddTransient<IConfigurationScript, WorkflowsConfigurationScript>();
         return services;
