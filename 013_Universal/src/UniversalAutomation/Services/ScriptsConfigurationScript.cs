@@ -4,6 +4,10 @@ using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using PowerShellUniversal.Platform;
 using UniversalAutomation.Services;
 
 #nullable enable
@@ -30,6 +34,29 @@ namespace UniversalAutomation.Services
                                                            m.Equals(Path.Combine(scriptBaseFolder,relativePath), StringComparison.OrdinalIgnoreCase)));
       }
       public override string FileName => "scripts.ps1";
+
+      /// <summary>
+      /// A script's text is its file in the script folder: read with the item, so that a job runs
+      /// what the file holds and an edit of the file updates the stored script.
+      /// </summary>
+      protected override Task PrepareRepositoryImportAsync(SyncContext context, Script item, CancellationToken cancellationToken) => ReadContentAsync(item, cancellationToken);
+      protected override Task PrepareRepositoryComparisonAsync(SyncContext context, Script item, CancellationToken cancellationToken) => ReadContentAsync(item, cancellationToken);
+      protected override bool RepositoryContentEquals(Script item, Script existingItem) => base.RepositoryContentEquals(item, existingItem) && (item.Content == null || item.Content == existingItem.Content);
+
+      protected override Task<bool> OnReadBeforeUpdateAsync(Script item, Script existingItem)
+      {
+         existingItem.Content = item.Content ?? existingItem.Content;
+         return Task.FromResult(true);
+      }
+
+      private async Task ReadContentAsync(Script item, CancellationToken cancellationToken)
+      {
+         var path = string.IsNullOrEmpty(item.Module) ? ServiceProvider.GetRequiredService<IPathService>().GetScriptPath(item) : null;
+         if (item.Content == null && path != null && File.Exists(path))
+         {
+            item.Content = await File.ReadAllTextAsync(path, cancellationToken);
+         }
+      }
 
       public override IEnumerable<Script> GetExistingItems()
       {
