@@ -35,7 +35,8 @@ internal sealed class JobServer : IAsyncDisposable
 
     public static Task<JobServer> StartAsync(params (string Name, string Content)[] scripts) => StartAsync(scripts, Array.Empty<(string, string)>());
 
-    public static async Task<JobServer> StartAsync((string Name, string Content)[] scripts, (string Name, string Content)[] configuration)
+    /// <param name="files">Other files, by their path in the repository (e.g. .universal/environments.ps1).</param>
+    public static async Task<JobServer> StartAsync((string Name, string Content)[] scripts, (string Path, string Content)[] files)
     {
         var folder = Directory.CreateTempSubdirectory("psu-jobs-").FullName;
         var repository = Path.Combine(folder, "Repository");
@@ -43,8 +44,11 @@ internal sealed class JobServer : IAsyncDisposable
         foreach (var (name, content) in scripts)
             File.WriteAllText(Path.Combine(repository, name), content);
         File.WriteAllLines(Path.Combine(repository, ".universal", "scripts.ps1"), scripts.Select(m => $"New-PSUScript -Name '{m.Name}' -Path '{m.Name}'"));
-        foreach (var (name, content) in configuration)
-            File.WriteAllText(Path.Combine(repository, ".universal", name), content);
+        foreach (var (path, content) in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(repository, path)));
+            File.WriteAllText(Path.Combine(repository, path), content);
+        }
 
         var app = Universal.Server.Program.CreateApplication(new[]
         {

@@ -6,7 +6,7 @@ namespace Universal.Tests.Jobs;
 
 public class JobTests
 {
-    private static async Task<(Job Job, JobOutput[] Output)> InvokeAsync(JobServer server, string script, string environment, params (string Name, string Type, string Value)[] parameters)
+    private static async Task<long> StartAsync(JobServer server, string script, string environment, params (string Name, string Type, string Value)[] parameters)
     {
         var response = await server.Service<IJobInvokerServiceGrpc>().InvokeScript(new InvokeScriptRequest
         {
@@ -15,7 +15,12 @@ public class JobTests
             JobParameters = parameters.Select(m => new JobParameter { Name = m.Name, Type = m.Type, Value = m.Value }).ToList()
         });
         Assert.True(response.JobId > 0, response.ResultType + ": " + response.Message);
-        var job = await server.WaitAsync(response.JobId, m => m.Status.IsFinished());
+        return response.JobId;
+    }
+
+    private static async Task<(Job Job, JobOutput[] Output)> InvokeAsync(JobServer server, string script, string environment, params (string Name, string Type, string Value)[] parameters)
+    {
+        var job = await server.WaitAsync(await StartAsync(server, script, environment, parameters), m => m.Status.IsFinished());
         var jobs = server.Service<IJobDataService>();
         return (job, (await jobs.GetJobOutput(new JobIdRequest { Id = job.Id })).ToArray());
     }
@@ -43,5 +48,35 @@ public class JobTests
         Assert.True(job.Status == JobStatus.Completed, job.Status + ": " + job.StatusDescription);
         var pipeline = await server.Service<IJobDataService>().GetJobPipelineOutput(new JobIdRequest { Id = job.Id });
         Assert.True(pipeline.Any(m => m.Data?.Contains(">42<") == true), string.Join("|", pipeline.Select(m => m.Data)));
+    }
+
+    [Fact]
+    public async Task StoppingARunningJobCancelsItsProcess()
+    {
+        await using var server = await JobServer.StartAsync(("sleep.ps1", "'started'; Start-Sleep 600"));
+        var jobId = await StartAsync(server, "sleep.ps1", "PowerShell 7");
+        var running = await server.WaitAsync(jobId, m => m.Status == JobStatus.Running && m.ProcessId != 0);
+        Assert.Equal(JobStatus.Running, running.Status);
+
+        await server.Service<IPublicClient>().StopJob(new JobIdRequest { Id = jobId });
+
+        var job = await server.WaitAsync(jobId, m => m.Status.IsFinished(), 30);
+        Assert.Equal(JobStatus.Canceled, job.Status);
+    }
+
+    [Fact]
+    public async Task ScriptRunsInAnEnvironmentFromEnvironmentsScriptWithItsModules()
+    {
+        await using var server = await JobServer.StartAsync(new[] { ("greet.ps1", "Get-Greeting") }, new[]
+        {
+            ("Modules/Greet/Greet.psm1", "function Get-Greeting { 'Hi from Greet' }"),
+            (".universal/environments.ps1", "New-PSUEnvironment -Name 'Greeter' -Path 'pwsh' -Modules 'Greet' -PSModulePath (Join-Path $RepositoryPath 'Modules')")
+        });
+
+        var (job, output) = await InvokeAsync(server, "greet.ps1", "Greeter");
+
+        Assert.True(job.Status == JobStatus.Completed, job.Status + ": " + string.Join("|", output.Select(m => m.Message)));
+        Assert.Equal("Greeter", job.Environment);
+        Assert.Contains(output, m => m.Message == "Hi from Greet");
     }
 }
