@@ -125,8 +125,8 @@ namespace UniversalAutomation
                 }
 
                 // Backslashes become the platform separator, so a Windows-style path still matches
-                // on Linux.
-                var script = database.Scripts
+                // on Linux. The case-insensitive match runs on the rows (the database can't run it).
+                var script = database.Scripts.ToArray()
                     .Where(m => m.FullPath.Equals(Script.FullPath.Replace('\\', Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                     .FirstOrDefault();
 

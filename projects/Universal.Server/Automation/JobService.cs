@@ -105,7 +105,7 @@ public class JobService : IJobService
 
     public void ScheduleScriptJob(Script script, Schedule schedule)
     {
-        AddSchedule(schedule, GetQueueName(schedule), script.FullPath);
+        AddSchedule(schedule, GetQueueName(schedule), script?.FullPath ?? schedule.Script);
     }
 
     public void ScheduleWorkflowJob(Workflow workflow, Schedule schedule)
@@ -139,7 +139,7 @@ public class JobService : IJobService
             return;
         }
 
-        var cron = schedule.Continuous ? "* * * * *" : schedule.Cron;
+        var cron = schedule.Continuous ? "* * * * *" : schedule.ToCron();
         var timeZone = string.IsNullOrEmpty(schedule.TimeZoneString) ? TimeZoneInfo.Utc : TimeZoneInfo.FindSystemTimeZoneById(schedule.TimeZoneString);
         _recurringJobManager.AddOrUpdate(id, HangfireJob.FromExpression<JobService>(x => x.RunScheduleAsync(options), options.Queue), cron, new RecurringJobOptions { TimeZone = timeZone });
     }

@@ -48,5 +48,22 @@ namespace UniversalAutomation.Services
 
          await base.ResetAsync();
       }
+
+      /// <summary>
+      /// The schedules of the file run on the job service, at start and after each change, as the
+      /// schedule service runs the ones it creates: recurring ones are registered (paused ones
+      /// removed), one-time ones queued once, and the recurring jobs of removed schedules dropped.
+      /// </summary>
+      protected override async Task OnReadAfterAllAsync(IEnumerable<Schedule> changedItems, SyncContext syncContext)
+      {
+         foreach (var schedule in GetExistingItems().Where(m => m.OneTime == null))
+         {
+            _jobService.ScheduleScriptJob(Database.Scripts.Where(m => m.FullPath == schedule.Script).FirstOrDefault(), schedule);
+         }
+
+         await _jobService.LoadOneTimeSchedulesAsync();
+         await _jobService.RemoveOrphanedRecurringSchedulesAsync();
+         await base.OnReadAfterAllAsync(changedItems, syncContext);
+      }
    }
 }

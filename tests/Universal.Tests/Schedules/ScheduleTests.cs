@@ -1,0 +1,71 @@
+using Hangfire;
+using Hangfire.Storage;
+using Microsoft.Extensions.DependencyInjection;
+using PowerShellUniversal;
+using PowerShellUniversal.Platform;
+using Universal.Tests.Jobs;
+using Xunit;
+
+namespace Universal.Tests.Schedules;
+
+public class ScheduleTests
+{
+    private static async Task<Job> WaitForScheduledJobAsync(JobServer server, string scheduleName, int seconds)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < deadline)
+        {
+            var job = server.Database.GetTable<Job>().Where(m => m.Schedule == scheduleName).ToArray().FirstOrDefault();
+            if (job != null)
+                return await server.WaitAsync(job.Id, m => m.Status.IsFinished());
+            await Task.Delay(500);
+        }
+
+        return null;
+    }
+
+    [Fact]
+    public async Task CronScheduleFromSchedulesScriptIsRegisteredInItsTimeZoneRunsItsScriptAndPausedOneIsNot()
+    {
+        await using var server = await JobServer.StartAsync(new[] { ("time.ps1", "\"ran at $(Get-Date -Format o)\"") }, new[]
+        {
+            (".universal/schedules.ps1", "New-PSUSchedule -Name 'Berlin' -Script 'time.ps1' -Cron '30 6 * * *' -TimeZone 'Europe/Berlin' -Environment 'Integrated'\n" +
+                                         "New-PSUSchedule -Name 'Held' -Script 'time.ps1' -Cron '* * * * *' -Paused")
+        });
+        var schedules = server.Database.GetTable<Schedule>().ToArray();
+        var ids = schedules.ToDictionary(m => m.Name, m => server.App.Services.GetRequiredService<INodeNameService>().GetScheduleId(m));
+
+        using (var connection = server.App.Services.GetRequiredService<JobStorage>().GetConnection())
+        {
+            var recurring = connection.GetRecurringJobs(ids.Values);
+            var berlin = Assert.Single(recurring, m => m.Id == ids["Berlin"] && !m.Removed);
+            Assert.Equal(("30 6 * * *", "Europe/Berlin"), (berlin.Cron, berlin.TimeZoneId));
+            var next = TimeZoneInfo.ConvertTimeFromUtc(berlin.NextExecution.Value, TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin"));
+            Assert.Equal((6, 30), (next.Hour, next.Minute));
+            Assert.DoesNotContain(recurring, m => m.Id == ids["Held"] && !m.Removed);
+        }
+
+        // Invoke-PSUSchedule: the schedule's script runs now as a job of the schedule.
+        await server.Service<IScheduleService>().TriggerAsync(new LongRequest(schedules.Single(m => m.Name == "Berlin").Id));
+        var job = await WaitForScheduledJobAsync(server, "Berlin", 30);
+        Assert.NotNull(job);
+        Assert.Equal(JobStatus.Completed, job.Status);
+        Assert.Contains(server.Database.GetTable<JobOutput>().Where(m => m.JobId == job.Id).ToArray(), m => m.Message.StartsWith("ran at"));
+    }
+
+    [Fact]
+    public async Task OneTimeScheduleCreatedThroughTheScheduleServiceFiresAtItsTime()
+    {
+        await using var server = await JobServer.StartAsync(("time.ps1", "\"ran at $(Get-Date -Format o)\""));
+
+        await server.Service<IScheduleService>().CreateAsync(new ModelOperationContext<Schedule>(new Schedule
+        {
+            Name = "Soon", Script = "time.ps1", Environment = "Integrated", OneTime = DateTime.UtcNow.AddSeconds(2)
+        }));
+
+        var job = await WaitForScheduledJobAsync(server, "Soon", 40);
+        Assert.NotNull(job);
+        Assert.Equal(JobStatus.Completed, job.Status);
+        Assert.True(job.CreatedTime >= server.Database.GetTable<Schedule>().ToArray().Single().OneTime.Value.AddSeconds(-1));
+    }
+}
