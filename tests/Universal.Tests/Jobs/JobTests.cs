@@ -1,37 +1,82 @@
-using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
-using PowerShellUniversal.Automation;
-using UniversalAutomation;
+using PowerShellUniversal.Services;
 using Xunit;
 
 namespace Universal.Tests.Jobs;
 
 public class JobTests
 {
-    /// <summary>
-    /// A Job row as the invoker inserts it, queued to the dispatcher on Hangfire.
-    /// </summary>
-    private static async Task<long> QueueAsync(JobServer server, string script, string environment, params (string Name, string Value)[] parameters)
+    private static async Task<long> StartAsync(JobServer server, string script, string environment, params (string Name, string Type, string Value)[] parameters)
     {
-        var job = await server.Database.GetTable<Job>().InsertAsync(new Job { ScriptFullPath = script, Environment = environment, CreatedTime = DateTime.UtcNow, Type = JobType.Script });
-        foreach (var (name, value) in parameters)
-            await server.Database.GetTable<JobParameter>().InsertAsync(new JobParameter { Job = job, Name = name, Value = value });
-        using (var scope = server.App.Services.CreateScope()) await scope.ServiceProvider.GetRequiredService<JobDispatcher>().Execute(job.Id);
-        return job.Id;
+        var response = await server.Service<IJobInvokerServiceGrpc>().InvokeScript(new InvokeScriptRequest
+        {
+            ScriptFullPath = script,
+            Environment = environment,
+            JobParameters = parameters.Select(m => new JobParameter { Name = m.Name, Type = m.Type, Value = m.Value }).ToList()
+        });
+        Assert.True(response.JobId > 0, response.ResultType + ": " + response.Message);
+        return response.JobId;
+    }
+
+    private static async Task<(Job Job, JobOutput[] Output)> InvokeAsync(JobServer server, string script, string environment, params (string Name, string Type, string Value)[] parameters)
+    {
+        var job = await server.WaitAsync(await StartAsync(server, script, environment, parameters), m => m.Status.IsFinished());
+        var jobs = server.Service<IJobDataService>();
+        return (job, (await jobs.GetJobOutput(new JobIdRequest { Id = job.Id })).ToArray());
     }
 
     [Fact]
-    public async Task ScriptRunsAsAJobInAJobProcessWithItsParameterAndItsOutputAndErrorAreStored()
+    public async Task ScriptInvokedOverGrpcRunsInAJobProcessWithItsParameterAndItsOutputAndErrorAreStored()
     {
         await using var server = await JobServer.StartAsync(("hello.ps1", "param($Name) \"Hello $Name\"; Write-Error 'x'"));
 
-        var jobId = await QueueAsync(server, "hello.ps1", "PowerShell 7", ("Name", "World"));
+        var (job, output) = await InvokeAsync(server, "hello.ps1", "PowerShell 7", ("Name", "System.String", "World"));
 
-        var job = await server.WaitAsync(jobId, m => m.Status.IsFinished());
-        var output = server.Database.GetTable<JobOutput>().Where(m => m.JobId == jobId).ToArray();
         Assert.True(job.Status == JobStatus.Error, job.Status + ": " + job.StatusDescription + string.Join("|", output.Select(m => m.Message)));
-        Assert.Contains(output, m => m.Message.Contains("Hello World"));
+        Assert.True(output.Any(m => m.Message?.Contains("Hello World") == true), string.Join("|", output.Select(m => m.Type + ":" + m.Message + ":" + m.Data)));
         Assert.Contains(output, m => m.Type == JobOutputType.Error && m.Message.Contains("x"));
         Assert.NotEqual(Environment.ProcessId, job.ProcessId);
+    }
+
+    [Fact]
+    public async Task ScriptRunsInTheIntegratedEnvironmentAndItsPipelineOutputIsStored()
+    {
+        await using var server = await JobServer.StartAsync(("add.ps1", "param([int]$A) $A + 1"));
+
+        var (job, _) = await InvokeAsync(server, "add.ps1", "Integrated", ("A", "System.Int32", "41"));
+
+        Assert.True(job.Status == JobStatus.Completed, job.Status + ": " + job.StatusDescription);
+        var pipeline = await server.Service<IJobDataService>().GetJobPipelineOutput(new JobIdRequest { Id = job.Id });
+        Assert.True(pipeline.Any(m => m.Data?.Contains(">42<") == true), string.Join("|", pipeline.Select(m => m.Data)));
+    }
+
+    [Fact]
+    public async Task StoppingARunningJobCancelsItsProcess()
+    {
+        await using var server = await JobServer.StartAsync(("sleep.ps1", "'started'; Start-Sleep 600"));
+        var jobId = await StartAsync(server, "sleep.ps1", "PowerShell 7");
+        var running = await server.WaitAsync(jobId, m => m.Status == JobStatus.Running && m.ProcessId != 0);
+        Assert.Equal(JobStatus.Running, running.Status);
+
+        await server.Service<IPublicClient>().StopJob(new JobIdRequest { Id = jobId });
+
+        var job = await server.WaitAsync(jobId, m => m.Status.IsFinished(), 30);
+        Assert.Equal(JobStatus.Canceled, job.Status);
+    }
+
+    [Fact]
+    public async Task ScriptRunsInAnEnvironmentFromEnvironmentsScriptWithItsModules()
+    {
+        await using var server = await JobServer.StartAsync(new[] { ("greet.ps1", "Get-Greeting") }, new[]
+        {
+            ("Modules/Greet/Greet.psm1", "function Get-Greeting { 'Hi from Greet' }"),
+            (".universal/environments.ps1", "New-PSUEnvironment -Name 'Greeter' -Path 'pwsh' -Modules 'Greet' -PSModulePath (Join-Path $RepositoryPath 'Modules')")
+        });
+
+        var (job, output) = await InvokeAsync(server, "greet.ps1", "Greeter");
+
+        Assert.True(job.Status == JobStatus.Completed, job.Status + ": " + string.Join("|", output.Select(m => m.Message)));
+        Assert.Equal("Greeter", job.Environment);
+        Assert.Contains(output, m => m.Message == "Hi from Greet");
     }
 }
