@@ -19,7 +19,8 @@ namespace PowerShellUniversal.Configuration
     {
         IServiceProvider _serviceProvider;
         IDatabase _database;
-        IApiService _apiService;
+        // Taken when a refresh runs: the API part may be registered after the variables are served.
+        IApiService _apiService => _serviceProvider.GetRequiredService<IApiService>();
         Universal.ISecurityProxy _securityProxy;
         UniversalDashboard.Interfaces.IDashboardManager _dashboardManager;
         INodeNameService _nodeNameService;
@@ -28,13 +29,11 @@ namespace PowerShellUniversal.Configuration
         VariableSecretRevisionStore _secretRevisions;
         VariableRefreshCoordinator _refreshCoordinator;
 
-        public VariableService(IServiceProvider serviceProvider, IDatabase database, UniversalAutomation.IApiService apiService, Universal.ISecurityProxy securityProxy, UniversalDashboard.Interfaces.IDashboardManager dashboardManager, INodeNameService nodeNameService, UniversalAutomation.ISecretManagerService secretManagerService, UniversalAutomation.IJobService jobService, VariableSecretRevisionStore secretRevisions, VariableRefreshCoordinator refreshCoordinator)
+        public VariableService(IServiceProvider serviceProvider, IDatabase database, Universal.ISecurityProxy securityProxy, INodeNameService nodeNameService, UniversalAutomation.ISecretManagerService secretManagerService, UniversalAutomation.IJobService jobService, VariableSecretRevisionStore secretRevisions, VariableRefreshCoordinator refreshCoordinator)
         {
             _serviceProvider = serviceProvider;
             _database = database;
-            _apiService = apiService;
             _securityProxy = securityProxy;
-            _dashboardManager = dashboardManager;
             _nodeNameService = nodeNameService;
             _secretManagerService = secretManagerService;
             _jobService = jobService;
@@ -328,6 +327,8 @@ namespace PowerShellUniversal.Configuration
             var dashboards = _database.Dashboards.Where(m => m.AutoDeploy).ToArray();
             foreach (var dashboard in dashboards)
             {
+                // Taken when a dashboard is refreshed: the apps' manager comes with the apps part.
+                _dashboardManager ??= _serviceProvider.GetRequiredService<UniversalDashboard.Interfaces.IDashboardManager>();
                 var currentDashboard = _dashboardManager.GetDashboard(dashboard.Id);
                 // Only auto-deployed dashboards that are currently running are refreshed.
                 if (currentDashboard?.Status == DashboardStatus.Started)

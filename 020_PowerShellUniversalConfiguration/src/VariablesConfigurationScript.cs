@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;
@@ -9,17 +10,17 @@ using UniversalAutomation.Services;
 namespace PowerShellUniversal.Configuration;
 public class VariablesConfigurationScript : ConfigurationScript<Variable>
 {
-    private readonly IApiService _apiService;
+    // Taken when a refresh runs: the API part may be registered after the variables are read.
+    private IApiService _apiService => ServiceProvider.GetRequiredService<IApiService>();
     private readonly UniversalAutomation.Common.Interfaces.INotificationService _notificationService;
     private readonly IJobService _jobService;
     private readonly VariableRefreshCoordinator _refreshCoordinator;
 
-    public VariablesConfigurationScript(IApiService apiService, IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<Variable>> logger,
+    public VariablesConfigurationScript(IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<Variable>> logger,
         IServiceProvider serviceProvider, global::UniversalAutomation.Common.Interfaces.INotificationService notificationService, IJobService jobService,
         VariableRefreshCoordinator refreshCoordinator)
         : base(configurationService, database, logger, serviceProvider)
     {
-        _apiService = apiService;
         _notificationService = notificationService;
         _jobService = jobService;
         _refreshCoordinator = refreshCoordinator;

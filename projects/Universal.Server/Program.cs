@@ -16,6 +16,7 @@ using PowerShellUniversal.Desktop.Server;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Git;
+using PowerShellUniversal.Secrets;
 using PowerShellUniversal.Services;
 using Serilog;
 using StackExchange.Profiling;
@@ -127,6 +128,9 @@ public class Program
 
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
+        // Secrets (016): the secret manager over the vaults (Database, CredMan, Azure Key Vault,
+        // SecretManagement) and Import-PSUSecret's gRPC service.
+        builder.Services.AddSecretServices();
         builder.Services.AddServices();
         builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
         builder.Services.AddCodeFirstGrpc();
