@@ -1,0 +1,88 @@
+using Microsoft.Extensions.DependencyInjection;
+using PowerShellUniversal;
+using PowerShellUniversal.Automation;
+using PowerShellUniversal.Platform;
+using Universal.Tests.Cli;
+using Universal.Tests.Configuration;
+using UniversalAutomation;
+using Xunit;
+
+namespace Universal.Tests.Secrets;
+
+public class SecretVariableTests
+{
+    private static readonly Dictionary<string, string> Repository = new()
+    {
+        [".universal/variables.ps1"] = "New-PSUVariable -Name 'Greeting' -Value 'hello'\n",
+        [".universal/scripts.ps1"] = "New-PSUScript -Name 'secret.ps1' -Path 'secret.ps1'\n",
+        ["secret.ps1"] = "param($Key) \"Length: $($Key.Length)\""
+    };
+
+    /// <summary>A secret variable in the Database vault, created as New-PSUVariable -Vault creates it.</summary>
+    private static Task<Variable> CreateSecretAsync(ConfigurationServer server, string name, string value) =>
+        server.App.Services.GetRequiredService<IModelService<Variable>>().CreateAsync(new ModelOperationContext<Variable>(new Variable { Name = name, Value = value, Vault = "Database" }) { Serialize = true });
+
+    [Fact]
+    public async Task VariablesAreReadAndASecretIsStoredEncryptedWrittenWithoutItsValueAndReadAfterARestart()
+    {
+        var folder = ConfigurationServer.CreateFolder(Repository);
+        try
+        {
+            await using (var server = await ConfigurationServer.StartAsync(folder))
+            {
+                var variables = await server.App.Services.GetRequiredService<IModelService<Variable>>().GetAll();
+                Assert.Contains(variables, m => m.Name == "Greeting" && m.Value.Contains("hello"));
+
+                await CreateSecretAsync(server, "ApiKey", "TopSecret123");
+
+                var file = await File.ReadAllTextAsync(Path.Combine(server.Repository, ".universal", "variables.ps1"));
+                Assert.Contains("New-PSUVariable -Name 'ApiKey' -Vault 'Database'", file);
+                Assert.DoesNotContain("TopSecret123", file);
+                var stored = server.App.Services.GetRequiredService<IDatabase>().GetTable<SecretVariable>().Get().Single(m => m.Name == "ApiKey");
+                Assert.DoesNotContain("TopSecret123", stored.Value);
+                Assert.NotEmpty(server.App.Services.GetRequiredService<IDatabase>().GetTable<VariableSecretRevision>().Get());
+            }
+
+            await using (var server = await ConfigurationServer.StartAsync(folder))
+            {
+                Assert.Equal("TopSecret123", server.App.Services.GetRequiredService<ISecretManagerService>().GetSecret<string>("Database", "ApiKey"));
+            }
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public async Task TheCliReadsTheSecretsTheServerEncrypts()
+    {
+        await using var server = await ConfigurationServer.StartAsync(Repository);
+        await CreateSecretAsync(server, "ApiKey", "TopSecret123");
+        using var psu = new Psu();
+
+        var result = psu.Run("db", "encryption-key", "-pw", server.App.Configuration["Secrets:Database:Password"], "-cn", $"Data Source={Path.Combine(server.Folder, "psu.db")}", "-dt", "SQLite");
+
+        Assert.True(result.ExitCode == 0, result.Error);
+        Assert.Contains("The key decrypts the stored secrets", result.Error);
+    }
+
+    [Fact]
+    public async Task AJobReadsItsSecretAndImportListsIt()
+    {
+        await using var server = await ConfigurationServer.StartAsync(Repository);
+        await CreateSecretAsync(server, "ApiKey", "TopSecret123");
+        var database = server.App.Services.GetRequiredService<IDatabase>();
+
+        var job = await database.GetTable<Job>().InsertAsync(new Job { ScriptFullPath = "secret.ps1", Environment = "PowerShell 7", CreatedTime = DateTime.UtcNow, Type = JobType.Script });
+        // A parameter naming a secret variable (as a script's secret parameter is given) is read from its vault.
+        await database.GetTable<JobParameter>().InsertAsync(new JobParameter { Job = job, Name = "Key", Value = "ApiKey", IsVariable = true });
+        using (var scope = server.App.Services.CreateScope()) await scope.ServiceProvider.GetRequiredService<JobDispatcher>().Execute(job.Id);
+        for (var i = 0; i < 240 && !(await database.GetTable<Job>().GetAsync(job.Id)).Status.IsFinished(); i++) await Task.Delay(250);
+
+        var output = database.GetTable<JobOutput>().Where(m => m.JobId == job.Id).ToArray();
+        Assert.Contains(output, m => m.Message.Contains("Length: 12"));
+        var imported = await server.App.Services.GetRequiredService<IPublicSecretManagerService>().ImportSecrets();
+        Assert.Contains(imported, m => m.Name == "ApiKey" && m.Vault == "Database");
+    }
+}
