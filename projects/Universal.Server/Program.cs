@@ -136,6 +136,8 @@ public class Program
         // The configuration repository: serializer, configuration scripts, the watcher that reads
         // .universal/*.ps1 at start and on change.
         builder.Services.AddConfigurationServices();
+        // REST APIs: the stored endpoints are registered once the configuration is read.
+        builder.Services.AddHostedService(services => (Universal.Server.Services.ApiService)services.GetRequiredService<UniversalAutomation.IApiService>());
         // Plug-in resources kept in configuration files (the desktop's hotkeys.ps1, protocolHandlers.ps1, systemEvents.ps1).
         foreach (var resource in pluginService.GetFeatures<IResourceFeature>().Where(m => m.Type == PowerShellUniversal.Extensibility.ResourceType.Script))
         {
@@ -152,6 +154,10 @@ public class Program
         builder.Services.AddSignalR();
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();
+        // REST APIs (008): the routes of the endpoints and published folders, the rate limits of ratelimits.ps1.
+        builder.Services.AddSingleton<Universal.Server.Services.UniversalEndpointDataSource>();
+        builder.Services.AddSingleton<PowerShellUniversal.Interfaces.IUniversalEndpointDataSource>(services => services.GetRequiredService<Universal.Server.Services.UniversalEndpointDataSource>());
+        Universal.Server.Services.RateLimitOptions.AddServices(builder.Services);
 
         // Sign-in and permissions (011): the sign-in methods as plug-in features, then the
         // schemes (cookie "Cookies", app-token bearer, PSU integrated, Basic...), identities, app
@@ -175,16 +181,21 @@ public class Program
 
         // The logging pipeline, from the stored logging targets and the system log settings.
         app.Services.GetRequiredService<ILogConfigService>().Configure();
+        // The stored rate limits apply from the start (ratelimits.ps1 refreshes them when it changes).
+        app.Services.GetRequiredService<AspNetCoreRateLimit.IRateLimitOptions>().Refresh();
         // Health checks: rerun every hour on every node (each stores its current result per node).
         RecurringJob.AddOrUpdate<IHealthCheckService>("HealthChecks", m => m.RunChecksOnAllNodes(), Cron.Hourly());
 
         app.UseMiniProfiler();
+        app.UseMiddleware<AspNetCoreRateLimit.IpRateLimitMiddleware>();
         // The browser admin console's files under /admin.
         app.UseAdminConsoleFiles();
         app.UseRouting();
         // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
         app.UseAuthentication();
         app.UseAuthorization();
+        // REST API endpoints whose URL is a regular expression (no route matches them).
+        app.UseMiddleware<Universal.Server.Middleware.RegexApiMiddleware>();
         // gRPC-Web, the console selection and the admin gRPC services (authenticated callers only).
         app.MapAdminConsole();
         pluginService.Configure(app);
@@ -198,6 +209,9 @@ public class Program
 
         app.MapControllers();
         app.MapHub<SystemLogHub>(SystemLogHub.Path);
+        ((Microsoft.AspNetCore.Routing.IEndpointRouteBuilder)app).DataSources.Add(app.Services.GetRequiredService<Universal.Server.Services.UniversalEndpointDataSource>());
+        app.MapHub<Universal.Server.Hubs.EventHubService>(Universal.Server.Hubs.EventHubService.Path);
+        app.MapHub<Universal.Server.Hubs.AuthenticatedEventHubService>(Universal.Server.Hubs.EventHubService.AuthenticatedPath);
         app.AddGrpcServices();
 
         return app;

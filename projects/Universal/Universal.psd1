@@ -74,6 +74,7 @@
         'New-PSUComputerGroup',
         'New-PSUDashboardComponent',
         'New-PSUDashboardFramework',
+        'New-PSUEndpoint',
         'New-PSUEnvironment',
         'New-PSUFileAssociation',
         'New-PSUFolder',

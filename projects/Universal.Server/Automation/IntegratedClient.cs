@@ -174,17 +174,25 @@ public class IntegratedClient : IClientGrpc, IClient, IHostedService
         await scope.ServiceProvider.GetRequiredService<INotificationService>().SendNotification(notification);
     }
 
-    // The calls below belong to parts that have no server-side counterpart in this build yet
-    // (apps, APIs, translations, resources): they answer Unimplemented.
-    public ValueTask<WebsocketEventResponse> SendWebSocketEvent(WebsocketEvent websocketEvent) => throw NotJoined(nameof(SendWebSocketEvent));
+    // Events to the clients of an event hub (both its anonymous and its signed-in entry).
+    public async ValueTask<WebsocketEventResponse> SendWebSocketEvent(WebsocketEvent websocketEvent)
+    {
+        var data = await Universal.Server.Hubs.EventHubService.SendEventAsync(_serviceProvider.GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<Universal.Server.Hubs.EventHubService>>().Clients, websocketEvent);
+        if (string.IsNullOrEmpty(websocketEvent.ConnectionId))
+            await Universal.Server.Hubs.EventHubService.SendEventAsync(_serviceProvider.GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<Universal.Server.Hubs.AuthenticatedEventHubService>>().Clients, websocketEvent);
+        return new WebsocketEventResponse { Data = data, Complete = true };
+    }
 
-    public Task SendWebSocketEventVoid(WebsocketEvent websocketEvent) => throw NotJoined(nameof(SendWebSocketEventVoid));
+    public Task SendWebSocketEventVoid(WebsocketEvent websocketEvent) => SendWebSocketEvent(websocketEvent).AsTask();
+
+    // The calls below belong to parts that have no server-side counterpart in this build yet
+    // (apps, translations, resources): they answer Unimplemented.
 
     public ValueTask<Response<string>> GetTranslation(TranslationRequest request) => throw NotJoined(nameof(GetTranslation));
 
     public ValueTask<IEnumerable<DashboardPage>> GetDashboardPages(LongRequest dashboardId) => throw NotJoined(nameof(GetDashboardPages));
 
-    public ValueTask<ApiResponse> InvokeEndpointAsync(ApiRequest request) => throw NotJoined(nameof(InvokeEndpointAsync));
+    public ValueTask<ApiResponse> InvokeEndpointAsync(ApiRequest request) => _serviceProvider.GetRequiredService<IApiService>().ExecuteInternalAsync(request);
 
     public ValueTask<Response<string>> ResourceRequest(ResourceRequest request) => throw NotJoined(nameof(ResourceRequest));
 

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
 using UniversalAutomation.Common.Interfaces;
 using AspNetCoreRateLimit;
+using RateLimitRule = PowerShellUniversal.RateLimitRule;
 
 namespace UniversalAutomation.Services;
 

@@ -12,6 +12,7 @@ using ProtoBuf.Grpc.Client;
 using ProtoBuf.Grpc.Server;
 using PowerShellUniversal;
 using UniversalAutomation;
+using IApiProxy = PowerShellUniversal.IApiProxy;
 using Endpoint = PowerShellUniversal.Endpoint;
 
 namespace Universal.Server.Services
@@ -260,6 +261,11 @@ namespace Universal.Server.Services
         public async ValueTask ResetRunspacePool()
         {
             await ((IChildProcess)this._client).ResetRunspacePool();
+        }
+
+        public async ValueTask<BoolRequest> IsRunspacePoolExhaustedAsync(CancellationToken cancellationToken)
+        {
+            return this._client is null ? new BoolRequest() : await this._client.IsRunspacePoolExhaustedAsync(cancellationToken);
         }
     }
 }

@@ -7,6 +7,8 @@ using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
 using UniversalAutomation;
 using UniversalAutomation.Host;
+using IApiProxy = PowerShellUniversal.IApiProxy;
+using Endpoint = PowerShellUniversal.Endpoint;
 
 namespace Universal.Server.Services
 {
@@ -107,6 +109,11 @@ namespace Universal.Server.Services
         {
             await Task.CompletedTask;
             this._apiService.ResetRunspacePool();
+        }
+
+        public ValueTask<BoolRequest> IsRunspacePoolExhaustedAsync(CancellationToken cancellationToken)
+        {
+            return new ValueTask<BoolRequest>(new BoolRequest { Value = this._apiService.IsRunspacePoolExhausted });
         }
 
         public async ValueTask<List<ChildProcessAssembly>> GetAssemblies()

@@ -1,0 +1,55 @@
+using Microsoft.AspNetCore.Builder;
+
+namespace Universal.Tests.Apis;
+
+/// <summary>
+/// The server started as the program starts, on a temporary data folder whose repository holds
+/// the given files (e.g. .universal/endpoints.ps1, which the server reads at start).
+/// </summary>
+internal sealed class ApiServer : IAsyncDisposable
+{
+    private readonly string _folder;
+
+    private ApiServer(string folder, string repository, WebApplication app)
+    {
+        _folder = folder;
+        Repository = repository;
+        App = app;
+        Client = new HttpClient { BaseAddress = new Uri(app.Urls.Single()) };
+    }
+
+    public WebApplication App { get; }
+
+    public HttpClient Client { get; }
+
+    public string Repository { get; }
+
+    public static async Task<ApiServer> StartAsync(params (string Path, string Content)[] files)
+    {
+        var folder = Directory.CreateTempSubdirectory("psu-apis-").FullName;
+        var repository = Path.Combine(folder, "Repository");
+        foreach (var (path, content) in files)
+        {
+            var full = Path.Combine(repository, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+            File.WriteAllText(full, content);
+        }
+
+        var app = Universal.Server.Program.CreateApplication(new[]
+        {
+            "--urls", "http://127.0.0.1:0",
+            $"--Data:ConnectionString=Data Source={Path.Combine(folder, "psu.db")}",
+            $"--Data:RepositoryPath={repository}"
+        });
+        await app.StartAsync();
+        return new ApiServer(folder, repository, app);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Client.Dispose();
+        await App.StopAsync();
+        await App.DisposeAsync();
+        try { Directory.Delete(_folder, true); } catch (IOException) { }
+    }
+}
