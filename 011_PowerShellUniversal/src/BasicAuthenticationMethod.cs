@@ -76,9 +76,9 @@ namespace PowerShellUniversal
                         // This needs at least one Settings row, because First() throws on an empty
                         // table.
                         var settings = uaContext.GetTable<Settings>().First();
-                        // An account with no PasswordLastSet never expires. With 90 expiration
-                        // days and a password set on the 1st, sign-in fails after the 91st (UTC).
-                        if (localAccount.PasswordLastSet.HasValue && localAccount.PasswordLastSet.Value.AddDays(settings.PasswordExpirationDays) < DateTime.UtcNow)
+                        // An account with no PasswordLastSet, or 0 expiration days, never expires. With
+                        // 90 expiration days and a password set on the 1st, sign-in fails after the 91st (UTC).
+                        if (settings.PasswordExpirationDays > 0 && localAccount.PasswordLastSet.HasValue && localAccount.PasswordLastSet.Value.AddDays(settings.PasswordExpirationDays) < DateTime.UtcNow)
                         {
                             context.ValidationFailed();
                             return;

@@ -59,7 +59,8 @@ namespace PowerShellUniversal.Authentication
             {
                 var settings = database.GetTable<Settings>().First();
 
-                if (identity.PasswordLastSet?.AddDays(settings.PasswordExpirationDays) < DateTime.UtcNow)
+                // 0 expiration days (the default) lets passwords never expire, as 0 lifts the token lifetime limit.
+                if (settings.PasswordExpirationDays > 0 && identity.PasswordLastSet?.AddDays(settings.PasswordExpirationDays) < DateTime.UtcNow)
                 {
                     result.Expired = true;
                     return result;

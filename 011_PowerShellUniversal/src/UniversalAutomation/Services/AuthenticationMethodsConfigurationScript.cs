@@ -199,6 +199,16 @@ public class AuthenticationMethodsConfigurationScript :
     {
         try
         {
+            // An empty repository file and table get the default form login, as roles.ps1 seeds
+            // its default roles.
+            if (ShouldCreateDefaultItems)
+            {
+                foreach (var item in GetDefaultItems())
+                {
+                    await Database.InsertAsync(item);
+                }
+            }
+
             await ConfigAuthScheme();
         }
         finally
