@@ -148,7 +148,8 @@ public class Program
         builder.Services.AddHostedService(provider => (GitSyncService)provider.GetRequiredService<UniversalAutomation.IGitSyncService>());
 
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
-        builder.Services.AddControllers();
+        // The server's own controllers also when another program hosts it (the tests).
+        builder.Services.AddControllers().AddApplicationPart(typeof(Program).Assembly);
         builder.Services.AddSignalR();
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();

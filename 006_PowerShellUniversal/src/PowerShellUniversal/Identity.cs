@@ -43,7 +43,9 @@ namespace PowerShellUniversal
         [DataMember(Order = 5)]
         public IEnumerable<string> Roles {
             get => RoleName?.Split(',')?.ToList();
-            set => RoleName = value is null ? null : string.Join(",", value);
+            // Distinct: gRPC reads RoleName (4) before Roles (5) and appends Roles to the list
+            // RoleName already gave, which doubled the roles on every call.
+            set => RoleName = value is null ? null : string.Join(",", value.Distinct());
         }
         [DataMember(Order = 6)]
         public string CredentialVault { get;set; }
