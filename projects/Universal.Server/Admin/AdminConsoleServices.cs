@@ -29,6 +29,8 @@ internal static class AdminConsoleServices
         AdminGrpcServiceRegistry.AddServiceOptions(services.AddGrpc());
         services.AddLocalization();
         services.AddSingleton(TimeProvider.System);
+        // The audit context (who acts, from where) the admin services open around their writes.
+        services.AddSingleton<IAuditContextAccessor, AuditContextAccessor>();
         services.AddSingleton<AdminOperationRegistry>();
         services.AddSingleton<AdminPortalTableCache>();
         services.AddSingleton<AdminTerminalGates>();
