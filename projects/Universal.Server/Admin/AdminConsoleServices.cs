@@ -34,6 +34,8 @@ internal static class AdminConsoleServices
         services.AddSingleton<AdminTerminalGates>();
         services.AddSingleton<AdminManagementWriteGate>();
         services.AddSingleton<PortalPageSessionManager>();
+        // Who made a change (the git, settings, logging and authentication services' audit scopes).
+        services.AddSingleton<PowerShellUniversal.IAuditContextAccessor, PowerShellUniversal.AuditContextAccessor>();
         services.AddHostedService<PortalSessionHosting>();
         // The job service is also a helper of the automation, portal and management services.
         services.AddScoped<AdminJobGrpcService>();

@@ -18,7 +18,7 @@ internal sealed class AdminServer : IAsyncDisposable
     public WebApplication App { get; private set; }
     public string Repository => Path.Combine(Folder, "Repository");
 
-    public static async Task<AdminServer> StartAsync()
+    public static async Task<AdminServer> StartAsync(params string[] settings)
     {
         var server = new AdminServer();
         server.App = Universal.Server.Program.CreateApplication(new[]
@@ -27,7 +27,7 @@ internal sealed class AdminServer : IAsyncDisposable
             $"--Data:ConnectionString=Data Source={Path.Combine(server.Folder, "psu.db")}",
             $"--Data:RepositoryPath={server.Repository}",
             $"--SystemLogPath={Path.Combine(server.Folder, "Logs", "systemLog.txt")}"
-        });
+        }.Concat(settings).ToArray());
         await server.App.StartAsync();
         return server;
     }

@@ -1,0 +1,27 @@
+using Daldevel.PowerShellUniversal.Admin.V1;
+using Grpc.Core;
+using Universal.Tests.Admin;
+using Xunit;
+
+namespace Universal.Tests.Git;
+
+public class AdminGitServiceTests
+{
+    [Fact]
+    public async Task TheConsoleSeesTheClonedRemoteAndDeploymentsAreRefusedUnlicensed()
+    {
+        using var remote = new GitRemote(new Dictionary<string, string> { ["hello.ps1"] = "'hello'" });
+        await using var server = await AdminServer.StartAsync(remote.Settings());
+        var git = new GitAdministrationService.GitAdministrationServiceClient(server.Channel(await server.GrantTokenAsync("admin", "Administrator")));
+        await GitRemote.Until(() => File.Exists(Path.Combine(server.Repository, "hello.ps1")));
+
+        var overview = await git.GetOverviewAsync(new GitRequest());
+        Assert.Equal((true, remote.Url, "main"), (overview.Enabled, overview.Remote, overview.Branch));
+        var commits = await git.ListCommitsAsync(new ListGitCommitsRequest());
+        Assert.Contains(commits.Items, commit => commit.Message.Trim() == "Seed");
+
+        Assert.False((await git.GetOptionsAsync(new GitRequest())).Licensed);
+        var refused = await Assert.ThrowsAsync<RpcException>(async () => await git.ListDeploymentsAsync(new GitRequest()));
+        Assert.Equal((StatusCode.FailedPrecondition, "LicenseRequired"), (refused.StatusCode, refused.Status.Detail));
+    }
+}
