@@ -11,7 +11,7 @@ public class EndpointTests
 {
     private const string Endpoints = """
         New-PSUEndpoint -Url '/hello/:name' -Method 'GET' -Endpoint { "Hello $name" }
-        New-PSUEndpoint -Url '/echo' -Method 'POST' -Endpoint { ($Body | ConvertFrom-Json).value * 2 }
+        New-PSUEndpoint -Url '/echo' -Method 'POST' -Endpoint { "$(($Body | ConvertFrom-Json).value * 2)" }
         New-PSUEndpoint -Url '/admin' -Method 'GET' -Authentication -Role 'Administrator' -Endpoint { 'secret' }
         New-PSUEndpoint -Url '/created' -Method 'GET' -Endpoint { New-PSUApiResponse -StatusCode 201 -Body 'made' }
         New-PSUEndpoint -Url '/user/(?<id>\d+)' -RegEx -Method 'GET' -Endpoint { "user $id" }
