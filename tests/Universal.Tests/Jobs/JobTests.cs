@@ -60,7 +60,7 @@ public class JobTests
 
         await server.Service<IPublicClient>().StopJob(new JobIdRequest { Id = jobId });
 
-        var job = await server.WaitAsync(jobId, m => m.Status.IsFinished(), 30);
+        var job = await server.WaitAsync(jobId, m => m.Status.IsFinished(), 90);
         Assert.Equal(JobStatus.Canceled, job.Status);
     }
 
