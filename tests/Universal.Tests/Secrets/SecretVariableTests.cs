@@ -18,9 +18,15 @@ public class SecretVariableTests
         ["secret.ps1"] = "param($Key) \"Length: $($Key.Length)\""
     };
 
-    /// <summary>A secret variable in the Database vault, created as New-PSUVariable -Vault creates it.</summary>
-    private static Task<Variable> CreateSecretAsync(ConfigurationServer server, string name, string value) =>
-        server.App.Services.GetRequiredService<IModelService<Variable>>().CreateAsync(new ModelOperationContext<Variable>(new Variable { Name = name, Value = value, Vault = "Database" }) { Serialize = true });
+    /// <summary>
+    /// A secret variable in the Database vault, created as New-PSUVariable -Vault creates it, once
+    /// this node's computer row is there (the start registers it in the background).
+    /// </summary>
+    private static async Task<Variable> CreateSecretAsync(ConfigurationServer server, string name, string value)
+    {
+        await server.App.Services.GetRequiredService<IComputerService>().GetThisComputerAsync();
+        return await server.App.Services.GetRequiredService<IModelService<Variable>>().CreateAsync(new ModelOperationContext<Variable>(new Variable { Name = name, Value = value, Vault = "Database" }) { Serialize = true });
+    }
 
     [Fact]
     public async Task VariablesAreReadAndASecretIsStoredEncryptedWrittenWithoutItsValueAndReadAfterARestart()
@@ -34,10 +40,12 @@ public class SecretVariableTests
                 Assert.Contains(variables, m => m.Name == "Greeting" && m.Value.Contains("hello"));
 
                 await CreateSecretAsync(server, "ApiKey", "TopSecret123");
+                await server.App.Services.GetRequiredService<IModelService<Variable>>().CreateAsync(new ModelOperationContext<Variable>(new Variable { Name = "Color", Value = "blue" }) { Serialize = true });
 
                 var file = await File.ReadAllTextAsync(Path.Combine(server.Repository, ".universal", "variables.ps1"));
                 Assert.Contains("New-PSUVariable -Name 'ApiKey' -Vault 'Database'", file);
                 Assert.DoesNotContain("TopSecret123", file);
+                Assert.Contains("New-PSUVariable -Name 'Color' -Value 'blue'", file);
                 var stored = server.App.Services.GetRequiredService<IDatabase>().GetTable<SecretVariable>().Get().Single(m => m.Name == "ApiKey");
                 Assert.DoesNotContain("TopSecret123", stored.Value);
                 Assert.NotEmpty(server.App.Services.GetRequiredService<IDatabase>().GetTable<VariableSecretRevision>().Get());
