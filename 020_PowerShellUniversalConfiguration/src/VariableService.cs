@@ -19,8 +19,7 @@ namespace PowerShellUniversal.Configuration
     {
         IServiceProvider _serviceProvider;
         IDatabase _database;
-        // Taken when a refresh runs: the API part may be registered after the variables are served.
-        IApiService _apiService => _serviceProvider.GetRequiredService<IApiService>();
+        IApiService _apiService;
         Universal.ISecurityProxy _securityProxy;
         UniversalDashboard.Interfaces.IDashboardManager _dashboardManager;
         INodeNameService _nodeNameService;
@@ -29,10 +28,11 @@ namespace PowerShellUniversal.Configuration
         VariableSecretRevisionStore _secretRevisions;
         VariableRefreshCoordinator _refreshCoordinator;
 
-        public VariableService(IServiceProvider serviceProvider, IDatabase database, Universal.ISecurityProxy securityProxy, INodeNameService nodeNameService, UniversalAutomation.ISecretManagerService secretManagerService, UniversalAutomation.IJobService jobService, VariableSecretRevisionStore secretRevisions, VariableRefreshCoordinator refreshCoordinator)
+        public VariableService(IServiceProvider serviceProvider, IDatabase database, UniversalAutomation.IApiService apiService, Universal.ISecurityProxy securityProxy, INodeNameService nodeNameService, UniversalAutomation.ISecretManagerService secretManagerService, UniversalAutomation.IJobService jobService, VariableSecretRevisionStore secretRevisions, VariableRefreshCoordinator refreshCoordinator)
         {
             _serviceProvider = serviceProvider;
             _database = database;
+            _apiService = apiService;
             _securityProxy = securityProxy;
             _nodeNameService = nodeNameService;
             _secretManagerService = secretManagerService;

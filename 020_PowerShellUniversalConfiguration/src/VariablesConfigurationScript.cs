@@ -1,4 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;
@@ -10,17 +9,17 @@ using UniversalAutomation.Services;
 namespace PowerShellUniversal.Configuration;
 public class VariablesConfigurationScript : ConfigurationScript<Variable>
 {
-    // Taken when a refresh runs: the API part may be registered after the variables are read.
-    private IApiService _apiService => ServiceProvider.GetRequiredService<IApiService>();
+    private readonly IApiService _apiService;
     private readonly UniversalAutomation.Common.Interfaces.INotificationService _notificationService;
     private readonly IJobService _jobService;
     private readonly VariableRefreshCoordinator _refreshCoordinator;
 
-    public VariablesConfigurationScript(IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<Variable>> logger,
+    public VariablesConfigurationScript(IApiService apiService, IConfigurationService configurationService, IDatabase database, ILogger<ConfigurationScript<Variable>> logger,
         IServiceProvider serviceProvider, global::UniversalAutomation.Common.Interfaces.INotificationService notificationService, IJobService jobService,
         VariableRefreshCoordinator refreshCoordinator)
         : base(configurationService, database, logger, serviceProvider)
     {
+        _apiService = apiService;
         _notificationService = notificationService;
         _jobService = jobService;
         _refreshCoordinator = refreshCoordinator;
