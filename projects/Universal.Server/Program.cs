@@ -20,6 +20,7 @@ using PowerShellUniversal.Services;
 using Serilog;
 using StackExchange.Profiling;
 using PowerShellUniversal.Workflows;
+using PowerShellUniversal.Intelligence.Tools;
 using Universal.Server.Configuration;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
@@ -125,6 +126,9 @@ public class Program
             SchemaName = workflowDatabase.Type.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? null : "workflows"
         }, plugins, PowerShellUniversal.Workflows.ServiceExtensions.ShouldRunElsaMigrations(configuration));
 
+        // AI (012): script-backed AI tools, the MCP server and its tool catalog (agents run as jobs).
+        builder.Services.AddIntelligenceServices();
+
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
         builder.Services.AddServices();
@@ -197,6 +201,8 @@ public class Program
         }
 
         app.MapControllers();
+        // The MCP server at /api/v1/mcp and /api/v1/mcp/{url}.
+        app.MapIntelligence();
         app.MapHub<SystemLogHub>(SystemLogHub.Path);
         app.AddGrpcServices();
 

@@ -56,7 +56,7 @@ internal static class AgentClientFactory
 
         var client = agent.Provider switch
         {
-            AiProvider.OpenAi => CreateOpenAiChatClient(agent.Model, apiKey!, null, httpClient),
+            AiProvider.OpenAI => CreateOpenAiChatClient(agent.Model, apiKey!, null, httpClient),
             AiProvider.Anthropic => CreateAnthropicChatClient(agent.Model, apiKey!, httpClient),
             AiProvider.Custom => CreateOpenAiChatClient(agent.Model, apiKey!, GetCustomProviderUri(agent), httpClient),
             _ => throw new NotSupportedException($"AI provider '{agent.Provider}' is not supported.")
@@ -130,7 +130,7 @@ internal static class AgentClientFactory
     {
         return provider switch
         {
-            AiProvider.OpenAi => true,
+            AiProvider.OpenAI => true,
             AiProvider.Anthropic => true,
             AiProvider.Custom => false,
             AiProvider.GitHubCopilot => true,

@@ -18,7 +18,7 @@ namespace PowerShellUniversal.Intelligence.Agent
     [Service(typeof(PowerShellUniversal.Automation.IExecutionService), ServiceLifetime.Transient, false)]
     public class AgentExecutionService : PowerShellUniversal.Automation.IExecutionService, System.IDisposable
     {
-        public AgentExecutionService(UniversalAutomation.ISecretManagerService secretManagerService, Universal.Common.IDatabase database, PowerShellUniversal.Intelligence.Tools.IAiToolsService aiToolsService, PowerShellUniversal.Intelligence.Tools.IHttpService httpService = null)
+        public AgentExecutionService(UniversalAutomation.ISecretManagerService secretManagerService, PowerShellUniversal.IDatabase database, PowerShellUniversal.Intelligence.Tools.IAiToolsService aiToolsService, PowerShellUniversal.IHttpService httpService = null)
         {
             this._secretManagerService = secretManagerService;
             this._database = database;
@@ -133,7 +133,7 @@ namespace PowerShellUniversal.Intelligence.Agent
             Microsoft.Extensions.AI.AITool[] directTools = Enumerable.ToArray<Microsoft.Extensions.AI.AITool>(Enumerable.Cast<Microsoft.Extensions.AI.AITool>(source));
             // The prompt parameter is found case-insensitively. Its DisplayValue becomes the
             // prompt text, while the other parameters pass their raw Value.
-            PowerShellUniversal.Models.Automation.JobParameter jp = job.Parameters.FirstOrDefault(m => m.Name.EqualsIgnoreCase("prompt"));
+            PowerShellUniversal.JobParameter jp = job.Parameters.FirstOrDefault(m => m.Name.EqualsIgnoreCase("prompt"));
             if (jp?.DisplayValue == null)
             {
                 throw new System.Exception("Job parameter 'Prompt' is required but was not provided.");
@@ -170,16 +170,16 @@ namespace PowerShellUniversal.Intelligence.Agent
         /// "Count" the section reads "## Count", "Type: …", "Value:", followed by its value. A null
         /// value becomes an empty line.
         /// </summary>
-        public static string BuildPrompt(string scriptContent, System.Collections.Generic.IEnumerable<PowerShellUniversal.Models.Automation.JobParameter> parameters)
+        public static string BuildPrompt(string scriptContent, System.Collections.Generic.IEnumerable<PowerShellUniversal.JobParameter> parameters)
         {
-            System.Collections.Generic.List<PowerShellUniversal.Models.Automation.JobParameter> jobParameters = parameters.ToList();
+            System.Collections.Generic.List<PowerShellUniversal.JobParameter> jobParameters = parameters.ToList();
             if (jobParameters.Count == 0)
             {
                 return scriptContent;
             }
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.AppendLine("The following parameters have been provided for this task. All parameters are formatted as PowerShell CliXml:");
-            foreach (PowerShellUniversal.Models.Automation.JobParameter param in jobParameters)
+            foreach (PowerShellUniversal.JobParameter param in jobParameters)
             {
                 sb.AppendLine($"## {param.Name}");
                 sb.AppendLine($"Type: {param.Type}");
@@ -203,27 +203,27 @@ namespace PowerShellUniversal.Intelligence.Agent
             {
                 return null;
             }
-            Universal.Common.ITable<PowerShellUniversal.Models.Script> scriptTable = this._database.GetTable<PowerShellUniversal.Models.Script>();
+            PowerShellUniversal.ITable<PowerShellUniversal.Script> scriptTable = this._database.GetTable<PowerShellUniversal.Script>();
             if (scriptTable == null)
             {
                 return default;
             }
-            System.Collections.Generic.List<PowerShellUniversal.Models.Script> scripts = scriptTable.ToList();
+            System.Collections.Generic.List<PowerShellUniversal.Script> scripts = scriptTable.ToList();
             if (scripts == null)
             {
                 return null;
             }
-            PowerShellUniversal.Models.Script script = scripts.FirstOrDefault(x => x.FullPath == aiTool.ScriptFullPath);
+            PowerShellUniversal.Script script = scripts.FirstOrDefault(x => x.FullPath == aiTool.ScriptFullPath);
             if (script == null)
             {
                 return null;
             }
-            Universal.Common.ITable<PowerShellUniversal.Models.ScriptParameter> paramTable = this._database.GetTable<PowerShellUniversal.Models.ScriptParameter>();
+            PowerShellUniversal.ITable<PowerShellUniversal.ScriptParameter> paramTable = this._database.GetTable<PowerShellUniversal.ScriptParameter>();
             if (paramTable == null)
             {
                 return null;
             }
-            System.Collections.Generic.List<PowerShellUniversal.Models.ScriptParameter> parameters = paramTable.ToList();
+            System.Collections.Generic.List<PowerShellUniversal.ScriptParameter> parameters = paramTable.ToList();
             if (parameters == null)
             {
                 return null;
@@ -282,14 +282,14 @@ namespace PowerShellUniversal.Intelligence.Agent
         }
 
         UniversalAutomation.ISecretManagerService _secretManagerService;
-        Universal.Common.IDatabase _database;
+        PowerShellUniversal.IDatabase _database;
         PowerShellUniversal.Intelligence.Tools.IAiToolsService _aiToolsService;
-        PowerShellUniversal.Intelligence.Tools.IHttpService _httpService;
+        PowerShellUniversal.IHttpService _httpService;
 
         /// <summary>
         /// Wraps the job in an AiJob and runs it through ExecuteAsync.
         /// </summary>
-        public async System.Threading.Tasks.Task<ExecuteScriptResponse> ExecuteScript(PowerShellUniversal.Models.Automation.Job job, PowerShellUniversal.Models.Automation.ExecutionEnvironment environment, PowerShellUniversal.Models.Automation.ExecuteScriptRequest request, IJobAgent executionCallback)
+        public async System.Threading.Tasks.Task<ExecuteScriptResponse> ExecuteScript(PowerShellUniversal.Job job, PowerShellUniversal.ExecutionEnvironment environment, PowerShellUniversal.ExecuteScriptRequest request, IJobAgent executionCallback)
         {
             var aiJob = new PowerShellUniversal.Models.Automation.AiJob(job);
             return await this.ExecuteAsync(aiJob, executionCallback);

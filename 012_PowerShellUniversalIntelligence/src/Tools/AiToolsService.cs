@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Protocol;
 using PowerShellUniversal.Extensibility.Persistence.Extensions;
 using PowerShellUniversal.Intelligence.Agent;
-using PowerShellUniversal.Http;
 using PowerShellUniversal.Intelligence.Mcp.Models;
 using PowerShellUniversal.Models.Auditing;
 using PowerShellUniversal.Models.Intelligence;
@@ -275,7 +274,7 @@ namespace PowerShellUniversal.Intelligence.Tools
 
                 // MCP and AI calls are tagged with different job sources so they can be told apart
                 // in the job history.
-                var jobSource = request.Mcp ? JobSource.MCP : JobSource.AI;
+                var jobSource = request.Mcp ? JobSource.McpTool : JobSource.AiTool;
                 InvokeScriptResponse response;
                 response = await _jobInvokerService.InvokeScript(new JobContext()
                 {
@@ -637,7 +636,7 @@ namespace PowerShellUniversal.Intelligence.Tools
                             return true;
                         }
                         break;
-                    case ParameterType.Number:
+                    case ParameterType.Integer:
                         if (value.ValueKind == JsonValueKind.Number)
                         {
                             // The Int32 hint means SetNumberValue skips its named-type branches.
@@ -647,7 +646,7 @@ namespace PowerShellUniversal.Intelligence.Tools
                             return true;
                         }
                         break;
-                    case ParameterType.Array:
+                    case ParameterType.StringArray:
                         if (value.ValueKind == JsonValueKind.Array)
                         {
                             // Each element is converted to a string whatever its JSON kind, so [1,
@@ -803,7 +802,7 @@ namespace PowerShellUniversal.Intelligence.Tools
         /// </summary>
         private static bool IsTerminalJobStatus(JobStatus status)
         {
-            return status is JobStatus.Completed or JobStatus.Failed or JobStatus.Killed or JobStatus.SkippedTimeout or JobStatus.SkippedLimit;
+            return status is JobStatus.Completed or JobStatus.Failed or JobStatus.Canceled or JobStatus.SkippedTimeout or JobStatus.SkippedLimit;
         }
 
         /// <summary>
@@ -812,7 +811,7 @@ namespace PowerShellUniversal.Intelligence.Tools
         /// </summary>
         private static bool IsFailedJobStatus(JobStatus status)
         {
-            return status is JobStatus.Failed or JobStatus.Killed or JobStatus.TimedOut or JobStatus.SkippedLimit;
+            return status is JobStatus.Failed or JobStatus.Canceled or JobStatus.TimedOut or JobStatus.SkippedLimit;
         }
 
         /// <summary>

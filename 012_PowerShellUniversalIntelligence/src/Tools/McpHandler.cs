@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
 using PowerShellUniversal.Intelligence.Mcp.Models;
-using PowerShellUniversal.Job;
 using PowerShellUniversal.Models;
 using PowerShellUniversal.Models.Intelligence;
 using System.Security.Claims;

@@ -39,7 +39,8 @@ public class ExecutionServiceFactory : IExecutionServiceFactory
         [ExecutionServiceType.Minimal] = typeof(MinimalExecutionService),
         [ExecutionServiceType.Remoting] = typeof(RemotingExecutionService),
         [ExecutionServiceType.RemoteAgent] = typeof(RemoteAgentExecutionService),
-        [ExecutionServiceType.Workflow] = typeof(PowerShellUniversal.Workflows.WorkflowExecutionService)
+        [ExecutionServiceType.Workflow] = typeof(PowerShellUniversal.Workflows.WorkflowExecutionService),
+        [ExecutionServiceType.Agent] = typeof(PowerShellUniversal.Intelligence.Agent.AgentExecutionService)
     };
 
     public static ExecutionServiceType GetExecutionServiceType(Job job, Computer computer, ExecutionEnvironment environment)

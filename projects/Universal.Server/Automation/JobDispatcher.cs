@@ -95,10 +95,13 @@ public class JobDispatcher
         if (job.Batch)
             return await TrackChildJobsAsync(job);
 
-        var environment = ResolveEnvironment(job, settings);
+        // An AI prompt job's Environment names its agent (read by the agent back end), not a PowerShell environment.
+        var prompt = job.Type == JobType.Prompt;
+        var environment = prompt ? new ExecutionEnvironment(ExecutionEnvironment.Integrated) : ResolveEnvironment(job, settings);
         var executionService = await _executionServiceFactory.CreateExecutionServiceAsync(job, computer, environment);
         callback.Environment = environment;
-        job.Environment = environment.Name;
+        if (!prompt)
+            job.Environment = environment.Name;
         if (executionService.ExecutionServiceType == ExecutionServiceType.Integrated)
             job.ProcessId = Environment.ProcessId;
         await _database.GetTable<Job>().UpdateAsync(job);
@@ -107,6 +110,9 @@ public class JobDispatcher
         _ = WatchAsync(job.Id, executionService);
         try
         {
+            // The agent back end reads the prompt from the job's parameters.
+            if (prompt)
+                job.Parameters = parameters;
             return await executionService.ExecuteScript(job, environment, request, callback);
         }
         finally

@@ -8,5 +8,6 @@ public enum AiProvider
     OpenAI, 
     Anthropic,
     Custom,
-    GitHubCopilot
+    GitHubCopilot,
+    LocalModel
 }

@@ -63,7 +63,7 @@ namespace Universal.Server.Middleware
             // anonymous.
             var access = McpServerRules.Authorize(server, user.Identity?.IsAuthenticated == true, roles);
 
-            if (access == McpServerAccess.Unauthenticated)
+            if (access == McpServerAccess.AuthenticationRequired)
             {
                 logger.LogDebug("MCP server {Server} requires authentication.", server.Name);
 
@@ -73,7 +73,7 @@ namespace Universal.Server.Middleware
                 return;
             }
 
-            if (access == McpServerAccess.Unauthorized)
+            if (access == McpServerAccess.Forbidden)
             {
                 logger.LogDebug("The caller is not in a role that may use MCP server {Server}.", server.Name);
                 await WriteErrorAsync(context, StatusCodes.Status403Forbidden, "You are not authorized to use this MCP server.");

@@ -1,0 +1,42 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using ModelContextProtocol.Protocol;
+using ModelContextProtocol.Server;
+using PowerShellUniversal.Models.Intelligence;
+using PowerShellUniversal.Services;
+using Universal.Server.Middleware;
+
+namespace PowerShellUniversal.Intelligence.Tools;
+
+/// <summary>
+/// The AI part (012): the script-backed tools agents and MCP clients call, the tool catalog of the
+/// console, and the MCP server at /api/v1/mcp (all tools) and /api/v1/mcp/{url} (a stored MCP
+/// server's tools, for its callers only).
+/// </summary>
+public static class IntelligenceServiceExtensions
+{
+    public static IServiceCollection AddIntelligenceServices(this IServiceCollection services)
+    {
+        // One limiter for the process, so the rate limit setting holds for all MCP calls.
+        services.AddSingleton<McpToolRateLimiter>();
+        services.AddTransient<IAiToolsService, AiToolsService>();
+        services.AddTransient<IMcpToolCatalog, McpToolCatalog>();
+        services.AddTransient<McpHandler>();
+        services.AddTransient<McpServerMiddleware>();
+        // Stateless: each request runs its handler with that request's caller and path.
+        services.AddMcpServer()
+            .WithHttpTransport(options => options.Stateless = true)
+            .WithListToolsHandler((request, cancellationToken) => request.Services!.GetRequiredService<McpHandler>().HandleListToolsAsync(request, cancellationToken))
+            .WithCallToolHandler((request, cancellationToken) => request.Services!.GetRequiredService<McpHandler>().HandleCallToolAsync(request, cancellationToken))
+            .WithRequestFilters(filters => filters.AddListToolsFilter(McpServerRequestFilters.ListTools).AddCallToolFilter(McpServerRequestFilters.CallTool));
+        return services;
+    }
+
+    public static WebApplication MapIntelligence(this WebApplication app)
+    {
+        app.UseMiddleware<McpServerMiddleware>();
+        app.MapMcp(McpServerUrl.RootPath);
+        app.MapMcp(McpServerUrl.RootPath + "/{url}").WithMetadata(McpServerEndpointMetadata.Instance);
+        return app;
+    }
+}
