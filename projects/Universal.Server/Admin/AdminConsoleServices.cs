@@ -29,11 +29,15 @@ internal static class AdminConsoleServices
         AdminGrpcServiceRegistry.AddServiceOptions(services.AddGrpc());
         services.AddLocalization();
         services.AddSingleton(TimeProvider.System);
+        // The audit context (who acts, from where) the admin services open around their writes.
+        services.AddSingleton<IAuditContextAccessor, AuditContextAccessor>();
         services.AddSingleton<AdminOperationRegistry>();
         services.AddSingleton<AdminPortalTableCache>();
         services.AddSingleton<AdminTerminalGates>();
         services.AddSingleton<AdminManagementWriteGate>();
         services.AddSingleton<PortalPageSessionManager>();
+        // Who made a change (the git, settings, logging and authentication services' audit scopes).
+        services.AddSingleton<PowerShellUniversal.IAuditContextAccessor, PowerShellUniversal.AuditContextAccessor>();
         services.AddHostedService<PortalSessionHosting>();
         // The job service is also a helper of the automation, portal and management services.
         services.AddScoped<AdminJobGrpcService>();

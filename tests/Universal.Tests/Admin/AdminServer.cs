@@ -1,5 +1,6 @@
 using Grpc.Core;
 using Grpc.Net.Client;
+using Grpc.Net.Client.Web;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
@@ -17,7 +18,7 @@ internal sealed class AdminServer : IAsyncDisposable
     public WebApplication App { get; private set; }
     public string Repository => Path.Combine(Folder, "Repository");
 
-    public static async Task<AdminServer> StartAsync()
+    public static async Task<AdminServer> StartAsync(params string[] settings)
     {
         var server = new AdminServer();
         server.App = Universal.Server.Program.CreateApplication(new[]
@@ -26,7 +27,7 @@ internal sealed class AdminServer : IAsyncDisposable
             $"--Data:ConnectionString=Data Source={Path.Combine(server.Folder, "psu.db")}",
             $"--Data:RepositoryPath={server.Repository}",
             $"--SystemLogPath={Path.Combine(server.Folder, "Logs", "systemLog.txt")}"
-        });
+        }.Concat(settings).ToArray());
         await server.App.StartAsync();
         return server;
     }
@@ -44,9 +45,14 @@ internal sealed class AdminServer : IAsyncDisposable
         return token.Token;
     }
 
-    /// <summary>A channel to the server whose calls carry the app token as a bearer token.</summary>
+    /// <summary>
+    /// A channel to the server whose calls carry the app token as a bearer token. The server's
+    /// cleartext address speaks HTTP/1.1 only (Kestrel offers HTTP/2 there only through TLS), so
+    /// calls go as gRPC-Web, as the admin console and the Universal module send them.
+    /// </summary>
     public GrpcChannel Channel(string token) => GrpcChannel.ForAddress(App.Urls.Single(), new GrpcChannelOptions
     {
+        HttpHandler = new GrpcWebHandler(GrpcWebMode.GrpcWeb, new HttpClientHandler()) { HttpVersion = System.Net.HttpVersion.Version11 },
         Credentials = ChannelCredentials.Create(ChannelCredentials.Insecure, CallCredentials.FromInterceptor((_, metadata) =>
         {
             metadata.Add("Authorization", "Bearer " + token);
