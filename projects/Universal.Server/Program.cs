@@ -21,6 +21,7 @@ using PowerShellUniversal.Services;
 using Serilog;
 using StackExchange.Profiling;
 using PowerShellUniversal.Workflows;
+using PowerShellUniversal.Intelligence.Tools;
 using Universal.Server.Configuration;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
@@ -126,6 +127,9 @@ public class Program
             SchemaName = workflowDatabase.Type.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? null : "workflows"
         }, plugins, PowerShellUniversal.Workflows.ServiceExtensions.ShouldRunElsaMigrations(configuration));
 
+        // AI (012): script-backed AI tools, the MCP server and its tool catalog (agents run as jobs).
+        builder.Services.AddIntelligenceServices();
+
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
         // Secrets (016): the secret manager over the vaults (Database, CredMan, Azure Key Vault,
@@ -213,6 +217,8 @@ public class Program
         }
 
         app.MapControllers();
+        // The MCP server at /api/v1/mcp and /api/v1/mcp/{url}.
+        app.MapIntelligence();
         app.MapHub<SystemLogHub>(SystemLogHub.Path);
         ((Microsoft.AspNetCore.Routing.IEndpointRouteBuilder)app).DataSources.Add(app.Services.GetRequiredService<Universal.Server.Services.UniversalEndpointDataSource>());
         app.MapHub<Universal.Server.Hubs.EventHubService>(Universal.Server.Hubs.EventHubService.Path);
