@@ -204,11 +204,17 @@ public class JobService : IJobService
 
         var invoker = _serviceProvider.GetRequiredService<IJobInvokerService>();
         var jobs = new List<Job>();
-        foreach (var trigger in triggers.Where(m => !string.IsNullOrEmpty(m.Script)))
+        // A trigger runs its TriggerScript (older triggers: their Script). With a TriggerScript, the
+        // Script/Scripts name the jobs whose events it answers (any job when none is named).
+        foreach (var trigger in triggers.Where(m => !string.IsNullOrEmpty(m.TriggerScript ?? m.Script)))
         {
+            var watched = string.IsNullOrEmpty(trigger.TriggerScript) ? null : (trigger.Scripts ?? new List<string>()).Append(trigger.Script).Where(m => !string.IsNullOrEmpty(m)).ToArray();
+            if (metadata is Job eventJob && watched?.Length > 0 && !watched.Contains(eventJob.ScriptFullPath, StringComparer.OrdinalIgnoreCase))
+                continue;
+
             var context = new JobContext
             {
-                ScriptFullPath = trigger.Script,
+                ScriptFullPath = trigger.TriggerScript ?? trigger.Script,
                 Environment = trigger.Environment,
                 Computer = trigger.Computer,
                 Triggered = true,

@@ -3,6 +3,7 @@ using Hangfire.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
 using PowerShellUniversal.Platform;
+using PowerShellUniversal.Services;
 using Universal.Tests.Jobs;
 using Xunit;
 
@@ -67,5 +68,22 @@ public class ScheduleTests
         Assert.NotNull(job);
         Assert.Equal(JobStatus.Completed, job.Status);
         Assert.True(job.CreatedTime >= server.Database.GetTable<Schedule>().ToArray().Single().OneTime.Value.AddSeconds(-1));
+    }
+
+    [Fact]
+    public async Task TriggerOnJobFailureIsALicensedFeatureAndStartsNothingOnAnUnlicensedServer()
+    {
+        await using var server = await JobServer.StartAsync(("fail.ps1", "throw 'boom'"), ("onfail.ps1", "'failure seen'"));
+        await server.Service<IModelService<Trigger>>().CreateAsync(new ModelOperationContext<Trigger>(new Trigger
+        {
+            Name = "OnFail", EventType = EventType.JobFailed, Script = "fail.ps1", TriggerScript = "onfail.ps1", Environment = "Integrated"
+        }));
+
+        var response = await server.Service<IJobInvokerServiceGrpc>().InvokeScript(new InvokeScriptRequest { ScriptFullPath = "fail.ps1", Environment = "Integrated" });
+        var failed = await server.WaitAsync(response.JobId, m => m.Status.IsFinished());
+        await Task.Delay(2000);
+
+        Assert.Equal(JobStatus.Failed, failed.Status);
+        Assert.Empty(server.Database.GetTable<Job>().Where(m => m.ScriptFullPath == "onfail.ps1").ToArray());
     }
 }
