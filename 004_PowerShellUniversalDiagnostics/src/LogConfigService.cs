@@ -10,6 +10,9 @@ using Serilog.Sinks.File;
 using Serilog.Formatting.Json;
 using Serilog.Formatting.Display;
 using Serilog.Sinks.Http;
+using Serilog.Sinks.SignalR.Core.Extensions;
+using Serilog.Sinks.SignalR.Core.Interfaces;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Configuration;
 using System;
 using System.IO;
@@ -22,12 +25,15 @@ namespace PowerShellUniversal.Diagnostics
         private IDatabase _database;
         private INodeNameService _nodeNameService;
         private IConfiguration _configuration;
+        // The live system log (SystemLogHub) receives what the system log file receives.
+        private IHubContext<UniversalAutomation.SystemLogHub, ISerilogHub> _logHub;
 
-        public LogConfigService(IDatabase database, INodeNameService nodeNameService, IConfiguration configuration)
+        public LogConfigService(IDatabase database, INodeNameService nodeNameService, IConfiguration configuration, IHubContext<UniversalAutomation.SystemLogHub, ISerilogHub> logHub = null)
         {
             _database = database;
             _nodeNameService = nodeNameService;
             _configuration = configuration;
+            _logHub = logHub;
         }
 
         /// <summary>
@@ -177,6 +183,10 @@ namespace PowerShellUniversal.Diagnostics
                         fileSizeLimitBytes: 1073741824,
                         rollingInterval: RollingInterval.Day,
                         retainedFileCountLimit: 30);
+                if (_logHub != null)
+                {
+                    lc.WriteTo.SignalR(_logHub);
+                }
             }
             
             // The root minimum is Verbose because Serilog defaults to Information. Otherwise Debug

@@ -45,6 +45,22 @@ public class PsuDbContext : PSUDataContext
         return new PsuDbContext(Environment.ExpandEnvironmentVariables(connectionString), logger);
     }
 
+    /// <summary>
+    /// Npgsql writes DateTime to "timestamp with time zone" only with Kind=Utc. The server keeps
+    /// its times in UTC, but values read from another database (SQLite returns Kind=Unspecified,
+    /// e.g. in psu db migrate) or built without a kind are sent as UTC; local times are converted.
+    /// </summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        base.ConfigureConventions(configurationBuilder);
+        configurationBuilder.Properties<DateTime>().HaveConversion<UtcDateTimeConverter>();
+        configurationBuilder.Properties<DateTime?>().HaveConversion<UtcDateTimeConverter>();
+    }
+
+    private sealed class UtcDateTimeConverter() : Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<DateTime, DateTime>(
+        v => v.Kind == DateTimeKind.Local ? v.ToUniversalTime() : DateTime.SpecifyKind(v, DateTimeKind.Utc),
+        v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
+
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
     {
         if (optionsBuilder.IsConfigured)
