@@ -125,8 +125,9 @@ namespace UniversalAutomation
                 }
 
                 // Backslashes become the platform separator, so a Windows-style path still matches
-                // on Linux.
-                var script = database.Scripts
+                // on Linux. The comparison ignores case, which the database can't translate, so the
+                // scripts are compared here.
+                var script = database.Scripts.Get()
                     .Where(m => m.FullPath.Equals(Script.FullPath.Replace('\\', Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                     .FirstOrDefault();
 

@@ -24,4 +24,23 @@ public class AdminGitServiceTests
         var refused = await Assert.ThrowsAsync<RpcException>(async () => await git.ListDeploymentsAsync(new GitRequest()));
         Assert.Equal((StatusCode.FailedPrecondition, "LicenseRequired"), (refused.StatusCode, refused.Status.Detail));
     }
+
+    [Fact]
+    public async Task TheConsoleListsOnlyTheSchedulesOfTheComputersBranch()
+    {
+        using var remote = new GitRemote(new Dictionary<string, string>
+        {
+            [".universal/scripts.ps1"] = "New-PSUScript -Name 'hello.ps1' -Path 'hello.ps1'\n",
+            [".universal/schedules.ps1"] = "New-PSUSchedule -Script 'hello.ps1' -Cron '0 * * * *' -Name 'everywhere'\n"
+                + "New-PSUSchedule -Script 'hello.ps1' -Cron '0 * * * *' -Name 'onDev' -AvailableInBranch 'dev'\n"
+                + "New-PSUSchedule -Script 'hello.ps1' -Cron '0 * * * *' -Name 'onMain' -AvailableInBranch 'main'\n",
+            ["hello.ps1"] = "'hello'"
+        });
+        await using var server = await AdminServer.StartAsync(remote.Settings());
+        var automation = new AutomationService.AutomationServiceClient(server.Channel(await server.GrantTokenAsync("admin", "Administrator")));
+
+        ListSchedulesResponse schedules = null!;
+        await GitRemote.Until(() => (schedules = automation.ListSchedules(new ListSchedulesRequest())).Schedules.Count >= 2);
+        Assert.Equal(new[] { "everywhere", "onMain" }, schedules.Schedules.Select(m => m.Resource.Name));
+    }
 }
