@@ -158,6 +158,8 @@ public class Program
         builder.Services.AddSingleton<Universal.Server.Services.UniversalEndpointDataSource>();
         builder.Services.AddSingleton<PowerShellUniversal.Interfaces.IUniversalEndpointDataSource>(services => services.GetRequiredService<Universal.Server.Services.UniversalEndpointDataSource>());
         Universal.Server.Services.RateLimitOptions.AddServices(builder.Services);
+        // API documentation: the management API's document and the Swagger UI's schema generator.
+        builder.Services.AddSwaggerGen();
 
         // Sign-in and permissions (011): the sign-in methods as plug-in features, then the
         // schemes (cookie "Cookies", app-token bearer, PSU integrated, Basic...), identities, app
@@ -196,6 +198,10 @@ public class Program
         app.UseAuthorization();
         // REST API endpoints whose URL is a regular expression (no route matches them).
         app.UseMiddleware<Universal.Server.Middleware.RegexApiMiddleware>();
+        // API documentation: /endpoints.json, the documents of endpointDocumentation.ps1 and the Swagger UI listing them.
+        app.UseMiddleware<Universal.Server.Middleware.EndpointDocumentationMiddleware>();
+        app.UseSwagger();
+        app.UseSwaggerUI(options => options.ConfigObject.Urls = new PowerShellUniversal.Api.SwaggerEndpointEnumerator());
         // gRPC-Web, the console selection and the admin gRPC services (authenticated callers only).
         app.MapAdminConsole();
         pluginService.Configure(app);

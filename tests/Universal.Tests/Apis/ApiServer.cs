@@ -1,4 +1,7 @@
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using PowerShellUniversal;
+using UniversalAutomation.Common.Interfaces;
 
 namespace Universal.Tests.Apis;
 
@@ -43,6 +46,17 @@ internal sealed class ApiServer : IAsyncDisposable
         });
         await app.StartAsync();
         return new ApiServer(folder, repository, app);
+    }
+
+    /// <summary>An app token of a new identity in the given role, made as the grant call makes it.</summary>
+    public string GrantToken(string identityName, string role)
+    {
+        using var scope = App.Services.CreateScope();
+        var identity = scope.ServiceProvider.GetRequiredService<IDatabase>().GetTable<Identity>().Insert(new Identity { Name = identityName });
+        var token = scope.ServiceProvider.GetRequiredService<IJwtGenerator>().Generate(identity, [role], DateTime.UtcNow.AddDays(1));
+        token.Identity = identity;
+        scope.ServiceProvider.GetRequiredService<IAppTokenService>().Add(token);
+        return token.Token;
     }
 
     public async ValueTask DisposeAsync()

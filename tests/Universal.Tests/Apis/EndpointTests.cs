@@ -33,6 +33,34 @@ public class EndpointTests
     }
 
     [Fact]
+    public async Task EndpointsJsonDocumentsTheEndpointsForASignedInCaller()
+    {
+        await using var server = await ApiServer.StartAsync((".universal/endpoints.ps1", Endpoints));
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client.GetAsync("/endpoints.json")).StatusCode);
+        var request = new HttpRequestMessage(HttpMethod.Get, "/endpoints.json");
+        request.Headers.Authorization = new("Bearer", server.GrantToken("reader", "Administrator"));
+        var document = await (await server.Client.SendAsync(request)).Content.ReadAsStringAsync();
+        Assert.Contains("\"/hello/{name}\"", document);
+        Assert.Contains("\"/echo\"", document);
+    }
+
+    [Fact]
+    public async Task EndpointTestServiceSendsTheRequestAndReturnsTheAnswer()
+    {
+        await using var server = await ApiServer.StartAsync((".universal/endpoints.ps1", Endpoints));
+        using var scope = server.App.Services.CreateScope();
+
+        var response = await scope.ServiceProvider.GetRequiredService<IEndpointTestService>().InvokeTest(new EndpointTestRequest
+        {
+            Url = new Uri(server.Client.BaseAddress!, "/hello/Tester").ToString(),
+            Method = "GET"
+        });
+        Assert.Equal(200, response.StatusCode);
+        Assert.Equal("Hello Tester", response.Body);
+    }
+
+    [Fact]
     public async Task TheThirdCallInATwoPerMinuteLimitIsRefused()
     {
         await using var server = await ApiServer.StartAsync(

@@ -107,7 +107,7 @@ public partial class EndpointDocService : IEndpointDocService
 
                             // When no help is found, no operation is added for this method. The
                             // path is still added at the end, possibly with no operations.
-                            var help = GetEndpointHelp(ep, endpointDocumentation, runspace);
+                            dynamic help = GetEndpointHelp(ep, endpointDocumentation, runspace);
 
                             if (help != null)
                             {
@@ -125,7 +125,7 @@ public partial class EndpointDocService : IEndpointDocService
 
                                 var operation = new OpenApiOperation()
                                 {
-                                    Summary = help.Synopsis.StartsWith("\r\nXyz") ? ep.Description : help.Synopsis,
+                                    Summary = help.Synopsis.StartsWith(System.Environment.NewLine + "Xyz") ? ep.Description : help.Synopsis,
                                     Description = help.description == null ? ep.Description : help.description[0].Text.ToString()
                                 };
 

@@ -8,7 +8,6 @@ using System.Management.Automation.Language;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Microsoft.OpenApi.Models;
-using PowerShellUniversal.PowerShell;
 using File = System.IO.File;
 
 namespace PowerShellUniversal.Api

@@ -8,7 +8,6 @@ using System.Management.Automation;
 using System.Management.Automation.Language;
 using Microsoft.OpenApi.Any;
 using Microsoft.OpenApi.Models;
-using PowerShellUniversal.CommandHelp;
 using Microsoft.Extensions.Logging;
 using System.Reflection;
 using YamlDotNet.RepresentationModel;

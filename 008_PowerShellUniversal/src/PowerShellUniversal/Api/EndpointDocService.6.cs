@@ -21,11 +21,7 @@ using Microsoft.OpenApi.Models;
 using Microsoft.OpenApi.Validations;
 using Microsoft.OpenApi.Writers;
 using Microsoft.PowerShell;
-using PowerShellUniversal.CRD.Types;
 using PowerShellUniversal.Interfaces;
-using PowerShellUniversal.Module;
-using PowerShellUniversal.Module.Components;
-using PowerShellUniversal.Types;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using YamlDotNet.Serialization;
 
@@ -89,7 +85,7 @@ public partial class EndpointDocService : IEndpointDocService
 
     private bool AllowsAnonymousApiDocumentation()
     {
-        var settings = _database.Get<Types.Settings>();
+        var settings = _database.Get<Settings>();
         return settings.FirstOrDefault()?.AnonymousApiDocumentation ?? false;
     }
 
@@ -398,7 +394,7 @@ public partial class EndpointDocService : IEndpointDocService
             // method exists. A failed check ends the request with 401.
             if (context.User.Identity is not null && context.User.Identity.IsAuthenticated == false)
             {
-                var result = await _authorizationService.AuthorizedAsync(context, document.Role, _database.AuthenticationMethods.Where(m => m.Type == AuthenticationMethodTypes.ActiveDirectory && m.Disabled == false).Exists());
+                var result = await _authorizationService.AuthorizedAsync(context, document.Role, _database.AuthenticationMethods.Where(m => m.Type == AuthenticationMethodType.Windows && m.Disabled == false).Exists());
 
                 if (!result.Success)
                 {

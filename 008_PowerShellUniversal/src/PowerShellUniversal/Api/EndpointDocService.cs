@@ -7,7 +7,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.OpenApi.Any;
 using Microsoft.OpenApi.Models;
-using PowerShellUniversal.PowerShell;
 using YamlDotNet.Serialization;
 
 namespace PowerShellUniversal.Api;

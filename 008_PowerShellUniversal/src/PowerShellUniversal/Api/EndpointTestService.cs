@@ -15,7 +15,7 @@ using PowerShellUniversal.Authentication;
 
 namespace PowerShellUniversal.Api
 {
-    [Extensibility.Service(typeof(IEndpointTestService), ServiceLifetime.Transient, false)]
+    [Service(typeof(IEndpointTestService), ServiceLifetime.Transient, false)]
     public class EndpointTestService : IEndpointTestService
     {
         private readonly IIntegratedAuthCache _authCache;
