@@ -129,7 +129,9 @@ public class Program
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
         builder.Services.AddServices();
         builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
-        builder.Services.AddCodeFirstGrpc();
+        // Each call is checked against the [Permission] of the method it reaches (ServiceRegistrar's
+        // table): the model services are mapped by their generic interface, which carries none.
+        builder.Services.AddCodeFirstGrpc(options => options.Interceptors.Add<Universal.Server.Middleware.AvaloniaGrpcResourcePermissionInterceptor>());
         // The admin console's gRPC services (014 protocol) and what they share (Admin/AdminConsoleServices).
         builder.Services.AddAdminConsoleServices();
 

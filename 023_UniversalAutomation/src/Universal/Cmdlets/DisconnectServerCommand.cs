@@ -17,10 +17,8 @@ namespace Universal.Cmdlets
             ConnectServerCommand.DefaultComputerName = null;
             ConnectServerCommand.DefaultAppToken = null;
             ConnectServerCommand.DefaultUseDefaultCredentials = false;
-            SessionState.PSVariable.Remove("DefaultAppToken");
-            SessionState.PSVariable.Remove("DefaultComputerName");
-            SessionState.PSVariable.Remove("DefaultCredential");
-            SessionState.PSVariable.Remove("DefaultUseDefaultCredentials");
+            // Connect-PSUServer -Scope Runspace makes these read-only, so they are removed with -Force.
+            InvokeCommand.InvokeScript(false, ScriptBlock.Create("Remove-Variable -Name DefaultAppToken, DefaultComputerName, DefaultCredential, DefaultUseDefaultCredentials -Force -ErrorAction SilentlyContinue"), null);
 
             // These integrated-connection variables are removed as well so later commands do not
             // reuse the server's context.
