@@ -29,6 +29,37 @@ public class DatabaseCommandTests
     }
 
     [Fact]
+    public async Task MigrateCopiesSqliteRowsWithTheirTimesToPostgreSql()
+    {
+        using var psu = new Psu();
+        var passwordLastSet = new DateTime(2026, 3, 4, 5, 6, 7);
+        using (var context = psu.Open())
+        {
+            context.Identity.Add(new Identity { Name = "admin", RoleName = "Administrator", LocalAccount = true, PasswordLastSet = passwordLastSet });
+            context.SaveChanges();
+        }
+        var target = new Npgsql.NpgsqlConnectionStringBuilder(Persistence.PostgreSqlServerStartTests.Server) { Database = $"psu_test_{Guid.NewGuid():N}" }.ToString();
+        await using (var created = PowerShellUniversal.PostgreSQL.PsuDbContext.Create(target))
+        {
+            // The schema as the server's PostgreSQL plug-in makes it (no migration chain from an empty database).
+            await created.Database.EnsureCreatedAsync();
+        }
+        try
+        {
+            var migrate = psu.Run("db", "migrate", "-scn", psu.ConnectionString, "-tdt", "PostgreSQL", "-tcn", target);
+
+            Assert.Equal(0, migrate.ExitCode);
+            await using var copy = PowerShellUniversal.PostgreSQL.PsuDbContext.Create(target);
+            Assert.Equal(DateTime.SpecifyKind(passwordLastSet, DateTimeKind.Utc), copy.Identity.Single(m => m.Name == "admin").PasswordLastSet);
+        }
+        finally
+        {
+            await using var copy = PowerShellUniversal.PostgreSQL.PsuDbContext.Create(target);
+            await copy.Database.EnsureDeletedAsync();
+        }
+    }
+
+    [Fact]
     public void SchemaAddsTheWorkflowTablesForTheDefaultDatabaseType()
     {
         using var psu = new Psu();
