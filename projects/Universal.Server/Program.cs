@@ -16,10 +16,12 @@ using PowerShellUniversal.Desktop.Server;
 using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Git;
+using PowerShellUniversal.Secrets;
 using PowerShellUniversal.Services;
 using Serilog;
 using StackExchange.Profiling;
 using PowerShellUniversal.Workflows;
+using PowerShellUniversal.Intelligence.Tools;
 using Universal.Server.Configuration;
 using ProtoBuf.Grpc.Configuration;
 using ProtoBuf.Grpc.Server;
@@ -125,8 +127,14 @@ public class Program
             SchemaName = workflowDatabase.Type.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? null : "workflows"
         }, plugins, PowerShellUniversal.Workflows.ServiceExtensions.ShouldRunElsaMigrations(configuration));
 
+        // AI (012): script-backed AI tools, the MCP server and its tool catalog (agents run as jobs).
+        builder.Services.AddIntelligenceServices();
+
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
+        // Secrets (016): the secret manager over the vaults (Database, CredMan, Azure Key Vault,
+        // SecretManagement) and Import-PSUSecret's gRPC service.
+        builder.Services.AddSecretServices();
         builder.Services.AddServices();
         builder.Services.AddSingleton(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
         builder.Services.AddCodeFirstGrpc();
@@ -150,7 +158,8 @@ public class Program
         builder.Services.AddHostedService(provider => (GitSyncService)provider.GetRequiredService<UniversalAutomation.IGitSyncService>());
 
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
-        builder.Services.AddControllers();
+        // The server's own controllers also when another program hosts it (the tests).
+        builder.Services.AddControllers().AddApplicationPart(typeof(Program).Assembly);
         builder.Services.AddSignalR();
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();
@@ -214,6 +223,8 @@ public class Program
         }
 
         app.MapControllers();
+        // The MCP server at /api/v1/mcp and /api/v1/mcp/{url}.
+        app.MapIntelligence();
         app.MapHub<SystemLogHub>(SystemLogHub.Path);
         ((Microsoft.AspNetCore.Routing.IEndpointRouteBuilder)app).DataSources.Add(app.Services.GetRequiredService<Universal.Server.Services.UniversalEndpointDataSource>());
         app.MapHub<Universal.Server.Hubs.EventHubService>(Universal.Server.Hubs.EventHubService.Path);

@@ -105,7 +105,7 @@ public class JobService : IJobService
 
     public void ScheduleScriptJob(Script script, Schedule schedule)
     {
-        AddSchedule(schedule, GetQueueName(schedule), script.FullPath);
+        AddSchedule(schedule, GetQueueName(schedule), script?.FullPath ?? schedule.Script);
     }
 
     public void ScheduleWorkflowJob(Workflow workflow, Schedule schedule)
@@ -139,7 +139,7 @@ public class JobService : IJobService
             return;
         }
 
-        var cron = schedule.Continuous ? "* * * * *" : schedule.Cron;
+        var cron = schedule.Continuous ? "* * * * *" : schedule.ToCron();
         var timeZone = string.IsNullOrEmpty(schedule.TimeZoneString) ? TimeZoneInfo.Utc : TimeZoneInfo.FindSystemTimeZoneById(schedule.TimeZoneString);
         _recurringJobManager.AddOrUpdate(id, HangfireJob.FromExpression<JobService>(x => x.RunScheduleAsync(options), options.Queue), cron, new RecurringJobOptions { TimeZone = timeZone });
     }
@@ -204,11 +204,17 @@ public class JobService : IJobService
 
         var invoker = _serviceProvider.GetRequiredService<IJobInvokerService>();
         var jobs = new List<Job>();
-        foreach (var trigger in triggers.Where(m => !string.IsNullOrEmpty(m.Script)))
+        // A trigger runs its TriggerScript (older triggers: their Script). With a TriggerScript, the
+        // Script/Scripts name the jobs whose events it answers (any job when none is named).
+        foreach (var trigger in triggers.Where(m => !string.IsNullOrEmpty(m.TriggerScript ?? m.Script)))
         {
+            var watched = string.IsNullOrEmpty(trigger.TriggerScript) ? null : (trigger.Scripts ?? new List<string>()).Append(trigger.Script).Where(m => !string.IsNullOrEmpty(m)).ToArray();
+            if (metadata is Job eventJob && watched?.Length > 0 && !watched.Contains(eventJob.ScriptFullPath, StringComparer.OrdinalIgnoreCase))
+                continue;
+
             var context = new JobContext
             {
-                ScriptFullPath = trigger.Script,
+                ScriptFullPath = trigger.TriggerScript ?? trigger.Script,
                 Environment = trigger.Environment,
                 Computer = trigger.Computer,
                 Triggered = true,
@@ -267,11 +273,12 @@ public class JobService : IJobService
     }
 
     /// <summary>
-    /// Polls the job every 500 ms; after the timeout the job is returned as it is then.
+    /// Polls the job every 500 ms; after the timeout the job is returned as it is then. A negative
+    /// timeout waits without limit (the workflow steps wait so for their child jobs).
     /// </summary>
     private async Task<Job> WaitAsync(long jobId, Func<Job, bool> done, int timeoutSeconds)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+        var deadline = timeoutSeconds < 0 ? DateTime.MaxValue : DateTime.UtcNow.AddSeconds(timeoutSeconds);
         var job = await _database.GetTable<Job>().GetAsync(jobId);
         while (job != null && !done(job) && DateTime.UtcNow < deadline)
         {
