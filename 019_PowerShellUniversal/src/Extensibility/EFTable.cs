@@ -309,7 +309,7 @@ namespace PowerShellUniversal.Extensibility
 					IEFContextFactory contextFactory = scope.ServiceProvider.GetRequiredService<IEFContextFactory>();
 					using (PSUDataContext dbContext = contextFactory.GetContext<TContext>(this._local, this._exclusive))
 					{
-						result = EntityFrameworkQueryableExtensions.AsNoTracking<T>(EFTable<TContext, T>.Queryable(dbContext)).FirstOrDefault(m => m.Id == id);
+						result = EntityFrameworkQueryableExtensions.AsNoTrackingWithIdentityResolution<T>(EFTable<TContext, T>.Queryable(dbContext)).FirstOrDefault(m => m.Id == id);
 					}
 				}
 			}
@@ -333,7 +333,7 @@ namespace PowerShellUniversal.Extensibility
 					PSUDataContext dbContext = await contextFactory.GetContextAsync<TContext>(this._local, this._exclusive);
 					try
 					{
-						result = await EntityFrameworkQueryableExtensions.AsNoTracking<T>(EFTable<TContext, T>.Queryable(dbContext)).FirstOrDefaultAsync(m => m.Id == id, default(CancellationToken));
+						result = await EntityFrameworkQueryableExtensions.AsNoTrackingWithIdentityResolution<T>(EFTable<TContext, T>.Queryable(dbContext)).FirstOrDefaultAsync(m => m.Id == id, default(CancellationToken));
 					}
 					finally
 					{
