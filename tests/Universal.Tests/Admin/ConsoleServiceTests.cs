@@ -1,0 +1,31 @@
+using Daldevel.PowerShellUniversal.Admin.V1;
+using Microsoft.Extensions.DependencyInjection;
+using PowerShellUniversal.Platform;
+using Xunit;
+using ScriptModel = PowerShellUniversal.Script;
+
+namespace Universal.Tests.Admin;
+
+public class ConsoleServiceTests
+{
+    [Fact]
+    public async Task AnAppTokenReadsTheHomePageTheNotificationsAndTheRecentScriptsInTheSearch()
+    {
+        await using var server = await AdminServer.StartAsync();
+        using (var scope = server.App.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IModelService<ScriptModel>>().CreateAsync(new ScriptModel { Name = "Greeting.ps1", FullPath = "Greeting.ps1", Content = "'Hello'" });
+        }
+
+        var console = new ConsoleService.ConsoleServiceClient(server.Channel(await server.GrantTokenAsync("admin", "Administrator")));
+        var home = await console.GetHomeAsync(new GetHomeRequest());
+        Assert.Equal(Environment.MachineName, home.NodeName, ignoreCase: true);
+
+        var toolbar = await console.GetToolbarAsync(new GetToolbarRequest());
+        var notifications = await console.ListNotificationsAsync(new ConsoleNotificationsRequest { Page = 1, PageSize = 50 });
+        Assert.Equal(toolbar.ErrorCount, notifications.Notifications.Count(item => item.Level == 2));
+
+        var results = await console.SearchConsoleAsync(new SearchConsoleRequest());
+        Assert.Contains(results.Groups.SelectMany(group => group.Items), item => item.Title == "Greeting.ps1");
+    }
+}
