@@ -95,6 +95,10 @@ public class EndpointTests
         var received = new TaskCompletionSource<string>();
         connection.On<string, string>("alerts", data => { received.TrySetResult(data); return "handled"; });
         await connection.StartAsync();
+        // The hub joins the group after the handshake; its connection row is written once it has.
+        var connections = server.App.Services.GetRequiredService<IDatabase>().GetTable<EventHubConnection>();
+        for (var i = 0; i < 100 && !connections.ToArray().Any(m => m.ConnectionId == connection.ConnectionId); i++)
+            await Task.Delay(100);
 
         var client = server.App.Services.GetRequiredService<IClient>();
         await client.SendWebSocketEvent(new WebsocketEvent { Group = "alerts", Data = "disk full" });
