@@ -43,7 +43,8 @@ public class CSharpExecutionService
         var fileContents2 = GetFileContents(type, id.ToString("N"), fileContents);
         var syntaxTree = CSharpSyntaxTree.ParseText(fileContents2);
         
-        var assemblyPath = Path.GetDirectoryName(typeof(ExecutionClass).Assembly.Location);
+        // The runtime's reference assemblies stand beside System.Private.CoreLib (the shared framework).
+        var assemblyPath = Path.GetDirectoryName(typeof(object).Assembly.Location);
         var references = new MetadataReference[] { 
             MetadataReference.CreateFromFile(typeof(object).Assembly.Location),
             MetadataReference.CreateFromFile(typeof(System.Linq.Enumerable).Assembly.Location),

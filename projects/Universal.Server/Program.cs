@@ -112,6 +112,8 @@ public class Program
         // the job chain; the Hangfire server works this node's queue and the default one; the
         // integrated gRPC host child processes call back on (IClient.InstancePort).
         builder.Services.AddAutomationServices(configuration, pluginService);
+        // C# endpoints (027, the CSharpLang experimental feature): compiled and run by ApiService.
+        builder.Services.AddSingleton<CSharpExecutionService>();
         builder.Services.AddHangfireServer(options => options.Queues = new[] { new NodeNameService(configuration).GetQueueName(), "default" });
         builder.Services.AddSingleton<IntegratedClient>();
         builder.Services.AddSingleton<IClient>(services => services.GetRequiredService<IntegratedClient>());

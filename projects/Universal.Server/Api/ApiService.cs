@@ -34,6 +34,7 @@ public class ApiService : IApiService, Microsoft.Extensions.Hosting.IHostedServi
     private readonly ConcurrentDictionary<long, Endpoint> _endpoints = new();
     private readonly ConcurrentDictionary<string, IApiProxy> _proxies = new(StringComparer.OrdinalIgnoreCase);
     private readonly SemaphoreSlim _proxyLock = new(1, 1);
+    private readonly ConcurrentDictionary<long, Guid> _csharpFunctions = new();
 
     public ApiService(IServiceProvider services, ILogger<ApiService> logger)
     {
@@ -44,6 +45,16 @@ public class ApiService : IApiService, Microsoft.Extensions.Hosting.IHostedServi
     public async Task AddEndpointAsync(Endpoint endpoint)
     {
         _endpoints[endpoint.Id] = endpoint;
+        _csharpFunctions.TryRemove(endpoint.Id, out _);
+        if (IsCSharp(endpoint))
+        {
+            // A C# endpoint (experimental) is compiled in the server and runs there, not in a proxy.
+            using var scope = _services.CreateScope();
+            _csharpFunctions[endpoint.Id] = _services.GetRequiredService<CSharpExecutionService>().CompileFunction(FunctionType.Api, scope.ServiceProvider.GetRequiredService<PowerShellUniversal.Platform.IPathService>().GetEndpointPath(endpoint));
+            _services.GetRequiredService<IUniversalEndpointDataSource>().NotifyChange();
+            return;
+        }
+
         var proxy = await GetProxyAsync(endpoint);
         await proxy.RemoveEndpointAsync(endpoint);
         await proxy.AddEndpointAsync(endpoint);
@@ -57,6 +68,7 @@ public class ApiService : IApiService, Microsoft.Extensions.Hosting.IHostedServi
             return;
 
         _endpoints.TryRemove(stored.Id, out _);
+        _csharpFunctions.TryRemove(stored.Id, out _);
         if (_proxies.TryGetValue(GetEnvironmentName(stored), out var proxy))
             await proxy.RemoveEndpointAsync(stored);
         _services.GetRequiredService<IUniversalEndpointDataSource>().NotifyChange();
@@ -127,6 +139,9 @@ public class ApiService : IApiService, Microsoft.Extensions.Hosting.IHostedServi
         var endpoint = GetEndpoint(request.Id);
         if (endpoint == null)
             return new ApiResponse { StatusCode = 404 };
+
+        if (_csharpFunctions.TryGetValue(endpoint.Id, out var function))
+            return (ApiResponse)_services.GetRequiredService<CSharpExecutionService>().InvokeFunction(function, request);
 
         var proxy = await GetProxyAsync(endpoint);
         return await proxy.ExecuteAsync(request, httpContext?.RequestAborted ?? CancellationToken.None);
@@ -220,6 +235,18 @@ public class ApiService : IApiService, Microsoft.Extensions.Hosting.IHostedServi
             return StatusCodes.Status401Unauthorized;
 
         return roleList.Count == 0 || roleList.Any(httpContext.User.IsInRole) ? 0 : StatusCodes.Status403Forbidden;
+    }
+
+    /// <summary>
+    /// An endpoint whose file is a .cs file, while the CSharpLang experimental feature is on.
+    /// </summary>
+    private bool IsCSharp(Endpoint endpoint)
+    {
+        if (endpoint.Path?.EndsWith(".cs", StringComparison.OrdinalIgnoreCase) != true)
+            return false;
+
+        using var scope = _services.CreateScope();
+        return scope.ServiceProvider.GetRequiredService<IFeaturesService>().IsExperimentalFeatureEnabled(ExperimentalFeatures.CSharpLang);
     }
 
     private static bool AcceptsMethod(Endpoint endpoint, string method) =>

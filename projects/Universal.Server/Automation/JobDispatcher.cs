@@ -104,10 +104,12 @@ public class JobDispatcher
             job.Environment = environment.Name;
         if (executionService.ExecutionServiceType == ExecutionServiceType.Integrated)
             job.ProcessId = Environment.ProcessId;
-        await _database.GetTable<Job>().UpdateAsync(job);
+        // Only these fields: a stop (Canceling) stored meanwhile must stay.
+        await _database.GetTable<Job>().UpdateAsync(job, nameof(Job.Environment), nameof(Job.ProcessId));
 
         var request = await CreateRequestAsync(job, environment, parameters);
-        _ = WatchAsync(job.Id, executionService);
+        using var ended = new CancellationTokenSource();
+        var watch = WatchAsync(job.Id, executionService, ended.Token);
         try
         {
             // The agent back end reads the prompt from the job's parameters.
@@ -117,6 +119,8 @@ public class JobDispatcher
         }
         finally
         {
+            ended.Cancel();
+            await watch;
             executionService.Dispose();
             foreach (var file in parameters.Where(m => m.File != null))
                 File.Delete(Path.Combine(Path.GetTempPath(), $"psufile.{file.File.Id}.bin"));
@@ -240,9 +244,11 @@ public class JobDispatcher
 
     /// <summary>
     /// While the job runs: a stop (Canceling, set by IJobService.CancelJobAsync on any node) or a
-    /// passed timeout (the script's, in minutes) cancels it on its execution service.
+    /// passed timeout (the script's, in minutes) cancels it on its execution service, asked again each
+    /// second until the run ends (a stop that comes while the runspace or process still starts finds
+    /// nothing to stop yet).
     /// </summary>
-    private async Task WatchAsync(long jobId, IExecutionService executionService)
+    private async Task WatchAsync(long jobId, IExecutionService executionService, CancellationToken ended)
     {
         try
         {
@@ -252,7 +258,7 @@ public class JobDispatcher
             var timeout = database.GetTable<Script>().FirstOrDefault(m => m.FullPath == job.ScriptFullPath)?.TimeOut ?? 0;
             while (job != null && job.Status is JobStatus.Queued or JobStatus.Running or JobStatus.WaitingOnFeedback or JobStatus.InBreakpoint)
             {
-                await Task.Delay(1000);
+                await Task.Delay(1000, ended);
                 job = await database.GetTable<Job>().GetAsync(jobId);
                 if (job != null && timeout > 0 && DateTime.UtcNow > job.StartTime.ToUniversalTime().AddMinutes(timeout) && job.Status == JobStatus.Running)
                 {
@@ -262,8 +268,15 @@ public class JobDispatcher
                 }
             }
 
-            if (job?.Status is JobStatus.Canceling or JobStatus.TimedOut)
+            while (job?.Status is JobStatus.Canceling or JobStatus.TimedOut && !ended.IsCancellationRequested)
+            {
                 await executionService.CancelJobAsync();
+                await Task.Delay(1000, ended);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // The run ended.
         }
         catch (Exception ex)
         {

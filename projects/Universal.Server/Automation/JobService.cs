@@ -130,24 +130,37 @@ public class JobService : IJobService
             return;
         }
 
-        if (schedule.OneTime != null)
+        if (schedule.OneTime != null || schedule.Continuous)
         {
-            var delay = schedule.OneTime.Value.ToUniversalTime() - DateTime.UtcNow;
-            var jobId = _backgroundJobClient.Create(HangfireJob.FromExpression<JobService>(x => x.RunScheduleAsync(options), options.Queue), new ScheduledState(delay > TimeSpan.Zero ? delay : TimeSpan.Zero));
-            using var connection = _jobStorage.GetConnection();
-            connection.SetRangeInHash(OneTimeScheduleHash + schedule.Name, new Dictionary<string, string> { ["JobId"] = jobId, ["Schedule"] = schedule.Name });
+            // A continuous schedule runs now, then again Delay after each run ends (RunScheduleAsync);
+            // like a one-time schedule its pending run is kept in the hash that removal reads.
+            _recurringJobManager.RemoveIfExists(id);
+            if (schedule.Continuous)
+                RemoveOneTimeSchedule(schedule);
+            var delay = schedule.Continuous ? TimeSpan.Zero : schedule.OneTime.Value.ToUniversalTime() - DateTime.UtcNow;
+            ScheduleRun(schedule, options, delay);
             return;
         }
 
-        var cron = schedule.Continuous ? "* * * * *" : schedule.ToCron();
+        var cron = schedule.ToCron();
         var timeZone = string.IsNullOrEmpty(schedule.TimeZoneString) ? TimeZoneInfo.Utc : TimeZoneInfo.FindSystemTimeZoneById(schedule.TimeZoneString);
         _recurringJobManager.AddOrUpdate(id, HangfireJob.FromExpression<JobService>(x => x.RunScheduleAsync(options), options.Queue), cron, new RecurringJobOptions { TimeZone = timeZone });
     }
 
+    private void ScheduleRun(Schedule schedule, ExecutionOptions options, TimeSpan delay)
+    {
+        var jobId = _backgroundJobClient.Create(HangfireJob.FromExpression<JobService>(x => x.RunScheduleAsync(options), options.Queue), new ScheduledState(delay > TimeSpan.Zero ? delay : TimeSpan.Zero));
+        using var connection = _jobStorage.GetConnection();
+        connection.SetRangeInHash(OneTimeScheduleHash + schedule.Name, new Dictionary<string, string> { ["JobId"] = jobId, ["Schedule"] = schedule.Name });
+    }
+
     /// <summary>
     /// What a schedule runs: its script (or workflow) through the job invoker, as the schedule's
-    /// identity, with its parameters. A continuous schedule waits for its previous run to end.
+    /// identity, with its parameters. While a run of the schedule is still going, another is skipped.
+    /// A continuous schedule waits for its run to end and queues the next one Delay later, unless
+    /// the schedule was paused, changed or removed meanwhile.
     /// </summary>
+    [AutomaticRetry(Attempts = 0)]
     public async Task RunScheduleAsync(ExecutionOptions options)
     {
         var schedule = _database.GetTable<Schedule>().FirstOrDefault(m => m.Name == options.Schedule);
@@ -176,14 +189,20 @@ public class JobService : IJobService
         };
 
         var invoker = _serviceProvider.GetRequiredService<IJobInvokerService>();
-        if (options.WorkflowName != null)
-            await invoker.InvokeWorkflow(context);
-        else
-            await invoker.InvokeScript(context);
+        var response = options.WorkflowName != null ? await invoker.InvokeWorkflow(context) : await invoker.InvokeScript(context);
 
         await _database.GetTable<Schedule>().UpdateAsync(schedule.Id, x => x.LastRun = DateTime.UtcNow);
         if (schedule.OneTime != null)
             RemoveOneTimeSchedule(schedule);
+
+        if (schedule.Continuous)
+        {
+            if (response.ResultType == ResponseType.Success)
+                await WaitAsync(response.JobId, m => m.Status.IsFinished(), -1);
+            var fresh = _database.GetTable<Schedule>().FirstOrDefault(m => m.Id == schedule.Id);
+            if (fresh != null && fresh.Continuous && !fresh.Paused && fresh.Equals(schedule))
+                ScheduleRun(fresh, options, fresh.Delay ?? TimeSpan.Zero);
+        }
     }
 
     /// <summary>

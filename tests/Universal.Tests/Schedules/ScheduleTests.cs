@@ -71,6 +71,23 @@ public class ScheduleTests
     }
 
     [Fact]
+    public async Task ContinuousScheduleRunsAgainDelayAfterEachRunEnds()
+    {
+        await using var server = await JobServer.StartAsync(new[] { ("time.ps1", "\"ran at $(Get-Date -Format o)\"") }, new[]
+        {
+            (".universal/schedules.ps1", "New-PSUSchedule -Name 'Loop' -Script 'time.ps1' -Continuous -Delay '00:00:08' -Environment 'Integrated'")
+        });
+
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        Job[] jobs;
+        while ((jobs = server.Database.GetTable<Job>().Where(m => m.Schedule == "Loop").ToArray().OrderBy(m => m.Id).ToArray()).Length < 2 && DateTime.UtcNow < deadline)
+            await Task.Delay(500);
+
+        Assert.True(jobs.Length >= 2, "the continuous schedule ran " + jobs.Length + " time(s)");
+        Assert.True(jobs[1].CreatedTime - jobs[0].EndTime >= TimeSpan.FromSeconds(7), $"second run {jobs[1].CreatedTime:o} after the first ended {jobs[0].EndTime:o}");
+    }
+
+    [Fact]
     public async Task TriggerOnJobFailureIsALicensedFeatureAndStartsNothingOnAnUnlicensedServer()
     {
         await using var server = await JobServer.StartAsync(("fail.ps1", "throw 'boom'"), ("onfail.ps1", "'failure seen'"));
