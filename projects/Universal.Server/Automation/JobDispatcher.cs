@@ -3,6 +3,7 @@ using Hangfire;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Platform;
@@ -243,8 +244,8 @@ public class JobDispatcher
     }
 
     /// <summary>
-    /// While the job runs: a stop (Canceling, set by IJobService.CancelJobAsync on any node) or a
-    /// passed timeout (the script's, in minutes) cancels it on its execution service, asked again each
+    /// While the job runs: a stop (Canceling, set by IJobService.CancelJobAsync on any node), the
+    /// server stopping or a passed timeout (the script's, in minutes) cancels it on its execution service, asked again each
     /// second until the run ends (a stop that comes while the runspace or process still starts finds
     /// nothing to stop yet).
     /// </summary>
@@ -256,7 +257,8 @@ public class JobDispatcher
             var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
             var job = await database.GetTable<Job>().GetAsync(jobId);
             var timeout = database.GetTable<Script>().FirstOrDefault(m => m.FullPath == job.ScriptFullPath)?.TimeOut ?? 0;
-            while (job != null && job.Status is JobStatus.Queued or JobStatus.Running or JobStatus.WaitingOnFeedback or JobStatus.InBreakpoint)
+            var stopping = _serviceProvider.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping;
+            while (job != null && job.Status is JobStatus.Queued or JobStatus.Running or JobStatus.WaitingOnFeedback or JobStatus.InBreakpoint && !stopping.IsCancellationRequested)
             {
                 await Task.Delay(1000, ended);
                 job = await database.GetTable<Job>().GetAsync(jobId);
@@ -268,7 +270,8 @@ public class JobDispatcher
                 }
             }
 
-            while (job?.Status is JobStatus.Canceling or JobStatus.TimedOut && !ended.IsCancellationRequested)
+            // The server stopping stops its jobs too, so that each ends (Canceled) while the database is still there.
+            while ((stopping.IsCancellationRequested || job?.Status is JobStatus.Canceling or JobStatus.TimedOut) && !ended.IsCancellationRequested)
             {
                 await executionService.CancelJobAsync();
                 await Task.Delay(1000, ended);

@@ -65,6 +65,18 @@ public class JobTests
     }
 
     [Fact]
+    public async Task StoppingTheServerEndsItsRunningJobCanceled()
+    {
+        await using var server = await JobServer.StartAsync(("sleep.ps1", "'started'; Start-Sleep 600"));
+        var jobId = await StartAsync(server, "sleep.ps1", "Integrated");
+        Assert.Equal(JobStatus.Running, (await server.WaitAsync(jobId, m => m.Status == JobStatus.Running)).Status);
+
+        var stop = server.App.StopAsync();
+        Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(TimeSpan.FromSeconds(60))));
+        Assert.Equal(JobStatus.Canceled, server.Database.GetTable<Job>().Get(jobId).Status);
+    }
+
+    [Fact]
     public async Task ScriptRunsInAnEnvironmentFromEnvironmentsScriptWithItsModules()
     {
         await using var server = await JobServer.StartAsync(new[] { ("greet.ps1", "Get-Greeting") }, new[]
