@@ -113,7 +113,7 @@ namespace PowerShellUniversal.Configuration
 
             // Also notify vault variables should refresh resources and
             // update the SessionState
-            if (_database.GetTable<Computer>().FirstOrDefault(m => m.Name == _nodeNameService.GetNodeName()).Status != ComputerStatus.Restarting && string.IsNullOrEmpty(variable.Vault) && variable.Scope == VariableScope.Global)
+            if (_database.GetTable<Computer>().FirstOrDefault(m => m.Name == _nodeNameService.GetNodeName())?.Status != ComputerStatus.Restarting && string.IsNullOrEmpty(variable.Vault) && variable.Scope == VariableScope.Global)
                 await StartRefreshJobAsync(item.Item);
 
             await Serialize(item, serializer);

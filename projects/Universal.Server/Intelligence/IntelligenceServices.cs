@@ -2,16 +2,18 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
+using PowerShellUniversal.Extensibility;
 using PowerShellUniversal.Models.Intelligence;
 using PowerShellUniversal.Services;
 using Universal.Server.Middleware;
+using UniversalAutomation.Services;
 
 namespace PowerShellUniversal.Intelligence.Tools;
 
 /// <summary>
 /// The AI part (012): the script-backed tools agents and MCP clients call, the tool catalog of the
 /// console, and the MCP server at /api/v1/mcp (all tools) and /api/v1/mcp/{url} (a stored MCP
-/// server's tools, for its callers only).
+/// server's tools, for its callers only), and the repository files that define them.
 /// </summary>
 public static class IntelligenceServiceExtensions
 {
@@ -23,6 +25,10 @@ public static class IntelligenceServiceExtensions
         services.AddTransient<IMcpToolCatalog, McpToolCatalog>();
         services.AddTransient<McpHandler>();
         services.AddTransient<McpServerMiddleware>();
+        // The repository files of the agents, tools and MCP servers.
+        services.AddTransient<IConfigurationScript, PowerShellUniversal.Intelligence.AgentsConfigurationScript>();
+        services.AddTransient<IConfigurationScript>(provider => new ResourceConfigurationScript<AiTool>(provider, "tools.ps1"));
+        services.AddTransient<IConfigurationScript>(provider => new ResourceConfigurationScript<PowerShellUniversal.Models.Intelligence.McpServer>(provider, "mcpServers.ps1"));
         // Stateless: each request runs its handler with that request's caller and path.
         services.AddMcpServer()
             .WithHttpTransport(options => options.Stateless = true)

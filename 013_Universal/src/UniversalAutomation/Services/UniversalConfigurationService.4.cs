@@ -33,7 +33,7 @@ namespace UniversalAutomation.Services
                 using (PowerShellUniversal.LogContext.Feature("Configuration"))
                 {
                     // Only a root path the caller did not supply is taken from settings.
-                    syncContext.RootPath ??= _configService.GetSetting(ConfigurationSetting.RepositoryPath);
+                    syncContext.RootPath ??= _configService.RepositoryDirectory;
 
                     IConfigurationFileSync configfileSync = _serviceProvider.GetRequiredService<IConfigurationFileSync>();
                     if (configfileSync.Enabled)
