@@ -162,6 +162,12 @@ public class Program
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
         // The server's own controllers also when another program hosts it (the tests).
         builder.Services.AddControllers().AddApplicationPart(typeof(Program).Assembly);
+        // The classic console: Razor Pages (_Host) and server-side Blazor with AntDesign; its files and
+        // those of the packages (_content/...) also when run from the build output.
+        builder.Services.AddRazorPages();
+        builder.Services.AddServerSideBlazor();
+        builder.Services.AddAntDesign();
+        builder.WebHost.UseStaticWebAssets();
         builder.Services.AddSignalR();
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();
@@ -203,6 +209,7 @@ public class Program
         app.UseMiddleware<AspNetCoreRateLimit.IpRateLimitMiddleware>();
         // The browser admin console's files under /admin.
         app.UseAdminConsoleFiles();
+        app.UseStaticFiles();
         app.UseRouting();
         // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
         app.UseAuthentication();
@@ -225,6 +232,8 @@ public class Program
         }
 
         app.MapControllers();
+        // The classic console's pages: the Blazor hub and the _Host page under /admin, /portal, /first-run and /login.
+        app.MapClassicConsole();
         // The MCP server at /api/v1/mcp and /api/v1/mcp/{url}.
         app.MapIntelligence();
         app.MapHub<SystemLogHub>(SystemLogHub.Path);

@@ -9,7 +9,7 @@ namespace PowerShellUniversal;
 /// <summary>
 /// Represents a Blazor component for displaying a local date and time value.
 /// </summary>
-public sealed class LocalDateTime : ComponentBase
+public sealed class LocalTime : ComponentBase
 {
     /// <summary>
     /// Gets or sets the current time provider.
