@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Localization;
 using System.Linq.Expressions;
 using Universal.Server.Translations;
+using PowerShellUniversal.Shared;
 
 namespace PowerShellUniversal;
 

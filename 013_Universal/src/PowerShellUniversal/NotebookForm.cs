@@ -220,7 +220,7 @@ namespace PowerShellUniversal
             // The update mask lists exactly the eight fields this form edits, so the save sends
             // only those. Any field added to the form must also be added to the mask, or its edits
             // will not be applied.
-            var definition = NotebookAdministration.Project(item, includeDefaults: true);
+            var definition = NotebookAdministration.Project(item, includeContent: true);
             var request = new SaveNotebookRequest()
             {
                 Definition = definition,

@@ -261,7 +261,7 @@ namespace PowerShellUniversal
                     // button. Per the HTML form rules, pressing Enter in a field then submits
                     // nothing, so a run starts only from the Run button.
                     form.AddMarkupContent(100, "<button type=\"submit\" disabled hidden " + ScopeAttribute + "></button>\r\n                ");
-                    form.OpenComponent<ScriptParameters>(101);
+                    form.OpenComponent<Shared.ScriptParameters>(101);
                     form.AddComponentParameter(102, "Script", _parameterScript);
                     form.AddComponentParameter(103, "JobContext", _parameterContext);
                     form.AddComponentParameter(104, "ParameterSet", _parameterSet);

@@ -215,13 +215,13 @@ namespace PowerShellUniversal
             {
                 Search = model.SearchText ?? "",
                 Sort = sorted?.FieldName == "Environment" ? "environment" : "name",
-                Descending = sorted?.Direction == OrderDirection.Desc,
+                Descending = sorted?.Direction == OrderDirection.Descending,
                 Page = new PageRequest
                 {
                     PageSize = model.PageSize,
                     ContinuationToken = (model.PageIndex * model.PageSize).ToString()
                 }
-            });
+            }, default);
             // Cleared before filling so revisions from a previous page never linger.
             _revisions.Clear();
             var rows = new List<Notebook>();
@@ -274,7 +274,7 @@ namespace PowerShellUniversal
                 {
                     Id = item.Id.ToString(),
                     Revision = _revisions[item.Id]
-                });
+                }, default);
                 await RefreshAsync();
             }
             catch (RpcException exception)
