@@ -24,7 +24,7 @@ namespace Universal.Server.Pages.FirstRunWizard
         private const string DisabledListStyle = "list-style-type: '❌ ';";
 
         [Inject]
-        IModelService<Settings> Settings { get; set; } = null!;
+        IModelService<PowerShellUniversal.Settings> Settings { get; set; } = null!;
 
         [Inject]
         private IStringLocalizer<Resources> Loc { get; set; } = null!;
@@ -167,15 +167,15 @@ namespace Universal.Server.Pages.FirstRunWizard
             switch (_type)
             {
                 case "High":
-                    settings.ApiSecurityModel = ApiSecurityModel.Locked;
+                    settings.ApiSecurityModel = ApiSecurityModel.High;
                     settings.EnhancedAppTokenSecurity = true;
                     break;
                 case "Medium":
-                    settings.ApiSecurityModel = ApiSecurityModel.New;
+                    settings.ApiSecurityModel = ApiSecurityModel.Medium;
                     settings.EnhancedAppTokenSecurity = true;
                     break;
                 case "Low":
-                    settings.ApiSecurityModel = ApiSecurityModel.None;
+                    settings.ApiSecurityModel = ApiSecurityModel.Low;
                     settings.EnhancedAppTokenSecurity = false;
                     break;
             }

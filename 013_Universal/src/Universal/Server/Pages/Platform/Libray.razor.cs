@@ -15,7 +15,7 @@ namespace Universal.Server.Pages.Platform
 {
     [Authorize]
     [Layout(typeof(MainLayout))]
-    [Route("/admin/platform/gallery")]
+    [Route("/admin/platform/library")]
     public partial class Library : ComponentBase
     {
         [Inject]
