@@ -146,6 +146,8 @@ public class Program
         // The configuration repository: serializer, configuration scripts, the watcher that reads
         // .universal/*.ps1 at start and on change.
         builder.Services.AddConfigurationServices();
+        // Apps (13): dashboards.ps1; the app manager runs each app in a host in --dashboard mode.
+        Universal.Server.Apps.AppServices.AddAppServices(builder.Services);
         // REST APIs: the stored endpoints are registered once the configuration is read.
         builder.Services.AddHostedService(services => (Universal.Server.Services.ApiService)services.GetRequiredService<UniversalAutomation.IApiService>());
         // Plug-in resources kept in configuration files (the desktop's hotkeys.ps1, protocolHandlers.ps1, systemEvents.ps1).
@@ -228,6 +230,8 @@ public class Program
         // The MCP server at /api/v1/mcp and /api/v1/mcp/{url}.
         app.MapIntelligence();
         app.MapHub<SystemLogHub>(SystemLogHub.Path);
+        // The admin console's notification hub (Send-PSUNotification, started jobs).
+        Universal.Server.Apps.AppServices.MapApps(app);
         ((Microsoft.AspNetCore.Routing.IEndpointRouteBuilder)app).DataSources.Add(app.Services.GetRequiredService<Universal.Server.Services.UniversalEndpointDataSource>());
         app.MapHub<Universal.Server.Hubs.EventHubService>(Universal.Server.Hubs.EventHubService.Path);
         app.MapHub<Universal.Server.Hubs.AuthenticatedEventHubService>(Universal.Server.Hubs.EventHubService.AuthenticatedPath);

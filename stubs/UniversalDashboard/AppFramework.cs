@@ -261,13 +261,15 @@ namespace UniversalDashboard.Models
 namespace UniversalDashboard.Utilities
 {
     /// <summary>
-    /// Where an app's downloads are spooled.
+    /// Where an app's downloads are spooled (the folder is made when first asked for).
     /// </summary>
     public static class DashboardDownloadSpool
     {
         public static string GetDirectory(string spoolId, long dashboardId)
         {
-            return System.IO.Path.Combine(System.IO.Path.GetTempPath(), "PowerShellUniversal", "Downloads", spoolId ?? string.Empty, dashboardId.ToString(CultureInfo.InvariantCulture));
+            var directory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "PowerShellUniversal", "Downloads", spoolId ?? string.Empty, dashboardId.ToString(CultureInfo.InvariantCulture));
+            System.IO.Directory.CreateDirectory(directory);
+            return directory;
         }
     }
 }

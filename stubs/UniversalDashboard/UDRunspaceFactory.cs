@@ -54,6 +54,7 @@ namespace UniversalDashboard.Services
             : this(name, initialSessionState, universalClient, () => new UniversalDashboard.Execution.UDHost(hostState), environment)
         {
             _moduleContent = moduleContent;
+            UniversalDashboard.Commands.AppCommands.AddTo(initialSessionState);
         }
 
         /// <summary>

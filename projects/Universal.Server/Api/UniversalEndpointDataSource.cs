@@ -16,7 +16,7 @@ namespace Universal.Server.Services;
 /// <summary>
 /// The routes of the REST API endpoints ("/hello/:name" becomes "/hello/{name}", with the
 /// endpoint's methods) and of the published folders (their request path and every file below
-/// it). Endpoints with a regular expression URL are matched by RegexApiMiddleware instead. The
+/// it), and of the running apps (their base URL and every path below it). Endpoints with a regular expression URL are matched by RegexApiMiddleware instead. The
 /// routes are rebuilt when NotifyChange is called, once per DeferChanges block.
 /// </summary>
 public class UniversalEndpointDataSource : EndpointDataSource, IUniversalEndpointDataSource
@@ -109,6 +109,10 @@ public class UniversalEndpointDataSource : EndpointDataSource, IUniversalEndpoin
                 endpoints.Add(builder.Build());
             }
         }
+
+        // The running apps at their base URLs.
+        foreach (var dashboard in _services.GetService<UniversalDashboard.Interfaces.IDashboardManager>()?.GetRunningDashboards() ?? Array.Empty<Dashboard>())
+            endpoints.AddRange(Universal.Server.Apps.AppRequestHandler.CreateEndpoints(dashboard));
 
         return endpoints;
     }

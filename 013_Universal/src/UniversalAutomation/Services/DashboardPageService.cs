@@ -6,12 +6,10 @@ using System.Management.Automation;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR;
 using PowerShellUniversal;
-using PowerShellUniversal.Hubs;
+using Universal.Server.Services;
 using PowerShellUniversal.Platform;
-using Quartz.Util;
 using UniversalAutomation.Common.Interfaces;
 using UniversalDashboard.Interfaces;
-using IFileProvider = PowerShellUniversal.IFileProvider;
 
 namespace UniversalAutomation.Services
 {
@@ -128,7 +126,7 @@ namespace UniversalAutomation.Services
                         File.Delete(oldFileName);
                     }
                     var script = _serializer.Serialize(new[] { page });
-                    if (script.IsNullOrWhiteSpace())
+                    if (string.IsNullOrWhiteSpace(script))
                     {
                         if (File.Exists(page.FileName))
                         {
@@ -140,7 +138,7 @@ namespace UniversalAutomation.Services
                                 Description =
                                     $"A backup for {Path.GetFileName(page.FileName)} was made in the repository directory because an empty value was being saved. If you intended to do this, you can delete the backup.",
                                 CreatedTime = DateTime.UtcNow,
-                                Level = NotificationLevel.Info
+                                Level = NotificationLevel.Information
                             });
                         }
                     }

@@ -7,11 +7,9 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
-using PowerShellUniversal.Hubs;
+using Universal.Server.Services;
 using PowerShellUniversal.Platform;
-using Quartz.Util;
 using UniversalDashboard.Interfaces;
-using IFileProvider = PowerShellUniversal.IFileProvider;
 
 namespace UniversalAutomation.Services;
 
