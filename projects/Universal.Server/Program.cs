@@ -146,6 +146,8 @@ public class Program
         // The configuration repository: serializer, configuration scripts, the watcher that reads
         // .universal/*.ps1 at start and on change.
         builder.Services.AddConfigurationServices();
+        // PowerShell middleware kept in middleware.ps1.
+        builder.Services.AddMiddlewareConfiguration();
         // REST APIs: the stored endpoints are registered once the configuration is read.
         builder.Services.AddHostedService(services => (Universal.Server.Services.ApiService)services.GetRequiredService<UniversalAutomation.IApiService>());
         // Plug-in resources kept in configuration files (the desktop's hotkeys.ps1, protocolHandlers.ps1, systemEvents.ps1).
@@ -207,6 +209,8 @@ public class Program
         // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
         app.UseAuthentication();
         app.UseAuthorization();
+        // The Http middleware scripts run around each request (after sign-in, so they see the user).
+        app.UsePowerShellMiddleware();
         // REST API endpoints whose URL is a regular expression (no route matches them).
         app.UseMiddleware<Universal.Server.Middleware.RegexApiMiddleware>();
         // API documentation: /endpoints.json, the documents of endpointDocumentation.ps1 and the Swagger UI listing them.
