@@ -150,6 +150,8 @@ public class Program
         builder.Services.AddConfigurationServices();
         // Apps (13): dashboards.ps1; the app manager runs each app in a host in --dashboard mode.
         Universal.Server.Apps.AppServices.AddAppServices(builder.Services);
+        // PowerShell middleware kept in middleware.ps1.
+        builder.Services.AddMiddlewareConfiguration();
         // REST APIs: the stored endpoints are registered once the configuration is read.
         builder.Services.AddHostedService(services => (Universal.Server.Services.ApiService)services.GetRequiredService<UniversalAutomation.IApiService>());
         // Plug-in resources kept in configuration files (the desktop's hotkeys.ps1, protocolHandlers.ps1, systemEvents.ps1).
@@ -218,6 +220,8 @@ public class Program
         // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
         app.UseAuthentication();
         app.UseAuthorization();
+        // The Http middleware scripts run around each request (after sign-in, so they see the user).
+        app.UsePowerShellMiddleware();
         // REST API endpoints whose URL is a regular expression (no route matches them).
         app.UseMiddleware<Universal.Server.Middleware.RegexApiMiddleware>();
         // API documentation: /endpoints.json, the documents of endpointDocumentation.ps1 and the Swagger UI listing them.
