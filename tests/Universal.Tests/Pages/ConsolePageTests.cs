@@ -37,7 +37,7 @@ public class ConsolePageTests
             var services = scope.ServiceProvider;
             var identity = services.GetRequiredService<IDatabase>().Get<PowerShellUniversal.Identity>().First(m => m.Name == "admin");
             var result = await services.GetRequiredService<IUniversalConfigurationService>().WriteAndSyncAsync(
-                new PowerShellMiddleware { Name = "CheckHeader", Type = MiddlewareType.Http, ScriptBlock = "param($HttpContext)\n\n$HttpContext.Request.Headers.ContainsKey('X-Test')" }, identity);
+                new PowerShellMiddleware { Name = "CheckHeader", Type = MiddlewareType.Http, ScriptBlock = "param($Context, $Next, $HttpContext)\n\n$HttpContext.Request.Headers.ContainsKey('X-Test')\n& $Next" }, identity);
             Assert.True(result.Success, result.Error);
             id = services.GetRequiredService<IDatabase>().Get<PowerShellMiddleware>().Single(m => m.Name == "CheckHeader").Id;
         }
