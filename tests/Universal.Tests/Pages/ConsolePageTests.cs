@@ -1,7 +1,6 @@
 using Daldevel.PowerShellUniversal.Admin.V1;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
-using UniversalAutomation;
 using Xunit;
 
 namespace Universal.Tests.Pages;
@@ -31,15 +30,17 @@ public class ConsolePageTests
     public async Task MiddlewareIsListedAndItsPageShowsItsScript()
     {
         await using var pages = await PagesServer.StartAsync();
+        // Stored as the middleware configuration reads it (no configuration script writes middleware yet).
         long id;
         using (var scope = pages.Server.App.Services.CreateScope())
         {
-            var services = scope.ServiceProvider;
-            var identity = services.GetRequiredService<IDatabase>().Get<PowerShellUniversal.Identity>().First(m => m.Name == "admin");
-            var result = await services.GetRequiredService<IUniversalConfigurationService>().WriteAndSyncAsync(
-                new PowerShellMiddleware { Name = "CheckHeader", Type = MiddlewareType.Http, ScriptBlock = "param($HttpContext)\n\n$HttpContext.Request.Headers.ContainsKey('X-Test')" }, identity);
-            Assert.True(result.Success, result.Error);
-            id = services.GetRequiredService<IDatabase>().Get<PowerShellMiddleware>().Single(m => m.Name == "CheckHeader").Id;
+            var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
+            id = (await database.InsertAsync(new PowerShellMiddleware
+            {
+                Name = "CheckHeader",
+                Type = MiddlewareType.Http,
+                ScriptBlock = "param($HttpContext)\n\n$HttpContext.Request.Headers.ContainsKey('X-Test')"
+            })).Id;
         }
 
         Assert.Contains("CheckHeader", await pages.GetAsync("/admin/middleware"));
