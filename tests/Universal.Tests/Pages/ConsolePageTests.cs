@@ -1,6 +1,7 @@
 using Daldevel.PowerShellUniversal.Admin.V1;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
+using UniversalAutomation;
 using Xunit;
 
 namespace Universal.Tests.Pages;
