@@ -40,4 +40,18 @@ public class StartConfigurationTests
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public async Task TheParametersOfAScriptOfScriptsPs1AreStored()
+    {
+        await using var server = await ConfigurationServer.StartAsync(new Dictionary<string, string>
+        {
+            [".universal/scripts.ps1"] = "New-PSUScript -Name 'greet.ps1' -Path 'greet.ps1'\n",
+            ["greet.ps1"] = "param([Parameter(Mandatory)][string]$Name)\n\"Hello $Name\"\n"
+        });
+        var database = server.App.Services.GetRequiredService<IDatabase>();
+
+        var script = Assert.Single(database.GetTable<Script>().Get());
+        Assert.Equal("Name", Assert.Single(database.GetTable<ScriptParameter>().Get(), m => m.ScriptId == script.Id).Name);
+    }
 }

@@ -49,6 +49,34 @@ namespace UniversalAutomation.Services
          return Task.FromResult(true);
       }
 
+      protected override Task OnReadAfterAddAsync(Script item) => StoreParametersAsync(item);
+      protected override Task OnReadAfterUpdateAsync(Script item) => StoreParametersAsync(item);
+
+      /// <summary>
+      /// The parameters the script's text declares, stored with it as the script service stores
+      /// them, so that jobs, forms and AI tools see them.
+      /// </summary>
+      private async Task StoreParametersAsync(Script item)
+      {
+         if (!string.IsNullOrEmpty(item.Module) || item.Content == null || item.FullPath?.EndsWith(".ps1", StringComparison.OrdinalIgnoreCase) != true)
+            return;
+
+         var parsed = ServiceProvider.GetRequiredService<PowerShellUniversal.Automation.ScriptParameterParser>().GetParameters(item);
+         var parameters = Database.GetTable<ScriptParameter>();
+         foreach (var parameter in parameters.Where(m => m.ScriptId == item.Id).ToList())
+            await parameters.DeleteAsync(parameter);
+         foreach (var parameter in parsed.Parameters)
+         {
+            parameter.Id = 0;
+            parameter.ScriptId = item.Id;
+            await parameters.InsertAsync(parameter);
+         }
+
+         item.ParameterSets = parsed.ParameterSets;
+         item.DefaultParameterSet = parsed.DefaultParameterSet;
+         await Database.GetTable<Script>().UpdateAsync(item, nameof(Script.ParameterSets), nameof(Script.DefaultParameterSet));
+      }
+
       private async Task ReadContentAsync(Script item, CancellationToken cancellationToken)
       {
          var path = string.IsNullOrEmpty(item.Module) ? ServiceProvider.GetRequiredService<IPathService>().GetScriptPath(item) : null;
