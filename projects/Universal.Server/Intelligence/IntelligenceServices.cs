@@ -42,7 +42,7 @@ public static class IntelligenceServiceExtensions
     {
         app.UseMiddleware<McpServerMiddleware>();
         app.MapMcp(McpServerUrl.RootPath);
-        app.MapMcp(McpServerUrl.RootPath + "/{url}").WithMetadata(McpServerEndpointMetadata.Instance);
+        app.MapMcp(McpServerUrl.RootPath + "/{**url}").WithMetadata(McpServerEndpointMetadata.Instance);
         return app;
     }
 }

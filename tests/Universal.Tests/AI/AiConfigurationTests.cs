@@ -20,7 +20,7 @@ public class AiConfigurationTests
             [".universal/tools.ps1"] = "New-PSUAiTool -Name 'Greet' -Description 'Greets someone.' -ScriptFullPath 'greet.ps1' -Mcp\n",
             [".universal/agents.ps1"] = "New-PSUAiAgent -Name 'Helper' -Provider Custom -Endpoint 'http://127.0.0.1:1/v1' -Model 'local' -Tool 'Greet' -ApiKey 'ModelKey'\n",
             [".universal/agents/Helper.md"] = "You greet people.",
-            [".universal/mcpServers.ps1"] = "New-PSUMcpServer -Name 'Ops' -Url 'ops' -Tool 'Greet'\n"
+            [".universal/mcpServers.ps1"] = "New-PSUMcpServer -Name 'Ops' -Url 'team/ops' -Tool 'Greet'\n"
         });
         var services = server.App.Services;
         var agents = services.GetRequiredService<IModelService<AiAgent>>();
@@ -28,8 +28,8 @@ public class AiConfigurationTests
         var agent = Assert.Single(await agents.GetAll());
         Assert.Equal(("ModelKey", "You greet people.", "Greet"), (agent.Credential, agent.Instructions, Assert.Single(agent.Tools)));
         Assert.Equal("greet.ps1", Assert.Single(await services.GetRequiredService<IModelService<AiTool>>().GetAll()).ScriptFullPath);
-        Assert.Equal("ops", Assert.Single(await services.GetRequiredService<IModelService<McpServer>>().GetAll()).Url);
-        await using (var client = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(server.App.Urls.Single() + "/api/v1/mcp/ops") })))
+        Assert.Equal("team/ops", Assert.Single(await services.GetRequiredService<IModelService<McpServer>>().GetAll()).Url);
+        await using (var client = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(server.App.Urls.Single() + "/api/v1/mcp/team/ops") })))
         {
             Assert.Equal("Greet", Assert.Single(await client.ListToolsAsync()).Name);
         }
