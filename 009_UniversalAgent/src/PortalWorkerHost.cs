@@ -85,7 +85,7 @@ internal static class PortalWorkerHost
             {
                 // Error text is capped at 4096 characters to keep error lines bounded.
                 var errorMessage = ex.Message.Length > 4096 ? ex.Message.Substring(0, 4096) : ex.Message;
-                response = JsonSerializer.Serialize(new { ok = false, message = errorMessage });
+                response = JsonSerializer.Serialize(new { ok = false, error = errorMessage });
             }
 
             await output.WriteLineAsync(response);

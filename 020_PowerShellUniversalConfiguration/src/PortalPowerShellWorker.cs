@@ -343,7 +343,7 @@ catch { New-PortalError $_ }";
             using var registration = linked.Token.Register(static state => ((PortalPowerShellWorker)state!).Terminate(), this);
             // The request is one JSON line; the script text and positional arguments must not
             // contain raw newlines after serialization, which JSON string escaping guarantees.
-            var request = JsonSerializer.Serialize(new { type = false, script, arguments });
+            var request = JsonSerializer.Serialize(new { close = false, script, arguments });
             // Length counts UTF-16 chars, not bytes, so a request with many non-ASCII chars can
             // exceed 512 KiB once encoded.
             if (request.Length > MaximumRequestLength)

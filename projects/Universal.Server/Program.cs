@@ -164,6 +164,7 @@ public class Program
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
         // The server's own controllers also when another program hosts it (the tests).
         builder.Services.AddControllers().AddApplicationPart(typeof(Program).Assembly);
+        builder.Services.AddRazorPages();
         builder.Services.AddSignalR();
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();
@@ -227,6 +228,7 @@ public class Program
         }
 
         app.MapControllers();
+        app.MapRazorPages();
         // The MCP server at /api/v1/mcp and /api/v1/mcp/{url}.
         app.MapIntelligence();
         app.MapHub<SystemLogHub>(SystemLogHub.Path);
