@@ -1,6 +1,7 @@
 using CommandLine;
 using Microsoft.EntityFrameworkCore;
 using PowerShellUniversal;
+using PowerShellUniversal.Extensibility.Persistence;
 using PowerShellUniversal.SQL;
 using System;
 using System.Collections.Generic;
@@ -110,7 +111,7 @@ namespace DataMigration
                         }
 
                         Console.WriteLine("Creating database");
-                        context.Database.Migrate();
+                        context.Database.CreateOrMigrate();
                     }
                 }
                 else

@@ -13,6 +13,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
 using PowerShellUniversal.Extensibility;
+using PowerShellUniversal.Extensibility.Persistence;
 using PSUCLI.Migrators;
 using PSUDatabase;
 
@@ -329,10 +330,10 @@ namespace PSUCLI
                     if (options.CreateDatabase)
                     {
                         _logger.LogInformation("Creating database and applying schema migrations.");
-                        // EF Core's MigrateAsync creates the database if needed and applies
-                        // pending migrations, so the tables exist before the copy. Without the
-                        // flag the target schema is left untouched.
-                        await target.Database.MigrateAsync(cancellationToken);
+                        // A new database gets the schema with every migration recorded (as the
+                        // SQLite seed), an existing one its pending migrations, so the tables
+                        // exist before the copy. Without the flag the target schema is left untouched.
+                        await target.Database.CreateOrMigrateAsync(cancellationToken);
                     }
 
                     // Transfer receives no cancellation token, so cancelling can stop the schema

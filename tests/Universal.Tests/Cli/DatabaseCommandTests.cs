@@ -60,6 +60,32 @@ public class DatabaseCommandTests
     }
 
     [Fact]
+    public async Task MigrateWithCreateDatabaseMakesANewPostgreSqlDatabaseWithItsSchemaAndMigrationHistory()
+    {
+        using var psu = new Psu();
+        using (var context = psu.Open())
+        {
+            context.Identity.Add(new Identity { Name = "admin", RoleName = "Administrator", LocalAccount = true });
+            context.SaveChanges();
+        }
+        var target = new Npgsql.NpgsqlConnectionStringBuilder(Persistence.PostgreSqlServerStartTests.Server) { Database = $"psu_test_{Guid.NewGuid():N}" }.ToString();
+        try
+        {
+            var migrate = psu.Run("db", "migrate", "-scn", psu.ConnectionString, "-tdt", "PostgreSQL", "-tcn", target, "-cd");
+
+            Assert.True(migrate.ExitCode == 0, migrate.Error);
+            await using var copy = PowerShellUniversal.PostgreSQL.PsuDbContext.Create(target);
+            Assert.Equal("Administrator", copy.Identity.Single(m => m.Name == "admin").RoleName);
+            Assert.Empty(await Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions.GetPendingMigrationsAsync(copy.Database));
+        }
+        finally
+        {
+            await using var copy = PowerShellUniversal.PostgreSQL.PsuDbContext.Create(target);
+            await copy.Database.EnsureDeletedAsync();
+        }
+    }
+
+    [Fact]
     public void SchemaAddsTheWorkflowTablesForTheDefaultDatabaseType()
     {
         using var psu = new Psu();
