@@ -85,7 +85,9 @@ public class JobDataService : IJobDataService
     {
         var result = await Jobs.QueryResultAsync<Job>(async query =>
         {
-            query = query.IgnoreAutoIncludes();
+            // Untracked: a page holding a workflow job and its child jobs would otherwise link them
+            // both ways (Children/ParentJob), a cycle the serializer never ends.
+            query = query.IgnoreAutoIncludes().AsNoTracking();
             if (viewModel.Status != null)
                 query = query.Where(m => m.Status == viewModel.Status);
             if (viewModel.Statuses?.Any() == true)
