@@ -148,6 +148,10 @@ public class Program
         // The configuration repository: serializer, configuration scripts, the watcher that reads
         // .universal/*.ps1 at start and on change.
         builder.Services.AddConfigurationServices();
+        // Apps (13): dashboards.ps1; the app manager runs each app in a host in --dashboard mode.
+        Universal.Server.Apps.AppServices.AddAppServices(builder.Services);
+        // PowerShell middleware kept in middleware.ps1.
+        builder.Services.AddMiddlewareConfiguration();
         // REST APIs: the stored endpoints are registered once the configuration is read.
         builder.Services.AddHostedService(services => (Universal.Server.Services.ApiService)services.GetRequiredService<UniversalAutomation.IApiService>());
         // Plug-in resources kept in configuration files (the desktop's hotkeys.ps1, protocolHandlers.ps1, systemEvents.ps1).
@@ -164,6 +168,12 @@ public class Program
         // The web plumbing the parts use: MVC controllers, SignalR hubs, caches and HTTP clients.
         // The server's own controllers also when another program hosts it (the tests).
         builder.Services.AddControllers().AddApplicationPart(typeof(Program).Assembly);
+        // The classic console: Razor Pages (_Host) and server-side Blazor with AntDesign; its files and
+        // those of the packages (_content/...) also when run from the build output.
+        builder.Services.AddRazorPages();
+        builder.Services.AddServerSideBlazor();
+        builder.Services.AddAntDesign();
+        builder.WebHost.UseStaticWebAssets();
         builder.Services.AddSignalR();
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();
@@ -205,10 +215,13 @@ public class Program
         app.UseMiddleware<AspNetCoreRateLimit.IpRateLimitMiddleware>();
         // The browser admin console's files under /admin.
         app.UseAdminConsoleFiles();
+        app.UseStaticFiles();
         app.UseRouting();
         // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
         app.UseAuthentication();
         app.UseAuthorization();
+        // The Http middleware scripts run around each request (after sign-in, so they see the user).
+        app.UsePowerShellMiddleware();
         // REST API endpoints whose URL is a regular expression (no route matches them).
         app.UseMiddleware<Universal.Server.Middleware.RegexApiMiddleware>();
         // API documentation: /endpoints.json, the documents of endpointDocumentation.ps1 and the Swagger UI listing them.
@@ -227,9 +240,13 @@ public class Program
         }
 
         app.MapControllers();
+        // The classic console's pages: the Blazor hub and the _Host page under /admin, /portal, /first-run and /login.
+        app.MapClassicConsole();
         // The MCP server at /api/v1/mcp and /api/v1/mcp/{url}.
         app.MapIntelligence();
         app.MapHub<SystemLogHub>(SystemLogHub.Path);
+        // The admin console's notification hub (Send-PSUNotification, started jobs).
+        Universal.Server.Apps.AppServices.MapApps(app);
         ((Microsoft.AspNetCore.Routing.IEndpointRouteBuilder)app).DataSources.Add(app.Services.GetRequiredService<Universal.Server.Services.UniversalEndpointDataSource>());
         app.MapHub<Universal.Server.Hubs.EventHubService>(Universal.Server.Hubs.EventHubService.Path);
         app.MapHub<Universal.Server.Hubs.AuthenticatedEventHubService>(Universal.Server.Hubs.EventHubService.AuthenticatedPath);
