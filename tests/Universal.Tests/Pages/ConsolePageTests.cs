@@ -65,5 +65,23 @@ public class ConsolePageTests
         Assert.Contains("```powershell", editor);
     }
 
+    [Fact]
+    public async Task TranslationsAreListedWithTheirLanguage()
+    {
+        await using var pages = await PagesServer.StartAsync();
+        using (var scope = pages.Server.App.Services.CreateScope())
+        {
+            var services = scope.ServiceProvider;
+            var identity = services.GetRequiredService<IDatabase>().Get<PowerShellUniversal.Identity>().First(m => m.Name == "admin");
+            var result = await services.GetRequiredService<UniversalAutomation.IUniversalConfigurationService>().WriteAndSyncAsync(
+                new Translation { Name = "German", LanguageId = "de-DE", Strings = new() { ["Hello"] = "Hallo" } }, identity);
+            Assert.True(result.Success, result.Error);
+        }
+
+        var html = await pages.GetAsync("/admin/platform/translations");
+        Assert.Contains("German", html);
+        Assert.Contains("de-DE", html);
+    }
+
     private static string WebUtilityDecode(string html) => System.Net.WebUtility.HtmlDecode(html);
 }
