@@ -112,6 +112,8 @@ public class Program
         // the job chain; the Hangfire server works this node's queue and the default one; the
         // integrated gRPC host child processes call back on (IClient.InstancePort).
         builder.Services.AddAutomationServices(configuration, pluginService);
+        // C# endpoints (027, the CSharpLang experimental feature): compiled and run by ApiService.
+        builder.Services.AddSingleton<CSharpExecutionService>();
         builder.Services.AddHangfireServer(options => options.Queues = new[] { new NodeNameService(configuration).GetQueueName(), "default" });
         builder.Services.AddSingleton<IntegratedClient>();
         builder.Services.AddSingleton<IClient>(services => services.GetRequiredService<IntegratedClient>());
@@ -146,6 +148,10 @@ public class Program
         // The configuration repository: serializer, configuration scripts, the watcher that reads
         // .universal/*.ps1 at start and on change.
         builder.Services.AddConfigurationServices();
+        // Apps (13): dashboards.ps1; the app manager runs each app in a host in --dashboard mode.
+        Universal.Server.Apps.AppServices.AddAppServices(builder.Services);
+        // PowerShell middleware kept in middleware.ps1.
+        builder.Services.AddMiddlewareConfiguration();
         // REST APIs: the stored endpoints are registered once the configuration is read.
         builder.Services.AddHostedService(services => (Universal.Server.Services.ApiService)services.GetRequiredService<UniversalAutomation.IApiService>());
         // Plug-in resources kept in configuration files (the desktop's hotkeys.ps1, protocolHandlers.ps1, systemEvents.ps1).
@@ -214,6 +220,8 @@ public class Program
         // Between routing and the endpoints, so each endpoint's [Authorize]/[Permission] applies.
         app.UseAuthentication();
         app.UseAuthorization();
+        // The Http middleware scripts run around each request (after sign-in, so they see the user).
+        app.UsePowerShellMiddleware();
         // REST API endpoints whose URL is a regular expression (no route matches them).
         app.UseMiddleware<Universal.Server.Middleware.RegexApiMiddleware>();
         // API documentation: /endpoints.json, the documents of endpointDocumentation.ps1 and the Swagger UI listing them.
@@ -237,6 +245,8 @@ public class Program
         // The MCP server at /api/v1/mcp and /api/v1/mcp/{url}.
         app.MapIntelligence();
         app.MapHub<SystemLogHub>(SystemLogHub.Path);
+        // The admin console's notification hub (Send-PSUNotification, started jobs).
+        Universal.Server.Apps.AppServices.MapApps(app);
         ((Microsoft.AspNetCore.Routing.IEndpointRouteBuilder)app).DataSources.Add(app.Services.GetRequiredService<Universal.Server.Services.UniversalEndpointDataSource>());
         app.MapHub<Universal.Server.Hubs.EventHubService>(Universal.Server.Hubs.EventHubService.Path);
         app.MapHub<Universal.Server.Hubs.AuthenticatedEventHubService>(Universal.Server.Hubs.EventHubService.AuthenticatedPath);

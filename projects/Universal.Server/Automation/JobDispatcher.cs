@@ -3,6 +3,7 @@ using Hangfire;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Platform;
@@ -104,10 +105,12 @@ public class JobDispatcher
             job.Environment = environment.Name;
         if (executionService.ExecutionServiceType == ExecutionServiceType.Integrated)
             job.ProcessId = Environment.ProcessId;
-        await _database.GetTable<Job>().UpdateAsync(job);
+        // Only these fields: a stop (Canceling) stored meanwhile must stay.
+        await _database.GetTable<Job>().UpdateAsync(job, nameof(Job.Environment), nameof(Job.ProcessId));
 
         var request = await CreateRequestAsync(job, environment, parameters);
-        _ = WatchAsync(job.Id, executionService);
+        using var ended = new CancellationTokenSource();
+        var watch = WatchAsync(job.Id, executionService, ended.Token);
         try
         {
             // The agent back end reads the prompt from the job's parameters.
@@ -117,6 +120,8 @@ public class JobDispatcher
         }
         finally
         {
+            ended.Cancel();
+            await watch;
             executionService.Dispose();
             foreach (var file in parameters.Where(m => m.File != null))
                 File.Delete(Path.Combine(Path.GetTempPath(), $"psufile.{file.File.Id}.bin"));
@@ -239,10 +244,12 @@ public class JobDispatcher
     }
 
     /// <summary>
-    /// While the job runs: a stop (Canceling, set by IJobService.CancelJobAsync on any node) or a
-    /// passed timeout (the script's, in minutes) cancels it on its execution service.
+    /// While the job runs: a stop (Canceling, set by IJobService.CancelJobAsync on any node), the
+    /// server stopping or a passed timeout (the script's, in minutes) cancels it on its execution service, asked again each
+    /// second until the run ends (a stop that comes while the runspace or process still starts finds
+    /// nothing to stop yet).
     /// </summary>
-    private async Task WatchAsync(long jobId, IExecutionService executionService)
+    private async Task WatchAsync(long jobId, IExecutionService executionService, CancellationToken ended)
     {
         try
         {
@@ -250,9 +257,10 @@ public class JobDispatcher
             var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
             var job = await database.GetTable<Job>().GetAsync(jobId);
             var timeout = database.GetTable<Script>().FirstOrDefault(m => m.FullPath == job.ScriptFullPath)?.TimeOut ?? 0;
-            while (job != null && job.Status is JobStatus.Queued or JobStatus.Running or JobStatus.WaitingOnFeedback or JobStatus.InBreakpoint)
+            var stopping = _serviceProvider.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping;
+            while (job != null && job.Status is JobStatus.Queued or JobStatus.Running or JobStatus.WaitingOnFeedback or JobStatus.InBreakpoint && !stopping.IsCancellationRequested)
             {
-                await Task.Delay(1000);
+                await Task.Delay(1000, ended);
                 job = await database.GetTable<Job>().GetAsync(jobId);
                 if (job != null && timeout > 0 && DateTime.UtcNow > job.StartTime.ToUniversalTime().AddMinutes(timeout) && job.Status == JobStatus.Running)
                 {
@@ -262,8 +270,16 @@ public class JobDispatcher
                 }
             }
 
-            if (job?.Status is JobStatus.Canceling or JobStatus.TimedOut)
+            // The server stopping stops its jobs too, so that each ends (Canceled) while the database is still there.
+            while ((stopping.IsCancellationRequested || job?.Status is JobStatus.Canceling or JobStatus.TimedOut) && !ended.IsCancellationRequested)
+            {
                 await executionService.CancelJobAsync();
+                await Task.Delay(1000, ended);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // The run ended.
         }
         catch (Exception ex)
         {
