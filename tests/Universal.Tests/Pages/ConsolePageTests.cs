@@ -1,6 +1,7 @@
 using Daldevel.PowerShellUniversal.Admin.V1;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
+using UniversalAutomation;
 using Xunit;
 
 namespace Universal.Tests.Pages;
@@ -71,7 +72,7 @@ public class ConsolePageTests
         {
             var services = scope.ServiceProvider;
             var identity = services.GetRequiredService<IDatabase>().Get<PowerShellUniversal.Identity>().First(m => m.Name == "admin");
-            var result = await services.GetRequiredService<UniversalAutomation.IUniversalConfigurationService>().WriteAndSyncAsync(
+            var result = await services.GetRequiredService<IUniversalConfigurationService>().WriteAndSyncAsync(
                 new Translation { Name = "German", LanguageId = "de-DE", Strings = new() { ["Hello"] = "Hallo" } }, identity);
             Assert.True(result.Success, result.Error);
         }
