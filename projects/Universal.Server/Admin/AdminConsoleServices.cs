@@ -5,6 +5,8 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using PowerShellUniversal.Platform;
 using PowerShellUniversal;
 using Universal.Server.Middleware;
 using Universal.Server.Services.Admin;
@@ -36,6 +38,13 @@ internal static class AdminConsoleServices
         services.AddSingleton<AdminTerminalGates>();
         services.AddSingleton<AdminManagementWriteGate>();
         services.AddSingleton<PortalPageSessionManager>();
+        // Model services of parts not in this build yet: their calls answer Unimplemented.
+        services.TryAddTransient<IModelService<PortalPage>, NotJoinedModelService<PortalPage>>();
+        services.TryAddTransient<IModelService<PortalComponent>, NotJoinedModelService<PortalComponent>>();
+        services.TryAddTransient<IModelService<Dashboard>, NotJoinedModelService<Dashboard>>();
+        services.TryAddTransient<IModelService<PowerShellUniversal.Models.Intelligence.AiAgent>, NotJoinedModelService<PowerShellUniversal.Models.Intelligence.AiAgent>>();
+        services.TryAddTransient<IModelService<PowerShellUniversal.Models.Intelligence.AiTool>, NotJoinedModelService<PowerShellUniversal.Models.Intelligence.AiTool>>();
+        services.TryAddTransient<IModelService<PowerShellUniversal.Models.Intelligence.McpServer>, NotJoinedModelService<PowerShellUniversal.Models.Intelligence.McpServer>>();
         // Who made a change (the git, settings, logging and authentication services' audit scopes).
         services.AddSingleton<PowerShellUniversal.IAuditContextAccessor, PowerShellUniversal.AuditContextAccessor>();
         services.AddHostedService<PortalSessionHosting>();

@@ -28,4 +28,24 @@ public class ConsoleServiceTests
         var results = await console.SearchConsoleAsync(new SearchConsoleRequest());
         Assert.Contains(results.Groups.SelectMany(group => group.Items), item => item.Title == "Greeting.ps1");
     }
+
+    [Fact]
+    public async Task TheCallersAppTokensAreListedPageByPageWithAContinuationToken()
+    {
+        await using var server = await AdminServer.StartAsync();
+        var token = await server.GrantTokenAsync("admin", "Administrator");
+        await server.GrantTokenAsync("admin", "Reader");
+        await server.GrantTokenAsync("admin", "Reader");
+        await server.GrantTokenAsync("other", "Reader");
+
+        var console = new ConsoleService.ConsoleServiceClient(server.Channel(token));
+        var first = await console.ListUserTokensAsync(new UserTokensRequest { Page = 1, PageSize = 2 });
+        Assert.Equal(2, first.Tokens.Count);
+        Assert.Equal(3, first.Page.TotalCount);
+        Assert.Equal("2", first.Page.ContinuationToken);
+
+        var last = await console.ListUserTokensAsync(new UserTokensRequest { Page = 2, PageSize = 2 });
+        Assert.Single(last.Tokens);
+        Assert.Equal("", last.Page.ContinuationToken);
+    }
 }

@@ -121,10 +121,10 @@ public class AuthenticationMethodService : IModelService<AuthenticationMethod>
             var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
 
             // If this is Azure AD and no client secret is set
-            if (item.Type == AuthenticationMethodType.AzureAD && string.IsNullOrEmpty(item.ClientSecret))
+            if (item.Type == AuthenticationMethodType.OpenIDConnect && string.IsNullOrEmpty(item.ClientSecret))
             {
                 // Use the existing client secret
-                var existing = database.AuthenticationMethods.Where(m => m.Type == AuthenticationMethodType.AzureAD).FirstOrDefault();
+                var existing = database.AuthenticationMethods.Where(m => m.Type == AuthenticationMethodType.OpenIDConnect).FirstOrDefault();
 
                 if (existing is not null)
                 {
@@ -133,7 +133,7 @@ public class AuthenticationMethodService : IModelService<AuthenticationMethod>
             }
 
             // If this is Azure AD, and this is using an implicit grant
-            if (item.Type == AuthenticationMethodType.AzureAD)
+            if (item.Type == AuthenticationMethodType.OpenIDConnect)
             {
                 // We do not want to save the token. We will just use the existing $User or access token
                 if (item.ResponseType?.Contains("code") == true)
@@ -199,6 +199,7 @@ public class AuthenticationMethodService : IModelService<AuthenticationMethod>
     }
 }
 
+/* Older copy of 011's AuthenticationMethodsConfigurationScript, which is the one built.
 public class AuthenticationMethodsConfigurationScript : ConfigurationScript<AuthenticationMethod>
 {
     /// <summary>
@@ -266,3 +267,4 @@ New-PSUAuthenticationResult -ErrorMessage 'Bad username or password'
         return Database.AuthenticationMethods.ToArray();
     }
 }
+*/

@@ -160,6 +160,15 @@ namespace Universal.Server.Services.Admin
                     LastUsed = token.LastUsed == null ? null : AdminGrpc.Timestamp(token.LastUsed.Value),
                     Role = token.Role ?? ""
                 }));
+                // A continuation token is issued only while rows remain past this page. With 45
+                // matches, page 2 at size 20 ends at row 40, so the token is "3"; page 3 ends at
+                // 45 and gets an empty token.
+                response.Page = new Daldevel.PowerShellUniversal.Admin.V1.PageInfo
+                {
+                    TotalCount = response.TotalCount,
+                    TotalCountIsExact = true,
+                    ContinuationToken = (page - 1) * size + response.Tokens.Count < response.TotalCount ? (page + 1).ToString() : "",
+                };
                 return Task.FromResult(response);
             });
         }
