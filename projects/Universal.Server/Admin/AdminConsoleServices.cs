@@ -38,13 +38,9 @@ internal static class AdminConsoleServices
         services.AddSingleton<AdminTerminalGates>();
         services.AddSingleton<AdminManagementWriteGate>();
         services.AddSingleton<PortalPageSessionManager>();
-        // Model services of parts not in this build yet: their calls answer Unimplemented.
+        // Portal page and widget model services, whose part is not in this build yet: their calls answer Unimplemented.
         services.TryAddTransient<IModelService<PortalPage>, NotJoinedModelService<PortalPage>>();
         services.TryAddTransient<IModelService<PortalComponent>, NotJoinedModelService<PortalComponent>>();
-        services.TryAddTransient<IModelService<Dashboard>, NotJoinedModelService<Dashboard>>();
-        services.TryAddTransient<IModelService<PowerShellUniversal.Models.Intelligence.AiAgent>, NotJoinedModelService<PowerShellUniversal.Models.Intelligence.AiAgent>>();
-        services.TryAddTransient<IModelService<PowerShellUniversal.Models.Intelligence.AiTool>, NotJoinedModelService<PowerShellUniversal.Models.Intelligence.AiTool>>();
-        services.TryAddTransient<IModelService<PowerShellUniversal.Models.Intelligence.McpServer>, NotJoinedModelService<PowerShellUniversal.Models.Intelligence.McpServer>>();
         // Who made a change (the git, settings, logging and authentication services' audit scopes).
         services.AddSingleton<PowerShellUniversal.IAuditContextAccessor, PowerShellUniversal.AuditContextAccessor>();
         services.AddHostedService<PortalSessionHosting>();

@@ -5,9 +5,9 @@ using PowerShellUniversal.Platform;
 namespace Universal.Server.Services.Admin;
 
 /// <summary>
-/// Stands for a model service whose part is not in this build yet (portal pages and widgets, apps,
-/// AI agents, tools and MCP servers), so that the admin services that take one are still built:
-/// each call of it answers Unimplemented. The part's own [Service] registration replaces it.
+/// Stands for a model service whose part is not in this build yet (portal pages and widgets), so
+/// that the admin services that take one are still built: each call of it answers Unimplemented.
+/// The part's own [Service] registration replaces it.
 /// </summary>
 internal sealed class NotJoinedModelService<T> : IModelService<T> where T : IModel
 {

@@ -85,30 +85,3 @@ public class EndpointMutationService(IDatabase database, IModelService<Endpoint>
             ? item.ScriptBlock ?? ""
             : await files.ReadAllTextAsync(paths.GetEndpointPath(item));
 }
-
-/// <summary>
-/// Branding is one record: a stored one is replaced by the callback's value, else the value is
-/// inserted. The write goes through the branding model service where the server has one (it
-/// writes the configuration file), else to the database alone.
-/// </summary>
-[Service(typeof(IBrandingMutationService), ServiceLifetime.Transient, RequiresDatabase = true)]
-public class BrandingMutationService(IDatabase database, IServiceProvider services) : IBrandingMutationService
-{
-    private static readonly SemaphoreSlim Gate = new(1, 1);
-
-    public Task<Branding> UpdateAsync(Func<Branding, CancellationToken, Task<Branding>> prepareAsync, CancellationToken cancellationToken) =>
-        ModelMutation.RunAsync(Gate, async () =>
-        {
-            var current = database.Get<Branding>().FirstOrDefault() ?? new Branding();
-            var updated = await prepareAsync(current, cancellationToken) ?? throw new ArgumentNullException(nameof(prepareAsync));
-            updated.Id = current.Id;
-            if (services.GetService<IModelService<Branding>>() is { } brandings)
-                return updated.Id == 0
-                    ? await brandings.CreateAsync(new ModelOperationContext<Branding>(updated))
-                    : await brandings.UpdateAsync(new ModelOperationContext<Branding>(updated));
-            if (updated.Id == 0)
-                return await database.InsertAsync(updated);
-            await database.UpdateAsync(updated);
-            return updated;
-        }, cancellationToken);
-}
