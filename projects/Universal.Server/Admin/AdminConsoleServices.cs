@@ -5,8 +5,6 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
-using PowerShellUniversal.Platform;
 using PowerShellUniversal;
 using Universal.Server.Middleware;
 using Universal.Server.Services.Admin;
@@ -38,9 +36,6 @@ internal static class AdminConsoleServices
         services.AddSingleton<AdminTerminalGates>();
         services.AddSingleton<AdminManagementWriteGate>();
         services.AddSingleton<PortalPageSessionManager>();
-        // Portal page and widget model services, whose part is not in this build yet: their calls answer Unimplemented.
-        services.TryAddTransient<IModelService<PortalPage>, NotJoinedModelService<PortalPage>>();
-        services.TryAddTransient<IModelService<PortalComponent>, NotJoinedModelService<PortalComponent>>();
         // Who made a change (the git, settings, logging and authentication services' audit scopes).
         services.AddSingleton<PowerShellUniversal.IAuditContextAccessor, PowerShellUniversal.AuditContextAccessor>();
         services.AddHostedService<PortalSessionHosting>();
