@@ -126,7 +126,8 @@ namespace UniversalAutomation
             else
             {
                 // Variables are created ReadOnly, so they describe the current connection rather
-                // than being meant for edits.
+                // than being meant for edits; those of an earlier connection are removed first.
+                InvokeCommand.InvokeScript(false, ScriptBlock.Create("Remove-Variable -Name DefaultAppToken, DefaultComputerName, DefaultCredential, DefaultUseDefaultCredentials -Force -ErrorAction SilentlyContinue"), null);
                 SessionState.PSVariable.Set(new PSVariable("DefaultComputerName", ComputerName, ScopedItemOptions.ReadOnly));
                 SessionState.PSVariable.Set(new PSVariable("DefaultAppToken", appToken, ScopedItemOptions.ReadOnly));
                 SessionState.PSVariable.Set(new PSVariable("DefaultUseDefaultCredentials", UseDefaultCredentials.IsPresent, ScopedItemOptions.ReadOnly));

@@ -163,6 +163,9 @@ public class JobProcessManager : IJobProcessManager
 
     public void Kill(ChildProcess childProcess)
     {
+        // A proxy running in-process (no child started) has no process to end.
+        if (childProcess == null)
+            return;
         try
         {
             var process = _processes.TryGetValue(childProcess.ProcessId, out var known) ? known : Process.GetProcessById(childProcess.ProcessId);

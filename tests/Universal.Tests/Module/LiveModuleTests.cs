@@ -50,6 +50,7 @@ namespace Universal.Tests.Module
             using (shell)
             {
                 Assert.Equal(true, Run(shell, "Test-PSUServerConnection").Single());
+                Assert.IsType<UserInfo>(Run(shell, "Connect-PSUServer -ComputerName $Url -AppToken $Token -Scope Runspace").Single());
                 Run(shell, "Disconnect-PSUServer");
                 Assert.Equal(false, Run(shell, "Test-PSUServerConnection").Single());
 

@@ -14,8 +14,9 @@ public class SecretVariableTests
     private static readonly Dictionary<string, string> Repository = new()
     {
         [".universal/variables.ps1"] = "New-PSUVariable -Name 'Greeting' -Value 'hello'\n",
-        [".universal/scripts.ps1"] = "New-PSUScript -Name 'secret.ps1' -Path 'secret.ps1'\n",
-        ["secret.ps1"] = "param($Key) \"Length: $($Key.Length)\""
+        [".universal/scripts.ps1"] = "New-PSUScript -Name 'secret.ps1' -Path 'secret.ps1'\nNew-PSUScript -Name 'drive.ps1' -Path 'drive.ps1'\n",
+        ["secret.ps1"] = "param($Key) \"Length: $($Key.Length)\"",
+        ["drive.ps1"] = "\"Drive: $($Secret:ApiKey.Length)\""
     };
 
     /// <summary>
@@ -92,5 +93,19 @@ public class SecretVariableTests
         Assert.Contains(output, m => m.Message.Contains("Length: 12"));
         var imported = await server.App.Services.GetRequiredService<IPublicSecretManagerService>().ImportSecrets();
         Assert.Contains(imported, m => m.Name == "ApiKey" && m.Vault == "Database");
+    }
+
+    [Fact]
+    public async Task AJobReadsASecretVariableFromTheSecretDrive()
+    {
+        await using var server = await ConfigurationServer.StartAsync(Repository);
+        await CreateSecretAsync(server, "ApiKey", "TopSecret123");
+        var database = server.App.Services.GetRequiredService<IDatabase>();
+
+        var job = await database.GetTable<Job>().InsertAsync(new Job { ScriptFullPath = "drive.ps1", Environment = "PowerShell 7", CreatedTime = DateTime.UtcNow, Type = JobType.Script });
+        using (var scope = server.App.Services.CreateScope()) await scope.ServiceProvider.GetRequiredService<JobDispatcher>().Execute(job.Id);
+        for (var i = 0; i < 240 && !(await database.GetTable<Job>().GetAsync(job.Id)).Status.IsFinished(); i++) await Task.Delay(250);
+
+        Assert.Contains(database.GetTable<JobOutput>().Where(m => m.JobId == job.Id).ToArray(), m => m.Message.Contains("Drive: 12"));
     }
 }

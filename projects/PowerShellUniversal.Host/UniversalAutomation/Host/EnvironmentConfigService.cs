@@ -30,6 +30,14 @@ namespace UniversalAutomation.Host
                 initialSessionState.ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Bypass;
             }
 
+            // The bundled Universal module (PSUModulePath in the host, Modules beside the server) is in every
+            // runspace: its cmdlets (New-PSUAuthenticationResult in authentication.ps1...) and its Secret: drive.
+            var universalModule = Path.Combine(Environment.GetEnvironmentVariable("PSUModulePath") ?? Path.Combine(AppContext.BaseDirectory, "Modules"), "Universal", "Universal.psd1");
+            if (File.Exists(universalModule))
+            {
+                initialSessionState.ImportPSModule(universalModule);
+            }
+
             if (environment != null)
             {
                 AddModulePaths(environment, logger);
