@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace PowerShellUniversal.Configuration;
 
-[Service(typeof(IUserSessionService))]
+[Service(typeof(IUserSessionService), Microsoft.Extensions.DependencyInjection.ServiceLifetime.Scoped, true)]
 public class UserSessionGrpcService : IUserSessionService
 {
     private readonly IDatabase _database;

@@ -9,7 +9,7 @@ namespace PowerShellUniversal.Configuration;
 /// Read-only model service. Create, update and delete always throw NotSupportedException, so only
 /// the read permission grants access to anything.
 /// </summary>
-[Service(typeof(IModelService<UserSession>))]
+[Service(typeof(IModelService<UserSession>), Microsoft.Extensions.DependencyInjection.ServiceLifetime.Scoped, true)]
 public class UserSessionService : IModelService<UserSession>
 {
     private readonly IDatabase _database;

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -134,6 +135,20 @@ namespace Universal.Tests.Module
 
                 Run(shell, "Get-PSULicense | Remove-PSULicense");
                 Assert.Empty(Run(shell, "Get-PSULicense"));
+            }
+        }
+
+        [Fact]
+        public async Task UserSessionsAreListedAndReadById()
+        {
+            var (server, shell) = await ConnectAsync();
+            await using (server)
+            using (shell)
+            {
+                var session = await server.App.Services.GetRequiredService<IDatabase>().GetTable<UserSession>().InsertAsync(new UserSession { UserName = "carol", Source = "Browser", ComputerName = "pc1", ConnectedTime = DateTime.UtcNow });
+
+                Assert.Equal(new object[] { "carol" }, Run(shell, "Get-PSUUserSession -UserName carol | ForEach-Object UserName"));
+                Assert.Equal("pc1", Assert.IsType<UserSession>(Run(shell, $"Get-PSUUserSession -Id {session.Id}").Single()).ComputerName);
             }
         }
     }
