@@ -131,7 +131,7 @@ public sealed partial class PtyTerminalManager : IPtyTerminalManager, IHostedSer
                 ? authentication.CreateContext(start.Identity, new[] { "Administrator" }, new[] { ".*" })
                 : authentication.CreateContext(start.SecurityContext)
                     ?? throw new UnauthorizedAccessException("Terminal caller context is required.");
-            var config = await environments.GetEnvironmentConfigAsync(executionEnvironment: environment).ConfigureAwait(false);
+            var config = await environments.GetEnvironmentConfigAsync(null, environment).ConfigureAwait(false);
             config.ServerPath = Path.GetDirectoryName(typeof(PtyTerminalManager).Assembly.Location)
                 ?? throw new InvalidOperationException("Server directory is unavailable.");
             config.Variables.Add(new Variable { Name = "PSUURL", Value = PSSerializer.Serialize(apiUrl.GetApiUrl()) });
@@ -164,7 +164,7 @@ public sealed partial class PtyTerminalManager : IPtyTerminalManager, IHostedSer
                 BootstrapScript = Path.Combine(config.ServerPath, "Modules", "Universal", "PtyTerminal.ps1"), Executable = executable
             };
             // The bundled host needs this flag to run as a shell instead of a job host.
-            if (Path.GetFileNameWithoutExtension(startRequest.Executable).Equals("PowerShellUniversal.Host", StringComparison.OrdinalIgnoreCase))
+            if (Path.GetFileName(startRequest.Executable) is var file && (file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? file[..^4] : file).Equals("PowerShellUniversal.Host", StringComparison.OrdinalIgnoreCase))
                 startRequest.ArgumentPrefix = new[] { "--ptyShell" };
             session = new Session(info, context.Id, definition?.Name, _shutdown.Token);
             var credentialName = definition?.Credential ?? environment.Credential;

@@ -112,6 +112,8 @@ public class Program
         // the job chain; the Hangfire server works this node's queue and the default one; the
         // integrated gRPC host child processes call back on (IClient.InstancePort).
         builder.Services.AddAutomationServices(configuration, pluginService);
+        // PTY terminals (PtyTerminalManager behind the admin terminal service).
+        builder.Services.AddTerminalServices();
         builder.Services.AddHangfireServer(options => options.Queues = new[] { new NodeNameService(configuration).GetQueueName(), "default" });
         builder.Services.AddSingleton<IntegratedClient>();
         builder.Services.AddSingleton<IClient>(services => services.GetRequiredService<IntegratedClient>());

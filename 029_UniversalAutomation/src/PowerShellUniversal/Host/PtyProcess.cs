@@ -105,7 +105,8 @@ namespace PowerShellUniversal.Host
                 {
                     App = options.Executable,
                     CommandLine = arguments.ToArray(),
-                    Cwd = options.WorkingDirectory,
+                    // Without a file root the shell starts where the server runs.
+                    Cwd = string.IsNullOrEmpty(options.WorkingDirectory) ? Environment.CurrentDirectory : options.WorkingDirectory,
                     Cols = options.Columns,
                     Rows = options.Rows,
                     Name = "xterm-256color",
