@@ -114,6 +114,8 @@ public class Program
         builder.Services.AddAutomationServices(configuration, pluginService);
         // C# endpoints (027, the CSharpLang experimental feature): compiled and run by ApiService.
         builder.Services.AddSingleton<CSharpExecutionService>();
+        // PTY terminals (PtyTerminalManager behind the admin terminal service).
+        builder.Services.AddTerminalServices();
         builder.Services.AddHangfireServer(options => options.Queues = new[] { new NodeNameService(configuration).GetQueueName(), "default" });
         builder.Services.AddSingleton<IntegratedClient>();
         builder.Services.AddSingleton<IClient>(services => services.GetRequiredService<IntegratedClient>());
