@@ -188,6 +188,14 @@ namespace UniversalDashboard.Services
             runspace.Open();
             _all[runspace.InstanceId] = (runspace, _generation);
 
+            // The Universal module imported into every host runspace has a New-UDPage of its own; the app
+            // cmdlets are imported after it so that an app script gets this framework's.
+            using (var appCommands = PowerShell.Create())
+            {
+                appCommands.Runspace = runspace;
+                appCommands.AddCommand("Import-Module").AddParameter("Assembly", typeof(UniversalDashboard.Commands.AppCommands).Assembly).Invoke();
+            }
+
             if (!string.IsNullOrWhiteSpace(_moduleContent))
             {
                 using var powerShell = PowerShell.Create();
