@@ -151,5 +151,20 @@ namespace Universal.Tests.Module
                 Assert.Equal("pc1", Assert.IsType<UserSession>(Run(shell, $"Get-PSUUserSession -Id {session.Id}").Single()).ComputerName);
             }
         }
+
+        [Fact]
+        public async Task AScheduleIsMadeForAScriptWithParametersOverTheServersRoutes()
+        {
+            var (server, shell) = await ConnectAsync();
+            await using (server)
+            using (shell)
+            {
+                Run(shell, "New-PSUScript -Name greet.ps1 -ScriptBlock { param($Who) \"Hi $Who\" } | Out-Null");
+                var schedule = Assert.IsType<Schedule>(Run(shell, "New-PSUSchedule -Script (Get-PSUScript -Name greet.ps1) -Cron '0 * * * *' -Name greet -Who Ann").Single());
+
+                Assert.Equal("0 * * * *", schedule.Cron);
+                Assert.Equal(new object[] { "Who" }, Run(shell, "(Get-PSUSchedule -Name greet).Parameters | ForEach-Object Name"));
+            }
+        }
     }
 }

@@ -1,0 +1,78 @@
+using Microsoft.AspNetCore.Mvc;
+using PowerShellUniversal.Automation;
+
+namespace PowerShellUniversal.Api;
+
+/// <summary>
+/// The script routes the Universal module's HTTP client calls (InternalHttpClient): a script's
+/// parameters (New-PSUSchedule, New-PSUHotKey...) and its tags, answered from the script table
+/// with the same parser the public client uses.
+/// </summary>
+[ApiController]
+[Route("api/v1/script")]
+public class ScriptController : ControllerBase
+{
+    private readonly IDatabase _database;
+    private readonly IPublicClient _publicClient;
+
+    public ScriptController(IDatabase database, IPublicClient publicClient)
+    {
+        _database = database;
+        _publicClient = publicClient;
+    }
+
+    [HttpGet("{id:long}/parameter")]
+    [Permission("automation.scripts", "read")]
+    public async Task<ActionResult<IEnumerable<ScriptParameter>>> GetParameters(long id)
+    {
+        var script = _database.Scripts.FirstOrDefault(m => m.Id == id);
+        if (script == null) return NotFound();
+        return Ok(await _publicClient.GetScriptParameters(script));
+    }
+
+    [HttpGet("{id:long}/tag")]
+    [Permission("automation.scripts", "read")]
+    public ActionResult<IEnumerable<Tag>> GetTags(long id)
+    {
+        var script = _database.Scripts.FirstOrDefault(m => m.Id == id);
+        if (script == null) return NotFound();
+        var names = script.Tags ?? new List<string>();
+        return Ok(_database.GetTable<Tag>().ToArray().Where(m => names.Contains(m.Name)).ToArray());
+    }
+}
+
+/// <summary>
+/// The job routes of the module's HTTP client (Get-PSUJobFeedback, Get-PSUJobParameter,
+/// Get-PSUJobOutput): the job is named by its id or its run id, as JobIdRequest.GetId() writes it.
+/// </summary>
+[ApiController]
+[Route("api/v1/job")]
+public class JobController : ControllerBase
+{
+    private readonly IJobDataService _jobDataService;
+
+    public JobController(IJobDataService jobDataService)
+    {
+        _jobDataService = jobDataService;
+    }
+
+    private static JobIdRequest ToRequest(string id) => long.TryParse(id, out var value)
+        ? new JobIdRequest { Id = value }
+        : new JobIdRequest { RunId = Guid.TryParse(id, out var runId) ? runId : Guid.Empty };
+
+    [HttpGet("{id}/feedback")]
+    [Permission("automation.jobs", "read")]
+    public async Task<IEnumerable<JobFeedback>> GetFeedback(string id) => (await _jobDataService.GetJobFeedback(ToRequest(id))).Value ?? Array.Empty<JobFeedback>();
+
+    [HttpGet("{id}/parameter")]
+    [Permission("automation.jobs", "read")]
+    public async Task<IEnumerable<JobParameter>> GetParameters(string id) => await _jobDataService.GetJobParameter(ToRequest(id));
+
+    [HttpGet("{id}/log")]
+    [Permission("automation.jobs", "read")]
+    public async Task<ActionResult<JobLog>> GetLog(string id)
+    {
+        var log = (await _jobDataService.GetJobLog(ToRequest(id))).Value;
+        return log == null ? NotFound() : Ok(log);
+    }
+}
