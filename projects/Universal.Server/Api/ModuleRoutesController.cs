@@ -1,12 +1,14 @@
 using Microsoft.AspNetCore.Mvc;
 using PowerShellUniversal.Automation;
+using PowerShellUniversal.Platform;
 
 namespace PowerShellUniversal.Api;
 
 /// <summary>
 /// The script routes the Universal module's HTTP client calls (InternalHttpClient): a script's
 /// parameters (New-PSUSchedule, New-PSUHotKey...) and its tags, answered from the script table
-/// with the same parser the public client uses.
+/// with the same parser the public client uses; Add-/Remove-PSUScriptTag (RestService) save the
+/// script's tag names through the script model service.
 /// </summary>
 [ApiController]
 [Route("api/v1/script")]
@@ -14,11 +16,13 @@ public class ScriptController : ControllerBase
 {
     private readonly IDatabase _database;
     private readonly IPublicClient _publicClient;
+    private readonly IModelService<Script> _scripts;
 
-    public ScriptController(IDatabase database, IPublicClient publicClient)
+    public ScriptController(IDatabase database, IPublicClient publicClient, IModelService<Script> scripts)
     {
         _database = database;
         _publicClient = publicClient;
+        _scripts = scripts;
     }
 
     [HttpGet("{id:long}/parameter")]
@@ -39,11 +43,34 @@ public class ScriptController : ControllerBase
         var names = script.Tags ?? new List<string>();
         return Ok(_database.GetTable<Tag>().ToArray().Where(m => names.Contains(m.Name)).ToArray());
     }
+
+    [HttpPost("{id:long}/tag")]
+    [Permission("automation.scripts", "update")]
+    public async Task<IActionResult> AddTag(long id, Tag tag)
+    {
+        var script = await _scripts.Get(new LongRequest(id));
+        if (script == null) return NotFound();
+        script.Tag = (script.Tags ?? new List<string>()).Append(tag.Name).Distinct();
+        await _scripts.UpdateAsync(script);
+        return Ok();
+    }
+
+    [HttpDelete("{id:long}/tag/{tagId:long}")]
+    [Permission("automation.scripts", "update")]
+    public async Task<IActionResult> RemoveTag(long id, long tagId)
+    {
+        var script = await _scripts.Get(new LongRequest(id));
+        var tag = _database.GetTable<Tag>().FirstOrDefault(m => m.Id == tagId);
+        if (script == null || tag == null) return NotFound();
+        script.Tag = (script.Tags ?? new List<string>()).Where(m => m != tag.Name);
+        await _scripts.UpdateAsync(script);
+        return Ok();
+    }
 }
 
 /// <summary>
 /// The job routes of the module's HTTP client (Get-PSUJobFeedback, Get-PSUJobParameter,
-/// Get-PSUJobOutput): the job is named by its id or its run id, as JobIdRequest.GetId() writes it.
+/// Get-PSUJobOutput over the HTTP client): the job is named by its id or its run id, as JobIdRequest.GetId() writes it.
 /// </summary>
 [ApiController]
 [Route("api/v1/job")]
@@ -66,7 +93,7 @@ public class JobController : ControllerBase
 
     [HttpGet("{id}/parameter")]
     [Permission("automation.jobs", "read")]
-    public async Task<IEnumerable<JobParameter>> GetParameters(string id) => await _jobDataService.GetJobParameter(ToRequest(id));
+    public async Task<IEnumerable<JobParameter>> GetParameters(string id) => await _jobDataService.GetJobParameter(ToRequest(id)) ?? Array.Empty<JobParameter>();
 
     [HttpGet("{id}/log")]
     [Permission("automation.jobs", "read")]
