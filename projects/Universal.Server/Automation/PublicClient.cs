@@ -148,15 +148,7 @@ public class PublicClient : IPublicClient
     [Permission("platform.cache", "create")]
     public ValueTask SetCacheItem(CacheItem cacheItem)
     {
-        var options = new MemoryCacheEntryOptions();
-        if (!string.IsNullOrEmpty(cacheItem.SlidingExpiration))
-            options.SlidingExpiration = TimeSpan.Parse(cacheItem.SlidingExpiration);
-        else if (!string.IsNullOrEmpty(cacheItem.AbsoluteExpiration))
-            options.AbsoluteExpiration = DateTimeOffset.Parse(cacheItem.AbsoluteExpiration);
-        else if (!string.IsNullOrEmpty(cacheItem.AbsoluteExpirationRelativeToNow))
-            options.AbsoluteExpirationRelativeToNow = TimeSpan.Parse(cacheItem.AbsoluteExpirationRelativeToNow);
-
-        Get<IMemoryCache>().Set(cacheItem.Key, cacheItem.Value, options);
+        Get<ICacheService>().SetCacheData(cacheItem);
         return ValueTask.CompletedTask;
     }
 
