@@ -40,7 +40,7 @@ internal sealed class AgentEditBuiltInToolBuilder
             {
                 Name = name ?? GetToolName(method),
                 Description = description ?? GetToolDescription(method),
-                ConfigureParameterBinding = configureParameterBinding,
+                ConfigureParameterBinding = configureParameterBinding == null ? null : parameter => configureParameterBinding(parameter) ?? default,
                 ExcludeResultSchema = true,
                 MarshalResult = MarshalResult
             });

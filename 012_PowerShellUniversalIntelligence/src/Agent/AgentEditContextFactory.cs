@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Microsoft.AspNetCore.Http;
-using PowerShellUniversal.Intelligence.Editing;
-using PSUStaticFiles.Models;
 
 namespace PowerShellUniversal.Intelligence.Agent
 {

@@ -6,7 +6,7 @@ using Microsoft.Extensions.AI;
 using PowerShellUniversal.Services;
 using UniversalAutomation;
 
-namespace PowerShellUniversal.Intelligence.AgentEdit;
+namespace PowerShellUniversal.Intelligence.Agent;
 
 /// <summary>
 /// Builds the AgentEditContext for a resource, identified by its type and identifier, under the

@@ -45,9 +45,13 @@ namespace Universal.Server.Services.Admin
         /// include one of the user's, and its read permission (if any) is granted.
         /// </summary>
         internal static bool HasAvailableAgents(IDatabase database, IPermissionHandler permissions, string identity, string[] userPermissions, string[] roles) =>
-            database.Get<AiAgent>().Any(agent => agent.AvailableInChat
+            database.Get<AiAgent>().Any(agent => IsAvailable(agent, permissions, identity, userPermissions, roles));
+
+        /// <summary>Whether this agent is offered in chat to the user.</summary>
+        internal static bool IsAvailable(AiAgent agent, IPermissionHandler permissions, string identity, string[] userPermissions, string[] roles) =>
+            agent.AvailableInChat
                 && (agent.Roles is not { Count: > 0 } || agent.Roles.Intersect(roles, StringComparer.OrdinalIgnoreCase).Any())
-                && (string.IsNullOrWhiteSpace(agent.ReadPermission) || permissions.IsAuthorized(identity, userPermissions, agent.ReadPermission)));
+                && (string.IsNullOrWhiteSpace(agent.ReadPermission) || permissions.IsAuthorized(identity, userPermissions, agent.ReadPermission));
     }
 
     /// <summary>Time helpers of the home dashboard charts.</summary>

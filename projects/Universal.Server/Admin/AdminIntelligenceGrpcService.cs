@@ -20,8 +20,9 @@ namespace Universal.Server.Services.Admin;
 /// IntelligenceService over the AI model services: agents ("intelligence.agents"), tools
 /// ("intelligence.tools") and MCP servers ("intelligence.mcpservers") are listed, read, created,
 /// updated and deleted, and the options of their forms given. Every call is refused while the AI
-/// features are switched off in the settings. Chat, prompts and conversations need a language
-/// model provider and are not served here, so they answer Unimplemented.
+/// features are switched off in the settings. The console's chat goes to IAgentEditService, about
+/// the resource of the console page it was opened on; stored conversations and prompts answer
+/// Unimplemented.
 /// </summary>
 internal sealed class AdminIntelligenceGrpcService(
     IModelService<AgentModel> agents,
@@ -32,7 +33,8 @@ internal sealed class AdminIntelligenceGrpcService(
     IConfigurationService configuration,
     IGitSyncService gitSync,
     IGitSettingsService gitSettings,
-    INodeNameService nodeName) : IntelligenceService.IntelligenceServiceBase
+    INodeNameService nodeName,
+    IAgentEditService agentEdit) : IntelligenceService.IntelligenceServiceBase
 {
     private const string Agents = "intelligence.agents";
     private const string Tools = "intelligence.tools";
@@ -185,6 +187,95 @@ internal sealed class AdminIntelligenceGrpcService(
 
     public override Task<DeleteResourceResponse> DeleteMcpServer(DeleteResourceRequest request, ServerCallContext context) =>
         DeleteAsync(servers, request, Servers, server => server.ReadOnly, context);
+
+    public override Task<AdminChatOptions> GetChatOptions(AdminChatRequest request, ServerCallContext context) =>
+        Task.FromResult(ChatOptions(request, context, false));
+
+    public override Task<AdminChatOptions> SelectChatAgent(AdminChatRequest request, ServerCallContext context) =>
+        Task.FromResult(ChatOptions(request, context, true));
+
+    /// <summary>
+    /// Sends the prompt to the chosen agent and streams what it does: a status, each tool call and
+    /// result, then its answer ("ResponseChunk"); a failure ends the stream with an "Error" update.
+    /// </summary>
+    public override async Task SendChat(AdminChatRequest request, IServerStreamWriter<AdminChatUpdate> responseStream, ServerCallContext context)
+    {
+        var options = ChatOptions(request, context, !string.IsNullOrWhiteSpace(request.AgentName));
+        if (!options.Enabled) throw new RpcException(new Status(StatusCode.FailedPrecondition, options.DisabledMessage));
+        if (string.IsNullOrWhiteSpace(request.Prompt)) throw AdminGrpc.Invalid();
+        var user = context.GetHttpContext().User;
+        var conversationId = string.IsNullOrWhiteSpace(request.ConversationId) ? Guid.NewGuid().ToString("N") : request.ConversationId;
+        var edit = new AgentEditRequest
+        {
+            UserIdentityName = user.Identity?.Name,
+            UserRoles = user.GetRoles().ToList(),
+            UserPermissions = user.FindAll("PSUPermission").Select(claim => claim.Value).ToList(),
+            IsAuthenticated = true,
+            AgentName = options.SelectedAgent,
+            ResourceType = options.ResourceType,
+            ResourceIdentifier = options.ResourceIdentifier,
+            Prompt = request.Prompt,
+        };
+        Task Write(AdminChatUpdate update, CancellationToken cancellationToken)
+        {
+            update.ConversationId = conversationId;
+            update.Timestamp = Google.Protobuf.WellKnownTypes.Timestamp.FromDateTime(DateTime.UtcNow);
+            return responseStream.WriteAsync(update, cancellationToken);
+        }
+
+        try
+        {
+            await agentEdit.SendStreamingAsync(edit, (update, cancellationToken) => Write(new AdminChatUpdate
+            {
+                Kind = update.Kind.ToString(),
+                Message = update.Text ?? "",
+                ToolCallId = update.ToolCallId ?? "",
+                ToolName = update.ToolName ?? "",
+                ArgumentsJson = update.ArgumentsJson ?? "",
+                ReloadedResource = update.Kind == AgentEditUpdateKind.ToolResult && update.ToolName == "reload_resource",
+            }, cancellationToken), context.CancellationToken);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            await Write(new AdminChatUpdate { Kind = "Error", ErrorMessage = ex.Message }, context.CancellationToken);
+        }
+    }
+
+    /// <summary>
+    /// The agents offered in chat to the caller, the one chosen (the asked one, else the first)
+    /// and the resource of the console page at the request's path: the catalog page whose route
+    /// the path starts with gives the type, the rest of the path the identifier
+    /// ("/admin/portal/components/Clock" is "portal.components" "Clock").
+    /// </summary>
+    private AdminChatOptions ChatOptions(AdminChatRequest request, ServerCallContext context, bool requireAgent)
+    {
+        RequireEnabled();
+        var user = context.GetHttpContext().User;
+        if (user.Identity?.IsAuthenticated != true) throw new RpcException(new Status(StatusCode.Unauthenticated, "Unauthenticated"));
+        var userPermissions = user.FindAll("PSUPermission").Select(claim => claim.Value).ToArray();
+        var roles = user.GetRoles().ToArray();
+        var available = database.Get<AgentModel>().Where(agent => AgentEditChatAvailability.IsAvailable(agent, permissions, user.Identity.Name, userPermissions, roles)).Select(agent => agent.Name).OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToList();
+        var selected = available.FirstOrDefault(name => string.Equals(name, request.AgentName?.Trim(), StringComparison.OrdinalIgnoreCase));
+        if (requireAgent && selected is null) throw AdminGrpc.Invalid("AiAgent.NotAvailableInChat");
+
+        var path = (request.Path ?? "").Split('?', '#')[0].Trim().TrimStart('.', '/').TrimEnd('/');
+        var page = PinnedMenuCatalog.All.Where(item => item.RouterLink is not null)
+            .Select(item => (Item: item, Route: item.RouterLink.TrimStart('.', '/').TrimEnd('/')))
+            .Where(item => path.Equals(item.Route, StringComparison.OrdinalIgnoreCase) || path.StartsWith(item.Route + "/", StringComparison.OrdinalIgnoreCase))
+            .OrderByDescending(item => item.Route.Length).FirstOrDefault();
+        var options = new AdminChatOptions
+        {
+            SelectedAgent = selected ?? available.FirstOrDefault() ?? "",
+            ResourceType = page.Item?.Resource ?? "",
+            ResourceIdentifier = page.Item is null ? "" : Uri.UnescapeDataString(path[page.Route.Length..].Trim('/')),
+            PageContext = page.Item?.Label ?? "",
+            Enabled = available.Count > 0,
+            DisabledMessage = available.Count > 0 ? "" : "NoChatAgents",
+        };
+        options.Agents.Add(available);
+        foreach (var icon in new[] { "robot", "send", "tool" }) if (AdminMenuIcons.TryGetPath(icon, out var iconPath)) options.Icons[icon] = iconPath;
+        return options;
+    }
 
     private void RequireEnabled()
     {

@@ -25,6 +25,11 @@ public static class IntelligenceServiceExtensions
         services.AddTransient<IMcpToolCatalog, McpToolCatalog>();
         services.AddTransient<McpHandler>();
         services.AddTransient<McpServerMiddleware>();
+        // The admin console's chat: an agent edits the resource the chat was opened on with the built-in tools.
+        services.AddTransient<PowerShellUniversal.Intelligence.Mcp.BuiltInTools>();
+        services.AddTransient<PowerShellUniversal.Intelligence.Agent.IAgentEditContextFactory, PowerShellUniversal.Intelligence.Agent.AgentEditContextFactory>();
+        services.AddTransient<PowerShellUniversal.Intelligence.Agent.IAgentEditBuiltInToolsFactory, PowerShellUniversal.Intelligence.Agent.AgentEditBuiltInToolsFactory>();
+        services.AddTransient<IAgentEditService, PowerShellUniversal.Intelligence.Agent.AgentEditService>();
         // The repository files of the agents, tools and MCP servers.
         services.AddTransient<IConfigurationScript, PowerShellUniversal.Intelligence.AgentsConfigurationScript>();
         services.AddTransient<IConfigurationScript>(provider => new ResourceConfigurationScript<AiTool>(provider, "tools.ps1"));

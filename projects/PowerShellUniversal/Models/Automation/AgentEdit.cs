@@ -15,6 +15,16 @@ namespace PowerShellUniversal.Services
         public IReadOnlyList<string> UserPermissions { get; set; } = new List<string>();
 
         public bool IsAuthenticated { get; set; }
+
+        /// <summary>The agent that answers (an agent offered in chat).</summary>
+        public string AgentName { get; set; }
+
+        /// <summary>The resource the chat was opened on, e.g. "portal.components" and "Clock".</summary>
+        public string ResourceType { get; set; }
+
+        public string ResourceIdentifier { get; set; }
+
+        public string Prompt { get; set; }
     }
 
     /// <summary>
@@ -33,5 +43,12 @@ namespace PowerShellUniversal.Services
         public AgentEditUpdateKind Kind { get; set; }
 
         public string Text { get; set; }
+
+        /// <summary>For a tool call or its result: the call's id, the tool and its arguments as JSON.</summary>
+        public string ToolCallId { get; set; }
+
+        public string ToolName { get; set; }
+
+        public string ArgumentsJson { get; set; }
     }
 }
