@@ -54,6 +54,12 @@ public sealed class BuiltInTools(
         if (string.IsNullOrWhiteSpace(command))
             return CommandHelpFormatter.FormatMissingCommand();
 
+        // The server's bundled modules (Universal) are found by name, as the API runspaces find them.
+        var modules = Path.Combine(AppContext.BaseDirectory, "Modules");
+        var modulePath = Environment.GetEnvironmentVariable("PSModulePath") ?? string.Empty;
+        if (!modulePath.Split(Path.PathSeparator).Contains(modules))
+            Environment.SetEnvironmentVariable("PSModulePath", modules + Path.PathSeparator + modulePath);
+
         var help = helpReader.GetCommandHelp(module, command.Trim());
         return help.Status switch
         {
@@ -144,10 +150,11 @@ public sealed class BuiltInTools(
     [McpServerTool(Name = "search_ant_design_controls"), Description("Finds the AntDesign Blazor components a portal widget can use, by name, with their parameters.")]
     public IEnumerable<string> SearchAntDesignControls(string query) =>
         typeof(AntDesign.Button).Assembly.GetExportedTypes()
-            .Where(m => !m.IsAbstract && !m.IsGenericTypeDefinition && typeof(Microsoft.AspNetCore.Components.ComponentBase).IsAssignableFrom(m))
+            .Where(m => !m.IsAbstract && typeof(Microsoft.AspNetCore.Components.ComponentBase).IsAssignableFrom(m))
+            .Select(m => (Name: m.Name.Split('`')[0], Type: m))
             .Where(m => string.IsNullOrWhiteSpace(query) || m.Name.Contains(query.Trim(), StringComparison.OrdinalIgnoreCase))
-            .OrderBy(m => m.Name).Take(20)
-            .Select(m => $"{m.Name}: " + string.Join(", ", m.GetProperties()
+            .OrderBy(m => m.Name.Length).ThenBy(m => m.Name).Take(20)
+            .Select(m => $"{m.Name}: " + string.Join(", ", m.Type.GetProperties()
                 .Where(p => p.IsDefined(typeof(Microsoft.AspNetCore.Components.ParameterAttribute), true))
                 .Select(p => $"{p.Name} ({p.PropertyType.Name})")))
             .ToList();
