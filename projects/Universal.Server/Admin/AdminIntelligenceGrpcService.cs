@@ -232,7 +232,7 @@ internal sealed class AdminIntelligenceGrpcService(
                 ToolCallId = update.ToolCallId ?? "",
                 ToolName = update.ToolName ?? "",
                 ArgumentsJson = update.ArgumentsJson ?? "",
-                ReloadedResource = update.Kind == AgentEditUpdateKind.ToolResult && update.ToolName == "reload_resource",
+                ReloadedResource = update.Kind == AgentEditUpdateKind.ToolResult && update.ToolName == "reload_resource" && update.Text?.StartsWith("Reloaded") == true,
             }, cancellationToken), context.CancellationToken);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
