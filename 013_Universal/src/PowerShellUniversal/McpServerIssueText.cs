@@ -25,7 +25,7 @@ internal static class McpServerIssueText
             // The marker attribute is an implementation term (IMcpTool); say it in MCP terms instead.
             McpServerIssueKind.ToolNotMcpEnabled => loc["McpServerIssueToolNotMcpEnabled", issue.Tool ?? string.Empty].Value,
             McpServerIssueKind.AuthenticationRequired => loc["McpServerIssueAuthenticationRequired", issue.Tool ?? string.Empty].Value,
-            McpServerIssueKind.RolesNotCoveredByTool => loc["McpServerIssueRolesNotCovered", issue.Tool ?? string.Empty, issue.Detail ?? string.Empty].Value,
+            McpServerIssueKind.RolesNotCovered => loc["McpServerIssueRolesNotCovered", issue.Tool ?? string.Empty, issue.Detail ?? string.Empty].Value,
             McpServerIssueKind.RolesRequireAuthentication => loc["McpServerIssueRolesRequireAuthentication"].Value,
             _ => issue.ToString(),
         };

@@ -324,6 +324,7 @@ public abstract partial class EFDatabase<T> : DatabaseBase where T : PSUDataCont
         AddTable<ProductVersion>();
         AddTable<ComputerTag>();
         AddTable<DataItem>();
+        AddTable<PersistenceSetting>();
         AddTable<AuthenticationMethod>();
         AddTable<Vault>();
         AddTable<LoggingTarget>();

@@ -437,7 +437,7 @@ namespace Universal.Server.Pages.Intelligence
             // ties under a later one. Any field other than Name or Url leaves the order unchanged.
             foreach (var sortRule in query.SortModel.Where(x => x.Direction != OrderDirection.None))
             {
-                if (sortRule.Direction == OrderDirection.Asc)
+                if (sortRule.Direction == OrderDirection.Ascending)
                 {
                     // Name and Url compare case-insensitively, so "alpha" and "Alpha" sort next to
                     // each other.

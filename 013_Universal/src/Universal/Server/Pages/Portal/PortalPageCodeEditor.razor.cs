@@ -42,7 +42,7 @@ namespace Universal.Server.Pages.Portal
             // Lookup ignores case and matches only page-type content, so a null result renders the
             // not-found view.
             _page = Database.Get<PowerShellUniversal.PortalPage>()
-                .FirstOrDefault(m => m.Name.EqualsIgnoreCase(Name) && m.Type == PowerShellUniversal.PortalContentType.Page);
+                .FirstOrDefault(m => m.Name.EqualsIgnoreCase(Name) && m.Type == PowerShellUniversal.PortalContentType.Avalonia);
         }
 
         [Inject]
