@@ -43,6 +43,10 @@ namespace Universal.Server.Pages.Portal
             // not-found view.
             _page = Database.Get<PowerShellUniversal.PortalPage>()
                 .FirstOrDefault(m => m.Name.EqualsIgnoreCase(Name) && m.Type == PowerShellUniversal.PortalContentType.Avalonia);
+            // The XAML and script of a page kept in the repository, or given by a module, are in its files.
+            if (_page != null && (_page.ReadOnly || !string.IsNullOrWhiteSpace(_page.SourceModule) || !PersistencePolicy.IsDatabase<PowerShellUniversal.PortalPage>()))
+                (_page.XamlContent, _page.PowerShellContent) = Universal.Server.Services.Admin.PortalDefinitionFiles.Read(FileService,
+                    Universal.Server.Services.Admin.PortalContentFiles.ResolveRoot(ConfigurationService.RepositoryDirectory, _page.SourceModuleBase), "pages", _page.Name);
         }
 
         [Inject]
@@ -53,5 +57,14 @@ namespace Universal.Server.Pages.Portal
 
         [Inject]
         PowerShellUniversal.IDatabase Database { get; set; } = default!;
+
+        [Inject]
+        PowerShellUniversal.Interfaces.IConfigurationPersistencePolicy PersistencePolicy { get; set; } = default!;
+
+        [Inject]
+        PowerShellUniversal.IFileService FileService { get; set; } = default!;
+
+        [Inject]
+        PowerShellUniversal.IConfigurationService ConfigurationService { get; set; } = default!;
     }
 }
