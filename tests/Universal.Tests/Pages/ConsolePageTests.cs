@@ -1,7 +1,11 @@
 using Daldevel.PowerShellUniversal.Admin.V1;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
+using PowerShellUniversal.Platform;
 using UniversalAutomation;
+using McpServer = PowerShellUniversal.Models.Intelligence.McpServer;
+using PortalPage = PowerShellUniversal.PortalPage;
+using Role = PowerShellUniversal.Role;
 using Xunit;
 
 namespace Universal.Tests.Pages;
@@ -80,6 +84,59 @@ public class ConsolePageTests
         var html = await pages.GetAsync("/admin/platform/translations");
         Assert.Contains("German", html);
         Assert.Contains("de-DE", html);
+    }
+
+    [Fact]
+    public async Task PersistenceSettingsAreListedWithWhereEachKindIsKept()
+    {
+        await using var pages = await PagesServer.StartAsync();
+        using (var scope = pages.Server.App.Services.CreateScope())
+        {
+            var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
+            await database.InsertAsync(new PersistenceSetting { Type = typeof(Role).ToString(), FileSystem = true, Database = true });
+            await database.InsertAsync(new PersistenceSetting { Type = typeof(Tag).ToString(), Database = true });
+        }
+
+        var html = await pages.GetAsync("/admin/settings/persistence");
+        Assert.Matches(new System.Text.RegularExpressions.Regex("PowerShellUniversal.Role.*File system and database", System.Text.RegularExpressions.RegexOptions.Singleline), html);
+        Assert.Matches(new System.Text.RegularExpressions.Regex("PowerShellUniversal.Tag.*Database only", System.Text.RegularExpressions.RegexOptions.Singleline), html);
+    }
+
+    [Fact]
+    public async Task McpServersAreListedWithTheirUrlToolsAndRolesUnderTheAiTabs()
+    {
+        await using var pages = await PagesServer.StartAsync();
+        using (var scope = pages.Server.App.Services.CreateScope())
+        {
+            var services = scope.ServiceProvider;
+            var identity = services.GetRequiredService<IDatabase>().Get<PowerShellUniversal.Identity>().First(m => m.Name == "admin");
+            var result = await services.GetRequiredService<IUniversalConfigurationService>().WriteAndSyncAsync(
+                new McpServer { Name = "Ops", Description = "Operations tools", Url = "team/ops", Tools = ["Greet"], Authenticated = true, Roles = ["Operator"] }, identity);
+            Assert.True(result.Success, result.Error);
+        }
+
+        var html = await pages.GetAsync("/admin/ai/mcp-servers");
+        Assert.Contains("href=\"/admin/ai/agents\"", html);
+        Assert.Matches(new System.Text.RegularExpressions.Regex("Ops.*Operations tools.*/api/v1/mcp/team/ops.*Greet.*Operator", System.Text.RegularExpressions.RegexOptions.Singleline), html);
+    }
+
+    [Fact]
+    public async Task ThePortalPageCodeEditorShowsThePagesXamlFromItsFile()
+    {
+        await using var pages = await PagesServer.StartAsync();
+        var folder = Path.Combine(pages.Server.Repository, ".universal", "portal", "pages");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "Status.axaml"), "<StackPanel xmlns=\"https://github.com/avaloniaui\"><TextBlock Text=\"{Binding Values[Greeting]}\" /></StackPanel>");
+        File.WriteAllText(Path.Combine(folder, "Status.ps1"), "function Initialize-PSUPage { $Variables['Greeting'] = 'Ready' }");
+        using (var scope = pages.Server.App.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IModelService<PortalPage>>().CreateAsync(
+                new ModelOperationContext<PortalPage>(new PortalPage { Name = "Status", Description = "The state of the services", Type = PortalContentType.Avalonia }));
+        }
+
+        var html = await pages.GetAsync("/admin/portal/pages/status");
+        Assert.Contains("The state of the services", html);
+        Assert.Contains("<TextBlock Text=\"{Binding Values[Greeting]}\" />", html);
     }
 
     private static string WebUtilityDecode(string html) => System.Net.WebUtility.HtmlDecode(html);
