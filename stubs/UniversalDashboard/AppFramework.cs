@@ -115,7 +115,18 @@ namespace UniversalDashboard.Services
 
         public AbstractEndpoint Get(string name) => name != null && Endpoints.TryGetValue(name, out var endpoint) ? endpoint : null;
 
-        public AbstractEndpoint Get(string name, string sessionId, string connectionId) => Get(name);
+        /// <summary>
+        /// An endpoint run in a session's page is recorded on that page, so the session lists the
+        /// endpoints it has used.
+        /// </summary>
+        public AbstractEndpoint Get(string name, string sessionId, string connectionId)
+        {
+            var endpoint = Get(name);
+            var session = endpoint == null || connectionId == null ? null : SessionManager.GetSession(sessionId);
+            if (session != null)
+                session.Pages.GetOrAdd(connectionId, id => new PageState { Id = id, SessionId = sessionId }).Endpoints[name] = endpoint;
+            return endpoint;
+        }
 
         public void Unregister(string name) => Endpoints.TryRemove(name, out _);
 
@@ -139,7 +150,7 @@ namespace UniversalDashboard.Services
     }
 
     /// <summary>
-    /// Sessions by id; page state is not kept by this stand-in.
+    /// Sessions by id with the endpoints each page has used; page variables are not kept by this stand-in.
     /// </summary>
     public class SessionManager : ISessionManager
     {

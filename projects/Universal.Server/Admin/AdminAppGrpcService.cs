@@ -4,6 +4,8 @@ using PowerShellUniversal;
 using PowerShellUniversal.Platform;
 using PowerShellUniversal.Services;
 using UniversalAutomation;
+using UniversalDashboard.Interfaces;
+using Universal.Server.Apps;
 using static Universal.Server.Services.Admin.AdminResourceAccess;
 using Dashboard = PowerShellUniversal.Dashboard;
 using ExecutionEnvironment = PowerShellUniversal.ExecutionEnvironment;
@@ -16,9 +18,9 @@ namespace Universal.Server.Services.Admin;
 
 /// <summary>
 /// AppAdministrationService over the app (dashboard) model service: list, read, create, update and
-/// delete apps and the options of the app form. Apps are "apps/&lt;access&gt;" resources. The app
-/// runtime (files, logs, sessions, debugging, publishing) belongs to the app host and is not
-/// served here, so those calls answer Unimplemented.
+/// delete apps and the options of the app form. Apps are "apps/&lt;access&gt;" resources. An app's
+/// status, start/stop/restart, log and sessions (with the process each endpoint runs in) come from
+/// this node's app manager; files, debugging and publishing are not served and answer Unimplemented.
 /// </summary>
 internal sealed class AdminAppGrpcService(
     IModelService<Dashboard> apps,
@@ -27,7 +29,8 @@ internal sealed class AdminAppGrpcService(
     IConfigurationService configuration,
     IGitSyncService gitSync,
     IGitSettingsService gitSettings,
-    INodeNameService nodeName) : AppAdministrationService.AppAdministrationServiceBase
+    INodeNameService nodeName,
+    IDashboardManager manager) : AppAdministrationService.AppAdministrationServiceBase
 {
     private const string Resource = "apps";
     private readonly AdminResourceAccess access = new(database, permissions, configuration, gitSync, gitSettings, nodeName);
@@ -56,14 +59,92 @@ internal sealed class AdminAppGrpcService(
         await access.RequireAsync(context, Resource, "read");
         var (items, page) = Paged((await apps.GetAll()).Where(app => !app.Hidden), app => app.Name, app => app.Description, request.Page, 0, 0, "", false);
         var response = new ListAppsResponse { Page = page };
-        response.Apps.Add(items.Select(app => Map(app, false)));
+        response.Apps.Add(items.Select(app => Map(WithState(app), false)));
         return response;
     }
 
     public override async Task<App> GetApp(GetAppRequest request, ServerCallContext context)
     {
         await access.RequireAsync(context, Resource, "read");
-        return Map(await FindAsync(request.Id), request.IncludeContent);
+        return Map(WithState(await FindAsync(request.Id)), request.IncludeContent);
+    }
+
+    /// <summary>
+    /// Starts, stops or restarts the app on this node and answers its state after the action.
+    /// </summary>
+    public override async Task<App> InvokeApp(AppActionRequest request, ServerCallContext context)
+    {
+        await access.RequireAsync(context, Resource, "execute");
+        var app = await FindAsync(request.AppId);
+        switch (request.Action?.ToLowerInvariant())
+        {
+            case "start": await manager.Start(app); break;
+            case "stop": await manager.StopAsync(app); break;
+            case "restart": await manager.Restart(app); break;
+            default: throw AdminGrpc.Invalid("App.ActionInvalid");
+        }
+        return Map(WithState(app), false);
+    }
+
+    /// <summary>
+    /// The running app's log (its host's startup log, errors and log lines), oldest first, a page
+    /// of lines at a time; an app that is not running has no log.
+    /// </summary>
+    public override async Task<EndpointLogPage> ReadAppLog(ReadEndpointLogRequest request, ServerCallContext context)
+    {
+        await access.RequireAsync(context, Resource, "read");
+        var app = await FindAsync(request.EndpointId);
+        var lines = (manager.GetDashboardProxy(app.Id) as DashboardProcess)?.Logs.ToArray() ?? [];
+        var (skip, take) = AdminGrpc.Page(request.Page);
+        return new EndpointLogPage
+        {
+            Text = string.Join(Environment.NewLine, lines.Skip(skip).Take(take)),
+            Page = new PageInfo { TotalCount = lines.Length, TotalCountIsExact = true, ContinuationToken = lines.Length > skip + take ? (skip + take).ToString() : "" }
+        };
+    }
+
+    /// <summary>
+    /// The sessions of the running app as its host reports them, each endpoint with the process
+    /// and runspace it runs in.
+    /// </summary>
+    public override async Task<ListAppSessionsResponse> ListAppSessions(ListAppSessionsRequest request, ServerCallContext context)
+    {
+        await access.RequireAsync(context, Resource, "read");
+        var app = await FindAsync(request.AppId);
+        var response = new ListAppSessionsResponse { Page = new PageInfo() };
+        if (manager.GetDashboardProxy(app.Id) is not { IsAvailable: true } proxy)
+            return response;
+
+        var appRef = new ResourceRef { Id = app.Id.ToString(), Name = app.Name ?? "" };
+        foreach (var session in (await proxy.GetDiagnostics()).Sessions)
+        {
+            var item = new AppSession
+            {
+                Id = session.Id ?? "",
+                App = appRef,
+                Identity = session.UserName ?? "",
+                LastActivityAt = Google.Protobuf.WellKnownTypes.Timestamp.FromDateTime(DateTime.SpecifyKind(session.LastTouched, DateTimeKind.Utc))
+            };
+            item.Endpoints.Add(session.Endpoints.Select(endpoint => new AppSessionEndpoint { Id = endpoint.Id ?? "", AverageExecutionTime = endpoint.AverageExecutionTime, ProcessId = endpoint.ProcessId, RunspaceId = endpoint.RunspaceId }));
+            response.Sessions.Add(item);
+        }
+        response.Page.TotalCount = response.Sessions.Count;
+        response.Page.TotalCountIsExact = true;
+        return response;
+    }
+
+    /// <summary>
+    /// The stored app with this node's running state (status, process).
+    /// </summary>
+    private Dashboard WithState(Dashboard app)
+    {
+        var state = manager.GetDashboard(app.Id);
+        if (state != null)
+        {
+            app.Status = state.Status;
+            app.ProcessId = state.ProcessId;
+        }
+        return app;
     }
 
     public override async Task<App> SaveApp(SaveAppRequest request, ServerCallContext context)
