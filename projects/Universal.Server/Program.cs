@@ -210,6 +210,8 @@ public class Program
         app.Services.GetRequiredService<ILogConfigService>().Configure();
         // The stored rate limits apply from the start (ratelimits.ps1 refreshes them when it changes).
         app.Services.GetRequiredService<AspNetCoreRateLimit.IRateLimitOptions>().Refresh();
+        // Get-PSUStats counts the uptime from the server's start.
+        app.Services.GetRequiredService<IStatsService>().Initialize();
         // Health checks: rerun every hour on every node (each stores its current result per node).
         RecurringJob.AddOrUpdate<IHealthCheckService>("HealthChecks", m => m.RunChecksOnAllNodes(), Cron.Hourly());
 

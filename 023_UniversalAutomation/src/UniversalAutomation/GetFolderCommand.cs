@@ -27,9 +27,8 @@ namespace UniversalAutomation
             // Parent is tested before the set name, so it wins whenever supplied.
             if(Parent != null)
             {
-                // Filtering happens client-side after fetching every folder; a folder whose Parent
-                // is null would throw here.
-                WriteObject(client.GetAll().ToResult().Where(m => m.Parent.Id == Parent.Id), true);
+                // Filtering happens client-side after fetching every folder.
+                WriteObject(client.GetAll().ToResult().Where(m => m.Parent?.Id == Parent.Id), true);
             }
             else if(ParameterSetName == "Id")
             {
