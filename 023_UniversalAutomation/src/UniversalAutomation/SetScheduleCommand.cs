@@ -23,10 +23,6 @@ namespace UniversalAutomation
         [Parameter(Position = 1)]
         public Script Script { get; set; }
 
-        /// <summary>
-        /// The default applies only to an unbound parameter and is never copied, because Cron is
-        /// not among the bound-parameter checks below.
-        /// </summary>
         [Parameter(Position = 2)]
         public string Cron { get; set; } = "* * * * *";
 
@@ -109,6 +105,11 @@ namespace UniversalAutomation
             if (MyInvocation.BoundParameters.ContainsKey("Script"))
             {
                 schedule.Script = Script.FullPath;
+            }
+
+            if (MyInvocation.BoundParameters.ContainsKey("Cron"))
+            {
+                schedule.Cron = Cron;
             }
 
             if (MyInvocation.BoundParameters.ContainsKey("Credential"))

@@ -5,7 +5,8 @@ using PowerShellUniversal.Platform;
 namespace PowerShellUniversal.Api;
 
 /// <summary>
-/// The script routes the Universal module's HTTP client calls (InternalHttpClient): a script's
+/// The script routes the Universal module's HTTP client calls (InternalHttpClient): a script by
+/// name, its history, its
 /// parameters (New-PSUSchedule, New-PSUHotKey...) and its tags, answered from the script table
 /// with the same parser the public client uses; Add-/Remove-PSUScriptTag (RestService) save the
 /// script's tag names through the script model service.
@@ -32,6 +33,29 @@ public class ScriptController : ControllerBase
         var script = _database.Scripts.FirstOrDefault(m => m.Id == id);
         if (script == null) return NotFound();
         return Ok(await _publicClient.GetScriptParameters(script));
+    }
+
+    [HttpGet("{name}")]
+    [Permission("automation.scripts", "read")]
+    public ActionResult<Script> GetByName(string name)
+    {
+        var script = _database.Scripts.GetScript(name);
+        return script == null ? NotFound() : Ok(script);
+    }
+
+    /// <summary>
+    /// The commits of the script's file in the repository (Get-PSUScriptHistory); none while the
+    /// repository is no git repository.
+    /// </summary>
+    [HttpGet("{id:long}/history")]
+    [Permission("automation.scripts", "read")]
+    public ActionResult<IEnumerable<ScriptHistory>> GetHistory(long id, [FromServices] UniversalAutomation.IGitService git)
+    {
+        var script = _database.Scripts.FirstOrDefault(m => m.Id == id);
+        if (script == null) return NotFound();
+        if (!LibGit2Sharp.Repository.IsValid(git.RepositoryBasePath)) return Ok(Array.Empty<ScriptHistory>());
+        var baseFolder = _database.GetTable<Settings>().FirstOrDefault()?.ScriptBaseFolder ?? string.Empty;
+        return Ok(git.GetFileHistory(Path.Combine(baseFolder, script.FullPath ?? script.Name)));
     }
 
     [HttpGet("{id:long}/tag")]
@@ -101,5 +125,53 @@ public class JobController : ControllerBase
     {
         var log = (await _jobDataService.GetJobLog(ToRequest(id))).Value;
         return log == null ? NotFound() : Ok(log);
+    }
+}
+
+/// <summary>
+/// The schedule routes of Set-PSUSchedule: the schedule read by id and saved whole through the
+/// schedule service.
+/// </summary>
+[ApiController]
+[Route("api/v1/schedule")]
+public class ScheduleController : ControllerBase
+{
+    private readonly IScheduleService _schedules;
+
+    public ScheduleController(IScheduleService schedules)
+    {
+        _schedules = schedules;
+    }
+
+    [HttpGet("{id:long}")]
+    [Permission("automation.schedules", "read")]
+    public async Task<ActionResult<Schedule>> Get(long id)
+    {
+        var schedule = await _schedules.Get(new LongRequest(id));
+        return schedule == null ? NotFound() : Ok(schedule);
+    }
+
+    [HttpPut("{id:long}")]
+    [Permission("automation.schedules", "update")]
+    public async Task<ActionResult<Schedule>> Update(long id, Schedule schedule)
+    {
+        schedule.Id = id;
+        return Ok(await _schedules.UpdateAsync(schedule));
+    }
+}
+
+/// <summary>
+/// A variable by name (Set-PSUSchedule's variable parameters).
+/// </summary>
+[ApiController]
+[Route("api/v1/variable")]
+public class VariableController : ControllerBase
+{
+    [HttpGet("{name}")]
+    [Permission("platform.variables", "read")]
+    public async Task<ActionResult<Variable>> GetByName(string name, [FromServices] IPublicClient publicClient)
+    {
+        var variable = (await publicClient.GetVariableByName(new StringRequest(name))).Value;
+        return variable == null ? NotFound() : Ok(variable);
     }
 }
