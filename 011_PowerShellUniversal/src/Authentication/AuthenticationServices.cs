@@ -80,10 +80,10 @@ public static class AuthenticationServices
                     {
                         var accessToken = context.Request.Query["access_token"];
 
-                        // If the request is for our hub...
+                        // If the request is for our hubs (the signed-in clients' one is /autheventhub)...
                         var path = context.HttpContext.Request.Path;
                         if (!string.IsNullOrEmpty(accessToken) &&
-                            path.StartsWithSegments("/eventhub"))
+                            (path.StartsWithSegments("/eventhub") || path.StartsWithSegments("/autheventhub")))
                         {
                             context.Token = accessToken;
                         }

@@ -1,3 +1,6 @@
+using Grpc.Core;
+using Grpc.Net.Client;
+using Grpc.Net.Client.Web;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
@@ -58,6 +61,18 @@ internal sealed class ApiServer : IAsyncDisposable
         scope.ServiceProvider.GetRequiredService<IAppTokenService>().Add(token);
         return token.Token;
     }
+
+    /// <summary>A gRPC-Web channel to the admin services whose calls carry the app token, as the console sends them.</summary>
+    public GrpcChannel Channel(string token) => GrpcChannel.ForAddress(App.Urls.Single(), new GrpcChannelOptions
+    {
+        HttpHandler = new GrpcWebHandler(GrpcWebMode.GrpcWeb, new HttpClientHandler()) { HttpVersion = System.Net.HttpVersion.Version11 },
+        Credentials = ChannelCredentials.Create(ChannelCredentials.Insecure, CallCredentials.FromInterceptor((_, metadata) =>
+        {
+            metadata.Add("Authorization", "Bearer " + token);
+            return Task.CompletedTask;
+        })),
+        UnsafeUseInsecureChannelCallCredentials = true
+    });
 
     public async ValueTask DisposeAsync()
     {

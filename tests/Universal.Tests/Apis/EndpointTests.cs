@@ -1,4 +1,5 @@
 using System.Net;
+using Daldevel.PowerShellUniversal.Admin.V1;
 using System.Text;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
@@ -46,18 +47,20 @@ public class EndpointTests
     }
 
     [Fact]
-    public async Task EndpointTestServiceSendsTheRequestAndReturnsTheAnswer()
+    public async Task TheConsolesEndpointTestSendsTheRequestAsTheChosenRoleAndReturnsTheAnswer()
     {
         await using var server = await ApiServer.StartAsync((".universal/endpoints.ps1", Endpoints));
-        using var scope = server.App.Services.CreateScope();
+        var apis = new ApiAdministrationService.ApiAdministrationServiceClient(server.Channel(server.GrantToken("console", "Administrator")));
+        var admin = (await apis.ListEndpointsAsync(new ListEndpointsRequest())).Endpoints.Single(m => m.Path == "/admin");
+        var hello = (await apis.ListEndpointsAsync(new ListEndpointsRequest())).Endpoints.Single(m => m.Path == "/hello/:name");
 
-        var response = await scope.ServiceProvider.GetRequiredService<IEndpointTestService>().InvokeTest(new EndpointTestRequest
-        {
-            Url = new Uri(server.Client.BaseAddress!, "/hello/Tester").ToString(),
-            Method = "GET"
-        });
-        Assert.Equal(200, response.StatusCode);
-        Assert.Equal("Hello Tester", response.Body);
+        var greeting = await apis.InvokeEndpointTestAsync(new InvokeEndpointTestRequest { EndpointId = hello.Resource.Id, Form = new EndpointTestForm { Method = "GET", PathValues = { ["name"] = "Tester" } } });
+        Assert.Equal(200, greeting.StatusCode);
+        Assert.Equal("Hello Tester", greeting.Body);
+        var asAdministrator = await apis.InvokeEndpointTestAsync(new InvokeEndpointTestRequest { EndpointId = admin.Resource.Id, Form = new EndpointTestForm { Method = "GET", Authenticate = true, User = "console", Roles = { "Administrator" } } });
+        Assert.Equal("secret", asAdministrator.Body);
+        var asReader = await apis.InvokeEndpointTestAsync(new InvokeEndpointTestRequest { EndpointId = admin.Resource.Id, Form = new EndpointTestForm { Method = "GET", Authenticate = true, User = "console", Roles = { "Reader" } } });
+        Assert.Equal(403, asReader.StatusCode);
     }
 
     [Fact]
@@ -85,6 +88,24 @@ public class EndpointTests
         Assert.Equal("published text", await server.Client.GetStringAsync("/files/readme.txt"));
         Assert.Equal(HttpStatusCode.NotFound, (await server.Client.GetAsync("/files/missing.txt")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client.GetAsync("/private/readme.txt")).StatusCode);
+    }
+
+    /// <summary>The signed-in clients' hub takes an app token from the access_token query, as a browser client sends it.</summary>
+    [Fact]
+    public async Task TheSignedInHubTakesTheAccessTokenQueryAndRefusesACallWithoutIt()
+    {
+        await using var server = await ApiServer.StartAsync();
+        var token = server.GrantToken("listener", "Reader");
+        await using var anonymous = new HubConnectionBuilder().WithUrl(new Uri(server.Client.BaseAddress!, "/autheventhub?group=alerts")).Build();
+        var refused = await Assert.ThrowsAsync<HttpRequestException>(() => anonymous.StartAsync());
+        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+
+        await using var connection = new HubConnectionBuilder().WithUrl(new Uri(server.Client.BaseAddress!, "/autheventhub?group=alerts&access_token=" + token)).Build();
+        await connection.StartAsync();
+        var connections = server.App.Services.GetRequiredService<IDatabase>().GetTable<EventHubConnection>();
+        for (var i = 0; i < 100 && !connections.ToArray().Any(m => m.ConnectionId == connection.ConnectionId); i++)
+            await Task.Delay(100);
+        Assert.Equal("listener", connections.ToArray().Single(m => m.ConnectionId == connection.ConnectionId).UserName);
     }
 
     [Fact]

@@ -108,4 +108,20 @@ public class SecretVariableTests
 
         Assert.Contains(database.GetTable<JobOutput>().Where(m => m.JobId == job.Id).ToArray(), m => m.Message.Contains("Drive: 12"));
     }
+
+    /// <summary>
+    /// A secret of a SecretManagement vault goes through the host's --secretManagement runspace;
+    /// with no SecretManagement module here the vault refuses it and no variable is left behind.
+    /// </summary>
+    [Fact]
+    public async Task ASecretTheSecretManagementVaultRefusesLeavesNoVariable()
+    {
+        await using var server = await ConfigurationServer.StartAsync(Repository, "--Secrets:SecretManagement:OutOfProcess=true");
+        await server.App.Services.GetRequiredService<IComputerService>().GetThisComputerAsync();
+        var variables = server.App.Services.GetRequiredService<IModelService<Variable>>();
+
+        var refused = await Assert.ThrowsAsync<Exception>(() => variables.CreateAsync(new ModelOperationContext<Variable>(new Variable { Name = "StoreKey", Value = "abc", Vault = "PowerShell Secret Store" }) { Serialize = true }));
+        Assert.Equal("Failed to set variable in secret management.", refused.Message);
+        Assert.DoesNotContain(await variables.GetAll(), m => m.Name == "StoreKey");
+    }
 }

@@ -66,6 +66,7 @@ namespace UniversalAutomation.Services
                     _ = await this.Read<PowerShellMiddleware>(syncContext, cancellationToken);
                     _ = await this.Read<License>(syncContext, cancellationToken);
                     _ = await this.Read<Role>(syncContext, cancellationToken);
+                    _ = await this.Read<AccessControl>(syncContext, cancellationToken);
                     _ = await this.Read<ExecutionEnvironment>(syncContext, cancellationToken);
                     _ = await this.Read<Folder>(syncContext, cancellationToken);
 
