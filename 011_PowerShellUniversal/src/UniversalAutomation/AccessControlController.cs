@@ -12,7 +12,7 @@ namespace UniversalAutomation
 {
     /// <summary>
     /// Every action requires an authenticated user; the add, change and delete actions further
-    /// require the "Administrator" policy.
+    /// require the Administrator role (the provider's "AdministratorRolePolicy").
     /// </summary>
     [Route("api/v1/accessControl")]
     [Authorize]
@@ -108,7 +108,7 @@ namespace UniversalAutomation
         /// Saves a new access control to the database.
         /// </summary>
         [HttpPost]
-        [Authorize("Administrator")]
+        [Authorize("AdministratorRolePolicy")]
         public async Task<IActionResult> Post([FromBody] AccessControl accessControl)
         {
             var identity = await _identityService.GetIdentityAsync();
@@ -123,7 +123,7 @@ namespace UniversalAutomation
         /// Saves an existing access control to the database.
         /// </summary>
         [HttpPut]
-        [Authorize("Administrator")]
+        [Authorize("AdministratorRolePolicy")]
         public async Task<IActionResult> Put([FromBody] AccessControl accessControl)
         {
             var identity = await _identityService.GetIdentityAsync();
@@ -137,7 +137,7 @@ namespace UniversalAutomation
         /// </summary>
         [HttpDelete]
         [Route("{id}")]
-        [Authorize("Administrator")]
+        [Authorize("AdministratorRolePolicy")]
         public async Task<IActionResult> Delete([FromRoute] long id)
         {
             var identity = await _identityService.GetIdentityAsync();

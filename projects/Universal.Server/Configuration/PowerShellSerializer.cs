@@ -307,7 +307,8 @@ public class PowerShellSerializer : IPowerShellSerializer
                 continue;
             }
 
-            if (hint.DefaultValue != null ? ConfigurationValues.ValueEquals(value, hint.DefaultValue) : ConfigurationValues.IsEmpty(value))
+            // A nullable enum is left out only when null: its first value (e.g. ObjectType Script) is a value.
+            if (hint.DefaultValue != null ? ConfigurationValues.ValueEquals(value, hint.DefaultValue) : value == null || Nullable.GetUnderlyingType(property.PropertyType)?.IsEnum != true && ConfigurationValues.IsEmpty(value))
             {
                 continue;
             }

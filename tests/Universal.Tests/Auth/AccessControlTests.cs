@@ -24,4 +24,28 @@ public class AccessControlTests
         Assert.Contains("\"objectId\":\"a.ps1\"", rules);
         Assert.Equal("0", await server.Client.GetStringAsync("/api/v1/accessControl/access/Script"));
     }
+
+    /// <summary>
+    /// A rule the administrator saves is written so that the file reads back (a script rule keeps
+    /// its object type, the enum's first value); another role may not save rules.
+    /// </summary>
+    [Fact]
+    public async Task AnAdministratorsScriptRuleIsWrittenAndReadBackAndOtherRolesMayNotSaveRules()
+    {
+        await using var server = await ApiServer.StartAsync();
+        HttpRequestMessage Save(string role, string body) => new(HttpMethod.Post, "/api/v1/accessControl")
+        {
+            Headers = { Authorization = new AuthenticationHeaderValue("Bearer", server.GrantToken(role.ToLowerInvariant(), role)) },
+            Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json")
+        };
+
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await server.Client.SendAsync(Save("Ops", """{"role":"Ops","tag":"ops","type":1}"""))).StatusCode);
+        (await server.Client.SendAsync(Save("Administrator", """{"role":"Ops","objectId":"a.ps1","objectType":0,"type":16}"""))).EnsureSuccessStatusCode();
+
+        Assert.Contains("-ObjectType 'Script'", await File.ReadAllTextAsync(Path.Combine(server.Repository, ".universal", "accessControls.ps1")));
+        server.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", server.GrantToken("reader", "Administrator"));
+        var rules = await server.Client.GetStringAsync("/api/v1/accessControl");
+        Assert.Contains("\"objectId\":\"a.ps1\",\"objectType\":0", rules);
+        Assert.DoesNotContain("\"tag\":\"ops\"", rules);
+    }
 }
