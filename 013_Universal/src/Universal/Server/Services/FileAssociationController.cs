@@ -8,7 +8,7 @@ using System.Management.Automation.Language;
 namespace Universal.Server.Services
 {
     [Route("api/v1/FileAssociation")]
-    [Authorize("Administrator")]
+    [Authorize("AdministratorRolePolicy")]
     public class FileAssociationController : Controller
     {
         private readonly IDatabase _database;

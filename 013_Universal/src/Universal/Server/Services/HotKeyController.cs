@@ -7,7 +7,7 @@ using PowerShellUniversal;
 namespace Universal.Server.Services
 {
     [Route("api/v1/hotkey")]
-    [Authorize("Administrator")]
+    [Authorize("AdministratorRolePolicy")]
     public class HotKeyController : Controller
     {
         private readonly IDatabase _database;

@@ -6,7 +6,7 @@ using PowerShellUniversal;
 namespace Universal.Server.Services
 {
     [Route("api/v1/protocolHandler")]
-    [Authorize("Administrator")]
+    [Authorize("AdministratorRolePolicy")]
     public class ProtocolHandlerController : Controller
     {
         private readonly IDatabase _database;

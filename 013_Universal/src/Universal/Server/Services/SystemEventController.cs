@@ -6,7 +6,7 @@ using PowerShellUniversal;
 namespace Universal.Server.Services
 {
     [Route("api/v1/systemEvent")]
-    [Authorize("Administrator")]
+    [Authorize("AdministratorRolePolicy")]
     public class SystemEventController : Controller
     {
         private readonly IDatabase _database;
