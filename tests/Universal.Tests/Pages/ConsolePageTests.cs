@@ -137,6 +137,7 @@ public class ConsolePageTests
         var html = await pages.GetAsync("/admin/portal/pages/status");
         Assert.Contains("The state of the services", html);
         Assert.Contains("<TextBlock Text=\"{Binding Values[Greeting]}\" />", html);
+        Assert.Contains("Not found", await pages.GetAsync("/admin/portal/pages/Missing"));
     }
 
     private static string WebUtilityDecode(string html) => System.Net.WebUtility.HtmlDecode(html);
