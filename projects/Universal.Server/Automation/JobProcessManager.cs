@@ -106,7 +106,10 @@ public class JobProcessManager : IJobProcessManager
 
     public ChildProcess StartTestRun(PowerShellUniversal.Models.Testing.TestRun testRun, int port)
     {
-        return Start(HostPath, $"--test --testPort {port} --clientPort {ClientPort}", ProcessType.Test, null, null, null, null, $"Test run {testRun.Id}");
+        // The test host runs in the repository folder, where the run's relative path and its suite names resolve.
+        using var scope = _scopes.CreateScope();
+        var startInfo = new ProcessStartInfo(HostPath, $"--test --testPort {port} --clientPort {ClientPort}") { WorkingDirectory = scope.ServiceProvider.GetRequiredService<IConfigurationService>().RepositoryDirectory };
+        return Start(startInfo, ProcessType.Test, null, null, null, null, $"Test run {testRun.Id}");
     }
 
     public ChildProcess StartModuleDiscovery(ExecutionEnvironment environment)
@@ -267,7 +270,8 @@ public class JobProcessManager : IJobProcessManager
         startInfo.CreateNoWindow = true;
         startInfo.RedirectStandardOutput = true;
         startInfo.RedirectStandardError = true;
-        startInfo.WorkingDirectory = ServerPath;
+        if (string.IsNullOrEmpty(startInfo.WorkingDirectory))
+            startInfo.WorkingDirectory = ServerPath;
 
         // The host finds the bundled modules (Universal, Pester) through PSUModulePath; the
         // environment's module paths come before the inherited ones.

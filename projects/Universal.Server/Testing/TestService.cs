@@ -90,14 +90,7 @@ public class TestService : ITestService
         var process = new TestHostProcess(this, _services, _logger);
         try
         {
-            // The host resolves a relative path against its own folder, so it gets the file's full path.
-            var request = new TestRun
-            {
-                Id = testRun.Id, Path = Path.Combine(scope.ServiceProvider.GetRequiredService<IConfigurationService>().RepositoryDirectory, testRun.Path ?? string.Empty),
-                Environment = testRun.Environment, Computer = testRun.Computer, Credential = testRun.Credential, StartTime = testRun.StartTime,
-                TagFilter = testRun.TagFilter, ExcludeTagFilter = testRun.ExcludeTagFilter, FullNameFilter = testRun.FullNameFilter
-            };
-            await process.StartAsync(request);
+            await process.StartAsync(testRun);
         }
         catch (Exception ex)
         {

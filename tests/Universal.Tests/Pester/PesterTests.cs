@@ -50,6 +50,8 @@ public class PesterTests
         var run = (TestRun)result.Properties["Run"].Value;
         Assert.Equal(TestResultStatus.Finished, run.Status);
         Assert.Equal((2, 1, 0), (run.Total, run.FailureCount, run.ErrorCount));
+        // The file's suite is named by its path in the repository.
+        Assert.Contains(Flatten((TestSuite)result.Properties["Suite"].Value), suite => suite.Name == Path.Combine("tests", "Sample.Tests.ps1"));
         var cases = Flatten((TestSuite)result.Properties["Suite"].Value).SelectMany(suite => suite.TestCases ?? new List<TestCase>()).ToList();
         Assert.True(cases.Single(item => item.Name == "Sample.adds").Success);
         var failed = cases.Single(item => item.Name == "Sample.fails");
@@ -66,13 +68,13 @@ public class PesterTests
     public async Task ARunOfAPathWithoutTestsEndsFailedWithTheHostsError()
     {
         await using var server = await ApiServer.StartAsync(("tests/Sample.Tests.ps1", SampleTests));
-        var (result, shell) = await InvokeTestAsync(server, "tests/Missing.Tests.ps1");
+        var (result, shell) = await InvokeTestAsync(server, "missing/Missing.Tests.ps1");
         using (shell)
             Assert.False(shell.HadErrors, string.Join(Environment.NewLine, shell.Streams.Error));
 
         var run = (TestRun)result.Properties["Run"].Value;
-        Assert.Equal(TestResultStatus.Failed, run.Status);
-        Assert.Contains("Pester did not produce a test result", run.Error);
+        Assert.True(run.Status == TestResultStatus.Failed, $"{run.Status}: {run.Total} tests, {run.Error}");
+        Assert.Contains("Cannot find path", run.Error);
         Assert.Null(run.TestSuiteId);
     }
 
