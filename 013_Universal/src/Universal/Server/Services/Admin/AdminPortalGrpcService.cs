@@ -24,7 +24,7 @@ namespace Universal.Server.Services.Admin;
 /// gRPC backend for the self-service portal. Every public call first checks identity, and most also
 /// check portal availability, before it touches data.
 /// </summary>
-internal sealed class AdminPortalGrpcService(IDatabase database,
+internal sealed partial class AdminPortalGrpcService(IDatabase database,
     IIdentityService identityService,
     IPortalResourceService resources,
     IGitBranchFilterService branches,
