@@ -19,13 +19,33 @@ namespace Universal.Server.Pages;
 /// for Avalonia pages): opens a session of the page (its script runs in a portal worker, the host in
 /// --portalWorker mode), reads the values the script set and closes the session again. The page
 /// shows the text blocks of its XAML with their bound values: a plain stand-in for the browser
-/// console's XAML renderer, which is not in the tree.
+/// console's XAML renderer, which is not in the tree. A Blazor page of widgets shows the
+/// built-in widgets it places, each as its Blazor component rendered on the server.
 /// </summary>
 public class PortalHostModel : PageModel
 {
     public string Title { get; private set; }
 
     public List<string> Texts { get; } = new();
+
+    /// <summary>
+    /// The built-in widgets of a Blazor page, in the page's order.
+    /// </summary>
+    public List<PortalComponentInstance> Widgets { get; } = new();
+
+    /// <summary>
+    /// The Blazor component of a built-in widget and its parameters from the widget's properties;
+    /// null for a built-in widget this server has no component for.
+    /// </summary>
+    public static (System.Type Type, object Parameters)? Component(PortalComponentInstance widget)
+    {
+        string Property(string name) => widget.Properties?.FirstOrDefault(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase))?.Value;
+        return widget.Name switch
+        {
+            "Script Table" => (typeof(Universal.Server.Portal.ScriptTable), new { Script = Property("Script") }),
+            _ => null
+        };
+    }
 
     public async Task<IActionResult> OnGetAsync(string name)
     {
@@ -42,6 +62,14 @@ public class PortalHostModel : PageModel
                 return Challenge();
             if (page.Role?.Any(role => User.IsInRole(role)) != true)
                 return Forbid();
+        }
+
+        // A Blazor page of widgets shows the built-in widgets it places.
+        if (page.Type == PortalContentType.Blazor && page.Component?.Count > 0)
+        {
+            Title = page.Name;
+            Widgets.AddRange(page.Component.Where(PortalComponentProvider.IsBuiltInComponent));
+            return Page();
         }
 
         var configuration = services.GetRequiredService<IConfigurationService>();
