@@ -247,6 +247,10 @@ public sealed class DashboardProcess : IDashboardProxy, IDashboardClient
         while (_logs.Count > MaxLogLines && _logs.TryDequeue(out _))
         {
         }
+
+        // The console's app log view reloads on this notice.
+        if (_services.GetService<Microsoft.AspNetCore.SignalR.IHubContext<UniversalDashboard.NotificationHub>>() is { } hub)
+            _ = UniversalDashboard.NotificationHubExtensions.DashboardLogUpdated(hub, Dashboard.Id);
     }
 
     // IDashboardClient: the host's callbacks.
