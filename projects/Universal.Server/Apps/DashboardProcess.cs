@@ -253,6 +253,14 @@ public sealed class DashboardProcess : IDashboardProxy, IDashboardClient
             _ = UniversalDashboard.NotificationHubExtensions.DashboardLogUpdated(hub, Dashboard.Id);
     }
 
+    /// <summary>A line of the host's log: kept in the app's log and written to the server's.</summary>
+    private ValueTask Log(LogLevel level, string message)
+    {
+        AddLog(level.ToString(), message);
+        _logger.Log(level, "{Message}", message);
+        return ValueTask.CompletedTask;
+    }
+
     // IDashboardClient: the host's callbacks.
 
     ValueTask IDashboardClient.SetAgentInfo(AgentInformation agentInformation)
@@ -281,26 +289,11 @@ public sealed class DashboardProcess : IDashboardProxy, IDashboardClient
         return ValueTask.CompletedTask;
     }
 
-    ValueTask IDashboardClient.LogError(StringRequest logMessage)
-    {
-        AddLog("Error", logMessage.Value);
-        _logger.LogError("{Message}", logMessage.Value);
-        return ValueTask.CompletedTask;
-    }
+    ValueTask IDashboardClient.LogError(StringRequest logMessage) => Log(LogLevel.Error, logMessage.Value);
 
-    ValueTask IDashboardClient.LogInfo(StringRequest logMessage)
-    {
-        AddLog("Information", logMessage.Value);
-        _logger.LogInformation("{Message}", logMessage.Value);
-        return ValueTask.CompletedTask;
-    }
+    ValueTask IDashboardClient.LogInfo(StringRequest logMessage) => Log(LogLevel.Information, logMessage.Value);
 
-    ValueTask IDashboardClient.LogWarning(StringRequest logMessage)
-    {
-        AddLog("Warning", logMessage.Value);
-        _logger.LogWarning("{Message}", logMessage.Value);
-        return ValueTask.CompletedTask;
-    }
+    ValueTask IDashboardClient.LogWarning(StringRequest logMessage) => Log(LogLevel.Warning, logMessage.Value);
 
     ValueTask IDashboardClient.StartupComplete()
     {
