@@ -328,6 +328,13 @@ public class PowerShellSerializer : IPowerShellSerializer
                 continue;
             }
 
+            if (value is IEnumerable<ScheduleParameter> parameters)
+            {
+                // -Parameters takes each name with its value; the cmdlet builds the parameter list again.
+                yield return (hint.Name, SerializeHashtable(parameters.ToDictionary(m => m.Name, m => m.Value == null ? null : PSSerializer.Deserialize(m.Value)), 1));
+                continue;
+            }
+
             if (hint.DontEscapeString && value is string raw)
             {
                 yield return (hint.Name, raw);

@@ -18,7 +18,7 @@ namespace Universal.Tests.Module
     /// </summary>
     public class LiveModuleTests
     {
-        private static async Task<(AdminServer Server, PowerShell Shell)> ConnectAsync(string role = "Administrator")
+        internal static async Task<(AdminServer Server, PowerShell Shell)> ConnectAsync(string role = "Administrator")
         {
             var server = await AdminServer.StartAsync();
             var shell = PowerShell.Create(RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault2()));
@@ -29,7 +29,7 @@ namespace Universal.Tests.Module
             return (server, shell);
         }
 
-        private static List<object> Run(PowerShell shell, string script)
+        internal static List<object> Run(PowerShell shell, string script)
         {
             shell.Commands.Clear();
             var output = shell.AddScript(script).Invoke().Select(m => m?.BaseObject).ToList();

@@ -33,6 +33,13 @@ namespace PowerShellUniversal
         public bool Variable { get; set; }
 
         /// <summary>
+        /// The same parameter by name, stored value and kind (schedules.ps1 read again matches the stored rows).
+        /// </summary>
+        public override bool Equals(object obj) => obj is ScheduleParameter other && other.Name == Name && other.Value == Value && other.Variable == Variable;
+
+        public override int GetHashCode() => HashCode.Combine(Name, Value, Variable);
+
+        /// <summary>
         /// The values a select parameter offers. Not stored.
         /// </summary>
         [NotMapped]
