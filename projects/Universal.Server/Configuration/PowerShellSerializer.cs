@@ -328,10 +328,10 @@ public class PowerShellSerializer : IPowerShellSerializer
                 continue;
             }
 
-            if (value is IEnumerable<ScheduleParameter> parameters)
+            if (hint.Name == "Parameters" && value is IEnumerable<ScheduleParameter> parameters)
             {
                 // -Parameters takes each name with its value; the cmdlet builds the parameter list again.
-                yield return (hint.Name, SerializeHashtable(parameters.ToDictionary(m => m.Name, m => m.Value == null ? null : PSSerializer.Deserialize(m.Value)), 1));
+                yield return (hint.Name, SerializeHashtable(parameters.GroupBy(m => m.Name).ToDictionary(m => m.Key, m => m.Last().Value is { } text ? PSSerializer.Deserialize(text) : null), 1));
                 continue;
             }
 
