@@ -156,4 +156,20 @@ public class LiveModuleGroupTests
             Assert.Equal(new object[] { "Who" }, Run(shell, "Get-PSUJobParameter -Job $job | ForEach-Object Name"));
         }
     }
+
+    [Fact]
+    public async Task AWorkflowOfAScriptActivityRunsTheScriptWithItsParameter()
+    {
+        var (server, shell) = await ConnectAsync();
+        await using (server)
+        using (shell)
+        {
+            Run(shell, "New-PSUScript -Name step.ps1 -ScriptBlock { param($Who) \"Step for $Who\" } | Out-Null");
+            Run(shell, "New-PSUWorkflow -Name Flow -Definition { New-PSUWorkflowActivity -Type Script -ScriptFullPath step.ps1 -Parameters @{ Who = 'Zed' } } | Out-Null; Invoke-PSUWorkflow -Name Flow -Wait -WaitTimeout 60 | Out-Null");
+
+            Assert.Equal(new object[] { "Completed", "Completed" }, Run(shell, "Get-PSUJob | ForEach-Object { $_.Status.ToString() }"));
+            Assert.Contains("Step for Zed", Run(shell, "Get-PSUJobOutput -Job (Get-PSUJob | Where-Object ScriptFullPath -eq step.ps1)"));
+            Assert.Throws<InvalidOperationException>(() => Run(shell, "New-PSUWorkflowActivity -Type NoSuchActivity"));
+        }
+    }
 }
