@@ -329,6 +329,13 @@ public class PowerShellSerializer : IPowerShellSerializer
                 continue;
             }
 
+            if (hint.Name == "Parameters" && value is IEnumerable<ScheduleParameter> parameters)
+            {
+                // -Parameters takes each name with its value; the cmdlet builds the parameter list again.
+                yield return (hint.Name, SerializeHashtable(parameters.GroupBy(m => m.Name).ToDictionary(m => m.Key, m => m.Last().Value is { } text ? PSSerializer.Deserialize(text) : null), 1));
+                continue;
+            }
+
             if (hint.DontEscapeString && value is string raw)
             {
                 yield return (hint.Name, raw);
