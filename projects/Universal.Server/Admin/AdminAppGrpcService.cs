@@ -20,9 +20,10 @@ namespace Universal.Server.Services.Admin;
 /// AppAdministrationService over the app (dashboard) model service: list, read, create, update and
 /// delete apps and the options of the app form. Apps are "apps/&lt;access&gt;" resources. An app's
 /// status, start/stop/restart, log and sessions (with the process each endpoint runs in) come from
-/// this node's app manager; files, debugging and publishing are not served and answer Unimplemented.
+/// this node's app manager; its pages, files and script checks are in AdminAppGrpcService.Pages.cs.
+/// Ending sessions, debugging and publishing are not served and answer Unimplemented.
 /// </summary>
-internal sealed class AdminAppGrpcService(
+internal sealed partial class AdminAppGrpcService(
     IModelService<Dashboard> apps,
     IDatabase database,
     IPermissionHandler permissions,
@@ -30,7 +31,11 @@ internal sealed class AdminAppGrpcService(
     IGitSyncService gitSync,
     IGitSettingsService gitSettings,
     INodeNameService nodeName,
-    IDashboardManager manager) : AppAdministrationService.AppAdministrationServiceBase
+    IDashboardManager manager,
+    IModelService<DashboardPage> pages,
+    IPowerShellSerializer<DashboardPage> pageSerializer,
+    IPathService paths,
+    IFileService files) : AppAdministrationService.AppAdministrationServiceBase
 {
     private const string Resource = "apps";
     private readonly AdminResourceAccess access = new(database, permissions, configuration, gitSync, gitSettings, nodeName);

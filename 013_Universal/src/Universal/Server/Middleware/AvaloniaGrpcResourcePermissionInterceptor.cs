@@ -582,7 +582,7 @@ internal sealed class AvaloniaGrpcResourcePermissionInterceptor : Interceptor
         Resource(permissions, "ApiAdministrationService", "apis.endpoints", "create", "SaveEndpoint");
         Resource(permissions, "ApiAdministrationService", "apis.endpoints", "update", "ReloadEndpoints");
         Resource(permissions, "ApiAdministrationService", "apis.endpoints", "delete", "DeleteEndpoint");
-        foreach (var method in new[] { "ListApps", "GetApp", "GetAppOptions", "SaveApp", "DeleteApp", "InvokeApp", "ListAppPages", "SaveAppPage", "DeleteAppPage", "ListAppFiles", "ReadAppFile", "WriteAppFile", "DeleteAppFile", "TransferAppFile", "ReadAppLog", "ListAppSessions", "ListAppBreakpoints", "ExecuteAppDebugCommand" })
+        foreach (var method in new[] { "ListApps", "GetApp", "GetAppOptions", "SaveApp", "DeleteApp", "InvokeApp", "ValidateApp", "ListAppPages", "SaveAppPage", "DeleteAppPage", "ListAppFiles", "ReadAppFile", "WriteAppFile", "DeleteAppFile", "TransferAppFile", "ReadAppLog", "ListAppSessions", "ListAppBreakpoints", "ExecuteAppDebugCommand" })
         {
             permissions["AppAdministrationService/" + method] = GrpcResourcePermission.None;
         }
