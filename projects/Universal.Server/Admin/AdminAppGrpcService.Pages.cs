@@ -36,7 +36,7 @@ internal sealed partial class AdminAppGrpcService
         CheckRevision(existing, request.ExpectedRevision);
 
         // The stored page has no content: an update starts from the page its file describes.
-        var page = existing is null ? new DashboardPage { PageContent = "" }
+        var page = existing is null ? new DashboardPage()
             : File.Exists(existing.FileName) ? pageSerializer.Deserialize(existing.FileName, AppFolder(app), false).Items?.FirstOrDefault() ?? existing : existing;
         page.Id = existing?.Id ?? 0;
         page.DashboardId = app.Id;
