@@ -372,6 +372,8 @@ public class PowerShellSerializer : IPowerShellSerializer
                 return Quote(t.ToString("c", CultureInfo.InvariantCulture));
             case IFormattable f when value.GetType().IsPrimitive || value is decimal:
                 return f.ToString(null, CultureInfo.InvariantCulture);
+            case UniversalDashboard.Models.Endpoint endpoint:
+                return "{" + endpoint.ScriptBlock + "}";
             case IDictionary:
                 return SerializeHashtable(value, depth);
             case IEnumerable items:

@@ -39,6 +39,9 @@ public class AppContentAdministrationTests
         var file = await apps.ReadAppFileAsync(new AppFileRequest { AppId = id, PageId = created.Id });
         Assert.Equal("pages/Reports.ps1", file.Path);
         Assert.Contains("New-UDPage", file.Content);
+        // The page's content, kept in its file, survives a rename.
+        var reports = Path.Combine(server.Repository, "dashboards", "Editor", "pages", "Reports.ps1");
+        File.WriteAllText(reports, File.ReadAllText(reports).TrimEnd() + " -Content { New-UDTypography -Text 'Kept' }");
 
         var renamed = await apps.SaveAppPageAsync(new SaveAppPageRequest
         {
@@ -49,6 +52,7 @@ public class AppContentAdministrationTests
         Assert.Equal("Monthly", Assert.Single((await apps.ListAppPagesAsync(new GetAppRequest { Id = id })).Pages).Description);
         Assert.True(File.Exists(Path.Combine(server.Repository, "dashboards", "Editor", "pages", "Sales.ps1")));
         Assert.False(File.Exists(Path.Combine(server.Repository, "dashboards", "Editor", "pages", "Reports.ps1")));
+        Assert.Contains("'Kept'", File.ReadAllText(Path.Combine(server.Repository, "dashboards", "Editor", "pages", "Sales.ps1")));
 
         var stale = await Assert.ThrowsAsync<RpcException>(() => apps.DeleteAppPageAsync(new SaveAppPageRequest { Page = renamed, ExpectedRevision = created.Revision }).ResponseAsync);
         Assert.Equal(StatusCode.Aborted, stale.StatusCode);
