@@ -77,5 +77,15 @@ namespace PowerShellUniversal
         /// Gets a list of commands exposed by the given module
         /// </summary>
         IEnumerable<string> GetCommands(string module);
+
+        /// <summary>
+        /// Registers the downloaded script library as a module repository
+        /// </summary>
+        void RegisterLibrary();
+
+        /// <summary>
+        /// Gets the modules of the downloaded script library
+        /// </summary>
+        IEnumerable<Module> GetLibraryModules();
     }
 }

@@ -26,8 +26,8 @@ public class LibraryService : ILibraryService
 
     public async Task DownloadScriptLibrary()
     {
-        var versionResult = await _httpService.GetStringAsync("https://scripts.example/main/version.txt");
-        var zip = await _httpService.GetDataAsync($"https://scripts.example/releases/download/{versionResult.Trim()}/library.zip");
+        var versionResult = await _httpService.GetStringAsync($"{LibraryUrl}/main/version.txt");
+        var zip = await _httpService.GetDataAsync($"{LibraryUrl}/releases/download/{versionResult.Trim()}/library.zip");
         var libraryPath = _configuration["Data:LibraryPath"];
         if (string.IsNullOrEmpty(libraryPath))
         {
@@ -45,9 +45,11 @@ public class LibraryService : ILibraryService
         _moduleService.RegisterLibrary();
     }
 
+    private string LibraryUrl => (_configuration["Data:LibraryUrl"] ?? "https://scripts.example").TrimEnd('/');
+
     public async Task<bool> UpdateAvailable()
     {
-        string version = (await _httpService.GetStringAsync("https://scripts.example/main/version.txt")).Trim();
+        string version = (await _httpService.GetStringAsync($"{LibraryUrl}/main/version.txt")).Trim();
         string currentVersion = await GetVersion();
         return version != currentVersion;
     }

@@ -29,7 +29,7 @@ namespace Universal.Server.Pages.Platform
         [Inject]
         private IJSRuntime JSRuntime { get; set; }
         [Inject]
-        IStringLocalizer<Translations.Resources> Loc { get; set; }
+        IStringLocalizer<Universal.Server.Translations.Resources> Loc { get; set; }
         [Inject]
         private IModuleService moduleService { get; set; }
 
@@ -60,9 +60,9 @@ namespace Universal.Server.Pages.Platform
         {
             // Disables the import buttons while the save runs.
             saving = true;
-            await MessageService.Info(Loc["Saving"].ToString());
-            await moduleService.SaveModule("PSUScriptLibrary", module.Name, module.Version);
-            await MessageService.Success(Loc["Saved"].ToString());
+            await MessageService.InfoAsync(Loc["Saving"].ToString());
+            await moduleService.SaveModule("PSUScriptLibrary", module.Name, module.Version, false, false);
+            await MessageService.SuccessAsync(Loc["Saved"].ToString());
             saving = false;
         }
         private async Task Contribute(Module module)
