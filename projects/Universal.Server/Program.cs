@@ -212,6 +212,8 @@ public class Program
         app.Services.GetRequiredService<AspNetCoreRateLimit.IRateLimitOptions>().Refresh();
         // Health checks: rerun every hour on every node (each stores its current result per node).
         RecurringJob.AddOrUpdate<IHealthCheckService>("HealthChecks", m => m.RunChecksOnAllNodes(), Cron.Hourly());
+        // Modules: once the server runs, each environment's host (--module) reports the modules it finds.
+        app.Lifetime.ApplicationStarted.Register(() => Task.Run(async () => { using var scope = app.Services.CreateScope(); await scope.ServiceProvider.GetRequiredService<IModuleService>().DiscoverModules(); }));
 
         app.UseMiniProfiler();
         app.UseMiddleware<AspNetCoreRateLimit.IpRateLimitMiddleware>();
