@@ -215,7 +215,7 @@ public class ModuleService : IModuleService
 
     public IEnumerable<string> GetCommands(string module)
     {
-        var stored = _database.GetTable<PSModule>().GetAsync().GetAwaiter().GetResult().FirstOrDefault(m => m.Name.EqualsIgnoreCase(module));
+        var stored = _database.GetTable<PSModule>().ToArray().FirstOrDefault(m => m.Name.EqualsIgnoreCase(module));
         using var ps = System.Management.Automation.PowerShell.Create();
         ps.AddCommand("Get-Module").AddParameter("Name", stored?.Path ?? module).AddParameter("ListAvailable");
         return ps.Invoke<PSModuleInfo>().FirstOrDefault()?.ExportedCommands.Keys.ToList() ?? [];
@@ -223,7 +223,7 @@ public class ModuleService : IModuleService
 
     public void RegisterLibrary()
     {
-        RegisterRepository(new ResourceRepository { Name = LibraryRepository, Url = LibraryPath(_configuration), Trusted = true }).GetAwaiter().GetResult();
+        Task.Run(() => RegisterRepository(new ResourceRepository { Name = LibraryRepository, Url = LibraryPath(_configuration), Trusted = true })).GetAwaiter().GetResult();
     }
 
     public IEnumerable<PSModule> GetLibraryModules()
@@ -232,7 +232,8 @@ public class ModuleService : IModuleService
         if (library == null || !Directory.Exists(library.Url))
             return [];
 
-        return FindModule(LibraryRepository, string.Empty, false, null).GetAwaiter().GetResult();
+        // Off the caller's synchronization context (a page renders with one), which the search would wait for.
+        return Task.Run(() => FindModule(LibraryRepository, string.Empty, false, null)).GetAwaiter().GetResult();
     }
 
     /// <summary>
