@@ -41,7 +41,7 @@ namespace PowerShellUniversal
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             builder.OpenComponent<Space>(0);
-            builder.AddComponentParameter(1, "Direction", DirectionVHType.Vertical);
+            builder.AddComponentParameter(1, "Direction", SpaceDirection.Vertical);
             builder.AddComponentParameter(2, "Style", "width: 100%");
             builder.AddComponentParameter(3, "ChildContent", (RenderFragment)RenderContent);
             builder.CloseComponent();
@@ -113,11 +113,11 @@ namespace PowerShellUniversal
             await Task.Yield();
             // Always installs from the PSGallery repository, with the row's exact version and
             // prerelease flag.
-            await moduleService.SaveModule("PSGallery", module.Name, module.Version, module.Prerelease);
+            await moduleService.SaveModule("PSGallery", module.Name, module.Version, module.Prerelease, false);
             saving = false;
             // Marks the row as installed locally without reloading the list.
             module.IsLocal = true;
-            await messageService.Success($"Module {module.Name} {module.Version} saved.");
+            await messageService.SuccessAsync($"Module {module.Name} {module.Version} saved.");
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace PowerShellUniversal
             loading = true;
             // Yielding lets the table render its loading state before the search completes.
             await Task.Yield();
-            this.items = await moduleService.FindPsuModule(search);
+            this.items = await moduleService.FindModuleInGallery(search, null);
             loading = false;
         }
 

@@ -253,7 +253,11 @@ public class ModuleService : IModuleService
     {
         var repository = GetRepositories().FirstOrDefault(m => m.Name.EqualsIgnoreCase(name))
             ?? throw new ArgumentException($"The module repository {name} is not registered.");
-        return NuGet.Protocol.Core.Types.Repository.Factory.GetCoreV3(repository.Url);
+        // NuGet refuses plain HTTP feeds unless allowed: allowed for this machine's own feeds only.
+        return NuGet.Protocol.Core.Types.Repository.Factory.GetCoreV3(new NuGet.Configuration.PackageSource(repository.Url, repository.Name)
+        {
+            AllowInsecureConnections = Uri.TryCreate(repository.Url, UriKind.Absolute, out var uri) && uri.IsLoopback
+        });
     }
 
     /// <summary>

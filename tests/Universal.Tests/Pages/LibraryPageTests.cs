@@ -40,4 +40,20 @@ public class LibraryPageTests
         Assert.Contains("LibApi module", html);
         Assert.DoesNotContain("LibScript module", html);
     }
+
+    [Fact]
+    public async Task TheGalleryListsTheCuratedModulesOfTheGalleryFeed()
+    {
+        await using var pages = await PagesServer.StartAsync();
+        var site = Directory.CreateDirectory(Path.Combine(pages.Server.Folder, "Site")).FullName;
+        ModuleServiceTests.Package(site, "GalleryApp", "3.0.0", "App PowerShellUniversal");
+        ModuleServiceTests.Package(site, "PlainTool", "1.0.0", "Tool");
+        await using var gallery = await LibrarySite.StartAsync("http://127.0.0.1:0", site);
+        pages.Server.App.Configuration["Data:GalleryUrl"] = gallery.Address + "/v3/index.json";
+
+        var html = await pages.GetAsync("/admin/platform/gallery");
+        Assert.Contains("GalleryApp", html);
+        Assert.Contains("3.0.0", html);
+        Assert.DoesNotContain("PlainTool", html);
+    }
 }

@@ -34,7 +34,7 @@ namespace Universal.Server.Pages.Platform
             // Passed as ChildContent, the gallery renders inside the header component.
             __builder.AddAttribute(6, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
             {
-                __builder2.OpenComponent<OnlineGallery>(7);
+                __builder2.OpenComponent<PowerShellUniversalModules>(7);
                 __builder2.CloseComponent();
             }
             ));
