@@ -43,6 +43,8 @@ public class PortalHostModel : PageModel
         return widget.Name switch
         {
             "Script Table" => (typeof(Universal.Server.Portal.ScriptTable), new { Script = Property("Script") }),
+            "Script Line Chart" => (typeof(Universal.Server.Portal.ScriptLineChart), new { Script = Property("Script"), XProperty = Property("XProperty"), YProperty = Property("YProperty"), Series = Property("Series"), Title = Property("Title") }),
+            "Script Pie Chart" => (typeof(Universal.Server.Portal.ScriptPieChart), new { Script = Property("Script"), CategoryProperty = Property("Category Property"), ValueProperty = Property("Value Property") }),
             _ => null
         };
     }
