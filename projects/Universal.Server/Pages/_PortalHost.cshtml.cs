@@ -33,15 +33,23 @@ public class PortalHostModel : PageModel
     /// </summary>
     public List<PortalComponentInstance> Widgets { get; } = new();
 
+    /// <summary>The antiforgery request token the page's Script Form widgets post back.</summary>
+    public string Token { get; private set; }
+
+    /// <summary>The run a Script Form widget (by its index among <see cref="Widgets"/>) just posted: its job, or why it was refused.</summary>
+    public (int Widget, long? JobId, string Error)? Run { get; private set; }
+
     /// <summary>
     /// The Blazor component of a built-in widget and its parameters from the widget's properties;
     /// null for a built-in widget this server has no component for.
     /// </summary>
-    public static (System.Type Type, object Parameters)? Component(PortalComponentInstance widget)
+    public (System.Type Type, object Parameters)? Component(PortalComponentInstance widget)
     {
         string Property(string name) => widget.Properties?.FirstOrDefault(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase))?.Value;
         return widget.Name switch
         {
+            "Script Form" => (typeof(Universal.Server.Portal.ScriptForm), new { Script = Property("Script"), Widget = Widgets.IndexOf(widget), Token,
+                JobId = Run?.Widget == Widgets.IndexOf(widget) ? Run?.JobId : null, Error = Run?.Widget == Widgets.IndexOf(widget) ? Run?.Error : null }),
             "Script Table" => (typeof(Universal.Server.Portal.ScriptTable), new { Script = Property("Script") }),
             "Script Line Chart" => (typeof(Universal.Server.Portal.ScriptLineChart), new { Script = Property("Script"), XProperty = Property("XProperty"), YProperty = Property("YProperty"), Series = Property("Series"), Title = Property("Title") }),
             "Script Pie Chart" => (typeof(Universal.Server.Portal.ScriptPieChart), new { Script = Property("Script"), CategoryProperty = Property("Category Property"), ValueProperty = Property("Value Property") }),
@@ -71,6 +79,7 @@ public class PortalHostModel : PageModel
         {
             Title = page.Name;
             Widgets.AddRange(page.Component.Where(PortalComponentProvider.IsBuiltInComponent));
+            Token = services.GetRequiredService<Microsoft.AspNetCore.Antiforgery.IAntiforgery>().GetAndStoreTokens(HttpContext).RequestToken;
             return Page();
         }
 
@@ -107,6 +116,63 @@ public class PortalHostModel : PageModel
         }
 
         return Page();
+    }
+
+    /// <summary>
+    /// A Script Form widget posted: its script runs as a portal job of the signed-in user, through
+    /// the portal's RunScript with the portal's checks (portal role, the script's roles and tags,
+    /// its execute permission, the parameter rules), and the page shows the job once it finished.
+    /// </summary>
+    public async Task<IActionResult> OnPostAsync(string name, int widget)
+    {
+        var result = await OnGetAsync(name);
+        if (result is not PageResult || widget < 0 || widget >= Widgets.Count || Widgets[widget].Name != "Script Form")
+            return result is PageResult ? BadRequest() : result;
+        if (User.Identity?.IsAuthenticated != true)
+            return Challenge();
+
+        var services = HttpContext.RequestServices;
+        var database = services.GetRequiredService<IDatabase>();
+        var script = Universal.Server.Portal.ScriptForm.Find(database, Widgets[widget].Properties?.FirstOrDefault(m => string.Equals(m.Name, "Script", StringComparison.OrdinalIgnoreCase))?.Value);
+        if (script == null)
+            return NotFound();
+        var options = new Daldevel.PowerShellUniversal.Admin.V1.JobRunOptions();
+        options.Parameters.Add(Request.Form.Where(m => m.Key.StartsWith("parameter.", StringComparison.Ordinal) && !string.IsNullOrEmpty(m.Value))
+            .Select(m => new Daldevel.PowerShellUniversal.Admin.V1.JobRunParameter { Name = m.Key["parameter.".Length..], Value = m.Value.ToString() }));
+        try
+        {
+            using var context = services.GetRequiredService<IIntegratedAuthCache>().CreateContextScope(User);
+            using var current = services.GetRequiredService<IIntegratedRequestContextAccessor>().Push(context.Context);
+            var run = await ActivatorUtilities.GetServiceOrCreateInstance<AdminPortalGrpcService>(services)
+                .RunScript(new Daldevel.PowerShellUniversal.Admin.V1.RunScriptRequest { ScriptId = script.Id.ToString(), Options = options }, new FormCallContext(HttpContext));
+            var reference = AdminJobGrpcService.ParseJobId(run.JobId);
+            var job = reference.Id > 0 ? await database.GetTable<Job>().GetAsync(reference.Id) : await database.GetTable<Job>().FirstOrDefaultAsync(m => m.RunId == reference.RunId);
+            Run = (widget, (await services.GetRequiredService<UniversalAutomation.IJobService>().WaitJobAsync(job, 60)).Id, null);
+        }
+        catch (Grpc.Core.RpcException exception)
+        {
+            Run = (widget, null, exception.Status.Detail);
+        }
+        return Page();
+    }
+
+    /// <summary>The form post as the call of a portal gRPC method: its HTTP request, user and cancellation.</summary>
+    private sealed class FormCallContext(HttpContext http) : Grpc.Core.ServerCallContext
+    {
+        private readonly Dictionary<object, object> _state = new() { ["__HttpContext"] = http };
+        protected override string MethodCore => "/daldevel.powershelluniversal.admin.v1.PortalExperienceService/RunScript";
+        protected override string HostCore => http.Request.Host.Value;
+        protected override string PeerCore => http.Connection.RemoteIpAddress?.ToString();
+        protected override DateTime DeadlineCore => DateTime.MaxValue;
+        protected override Grpc.Core.Metadata RequestHeadersCore { get; } = new();
+        protected override CancellationToken CancellationTokenCore => http.RequestAborted;
+        protected override Grpc.Core.Metadata ResponseTrailersCore { get; } = new();
+        protected override Grpc.Core.Status StatusCore { get; set; }
+        protected override Grpc.Core.WriteOptions WriteOptionsCore { get; set; }
+        protected override Grpc.Core.AuthContext AuthContextCore => new(null, new Dictionary<string, List<Grpc.Core.AuthProperty>>());
+        protected override IDictionary<object, object> UserStateCore => _state;
+        protected override Grpc.Core.ContextPropagationToken CreatePropagationTokenCore(Grpc.Core.ContextPropagationOptions options) => throw new NotSupportedException();
+        protected override Task WriteResponseHeadersAsyncCore(Grpc.Core.Metadata responseHeaders) => Task.CompletedTask;
     }
 
     private static string Format(Value value) => value.KindCase switch

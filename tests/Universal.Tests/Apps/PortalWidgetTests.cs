@@ -5,6 +5,7 @@ using PowerShellUniversal.Platform;
 using Universal.Tests.Admin;
 using UniversalAutomation;
 using Xunit;
+using Identity = PowerShellUniversal.Identity;
 using Job = PowerShellUniversal.Job;
 using PortalPage = PowerShellUniversal.PortalPage;
 using ScriptModel = PowerShellUniversal.Script;
@@ -12,8 +13,8 @@ using ScriptModel = PowerShellUniversal.Script;
 namespace Universal.Tests.Apps;
 
 /// <summary>
-/// The built-in chart widgets of a Blazor portal page at /portal/pages/&lt;name&gt;, drawn from the
-/// output objects of their script's last run.
+/// The built-in widgets of a Blazor portal page at /portal/pages/&lt;name&gt;: the charts drawn from the
+/// output objects of their script's last run, and the form that runs its script for the signed-in user.
 /// </summary>
 public class PortalWidgetTests
 {
@@ -38,6 +39,68 @@ public class PortalWidgetTests
             new PortalComponentInstance { Name = "Script Pie Chart", Properties = [Property("Script", "Load.ps1"), Property("Category Property", "Kind"), Property("Value Property", "Size")] });
         Assert.Contains("<title>Disk: 42</title>", page);
         Assert.Contains("<title>Memory: 8</title>", page);
+    }
+
+    [Fact]
+    public async Task AScriptFormRunsTheScriptWithItsParametersForTheSignedInUser()
+    {
+        await using var server = await AdminServer.StartAsync();
+        var (page, post) = await FormAsync(server, "Administrator");
+        Assert.Contains("name=\"parameter.Name\"", page);
+
+        var result = await post("World");
+        Assert.Contains("<pre class=\"portal-script-output\">Hello World", result);
+        Assert.Contains("<td>World</td><td>5</td>", result);
+        using var scope = server.App.Services.CreateScope();
+        var job = scope.ServiceProvider.GetRequiredService<IDatabase>().GetTable<Job>().Get().Single();
+        Assert.Equal((JobSource.Portal, "user"), (job.Source, job.Identity.Name));
+    }
+
+    [Fact]
+    public async Task AScriptFormRefusesAUserOutsideTheScriptsRoles()
+    {
+        await using var server = await AdminServer.StartAsync();
+        var (_, post) = await FormAsync(server, "Reader");
+
+        Assert.Contains("<p class=\"portal-script-error\">PermissionDenied</p>", await post("World"));
+        using var scope = server.App.Services.CreateScope();
+        Assert.Empty(scope.ServiceProvider.GetRequiredService<IDatabase>().GetTable<Job>().Get());
+    }
+
+    /// <summary>
+    /// The page "Greet" of a Script Form for Greet.ps1 (role Administrator), as "user" in the given
+    /// role, signed in by the sign-in form, sees it, and its post of a Name.
+    /// </summary>
+    static async Task<(string Page, Func<string, Task<string>> Post)> FormAsync(AdminServer server, string role)
+    {
+        using (var scope = server.App.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IModelService<ScriptModel>>().CreateAsync(new ScriptModel
+            {
+                Name = "Greet.ps1", FullPath = "Greet.ps1", Role = ["Administrator"],
+                Content = "param([Parameter(Mandatory)][string]$Name) Write-Host \"Hello $Name\"; [pscustomobject]@{ Name = $Name; Length = $Name.Length }"
+            });
+            scope.ServiceProvider.GetRequiredService<IIdentityService>().CreateIdentity(new Identity { Name = "user", Roles = [role], CredentialVault = "Database", Password = "secret" });
+            await scope.ServiceProvider.GetRequiredService<IModelService<PortalPage>>().CreateAsync(new PortalPage
+            {
+                Name = "Greet", Type = PortalContentType.Blazor, Component = [new PortalComponentInstance { Name = "Script Form", Properties = [Property("Script", "Greet.ps1")] }]
+            });
+        }
+
+        var http = new HttpClient(new HttpClientHandler { CookieContainer = new System.Net.CookieContainer() }) { BaseAddress = new Uri(server.App.Urls.Single()) };
+        (await http.PostAsync("/api/v1/signin/form", new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "user", ["password"] = "secret", ["returnUrl"] = "/portal" }))).Dispose();
+        var page = await http.GetStringAsync("/portal/pages/Greet");
+        var token = System.Text.RegularExpressions.Regex.Match(page, "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;
+        return (page, async name =>
+        {
+            using var response = await http.PostAsync("/portal/pages/Greet", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["__RequestVerificationToken"] = token, ["widget"] = "0", ["parameter.Name"] = name
+            }));
+            var result = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, result);
+            return result;
+        });
     }
 
     static PortalComponentProperty Property(string name, string value) => new() { Name = name, Value = value };
