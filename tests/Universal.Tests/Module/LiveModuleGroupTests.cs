@@ -86,6 +86,24 @@ public class LiveModuleGroupTests
     }
 
     [Fact]
+    public async Task AParameterValueChangedInSchedulesPs1UpdatesItsRow()
+    {
+        var (server, shell) = await ConnectAsync();
+        await using (server)
+        using (shell)
+        {
+            Run(shell, "New-PSUScript -Name greet.ps1 -ScriptBlock { param($Who) \"Hi $Who\" } | Out-Null; New-PSUSchedule -Script (Get-PSUScript -Name greet.ps1) -Cron '0 * * * *' -Name greet -Who Ann | Out-Null");
+            var file = Path.Combine(server.Repository, ".universal", "schedules.ps1");
+            await File.WriteAllTextAsync(file, (await File.ReadAllTextAsync(file)).Replace("Ann", "Bob"));
+            var configuration = server.App.Services.GetRequiredService<IUniversalConfigurationService>();
+            Assert.All(await configuration.ProcessFilesAndGetStatusAsync(new[] { file }), result => Assert.True(result.Success, result.Error));
+
+            var parameter = Assert.Single(await server.App.Services.GetRequiredService<IDatabase>().GetTable<ScheduleParameter>().GetAsync());
+            Assert.Contains("Bob", parameter.Value);
+        }
+    }
+
+    [Fact]
     public async Task ScriptHistoryListsTheCommitsOfTheScriptsFile()
     {
         var (server, shell) = await ConnectAsync();

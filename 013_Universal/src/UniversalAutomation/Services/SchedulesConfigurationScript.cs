@@ -33,6 +33,16 @@ namespace UniversalAutomation.Services
       }
 
       /// <summary>
+      /// The file's parameters are matched to the stored rows by name, as ScheduleService.UpdateAsync
+      /// does, so a changed value updates its row in place.
+      /// </summary>
+      protected override Task<bool> OnReadBeforeUpdateAsync(Schedule item, Schedule existingItem)
+      {
+         item.Parameters?.ForEach(p => p.Id = existingItem.Parameters?.FirstOrDefault(m => m.Name == p.Name)?.Id ?? 0);
+         return base.OnReadBeforeUpdateAsync(item, existingItem);
+      }
+
+      /// <summary>
       /// Recurring jobs are removed before the base reset. Otherwise jobs would keep running for
       /// schedules that have been cleared.
       /// </summary>
