@@ -63,7 +63,8 @@ internal sealed class AdminServer : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        await App.StopAsync();
+        // A job still running when the host's shutdown timeout ends makes Hangfire's StopAsync throw.
+        try { await App.StopAsync(); } catch (OperationCanceledException) { }
         await App.DisposeAsync();
         try { Directory.Delete(Folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
