@@ -55,9 +55,7 @@ public class CustomHealthCheck : IConfigurationModel, IDescriptionModel
     [SerializerHint(nameof(Disabled), typeof(SwitchParameter), false)]
     public bool Disabled { get; set; }
 
-    /// <summary>
-    /// BuiltIn has no DataMember, so it is not part of the data contract.
-    /// </summary>
+    [DataMember(Order = 13)]
     public bool BuiltIn { get; set; }
 
     [DataMember(Order = 8)]

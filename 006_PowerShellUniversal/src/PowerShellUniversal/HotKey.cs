@@ -41,12 +41,9 @@ namespace PowerShellUniversal
         [DataMember(Order = 7)]
         public Keys Keys { get; set; }
 
-        /// <summary>
-        /// Unlike the sibling handler models this list has no initializer, so it is null until set.
-        /// </summary>
         [SerializerHint("Parameters")]
         [DataMember(Order = 8)]
-        public List<ScheduleParameter> Parameters { get; set; }
+        public List<ScheduleParameter> Parameters { get; set; } = new List<ScheduleParameter>();
 
         /// <summary>
         /// Computed text such as "Control+F1". It takes no Order, so it is placed after the ordered

@@ -58,6 +58,9 @@ namespace PowerShellUniversal
                 _connections.Remove(Hub);
             }
 
+            // The address and token Connect-PSUServer stored fill in what the parameters leave out.
+            _ = RestService;
+
             var endpoint = "eventhub";
 
             // Authenticated requests go to the separate autheventhub endpoint.

@@ -136,7 +136,7 @@ public class ApiService : IApiService, Microsoft.Extensions.Hosting.IHostedServi
 
     public async ValueTask<ApiResponse> ExecuteInternalAsync(HttpContext httpContext, ApiRequest request)
     {
-        var endpoint = GetEndpoint(request.Id);
+        var endpoint = request.Id == 0 ? FindEndpoint(request) : GetEndpoint(request.Id);
         if (endpoint == null)
             return new ApiResponse { StatusCode = 404 };
 
@@ -145,6 +145,29 @@ public class ApiService : IApiService, Microsoft.Extensions.Hosting.IHostedServi
 
         var proxy = await GetProxyAsync(endpoint);
         return await proxy.ExecuteAsync(request, httpContext?.RequestAborted ?? CancellationToken.None);
+    }
+
+    /// <summary>
+    /// A request with no endpoint id (Invoke-PSUEndpoint) is matched by its URL path and method
+    /// (":name" segments as the routes match them), the route values going in as parameters.
+    /// </summary>
+    private Endpoint FindEndpoint(ApiRequest request)
+    {
+        var path = "/" + (request.Url ?? string.Empty).Split('?')[0].TrimStart('/');
+        var segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        var variables = new Dictionary<string, string>();
+        var endpoint = _endpoints.Values.FirstOrDefault(m => !m.UsesRegexPattern && !m.Disabled && AcceptsMethod(m, request.Method) && m.GetParts().Length == segments.Length
+                && m.GetParts().Select((part, i) => part.IsVariable || part.Value.Equals(segments[i], StringComparison.OrdinalIgnoreCase)).All(match => match));
+        if (endpoint != null)
+        {
+            foreach (var (part, i) in endpoint.GetParts().Select((part, i) => (part, i)).Where(m => m.part.IsVariable))
+                variables[part.Value] = segments[i];
+        }
+
+        endpoint ??= GetRegexEndpointByUrl(path, request.Method, variables);
+        request.Id = endpoint?.Id ?? 0;
+        request.Parameters.AddRange(variables.Select(m => new KeyValue { Key = m.Key, Value = m.Value }));
+        return endpoint;
     }
 
     public async Task RestartAsync()

@@ -185,12 +185,17 @@ public class IntegratedClient : IClientGrpc, IClient, IHostedService
 
     public Task SendWebSocketEventVoid(WebsocketEvent websocketEvent) => SendWebSocketEvent(websocketEvent).AsTask();
 
+    // The pages of an app (Get-UDPage in the app's runspace), as the app cmdlets read them.
+    public async ValueTask<IEnumerable<DashboardPage>> GetDashboardPages(LongRequest dashboardId)
+    {
+        using var scope = _serviceProvider.CreateScope();
+        return await scope.ServiceProvider.GetRequiredService<PowerShellUniversal.Clients.IDashboardGrpcClient>().GetPagesAsync(dashboardId);
+    }
+
     // The calls below belong to parts that have no server-side counterpart in this build yet
-    // (apps, translations, resources): they answer Unimplemented.
+    // (translations, resources): they answer Unimplemented.
 
     public ValueTask<Response<string>> GetTranslation(TranslationRequest request) => throw NotJoined(nameof(GetTranslation));
-
-    public ValueTask<IEnumerable<DashboardPage>> GetDashboardPages(LongRequest dashboardId) => throw NotJoined(nameof(GetDashboardPages));
 
     public ValueTask<ApiResponse> InvokeEndpointAsync(ApiRequest request) => _serviceProvider.GetRequiredService<IApiService>().ExecuteInternalAsync(request);
 

@@ -171,10 +171,10 @@ public class PublicClient : IPublicClient
         return ValueTask.CompletedTask;
     }
 
-    // APIs and app event hubs come with their parts; until then these answer Unimplemented.
     [Permission("apis.endpoints", "execute")]
-    public ValueTask<ApiResponse> InvokeEndpointAsync(ApiRequest request) => throw NotJoined(nameof(InvokeEndpointAsync));
+    public ValueTask<ApiResponse> InvokeEndpointAsync(ApiRequest request) => Get<UniversalAutomation.IApiService>().ExecuteInternalAsync(request);
 
+    // App event hubs come with their part; until then this answers Unimplemented.
     [Permission("apis.eventhubs", "execute")]
     public ValueTask<WebsocketEventResponse> SendWebSocketEvent(WebsocketEvent websocketEvent) => throw NotJoined(nameof(SendWebSocketEvent));
 

@@ -332,7 +332,19 @@ public class PowerShellSerializer : IPowerShellSerializer
             if (hint.Name == "Parameters" && value is IEnumerable<ScheduleParameter> parameters)
             {
                 // -Parameters takes each name with its value; the cmdlet builds the parameter list again.
-                yield return (hint.Name, SerializeHashtable(parameters.GroupBy(m => m.Name).ToDictionary(m => m.Key, m => m.Last().Value is { } text ? PSSerializer.Deserialize(text) : null), 1));
+                var values = parameters.GroupBy(m => m.Name).ToDictionary(m => m.Key, m => m.Last().Value is { } text ? PSSerializer.Deserialize(text) : null);
+                if (item is Schedule)
+                {
+                    yield return (hint.Name, SerializeHashtable(values, 1));
+                    continue;
+                }
+
+                // The desktop items' cmdlets take the script's parameters as parameters of their own.
+                foreach (var (name, parameterValue) in values)
+                {
+                    yield return (name, SerializeValue(parameterValue, 1));
+                }
+
                 continue;
             }
 
