@@ -57,8 +57,12 @@ public class PublicClient : IPublicClient
     public async ValueTask<Response<Settings>> GetSettings() => new Response<Settings>(await _database.GetTable<Settings>().FirstOrDefaultAsync());
 
     [Permission("automation.terminals", "read")]
-    public ValueTask<IEnumerable<TerminalInstance>> GetTerminalInstance(Terminal terminal) =>
-        ValueTask.FromResult<IEnumerable<TerminalInstance>>(_database.GetTable<TerminalInstance>().Where(m => m.Terminal == terminal.Name).ToArray());
+    public ValueTask<IEnumerable<TerminalInstance>> GetTerminalInstance(Terminal terminal)
+    {
+        // Get-PSUTerminalInstance -Id sends only the terminal's Id; instances hold its name.
+        var name = _database.GetTable<Terminal>().FirstOrDefault(m => m.Id == terminal.Id)?.Name;
+        return ValueTask.FromResult<IEnumerable<TerminalInstance>>(_database.GetTable<TerminalInstance>().Where(m => name != null && m.Terminal == name).ToArray());
+    }
 
     [Permission("automation.terminals", "read")]
     public ValueTask<IEnumerable<TerminalInstance>> GetTerminalInstances() =>

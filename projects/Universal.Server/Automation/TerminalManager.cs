@@ -72,7 +72,6 @@ public class TerminalManager : ITerminalManager
             // The terminal host tells its port through IClient.SetAgentInformation, which records
             // it on the instance.
             var process = _jobProcessManager.StartTerminal(environment, credential, instance.Id);
-            instance.ProcessId = process.ProcessId;
             var deadline = DateTime.UtcNow.AddSeconds(20);
             while ((instance = database.GetTable<TerminalInstance>().Get(instance.Id)).Port == 0)
             {
@@ -83,6 +82,8 @@ public class TerminalManager : ITerminalManager
                 await Task.Delay(250);
             }
 
+            // Set after the loop, which reloads the instance, so that Stop can end the host.
+            instance.ProcessId = process.ProcessId;
             proxy = new TerminalProxy(instance.Port, environment, _environmentService, _apiUrlService, _universalClient);
         }
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
+using PowerShellUniversal.Interfaces;
 using PowerShellUniversal.Platform;
 using UniversalAutomation.Common.Interfaces;
 
@@ -12,11 +13,13 @@ public class PublishedFolderCommand : IModelService<PublishedFolder>
 {
 	private readonly IDatabase _database;
 	private readonly IPowerShellSerializer _serializer;
+	private readonly IUniversalEndpointDataSource _dataSource;
 	
-	public PublishedFolderCommand(IDatabase database, IPowerShellSerializer serializer)
+	public PublishedFolderCommand(IDatabase database, IPowerShellSerializer serializer, IUniversalEndpointDataSource dataSource)
 	{
 		_database = database;
 		_serializer = serializer;
+		_dataSource = dataSource;
 	}
 
 	[Permission("platform.publishedfolders", "create")]
@@ -25,6 +28,7 @@ public class PublishedFolderCommand : IModelService<PublishedFolder>
 		var pf = context.Item;
 
 		pf = await _database.GetTable<PublishedFolder>().InsertAsync(pf);
+		_dataSource.NotifyChange();
 
 		if (context.Serialize)
 		{
@@ -39,6 +43,7 @@ public class PublishedFolderCommand : IModelService<PublishedFolder>
 	{
 		var item = context.Item;
 		await _database.GetTable<PublishedFolder>().DeleteAsync(item);
+		_dataSource.NotifyChange();
 
 		if (context.Serialize)
 		{
@@ -52,6 +57,7 @@ public class PublishedFolderCommand : IModelService<PublishedFolder>
 	{
 		var item = context.Item;
 		await _database.GetTable<PublishedFolder>().UpdateAsync(item);
+		_dataSource.NotifyChange();
 		
 		if (context.Serialize)
 		{
