@@ -201,13 +201,14 @@ namespace PowerShellUniversal
 
         /// <summary>
         /// Has no DataMember attribute, so data contract serialization omits it while the entity
-        /// mapper still sees it; the same holds for FolderId and ReadPermission.
+        /// mapper still sees it; the same holds for ReadPermission.
         /// </summary>
         public string PreviousContent { get; set; }
 
         [DataMember(Order = 42)]
         public Folder Folder { get; set; }
 
+        [DataMember(Order = 43)]
         public long? FolderId { get; set; }
 
         [DataMember(Order = 44), SerializerHint("PortalOutputType", PortalOutputType.None)]

@@ -109,24 +109,25 @@ namespace UniversalAutomation
             }
 
             // The duplicate check looks for both "Name.ps1" and "Name". The empty catch swallows
-            // every exception, including the duplicate exception thrown inside the try, so this
-            // check never stops creation.
+            // a failed lookup only; a name that exists stops creation.
             if (Configuration == false)
             {
                 var securityContext = GetService<IScriptService>();
+                Script existing = null;
                 try
                 {
-                    var existing = securityContext.GetAll().ToResult().FirstOrDefault(m => m.Name.EqualsIgnoreCase(this.Name + ".ps1"));
+                    existing = securityContext.GetAll().ToResult().FirstOrDefault(m => m.Name.EqualsIgnoreCase(this.Name + ".ps1"));
                     existing ??= securityContext.GetAll().ToResult().FirstOrDefault(m => m.Name.EqualsIgnoreCase(this.Name));
-                    if (existing != null)
-                    {
-                        throw new Exception(
-                            $"A Script with the name: \"{Name}\" already exists! Please provide a unique name!");
-                    }
                 }
                 catch
                 {
 
+                }
+
+                if (existing != null)
+                {
+                    throw new Exception(
+                        $"A Script with the name: \"{Name}\" already exists! Please provide a unique name!");
                 }
             }
 

@@ -180,7 +180,7 @@ namespace UniversalAutomation
         {
             get
             {
-                var client = this.GetVariableValue("UniversalClient") as IClient;
+                var client = GrpcServices.GetUniversalClient(Host, SessionState);
 
                 // Integrated uses the in-process client whenever one exists, ignoring
                 // ComputerName.

@@ -18,9 +18,10 @@ namespace PowerShellUniversal.Automation;
 /// terminal handshake), and every code-first [Service] of the server (015's forwarding proxies),
 /// so cmdlets in a job reach e.g. IJobInvokerServiceGrpc. The same object is the server-side
 /// IClient. The calls of later parts (apps, APIs, debugger, secrets, translations) are answered
-/// by their own services once those are registered.
+/// by their own services once those are registered. To cmdlets in the server's own runspaces it
+/// hands the server's services (the script and variable look-ups of RemoteCommand.Client).
 /// </summary>
-public class IntegratedClient : IClientGrpc, IClient, IHostedService
+public class IntegratedClient : IClientGrpc, IClient, IClientServiceProvider, IHostedService
 {
     private readonly IServiceProvider _serviceProvider;
     private readonly ILogger<IntegratedClient> _logger;
@@ -68,6 +69,8 @@ public class IntegratedClient : IClientGrpc, IClient, IHostedService
     Task IHostedService.StopAsync(CancellationToken cancellationToken) => StopAsync();
 
     private T Get<T>() => _serviceProvider.GetRequiredService<T>();
+
+    public T GetService<T>() where T : class => _serviceProvider.GetService<T>();
 
     public async ValueTask<Response<ExecutionEnvironment>> GetEnvironmentByName(StringRequest name)
     {

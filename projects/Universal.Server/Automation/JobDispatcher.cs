@@ -305,7 +305,8 @@ public class JobDispatcher
 
     /// <summary>
     /// Stores the pipeline output and sets the final status: a stop or timeout stays as it is,
-    /// otherwise the script's result, then Warning or Error when those streams have output.
+    /// otherwise the script's result, then Warning or Error when those streams have output; a job
+    /// marked ArchiveJobAfterCompletion is archived.
     /// </summary>
     private async Task CompleteAsync(long jobId, ExecuteScriptResponse response)
     {
@@ -350,6 +351,7 @@ public class JobDispatcher
         }
 
         job.EndTime = DateTime.UtcNow;
+        job.Archived |= job.ArchiveJobAfterCompletion;
         await table.UpdateAsync(job);
         _logger.LogInformation("Job {JobId} ended {Status}.", jobId, job.Status);
 

@@ -45,9 +45,12 @@ public class PublicClient : IPublicClient
     public async ValueTask<Response<Workflow>> GetWorkflowByName(StringRequest name) =>
         new Response<Workflow>(await _database.GetTable<Workflow>().FirstOrDefaultAsync(m => m.Name == name.Value));
 
+    /// <summary>
+    /// A script the caller sends by its id alone is read first.
+    /// </summary>
     [Permission("automation.scripts", "read")]
     public ValueTask<IEnumerable<ScriptParameter>> GetScriptParameters(Script script) =>
-        ValueTask.FromResult<IEnumerable<ScriptParameter>>(Get<ScriptParameterParser>().GetParameters(script).Parameters);
+        ValueTask.FromResult<IEnumerable<ScriptParameter>>(Get<ScriptParameterParser>().GetParameters(script.FullPath == null && script.Module == null ? _database.Scripts.FirstOrDefault(m => m.Id == script.Id) ?? script : script).Parameters);
 
     [Permission("automation.scripts", "read")]
     public ValueTask<IEnumerable<ScriptParameter>> GetScriptParametersForInvocation(Script script) =>
