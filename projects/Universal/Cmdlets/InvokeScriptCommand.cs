@@ -15,7 +15,7 @@ namespace UniversalAutomation
     [Alias("Invoke-UAScript")]
     public class InvokeScriptCommand : GrpcCommand, IDynamicParameters
     {
-        private static readonly string[] _knownParameters = typeof(InvokeScriptCommand).GetProperties().Select(m => m.Name).ToArray();
+        private static readonly string[] _knownParameters = typeof(InvokeScriptCommand).GetProperties().Where(m => m.IsDefined(typeof(ParameterAttribute), true)).Select(m => m.Name).ToArray();
 
         [Parameter(Mandatory = true, ValueFromPipeline = true, Position = 0, ParameterSetName = "Script")]
         public Script Script { get; set; }
