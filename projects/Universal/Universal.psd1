@@ -103,6 +103,7 @@
         'New-PSUTag',
         'New-PSUTerminal',
         'New-PSUTranslation',
+        'New-PSUTrigger',
         'New-PSUVariable',
         'New-PSUWorkflow',
         'New-PSUWorkflowActivity',

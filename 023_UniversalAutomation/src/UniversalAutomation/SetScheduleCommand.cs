@@ -36,17 +36,15 @@ namespace UniversalAutomation
         public TimeSpan? Delay { get; set; }
 
         /// <summary>
-        /// These setters only write Delay, and the Delay check below looks for "Delay" itself, so a
-        /// value given through DelaySecond, DelayMinute or DelayHour alone is not applied to the
-        /// schedule.
+        /// These setters write Delay, so the last one bound wins, as in New-PSUSchedule.
         /// </summary>
         [Parameter()]
         public int DelaySecond { set { Delay = TimeSpan.FromSeconds(value); } }
 
-        [Parameter(ParameterSetName = "Continuous")]
+        [Parameter()]
         public int DelayMinute { set { Delay = TimeSpan.FromMinutes(value); } }
 
-        [Parameter(ParameterSetName = "Continuous")]
+        [Parameter()]
         public int DelayHour { set { Delay = TimeSpan.FromHours(value); } }
 
         [Parameter()]
@@ -77,7 +75,7 @@ namespace UniversalAutomation
         [Parameter()]
         public ScriptBlock Condition { get; set; }
 
-        [Parameter(ParameterSetName = "OneTime")]
+        [Parameter()]
         public DateTime? OneTime { get; set; }
 
         [Parameter()]
@@ -130,7 +128,8 @@ namespace UniversalAutomation
                 schedule.Continuous = Continuous.IsPresent;
             }
 
-            if (MyInvocation.BoundParameters.ContainsKey("Delay"))
+            if (MyInvocation.BoundParameters.ContainsKey("Delay") || MyInvocation.BoundParameters.ContainsKey("DelaySecond")
+                || MyInvocation.BoundParameters.ContainsKey("DelayMinute") || MyInvocation.BoundParameters.ContainsKey("DelayHour"))
             {
                 schedule.Delay = Delay;
             }

@@ -446,6 +446,10 @@ public class JobService : IJobService
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Drops the schedule's pending run. A one-time schedule goes with it, after its run or when it
+    /// is removed (ScheduleService.DeleteAsync deletes only continuous ones itself).
+    /// </summary>
     public void RemoveOneTimeSchedule(Schedule schedule)
     {
         using var connection = _jobStorage.GetConnection();
@@ -457,6 +461,8 @@ public class JobService : IJobService
         using var transaction = connection.CreateWriteTransaction();
         transaction.RemoveHash(key);
         transaction.Commit();
+        if (schedule.OneTime != null && !schedule.Continuous)
+            _database.Delete(schedule);
     }
 
     public int GetQueueLength(string queue)

@@ -55,19 +55,21 @@ public class ScheduleTests
     }
 
     [Fact]
-    public async Task OneTimeScheduleCreatedThroughTheScheduleServiceFiresAtItsTime()
+    public async Task OneTimeScheduleCreatedThroughTheScheduleServiceFiresAtItsTimeAndIsThenDeleted()
     {
         await using var server = await JobServer.StartAsync(("time.ps1", "\"ran at $(Get-Date -Format o)\""));
 
+        var oneTime = DateTime.UtcNow.AddSeconds(2);
         await server.Service<IScheduleService>().CreateAsync(new ModelOperationContext<Schedule>(new Schedule
         {
-            Name = "Soon", Script = "time.ps1", Environment = "Integrated", OneTime = DateTime.UtcNow.AddSeconds(2)
+            Name = "Soon", Script = "time.ps1", Environment = "Integrated", OneTime = oneTime
         }));
 
         var job = await WaitForScheduledJobAsync(server, "Soon", 40);
         Assert.NotNull(job);
         Assert.Equal(JobStatus.Completed, job.Status);
-        Assert.True(job.CreatedTime >= server.Database.GetTable<Schedule>().ToArray().Single().OneTime.Value.AddSeconds(-1));
+        Assert.True(job.CreatedTime >= oneTime.AddSeconds(-1));
+        Assert.Empty(server.Database.GetTable<Schedule>().ToArray());
     }
 
     [Fact]

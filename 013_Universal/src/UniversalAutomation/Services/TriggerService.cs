@@ -3,6 +3,7 @@ using PowerShellUniversal;
 using System;
 using PowerShellUniversal.Platform;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using UniversalAutomation;
 
@@ -56,6 +57,14 @@ namespace UniversalAutomation.Services
         public async Task<Trigger> UpdateAsync(ModelOperationContext<Trigger> context)
         {
             var model = context.Item;
+            // Parameters are matched to the stored rows by name, as ScheduleService.UpdateAsync
+            // does, so a changed value updates its row instead of adding one.
+            var existing = await _database.GetTable<Trigger>().GetAsync(model.Id);
+            foreach (var parameter in model.Parameters ?? Array.Empty<ScheduleParameter>())
+            {
+                parameter.Id = existing?.Parameters?.FirstOrDefault(m => m.Name == parameter.Name)?.Id ?? 0;
+            }
+
             await _database.GetTable<Trigger>().UpdateAsync(model);
 
             if (context.Serialize)
