@@ -93,8 +93,12 @@ public class PublicClient : IPublicClient
         new Response<LoggingTarget>(await Get<IModelService<LoggingTarget>>().CreateAsync(loggingTarget));
 
     [Permission("automation.schedules", "create")]
-    public async ValueTask<Response<Schedule>> NewSchedule(Schedule schedule) =>
-        new Response<Schedule>(await Get<IModelService<Schedule>>().CreateAsync(schedule));
+    public async ValueTask<Response<Schedule>> NewSchedule(Schedule schedule)
+    {
+        // The schedule keeps the name of the identity that created it (Get-PSUSchedule -Identity).
+        schedule.Identity = (await Get<IIdentityService>().GetIdentityAsync())?.Name;
+        return new Response<Schedule>(await Get<IModelService<Schedule>>().CreateAsync(schedule));
+    }
 
     [Permission("platform.translations", "create")]
     public async ValueTask<Response<Translation>> NewTranslation(Translation translation) =>

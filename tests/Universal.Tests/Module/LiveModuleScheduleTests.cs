@@ -20,6 +20,7 @@ public class LiveModuleScheduleTests
             Run(shell, "New-PSUScript -Name greet.ps1 -ScriptBlock { param($Who) \"Hi $Who\" } | Out-Null; $id = (New-PSUSchedule -Script greet.ps1 -Cron '0 5 * * *' -Name daily -Who Ann).Id");
             Assert.Equal(new object[] { "Who" }, Run(shell, "(Get-PSUSchedule -Name daily).Parameters | ForEach-Object Name"));
             Assert.Equal(new object[] { "daily" }, Run(shell, "Get-PSUScript -Name greet.ps1 | Get-PSUSchedule | ForEach-Object Name"));
+            Assert.Equal(new object[] { "daily" }, Run(shell, "Get-PSUIdentity -Name admin | Get-PSUSchedule | ForEach-Object Name"));
 
             Run(shell, "Invoke-PSUSchedule -Name daily; $job = $null; foreach ($i in 1..60) { $job = Get-PSUJob | Select-Object -First 1; if ($job) { break }; Start-Sleep 1 }; $job | Wait-PSUJob -Timeout 60 | Out-Null");
             Assert.Contains("Hi Ann", Run(shell, "Get-PSUJobOutput -Job $job"));
