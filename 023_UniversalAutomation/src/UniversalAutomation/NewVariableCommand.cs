@@ -128,6 +128,10 @@ namespace UniversalAutomation
             {
                 variable.Value = PSSerializer.Serialize(Value);
             }
+            else if (ParameterSetName == "InputObject" && InputObject != null)
+            {
+                variable.Value = (string)Value;
+            }
             else if (Value != null)
             {
                 variable.Value = PSSerializer.Serialize(Value);

@@ -10,7 +10,7 @@ namespace UniversalAutomation
     /// Updates a variable by id or by piped object, setting either a serialized value or a
     /// credential, plus an optional name and description.
     /// </summary>
-    [Cmdlet(VerbsCommon.Set, "PSUVariable")]
+    [Cmdlet(VerbsCommon.Set, "PSUVariable", DefaultParameterSetName = "VariableValue")]
     public class SetVariableValueCommand : GrpcCommand
     {
         [Parameter(Mandatory = true, ParameterSetName = "IdValue", Position = 0)]

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -38,16 +39,34 @@ namespace PowerShellUniversal.Configuration
         [Permission("platform.vaults", "update")]
         public async Task<Vault> UpdateAsync(ModelOperationContext<Vault> context)
         {
-            await _database.UpdateAsync(context.Item);
+            // Set-PSUSecretVault sends the id or a lookup name and only the properties it set.
+            var vault = context.Item;
+            if (context.ModifiedProperties != null)
+            {
+                vault = await FindAsync(vault.Id, context.LookupName);
+                foreach (var property in context.ModifiedProperties.Select(typeof(Vault).GetProperty))
+                {
+                    property.SetValue(vault, property.GetValue(context.Item));
+                }
+            }
+
+            await _database.UpdateAsync(vault);
             await SerializeAsync(context);
-            return context.Item;
+            return vault;
         }
 
         [Permission("platform.vaults", "delete")]
         public async Task DeleteAsync(ModelOperationContext<Vault> context)
         {
-            await _database.DeleteAsync(context.Item);
+            // Remove-PSUSecretVault -Name sends only the name.
+            await _database.DeleteAsync(await FindAsync(context.Item.Id, context.Item.Name));
             await SerializeAsync(context);
+        }
+
+        private async Task<Vault> FindAsync(long id, string name)
+        {
+            var vault = id != 0 ? await _database.GetTable<Vault>().GetAsync(id) : _database.FirstOrDefault<Vault>(m => m.Name == name);
+            return vault ?? throw new InvalidOperationException($"Secret vault '{(id != 0 ? id.ToString() : name)}' was not found.");
         }
 
         [Permission("platform.vaults", "read")]

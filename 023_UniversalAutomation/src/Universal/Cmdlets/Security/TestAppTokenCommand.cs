@@ -28,7 +28,7 @@ namespace Universal.Cmdlets.Security
             }
 
             // Only the boolean Value of the validation result is written out.
-            var valid = appTokenClient.Validate(new AppToken { Token = Token, Identity = identity }).ToResult();
+            var valid = appTokenClient.Validate(new AppToken { Token = Token, Identity = identity, Role = identity == null ? null : Role }).ToResult();
             WriteObject(valid.Value);
         }
     }
