@@ -159,7 +159,9 @@ public class IntegratedClient : IClientGrpc, IClient, IHostedService
         if (variable.Role?.Any() == true && !variable.Role.Any(m => request.Roles?.Contains(m, StringComparer.OrdinalIgnoreCase) == true))
             return new Response<SecretResponse>(ResponseType.NotAuthorized);
 
-        var value = scope.ServiceProvider.GetRequiredService<ISecretManagerService>().GetSecret<object>(variable.Vault, variable.Name);
+        var secrets = scope.ServiceProvider.GetRequiredService<ISecretManagerService>();
+        // A vault hands a credential back as one only when asked for a PSCredential.
+        var value = variable.Type == "PSCredential" ? secrets.GetSecret<System.Management.Automation.PSCredential>(variable.Vault, variable.Name) : secrets.GetSecret<object>(variable.Vault, variable.Name);
         return value switch
         {
             null => new Response<SecretResponse>(ResponseType.NotFound),

@@ -28,6 +28,12 @@ public class LiveModuleSecurityTests
             Assert.True(secret.Secret);
             Assert.Null(secret.Value);
             Assert.Contains("ApiKey", Run(shell, "Import-PSUSecret | ForEach-Object Name"));
+
+            // A credential secret reads back in a job as a credential from the Secret: drive.
+            Run(shell, "New-PSUVariable -Name Login -Value (New-Object pscredential 'ann', (ConvertTo-SecureString 'pw' -AsPlainText -Force)) -Vault Database | Out-Null; New-PSUScript -Name login.ps1 -ScriptBlock { \"User: $(${Secret:Login}.UserName)\" } | Out-Null");
+            Run(shell, "New-PSUSchedule -Script (Get-PSUScript -Name login.ps1) -OneTime (Get-Date).AddHours(1) -Name once | Out-Null; Invoke-PSUSchedule -Name once");
+            Run(shell, "$job = $null; foreach ($i in 1..60) { $job = Get-PSUJob | Select-Object -First 1; if ($job) { break }; Start-Sleep 1 }; $job | Wait-PSUJob -Timeout 60 | Out-Null");
+            Assert.Contains("User: ann", Run(shell, "Get-PSUJobOutput -Job $job"));
         }
     }
 
