@@ -209,7 +209,8 @@ namespace PowerShellUniversal.Authentication
 
             var tokenReturnedToCaller = appToken.Token;
 
-            _appTokenService.Add(appToken);
+            // Add stores a copy; its id goes back so the caller can revoke the token.
+            appToken.Id = _appTokenService.Add(appToken)?.Id ?? 0;
 
             appToken.Token = tokenReturnedToCaller;
             

@@ -63,6 +63,8 @@ public class LiveModuleSecurityTests
         {
             var token = Assert.IsType<AppToken>(Run(shell, "Grant-PSUAppToken").Single());
             Assert.Equal("admin", token.Identity.Name);
+            Run(shell, "Grant-PSUAppToken | Revoke-PSUAppToken");
+            Assert.Equal(1, Run(shell, "@(Get-PSUAppToken | Where-Object Revoked).Count").Single());
 
             Run(shell, "New-PSUIdentity -Name ops -Role (Get-PSURole -Name Operator) | Out-Null; $ops = Grant-PSUAppToken -Identity (Get-PSUIdentity -Name ops) -Role Operator");
             Assert.Equal(new object[] { true, false }, Run(shell, "Test-PSUAppToken -Token $ops.Token -Identity ops -Role Operator; Test-PSUAppToken -Token $ops.Token -Identity ops -Role Reader"));
