@@ -71,7 +71,7 @@ namespace PowerShellUniversal.Configuration {
 			await ReloadAsync();
 			// Script writes reach the database only through the reload, so the stored entry is
 			// read back by language, ignoring case. First throws if the reload did not produce it.
-			return _database.Translations.First(translation => translation.LanguageId.EqualsIgnoreCase(item.LanguageId));
+			return _database.Translations.First(translation => translation.LanguageId.ToLower() == item.LanguageId.ToLower());
 		}
 
 		private async Task ReloadAsync() {

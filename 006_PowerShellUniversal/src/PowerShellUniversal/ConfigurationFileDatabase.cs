@@ -28,6 +28,7 @@ namespace PowerShellUniversal
             AddTable<DashboardFramework>(new MemoryTable<DashboardFramework>());
             AddTable<RateLimitRule>(new MemoryTable<RateLimitRule>());
             AddTable<Translation>(new MemoryTable<Translation>());
+            AddTable<LoginPage>(new MemoryTable<LoginPage>());
             AddTable<LoggingTarget>(new MemoryTable<LoggingTarget>());
             AddTable<Module>(new MemoryTable<Module>());
             AddTable<DashboardPage>(new MemoryTable<DashboardPage>());

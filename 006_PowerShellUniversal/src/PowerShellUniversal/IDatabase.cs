@@ -256,6 +256,11 @@ namespace PowerShellUniversal
         ITable<Translation> Translations { get; }
 
         /// <summary>
+        /// Gets the login page
+        /// </summary>
+        ITable<LoginPage> LoginPages { get; }
+
+        /// <summary>
         /// Gets all PowerShell Universal user roles
         /// </summary>
         ITable<Role> Roles { get; }

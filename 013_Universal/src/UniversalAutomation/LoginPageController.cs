@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using PowerShellUniversal;
 using UniversalAutomation.Common.Interfaces;
+using ConfigurationMode = PowerShellUniversal.Utilities.Modes;
 
 namespace UniversalAutomation;
 
@@ -76,10 +77,11 @@ public class LoginPageController : Controller
 
 	[DisallowedMode(ConfigurationMode.Demo)]
 	[HttpPut]
+	[HttpPost]
     [Authorize(Roles="Administrator")]
     public async Task<IActionResult> Put([FromBody] LoginPage loginPage)
     {
-	    if (_gitSyncService.IsEnabled && _gitSyncService.Behavior == GitSyncBehavior.Ignore)
+	    if (_gitSyncService.IsEnabled && _gitSyncService.Behavior == GitSyncBehavior.OneWay)
 	    {
 		    return BadRequest();
 	    }
@@ -87,7 +89,7 @@ public class LoginPageController : Controller
 	    var identity = await _identityService.GetIdentityAsync();
         await _configService.WriteAndSyncAsync(loginPage, identity);
 
-        return Ok();
+        return Json(_database.LoginPages.FirstOrDefault());
     }
 
     [HttpGet]

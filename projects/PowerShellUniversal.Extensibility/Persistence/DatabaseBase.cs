@@ -206,6 +206,7 @@ public abstract class DatabaseBase : IDatabase
     public ITable<Settings> Settings => GetTable<Settings>();
     public ITable<Tag> Tags => GetTable<Tag>();
     public ITable<Translation> Translations => GetTable<Translation>();
+    public ITable<LoginPage> LoginPages => GetTable<LoginPage>();
     public ITable<Role> Roles => GetTable<Role>();
     public ITable<UserSession> UserSessions => GetTable<UserSession>();
     public ITable<Variable> Variables => GetTable<Variable>();

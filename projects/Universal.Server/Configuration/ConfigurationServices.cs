@@ -46,6 +46,8 @@ public static class ConfigurationServices
         }
 
         services.AddHostedService(provider => provider.GetRequiredService<IConfigurationSystemWatcher>());
+        // Suspend-/Resume-PSUFileWatcher reach the watcher as a gRPC service mapped by its class.
+        services.AddSingleton(provider => (ConfigurationSystemWatcher)provider.GetRequiredService<IConfigurationSystemWatcher>());
         // Database mode: projects the database into the repository and brings the running apps,
         // endpoints and modules in line with it.
         services.AddHostedService<ConfigurationFileSyncWorker>();

@@ -21,7 +21,7 @@ namespace PowerShellUniversal.Configuration;
 /// several steps), so a file is read once its folder has been quiet for a moment. The server's
 /// own writes are skipped: while paused, and where CheckSum announced the content.
 /// </summary>
-[Service(typeof(IConfigurationSystemWatcher), Microsoft.Extensions.DependencyInjection.ServiceLifetime.Singleton)]
+[Service(typeof(IConfigurationSystemWatcher), Microsoft.Extensions.DependencyInjection.ServiceLifetime.Singleton, true)]
 public class ConfigurationSystemWatcher : IConfigurationSystemWatcher, IDisposable
 {
     private static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(500);
@@ -197,6 +197,7 @@ public class ConfigurationSystemWatcher : IConfigurationSystemWatcher, IDisposab
 
     private static string Hash(string contents) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(contents)));
 
+    [Permission("settings.deployments", "execute")]
     public IDisposable Pause()
     {
         Interlocked.Increment(ref _paused);
@@ -218,27 +219,33 @@ public class ConfigurationSystemWatcher : IConfigurationSystemWatcher, IDisposab
         }
     }
 
+    [Permission("settings.deployments", "execute")]
     public Task EnableAsync()
     {
         _enabled = true;
         return Task.CompletedTask;
     }
 
+    [Permission("settings.deployments", "execute")]
     public Task DisableAsync()
     {
         _enabled = false;
         return Task.CompletedTask;
     }
 
+    [Permission("settings.deployments", "execute")]
     public void CheckSum(string filePath, string contents)
     {
         _checkSums[Path.GetFullPath(filePath)] = Hash(contents);
     }
 
+    [Permission("settings.deployments", "execute")]
     public Task NotifyChange(string fullPath) => ReadAsync(new[] { Path.GetRelativePath(Root, fullPath) }, default);
 
+    [Permission("settings.deployments", "execute")]
     public void ThrowOnTrigger() => _throwOnTrigger = true;
 
+    [Permission("settings.deployments", "execute")]
     public void StopThrowOnTrigger() => _throwOnTrigger = false;
 
     public void Dispose()
