@@ -200,6 +200,8 @@ public class PowerShellSerializer : IPowerShellSerializer
         state.Variables.Add(new SessionStateVariableEntry("PSUConfiguration", true, "The server reads configuration scripts."));
         state.Variables.Add(new SessionStateVariableEntry(BuiltInVariables.Database, database, "The server's database."));
         state.Variables.Add(new SessionStateVariableEntry("RepositoryPath", rootPath, "The repository folder."));
+        // New-PSUWorkflow/New-PSUWorkflowActivity build their definitions with the server's own services.
+        state.Variables.Add(new SessionStateVariableEntry("ServiceProvider", services, "The server's services."));
         // Script paths stay relative to the script folder, as the server stores them.
         var scriptBase = database?.GetTable<Settings>().FirstOrDefault()?.ScriptBaseFolder ?? string.Empty;
         state.Variables.Add(new SessionStateVariableEntry(BuiltInVariables.ScriptBaseFolder, scriptBase, "The script folder."));
