@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
 using PowerShellUniversal.Platform;
+using UniversalAutomation.Services;
 using Xunit;
 
 namespace Universal.Tests.Configuration;
@@ -48,5 +49,19 @@ public class ConfigurationRepositoryTests
         }
 
         Assert.Equal("Edited", Assert.Single(database.Scripts.Get()).Description);
+    }
+
+    [Fact]
+    public async Task AnEnvironmentsFileReadAgainWhileRunningIsReadToTheEnd()
+    {
+        await using var server = await ConfigurationServer.StartAsync(Repository);
+        await File.WriteAllTextAsync(Path.Combine(server.Repository, ".universal", "environments.ps1"), "New-PSUEnvironment -Name 'Second' -Path 'PowerShell 7'\n");
+
+        using var scope = server.App.Services.CreateScope();
+        var script = scope.ServiceProvider.GetServices<IConfigurationScript>().Single(m => m.FileName == "environments.ps1");
+        var result = await script.ReadAsync(new SyncContext());
+
+        Assert.True(result.Success, result.Error);
+        Assert.Contains(await server.App.Services.GetRequiredService<IDatabase>().GetTable<ExecutionEnvironment>().GetAsync(), m => m.Name == "Second");
     }
 }

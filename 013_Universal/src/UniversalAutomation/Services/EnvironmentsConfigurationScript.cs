@@ -61,9 +61,9 @@ namespace UniversalAutomation.Services
                 // The restart is not awaited, so it runs on while the dashboards refresh.
                 ServiceProvider.GetRequiredService<ISecurityProxy>().RestartAsync();
 
-                // Only running dashboards are refreshed; the list is copied first so refreshing
-                // does not change the query while it is enumerated.
-                foreach (var dashboard in Database.Dashboards.Where(m => m.Status == DashboardStatus.Started).ToArray())
+                // Only running dashboards are refreshed (their status is the app manager's, not stored); the list is
+                // copied first so refreshing does not change it while it is enumerated.
+                foreach (var dashboard in (_dashboardManager?.GetRunningDashboards() ?? []).Where(m => m.Status == DashboardStatus.Started).ToArray())
                 {
                     _dashboardManager?.Refresh(dashboard);
                 }
