@@ -51,7 +51,15 @@ public class LiveModuleApiAppTests
             Run(shell, "Connect-PSUEventHub -Hub modapi -ScriptBlock { $EventData }");
             try
             {
-                Assert.Equal(new object[] { "admin" }, Run(shell, "Get-PSUEventHubConnection -Hub modapi -Active | ForEach-Object UserName"));
+                // The server records the connection once the hub has joined it, which may follow the handshake.
+                var users = Run(shell, "Get-PSUEventHubConnection -Hub modapi -Active | ForEach-Object UserName");
+                for (var i = 0; i < 50 && users.Count == 0; i++)
+                {
+                    await Task.Delay(100);
+                    users = Run(shell, "Get-PSUEventHubConnection -Hub modapi -Active | ForEach-Object UserName");
+                }
+
+                Assert.Equal(new object[] { "admin" }, users);
             }
             finally
             {
