@@ -333,9 +333,10 @@ public class PowerShellSerializer : IPowerShellSerializer
 
             if (hint.Name == "Parameters" && value is IEnumerable<ScheduleParameter> parameters)
             {
-                // -Parameters takes each name with its value; the cmdlet builds the parameter list again.
+                // New-PSUSchedule's and New-PSUTrigger's -Parameters take each name with its value; the
+                // cmdlet builds the parameter list again.
                 var values = parameters.GroupBy(m => m.Name).ToDictionary(m => m.Key, m => m.Last().Value is { } text ? PSSerializer.Deserialize(text) : null);
-                if (item is Schedule)
+                if (item is Schedule or Trigger)
                 {
                     yield return (hint.Name, SerializeHashtable(values, 1));
                     continue;

@@ -45,7 +45,9 @@ public class LiveModuleScheduleTests
         {
             Run(shell, "New-PSUScript -Name on.ps1 -ScriptBlock { param($Note) $Note } | Out-Null; $id = (New-PSUTrigger -Name done -EventType JobCompleted -TriggerScript on.ps1 -Parameters @{ Note = 'x' }).Id");
             Assert.Equal(EventType.JobCompleted, Run(shell, "(Get-PSUTrigger -Name done).EventType").Single());
-            Assert.Contains("New-PSUTrigger -Name 'done'", await File.ReadAllTextAsync(Path.Combine(server.Repository, ".universal", "triggers.ps1")));
+            var triggersFile = await File.ReadAllTextAsync(Path.Combine(server.Repository, ".universal", "triggers.ps1"));
+            Assert.Contains("New-PSUTrigger -Name 'done'", triggersFile);
+            Assert.Contains("-Parameters @{", triggersFile);
 
             // A changed parameter value updates its row instead of adding a second one.
             Run(shell, "Set-PSUTrigger -Id $id -EventType JobFailed -Parameters @{ Note = 'y' }");
