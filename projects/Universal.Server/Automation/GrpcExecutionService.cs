@@ -26,8 +26,32 @@ public class GrpcExecutionService : IExecutionService
 
     public async Task<ExecuteScriptResponse> ExecuteScript(Job job, ExecutionEnvironment environment, ExecuteScriptRequest request, IJobAgent executionCallback)
     {
-        var credentialName = string.IsNullOrEmpty(job.Credential) ? environment.Credential : job.Credential;
-        var credential = string.IsNullOrEmpty(credentialName) ? null : await _database.GetTable<Variable>().FirstOrDefaultAsync(m => m.Name == credentialName);
+        var credential = await _database.GetTable<Variable>().FirstOrDefaultAsync(m => m.Name == job.Credential);
+
+        // Run-as blocking and role checks apply only to the job credential, not to the
+        // environment fallback.
+        if (credential?.DisableRunAsSupport == true)
+        {
+            throw new Exception($"The credential '{credential.Name}' can not be used for Run As support.");
+        }
+
+        if (credential?.Role != null && job.Roles != null)
+        {
+            // Check Roles
+
+            var foundRole = credential.Role.Where(m => m != null).Any(role =>
+                job.Roles.ToLower().Contains(role.ToLower()));
+
+            if (!foundRole)
+            {
+                throw new Exception($"The credential '{credential.Name}' can not be used for the roles '{job.Roles}'.");
+            }
+        }
+
+        if (credential == null && environment.Credential != null)
+        {
+            credential = await _database.GetTable<Variable>().FirstOrDefaultAsync(m => m.Name == environment.Credential);
+        }
 
         if (environment.PersistentRunspace)
         {

@@ -91,4 +91,19 @@ public class JobTests
         Assert.Equal("Greeter", job.Environment);
         Assert.Contains(output, m => m.Message == "Hi from Greet");
     }
+
+    [Fact]
+    public async Task AJobRunAsACredentialThatDisablesRunAsSupportIsRefused()
+    {
+        await using var server = await JobServer.StartAsync(new[] { ("who.ps1", "'ran'") }, new[]
+        {
+            (".universal/scripts.ps1", "New-PSUScript -Name 'who.ps1' -Path 'who.ps1' -Credential 'NoRunAs'"),
+            (".universal/variables.ps1", "New-PSUVariable -Name 'NoRunAs' -Type 'PSCredential' -Vault 'Database' -DisableRunAsSupport")
+        });
+
+        var (job, _) = await InvokeAsync(server, "who.ps1", "PowerShell 7");
+
+        Assert.Equal(JobStatus.Failed, job.Status);
+        Assert.Equal("The credential 'NoRunAs' can not be used for Run As support.", job.StatusDescription);
+    }
 }
