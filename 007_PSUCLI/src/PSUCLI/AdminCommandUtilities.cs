@@ -94,6 +94,17 @@ internal static class AdminCommandUtilities
             ? databaseTypeOption
             : settings.DatabaseType ?? "sqlite";
 
+        // The server opens a relative SQLite file in the folder it runs in, its own folder where its
+        // appsettings.json lies. psu runs elsewhere, so a relative file from the settings resolves
+        // against the settings file's folder, not psu's current folder.
+        if (string.IsNullOrWhiteSpace(connectionStringOption) && settings.AppSettingsPath != null && databaseType.Trim().Equals("sqlite", StringComparison.OrdinalIgnoreCase)
+            && PowerShellUniversal.SQLite.SeedDatabase.TryGetFilePath(connectionString, out _))
+        {
+            var builder = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder(connectionString);
+            builder.DataSource = Path.GetFullPath(builder.DataSource, Path.GetDirectoryName(settings.AppSettingsPath)!);
+            connectionString = builder.ConnectionString;
+        }
+
         return (connectionString, databaseType);
     }
 

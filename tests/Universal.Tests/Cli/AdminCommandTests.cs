@@ -39,4 +39,18 @@ public class AdminCommandTests
         Assert.Equal(0, list.ExitCode);
         Assert.Equal(new[] { "admin" }, list.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
     }
+
+    [Fact]
+    public void ARelativeDataSourceIsTheServerFoldersDatabaseFromAnyFolder()
+    {
+        using var psu = new Psu();
+        // The shipped setting in a server folder other than the folder psu runs in (psu.Folder).
+        var server = Path.Combine(psu.Folder, "server");
+        Psu.CreateDatabase(Path.Combine(server, "data", "psu.db"));
+        var appSettings = psu.WriteAppSettings("Data Source=data/psu.db", psu.WriteKeyFile(out _), Path.Combine(server, "appsettings.json"));
+
+        Assert.Equal(0, psu.Run("admin", "reset", "--appsettings", appSettings, "--user-password", "s3cret").ExitCode);
+        Assert.Equal("admin", psu.Run("admin", "list", "--appsettings", appSettings).Output.Trim());
+        Assert.False(Directory.Exists(Path.Combine(psu.Folder, "data")));
+    }
 }
