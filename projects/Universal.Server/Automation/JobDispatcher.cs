@@ -1,4 +1,5 @@
 using System.Management.Automation;
+using System.Management.Automation.Runspaces;
 using Hangfire;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Caching.Memory;
@@ -60,6 +61,21 @@ public class JobDispatcher
             return;
         }
 
+        // A scheduled job's random delay (moved from 013's ExecutionService).
+        var schedule = job.ScheduleId == 0 ? null : await _database.GetTable<Schedule>().GetAsync(job.ScheduleId);
+        if (schedule?.RandomDelay == true)
+        {
+            var random = new Random();
+
+            // The delay is chosen from 0 up to RandomDelayMaximum - 1 seconds. For
+            // example, with a maximum of 60 the delay is between 0 and 59 seconds.
+            // The job record already exists during the wait, but it has not yet
+            // started.
+            var seconds = random.Next(0, schedule.RandomDelayMaximum);
+            _logger.LogInformation("Random delay is enabled for this schedule. Delaying job by {0} seconds", seconds);
+            Task.Delay(seconds * 1000).GetAwaiter().GetResult();
+        }
+
         var callback = new ExecutionCallback(jobId, _serviceProvider, _logger, _jobService, _serviceProvider.GetRequiredService<INotificationService>(), _serviceProvider.GetRequiredService<IMemoryCache>());
         ExecuteScriptResponse response;
         try
@@ -74,6 +90,44 @@ public class JobDispatcher
 
         await callback.DisposeAsync();
         await CompleteAsync(jobId, response);
+    }
+
+    /// <summary>
+    /// A schedule's Condition (moved from 013's ExecutionService), run before the schedule's job is
+    /// created: the script block runs with $Script and $Schedule set, and the run goes on only when it outputs $true.
+    /// </summary>
+    public bool ConditionMet(Schedule schedule, Script script)
+    {
+        if (schedule.Condition != null)
+        {
+            using (var runspace = RunspaceFactory.CreateRunspace())
+            {
+                runspace.Open();
+                using (var ps = PowerShell.Create())
+                {
+                    ps.Runspace = runspace;
+                    ps.AddCommand("Set-Variable").AddParameter("Name", "SB")
+                        .AddParameter("Value",  ScriptBlock.Create(schedule.Condition));
+                    ps.AddStatement().AddCommand("Set-Variable").AddParameter("Name", "Script")
+                        .AddParameter("Value", script);
+                    ps.AddStatement().AddCommand("Set-Variable").AddParameter("Name", "Schedule")
+                        .AddParameter("Value", schedule);
+                    ps.AddStatement().AddScript($"& $SB");
+
+                    // An empty result from the condition gives false through
+                    // FirstOrDefault, so a condition that outputs nothing prevents the
+                    // job from running.
+                    var result = ps.Invoke<bool>().FirstOrDefault();
+                    if (result == false)
+                    {
+                        _logger.LogInformation($"Condition for schedule {schedule.Id} was not met. Not running scheduled job.");
+                        return false;
+                    }
+                }
+            }
+        }
+
+        return true;
     }
 
     private async Task<ExecuteScriptResponse> RunAsync(Job job, ExecutionCallback callback)

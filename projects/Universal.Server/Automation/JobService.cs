@@ -167,6 +167,14 @@ public class JobService : IJobService
         if (schedule == null || schedule.Paused)
             return;
 
+        // A schedule whose Condition is not met creates no job; a one-time or continuous one is removed as after a run.
+        if (!_serviceProvider.GetRequiredService<JobDispatcher>().ConditionMet(schedule, _database.GetTable<Script>().FirstOrDefault(m => m.FullPath == options.Script)))
+        {
+            if (schedule.OneTime != null || schedule.Continuous)
+                RemoveOneTimeSchedule(schedule);
+            return;
+        }
+
         if (_database.GetTable<Job>().Any(m => m.ScheduleId == schedule.Id && (m.Status == JobStatus.Running || m.Status == JobStatus.Queued)))
         {
             _logger.LogInformation("Schedule {Schedule} still has a job running; this run is skipped.", schedule.Name);

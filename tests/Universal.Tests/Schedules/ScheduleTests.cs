@@ -90,6 +90,22 @@ public class ScheduleTests
     }
 
     [Fact]
+    public async Task ScheduleWhoseConditionIsNotMetCreatesNoJob()
+    {
+        await using var server = await JobServer.StartAsync(new[] { ("time.ps1", "\"ran at $(Get-Date -Format o)\"") }, new[]
+        {
+            (".universal/schedules.ps1", "New-PSUSchedule -Name 'No' -Script 'time.ps1' -Cron '0 0 1 1 *' -Condition { $false } -Environment 'Integrated'\n" +
+                                         "New-PSUSchedule -Name 'Yes' -Script 'time.ps1' -Cron '0 0 1 1 *' -Condition { $Schedule.Name -eq 'Yes' } -Environment 'Integrated'")
+        });
+        var schedules = server.Database.GetTable<Schedule>().ToArray();
+        foreach (var schedule in schedules)
+            await server.Service<IScheduleService>().TriggerAsync(new LongRequest(schedule.Id));
+
+        Assert.Equal(JobStatus.Completed, (await WaitForScheduledJobAsync(server, "Yes", 30))?.Status);
+        Assert.Null(await WaitForScheduledJobAsync(server, "No", 3));
+    }
+
+    [Fact]
     public async Task TriggerOnJobFailureIsALicensedFeatureAndStartsNothingOnAnUnlicensedServer()
     {
         await using var server = await JobServer.StartAsync(("fail.ps1", "throw 'boom'"), ("onfail.ps1", "'failure seen'"));
