@@ -76,6 +76,7 @@
         'New-PSUDashboardComponent',
         'New-PSUDashboardFramework',
         'New-PSUEndpoint',
+        'New-PSUEndpointDocumentation',
         'New-PSUEnvironment',
         'New-PSUFileAssociation',
         'New-PSUFolder',

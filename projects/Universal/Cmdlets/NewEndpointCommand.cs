@@ -38,7 +38,7 @@ namespace Universal.Cmdlets
         [Parameter]
         public string[] Tag { get; set; }
         [Parameter]
-        public EndpointDocumentation Documentation { get; set; }
+        public string Documentation { get; set; }
         [Parameter]
         public string Module { get; set; }
         [Parameter]
@@ -68,7 +68,7 @@ namespace Universal.Cmdlets
                 Environment = Environment,
                 PersistentLog = PersistentLog,
                 Tags = Tag?.ToList() ?? new System.Collections.Generic.List<string>(),
-                Documentation = Documentation,
+                Documentation = Documentation == null ? null : new EndpointDocumentation { Name = Documentation },
                 Module = Module,
                 Command = Command,
                 ComputerGroup = ComputerGroup,

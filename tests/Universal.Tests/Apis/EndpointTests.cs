@@ -47,6 +47,16 @@ public class EndpointTests
     }
 
     [Fact]
+    public async Task DocumentationOfTheConfigurationServesTheEndpointsThatNameIt()
+    {
+        await using var server = await ApiServer.StartAsync(
+            (".universal/endpointDocumentation.ps1", "New-PSUEndpointDocumentation -Name 'Docs1' -Url '/docs1'"),
+            (".universal/endpoints.ps1", "New-PSUEndpoint -Url '/documented' -Method 'GET' -Documentation 'Docs1' -Endpoint { 'documented' }"));
+
+        Assert.Contains("\"/documented\"", await server.Client.GetStringAsync("/docs1"));
+    }
+
+    [Fact]
     public async Task TheConsolesEndpointTestSendsTheRequestAsTheChosenRoleAndReturnsTheAnswer()
     {
         await using var server = await ApiServer.StartAsync((".universal/endpoints.ps1", Endpoints));

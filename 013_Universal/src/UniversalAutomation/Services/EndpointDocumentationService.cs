@@ -51,6 +51,7 @@ namespace UniversalAutomation.Services
             ValidateDocumentation(doc);
 
             doc = await _database.InsertAsync<EndpointDocumentation>(doc);
+            _docService.RegisterDocument(doc);
 
             // The documentation cache is refreshed only when serializing, unlike delete and
             // update, which always refresh it.
@@ -70,6 +71,7 @@ namespace UniversalAutomation.Services
         {
             var doc = context.Item;
             await _database.DeleteAsync<EndpointDocumentation>(doc);
+            _docService.UnregisterDocument(doc);
             // The cache is refreshed right after the delete so removed documentation stops being
             // served even when nothing is serialized.
             _docService.CacheDocs();

@@ -31,6 +31,19 @@ namespace UniversalAutomation.Services
         }
 
         protected override Features? Feature => Features.Api;
+
+        /// <summary>
+        /// endpoints.ps1 names an endpoint's documentation; it is linked to the stored
+        /// documentation of that name, as EndpointService links it.
+        /// </summary>
+        protected override Task<IEnumerable<Endpoint>> OnReadItemsAsync(SyncContext syncContext, IEnumerable<Endpoint> items)
+        {
+            var endpoints = items.ToList();
+            foreach (var endpoint in endpoints.Where(m => m.Documentation != null))
+                endpoint.Documentation = Database.GetTable<EndpointDocumentation>().FirstOrDefault(m => m.Name == endpoint.Documentation.Name);
+            return Task.FromResult<IEnumerable<Endpoint>>(endpoints);
+        }
+
         protected override async Task OnReadAfterDeleteAsync(Endpoint endpoint)
         {
             await _apiService.RemoveEndpointAsync(endpoint);

@@ -19,6 +19,8 @@ public class EndpointsDocumentationConfigurationScript : ConfigurationScript<End
     {
         using var scope = ServiceProvider.CreateScope();
         var docService = scope.ServiceProvider.GetRequiredService<IEndpointDocService>();
+        foreach (var document in GetExistingItems())
+            docService.RegisterDocument(document);
         docService.CacheDocs();
         return Task.CompletedTask;
     }
