@@ -391,6 +391,11 @@ public class PowerShellSerializer : IPowerShellSerializer
                 return "{" + endpoint.ScriptBlock + "}";
             case IDictionary:
                 return SerializeHashtable(value, depth);
+            case PSObject { BaseObject: PSCustomObject } custom:
+                return SerializeHashtable(custom.Properties.ToDictionary(m => m.Name, m => m.Value), depth);
+            case PSObject wrapped:
+                // A deserialized enum is its number under the enum's type names; its text is the name.
+                return wrapped.TypeNames.Contains("Deserialized.System.Enum") ? Quote(wrapped.ToString()) : SerializeValue(wrapped.BaseObject, depth);
             case IEnumerable items:
                 return "@(" + string.Join(", ", items.Cast<object>().Select(m => SerializeValue(m, depth + 1))) + ")";
         }

@@ -37,6 +37,18 @@ public class LiveModuleScheduleTests
     }
 
     [Fact]
+    public async Task AScheduleParameterThatIsAnEnumIsWrittenToSchedulesPs1ByName()
+    {
+        var (server, shell) = await ConnectAsync();
+        await using (server)
+        using (shell)
+        {
+            Run(shell, "New-PSUScript -Name day.ps1 -ScriptBlock { param($Day) $Day } | Out-Null; New-PSUSchedule -Script day.ps1 -Cron '0 3 * * *' -Parameters @{ Day = [System.DayOfWeek]::Monday } | Out-Null");
+            Assert.Contains("'Day' = 'Monday'", await File.ReadAllTextAsync(Path.Combine(server.Repository, ".universal", "schedules.ps1")));
+        }
+    }
+
+    [Fact]
     public async Task TriggersAreCreatedWrittenToTriggersPs1SetAndRemovedAndAConfigurationScriptOnlyOutputsThem()
     {
         var (server, shell) = await ConnectAsync();
