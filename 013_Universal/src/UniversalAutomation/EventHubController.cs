@@ -59,8 +59,8 @@ namespace UniversalAutomation
         [DisallowedMode("Demo")]
         public async Task<IActionResult> Put([FromBody]EventHub eventHub)
         {
-            // Writes are refused when git sync is enabled in Server mode.
-            if(_gitSyncService.IsEnabled && _gitSyncService.Behavior == GitSyncBehavior.Server)
+            // Writes are refused when git sync is enabled one-way (the repository follows the remote).
+            if(_gitSyncService.IsEnabled && _gitSyncService.Behavior == GitSyncBehavior.OneWay)
             {
                 return BadRequest();
             }
@@ -84,7 +84,7 @@ namespace UniversalAutomation
         [DisallowedMode("Demo")]
         public async Task<IActionResult> Post([FromBody] EventHub eventHub)
         {
-            if(_gitSyncService.IsEnabled && _gitSyncService.Behavior == GitSyncBehavior.Server)
+            if(_gitSyncService.IsEnabled && _gitSyncService.Behavior == GitSyncBehavior.OneWay)
             {
                 return BadRequest();
             }
@@ -112,7 +112,7 @@ namespace UniversalAutomation
         [DisallowedMode("Demo")]
         public async Task<IActionResult> Delete([FromRoute] long id)
         {
-            if(_gitSyncService.IsEnabled && _gitSyncService.Behavior == GitSyncBehavior.Server)
+            if(_gitSyncService.IsEnabled && _gitSyncService.Behavior == GitSyncBehavior.OneWay)
             {
                 return BadRequest();
             }

@@ -115,7 +115,7 @@ namespace Universal.Server.Controllers
         {
             // Import is refused while git sync is pulling, since the repository is then driven by
             // the remote.
-            if (_gitSyncService.IsEnabled && _gitSyncService.Behavior == GitSyncBehavior.Pull)
+            if (_gitSyncService.IsEnabled && _gitSyncService.Behavior == GitSyncBehavior.OneWay)
             {
                 return BadRequest();
             }
