@@ -302,7 +302,7 @@ function Get-ParameterMetadata {
         /// </summary>
         public void Register(AbstractEndpoint callback)
         {
-            var endpoint = callback as Endpoint;
+            var endpoint = callback as UniversalDashboard.Models.Endpoint;
 
             var dashboard = _database.Dashboards.Get(callback.DashboardId);
 
