@@ -26,7 +26,7 @@ namespace PowerShellUniversal
             if (Branches?.Any() == true && !GitBranchFilterService.IsAllowed(Branches))
             {
                 // Sequence numbers stay fixed literals so Blazor can diff renders.
-                __builder.OpenComponent<Tag>(0);
+                __builder.OpenComponent<AntDesign.Tag>(0);
                 __builder.AddComponentParameter(1, "Icon", (string)IconType.Outline.Branches);
                 __builder.AddAttribute(2, "ChildContent", (RenderFragment)((__builder2) =>
                 {
