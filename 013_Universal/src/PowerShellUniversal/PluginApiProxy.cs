@@ -58,6 +58,16 @@ namespace PowerShellUniversal
             return Task.CompletedTask;
         }
 
+        public Task StartAsync(ExecutionEnvironment executionEnvironment, Variable credential)
+        {
+            return Task.CompletedTask;
+        }
+
+        public ValueTask<BoolRequest> IsRunspacePoolExhaustedAsync(CancellationToken cancellationToken)
+        {
+            return new ValueTask<BoolRequest>(new BoolRequest());
+        }
+
         public Task StopAsync()
         {
             return Task.CompletedTask;
