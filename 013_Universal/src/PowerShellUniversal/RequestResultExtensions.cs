@@ -8,10 +8,9 @@ namespace PowerShellUniversal
         {
             return result.Type switch
             {
-                RequestResultType.Forbidden => new StatusCodeResult(StatusCodes.Status403Forbidden),
-                RequestResultType.Error => new BadRequestResult(),
+                RequestResultType.NotAuthorized => new StatusCodeResult(StatusCodes.Status403Forbidden),
+                RequestResultType.BadRequest => new BadRequestResult(),
                 RequestResultType.NotFound => new NotFoundResult(),
-                RequestResultType.Created => new EmptyResult(),
                 _ => new JsonResult(result.Data)
             };
         }
@@ -20,10 +19,9 @@ namespace PowerShellUniversal
         {
             return result.Type switch
             {
-                RequestResultType.Forbidden => new StatusCodeResult(StatusCodes.Status403Forbidden),
-                RequestResultType.Error => new BadRequestResult(),
+                RequestResultType.NotAuthorized => new StatusCodeResult(StatusCodes.Status403Forbidden),
+                RequestResultType.BadRequest => new BadRequestResult(),
                 RequestResultType.NotFound => new NotFoundResult(),
-                RequestResultType.Created => new EmptyResult(),
                 _ => new JsonResult(transform(result.Data))
             };
         }
