@@ -16,4 +16,7 @@ public class Resources
         resourceManager ??= new ResourceManager("Universal.Server.Translations.Resources", typeof(Resources).Assembly);
 
     public static CultureInfo Culture { get; set; }
+
+
+    public static string NameRequired => ResourceManager.GetString(nameof(NameRequired), Culture);
 }
