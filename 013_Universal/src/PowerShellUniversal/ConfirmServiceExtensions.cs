@@ -20,7 +20,7 @@ public static class ConfirmServiceExtensions
     {
         // The title falls back to the action text. The primary button shows the action, and the
         // cancel text is looked up in Resources.Culture.
-        return service.Show(content, title ?? action, ConfirmButtons.OKCancel, ConfirmIcon.Warning,
+        return service.Show(content, title ?? action, ConfirmButtons.YesNo, ConfirmIcon.Warning,
             new ConfirmButtonOptions
             {
                 Button1Props = new ButtonProps() { ChildContent = action, Type = ButtonType.Primary },

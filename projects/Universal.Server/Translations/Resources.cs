@@ -17,6 +17,7 @@ public class Resources
 
     public static CultureInfo Culture { get; set; }
 
+    public static string Cancel => ResourceManager.GetString(nameof(Cancel), Culture);
 
     public static string NameRequired => ResourceManager.GetString(nameof(NameRequired), Culture);
 }
