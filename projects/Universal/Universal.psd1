@@ -78,6 +78,7 @@
         'New-PSUEndpoint',
         'New-PSUEndpointDocumentation',
         'New-PSUEnvironment',
+        'New-PSUEventHub',
         'New-PSUFileAssociation',
         'New-PSUFolder',
         'New-PSUHealthCheck',

@@ -27,7 +27,7 @@ public static class ConfigurationServices
         typeof(NotebooksConfigurationScript), typeof(TranslationsScript),
         typeof(EnvironmentsConfigurationScript), typeof(ScriptsConfigurationScript), typeof(EndpointsDocumentationConfigurationScript),
         typeof(EndpointsConfigurationScript), typeof(SchedulesConfigurationScript), typeof(RateLimitsConfigurationScript),
-        typeof(TriggersConfigurationScript), typeof(LoginPageConfigurationScript),
+        typeof(TriggersConfigurationScript), typeof(LoginPageConfigurationScript), typeof(PowerShellUniversal.Api.EventHubsConfigurationScript),
         // protocolHandlers.ps1 comes with the desktop plug-in's ProtocolHandlerResource.
         typeof(FileAssociationConfigurationScript), typeof(ComputerGroupConfigurationScript),
         // Sign-in and permissions (011, 020): authentication.ps1, accessControls.ps1, roles.ps1.

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal;
 using Xunit;
@@ -23,5 +24,21 @@ public class EventHubControllerTests
         Assert.Contains("\"name\":\"alerts\"", await server.Client.GetStringAsync("/api/v1/eventhub"));
         Assert.Contains("\"connectionId\":\"c1\"", await server.Client.GetStringAsync("/api/v1/eventhub/connections"));
         Assert.Equal(HttpStatusCode.NotFound, (await server.Client.DeleteAsync("/api/v1/eventhub/999")).StatusCode);
+    }
+
+    /// <summary>
+    /// A hub made through POST is listed and written to eventHubs.ps1 as a New-PSUEventHub call.
+    /// </summary>
+    [Fact]
+    public async Task APostedHubIsListedAndWrittenToEventHubsPs1()
+    {
+        await using var server = await ApiServer.StartAsync();
+        server.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", server.GrantToken("admin", "Administrator"));
+
+        var response = await server.Client.PostAsync("/api/v1/eventhub", new StringContent("{\"name\":\"orders\"}", Encoding.UTF8, "application/json"));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("\"name\":\"orders\"", await server.Client.GetStringAsync("/api/v1/eventhub"));
+        Assert.Contains("New-PSUEventHub -Name 'orders'", File.ReadAllText(Path.Combine(server.Repository, ".universal", "eventHubs.ps1")));
     }
 }
