@@ -476,6 +476,12 @@ public partial class UniversalConfigurationService : IUniversalConfigurationServ
     {
         var fullPath = ResolveRepositoryPath(path);
         var item = ToItem(fullPath);
+        // A missing file reads with no content and no ETag, as a file that is still to be created.
+        if (!File.Exists(fullPath))
+        {
+            return item;
+        }
+
         item.Content = await File.ReadAllTextAsync(fullPath);
         item.ETag = ConfigurationChangeHash.ComputeETag(item.Content);
         return item;

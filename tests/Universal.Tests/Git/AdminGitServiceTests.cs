@@ -26,6 +26,17 @@ public class AdminGitServiceTests
     }
 
     [Fact]
+    public async Task AMissingGitIgnoreReadsAsEmptyContent()
+    {
+        await using var server = await AdminServer.StartAsync();
+        var git = new GitAdministrationService.GitAdministrationServiceClient(server.Channel(await server.GrantTokenAsync("admin", "Administrator")));
+
+        Assert.Equal("", (await git.GetGitIgnoreAsync(new GitRequest())).Content);
+        File.WriteAllText(Path.Combine(server.Repository, ".gitignore"), "*.log\n");
+        Assert.Equal("*.log\n", (await git.GetGitIgnoreAsync(new GitRequest())).Content);
+    }
+
+    [Fact]
     public async Task TheConsoleListsOnlyTheSchedulesOfTheComputersBranch()
     {
         using var remote = new GitRemote(new Dictionary<string, string>
