@@ -21,6 +21,7 @@ public class ComputerService : IComputerService
     private readonly IConfiguration _configuration;
     private readonly IServiceProvider _serviceProvider;
     private readonly ILogger<ComputerService> _logger;
+    private static readonly SemaphoreSlim Creating = new(1, 1);
 
     public ComputerService(IDatabase database, IConfiguration configuration, IServiceProvider serviceProvider, ILogger<ComputerService> logger)
     {
@@ -41,7 +42,23 @@ public class ComputerService : IComputerService
     {
         var name = NodeName;
         var computer = await _database.GetTable<Computer>().FirstOrDefaultAsync(m => m.Name == name);
-        return computer ?? await _database.GetTable<Computer>().InsertAsync(new Computer { Name = name, HeartBeat = DateTime.UtcNow, Status = ComputerStatus.Online });
+        if (computer != null)
+        {
+            return computer;
+        }
+
+        // The row is looked for again and created under a lock, so that two first callers don't
+        // each insert one (a later read would find the first, not the one the other updated).
+        await Creating.WaitAsync();
+        try
+        {
+            return await _database.GetTable<Computer>().FirstOrDefaultAsync(m => m.Name == name)
+                ?? await _database.GetTable<Computer>().InsertAsync(new Computer { Name = name, HeartBeat = DateTime.UtcNow, Status = ComputerStatus.Online });
+        }
+        finally
+        {
+            Creating.Release();
+        }
     }
 
     public Computer GetComputer(string computerName) => _database.GetTable<Computer>().FirstOrDefault(m => m.Name == computerName);
