@@ -144,12 +144,12 @@ public class JobService : IJobService
 
         var cron = schedule.ToCron();
         var timeZone = string.IsNullOrEmpty(schedule.TimeZoneString) ? TimeZoneInfo.Utc : TimeZoneInfo.FindSystemTimeZoneById(schedule.TimeZoneString);
-        _recurringJobManager.AddOrUpdate(id, HangfireJob.FromExpression<JobService>(x => x.RunScheduleAsync(options), options.Queue), cron, new RecurringJobOptions { TimeZone = timeZone });
+        _recurringJobManager.AddOrUpdate(id, HangfireJob.FromExpression<JobService>(x => x.RunScheduleAsync(options, schedule.Id), options.Queue), cron, new RecurringJobOptions { TimeZone = timeZone });
     }
 
     private void ScheduleRun(Schedule schedule, ExecutionOptions options, TimeSpan delay)
     {
-        var jobId = _backgroundJobClient.Create(HangfireJob.FromExpression<JobService>(x => x.RunScheduleAsync(options), options.Queue), new ScheduledState(delay > TimeSpan.Zero ? delay : TimeSpan.Zero));
+        var jobId = _backgroundJobClient.Create(HangfireJob.FromExpression<JobService>(x => x.RunScheduleAsync(options, schedule.Id), options.Queue), new ScheduledState(delay > TimeSpan.Zero ? delay : TimeSpan.Zero));
         using var connection = _jobStorage.GetConnection();
         connection.SetRangeInHash(OneTimeScheduleHash + schedule.Name, new Dictionary<string, string> { ["JobId"] = jobId, ["Schedule"] = schedule.Name });
     }
@@ -161,9 +161,9 @@ public class JobService : IJobService
     /// the schedule was paused, changed or removed meanwhile.
     /// </summary>
     [AutomaticRetry(Attempts = 0)]
-    public async Task RunScheduleAsync(ExecutionOptions options)
+    public async Task RunScheduleAsync(ExecutionOptions options, long scheduleId)
     {
-        var schedule = _database.GetTable<Schedule>().FirstOrDefault(m => m.Name == options.Schedule);
+        var schedule = _database.GetTable<Schedule>().FirstOrDefault(m => m.Id == scheduleId);
         if (schedule == null || schedule.Paused)
             return;
 
@@ -267,7 +267,7 @@ public class JobService : IJobService
         var options = GetQueueName(schedule);
         options.Script ??= schedule.Script;
         options.WorkflowName ??= schedule.Workflow;
-        _backgroundJobClient.Create(HangfireJob.FromExpression<JobService>(x => x.RunScheduleAsync(options), options.Queue), new EnqueuedState(options.Queue));
+        _backgroundJobClient.Create(HangfireJob.FromExpression<JobService>(x => x.RunScheduleAsync(options, schedule.Id), options.Queue), new EnqueuedState(options.Queue));
     }
 
     public string GetServerId(string computerName)

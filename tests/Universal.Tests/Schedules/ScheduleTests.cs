@@ -94,15 +94,16 @@ public class ScheduleTests
     {
         await using var server = await JobServer.StartAsync(new[] { ("time.ps1", "\"ran at $(Get-Date -Format o)\"") }, new[]
         {
-            (".universal/schedules.ps1", "New-PSUSchedule -Name 'No' -Script 'time.ps1' -Cron '0 0 1 1 *' -Condition { $false } -Environment 'Integrated'\n" +
-                                         "New-PSUSchedule -Name 'Yes' -Script 'time.ps1' -Cron '0 0 1 1 *' -Condition { $Schedule.Name -eq 'Yes' } -Environment 'Integrated'")
+            (".universal/schedules.ps1", "New-PSUSchedule -Script 'time.ps1' -Cron '0 0 1 1 *' -Condition { $false } -Environment 'Integrated'\n" +
+                                         "New-PSUSchedule -Script 'time.ps1' -Cron '0 0 1 1 *' -Condition { $Schedule.Script -eq 'time.ps1' } -Environment 'Integrated'")
         });
-        var schedules = server.Database.GetTable<Schedule>().ToArray();
+        var schedules = server.Database.GetTable<Schedule>().ToArray().OrderBy(m => m.Id).ToArray();
         foreach (var schedule in schedules)
             await server.Service<IScheduleService>().TriggerAsync(new LongRequest(schedule.Id));
 
-        Assert.Equal(JobStatus.Completed, (await WaitForScheduledJobAsync(server, "Yes", 30))?.Status);
-        Assert.Null(await WaitForScheduledJobAsync(server, "No", 3));
+        Assert.Equal(JobStatus.Completed, (await WaitForScheduledJobAsync(server, null, 30))?.Status);
+        await Task.Delay(3000);
+        Assert.Equal(schedules[1].Id, Assert.Single(server.Database.GetTable<Job>().ToArray()).ScheduleId);
     }
 
     [Fact]
