@@ -18,9 +18,13 @@ class Program
             {
                 if (o.Migrate)
                 {
+                    if (o.Path == null)
+                    {
+                        Console.Error.WriteLine("A database path is required to migrate.");
+                        return;
+                    }
                     Console.WriteLine($"Migrating database at {o.Path}.");
-                    // A null Path yields "Data Source=", which the shown code does not guard
-                    // against.
+                    // A null Path would yield "Data Source=", so it is rejected above.
                     using (var context = new PsuDbContext($"Data Source={o.Path}"))
                     {
                         // Applies pending EF Core migrations in place, with no backup made.
