@@ -69,10 +69,13 @@ namespace PowerShellUniversal.Health
                 return false;
             }
 
-            var db = serviceProvider.CreateScope().ServiceProvider.GetRequiredService<IDatabase>();
-            if (db.AuthenticationMethods.Where(m => m.Type == AuthenticationMethodType.Windows && m.Disabled == false).Exists() == false)
+            using (var scope = serviceProvider.CreateScope())
             {
-                return false;
+                var db = scope.ServiceProvider.GetRequiredService<IDatabase>();
+                if (db.AuthenticationMethods.Where(m => m.Type == AuthenticationMethodType.Windows && m.Disabled == false).Exists() == false)
+                {
+                    return false;
+                }
             }
 
             return true;
