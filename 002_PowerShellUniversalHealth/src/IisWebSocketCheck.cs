@@ -27,8 +27,11 @@ public class IisWebSocketCheck : IHealthCheck
         {
             // Only the first instance named IIS-WebSockets decides the result; if none exists the
             // loop ends and the check reports Warning.
-            foreach (ManagementObject managementObject in new ManagementClass("Win32_OptionalFeature").GetInstances())
+            using var managementClass = new ManagementClass("Win32_OptionalFeature");
+            using var instances = managementClass.GetInstances();
+            foreach (ManagementObject managementObject in instances)
             {
+                using var instance = managementObject;
                 if (managementObject.Properties["Name"].Value.ToString().Equals("IIS-WebSockets"))
                 {
                     // InstallState 1 means enabled; any other state reports Critical.
