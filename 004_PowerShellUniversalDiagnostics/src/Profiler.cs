@@ -46,13 +46,15 @@ namespace PowerShellUniversal.Diagnostics
 
             if (_profiler is null)
             {
-                return new Profiler(name);
+                var root = new Profiler(name) { Enabled = true };
+                _profiler = root._profiler;
+                return root;
             }
             else if (_profiler is not null)
             {
-                _timing = _profiler.Step(name);
+                var timing = _profiler.Step(name);
 
-                return new Profiler(_timing, _profiler);
+                return new Profiler(timing, _profiler) { Enabled = true };
             }
 
             return null;
