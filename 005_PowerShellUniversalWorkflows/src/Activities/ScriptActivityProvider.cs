@@ -10,6 +10,7 @@ using Elsa.Workflows;
 using Elsa.Workflows.Models;
 using Elsa.Workflows.UIHints;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using PowerShellUniversal.Platform;
 using UniversalAutomation;
 
@@ -43,8 +44,9 @@ namespace PowerShellUniversal.Workflows.Activities
             {
                 scripts = await scriptService.GetAll();
             }
-            catch
+            catch (Exception ex)
             {
+                scope.ServiceProvider.GetService<ILogger<ScriptActivityProvider>>()?.LogError(ex, "Failed to load scripts for workflow activities.");
                 // If scripts cannot be loaded, no script activities are offered instead of the
                 // error being passed on.
                 return Array.Empty<ActivityDescriptor>();
