@@ -100,9 +100,9 @@ public class WorkflowExecutionService : PowerShellUniversal.Automation.IExecutio
                 if (workflowParams.ContainsKey(p.Name)) {
                     try {
                         var restored = PSSerializer.Deserialize(p.Value);
-                        // Only a string result replaces the raw value; any other deserialized type
-                        // falls back to the serialized text in p.Value.
-                        workflowParams[p.Name] = restored as string ?? p.Value;
+                        // The deserialized value replaces the raw value; a null result falls back
+                        // to the serialized text in p.Value.
+                        workflowParams[p.Name] = restored ?? p.Value;
                     } catch {
                         // A value that PSSerializer cannot read is passed through unchanged
                         // instead of failing the run.
