@@ -51,18 +51,17 @@ namespace PowerShellUniversal
         }
 
         /// <summary>
-        /// Hashes Id and compares strings with case, so entries that Equals treats as equal can
-        /// still hash differently.
+        /// Hashes the fields Equals compares and ignores case in strings, so entries that Equals
+        /// treats as equal hash alike.
         /// </summary>
         public override int GetHashCode()
         {
             var hashCode = -1360495638;
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Role);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(ObjectId);
+            hashCode = hashCode * -1521134295 + (Role == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(Role));
+            hashCode = hashCode * -1521134295 + (ObjectId == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(ObjectId));
             hashCode = hashCode * -1521134295 + ObjectType.GetHashCode();
             hashCode = hashCode * -1521134295 + Type.GetHashCode();
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Tag);
-            hashCode = hashCode * -1521134295 + Id.GetHashCode();
+            hashCode = hashCode * -1521134295 + (Tag == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(Tag));
             return hashCode;
         }
     }
