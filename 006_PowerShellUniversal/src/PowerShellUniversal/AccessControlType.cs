@@ -17,7 +17,7 @@ namespace PowerShellUniversal
         PowerManagement = 32,
         Schedule = 64,
         Debug = 128,
-        All = 127,
+        All = 255,
         Anonymous = 256
     }
 }
