@@ -181,7 +181,7 @@ namespace PowerShellUniversal
         {
             // Combines both parts, so frameworks that share a name but differ in version usually
             // hash apart.
-            return Name.GetHashCode() + Version.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(Name) + StringComparer.OrdinalIgnoreCase.GetHashCode(Version);
         }
 
         public override string ToString()
@@ -420,8 +420,8 @@ namespace PowerShellUniversal
 
         public override int GetHashCode()
         {
-            // Hashes on Name alone.
-            return Name.GetHashCode();
+            // Equal pages may differ in Name, Id or DashboardId, so all pages share one hash.
+            return 0;
         }
 
         public override string ToString()
