@@ -298,7 +298,7 @@ namespace PowerShellUniversal
                 return 0;
             }
 
-            return Url.GetHashCode() + Method.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(Url);
         }
 
         /// <summary>
