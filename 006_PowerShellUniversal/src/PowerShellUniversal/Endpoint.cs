@@ -180,7 +180,7 @@ namespace PowerShellUniversal
             get => AvailableInBranch;
             set
             {
-                AvailableInBranch = value.ToList();
+                AvailableInBranch = value == null ? null : value.ToList();
             }
         }
 
@@ -239,7 +239,7 @@ namespace PowerShellUniversal
         public string GetLogId()
         {
             // For Url "/user" with GET and POST this gives "/user:GET|POST".
-            return Url + ":" + string.Join("|", Method);
+            return Url + ":" + string.Join("|", Method ?? new List<string>());
         }
 
         /// <summary>
@@ -304,7 +304,7 @@ namespace PowerShellUniversal
                 return 0;
             }
 
-            return this.Url.GetHashCode() + this.Method.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(this.Url);
         }
 
         public override string ToString()
