@@ -66,6 +66,8 @@ namespace PowerShellUniversal.Extensibility
 
     static class FlurlRequestExtensions
     {
+        private static readonly System.Lazy<FlurlClient> _defaultCredentialsClient = new System.Lazy<FlurlClient>(
+            () => new FlurlClient(new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { UseDefaultCredentials = true })));
         /// <summary>
         /// Windows default credentials take precedence over the token. An empty token sends a fixed
         /// UA header instead.
@@ -74,9 +76,8 @@ namespace PowerShellUniversal.Extensibility
         {
             if (useDefaultCredentials)
             {
-                // A new HttpClient is made on every call when default credentials are used.
-                var httpClient = new FlurlClient(new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { UseDefaultCredentials = true }));
-                return flurlUrl.WithClient(httpClient);
+                // One shared HttpClient is reused for every call when default credentials are used.
+                return flurlUrl.WithClient(_defaultCredentialsClient.Value);
             }
             else if(string.IsNullOrEmpty(appToken))
             {
