@@ -42,5 +42,16 @@ namespace PowerShellUniversal
                    Path == change.Path &&
                    Type == change.Type;
         }
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                int hash = IsDirectory.GetHashCode();
+                hash = hash * 31 + (Path == null ? 0 : Path.GetHashCode());
+                hash = hash * 31 + Type.GetHashCode();
+                return hash;
+            }
+        }
     }
 }
