@@ -156,7 +156,8 @@ public class JobParameter : IModel
         {
             if (Value != null)
             {
-                return TryConvertFromString<DateTime>(Value);
+                var date = TryConvertFromString<DateTime>(Value);
+                return date == default(DateTime) ? (DateTime?)null : date;
             }
 
             return null;
