@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 
 namespace PowerShellUniversal
@@ -86,13 +87,37 @@ namespace PowerShellUniversal
         public string SourceModuleBase { get; set; }
 
         /// <summary>
-        /// Every login page equals every other, whatever its fields, so a table keeps at most one
-        /// distinct page by equality. GetHashCode still varies with the field values, which breaks
-        /// the hashing contract in hashed collections.
+        /// Two login pages are equal when all their fields match. GetHashCode covers a subset of
+        /// those fields, so equal pages share a hash code.
         /// </summary>
         public override bool Equals(object obj)
         {
-            return obj is LoginPage;
+            var page = obj as LoginPage;
+            return page != null &&
+                   Id == page.Id &&
+                   Image == page.Image &&
+                   AppBarLogo == page.AppBarLogo &&
+                   Title == page.Title &&
+                   PrimaryColor == page.PrimaryColor &&
+                   SecondaryColor == page.SecondaryColor &&
+                   PrimaryFontColor == page.PrimaryFontColor &&
+                   SecondaryFontColor == page.SecondaryFontColor &&
+                   HeaderFontColor == page.HeaderFontColor &&
+                   HeaderColor == page.HeaderColor &&
+                   Copyright == page.Copyright &&
+                   ArrayEquals(Links, page.Links) &&
+                   ArrayEquals(CssStylesheet, page.CssStylesheet) &&
+                   ArrayEquals(CssStylesheetIntegrity, page.CssStylesheetIntegrity) &&
+                   DefaultAuthentication == page.DefaultAuthentication &&
+                   DefaultLoginPage == page.DefaultLoginPage &&
+                   Mode == page.Mode &&
+                   ReadOnly == page.ReadOnly;
+        }
+
+        private static bool ArrayEquals<T>(T[] a, T[] b)
+        {
+            if (a == null || b == null) return a == b;
+            return a.SequenceEqual(b);
         }
 
         /// <summary>
