@@ -129,8 +129,13 @@ namespace PowerShellUniversal
             {
                 // An id of 0 marks an item as unassigned, so it gets one more than the largest key
                 // in use. With keys {3, 7} it gets 8, and with an empty table it gets 1.
-                var nextId = Items.Any() ? Items.Keys.Max() + 1 : 1L;
-                item.Id = nextId;
+                do
+                {
+                    var nextId = Items.Any() ? Items.Keys.Max() + 1 : 1L;
+                    item.Id = nextId;
+                } while (!Items.TryAdd(item.Id, item));
+
+                return item;
             }
 
             // If the id is already taken, the stored entry stays and the argument is still
