@@ -126,9 +126,9 @@ namespace PowerShellUniversal
             Name = Name ?? string.Empty;
             Version = Version ?? string.Empty;
             Path = Path ?? string.Empty;
-            return Name.GetHashCode()
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(Name)
                 ^ Version.GetHashCode()
-                ^ Path.GetHashCode();
+                ^ StringComparer.OrdinalIgnoreCase.GetHashCode(Path);
         }
 
         public override string ToString()
