@@ -180,8 +180,7 @@ namespace PowerShellUniversal
         }
 
         /// <summary>
-        /// Hashes many fields besides Id. Pages that are Equal can then get different hashes, so
-        /// hashed collections must not rely on it.
+        /// Returns a hash based on Id alone, so pages that are Equal get the same hash.
         /// </summary>
         public override int GetHashCode()
         {
@@ -197,7 +196,7 @@ namespace PowerShellUniversal
             hashCode = hashCode * -1521134295 + ShowNavigation.GetHashCode();
             hashCode = hashCode * -1521134295 + EqualityComparer<Layout>.Default.GetHashCode(Layout);
             hashCode = hashCode * -1521134295 + AccessControls.GetHashCode();
-            return hashCode;
+            return Id.GetHashCode();
         }
     }
 }
