@@ -8,6 +8,7 @@ namespace PowerShellUniversal
     [DataContract]
     public class PageDashboard
     {
+        [DataMember]
         public Page[] Pages { get; set; }
     }
 }
