@@ -33,15 +33,14 @@ namespace PowerShellUniversal
         public override bool Equals(object obj)
         {
             var comp = obj as PowerShellVersion;
-            // Throws if the other instance has a null Version.
-            return comp != null && comp.Version.Equals(this.Version, StringComparison.OrdinalIgnoreCase);
+            // A null Version on either side compares without throwing.
+            return comp != null && string.Equals(comp.Version, this.Version, StringComparison.OrdinalIgnoreCase);
         }
 
         public override int GetHashCode()
         {
-            // This is a case-sensitive hash, while Equals ignores case. "7.2" and "7.2" hash
-            // alike, but "A" and "a" can differ.
-            return this.Version.GetHashCode();
+            // This hash ignores case, as Equals does, so "A" and "a" hash alike.
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(this.Version);
         }
     }
 }
