@@ -424,7 +424,7 @@ namespace PowerShellUniversal
         public override int GetHashCode()
         {
             if (this.FullPath is null) return 0;
-            return this.FullPath.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(this.FullPath);
         }
 
         /// <summary>
