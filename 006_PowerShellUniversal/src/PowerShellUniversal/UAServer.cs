@@ -93,7 +93,7 @@ namespace PowerShellUniversal
                     }
                     else
                     {
-                        throw new Win32Exception(GetLastError());
+                        throw new Win32Exception(Marshal.GetLastWin32Error());
                     }
                 }
 
@@ -103,7 +103,7 @@ namespace PowerShellUniversal
             // from a PowerShell object.
             if (_ps != null)
             {
-                _ps.EndInvoke(null);
+                _ps.Stop();
                 _ps.Dispose();
                 _ps = null;
             }
