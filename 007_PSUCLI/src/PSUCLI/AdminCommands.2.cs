@@ -198,6 +198,7 @@ namespace PSUCLI
                 }
 
                 user.PasswordLastSet = DateTime.UtcNow;
+                secretVariableName = AdminCommandUtilities.GetSecretVariableName(user.Name);
             }
 
             var secret = await database.SecretVariables.FirstOrDefaultAsync(m => m.Name == secretVariableName, cancellationToken);
