@@ -88,6 +88,7 @@ public class AdminResetHandler : ICommandOptionsHandler<AdminOptions>
                 identity.PasswordLastSet = DateTime.UtcNow;
             }
 
+            secretVariableName = AdminCommandUtilities.GetSecretVariableName(identity.Name);
             var secretVariable = await context.SecretVariables.FirstOrDefaultAsync(m => m.Name == secretVariableName, cancellationToken);
 
             if (secretVariable == null)
