@@ -217,9 +217,10 @@ public class DataMigrator
                         item.Computer = target.Computer.FirstOrDefault(x => x.Name == item.Computer.Name);
                     }
 
-                    // The token is replaced only when its source Id is in appTokenMap.
-                    if (item.AppToken != null && appTokenMap.TryGetValue(item.AppToken.Id, out var tokenValue))
+                    // The token is replaced only when its Id is one of the target Ids in appTokenMap.
+                    if (item.AppToken != null && appTokenMap.ContainsValue(item.AppToken.Id))
                     {
+                        var tokenValue = item.AppToken.Id;
                         item.AppToken = target.AppToken.FirstOrDefault(x => x.Id == tokenValue);
                     }
 
@@ -245,8 +246,9 @@ public class DataMigrator
                             child.Computer = target.Computer.FirstOrDefault(x => x.Name == child.Computer.Name);
                         }
 
-                        if (child.AppToken != null && appTokenMap.TryGetValue(child.AppToken.Id, out var value))
+                        if (child.AppToken != null && appTokenMap.ContainsValue(child.AppToken.Id))
                         {
+                            var value = child.AppToken.Id;
                             child.AppToken = target.AppToken.FirstOrDefault(x => x.Id == value);
                         }
 
