@@ -411,6 +411,7 @@ namespace PSUCLI
                     else
                     {
                         Console.WriteLine($"Failed to convert LiteDB database at {options.Path}. Error: {ex.Message}");
+                        return 1;
                     }
                 }
                 finally
@@ -422,8 +423,8 @@ namespace PSUCLI
 
             }
 
-            // Every handled outcome returns 0, so a failed conversion shows only in the console
-            // message, not in the exit code.
+            // A converted or already converted database returns 0; a failed conversion returns a
+            // non-zero exit code after its console message.
             return 0;
         }
     }
