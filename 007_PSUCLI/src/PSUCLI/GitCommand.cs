@@ -107,14 +107,18 @@ namespace PSUCLI
     public class GitDisableCrl : ICommandOptionsHandler<EmptyOptions>
     {
         /// <summary>
-        /// The awaited completed task only gives the async method an await. GIT_SSL_NO_VERIFY=true
-        /// tells git to skip SSL certificate verification. The variable is written at machine
-        /// scope, not process scope, so it persists for later git runs instead of this process.
+        /// The awaited completed task only gives the async method an await. The GIT_CONFIG_COUNT,
+        /// GIT_CONFIG_KEY_0 and GIT_CONFIG_VALUE_0 variables set http.schannelCheckRevoke=false,
+        /// which tells git to skip only the certificate revocation check. The variables are written
+        /// at machine scope, not process scope, so they persist for later git runs instead of this
+        /// process.
         /// </summary>
         public async Task<int> HandleAsync(EmptyOptions options, CancellationToken cancellationToken)
         {
             await Task.CompletedTask;
-            Environment.SetEnvironmentVariable("GIT_SSL_NO_VERIFY", "true", EnvironmentVariableTarget.Machine);
+            Environment.SetEnvironmentVariable("GIT_CONFIG_COUNT", "1", EnvironmentVariableTarget.Machine);
+            Environment.SetEnvironmentVariable("GIT_CONFIG_KEY_0", "http.schannelCheckRevoke", EnvironmentVariableTarget.Machine);
+            Environment.SetEnvironmentVariable("GIT_CONFIG_VALUE_0", "false", EnvironmentVariableTarget.Machine);
             return 0;
         }
     }
