@@ -13,7 +13,7 @@ public class PostgresMigrator
 {
     public static async Task Migrate(string targetVersion, string connectionString)
     {
-        var dbContext = PsuDbContext.Create(connectionString, null);
+        using var dbContext = PsuDbContext.Create(connectionString, null);
         // Keeps only the text after the last underscore of each migration id, so
         // "20240101000000_DataProtection" becomes "DataProtection".
         var migrations = dbContext.Database.GetMigrations().Select(m => m.Split('_').Last());
