@@ -9,7 +9,7 @@ public class SQLLiteMigrator
 {
     public static async Task Migrate(string targetVersion, string connectionString)
     {
-        var db = new PsuDbContext(connectionString);
+        await using var db = new PsuDbContext(connectionString);
         // Migration ids look like "<timestamp>_<Name>", so the compare key is the part after the
         // last underscore.
         var allMigrations = db.Database.GetMigrations().Select(m => m.Split('_').Last());
