@@ -12,7 +12,7 @@ namespace PSUCLI.Migrators
     {
         public static async Task Migrate(string targetVersion, string connectionString)
         {
-            var ctx = PsuDbContext.CreateForMigration(connectionString);
+            using var ctx = PsuDbContext.CreateForMigration(connectionString);
             // Migration ids are matched by the text after the last underscore, so a version such
             // as "4.2" matches an id ending in "_4.2".
             var migrations = ctx.Database.GetMigrations().Select(m => m.Split('_').Last());
