@@ -162,8 +162,9 @@ public class RotateEncryptionKeyHandler : ICommandOptionsHandler<RotateEncryptio
                 try
                 {
                     SetKeyFileSetting(settings.AppSettingsPath, target.KeyFile);
+                    EnsureServerUsesKeyFile(options.AppSettings, target.KeyFile);
                 }
-                catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException)
                 {
                     File.Delete(target.KeyFile);
                     _output.WriteLine("failed.");
@@ -336,7 +337,7 @@ public class RotateEncryptionKeyHandler : ICommandOptionsHandler<RotateEncryptio
     {
         // Each query selects only non-empty encrypted columns; the same queries run again during
         // verification, so both passes see the same set of rows.
-        var secrets = database.SecretVariables.Where(static secret => secret.Value != null);
+        var secrets = database.SecretVariables.Where(static secret => secret.Value != null && secret.Value != "");
         var gitSettings = database.GitSettings.Where(static git => git.Password != null && git.Password != "");
         var sshKeys = database.SshKeys.Where(static sshKey => sshKey.PrivateKey != null && sshKey.PrivateKey != "");
         // The StartsWith in the query may be translated without ordinal comparison, so each row is
