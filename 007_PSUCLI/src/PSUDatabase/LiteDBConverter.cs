@@ -34,6 +34,8 @@ namespace PSUDatabase
             // GetTempFileName creates an empty file, and Migrate builds the schema into it before
             // any rows are added.
             var filePath = Path.GetTempFileName();
+            try
+            {
             using (var pusDatabase = new LiteDBv5Database(path))
             using (var psuDatabase = new PsuDbContext($"Data Source={filePath}", null!))
             {
@@ -204,6 +206,17 @@ namespace PSUDatabase
                 File.Copy(filePath, path);
 
                 Console.WriteLine($"[{sw.Elapsed}] Conversion complete.");
+            }
+            }
+            finally
+            {
+                try
+                {
+                    File.Delete(filePath);
+                }
+                catch (IOException)
+                {
+                }
             }
         }
 
