@@ -26,14 +26,14 @@ namespace PowerShellUniversal.Api
             _logger.LogDebug("Getting schema for {Type}", type);
 
             OpenApiSchema schema = new OpenApiSchema();
-            // The lookup ignores case, but the reference Id keeps the caller's casing, so it can
-            // differ from the registered key.
-            if (document.Components.Schemas.Any(m => m.Key.EqualsIgnoreCase(type)))
+            // The lookup ignores case, and the reference Id uses the registered key's casing.
+            var schemaKey = document.Components.Schemas.Keys.FirstOrDefault(m => m.EqualsIgnoreCase(type));
+            if (schemaKey != null)
             {
                 schema.Reference = new OpenApiReference()
                 {
                     Type = ReferenceType.Schema,
-                    Id = type
+                    Id = schemaKey
                 };
             }
             else if (type.EndsWith("[]"))
@@ -111,10 +111,10 @@ namespace PowerShellUniversal.Api
                                     var match = matchingAst.FindAll(m => m is PropertyMemberAst ast && ast.Name.EqualsIgnoreCase(prop.Key), true).OfType<PropertyMemberAst>().FirstOrDefault();
                                     if (match?.InitialValue != null)
                                     {
-                                        // The initializer's source text is used as-is, with
-                                        // surrounding double quotes trimmed, so 'abc' keeps its
-                                        // single quotes and expressions stay unevaluated.
-                                        prop.Value.Default = new OpenApiString(match.InitialValue.ToString().Trim('"'));
+                                        // String constants use their value. Other initializers use
+                                        // their source text with surrounding double quotes trimmed,
+                                        // so expressions stay unevaluated.
+                                        prop.Value.Default = new OpenApiString(match.InitialValue is StringConstantExpressionAst stringConstant ? stringConstant.Value : match.InitialValue.ToString().Trim('"'));
                                     }
                                 }
                             }
