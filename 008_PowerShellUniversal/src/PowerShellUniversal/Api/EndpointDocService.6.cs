@@ -129,12 +129,13 @@ public partial class EndpointDocService : IEndpointDocService
             return;
         }
 
+        var acquired = false;
         try
         {
             // Waits at most one second. On timeout nothing is rebuilt and _previousVersion stays
             // behind, so a later call retries; this caller carries on with whatever _documentation
             // already holds.
-            if (!await _semaphore.WaitAsync(1000))
+            if (!(acquired = await _semaphore.WaitAsync(1000)))
             {
                 _logger.LogWarning("Failed to acquire semaphore for caching endpoint documentation");
 
@@ -281,7 +282,7 @@ public partial class EndpointDocService : IEndpointDocService
         }
         finally
         {
-            if (!_semaphore.CurrentCount.Equals(1))
+            if (acquired)
             {
                 _semaphore.Release();
             }
