@@ -164,7 +164,7 @@ namespace PowerShellUniversal.Api
                 response.StatusCode = (int)httpResponse.StatusCode;
                 response.Body = await httpResponse.Content.ReadAsStringAsync(cancellationToken);
                 
-                if (httpResponse.Content.Headers.ContentType?.Equals(MediaTypeHeaderValue.Parse("application/json"))==true)
+                if (string.Equals(httpResponse.Content.Headers.ContentType?.MediaType, "application/json", StringComparison.OrdinalIgnoreCase))
                 {
                     try
                     {
