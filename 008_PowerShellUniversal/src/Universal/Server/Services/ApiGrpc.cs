@@ -164,7 +164,7 @@ namespace Universal.Server.Services
                 // All stop steps share one try, so a failure in one step skips the later ones,
                 // such as killing the process.
                 await this._server.ShutdownAsync();
-                await this._channel.ShutdownAsync();
+                if (this._channel != null) await this._channel.ShutdownAsync();
                 this._jobProcess.Kill(this._process);
                 this._process = null;
             }
