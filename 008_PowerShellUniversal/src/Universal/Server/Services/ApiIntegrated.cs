@@ -60,10 +60,9 @@ namespace Universal.Server.Services
         public async ValueTask<StringRequest> SetEnvironment(EnvironmentConfig environmentConfig)
         {
             await Task.CompletedTask;
-            // The service result is discarded, so callers always get an empty string even when
-            // setting the environment fails.
-            this._apiService.SetEnvironment(environmentConfig);
-            return "";
+            // The service result is passed back; a non-empty string is an error message.
+            var results = this._apiService.SetEnvironment(environmentConfig);
+            return results ?? "";
         }
 
         public async Task StopAsync()
