@@ -59,10 +59,10 @@ namespace PowerShellUniversal.Automation
                 var database = _serviceProvider.GetRequiredService<IDatabase>();
                 while (!_cancellationTokenSource.Token.IsCancellationRequested)
                 {
+                    var batch = new List<JobOutput>();
                     try
                     {
                         await Task.Delay(1000, _cancellationTokenSource.Token);
-                        var batch = new List<JobOutput>();
                         // Each one-second tick writes at most 1000 entries. Anything left stays
                         // queued for the next tick or for FlushAsync. Null items are skipped.
                         while (batch.Count < 1000 && OutputQueue.TryDequeue(out var settingsItem))
@@ -80,6 +80,9 @@ namespace PowerShellUniversal.Automation
                     catch (Exception ex)
                     {
                         logger.LogError(ex, "Error flushing job logs");
+                        // The batch that failed goes back on the queue so that FlushAsync writes it.
+                        foreach (var item in batch)
+                            OutputQueue.Enqueue(item);
                         // Any error other than cancellation stops the background loop for good.
                         // Output queued after that is only written by FlushAsync.
                         break;
