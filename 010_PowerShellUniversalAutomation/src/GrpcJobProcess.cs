@@ -324,9 +324,9 @@ public sealed class GrpcJobProcess : IAsyncDisposable, IDisposable
         // record.
         await database.GetTable<Job>().UpdateAsync(job, x => x.Port);
 
-        bool winrmPath = bool.Parse(configurationService.GetSetting(ConfigurationSetting.RemoteExecutionWinRMPath) ?? string.Empty);
+        bool winrmPath = bool.Parse(configurationService.GetSetting(ConfigurationSetting.RemoteExecutionWinRMPath) ?? bool.FalseString);
         bool compatibleConsoleOutput = !persistent &&
-                                       bool.Parse(configurationService.GetSetting(ConfigurationSetting.RemoteExecutionCompatibleConsoleOutput) ?? string.Empty);
+                                       bool.Parse(configurationService.GetSetting(ConfigurationSetting.RemoteExecutionCompatibleConsoleOutput) ?? bool.FalseString);
 
         _process = jobProcessManager.StartJob(job, environment, credential, winrmPath, compatibleConsoleOutput,
             persistent
