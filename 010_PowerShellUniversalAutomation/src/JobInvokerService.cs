@@ -81,8 +81,8 @@ namespace PowerShellUniversal.Automation
             {
                 // Strips the suffix plus the preceding space: 6 characters, " (All)". For "Web
                 // (All)" (9 chars) the group name is "Web". A value of exactly "(All)" is 5
-                // characters, so Substring would get a negative length and throw.
-                var computerGroupName = computerName.Substring(0, computerName.Length - 6);
+                // characters and yields an empty group name.
+                var computerGroupName = computerName.Substring(0, Math.Max(0, computerName.Length - 6));
                 // Only the "(All)" form marks the job as a batch; "(Any)" targets one member of
                 // the group and leaves batch false.
                 batch = true;
@@ -605,8 +605,8 @@ namespace PowerShellUniversal.Automation
             if (job == null)
                 return new InvokeScriptResponse { ResultType = ResponseType.NotFound };
 
-            // The script may no longer exist. Its path and read permission then become null, and
-            // the commit id falls back to the original job's.
+            // The script may no longer exist. Its path then falls back to the original job's, its
+            // read permission becomes null, and the commit id falls back to the original job's.
             var script = _database.Scripts.GetScript(job.ScriptFullPath);
 
             // A retry of a retry is parented to the first job's parent, so retries hang off one
@@ -618,18 +618,24 @@ namespace PowerShellUniversal.Automation
                 parent = await _database.Jobs.GetAsync(job.ParentJob.Id);
             }
 
+            var securityContext = _authCache.CreateContext(job.Identity, job.Roles?.Split(","), job.Roles != null ? ProcessPermissions(job.Roles, new List<string>()) : null, null);
+
             // Create a copy of the job
             var newJob = new Job
             {
                 Identity = job.Identity,
                 AppToken = job.AppToken,
-                ScriptFullPath = script?.FullPath,
+                ScriptFullPath = script?.FullPath ?? job.ScriptFullPath,
                 ReadPermission = script?.ReadPermission,
+                Type = job.Type,
+                Roles = job.Roles,
+                SecurityContextId = securityContext.Id,
                 CreatedTime = DateTime.UtcNow,
                 Debug = job.Debug,
                 ScriptCommitId = ResolveScriptVersion(script, job.Computer) ?? job.ScriptCommitId,
                 Computer = job.Computer,
                 AccessToken = job.AccessToken,
+                RefreshToken = job.RefreshToken,
                 IdToken = job.IdToken,
                 Credential = job.Credential,
                 Environment = job.Environment,
@@ -638,6 +644,7 @@ namespace PowerShellUniversal.Automation
                 InformationPreference = job.InformationPreference,
                 WarningPreference = job.WarningPreference,
                 ErrorPreference = job.ErrorPreference,
+                ProgressPreference = job.ProgressPreference,
                 Resource = job.Resource,
                 ParentJob = parent,
                 RetryCount = job.RetryCount + 1,
@@ -646,8 +653,8 @@ namespace PowerShellUniversal.Automation
                 ArchiveJobAfterCompletion = job.ArchiveJobAfterCompletion
             };
 
-            // The retry is neither checked by middleware nor given a persisted security context,
-            // unlike the invoke paths. It is enqueued with no delay.
+            // The retry is not checked by middleware, unlike the invoke paths. It is enqueued with
+            // no delay.
             var result = await _database.GetTable<Job>().InsertAsync(newJob);
 
             // Parameters are copied as stored values. File links and IsVariable are not among the
@@ -668,6 +675,7 @@ namespace PowerShellUniversal.Automation
                 await _database.GetTable<JobParameter>().InsertAsync(newParameter);
             }
 
+            JobSecurityContextProtection.Persist(_jobStorage, _dataProtectionProvider, result.Id, securityContext);
             _jobService.Enqueue<JobDispatcher>(x => x.Execute(result.Id));
 
             return new InvokeScriptResponse
