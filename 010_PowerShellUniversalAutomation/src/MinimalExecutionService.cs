@@ -68,10 +68,10 @@ public class MinimalExecutionService : IExecutionService, IDisposable
         job.ProcessId = _jobProcess.ProcessId;
         await this.database.Jobs.UpdateAsync(job);
 
-        CancellationTokenSource cancellationSource = new CancellationTokenSource();
+        using CancellationTokenSource cancellationSource = new CancellationTokenSource();
 
         // Launch a watchdog task to monitor the memory of the job
-        _ = Task.Run(() =>
+        Task watchdog = Task.Run(() =>
         {
             try
             {
@@ -135,6 +135,8 @@ public class MinimalExecutionService : IExecutionService, IDisposable
         {
             this.logger.LogWarning(ex, "Failed to cancel task");
         }
+
+        await Task.WhenAny(watchdog);
 
         return result;
     }
