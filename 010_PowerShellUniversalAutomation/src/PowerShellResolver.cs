@@ -36,6 +36,9 @@ namespace PowerShellUniversal.Automation
         [DllImport("kernel32.dll", EntryPoint = "Wow64DisableWow64FsRedirection", SetLastError = true)]
         private static extern bool Wow64DisableWow64FsRedirection(ref IntPtr ptr);
 
+        [DllImport("kernel32.dll", EntryPoint = "Wow64RevertWow64FsRedirection", SetLastError = true)]
+        private static extern bool Wow64RevertWow64FsRedirection(IntPtr ptr);
+
         public PowerShellResolver(IDatabase database, ILogger<PowerShellResolver> logger)
         {
             _database = database;
@@ -217,8 +220,10 @@ namespace PowerShellUniversal.Automation
         {
             IntPtr ptr = IntPtr.Zero;
             // Turns off WOW64 file-system redirection on the calling thread, so a 32-bit process
-            // sees the native folders. It stays off for that thread afterwards.
-            Wow64DisableWow64FsRedirection(ref ptr);
+            // sees the native folders. It is restored before the method returns.
+            var redirectionDisabled = Wow64DisableWow64FsRedirection(ref ptr);
+            try
+            {
             // Get the current PowerShell installation folder based on the OS architecture
             string psCoreFolder;
 
@@ -291,6 +296,14 @@ namespace PowerShellUniversal.Automation
 
             // Returns 'C:\Program Files\PowerShell\n\pwsh.exe'
             return pwshPath;
+            }
+            finally
+            {
+                if (redirectionDisabled)
+                {
+                    Wow64RevertWow64FsRedirection(ptr);
+                }
+            }
         }
 
 
@@ -307,13 +320,14 @@ namespace PowerShellUniversal.Automation
             startInfo.UseShellExecute = false;
             startInfo.CreateNoWindow = true;
 
-            var process = new System.Diagnostics.Process
+            using var process = new System.Diagnostics.Process
             {
                 StartInfo = startInfo
             };
             process.Start();
 
             var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
             return output;
         }
 
