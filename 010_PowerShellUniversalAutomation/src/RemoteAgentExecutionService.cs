@@ -469,8 +469,8 @@ public class RemoteAgentExecutionService : IExecutionService, IDisposable
 
     internal static IReadOnlyList<string> ResolveRemoteVirtualEnvironmentImportArguments(string importUrl, string virtualEnvironmentName, bool isWindowsAgent, bool isContainer = false)
     {
-        // The URL, the multi-pwsh path and the venv name are passed as $args 0 to 2, not spliced
-        // into the script text, so their contents are never parsed as code.
+        // The URL, the multi-pwsh path and the venv name are passed as $args 0 to 2 of a script
+        // block, each as base64 text decoded at run time, so their contents are never parsed as code.
         const string command = """
             $ErrorActionPreference = 'Stop'
             $archivePath = [System.IO.Path]::Combine([System.IO.Path]::GetTempPath(), ('psu-venv-' + [System.Guid]::NewGuid().ToString('N') + '.zip'))
@@ -484,17 +484,22 @@ public class RemoteAgentExecutionService : IExecutionService, IDisposable
             }
             """;
 
+        var multiPwshPath = isContainer ? GetRemoteContainerMultiPwshExecutablePath(isWindowsAgent) : GetRemoteMultiPwshExecutablePath(isWindowsAgent);
+
         return new[]
         {
             "-NoLogo",
             "-NoProfile",
             "-NonInteractive",
             "-Command",
-            command,
-            importUrl,
-            isContainer ? GetRemoteContainerMultiPwshExecutablePath(isWindowsAgent) : GetRemoteMultiPwshExecutablePath(isWindowsAgent),
-            virtualEnvironmentName
+            $"& {{\n{command}\n}} {EncodeCommandArgument(importUrl)} {EncodeCommandArgument(multiPwshPath)} {EncodeCommandArgument(virtualEnvironmentName)}"
         };
+    }
+
+    private static string EncodeCommandArgument(string value)
+    {
+        var encoded = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value));
+        return "([System.Text.Encoding]::UTF8.GetString([System.Convert]::FromBase64String('" + encoded + "')))";
     }
 
     private static string GetRemoteMultiPwshExecutablePath(bool isWindowsAgent)
