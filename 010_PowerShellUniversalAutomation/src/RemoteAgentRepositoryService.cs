@@ -117,7 +117,11 @@ if (-not ($modulePaths | Where-Object { $_ -eq $modules })) {
         await NewRemoteDirectoryAsync(runspace, remoteDirectory);
         // Only the entries inside sourceDirectory are copied, not the folder itself. -Recurse
         // brings their subfolders along.
-        await CopyLiteralPathToSessionAsync(runspace, System.IO.Directory.GetFileSystemEntries(sourceDirectory), remoteDirectory, recurse: true);
+        var entries = System.IO.Directory.GetFileSystemEntries(sourceDirectory);
+        if (entries.Length > 0)
+        {
+            await CopyLiteralPathToSessionAsync(runspace, entries, remoteDirectory, recurse: true);
+        }
     }
 
     public async Task<bool> TestRepositoryPathOnAgentAsync(string agentName, string repositoryRelativePath, CancellationToken cancellationToken = default)
