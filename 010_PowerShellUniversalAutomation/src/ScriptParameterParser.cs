@@ -255,8 +255,8 @@ namespace PowerShellUniversal.Automation
                         break;
                     }
 
-                // In this overload scriptBlock stays null for functions, so every function
-                // parameter gets a null DefaultValue. The JobParameter overload sets it.
+                // For functions scriptBlock is set as well, so default values are read the same
+                // way as in the JobParameter overload.
                 case FunctionInfo functionInfo:
                     {
                         var displayName = GetDisplayName(GetScriptBlockAttributes(functionInfo.ScriptBlock, script));
@@ -269,6 +269,7 @@ namespace PowerShellUniversal.Automation
                         // not offer it here.
                         parameters.DefaultParameterSet = functionInfo.DefaultParameterSet;
                         parameters.ParameterSets = functionInfo.ParameterSets.Select(m => m.Name).ToList();
+                        scriptBlock = functionInfo.ScriptBlock;
                         break;
                     }
 
