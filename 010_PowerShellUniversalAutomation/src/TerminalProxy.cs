@@ -20,6 +20,7 @@ namespace PowerShellUniversal.Automation
         private ITerminalProxy? _terminalProxy;
         private bool _disposedValue;
         private ITerminalServiceGrpc _terminalServiceClient;
+        private Channel? _channel;
         /// <summary>
         /// -1 means no port was given, which selects the in-process terminal. Only the port
         /// constructor replaces it.
@@ -59,7 +60,7 @@ namespace PowerShellUniversal.Automation
             {
                 // HTTP proxy use is turned off because the target is always localhost. A value of
                 // -1 removes gRPC's message size limits, so large command output is not rejected.
-                var channel = new Channel($"localhost:{_port}", ChannelCredentials.Insecure, new[] {
+                var channel = _channel = new Channel($"localhost:{_port}", ChannelCredentials.Insecure, new[] {
                     new ChannelOption("grpc.enable_http_proxy", 0),
                     new ChannelOption("grpc.max_receive_message_length", -1),
                     new ChannelOption("grpc.max_send_message_length", -1)
@@ -170,6 +171,7 @@ namespace PowerShellUniversal.Automation
                 if (disposing)
                 {
                     _terminalProxy?.Dispose();
+                    _channel?.ShutdownAsync().Wait();
                 }
 
                 _disposedValue = true;
