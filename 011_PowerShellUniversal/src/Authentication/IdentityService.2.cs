@@ -388,6 +388,7 @@ public class IdentityService : IIdentityService
             throw new Exception("Identity is not a local account.");
         }
 
+        identity.CredentialVault = existingIdentity.CredentialVault;
         var existingPassword = _secretManagerService.GetSecret<string?>(identity.CredentialVault, "PSUIdentity_" + identity.Name);
         if (existingPassword == null || !VerifyPassword(identity.OldPassword, existingPassword))
         { 
