@@ -131,6 +131,7 @@ namespace PowerShellUniversal.Authentication
                     // leaves StartAsync.
                     if (!await _portSet.WaitAsync(loadTimeoutMs))
                     {
+                        await StopAsync();
                         throw new Exception($"Timed out waiting for security proxy to start. Waited {appsettings.Authentication.SecurityProxyTimeout} seconds. Consider increasing the SecurityProxyTimeout setting in appsettings.");
                     }
 
@@ -208,6 +209,7 @@ namespace PowerShellUniversal.Authentication
 
             jobProcessManager.Kill(_process);
             _channel = null;
+            _client = null;
             _server = null;
             _securityProcessor = null;
         }
@@ -338,7 +340,7 @@ namespace PowerShellUniversal.Authentication
             AuthorizationResponse res;
 
             // If we're running integrated, just process it direct.
-            if (_client == null)
+            if (_client == null || _securityProcessor != null)
             {
                 using (MiniProfiler.Current.Step("Authorize"))
                 {
