@@ -120,7 +120,7 @@ namespace PowerShellUniversal.Authentication
 
 				// If we do not use challenge pages for SSO and this is the primary request,
 				// redirect now. This is in place primarily for Negotiate / Windows pass through
-				if (supportChallenge && ((openIdConnectEnabled || wsFedEnabled || saml2Enabled || negotiate)) && jwtIncluded == false && integrated == false)
+				if (!authResult.Succeeded && supportChallenge && ((openIdConnectEnabled || wsFedEnabled || saml2Enabled || negotiate)) && jwtIncluded == false && integrated == false)
 				{
 					// Check for Negotiate support
 					if (negotiate)
