@@ -153,7 +153,7 @@ namespace PowerShellUniversal
                 else
                 {
                     // Not a file, so let's check certificate store by sub
-                    var store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.My, System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine);
+                    using var store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.My, System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine);
                     store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.OpenExistingOnly);
                     var certificates = store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindBySubjectDistinguishedName, authMethod.ServiceCertificate, false);
 
