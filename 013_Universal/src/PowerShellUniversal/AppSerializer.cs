@@ -128,7 +128,7 @@ namespace PowerShellUniversal
                             }
 
                             stringBuilder.Append($" -{parameter.Name} ");
-                            var parameters2 = componentJson["parameters"].ToObject<Dictionary<string, object>?>();
+                            var parameters2 = componentJson["parameters"]?.ToObject<Dictionary<string, object>?>();
                             stringBuilder.Append("(");
                             SerializeComponent(stringBuilder, type2, parameters2);
                             stringBuilder.Append(")");
