@@ -9,10 +9,11 @@ namespace PowerShellUniversal
             if (minutes <= 1) { return "* * * * *"; }
 
             var timeSpan = TimeSpan.FromMinutes(minutes);
-            var cronMinutes = timeSpan.Minutes == 0 ? "0" : $"*/{timeSpan.Minutes}";
-            var cronHours = timeSpan.Hours == 0 ? "*" : $"*/{timeSpan.Hours}";
+            var cronMinutes = timeSpan.Minutes == 0 ? "0" : (timeSpan.TotalMinutes < 60 ? $"*/{timeSpan.Minutes}" : $"{timeSpan.Minutes}");
+            var cronHours = timeSpan.Hours == 0 ? (timeSpan.TotalHours < 24 ? "*" : "0") : (timeSpan.TotalHours < 24 ? $"*/{timeSpan.Hours}" : $"{timeSpan.Hours}");
+            var cronDays = timeSpan.Days == 0 ? "*" : $"*/{timeSpan.Days}";
 
-            return $"{cronMinutes} {cronHours} * * *";
+            return $"{cronMinutes} {cronHours} {cronDays} * *";
         }
     }
 }
