@@ -74,7 +74,7 @@ namespace PowerShellUniversal
             repositoryDirectory = Environment.ExpandEnvironmentVariables(repositoryDirectory);
 
             // A fresh GUID folder per call keeps concurrent snapshots from sharing a staging
-            // directory; the delete below only matters on a collision.
+            // directory; the existence check below only matters on a collision.
             var tempDirectory = Path.Combine(Path.GetTempPath(), "Deployments", Guid.NewGuid().ToString("N"));
             
             if (Directory.Exists(tempDirectory))
@@ -90,6 +90,7 @@ namespace PowerShellUniversal
             // The final false leaves the staging folder name out of the archive, so entries sit at
             // the zip root and extract straight into the repository path.
             ZipFile.CreateFromDirectory(tempDirectory, memStream, System.IO.Compression.CompressionLevel.Optimal, false);
+            Directory.Delete(tempDirectory, true);
             memStream.Position = 0;
 
             deployment.Date = DateTime.UtcNow;
@@ -204,7 +205,8 @@ namespace PowerShellUniversal
             
                 if (manifestFile != null)
                 {
-                    var psDataFile = PowerShell.Create().AddCommand("Import-PowerShellDataFile")
+                    using var ps = PowerShell.Create();
+                    var psDataFile = ps.AddCommand("Import-PowerShellDataFile")
                         .AddParameter("Path", manifestFile).Invoke<Hashtable>();
                     
                     var manifest = psDataFile.FirstOrDefault();
@@ -281,6 +283,7 @@ namespace PowerShellUniversal
                 // The archive is extracted to staging and then copied in, so the repository is
                 // never the extraction target itself.
                 _fileService.DirectoryCopy(tempDirectory, resolvedRepositoryDirectory, true);
+                Directory.Delete(tempDirectory, true);
                 // Reset runs only after the copy has finished, so the configuration is reloaded
                 // from the complete new content.
                 await _universalConfigurationService.Reset();
@@ -364,10 +367,13 @@ namespace PowerShellUniversal
                     await ps.InvokeAsync();
 
                     // The download sits at Modules/<module>/<version>, for example
-                    // Modules/MyApp/1.0.0; this Move then targets the repository folder that
-                    // contains it.
+                    // Modules/MyApp/1.0.0; it is moved aside, the repository folder is removed,
+                    // and it is then moved into the repository folder's place.
                     var moduleDirectory = Path.Combine(repositoryDirectory, "Modules", module, version);
-                    Directory.Move(moduleDirectory, repositoryDirectory);
+                    var stagingDirectory = repositoryDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + "." + Guid.NewGuid().ToString("N");
+                    Directory.Move(moduleDirectory, stagingDirectory);
+                    Directory.Delete(repositoryDirectory, true);
+                    Directory.Move(stagingDirectory, repositoryDirectory);
                     await _universalConfigurationService.Reset();
 
                     var deployments = _database.GetTable<Deployment>();
@@ -380,8 +386,12 @@ namespace PowerShellUniversal
                         Pinned = true
                     };
 
-                    // The row is added as pinned without unpinning others, unlike DeployInternal
-                    // and Deploy.
+                    // Other pinned rows are unpinned first, as in DeployInternal, before the row
+                    // is added as pinned.
+                    await deployments.UpdateWhereAsync(m => m.Pinned, m =>
+                    {
+                        m.Pinned = false;
+                    });
                     await deployments.InsertAsync(deployment);
 
                     var computer = await _computerService.GetThisComputerAsync();
