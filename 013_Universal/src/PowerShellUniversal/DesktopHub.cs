@@ -61,7 +61,7 @@ public class DesktopHub : Hub
                 ParentJobId = -1,
                 JobParameters = new List<JobParameter> {
                 new JobParameter {
-                    Name = "FileAssocation", Value = System.Management.Automation.PSSerializer.Serialize(assoc), Type = typeof(FileAssociation).Name
+                    Name = "FileAssociation", Value = System.Management.Automation.PSSerializer.Serialize(assoc), Type = typeof(FileAssociation).Name
                         } ,
                         new JobParameter {
                     Name = "File", Value = System.Management.Automation.PSSerializer.Serialize(file), Type = typeof(string).Name
