@@ -101,7 +101,7 @@ namespace PowerShellUniversal
                 scope = _authCache.CreateContextScope(identity, request.Roles, Array.Empty<string>());
             }
             
-            var client = new HttpClient();
+            using var client = new HttpClient();
 
             if (queryStringParameters != null)
             {
@@ -113,7 +113,7 @@ namespace PowerShellUniversal
             {
                 foreach (var header in headers)
                 {
-                    client.DefaultRequestHeaders.Add(header.Key, header.Value);
+                    client.DefaultRequestHeaders.TryAddWithoutValidation(header.Key, header.Value);
                 }
             }
             if (scope != null)
@@ -122,6 +122,8 @@ namespace PowerShellUniversal
             }
             
             HttpResponseMessage result;
+            try
+            {
             
 
             switch (method)
@@ -130,10 +132,10 @@ namespace PowerShellUniversal
                     result = await client.GetAsync(url);
                     break;
                 case "POST":
-                    result = await client.PostAsync(url, new StringContent(body, Encoding.UTF8, contentType));
+                    result = await client.PostAsync(url, new StringContent(body ?? string.Empty, Encoding.UTF8, contentType));
                     break;
                 case "PUT":
-                    result = await client.PutAsync(url, new StringContent(body, Encoding.UTF8, contentType));
+                    result = await client.PutAsync(url, new StringContent(body ?? string.Empty, Encoding.UTF8, contentType));
                     break;
                 case "DELETE":
                     result = await client.DeleteAsync(url);
@@ -143,11 +145,15 @@ namespace PowerShellUniversal
                     break;
             }
 
-            scope?.Dispose();
+            }
+            finally
+            {
+                scope?.Dispose();
+            }
             response.StatusCode = (int)result.StatusCode;
             response.Body = await result.Content.ReadAsStringAsync();
 
-            if (result.Content.Headers.ContentType?.Equals(System.Net.Http.Headers.MediaTypeHeaderValue.Parse("application/json")) == true)
+            if (string.Equals(result.Content.Headers.ContentType?.MediaType, "application/json", StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
@@ -160,6 +166,7 @@ namespace PowerShellUniversal
             }
 
             response.Headers = result.Headers.ToDictionary(m => m.Key, m => string.Join(",", m.Value));
+            result.Dispose();
             
             return response;
         }
