@@ -210,7 +210,7 @@ namespace PowerShellUniversal
                 Notebook.Credential = definition.Credential;
                 Notebook.Computer = definition.Computer;
                 Notebook.Identity = definition.Identity;
-                Notebook.Role = definition.Roles.ToList();
+                Notebook.Roles = definition.Roles.ToList();
                 Notebook.Tags = definition.Tags.ToList();
             }
         }
