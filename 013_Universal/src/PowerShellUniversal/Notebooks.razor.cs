@@ -239,7 +239,7 @@ namespace PowerShellUniversal
                     Environment = item.Environment,
                     ReadOnly = item.ReadOnly,
                     Tags = [.. item.Tags],
-                    Role = [.. item.Roles]
+                    Roles = [.. item.Roles]
                 });
             }
             // The total is narrowed to int for the table's pager.
