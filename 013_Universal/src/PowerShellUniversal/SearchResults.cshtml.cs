@@ -119,9 +119,10 @@ namespace PowerShellUniversal
                 return canReadAllScripts;
             }
 
-            // Path matching ignores case here. A job with a script path missing from the readable
-            // list is never returned, even when jobs/read is granted.
-            if (!scriptPaths.Contains(job.ScriptFullPath, StringComparer.OrdinalIgnoreCase))
+            // Path matching ignores case here. A job with no read permission of its own and a script
+            // path missing from the readable list is not returned unless jobs/read is granted.
+            if (!canReadAllScripts && string.IsNullOrWhiteSpace(job.ReadPermission) &&
+                !scriptPaths.Contains(job.ScriptFullPath, StringComparer.OrdinalIgnoreCase))
             {
                 return false;
             }
