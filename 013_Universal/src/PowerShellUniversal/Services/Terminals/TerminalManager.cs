@@ -90,7 +90,26 @@ namespace PowerShellUniversal.Services.Terminals
 
                 // i reaches 20 only when no break happened, meaning the port never appeared.
                 if (i == 20)
+                {
+                    try
+                    {
+                        using (var process = Process.GetProcessById(job.ProcessId))
+                        {
+                            if (!process.HasExited)
+                                process.Kill();
+                        }
+                    }
+                    catch (ArgumentException)
+                    {
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
+
+                    instance.Status = TerminalStatus.Stopped;
+                    await _database.UpdateAsync(instance);
                     throw new Exception("Failed to connect to terminal. Timed out.");
+                }
 
                 var proxy = new TerminalProxy(instance.Port, env, _environmentService);
                 await proxy.StartAsync();
@@ -111,10 +130,19 @@ namespace PowerShellUniversal.Services.Terminals
                 if (terminalInstance.ProcessId > 0)
                 {
                     // GetProcessById throws if no process with that id is running any more.
-                    using (var process = Process.GetProcessById(terminalInstance.ProcessId))
+                    try
                     {
-                        if (!process.HasExited)
-                            process.Kill();
+                        using (var process = Process.GetProcessById(terminalInstance.ProcessId))
+                        {
+                            if (!process.HasExited)
+                                process.Kill();
+                        }
+                    }
+                    catch (ArgumentException)
+                    {
+                    }
+                    catch (InvalidOperationException)
+                    {
                     }
                 }
 
