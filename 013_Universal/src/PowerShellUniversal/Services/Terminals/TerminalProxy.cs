@@ -20,6 +20,7 @@ namespace PowerShellUniversal.Services.Terminals
         Universal.Server.Services.IEnvironmentService _environmentService;
         long _port = -1;
         IClient _universalClient;
+        Channel _channel;
 
         public TerminalProxy(ExecutionEnvironment environment, Universal.Server.Services.IEnvironmentService environmentService, IClient universalClient)
         {
@@ -51,10 +52,10 @@ namespace PowerShellUniversal.Services.Terminals
             {
                 // A limit of -1 removes the gRPC message size caps, so large command output is not
                 // rejected.
-                var channel = new Channel($"localhost:{_port}", ChannelCredentials.Insecure, new[]{new ChannelOption("grpc.max_receive_message_length", -1),
+                _channel = new Channel($"localhost:{_port}", ChannelCredentials.Insecure, new[]{new ChannelOption("grpc.max_receive_message_length", -1),
                             new ChannelOption("grpc.max_send_message_length", -1)});
 
-                _terminalServiceClient = channel.CreateGrpcService<ITerminalServiceGrpc>();
+                _terminalServiceClient = _channel.CreateGrpcService<ITerminalServiceGrpc>();
 
                 // ToResult waits for the call here, so StartAsync does not return until the child
                 // has the environment config.
@@ -78,7 +79,7 @@ namespace PowerShellUniversal.Services.Terminals
         }
 
         /// <summary>
-        /// Only the in-process service is disposed; the gRPC channel is left as it is, and the
+        /// The in-process service is disposed and the gRPC channel is shut down; the
         /// child process is stopped by TerminalManager.
         /// </summary>
         protected virtual void Dispose(bool disposing)
@@ -88,6 +89,7 @@ namespace PowerShellUniversal.Services.Terminals
                 if (disposing)
                 {
                     ((IDisposable)_terminalService)?.Dispose();
+                    _channel?.ShutdownAsync().Wait();
                 }
 
                 disposedValue = true;
