@@ -29,7 +29,7 @@ namespace Universal.Server.Routing
         {
             // Endpoint lists that already hold a tagged rejection endpoint are always accepted, so
             // the tag survives into selection.
-            if (!endpoints.Any(endpoint => endpoint.Metadata.GetMetadata<AppMethodRejectionMetadata>() != null))
+            if (endpoints.Any(endpoint => endpoint.Metadata.GetMetadata<AppMethodRejectionMetadata>() != null))
             {
                 return true;
             }
