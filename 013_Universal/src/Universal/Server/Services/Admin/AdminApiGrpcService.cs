@@ -385,6 +385,10 @@ internal sealed class AdminApiGrpcService : ApiAdministrationService.ApiAdminist
         DeleteResourceRequest request, ServerCallContext context)
     {
         await EnsureEditableAsync(context);
+        if (!await AuthorizedAsync("delete", context))
+        {
+            throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
+        }
         try
         {
             var deleted = await mutations.DeleteAsync(AdminGrpc.ParseId(request.Id, "id"), async (item, content, token) =>
