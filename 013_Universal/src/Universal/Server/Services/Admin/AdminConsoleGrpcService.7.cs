@@ -224,7 +224,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
             var connectedNodes = await repository.Computers.CountAsync(node => node.State == ConnectionState.Connected);
             var nodes = await repository.Computers.CountAsync();
             result.Resources.Add(new HomeResourceCount
-                { Type = "Devices Ratio", Count = nodes > 0 ? connectedNodes / nodes * 100 : 0 });
+                { Type = "Devices Ratio", Count = nodes > 0 ? connectedNodes * 100 / nodes : 0 });
         }
 
         if (await IsAuthorized("Schedules"))
