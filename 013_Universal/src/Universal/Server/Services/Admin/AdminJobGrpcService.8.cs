@@ -119,8 +119,8 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
         {
             // Each group gives two targets, all members or any one member, told apart by the
             // suffix.
-            options.Computers.Add($"{group} (All)");
-            options.Computers.Add($"{group} (Any)");
+            options.Computers.Add($"{group.Name} (All)");
+            options.Computers.Add($"{group.Name} (Any)");
         }
 
         var variables = (await Database.GetTable<Variable>().GetAsync()).Where(CallerMayUseVariable).ToArray();
