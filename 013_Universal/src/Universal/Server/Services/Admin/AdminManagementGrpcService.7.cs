@@ -151,7 +151,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                     Kind = ManagementKind.Permissions,
                     Resource = new ResourceRef { Id = row.Key, Name = row.Assignee, Revision = PermissionRevision(row) },
                     ReadOnly = true,
-                    CanDelete = rolesEditable,
+                    CanDelete = rolesEditable && row.CanRemoveFromRole && canUpdateRole,
                     SourceModule = row.Module ?? "",
                     Permission = PermissionSettingsFor(row, canEditRole, row.CanRemoveFromRole && canUpdateRole)
                 });
