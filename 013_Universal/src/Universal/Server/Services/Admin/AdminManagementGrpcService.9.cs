@@ -304,17 +304,17 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             string path = permission.Path ?? "";
             PowerShellUniversal.Verbs verb = permission.Verb ?? PowerShellUniversal.Verbs.None;
-            // Removes every duplicate entry of this permission string, not only the first.
-            while (target.Permissions.Remove(PermissionService.BuildPermissionString(path, verb)))
-            {
-            }
-            // The revision is computed after the removal, so the caller's expected revision and id
-            // must describe the role as it will be after the delete. A mismatch throws before
-            // anything is saved.
+            // The revision is computed before the removal, so the caller's expected revision and id
+            // must describe the role as it was before the delete. A mismatch throws before
+            // anything is changed or saved.
             PermissionRevision current = PermissionRevision.Create(target.Permissions, target.PermissionMetadata);
             if (!string.Equals(request.Reference?.Id ?? "", FollowingIdentityRequests.PermissionId(current), StringComparison.Ordinal) || !string.Equals(request.Reference?.ExpectedRevision ?? "", current.Revision, StringComparison.OrdinalIgnoreCase))
             {
                 throw AdminGrpc.Conflict("ObjectChanged");
+            }
+            // Removes every duplicate entry of this permission string, not only the first.
+            while (target.Permissions.Remove(PermissionService.BuildPermissionString(path, verb)))
+            {
             }
             PermissionService service = context.GetHttpContext().RequestServices.GetRequiredService<PermissionService>();
             service.RemoveMetadata(target, path, verb);
@@ -397,9 +397,9 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         await AdminGrpc.RequireAsync(context, Policy.AllowScriptPublishing);
         string fullPath = Path.GetFullPath(AdminGrpc.Require(request.DiscoveredScriptPath, "NotFound"));
         string scriptRoot = Path.GetFullPath(environment.ContentRootPath);
-        // This is a plain prefix check, so a sibling folder whose name starts with the content
-        // root name also passes.
-        if (!fullPath.StartsWith(scriptRoot, PathComparison))
+        // The prefix check includes a trailing separator, so only paths inside the content root
+        // pass.
+        if (!fullPath.StartsWith(Path.EndsInDirectorySeparator(scriptRoot) ? scriptRoot : scriptRoot + Path.DirectorySeparatorChar, PathComparison))
         {
             throw AdminGrpc.Invalid("InvalidPath");
         }
@@ -421,7 +421,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             Script found => found,
             _ => database.GetAll<Script>().FirstOrDefault(item => item.EndpointPath == fullPath) ?? new Script { EndpointPath = fullPath, EndpointDescription = "", Description = "Discovered Script" }
         };
-        string parsedPublishedPath = string.IsNullOrWhiteSpace(publishedPath) ? fullPath : new Uri(new Uri("path:///"), publishedPath.Replace('\\', '/')).LocalPath;
+        string parsedPublishedPath = string.IsNullOrWhiteSpace(publishedPath) ? fullPath : Path.GetFullPath(publishedPath, scriptRoot);
         script.Route = !string.IsNullOrWhiteSpace(script.Route) ? script.Route.ToLower() : NormalizeRoute(Path.GetRelativePath(environment.ContentRootPath, parsedPublishedPath));
         // A route already taken by middleware or an endpoint gets ".ps1" appended once; a clash
         // with the new route is not checked again.
