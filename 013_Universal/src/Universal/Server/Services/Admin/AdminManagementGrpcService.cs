@@ -144,7 +144,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             return ("*", "*");
         int length = endpoint.IndexOf(':');
         // Splits at the first colon only, so colons later in the URL stay in the URL part.
-        return (length > 0 ? endpoint.Substring(0, length) : endpoint, length >= 0 ? endpoint.Substring(length + 1) : "");
+        return (length >= 0 ? endpoint.Substring(0, length) : endpoint, length >= 0 ? endpoint.Substring(length + 1) : "");
     }
 
     private static string JoinRateLimitEndpoint(string method, string url)
