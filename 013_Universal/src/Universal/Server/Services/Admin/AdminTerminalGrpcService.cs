@@ -284,12 +284,12 @@ internal sealed class AdminTerminalGrpcService(
         {
             instance = await InstanceAsync(id);
             active = instance.Status != TerminalStatus.Terminated;
-            // A session that is still alive is marked Idle with a fresh idle time when it is
+            // A session that is still alive is marked Connected with a fresh idle time when it is
             // opened. A terminated one is left as is and returned read-only (input disabled, empty
             // prompt).
             if (active)
             {
-                instance.Status = TerminalStatus.Idle;
+                instance.Status = TerminalStatus.Connected;
                 instance.IdleTime = DateTime.UtcNow;
                 await database.GetTable<PowerShellUniversal.TerminalInstance>().UpdateAsync(instance);
             }
