@@ -168,16 +168,23 @@ namespace Universal.Server.Services
         {
             try
             {
-                // Any failure here skips the later steps, so a throwing server shutdown leaves the
-                // channel open and the process running.
+                // A throwing server shutdown leaves the channel open, but the process is still
+                // killed and the error is passed to the caller.
                 await _server.ShutdownAsync();
-                await _channel.ShutdownAsync();
-                _process?.Kill();
-                _process = null;
+                if (_channel != null)
+                {
+                    await _channel.ShutdownAsync();
+                }
             }
             catch (Exception ex)
             {
-                // Do nothing
+                _logger.LogError(ex, "Failed to stop the API process.");
+                throw;
+            }
+            finally
+            {
+                _process?.Kill();
+                _process = null;
             }
         }
     
