@@ -82,11 +82,11 @@ namespace Universal.Server.Services
         {
             await Task.CompletedTask;
             
-            // The setup result is discarded, so callers always get an empty string even if setup
+            // The setup result is returned, so callers get the error message if setup
             // reported an error.
-            _apiService.setEnvironment(environmentConfig);
+            var result = _apiService.setEnvironment(environmentConfig);
             
-            return "";
+            return result ?? "";
         }
 
         public async Task StopAsync()
