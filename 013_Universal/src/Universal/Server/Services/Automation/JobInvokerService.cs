@@ -297,7 +297,9 @@ namespace Universal.Server.Services.Automation
                 Debug = job.Debug,
                 ScriptCommitId = script.CommitId,
                 Computer = job.Computer,
+                ComputerName = job.ComputerName,
                 AccessToken = job.AccessToken,
+                RefreshToken = job.RefreshToken,
                 IdToken = job.IdToken,
                 Credential = job.Credential,
                 Environment = job.Environment,
@@ -306,6 +308,9 @@ namespace Universal.Server.Services.Automation
                 InformationPreference  = job.InformationPreference,
                 WarningPreference = job.WarningPreference,
                 ErrorPreference = job.ErrorPreference,
+                ProgressPreference = job.ProgressPreference,
+                Roles = job.Roles,
+                SecurityContextId = job.SecurityContextId,
                 ParentJob = parentJob, // a child job keeps its original parent; otherwise the current job becomes the parent
                 RetryCount = job.RetryCount + 1
             };
