@@ -350,7 +350,7 @@ internal sealed class NotebookAdministration(IDatabase database, PowerShellUnive
 	/// declaration wins. Example: "Path" in Default and in "Remote", with set "Remote", yields only
 	/// the "Remote" entry.
 	/// </summary>
-	private static IEnumerable<ScriptParameter> Selected(ScriptParameters parameters, string set) => parameters.Parameters.Where(parameter => parameter.ParameterSet == "Default" || string.Equals(parameter.ParameterSet, set, StringComparison.OrdinalIgnoreCase)).GroupBy(parameter => parameter.Name, StringComparer.OrdinalIgnoreCase).Select(group => group.FirstOrDefault(parameter => parameter.ParameterSet == set) ?? group.First());
+	private static IEnumerable<ScriptParameter> Selected(ScriptParameters parameters, string set) => parameters.Parameters.Where(parameter => parameter.ParameterSet == "Default" || string.Equals(parameter.ParameterSet, set, StringComparison.OrdinalIgnoreCase)).GroupBy(parameter => parameter.Name, StringComparer.OrdinalIgnoreCase).Select(group => group.FirstOrDefault(parameter => string.Equals(parameter.ParameterSet, set, StringComparison.OrdinalIgnoreCase)) ?? group.First());
 
 	/// <summary>
 	/// Renders a value in the same text form BindParameters parses back, such as invariant
