@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Universal.Server.Services.Notebooks;
 
-public static class NotebookDocumentParser
+public static partial class NotebookDocumentParser
 {
     private struct CellCollector
     {
