@@ -92,7 +92,7 @@ namespace Universal.Server.Services
                 }
 
                 // If the authentication failed and we need to support challenging the users do it here.
-                if (supportChallenge && (openIdConnectEnabled || wsFedEnabled || saml2Enabled || negotiate) && !jwtIncluded)
+                if (!authResult.Succeeded && supportChallenge && (openIdConnectEnabled || wsFedEnabled || saml2Enabled || negotiate) && !jwtIncluded)
                 {
                     // Windows sign-in takes precedence whenever it is enabled, even if OpenID
                     // Connect, WS-Fed or SAML2 are enabled too.
