@@ -142,6 +142,13 @@ namespace Universal.Server.Services
             var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
             var jobService = scope.ServiceProvider.GetRequiredService<IJobService>();
             var script = database.Scripts.GetScript(job.ScriptFullPath);
+            if (script == null)
+            {
+                return new RequestResult<long>
+                {
+                    Type = RequestResultType.NotFound
+                };
+            }
 
             var parentJob = job;
             if (job.ParentJob != null)
@@ -446,6 +453,13 @@ namespace Universal.Server.Services
             {
                 var scriptId = long.Parse(new System.Text.RegularExpressions.Regex(@"^script/(?<Id>\d+)/schedule$").Match(request.Url).Groups["Id"].Value);
                 var script = _database.Scripts.Get(scriptId);
+                if (script == null)
+                {
+                    return new RemoteCommandResponse
+                    {
+                        Type = RequestResultType.NotFound
+                    };
+                }
                 var schedules = _database.Schedules.Where(m => m.Script == script.FullPath).ToList();
 
                 return new RemoteCommandResponse(schedules);
@@ -464,6 +478,11 @@ namespace Universal.Server.Services
                 _database.Schedules.Delete(schedule);
                 jobService.RemoveRecurringJob(id.ToString());
                 await configurationService.RemoveAndSyncAsync(schedule, schedule.Identity);
+
+                return new RemoteCommandResponse
+                {
+                    Type = RequestResultType.Ok
+                };
             }
             else if (request.Method.Equals("POST") && request.Url.Equals("Schedule"))
             {
