@@ -80,7 +80,7 @@ public class DotSourceReplacer : IDotSourceReplacer
     
     private bool ResolveDotSourcedFileName(string root, string fileName, out string invokeJobCommand)
     {
-        if (fileName is null || Path.IsPathRooted(fileName))
+        if (fileName is null)
         {
             invokeJobCommand = null;
             return false;
@@ -88,7 +88,7 @@ public class DotSourceReplacer : IDotSourceReplacer
 
         if (!Path.IsPathRooted(root))
         {
-            root = Path.Combine(gitService.RepositoryBasePath.ToLower(), root);
+            root = Path.Combine(gitService.RepositoryBasePath, root);
         }
         
         var fileInfo = new FileInfo(root);
@@ -100,8 +100,8 @@ public class DotSourceReplacer : IDotSourceReplacer
             return false;
         }
         
-        fileName = fileName.TrimStart('.','\\','/'); // Trim the . and / from the beginning of the file name
-        var scriptPath = Path.Combine(directoryName, fileName);
+        // Resolve . and .. segments of the file name against the script's folder
+        var scriptPath = Path.GetFullPath(Path.Combine(directoryName, fileName));
         
         // Resolve the .\Test2.ps1 to the proper path, make sure it exists
         if (!File.Exists(scriptPath))
