@@ -84,6 +84,25 @@ namespace UniversalAutomation
                         _logger.LogError(ex, "Error flushing job logs");
                     }
                 }
+
+                // Writes whatever is still queued once the loop has ended.
+                try
+                {
+                    var remaining = new List<PowerShellUniversal.JobOutput>();
+                    while (OutputQueue.TryDequeue(out var remainingOutput))
+                    {
+                        remaining.Add(remainingOutput);
+                    }
+
+                    if (remaining.Count > 0)
+                    {
+                        database.JobOutput.InsertRange(remaining);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Error flushing job logs");
+                }
             });
         }
 
@@ -331,8 +350,8 @@ namespace UniversalAutomation
         }
 
         /// <summary>
-        /// Cancelling and then awaiting lets the current pass finish. Entries queued after the last
-        /// pass are not written.
+        /// Cancelling and then awaiting lets the current pass finish. Entries still queued after the
+        /// last pass are written in a final flush.
         /// </summary>
         public async ValueTask DisposeAsync()
         {
