@@ -420,14 +420,25 @@ namespace UniversalAutomation
 				var appSettings = _configurationService.GetSettings();
 
 				// A per-job security context is created only for scheduled runs under the
-				// Permissive model. ExecutePowerShell removes it after the script finishes.
+				// Permissive model. It is removed once ExecutePowerShell returns or throws.
 				if (schedule != null && appSettings.Api.SecurityModel == "Permissive")
 				{
 					 job.SecurityContextId = _authCache.CreateContext().Id;
 					 await _database.Jobs.UpdateWhereAsync(m => m.Id == jobId, job1 => job1.SecurityContextId = job.SecurityContextId);
 				}
 
-				var response = await ExecutePowerShell(script, parameters, job, schedule, callback);
+				ExecuteScriptResponse response;
+				try
+				{
+					 response = await ExecutePowerShell(script, parameters, job, schedule, callback);
+				}
+				finally
+				{
+					 if (job.SecurityContextId != null)
+					 {
+						  _authCache.Remove(job.SecurityContextId.Value);
+					 }
+				}
 
 				// Refresh the job
 				job = _database.GetTable<Job>().First(m => m.Id == jobId);
@@ -480,7 +491,7 @@ namespace UniversalAutomation
 
 				if (outputType != null)
 				{
-					 if (job.Status != JobStatus.Failed)
+					 if (job.Status != JobStatus.Failed && job.Status != JobStatus.TimedOut && job.Status != JobStatus.Canceled)
 					 {
 						  job.Status = JobStatus.Warning;
 						  job.Output = outputType.Message;
@@ -489,13 +500,13 @@ namespace UniversalAutomation
 				}
 
 				// The Error check runs after the Warning check, so when both streams have records,
-				// a non-failed job ends as Error with the error message.
+				// a job that is not failed, timed out or canceled ends as Error with the error message.
 				var informationOutputType = _database.JobOutput
 					 .Where(m => m.Job.Id == jobId && m.Type == DataStreamType.Error).FirstOrDefault();
 
 				if (informationOutputType != null)
 				{
-					 if (job.Status != JobStatus.Failed)
+					 if (job.Status != JobStatus.Failed && job.Status != JobStatus.TimedOut && job.Status != JobStatus.Canceled)
 					 {
 						  job.Status = JobStatus.Error;
 						  job.Output = informationOutputType.Message;
@@ -905,23 +916,25 @@ namespace UniversalAutomation
 				var threadTest = new Thread(() => CheckForTimeout(job, schedule, executionService));
 				threadTest.Start();
 
-				var result = await executionService.ExecuteScript(job, environmentResult, request, callback);
-				executionService.Dispose();
-
-				foreach (var parameter in parameters
-					 .Where(m => m.File != null)
-					 .Select(m => m.File))
+				ExecuteScriptResponse result;
+				try
 				{
-					var tempPath = Path.Combine(Path.GetTempPath(), $"psufile.{parameter.Id}.bin");
-					if (File.Exists(tempPath))
-					{
-						File.Delete(tempPath);
-					}
+					 result = await executionService.ExecuteScript(job, environmentResult, request, callback);
 				}
-
-				if (job.SecurityContextId != null)
+				finally
 				{
-					 _authCache.Remove(job.SecurityContextId.Value);
+					 executionService.Dispose();
+
+					 foreach (var parameter in parameters
+						  .Where(m => m.File != null)
+						  .Select(m => m.File))
+					 {
+						var tempPath = Path.Combine(Path.GetTempPath(), $"psufile.{parameter.Id}.bin");
+						if (File.Exists(tempPath))
+						{
+							File.Delete(tempPath);
+						}
+					 }
 				}
 
 				return result;
