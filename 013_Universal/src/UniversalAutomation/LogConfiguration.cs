@@ -98,7 +98,7 @@ namespace UniversalAutomation
                     .MinimumLevel.Override("Microsoft.Hosting.Lifetime", MicrosoftLevelSwitch)
                     .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
                     .WriteTo.SignalR(_logHub)
-                    .WriteTo.File(path, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: 1073741824, rollingInterval: RollingInterval.Day, retainedFileCountLimit: retainedFileCountLimit)
+                    .WriteTo.File(settings.LoggingFilePath, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: 1073741824, rollingInterval: RollingInterval.Day, retainedFileCountLimit: retainedFileCountLimit)
                     .Enrich.FromLogContext()
                     .CreateLogger();
             // Null-conditional, since the parameterless constructor leaves _logger unset.
