@@ -44,6 +44,9 @@ namespace UniversalAutomation
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern bool Wow64DisableWow64FsRedirection(ref IntPtr ptr);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool Wow64RevertWow64FsRedirection(IntPtr ptr);
+
         /// <summary>
         /// Returns true unless the PowerShell configuration explicitly sets
         /// DisableImplicitWinCompat to true. Always false off Windows.
@@ -230,70 +233,80 @@ namespace UniversalAutomation
             IntPtr ptr = IntPtr.Zero;
             // Redirection is turned off before Program Files is read, so a 32-bit process sees the
             // real 64-bit folders.
-            Wow64DisableWow64FsRedirection(ref ptr);
+            bool redirectionDisabled = Wow64DisableWow64FsRedirection(ref ptr);
 
-            // %ProgramW6432% expands to the 64-bit Program Files folder even in a 32-bit process.
-            var progFiles = useAlternateBitness
-                ? Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%")
-                : Environment.ExpandEnvironmentVariables("%ProgramW6432%");
-            
-            var psCoreDir = Path.Combine(progFiles, "PowerShell");
-
-            if (!Directory.Exists(psCoreDir))
+            try
             {
-                return null;
-            }
+                // %ProgramW6432% expands to the 64-bit Program Files folder even in a 32-bit process.
+                var progFiles = useAlternateBitness
+                    ? Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%")
+                    : Environment.ExpandEnvironmentVariables("%ProgramW6432%");
+                
+                var psCoreDir = Path.Combine(progFiles, "PowerShell");
 
-            int maxVersion = -1;
-            string maxVersionPath = null;
-            foreach (var dir in Directory.GetDirectories(psCoreDir))
-            {
-                var di = new DirectoryInfo(dir);
-                var versionDir = di.Name; // Version number or "Preview"
-
-                int versionNum = -1;
-
-                // A name with no dash, such as "7", is never counted. So stable installs are
-                // ignored here.
-                int dashIndex = versionDir.IndexOf("-");
-                if (dashIndex >= 0)
+                if (!Directory.Exists(psCoreDir))
                 {
-                    var versionMajor = versionDir.Substring(0, dashIndex);
+                    return null;
+                }
 
-                    if (int.TryParse(versionMajor, out _))
+                int maxVersion = -1;
+                string maxVersionPath = null;
+                foreach (var dir in Directory.GetDirectories(psCoreDir))
+                {
+                    var di = new DirectoryInfo(dir);
+                    var versionDir = di.Name; // Version number or "Preview"
+
+                    int versionNum = -1;
+
+                    // A name with no dash, such as "7", is never counted. So stable installs are
+                    // ignored here.
+                    int dashIndex = versionDir.IndexOf("-");
+                    if (dashIndex >= 0)
                     {
-                        var versionLabel = versionDir.Substring(dashIndex + 1);
+                        var versionMajor = versionDir.Substring(0, dashIndex);
 
-                        // The label must be exactly "preview", lower case. For example "7-preview"
-                        // gives 7, while "7-rc" is skipped.
-                        if (versionLabel == "preview")
+                        if (int.TryParse(versionMajor, out _))
                         {
-                            versionNum = int.Parse(versionMajor);
+                            var versionLabel = versionDir.Substring(dashIndex + 1);
 
-                            // The comparison is strict, so between two folders with the same major
-                            // the first one listed is kept.
-                            if (versionNum > maxVersion)
+                            // The label must be exactly "preview", lower case. For example "7-preview"
+                            // gives 7, while "7-rc" is skipped.
+                            if (versionLabel == "preview")
                             {
-                                var pathToExe = Path.Combine(psCoreDir, versionDir, "pwsh.exe");
-                                // The max is raised only when pwsh.exe exists, so an empty preview
-                                // folder cannot win.
-                                if (File.Exists(pathToExe))
+                                versionNum = int.Parse(versionMajor);
+
+                                // The comparison is strict, so between two folders with the same major
+                                // the first one listed is kept.
+                                if (versionNum > maxVersion)
                                 {
-                                    maxVersionPath = pathToExe;
-                                    maxVersion = versionNum;
+                                    var pathToExe = Path.Combine(psCoreDir, versionDir, "pwsh.exe");
+                                    // The max is raised only when pwsh.exe exists, so an empty preview
+                                    // folder cannot win.
+                                    if (File.Exists(pathToExe))
+                                    {
+                                        maxVersionPath = pathToExe;
+                                        maxVersion = versionNum;
+                                    }
                                 }
                             }
                         }
                     }
                 }
-            }
 
-            if (string.IsNullOrEmpty(maxVersionPath))
+                if (string.IsNullOrEmpty(maxVersionPath))
+                {
+                    return null;
+                }
+
+                return maxVersionPath;
+            }
+            finally
             {
-                return null;
+                if (redirectionDisabled)
+                {
+                    Wow64RevertWow64FsRedirection(ptr);
+                }
             }
-
-            return maxVersionPath;
         }
 
         /// <summary>
@@ -310,11 +323,15 @@ namespace UniversalAutomation
             process.UseShellExecute = false;
             process.CreateNoWindow = true;
 
-            var proc = new Process();
-            proc.StartInfo = process;
-            proc.Start();
+            using (var proc = new Process())
+            {
+                proc.StartInfo = process;
+                proc.Start();
 
-            return proc.StandardOutput.ReadToEnd();
+                var output = proc.StandardOutput.ReadToEnd();
+                proc.WaitForExit();
+                return output;
+            }
         }
 
         private static string GetFullPath(string fileName)
