@@ -140,7 +140,7 @@ namespace UniversalAutomation
 
                 throw new Exception("Failed to delete Configuration!");
             }
-            throw new Exception("Unable to delete role, Configuration not found!");
+            return NotFound();
         }
     }
 }
