@@ -42,10 +42,9 @@ namespace UniversalAutomation.Services
         {
             var settings = _database.Settings.FirstOrDefault();
 
-            // Clear out the existing cache just in case the database is changed outside of this instance.
-            _cache.GetKeys<string>()
-                  .Where(m => m.StartsWith("AppToken-"))
-                  .ToList().ForEach(m => _cache.Remove(m));
+            // Entries not reloaded below are cleared afterwards just in case the database is changed outside of this instance.
+            var staleKeys = new HashSet<string>(_cache.GetKeys<string>()
+                  .Where(m => m.StartsWith("AppToken-")));
 
             // Revoked tokens never reach the cache, so a token revoked by another instance stops
             // validating after the next reload.
@@ -81,7 +80,13 @@ namespace UniversalAutomation.Services
                 }
 
                 // The key uses the token as stored, so hashed tokens are cached by their digest.
+                staleKeys.Remove("AppToken-" + token.Token);
                 _cache.Set("AppToken-" + token.Token, token);
+            }
+
+            foreach (var key in staleKeys)
+            {
+                _cache.Remove(key);
             }
         }
 
