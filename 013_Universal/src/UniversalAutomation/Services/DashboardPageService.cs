@@ -121,7 +121,7 @@ namespace UniversalAutomation.Services
                     {
                         Directory.CreateDirectory(pagesFolder);    
                     }
-                    if (oldFileName != null && Path.Exists(oldFileName))
+                    if (oldFileName != null && oldFileName != page.FileName && Path.Exists(oldFileName))
                     {
                         File.Delete(oldFileName);
                     }
