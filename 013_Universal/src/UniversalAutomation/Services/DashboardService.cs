@@ -70,7 +70,7 @@ public class DashboardService : IModelService<Dashboard>
 
             if (dashboard.Module.IsNullOrEmpty())
             {
-                await SetTemplateContents(dashboard);
+                await SetTemplateContents(context);
 
                 await UpdateContent(context, dashboard, dashboardPath);
 
