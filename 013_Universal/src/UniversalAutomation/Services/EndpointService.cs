@@ -204,6 +204,7 @@ namespace UniversalAutomation.Services
 
                 await _fileService.WriteAllTextAsync(fullPath, endpoint.ScriptBlock);
                 endpoint.ScriptBlock = null; // Don't save this to the database if it's serializing to the file system
+                await _database.UpdateAsync<Endpoint>(endpoint);
             }
             else if (endpoint.Path.IsNullOrEmpty() && existingEndpoint.Path.IsNotNullOrEmpty())
             {
