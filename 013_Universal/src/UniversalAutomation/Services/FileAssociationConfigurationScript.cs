@@ -37,14 +37,14 @@ namespace UniversalAutomation.Services
         protected override Task OnReadAfterAddAsync(FileAssociation fileAssociation)
         {
             // The desktop executable is expected beside the entry assembly; the path is written
-            // unquoted into the command line.
+            // quoted into the command line.
             var desktopPath = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "PowerShellUniversal.Desktop.exe");
             
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 // Every extension shares one PowerShellUniversal class key, so this command is
                 // rewritten on each add and affects all associated extensions.
-                Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\PowerShellUniversal\shell\open\command", "", $"{desktopPath} --filepath \"%1\"");
+                Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\PowerShellUniversal\shell\open\command", "", $"\"{desktopPath}\" --filepath \"%1\"");
                 Microsoft.Win32.Registry.SetValue($@"HKEY_CURRENT_USER\Software\Classes\{fileAssociation.Extension}", "", "PowerShellUniversal");
                 // Tells the shell associations changed so Explorer refreshes without a sign-out;
                 // the shared class and all extensions are affected together.
@@ -58,9 +58,10 @@ namespace UniversalAutomation.Services
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                // Blanking the shared class command breaks every other extension still associated,
-                // not only the one being deleted.
-                Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\PowerShellUniversal\shell\open\command", "", "");
+                // The shared class command is blanked only when no other extension is still
+                // associated, since every associated extension relies on it.
+                if (!GetExistingItems().Any(m => !string.Equals(m.Extension, fileAssociation.Extension, StringComparison.OrdinalIgnoreCase)))
+                    Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\Classes\PowerShellUniversal\shell\open\command", "", "");
                 // Only the default value is cleared; the extension key itself stays in the
                 // registry.
                 Microsoft.Win32.Registry.SetValue($@"HKEY_CURRENT_USER\Software\Classes\{fileAssociation.Extension}", "", "");
