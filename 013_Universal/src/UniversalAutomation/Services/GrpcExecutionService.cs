@@ -34,6 +34,7 @@ namespace UniversalAutomation.Services
         private Grpc.Core.Server _server;
         private ChildProcess _jobProcess;
         private GrpcChannel _channel;
+        private Channel _coreChannel;
 
         public GrpcExecutionService(ILogger<GrpcExecutionService> logger,
                                        IConfigurationService configurationService,
@@ -152,6 +153,7 @@ namespace UniversalAutomation.Services
                 new ChannelOption("grpc.max_receive_message_length", -1),
                 new ChannelOption("grpc.max_send_message_length", -1)
             });
+            _coreChannel = channel;
 
             _channel = GrpcChannel.ForAddress($"http://localhost:{callback.Port}", new GrpcChannelOptions
             {
@@ -284,6 +286,7 @@ namespace UniversalAutomation.Services
             try
             {
                 _server?.KillAsync().Wait();
+                _coreChannel?.ShutdownAsync().Wait();
                 _channel?.Dispose();
             }
             catch (Exception ex)
@@ -341,6 +344,10 @@ namespace UniversalAutomation.Services
                 if (_server != null)
                 {
                     await _server.KillAsync();
+                }
+                if (_coreChannel != null)
+                {
+                    await _coreChannel.ShutdownAsync();
                 }
             }
             catch (Exception ex)
