@@ -68,7 +68,7 @@ namespace UniversalAutomation.Services
                 Created = DateTime.UtcNow,
                 Identity = identity,
                 Expiration = DateTime.UtcNow.AddYears(1),
-                Role = roles.Aggregate((x, y) => x + ", " + y),
+                Role = string.Join(", ", roles),
             };
         }
     }
