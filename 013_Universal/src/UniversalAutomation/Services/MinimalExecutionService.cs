@@ -73,7 +73,7 @@ public class MinimalExecutionService : IExecutionService, IDisposable
 
         await _database.Jobs.UpdateAsync(job);
 
-        var cancellationSource = new CancellationTokenSource();
+        using var cancellationSource = new CancellationTokenSource();
 
         _ = Task.Run(() =>
         {
@@ -91,7 +91,7 @@ public class MinimalExecutionService : IExecutionService, IDisposable
                         break; // Exit the loop if the token is signaled
                     }
 
-                    Process proc = Process.GetProcessById(_jobProcess.ProcessId);
+                    using Process proc = Process.GetProcessById(_jobProcess.ProcessId);
                     processMemory.Add(proc.PrivateMemorySize64);
 
                     var jobUpdate = _database.Jobs.Get(job.Id);
