@@ -93,7 +93,7 @@ namespace UniversalAutomation.Services
 
       /// <summary>
       /// Returns the policy unchanged when it is null or empty or when it parses cleanly. Otherwise
-      /// the policy text is wrapped in a PowerShell block comment so the saved role still parses,
+      /// every line of the policy text is commented out with a PowerShell line comment so the saved role still parses,
       /// and the user's text is kept for fixing.
       /// </summary>
       private static string ValidatePolicy(string policy)
@@ -111,12 +111,13 @@ namespace UniversalAutomation.Services
          }
          var newPolicy = new StringBuilder();
          
-         newPolicy.AppendLine("<#");
-         newPolicy.AppendLine("There were syntax errors generated when saving this role. Please remove the comments and fix the syntax errors.");
-         newPolicy.AppendLine("------");
-         newPolicy.AppendLine(policy);
-         newPolicy.AppendLine("------");
-         newPolicy.AppendLine("#>");
+         newPolicy.AppendLine("# There were syntax errors generated when saving this role. Please remove the comments and fix the syntax errors.");
+         newPolicy.AppendLine("# ------");
+         foreach (var line in policy.Split('\n'))
+         {
+            newPolicy.AppendLine("# " + line.TrimEnd('\r'));
+         }
+         newPolicy.AppendLine("# ------");
          return newPolicy.ToString();
       }
    }
