@@ -255,7 +255,7 @@ namespace UniversalAutomation.Services
 
             // Folders are moved before single scripts, so scripts inside a moved folder are no
             // longer found at their old path and are skipped.
-            foreach (var folder in _database.Folders.Where(m => m.Type == FolderType.ScriptFolder).ToArray())
+            foreach (var folder in _database.Folders.Where(m => m.Type == FolderType.ScriptFolder).OrderBy(m => m.Path.Length).ToArray())
             {
                 var oldPath = GetItemPath(folder.Path, config, previousSettings.ScriptBaseFolder);
                 var newPath = GetItemPath(folder.Path, config, settings.ScriptBaseFolder);
@@ -264,6 +264,7 @@ namespace UniversalAutomation.Services
                 {
 
                     _logger.LogDebug("Moving " + oldPath + " to " + newPath);
+                    Directory.CreateDirectory(Path.GetDirectoryName(newPath));
                     Directory.Move(oldPath, newPath);
                 }
             }
@@ -340,7 +341,7 @@ namespace UniversalAutomation.Services
                 return;
             }
 
-            var newBaseFolder = settings.ApiBaseFolder == null ? repositoryPath : Path.Combine(repositoryPath, settings.ApiBaseFolder);
+            var newBaseFolder = Path.Combine(repositoryPath, settings.ApiBaseFolder ?? ".universal");
 
             if (!Directory.Exists(newBaseFolder))
             {
