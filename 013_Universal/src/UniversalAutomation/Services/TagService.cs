@@ -126,12 +126,15 @@ namespace UniversalAutomation.Services
 
             foreach (var item in items)
             {
-                // The tag is only swapped, not checked for duplicates, so an item that already had
-                // the new tag ends up with it twice.
+                // The old tag is swapped for the new one, which is only added if the item does not
+                // already carry it.
                 if (item?.Tags != null && item.Tags.Contains(oldTag))
                 {
                     item.Tags.Remove(oldTag);
-                    item.Tags.Add(newTag);
+                    if (!item.Tags.Contains(newTag))
+                    {
+                        item.Tags.Add(newTag);
+                    }
 
                     await modelService.UpdateAsync(new ModelOperationContext<T>(item) { Serialize = serialize });
                 }
