@@ -75,13 +75,16 @@ namespace UniversalAutomation.Services
 
             foreach (var translationFile in Directory.GetFiles(translationFolder, "*.ps1"))
             {
-                // Files that fail to deserialize are skipped, so their translations are absent
-                // from the database after this read.
+                // A file that fails to deserialize ends the read before the database is changed.
                 var result = _serializer.Deserialize(translationFile, context.RootPath, true);
 
                 if (result.Success)
                 {
                     translations.AddRange(result.Items);
+                }
+                else
+                {
+                    return new ConfigurationResult { Success = false };
                 }
             }
 
