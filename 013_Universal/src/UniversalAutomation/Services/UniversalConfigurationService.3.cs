@@ -41,6 +41,11 @@ namespace UniversalAutomation.Services
 
                 if (item.IsLeaf)
                 {
+                    if (File.Exists(normalized))
+                    {
+                        throw new ArgumentException("fullName");
+                    }
+
                     await configurationFileSync.WriteAsync(normalized, Array.Empty<byte>());
                     return ConfigurationChangeHash.ComputeETag(string.Empty);
                 }
