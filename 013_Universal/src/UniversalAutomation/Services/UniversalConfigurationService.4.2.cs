@@ -36,7 +36,7 @@ namespace UniversalAutomation.Services
 
             using var fileAccessOperation = BeginFileOperationAuditScope(username, "write-file-system-item", path);
 
-            var resolvedPath = ResolveConfigurationFilePath(path, allowMissing: false);
+            var resolvedPath = ResolveConfigurationFilePath(path, allowMissing: true);
             var relativePath = GetRepositoryRelativePath(resolvedPath);
             var destinationDirectory = Path.GetDirectoryName(resolvedPath);
             var fileSync = _serviceProvider.GetRequiredService<IConfigurationFileSync>();
