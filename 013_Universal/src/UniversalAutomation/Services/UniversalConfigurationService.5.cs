@@ -122,7 +122,7 @@ namespace UniversalAutomation.Services
             var git = scope.ServiceProvider.GetRequiredService<IGitService>();
             var gitSettings = scope.ServiceProvider.GetRequiredService<IGitSettingsService>();
             var gitSync = scope.ServiceProvider.GetRequiredService<IGitSyncService>();
-            var fullName = rootPath == null ? ResolveConfigurationFilePath(path, false) : FileSystemPathUtilities.ResolveUnlinkedContainedPath(Path.Combine(_configService.RepositoryDirectory, rootPath), path);
+            var fullName = rootPath == null ? ResolveConfigurationFilePath(path, false) : FileSystemPathUtilities.ResolveUnlinkedContainedPath(FileSystemPathUtilities.ResolveUnlinkedContainedPath(_configService.RepositoryDirectory, rootPath), path);
             var trackChange = new Uri(GetRepositoryDirectory()).IsBaseOf(new Uri(fullName));
             var repositoryRelativePath = GetRepositoryRelativePath(fullName);
             var repositorySync = scope.ServiceProvider.GetRequiredService<IConfigurationFileSync>();
