@@ -310,6 +310,8 @@ namespace UniversalAutomation.Services
                 }
             });
 
+            var sourceInRepo = PowerShellUniversal.FileUtilities.TryResolveContainedPath(GetRepositoryDirectory(), sourceFullPath, out _);
+            if (sourceInRepo) AdvanceFileWriteGeneration(sourceFullPath);
             if (destinationInRepo) AdvanceFileWriteGeneration(destinationFullPath);
 
             if (destinationInRepo && _gitSyncService.IsEnabled)
@@ -317,6 +319,7 @@ namespace UniversalAutomation.Services
                 var gitSettings = gitSettingsService.GetSettingsForComputer();
                 if (gitSettings?.Mode == PowerShellUniversal.GitMode.Direct)
                 {
+                    if (sourceInRepo) gitService.Stage(GetRepositoryRelativePath(sourceFullPath));
                     gitService.Stage(relativeDestination);
                     gitService.Commit($"Moved: {GetRepositoryRelativePath(sourceFullPath)} -> {relativeDestination}", username);
                 }
@@ -379,7 +382,7 @@ namespace UniversalAutomation.Services
             // This runs after the lock is released.
             if (relativePath != null) AdvanceFileWriteGeneration(fullName);
 
-            if (_gitSyncService.IsEnabled)
+            if (relativePath != null && _gitSyncService.IsEnabled)
             {
                 var gitSettings = _gitSettingsService.GetSettingsForComputer();
 
