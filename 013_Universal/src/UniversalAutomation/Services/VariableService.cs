@@ -101,12 +101,11 @@ namespace UniversalAutomation.Services
             variable =  await _database.Variables.InsertAsync(variable);
 
             // Runs after SetSecret, so a vault-backed variable writes a null Value here, and the
-            // lookup below matches only a row whose Value is not null. UpdateAsync matches on name
-            // alone.
+            // lookup below matches on name alone, as UpdateAsync does.
             if (variable.Database && item.Serialize)
             {
                 var varValue = _database
-                    .FirstOrDefault<VariableValue>(m => m.Name == variable.Name && m.Value != null);
+                    .FirstOrDefault<VariableValue>(m => m.Name == variable.Name);
 
                 if (varValue == null)
                 {
