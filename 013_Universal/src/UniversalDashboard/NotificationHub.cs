@@ -130,9 +130,14 @@ namespace UniversalDashboard
         {
             await Task.CompletedTask;
 
-            // The cast throws if Connect never succeeded on this connection, because the key is
+            // Nothing is idled if Connect never succeeded on this connection, because the key is
             // then missing.
-            var terminalId = (long)Context.Items["terminalId"];
+            if (!Context.Items.TryGetValue("terminalId", out var terminalIdValue))
+            {
+                return;
+            }
+
+            var terminalId = (long)terminalIdValue;
             var instance = _database.TerminalInstances.Where(m => m.Id == terminalId).FirstOrDefault();
 
             _terminalManager.Idle(instance);
