@@ -1,4 +1,6 @@
 using System;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using Castle.DynamicProxy;
 
 namespace PowerShellUniversal.Services
@@ -25,7 +27,15 @@ namespace PowerShellUniversal.Services
                 throw new InvalidOperationException($"Service of type {invocation.TargetType} not found.");
 
             // Exceptions thrown by the target method arrive wrapped in TargetInvocationException.
-            invocation.ReturnValue = invocation.Method.Invoke(service, invocation.Arguments);
+            try
+            {
+                invocation.ReturnValue = invocation.Method.Invoke(service, invocation.Arguments);
+            }
+            catch (TargetInvocationException ex) when (ex.InnerException != null)
+            {
+                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                throw;
+            }
         }
     }
 }
