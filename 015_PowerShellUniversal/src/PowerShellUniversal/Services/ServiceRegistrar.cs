@@ -368,8 +368,8 @@ namespace PowerShellUniversal.Services
                 if (!methodImplementations.TryGetValue(method, out var implementationMethod))
                     continue;
 
-                var hasPermissionAttribute = implementationMethod.GetCustomAttribute<PermissionAttribute>() is not null ||
-                    implementationMethod.GetCustomAttribute<PermissibleResourceAttribute>() is not null ||
+                var hasPermissionAttribute = implementationMethod.GetCustomAttributes<PermissionAttribute>().Any() ||
+                    implementationMethod.GetCustomAttributes<PermissibleResourceAttribute>().Any() ||
                     implementationMethod.GetCustomAttribute<PermissionNoneAttribute>() is not null;
 
                 if (!hasPermissionAttribute)
