@@ -217,8 +217,14 @@ internal sealed class CredManVault : ISecretVaultProvider
                 if (credential.TargetName!.StartsWith(targetPrefix, StringComparison.OrdinalIgnoreCase))
                 {
                     var name = credential.TargetName!.Substring(targetPrefix.Length);
-                    var type = preserveLegacyTypeMetadata ? credential.Comment : null;
-                    secrets[name] = new CredentialSecretInfo(name, type);
+                    var type = !preserveLegacyTypeMetadata ? null
+                        : string.Equals(credential.Comment, LegacyStringType, StringComparison.Ordinal) ? typeof(string).FullName
+                        : string.Equals(credential.Comment, LegacyCredentialType, StringComparison.Ordinal) ? typeof(PSCredential).FullName
+                        : null;
+                    if (!preserveLegacyTypeMetadata || !secrets.ContainsKey(name))
+                    {
+                        secrets[name] = new CredentialSecretInfo(name, type);
+                    }
                 }
             }
         }
