@@ -9,8 +9,6 @@ using PowerShellUniversal.PostgreSQL;
 
 namespace PowerShellUniversal.PostgreSQL.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20261119180035_2027.1.0-ConfigurationPersistenceMode")]
     public partial class ConfigurationPersistenceModeMigration : Migration
     {
         /// <summary>
