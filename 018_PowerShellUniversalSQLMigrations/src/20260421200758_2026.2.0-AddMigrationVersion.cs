@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PowerShellUniversal.SQL.Migrations
 {
-    [DbContext(typeof(PsuDbContext))]
-    [Migration("20260421200758_2026.2.0-AddMigrationVersion")]
     /// <inheritdoc />
     public partial class AddMigrationVersion : Migration
     {
