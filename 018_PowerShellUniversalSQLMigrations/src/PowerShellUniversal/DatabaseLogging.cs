@@ -51,9 +51,8 @@ namespace PowerShellUniversal
             // selects by.
             columnOpts.Id.ColumnName = "LogId";
             columnOpts.Id.DataType = System.Data.SqlDbType.BigInt;
-            // Enum.Parse throws on a level that cannot be parsed, while the TryParse above would
-            // fall back to Verbose.
-            return loggerConfiguration.WriteTo.Logger(lc => lc.MinimumLevel.Is(Enum.Parse<LogEventLevel>(target.Level, true)).Filter
+            // A level that cannot be parsed falls back to Verbose through the TryParse above.
+            return loggerConfiguration.WriteTo.Logger(lc => lc.MinimumLevel.Is(minimumLevel).Filter
                 .ByIncludingOnly(Serilog.Filters.Matching.WithProperty<string>("Scope", p => p == target.Scope || (target.Scope == "System" && p == null)))
                 .Filter.ByIncludingOnly(Serilog.Filters.Matching.WithProperty<string>("Feature", p => target.Feature == null || p == target.Feature))
                 .Filter.ByIncludingOnly(Serilog.Filters.Matching.WithProperty<string>("Resource", p => target.Resource == null || p == target.Resource))
