@@ -36,7 +36,7 @@ namespace PowerShellUniversal.SQL
             {
                 // A table built from a service provider opens its own scope on first access. It
                 // keeps the scope so that Dispose can release it along with the context.
-                if (_queryable == null && _serviceProvider != null)
+                if (_queryable == null && _dbContext == null && _serviceProvider != null)
                 {
                     var scope = _serviceProvider.CreateScope();
                     _dbContext = scope.ServiceProvider.GetRequiredService<PsuDbContext>();
