@@ -28,7 +28,8 @@ namespace PowerShellUniversal.SQL.Migrations
                 name: "EndpointFileNameIdx",
                 table: "EndpointSettings",
                 column: "FileName",
-                unique: true);
+                unique: true,
+                filter: "[FileName] IS NOT NULL");
         }
 
         /// <inheritdoc />
