@@ -62,8 +62,11 @@ namespace PowerShellUniversal.Extensibility
             // The scope is not disposed here. It is handed to the returned transaction, which
             // disposes the context and the scope when the transaction is disposed.
             var scope = ServiceProvider.CreateScope();
+            PSUDataContext context = null;
+            try
+            {
             var contextFactory = scope.ServiceProvider.GetRequiredService<IEFContextFactory>();
-            var context = await contextFactory.GetContextAsync<T>(false, this.exclusive);
+            context = await contextFactory.GetContextAsync<T>(false, this.exclusive);
 
             IDbContextTransaction transaction = null;
             
@@ -72,6 +75,16 @@ namespace PowerShellUniversal.Extensibility
             transaction = await context.Database.BeginTransactionAsync();
             
             return new EFDatabaseTransaction(context, transaction, scope);
+            }
+            catch
+            {
+                if (context != null)
+                {
+                    await context.DisposeAsync();
+                }
+                scope.Dispose();
+                throw;
+            }
         }
         /// <inheritdoc />
         public override async Task ExecuteInTransactionAsync(Func<IDatabaseTransaction, Task> work)
