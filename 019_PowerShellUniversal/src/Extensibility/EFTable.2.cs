@@ -48,7 +48,7 @@ public class EFTable<T> : ITable<T>
         {
             // The first read on a root table opens a scope and keeps it and the context until
             // Dispose.
-            if (_queryable == null && _serviceProvider != null)
+            if (_queryable == null && _dbContext == null && _serviceProvider != null)
             {
                 var scope = _serviceProvider.CreateScope();
                 _dbContext = scope.ServiceProvider.GetRequiredService(DbContextType) as DbContext;
@@ -222,9 +222,14 @@ public class EFTable<T> : ITable<T>
 
     private X DisposeAfterCall<X>(Func<IQueryable<T>, X> call)
     {
-        var r = call(this.Queryable);
-        this.Dispose();
-        return r;
+        try
+        {
+            return call(this.Queryable);
+        }
+        finally
+        {
+            this.Dispose();
+        }
     }
 
     public void Dispose()
