@@ -23,8 +23,8 @@ namespace PowerShellUniversal.Extensibility
 		}
 
 		/// <summary>
-		/// Rebuilds the shared cache from the database. Between Clear and the refill, readers on
-		/// other threads can see an empty or partial cache.
+		/// Rebuilds the shared cache from the database. Entries are replaced in place, so readers
+		/// on other threads do not see the cache emptied during the refill.
 		/// </summary>
 		private void RefreshCache(DbContext dbContext)
 		{
@@ -32,14 +32,30 @@ namespace PowerShellUniversal.Extensibility
 			{
 				return;
 			}
-			EFTable<TContext, T>.Cache.Clear();
 			T[] array = EFTable<TContext, T>.Queryable(dbContext).ToArray<T>();
-			// TryAdd fails only on a duplicate key. If any Id repeats, the whole cache is dropped
-			// rather than left half-filled. Any stops at the first duplicate, and the clear below
-			// removes what was added.
-			if (array.Any((T item) => !EFTable<TContext, T>.Cache.TryAdd(item.Id.ToString(), item)))
+			EFTable<TContext, T>.ReplaceCache(array);
+		}
+
+		// TryAdd fails only on a duplicate key. If any Id repeats, the whole cache is dropped
+		// rather than left half-filled.
+		private static void ReplaceCache(T[] array)
+		{
+			Dictionary<string, T> fresh = new Dictionary<string, T>();
+			if (array.Any((T item) => !fresh.TryAdd(item.Id.ToString(), item)))
 			{
 				EFTable<TContext, T>.Cache.Clear();
+				return;
+			}
+			foreach (KeyValuePair<string, T> pair in fresh)
+			{
+				EFTable<TContext, T>.Cache[pair.Key] = pair.Value;
+			}
+			foreach (string key in EFTable<TContext, T>.Cache.Keys)
+			{
+				if (!fresh.ContainsKey(key))
+				{
+					EFTable<TContext, T>.Cache.TryRemove(key, out T _);
+				}
 			}
 		}
 
@@ -47,13 +63,8 @@ namespace PowerShellUniversal.Extensibility
 		{
 			if (this._cache)
 			{
-				EFTable<TContext, T>.Cache.Clear();
 				T[] array = await EntityFrameworkQueryableExtensions.ToArrayAsync<T>(EFTable<TContext, T>.Queryable(dbContext), default(CancellationToken));
-				T[] array2 = array;
-				if (array2.Any((T item) => !EFTable<TContext, T>.Cache.TryAdd(item.Id.ToString(), item)))
-				{
-					EFTable<TContext, T>.Cache.Clear();
-				}
+				EFTable<TContext, T>.ReplaceCache(array);
 			}
 		}
 
@@ -757,8 +768,7 @@ namespace PowerShellUniversal.Extensibility
 
 		/// <summary>
 		/// Runs a single UPDATE in the database without loading entities or calling SaveWithRetry.
-		/// The cache is therefore not refreshed and can go stale until the next save through this
-		/// table.
+		/// The cache is reloaded afterwards.
 		/// </summary>
 		public int SetProperty<TProp>(Expression<Func<T, bool>> predicate, Expression<Func<T, TProp>> property, TProp value)
 		{
@@ -778,6 +788,7 @@ namespace PowerShellUniversal.Extensibility
 						{
 							action.SetProperty<TProp>(property, value);
 						});
+						this.RefreshCache(dbContext);
 					}
 				}
 			}
@@ -792,28 +803,43 @@ namespace PowerShellUniversal.Extensibility
 		}
 
 		/// <summary>
-		/// Unlike SetProperty, this never takes the writer lock, even for exclusive tables.
+		/// Like SetProperty, this takes the writer lock for exclusive tables.
 		/// </summary>
 		public async Task<int> SetPropertyAsync<TProp>(Expression<Func<T, bool>> predicate, Expression<Func<T, TProp>> property, TProp value)
 		{
-			int result;
-			using (IServiceScope scope = this._serviceProvider.CreateScope())
+			if (this._exclusive)
 			{
-				IEFContextFactory contextFactory = scope.ServiceProvider.GetRequiredService<IEFContextFactory>();
-				PSUDataContext dbContext = await contextFactory.GetContextAsync<TContext>(this._local, this._exclusive);
-				try
+				await EFTable<TContext, T>.WriterLock.WaitAsync();
+			}
+			int result;
+			try
+			{
+				using (IServiceScope scope = this._serviceProvider.CreateScope())
 				{
-					result = await EntityFrameworkQueryableExtensions.ExecuteUpdateAsync<T>(EFTable<TContext, T>.Queryable(dbContext).Where(predicate), delegate(UpdateSettersBuilder<T> action)
-										{
-											action.SetProperty<TProp>(property, value);
-										}, default(CancellationToken));
-				}
-				finally
-				{
-					if (dbContext != null)
+					IEFContextFactory contextFactory = scope.ServiceProvider.GetRequiredService<IEFContextFactory>();
+					PSUDataContext dbContext = await contextFactory.GetContextAsync<TContext>(this._local, this._exclusive);
+					try
 					{
-						await dbContext.DisposeAsync();
+						result = await EntityFrameworkQueryableExtensions.ExecuteUpdateAsync<T>(EFTable<TContext, T>.Queryable(dbContext).Where(predicate), delegate(UpdateSettersBuilder<T> action)
+											{
+												action.SetProperty<TProp>(property, value);
+											}, default(CancellationToken));
+						await this.RefreshCacheAsync(dbContext);
 					}
+					finally
+					{
+						if (dbContext != null)
+						{
+							await dbContext.DisposeAsync();
+						}
+					}
+				}
+			}
+			finally
+			{
+				if (this._exclusive)
+				{
+					EFTable<TContext, T>.WriterLock.Release();
 				}
 			}
 			return result;
