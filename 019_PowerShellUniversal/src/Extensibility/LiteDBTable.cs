@@ -59,7 +59,9 @@ public class LiteDBTable<T> : ITable<T>
 
     public T Get(long id)
     {
-        return Queryable.Where(m => m.Id == id).FirstOrDefault();
+        return _queryable == null
+            ? _liteRepository.Query<T>().Where(m => m.Id == id).FirstOrDefault()
+            : _queryable.ToEnumerable().FirstOrDefault(m => m.Id == id);
     }
 
     public T Insert(T item)
@@ -175,6 +177,8 @@ public class LiteDBTable<T> : ITable<T>
 
     public bool Exists(Expression<Func<T, bool>> predicate)
     {
-        return Queryable.Where(predicate).Exists();
+        return _queryable == null
+            ? _liteRepository.Query<T>().Where(predicate).Exists()
+            : _queryable.ToEnumerable().Any(predicate.Compile());
     }
 }
