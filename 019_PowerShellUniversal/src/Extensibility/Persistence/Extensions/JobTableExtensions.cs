@@ -108,11 +108,10 @@ namespace PowerShellUniversal.Extensibility.Persistence.Extensions
 		{
 			var identity = await table.QuerySingleAsync(async m =>
 			{
-				// Include is ignored once Select projects ParentJob, so Identity is only present
-				// if loaded by other means.
-				var parent = await m.IgnoreAutoIncludes().Include(x => x.ParentJob).ThenInclude(m => m.Identity).Where(x => x.Id == jobId).Select(x => x.ParentJob).FirstOrDefaultAsync();
+				// Projects the parent's Identity directly so it is loaded by the query itself.
+				var parentIdentity = await m.IgnoreAutoIncludes().Where(x => x.Id == jobId).Select(x => x.ParentJob!.Identity).FirstOrDefaultAsync();
 
-				return parent?.Identity;
+				return parentIdentity;
 			});
 
 			return identity;
@@ -298,8 +297,8 @@ namespace PowerShellUniversal.Extensibility.Persistence.Extensions
 			var r = await table.QuerySingleAsync(async m =>
 			{
 				// Only finished jobs with environment, identity name and computer set are
-				// measured; EndTime above MinValue excludes jobs that never ended.
-				var query = m.Where(x => x.ScriptFullPath == script.FullPath && x.Environment != null && x.Identity.Name != null && x.ComputerName != null && x.EndTime > DateTime.MinValue);
+				// measured; EndTime above MinValue and below MaxValue excludes jobs that never ended.
+				var query = m.Where(x => x.ScriptFullPath == script.FullPath && x.Environment != null && x.Identity.Name != null && x.ComputerName != null && x.EndTime > DateTime.MinValue && x.EndTime < DateTime.MaxValue);
 
 				var totalCount = await query.CountAsync();
 
