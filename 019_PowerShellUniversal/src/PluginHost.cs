@@ -12,13 +12,13 @@ public class PluginHost : PSHost
     public PluginLoadContext PluginLoadContext { get; set; }
     public override string Name => "PluginHost";
     public override Version Version => PowerShellUniversalHostVersion.Current;
-    public override Guid InstanceId => Guid.NewGuid();
+    public override Guid InstanceId { get; } = Guid.NewGuid();
     /// <summary>
     /// No user interface is supplied, so anything asking this host for its UI gets null.
     /// </summary>
     public override PSHostUserInterface UI => null;
     public override CultureInfo CurrentCulture => CultureInfo.CurrentCulture;
-    public override CultureInfo CurrentUICulture => CultureInfo.CurrentCulture;
+    public override CultureInfo CurrentUICulture => CultureInfo.CurrentUICulture;
     public override void EnterNestedPrompt()
     {
         throw new NotImplementedException();
