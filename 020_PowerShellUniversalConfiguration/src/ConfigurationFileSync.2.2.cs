@@ -84,14 +84,15 @@ namespace PowerShellUniversal.Configuration
                         foreach (string child in ownedDescendants.OrderByDescending(child => child.Length))
                         {
                             await RecordDestructiveEditAsync(child).ConfigureAwait(false);
-                            File.Delete(GetAbsolutePath(child));
+                            if (!Directory.Exists(GetAbsolutePath(child)))
+                                File.Delete(GetAbsolutePath(child));
                         }
                         foreach (string child in childDirectories.OrderByDescending(child => child.Length))
                             Directory.Delete(GetAbsolutePath(child));
                         // The top directory is removed only if it is empty after the owned content
                         // has gone, so no other entries are ever deleted with it.
-                        if (Directory.Exists(GetAbsolutePath(comparison)) && !Directory.EnumerateFileSystemEntries(GetAbsolutePath(comparison)).Any())
-                            Directory.Delete(GetAbsolutePath(comparison));
+                        if (Directory.Exists(GetAbsolutePath(relative)) && !Directory.EnumerateFileSystemEntries(GetAbsolutePath(relative)).Any())
+                            Directory.Delete(GetAbsolutePath(relative));
                         return true;
                     }
 
@@ -423,9 +424,10 @@ namespace PowerShellUniversal.Configuration
                     module.Loaded = false;
                     module.SourceModule = null;
                     module.SourceModuleBase = null;
-                    // The republish passes no files and uses the stored manifest content as the
-                    // expected revision.
-                    Module publishedModule = await PublishModuleAsync(module, new Dictionary<string, byte[]>(), module.ManifestContent ?? string.Empty, cancellationToken).ConfigureAwait(false);
+                    // The republish passes no files and uses the SHA of the stored package JSON as
+                    // the expected revision.
+                    string existingRevision = ConfigurationChangeHash.ComputeSha((await GetPackageAsync(database, module.Id).ConfigureAwait(false))!.Content);
+                    Module publishedModule = await PublishModuleAsync(module, new Dictionary<string, byte[]>(), existingRevision, cancellationToken).ConfigureAwait(false);
                     module.Id = publishedModule.Id;
                     module.Invalid = publishedModule.Invalid;
                     module.Path = publishedModule.Path;
