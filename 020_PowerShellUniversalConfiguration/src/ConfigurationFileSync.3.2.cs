@@ -38,7 +38,7 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
         // also IEnumerable.
         module.Dependencies = data["RequiredModules"] is not IEnumerable required || data["RequiredModules"] is string
             ? data["RequiredModules"] is string dependency ? new List<string> { dependency } : new List<string>()
-            : required.Cast<object>().Select(value => value is Hashtable dependency ? dependency["ModuleName"]?.ToString() : value?.ToString()).Where(value => !string.IsNullOrWhiteSpace(value)).Cast<string>().ToList();
+            : (data["RequiredModules"] is Hashtable singleRequired ? new object[] { singleRequired } : required.Cast<object>()).Select(value => value is Hashtable dependency ? dependency["ModuleName"]?.ToString() : value?.ToString()).Where(value => !string.IsNullOrWhiteSpace(value)).Cast<string>().ToList();
         // Tags may be one string or a list; anything else gives an empty list.
         module.Tags = data["PrivateData"] is Hashtable privateData && privateData["PSData"] is Hashtable metadata
             ? metadata["Tags"] is string tag ? new List<string> { tag } : metadata["Tags"] is IEnumerable tags ? tags.Cast<object>().Select(tagValue => tagValue.ToString() ?? string.Empty).ToList() : new List<string>()
