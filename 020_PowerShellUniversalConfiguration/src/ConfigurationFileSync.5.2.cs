@@ -50,7 +50,7 @@ namespace PowerShellUniversal.Configuration
                 // New assets default to UTF-8 with a BOM and throwing on invalid bytes; existing
                 // assets keep the encoding read from their stored content.
                 var encoding = existingAsset == null
-                    ? ((Encoding)new UTF8Encoding(true, true), false)
+                    ? ((Encoding)new UTF8Encoding(true, true), true)
                     : GetAssetEncoding(existingAsset.Content, relative);
                 // When the target encoding writes no BOM, a leading U+FEFF in the text is rejected
                 // because it would be ambiguous whether it belongs to the content.
