@@ -69,11 +69,11 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
             foreach (var externalFile in externalFiles)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                ValidateEdit(externalFile, false);
-                if (Directory.Exists(externalFile))
+                var externalDirectory = Path.Combine(_repository.RepositoryDirectory, ValidateEdit(externalFile, false));
+                if (Directory.Exists(externalDirectory))
                 {
                     // Non-recursive: this throws if the folder still has contents.
-                    Directory.Delete(externalFile, false);
+                    Directory.Delete(externalDirectory, false);
                 }
             }
             return true;
