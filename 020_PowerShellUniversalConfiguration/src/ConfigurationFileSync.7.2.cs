@@ -20,8 +20,8 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
         
         using var scope = scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<IDatabase>();
-        var normalizedSource = source;
-        var normalizedDestination = destination;
+        var normalizedSource = ValidateEdit(source, false);
+        var normalizedDestination = ValidateEdit(destination, false);
         var files = await GetTextFilesAsync(scope.ServiceProvider);
         var targets = files
             .Where(file => file.Content != null && IsWithin(file.Path, normalizedSource))
