@@ -86,7 +86,8 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
         foreach (var target in textFiles.SelectMany(file => file.MoveFiles?.Invoke(destination + file.Path.Substring(source.Length)) ?? Array.Empty<(string Original, string Updated)>()))
             resourceFiles.Add(target);
         var textSources = textFiles.Select(file => file.Path).ToArray();
-        var assets = _serviceProvider.CreateScope().ServiceProvider.GetRequiredService<IDatabase>().GetTable<ConfigurationFile>().Get().Where(file => IsWithin(file.Path, source)).ToArray();
+        using var assetScope = _serviceProvider.CreateScope();
+        var assets = assetScope.ServiceProvider.GetRequiredService<IDatabase>().GetTable<ConfigurationFile>().Get().Where(file => IsWithin(file.Path, source)).ToArray();
         if (assets.Any(asset => IsWithin(asset.Path, ModulePackages) && ModulePackageName(asset.Path, ModulePackages) != null || IsWithin(asset.Path, "Modules")))
             throw ModuleError(copy ? "Copy" : "Rename");
         // Every text file must report at least one moved resource file. Fewer pairs than text
@@ -119,14 +120,15 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
                 newPrefix + file.Substring(prefix.Length + (file.Length > prefix.Length && file[prefix.Length] is '/' or '\\' ? 1 : 0), file.Length - prefix.Length - (file.Length > prefix.Length && file[prefix.Length] is '/' or '\\' ? 1 : 0)).Replace('/', Path.DirectorySeparatorChar);
             // Hashes are captured before any change so the checks after writing compare against
             // the original content.
-            var textCopies = textFiles.Select(file => (Content: file.Content!, Source: Translate(file.Path, sourceFull, sourceFull, sourceComparison), Destination: Translate(file.Path, sourceFull, destinationFull, sourceComparison), Hash: _hasher.Hash(file.Content!), file.MoveFiles)).ToArray();
+            var textCopies = textFiles.Select(file => (Content: file.Content!, Source: Translate(file.Path, source, sourceFull + Path.DirectorySeparatorChar, sourceComparison), Destination: Translate(file.Path, source, destinationFull + Path.DirectorySeparatorChar, sourceComparison), Hash: _hasher.Hash(file.Content!), file.MoveFiles)).ToArray();
             var resources = resourceFiles.Select(file => (_hasher.Hash(ReadTextFile(file.Source)), file.Source, file.Destination)).ToArray();
             // OriginalBytes is a separate copy, so it can be restored even if asset.Bytes is
             // replaced later.
             var assetCopies = assets.Select(asset => (asset, asset.Bytes, OriginalBytes: asset.Bytes?.ToArray(), Source: asset.Path, Destination: destination + asset.Path.Substring(source.Length), Hash: _assetHasher.Hash(asset.Bytes!))).ToArray();
             // Overwriting an existing destination file needs the stricter validation.
             foreach (var assetCopy in assetCopies) if (overwrite && File.Exists(assetCopy.Destination)) ValidateEdit(assetCopy.Destination, true);
-            var database = _serviceProvider.CreateScope().ServiceProvider.GetRequiredService<IDatabase>();
+            using var databaseScope = _serviceProvider.CreateScope();
+            var database = databaseScope.ServiceProvider.GetRequiredService<IDatabase>();
             if (!copy)
             {
                 foreach (var textCopy in textCopies.Where(copy => overwrite && File.Exists(copy.Destination))) ValidateEdit(textCopy.Destination, true);
@@ -135,7 +137,7 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
                 // A case-only move keeps the asset rows. Any other move drops them and writes them
                 // again with their new paths below.
                 if (!caseOnlyMove) await database.GetTable<ConfigurationFile>().DeleteRangeAsync(assets);
-                if (caseOnlyMove && Directory.Exists(destinationFull) && !Directory.Exists(destinationFull + $".case{Path.GetRandomFileName()}")) throw new IOException("Destination directory already exists.");
+                if (caseOnlyMove && Directory.Exists(destinationFull) && Directory.GetDirectories(Path.GetDirectoryName(destinationFull)!).Contains(destinationFull, StringComparer.Ordinal)) throw new IOException("Destination directory already exists.");
                 if (Directory.Exists(sourceFull))
                 {
                     created = !caseOnlyMove && !Directory.Exists(destinationFull);
@@ -171,13 +173,13 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
                 foreach (var textCopy in textCopies)
                 {
                     if (!textFiles.Any(file => file.Path == textCopy.Source)) File.WriteAllText(textCopy.Destination, _formatService.ApplyLineNormalization(textCopy.Content));
-                    var target = textFiles.First(file => file.Path == textCopy.Source);
-                    if (target.FormatOnSave) File.WriteAllText(textCopy.Destination, _editService.Format(textCopy.Destination, File.ReadAllText(textCopy.Destination)));
+                    var target = textFiles.FirstOrDefault(file => file.Path == textCopy.Source);
+                    if (target?.FormatOnSave == true) File.WriteAllText(textCopy.Destination, _editService.Format(textCopy.Destination, File.ReadAllText(textCopy.Destination)));
                 }
                 foreach (var resource in resources)
                 {
                     if (!textSources.Contains(resource.Source))
-                    { var target = textFiles.First(f => f.Path == resource.Source); if (target.FormatOnSave) File.WriteAllText(resource.Destination, _editService.Format(resource.Destination, File.ReadAllText(resource.Destination))); }
+                    { var target = textFiles.FirstOrDefault(f => f.Path == resource.Source); if (target?.FormatOnSave == true) File.WriteAllText(resource.Destination, _editService.Format(resource.Destination, File.ReadAllText(resource.Destination))); }
                 }
                 // Paths are changed in memory here and saved only after synchronization.
                 foreach (var asset in assetCopies) { File.WriteAllBytes(asset.Destination, asset.Bytes!); asset.asset.Path = asset.Destination; }
@@ -210,8 +212,8 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
             {
                 if (File.Exists(asset.Destination))
                 {
-                    // The stream opens for writing but still lets other readers share the file.
-                    var stream = File.Open(asset.Destination, FileMode.Open, FileAccess.Write, FileShare.Read);
+                    // The stream opens for reading and writing but still lets other readers share the file.
+                    var stream = File.Open(asset.Destination, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
                     // A destination whose hash already matches is left untouched. Otherwise
                     // replacing it requires overwrite.
                     try { if (SHA512.HashData(stream).SequenceEqual(asset.Hash)) continue; if (!overwrite) throw new IOException("The destination file already exists."); stream.SetLength(0); stream.Write(asset.Bytes!); }
@@ -231,7 +233,7 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
             foreach (var resource in resources) if (resource.Source != resource.Destination && _hasher.Hash(ReadTextFile(resource.Destination)) != resource.Item1) throw new InvalidOperationException("Copied resource hash does not match normalized content.");
             foreach (var asset in assetCopies)
             {
-                var restored = assets.First(file => file.Path == asset.Source);
+                var restored = asset.asset;
                 // Bytes are cleared when the file exists on disk. When source and destination are
                 // the same, the copy taken before any change is put back.
                 restored.Bytes = File.Exists(asset.Destination) ? null : asset.Destination == asset.Source ? asset.OriginalBytes : restored.Bytes;
