@@ -79,9 +79,9 @@ namespace PowerShellUniversal.Configuration
                     var path = destination + asset.Path[source.Length..];
                     var key = path.ToLowerInvariant();
                     var existing = transaction.FirstOrDefault<ConfigurationFile>(item => item.Path.ToLower() == key);
-                    // The lowercase lookup finds the asset's own row on a case-only move; its path
-                    // is updated in place instead of inserting a duplicate.
-                    if (caseOnlyMove && existing?.Id == asset.Id)
+                    // The lowercase lookup finds the asset's own row on a case-only or overwriting
+                    // move; its path is updated in place instead of inserting a duplicate.
+                    if ((caseOnlyMove || (overwrite && !copy)) && existing?.Id == asset.Id)
                     {
                         existing.Path = path;
                         await transaction.UpdateAsync(existing);
