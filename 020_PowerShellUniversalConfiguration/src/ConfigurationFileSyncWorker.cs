@@ -35,6 +35,7 @@ public class ConfigurationFileSyncWorker : BackgroundService
     /// differs, so a broken package is not retried every tick.
     /// </summary>
     private readonly Dictionary<long, string> _failedModules;
+    private bool _runspaceResetPending;
 
     public ConfigurationFileSyncWorker(IConfigurationFileSync files, IStartupStateService startup, IServiceProvider services, ILogger<ConfigurationFileSyncWorker> logger)
     {
@@ -161,6 +162,7 @@ public class ConfigurationFileSyncWorker : BackgroundService
         }
 
         // Snapshots are stored only after every sync attempt, including failed ones, has run.
+        _runspaceResetPending |= moduleChanges;
         _modules = modules;
         _activeModules = activeRevisions;
         return (activeModules, moduleChanges);
@@ -220,10 +222,10 @@ public class ConfigurationFileSyncWorker : BackgroundService
             foreach (var script in await database.Scripts.GetAsync().ConfigureAwait(false))
             {
                 // Only editable, module-free scripts that have a path are indexed. Keys compare
-                // case-insensitively, and Add throws if two such scripts share a path.
+                // case-insensitively, and a later script with the same path replaces an earlier one.
                 if (!script.ReadOnly && string.IsNullOrWhiteSpace(script.SourceModule) && string.IsNullOrWhiteSpace(script.Module) && !string.IsNullOrWhiteSpace(script.FullPath))
                 {
-                    scripts.Add(script.FullPath, script.Content);
+                    scripts[script.FullPath] = script.Content;
                 }
             }
 
@@ -263,10 +265,11 @@ public class ConfigurationFileSyncWorker : BackgroundService
 
         // Runspace pools are reset only after the write section, so the new module set is in place
         // before pools are rebuilt.
-        if (modulesChanged)
+        if (modulesChanged || _runspaceResetPending)
         {
             await dashboardManager.ResetRunspacePools().ConfigureAwait(false);
             await apiService.ResetRunspacePools().ConfigureAwait(false);
+            _runspaceResetPending = false;
         }
 
         var endpointSerializer = scope.ServiceProvider.GetRequiredService<IPowerShellSerializer<Endpoint>>();
