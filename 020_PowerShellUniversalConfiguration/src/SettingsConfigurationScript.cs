@@ -43,6 +43,11 @@ namespace PowerShellUniversal.Configuration
 
         protected override Task InitializeDatabaseAsync(CancellationToken cancellationToken)
         {
+            using var connection = ServiceProvider.GetRequiredService<JobStorage>().GetConnection();
+            using var initializationLock = connection.AcquireDistributedLock(
+                "psu:configuration:Settings",
+                TimeSpan.FromSeconds(30));
+
             EnsureDefaultSettings();
             return Task.CompletedTask;
         }
