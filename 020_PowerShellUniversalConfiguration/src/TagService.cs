@@ -29,7 +29,7 @@ namespace PowerShellUniversal.Configuration
             var model = context.Item;
 
             // Tag names must be unique, so a duplicate create throws before anything is inserted
-            // or written. Update does not repeat this check.
+            // or written. Update applies the same check against the other tags.
             if (_database.Any<Tag>(m => m.Name == model.Name))
             {
                 throw new Exception("Tag already exists.");
@@ -98,6 +98,11 @@ namespace PowerShellUniversal.Configuration
             // rename below would search for the new name and find nothing.
             var oldName = _database.GetTable<Tag>().Get(context.Item.Id).Name;
             var model = context.Item;
+
+            if (_database.Any<Tag>(m => m.Name == model.Name && m.Id != model.Id))
+            {
+                throw new Exception("Tag already exists.");
+            }
 
             await _database.UpdateAsync<Tag>(model);
 
