@@ -93,9 +93,9 @@ namespace PowerShellUniversal.Configuration
             // Create a value only when database is true
             if (variable.Database == true && item.Serialize)
             {
-                // Only a value row with a non-null Value counts as existing. Otherwise a new row
+                // Any value row with the same name counts as existing. Otherwise a new row
                 // is inserted.
-                var value = _database.FirstOrDefault<VariableValue>(m => m.Name == variable.Name && m.Value != null);
+                var value = _database.FirstOrDefault<VariableValue>(m => m.Name == variable.Name);
                 if (value == null)
                 {
                     value = new VariableValue();
