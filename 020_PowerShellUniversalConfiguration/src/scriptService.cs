@@ -352,7 +352,7 @@ public class ScriptService(
 
             await UpdatePermissionsAsync(context, existingScript);
             await UpdateTriggers(script, existingScript);
-            await UpdateSchedules(script, existingScript);
+            await UpdateSchedules(context, existingScript);
             return await database.GetTable<Script>().GetAsync(script.Id) ?? script;
         }
 
@@ -411,7 +411,7 @@ public class ScriptService(
             }
         }
 
-        if (existingScript != null && script.FullPath != existingScript.FullPath && !existingScript.UsesSourceModulePath)
+        if (existingScript != null && scriptPathChanged && !existingScript.UsesSourceModulePath)
         {
             // delete the old file
             var oldScriptPath = existingScriptPath ?? pathService.GetScriptPath(existingScript);
@@ -440,7 +440,7 @@ public class ScriptService(
 
         await UpdatePermissionsAsync(context, existingScript);
         await UpdateTriggers(script, existingScript);
-        await UpdateSchedules(script, existingScript);
+        await UpdateSchedules(context, existingScript);
 
         if (!context.Serialize)
         {
