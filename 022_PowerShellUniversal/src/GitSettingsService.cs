@@ -176,6 +176,7 @@ public class GitSettingsService : IGitSettingsService, IModelService<GitSettings
             foreach (var computer in computers)
             {
                 computer.GitBranch = branch;
+                await _database.GetTable<Computer>().UpdateAsync(computer);
             }
 
             computerService.RunMethod<IGitService>(m => m.CheckoutBranch(branch));
