@@ -19,7 +19,7 @@ namespace PowerShellUniversal
         [Parameter(Mandatory = true)]
         public string Hub { get; set; }
 
-        [Parameter]
+        [Parameter(Mandatory = true)]
         public ScriptBlock ScriptBlock { get; set; }
         /// <summary>
         /// Shared across all invocations in the process, keyed by hub name, so reconnecting to the
