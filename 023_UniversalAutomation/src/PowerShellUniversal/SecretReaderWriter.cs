@@ -15,6 +15,7 @@ namespace PowerShellUniversal
         private IClient client;
         private string[] _roles;
         private string _environment;
+        private bool _done;
 
         public SecretReaderWriter(string name, IClient client, string[] roles, string environment)
         {
@@ -32,11 +33,17 @@ namespace PowerShellUniversal
         }
 
         /// <summary>
-        /// The readCount is ignored: every call returns the whole secret as one item, or null when
-        /// it is missing.
+        /// The readCount is ignored: the first call returns the whole secret as one item, or null when
+        /// it is missing; later calls return an empty list.
         /// </summary>
         public IList Read(long readCount)
         {
+            if (_done)
+            {
+                return new ArrayList();
+            }
+            _done = true;
+
             var secret = client.GetSecret(new SecretRequest { Name = name, Roles = _roles, Environment = _environment }).ToResult();
 
             if (secret != null)
