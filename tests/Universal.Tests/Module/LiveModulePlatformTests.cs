@@ -77,7 +77,7 @@ public class LiveModulePlatformTests
             Assert.Equal("Night", Run(shell, "(Set-PSUWorkflow -Workflow $w -Name Night).Name").Single());
             Assert.Equal(new object[] { "Who" }, Run(shell, "(Set-PSUWorkflow -Id $w.Id -Description d).WorkflowParameters | ForEach-Object Name"));
 
-            Run(shell, "Remove-PSUWorkflow -Id $w.Id");
+            Run(shell, "Remove-PSUWorkflow -Id $w.Id -Confirm:$false");
             Assert.Throws<InvalidOperationException>(() => Run(shell, "Invoke-PSUWorkflow -Name Night"));
         }
     }

@@ -10,7 +10,7 @@ namespace Universal.Cmdlets.Automation
     /// <summary>
     /// With ConfirmImpact High, confirmation is requested by default.
     /// </summary>
-    [Cmdlet(VerbsCommon.Remove, "PSUWorkflow", DefaultParameterSetName = "All", ConfirmImpact = ConfirmImpact.High)]
+    [Cmdlet(VerbsCommon.Remove, "PSUWorkflow", DefaultParameterSetName = "All", SupportsShouldProcess = true, ConfirmImpact = ConfirmImpact.High)]
     public class RemoveWorkflowCommand : GrpcCommand
     {
         [Parameter(Mandatory = true, ParameterSetName = "Workflow", ValueFromPipeline = true, Position = 0)]
@@ -27,11 +27,17 @@ namespace Universal.Cmdlets.Automation
             if (ParameterSetName == "Id")
             {
                 var actualWorkflow = repository.Get(Id).ToResult();
-                repository.DeleteAsync(actualWorkflow).ToResult();
+                if (ShouldProcess($"Workflow {Id}", "Remove"))
+                {
+                    repository.DeleteAsync(actualWorkflow).ToResult();
+                }
             }
             else
             {
-                repository.DeleteAsync(Workflow).ToResult();
+                if (ShouldProcess($"{Workflow}", "Remove"))
+                {
+                    repository.DeleteAsync(Workflow).ToResult();
+                }
             }
         }
     }
