@@ -34,6 +34,11 @@ namespace UniversalAutomation.Cmdlets
             // instead of the server.
             if (Configuration == true)
             {
+                if (Script == null)
+                {
+                    return Array.Empty<ScriptParameter>();
+                }
+
                 var scripts = (this.SessionState.PSVariable.GetValue("PSU_Database") as IDatabase).Scripts;
                 // Backslashes become the platform separator so stored paths match on any OS; the
                 // first match wins.
@@ -125,10 +130,10 @@ namespace UniversalAutomation.Cmdlets
 
             if (scriptParameters.Any())
             {
-                // Any bound name outside the fixed cmdlet parameters is taken as a script
+                // Any bound name outside the fixed cmdlet and common parameters is taken as a script
                 // parameter; First throws if no script parameter has that name, compared without
                 // case.
-                foreach (var boundParameterName in this.MyInvocation.BoundParameters.Keys.Where(m => knownParameters.Contains(m) == false))
+                foreach (var boundParameterName in this.MyInvocation.BoundParameters.Keys.Where(m => knownParameters.Contains(m) == false && Cmdlet.CommonParameters.Contains(m) == false))
                 {
                     var value = this.MyInvocation.BoundParameters[boundParameterName];
 
