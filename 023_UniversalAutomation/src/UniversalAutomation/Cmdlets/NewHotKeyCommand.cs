@@ -35,8 +35,8 @@ namespace UniversalAutomation.Cmdlets
         public Keys Keys { get; set; }
 
         /// <summary>
-        /// Parameters that belong to this cmdlet itself. Every other bound name is treated as a
-        /// script parameter and forwarded, so adding a cmdlet parameter without listing it here
+        /// Parameters that belong to this cmdlet itself. Every other bound name that matches a
+        /// script parameter is forwarded, so adding a cmdlet parameter without listing it here
         /// would send it on as a script parameter.
         /// </summary>
         private readonly string[] knownParameters = new[]
@@ -56,7 +56,7 @@ namespace UniversalAutomation.Cmdlets
             // In configuration mode the script is looked up in the session's PSU_Database rather
             // than through the remote client, matching on the path with backslashes turned into
             // the platform's separator.
-            if (Configuration) {
+            if (Configuration && Script != null) {
                 var database = SessionState.PSVariable.GetValue("PSU_Database") as IDatabase;
                 var dbScript = database.Scripts.Where(m => m.FullPath == Script.FullPath.Replace('\\', Path.DirectorySeparatorChar)).FirstOrDefault();
 
@@ -139,13 +139,13 @@ namespace UniversalAutomation.Cmdlets
 
             if (allParameters.Any())
             {
-                foreach (var boundParameterName in MyInvocation.BoundParameters.Keys.Where(m => !knownParameters.Contains(m)))
+                foreach (var boundParameterName in MyInvocation.BoundParameters.Keys.Where(m => !knownParameters.Contains(m) && allParameters.Any(p => p.Name.Equals(m, StringComparison.OrdinalIgnoreCase))))
                 {
                     var value = MyInvocation.BoundParameters[boundParameterName];
 
                     // The value is stored as PowerShell CLIXML so its type survives until the
-                    // script runs. First throws if a bound name matches no script parameter, which
-                    // can happen with common parameters not in knownParameters.
+                    // script runs. Only bound names that match a script parameter reach this point,
+                    // so common parameters not in knownParameters are skipped.
                     var parameter = new ScheduleParameter()
                     {
                         Name = boundParameterName,
