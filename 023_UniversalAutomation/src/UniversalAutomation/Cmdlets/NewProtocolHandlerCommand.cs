@@ -64,7 +64,7 @@ namespace UniversalAutomation.Cmdlets
 
             if (allParameters.Any())
             {
-                foreach (var boundParameterName in MyInvocation.BoundParameters.Keys.Where(m => !knownParameters.Contains(m)))
+                foreach (var boundParameterName in MyInvocation.BoundParameters.Keys.Where(m => !knownParameters.Contains(m) && allParameters.Any(p => p.Name.Equals(m, StringComparison.OrdinalIgnoreCase))))
                 {
                     var value = MyInvocation.BoundParameters[boundParameterName];
 
