@@ -303,7 +303,7 @@ namespace UniversalAutomation.Cmdlets
                     Workflow = foundWorkflow;
                     workflowName = foundWorkflow.Name;
                 }
-                if (!Configuration && Workflow == null)
+                if (!Configuration && foundWorkflow == null)
                 {
                     throw new Exception($"Workflow '{workflowName}' not found");
                 }
@@ -318,11 +318,12 @@ namespace UniversalAutomation.Cmdlets
             if (OneTime.HasValue && !string.IsNullOrWhiteSpace(TimeZone))
             {
                 // An unknown zone ID falls back to UTC silently.
-                var timeZone = DateTimeZoneProviders.Tzdb.GetZoneOrNull(TimeZone) ?? DateTimeZone.Utc;
+                var timeZoneId = TimeZone.EqualsIgnoreCase("System Default") ? _defaultTimeZoneId : TimeZone;
+                var timeZone = DateTimeZoneProviders.Tzdb.GetZoneOrNull(timeZoneId) ?? DateTimeZone.Utc;
 
                 // A Local DateTime is accepted only with the system time zone. Otherwise the
                 // result would be ambiguous about which zone is meant.
-                if (OneTime.Value.Kind == DateTimeKind.Local && !TimeZone.Equals(_defaultTimeZoneId, StringComparison.OrdinalIgnoreCase))
+                if (OneTime.Value.Kind == DateTimeKind.Local && !timeZoneId.Equals(_defaultTimeZoneId, StringComparison.OrdinalIgnoreCase))
                     throw new Exception("OneTime provided is Local, but TimeZone provided is not. If OneTime is intended to be treated as the given TimeZone, provide a DateTime of Kind Unspecified.");
 
                 // A UTC value is kept as is. The zone is only noted in a warning.
