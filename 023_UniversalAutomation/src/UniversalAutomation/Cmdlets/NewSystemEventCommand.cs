@@ -62,6 +62,10 @@ namespace UniversalAutomation.Cmdlets
             // Configuration mode reads scripts from the session's PSU_Database variable; a missing
             // script or a null parameter list yields an empty array.
             if (Configuration) {
+                if (Script is null) {
+                    return new ScriptParameter[0];
+                }
+
                 var database = SessionState.PSVariable.GetValue("PSU_Database") as IDatabase;
                 var dbScript = database.Scripts.Where(m => m.FullPath == Script.FullPath.Replace('\\', Path.DirectorySeparatorChar)).FirstOrDefault();
 
@@ -137,7 +141,7 @@ namespace UniversalAutomation.Cmdlets
 
             if (allParameters.Any())
             {
-                foreach (var boundParameterName in MyInvocation.BoundParameters.Keys.Where(m => !knownParameters.Contains(m)))
+                foreach (var boundParameterName in MyInvocation.BoundParameters.Keys.Where(m => !knownParameters.Contains(m) && !CommonParameters.Contains(m) && !OptionalCommonParameters.Contains(m)))
                 {
                     var value = MyInvocation.BoundParameters[boundParameterName];
 
