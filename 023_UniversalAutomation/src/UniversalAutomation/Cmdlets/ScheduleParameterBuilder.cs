@@ -35,9 +35,8 @@ internal static class ScheduleParameterBuilder
                 bool secretParameter = useSecretReferences && type.Equals(typeof(System.Security.SecureString).FullName, StringComparison.OrdinalIgnoreCase);
                 if (type.Equals(typeof(System.Management.Automation.PSCredential).FullName, StringComparison.OrdinalIgnoreCase) || secretParameter)
                 {
-                    // A null secure string is skipped entirely, but a null credential still
-                    // reaches ToString below and throws.
-                    if (secretParameter && value == null)
+                    // A null secure string or null credential is skipped entirely.
+                    if (value == null)
                     {
                         continue;
                     }
