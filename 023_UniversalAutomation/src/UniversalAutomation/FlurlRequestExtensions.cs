@@ -10,6 +10,8 @@ namespace UniversalAutomation
 {
     public static class FlurlRequestExtensions
     {
+        private static readonly FlurlClient _defaultCredentialsClient = new FlurlClient(new HttpClient(new HttpClientHandler() { UseDefaultCredentials = true }));
+
         /// <summary>
         /// Windows sign-in takes precedence: when it is requested, the app token is ignored even if
         /// one is given.
@@ -18,8 +20,8 @@ namespace UniversalAutomation
         {
             if (useDefaultCredentials == true)
             {
-                // A new HttpClient is built on each call with this option.
-                var client = new FlurlClient(new HttpClient( new HttpClientHandler() { UseDefaultCredentials = true }));
+                // A single HttpClient is shared by all calls with this option.
+                var client = _defaultCredentialsClient;
                 return flurlUrl.WithClient(client);
             }
             else
