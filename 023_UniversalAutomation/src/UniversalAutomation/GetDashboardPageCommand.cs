@@ -74,12 +74,12 @@ namespace UniversalAutomation
             if (psScriptRoot == null) { return; }
 
             // The page's own FileName is preferred. The pages/<Name>.ps1 fallback under
-            // PSScriptRoot depends on Name, which is null in the AutoInclude set.
-            var pagePath = page?.FileName ?? Path.Combine(psScriptRoot.ToString(), "pages", Name + ".ps1");
+            // PSScriptRoot uses the page's name.
+            var pagePath = page?.FileName ?? Path.Combine(psScriptRoot.ToString(), "pages", page.Name + ".ps1");
 
             if (!File.Exists(pagePath))
             {
-                WriteWarning("Page " + Name + " not found");
+                WriteWarning("Page " + page.Name + " not found");
                 return;
             }
 
@@ -89,7 +89,7 @@ namespace UniversalAutomation
 
             if (pageScript == null)
             {
-                WriteWarning($"{Name} is an invalid page.");
+                WriteWarning($"{page.Name} is an invalid page.");
                 return;
             }
 
