@@ -51,6 +51,8 @@ using System.Collections.Generic;
           )]
           public Tag Tag { get; set; }
 
+          private readonly List<Folder> _folders = new List<Folder>();
+
           protected override void ProcessRecord()
           {
               if (ParameterSetName == "Identity")
@@ -58,6 +60,10 @@ using System.Collections.Generic;
                   // Scripts are matched by comparing the Identity value with ==, so the result
                   // depends on how Identity defines equality.
                   GetService<IScriptService>().GetAll().ToResult().Where(m => m.Identity == Identity).ToList().ForEach(WriteObject);
+              }
+              else if (ParameterSetName == "Folder")
+              {
+                  _folders.Add(Folder);
               }
           }
           
@@ -72,7 +78,7 @@ using System.Collections.Generic;
               else if (ParameterSetName == "Folder")
               {
                   // Scripts are filtered by folder id on the client after fetching them all.
-                  WriteObject(service.GetAll().ToResult().Where(m => m.FolderId == Folder.Id), true);
+                  WriteObject(service.GetAll().ToResult().Where(m => _folders.Any(f => m.FolderId == f.Id)), true);
               }
               else if (ParameterSetName == "Id")
               {
