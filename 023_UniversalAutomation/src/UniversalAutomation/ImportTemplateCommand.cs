@@ -5,7 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace UniversalAutomation
 {
-    [Cmdlet(VerbsData.Import, "PSUTemplate", ConfirmImpact = ConfirmImpact.High)]
+    [Cmdlet(VerbsData.Import, "PSUTemplate", SupportsShouldProcess = true, ConfirmImpact = ConfirmImpact.High)]
     public class ImportTemplateCommand : RemoteCommand
     {
         [Parameter(Mandatory = true)]
@@ -16,6 +16,7 @@ namespace UniversalAutomation
             // Resolve against the session's current location first, since the server cannot see
             // relative paths; the file need not exist yet.
             Path = GetUnresolvedProviderPathFromPSPath(Path); 
+            if (!ShouldProcess(Path, "Import template")) return;
             RestService.PostFile("template", Path, new[] { "read" });
             // The file must be posted before the import call, which acts on what the server
             // received.
