@@ -175,7 +175,7 @@ namespace UniversalAutomation
 
                 if (result.JobId > 0)
                 {
-                    WriteObject(InvokeCommand.InvokeScript($"Wait-PSUJob -Silent -JobId {result.JobId} {waitParams}"));
+                    WriteObject(InvokeCommand.InvokeScript($"Wait-PSUJob -Silent -JobId {result.JobId} {waitParams}"), true);
                 }
                 else if (result.RunId.HasValue)
                 {
