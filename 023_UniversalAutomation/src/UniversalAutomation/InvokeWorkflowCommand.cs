@@ -260,7 +260,7 @@ namespace UniversalAutomation
         private bool TryGetInProcessService<T>(out T service) where T : class
         {
             service = null;
-            if (AppToken.IsNotNullOrEmpty() || ComputerName.IsNotNullOrEmpty() || Credential != null || UseDefaultCredentials || Integrated)
+            if (AppToken.IsNotNullOrEmpty() || ComputerName.IsNotNullOrEmpty() || UseDefaultCredentials || Integrated)
             {
                 return false;
             }
