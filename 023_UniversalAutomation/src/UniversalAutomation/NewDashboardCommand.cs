@@ -122,7 +122,7 @@ namespace UniversalAutomation
             // read.
             var scriptContent = Content?.ToString();
             // In configuration mode FilePath is passed through untouched, exactly as written.
-            if (!Configuration && ParameterSetName == "FilePath")
+            if (!Configuration && ParameterSetName == "FilePath" && FilePath != null)
             {
                 // Backslashes become the platform separator and leading separators are stripped,
                 // so "\apps\x.ps1" becomes "apps/x.ps1" on Linux and resolves against the current
