@@ -139,7 +139,7 @@ namespace UniversalAutomation
             }
             else if (Vault == null && !Database)
             {
-                variable.Value = null;
+                variable.Value = string.Empty;
                 variable.Type = typeof(string).FullName;
             }
 
