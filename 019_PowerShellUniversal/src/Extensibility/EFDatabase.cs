@@ -43,15 +43,28 @@ public abstract partial class EFDatabase<T> : DatabaseBase where T : PSUDataCont
     public override async Task<IDatabaseTransaction> BeginTransactionAsync()
     {
         // The scope is not disposed here. It passes to the returned transaction together with the
-        // context, so the caller's dispose has to release them.
+        // context, so the caller's dispose has to release them. If the transaction cannot be
+        // started, they are released here.
         var scope = ServiceProvider.CreateScope();
+        PSUDataContext context = null;
+        try
+        {
+            var scopedFactory = scope.ServiceProvider.GetRequiredService<IEFContextFactory>();
+            context = await scopedFactory.GetContextAsync<T>(local: false, newConnection: this.exclusive);
 
-        var scopedFactory = scope.ServiceProvider.GetRequiredService<IEFContextFactory>();
-        var context = await scopedFactory.GetContextAsync<T>(local: false, newConnection: this.exclusive);
+            var transaction = await context.Database.BeginTransactionAsync();
 
-        var transaction = await context.Database.BeginTransactionAsync();
-
-        return new EFDatabaseTransaction(context, transaction, scope);
+            return new EFDatabaseTransaction(context, transaction, scope);
+        }
+        catch
+        {
+            if (context != null)
+            {
+                await context.DisposeAsync();
+            }
+            scope.Dispose();
+            throw;
+        }
     }
 
     public override async Task ExecuteInTransactionAsync(Func<IDatabaseTransaction, Task> work)
