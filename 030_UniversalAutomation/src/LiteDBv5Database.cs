@@ -261,7 +261,9 @@ namespace UniversalAutomation
 
         public T FirstOrDefault(System.Linq.Expressions.Expression<Func<T, bool>> predicate)
         {
-            return Queryable.Where(predicate).FirstOrDefault();
+            return _queryable == null
+                ? _liteRepository.Query<T>().Where(predicate).FirstOrDefault()
+                : _queryable.ToEnumerable().FirstOrDefault(predicate.Compile());
         }
 
         public T[] ToArray()
@@ -342,11 +344,13 @@ namespace UniversalAutomation
 
         /// <summary>
         /// The predicate is applied to this table's current query, so on a view it must also match
-        /// the earlier filters.
+        /// the earlier filters. The view's query itself is left unchanged.
         /// </summary>
         public bool Exists(Expression<Func<T, bool>> predicate)
         {
-            return Queryable.Where(predicate).Exists();
+            return _queryable == null
+                ? _liteRepository.Query<T>().Where(predicate).Exists()
+                : _queryable.ToEnumerable().Any(predicate.Compile());
         }
     }
 
