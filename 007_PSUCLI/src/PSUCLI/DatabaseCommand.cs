@@ -452,8 +452,8 @@ namespace PSUCLI
 
         /// <summary>
         /// Tries the LiteDB conversion; if LiteDB rejects the file, it checks whether the same file
-        /// opens as SQLite and prints which case applies. Every path that reaches the end returns
-        /// 0, including a failed conversion, so the exit code alone does not show success.
+        /// opens as SQLite and prints which case applies. A converted or already converted
+        /// database returns 0; a failed conversion returns 1 after its message.
         /// </summary>
         public async Task<int> HandleAsync(ConvertDatabaseOptions options, CancellationToken cancellationToken)
         {
@@ -488,6 +488,7 @@ namespace PSUCLI
                     else
                     {
                         Console.WriteLine($"Failed to convert LiteDB database at {options.Path}. Error: {ex.Message}");
+                        return 1;
                     }
                 }
                 finally
