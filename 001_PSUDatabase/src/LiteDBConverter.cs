@@ -36,6 +36,8 @@ public class LiteDBConverter
         File.Delete(tempFile);
         SeedDatabase.CopyTo(tempFile);
 
+        try
+        {
         // Without pooling, disposing the context closes the file, which also writes the WAL back
         // into it before the file is copied over the original.
         using (var existing = new LiteDBv5Database(path))
@@ -304,6 +306,17 @@ public class LiteDBConverter
             File.Copy(tempFile, path);
             
             Console.WriteLine($"[{sw.Elapsed}] Conversion complete.");
+        }
+        }
+        finally
+        {
+            try
+            {
+                File.Delete(tempFile);
+            }
+            catch (IOException)
+            {
+            }
         }
     }
 }
