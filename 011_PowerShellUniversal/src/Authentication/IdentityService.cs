@@ -359,6 +359,7 @@ public class IdentityService : UniversalAutomation.IIdentityService
             throw new Exception("Identity is not a local account.");
         }
 
+        identity.CredentialVault = existing.CredentialVault;
         var existingHash = _secretManagerService.GetSecret<string>(identity.CredentialVault, "PSUIdentity_" + identity.Name);
         if (existingHash == null || !VerifyPassword(identity.OldPassword, existingHash))
         {
