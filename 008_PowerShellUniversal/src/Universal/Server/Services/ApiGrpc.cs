@@ -161,17 +161,20 @@ namespace Universal.Server.Services
         {
             try
             {
-                // All stop steps share one try, so a failure in one step skips the later ones,
-                // such as killing the process.
+                // A failed server shutdown skips the channel shutdown, but the process is still
+                // killed.
                 await this._server.ShutdownAsync();
                 if (this._channel != null) await this._channel.ShutdownAsync();
-                this._jobProcess.Kill(this._process);
-                this._process = null;
             }
             catch (Exception ex)
             {
                 // Errors here don't really matter
                 this._logger.LogDebug(ex, "Error stopping API process.");
+            }
+            finally
+            {
+                this._jobProcess.Kill(this._process);
+                this._process = null;
             }
         }
 
