@@ -634,6 +634,7 @@ namespace PowerShellUniversal.Automation
                 Debug = job.Debug,
                 ScriptCommitId = ResolveScriptVersion(script, job.Computer) ?? job.ScriptCommitId,
                 Computer = job.Computer,
+                ComputerName = job.ComputerName,
                 AccessToken = job.AccessToken,
                 RefreshToken = job.RefreshToken,
                 IdToken = job.IdToken,
