@@ -208,7 +208,7 @@ function Get-ParameterMetadata {
 
                             if (componentType != null)
                             {
-                                var parameters = componentJson["parameters"].ToObject<Dictionary<string, object>>();
+                                var parameters = componentJson["parameters"]?.ToObject<Dictionary<string, object>>();
                                 value = CreateComponent(dashboardId, sessionId, pageId, componentType, parameters);
                             }
                         }
