@@ -78,7 +78,12 @@ public class TerminalManager : ITerminalManager
                 if (_jobProcessManager.HasExited(process))
                     throw new InvalidOperationException("Failed to connect to terminal. Process exited.");
                 if (DateTime.UtcNow > deadline)
+                {
+                    _jobProcessManager.Kill(process);
+                    instance.Status = TerminalStatus.Terminated;
+                    await database.GetTable<TerminalInstance>().UpdateAsync(instance);
                     throw new TimeoutException("Failed to connect to terminal. Timed out.");
+                }
                 await Task.Delay(250);
             }
 
