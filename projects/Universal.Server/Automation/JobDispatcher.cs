@@ -88,6 +88,11 @@ public class JobDispatcher
             response = new ExecuteScriptResponse { Success = false, Error = ex.Message };
         }
 
+        // Also after a batch job or a run that fails before its script starts.
+        if (job.SecurityContextId != null)
+            _serviceProvider.GetRequiredService<IIntegratedAuthCache>().Remove(job.SecurityContextId.Value);
+        JobSecurityContextProtection.Remove(_serviceProvider.GetRequiredService<JobStorage>(), job.Id);
+
         await callback.DisposeAsync();
         await CompleteAsync(jobId, response);
     }
@@ -179,9 +184,6 @@ public class JobDispatcher
             executionService.Dispose();
             foreach (var file in parameters.Where(m => m.File != null))
                 File.Delete(Path.Combine(Path.GetTempPath(), $"psufile.{file.File.Id}.bin"));
-            if (job.SecurityContextId != null)
-                _serviceProvider.GetRequiredService<IIntegratedAuthCache>().Remove(job.SecurityContextId.Value);
-            JobSecurityContextProtection.Remove(_serviceProvider.GetRequiredService<JobStorage>(), job.Id);
         }
     }
 
