@@ -203,8 +203,8 @@ namespace PowerShellUniversal.Configuration
         }
 
         /// <summary>
-        /// An empty policy is stored as null. A script with parse errors comes back inside "&lt;#"
-        /// and "#&gt;", with a note ahead of it, so the stored text parses as a comment.
+        /// An empty policy is stored as null. A script with parse errors comes back with every line
+        /// behind "# ", with a note ahead of it, so the stored text parses as a comment.
         /// </summary>
         private static string? ValidatePolicy(string? policy)
         {
@@ -221,12 +221,13 @@ namespace PowerShellUniversal.Configuration
             }
 
             var stringBuilder = new StringBuilder();
-            stringBuilder.AppendLine("<#");
-            stringBuilder.AppendLine("There were syntax errors generated when saving this role. Please remove the comments and fix the syntax errors.");
-            stringBuilder.AppendLine("------");
-            stringBuilder.AppendLine(policy);
-            stringBuilder.AppendLine("------");
-            stringBuilder.AppendLine("#>");
+            stringBuilder.AppendLine("# There were syntax errors generated when saving this role. Please remove the comments and fix the syntax errors.");
+            stringBuilder.AppendLine("# ------");
+            foreach (var line in policy.Split('\n'))
+            {
+                stringBuilder.AppendLine("# " + line.TrimEnd('\r'));
+            }
+            stringBuilder.AppendLine("# ------");
             return stringBuilder.ToString();
         }
 
