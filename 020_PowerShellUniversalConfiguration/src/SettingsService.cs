@@ -328,7 +328,8 @@ public class SettingsService : ISettingsService, IModelService<Settings>, ISetti
         // new path and is not moved again.
         var folders = _database.GetTable<Folder>()
             .Where(m => m.Type == FolderType.Script)
-            .ToArray();
+            .ToArray()
+            .OrderBy(m => m.Path?.Length ?? 0);
 
         foreach (var folder in folders)
         {
@@ -343,6 +344,7 @@ public class SettingsService : ISettingsService, IModelService<Settings>, ISetti
                 && !System.IO.Directory.Exists(newFolderPath))
             {
                 _logger.LogDebug("Moving " + oldPath + " to " + newFolderPath);
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(newFolderPath));
                 System.IO.Directory.Move(oldPath, newFolderPath);
             }
         }
