@@ -131,7 +131,10 @@ namespace PowerShellUniversal.Configuration
                 if (model?.Tags != null && model.Tags.Contains(oldTag))
                 {
                     model.Tags.Remove(oldTag);
-                    model.Tags.Add(newTag);
+                    if (!model.Tags.Contains(newTag))
+                    {
+                        model.Tags.Add(newTag);
+                    }
 
                     await service.UpdateAsync(new ModelOperationContext<T>(model) { Serialize = serialize });
                 }
