@@ -380,11 +380,11 @@ public partial class UniversalConfigurationService : IUniversalConfigurationServ
     private string GetRepositoryRelativePath(string fullPath) => Path.GetRelativePath(GetRepositoryDirectory(), fullPath);
 
     /// <summary>
-    /// A path of the repository (relative, or rooted inside it); paths that leave it are refused.
+    /// A path of the repository (relative, or rooted inside it); paths, or root paths, that leave it are refused.
     /// </summary>
     private string ResolveRepositoryPath(string path, string rootPath = null)
     {
-        var root = rootPath == null ? GetRepositoryDirectory() : Path.GetFullPath(Path.Combine(GetRepositoryDirectory(), rootPath));
+        var root = rootPath == null ? GetRepositoryDirectory() : ResolveRepositoryPath(rootPath);
         var full = Path.GetFullPath(Path.IsPathRooted(path) ? path : Path.Combine(root, path.TrimStart('/', '\\')));
         if (!full.Equals(root, StringComparison.Ordinal) && !full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal))
         {
