@@ -25,6 +25,41 @@ public class WorkflowRunTests
     }
 
     [Fact]
+    public async Task AnIntegerJobParameterReachesTheWorkflowAsANumber()
+    {
+        await using var server = await ConfigurationServer.StartAsync(WorkflowRepository.Files);
+        using var scope = server.App.Services.CreateScope();
+        var definition = scope.ServiceProvider.GetRequiredService<WorkflowDesignerService>().BuildDefinitionJson("Typed", new List<DesignerStep>
+        {
+            new DesignerStep { TypeName = "PSU.Script.check.ps1" },
+            new DesignerStep
+            {
+                TypeName = WorkflowDesignerService.FlowDecisionTypeName,
+                InputValues = { ["Condition"] = "$Workflow.Threshold -is [int]" },
+                InputModes = { ["Condition"] = "PowerShell" },
+                Branches =
+                {
+                    new DesignerBranch { Outcome = "True", Steps = { new DesignerStep { TypeName = "PSU.Script.big.ps1" } } },
+                    new DesignerBranch { Outcome = "False", Steps = { new DesignerStep { TypeName = "PSU.Script.small.ps1" } } }
+                }
+            }
+        });
+        await scope.ServiceProvider.GetRequiredService<IModelService<Workflow>>().CreateAsync(new Workflow { Name = "Typed", Definition = definition, WorkflowParameters = { new WorkflowParameter { Name = "Threshold", DefaultValue = "3" } } });
+
+        var response = await scope.ServiceProvider.GetRequiredService<IJobInvokerService>().InvokeWorkflow(new JobContext
+        {
+            ScriptFullPath = "Typed",
+            JobParameters = { new JobParameter { Name = "Threshold", Type = "System.Int32", Value = "10" } }
+        });
+        var database = scope.ServiceProvider.GetRequiredService<IDatabase>();
+        var job = await scope.ServiceProvider.GetRequiredService<IJobService>().WaitJobAsync(database.GetTable<Job>().Get(response.JobId), 30);
+
+        Assert.True(job.Status == JobStatus.Completed, $"{job.Status} {job.Output} {job.StatusDescription}");
+        var children = database.GetTable<Job>().Get().Where(m => m.ParentJobId == job.Id).OrderBy(m => m.Id).ToList();
+        Assert.Equal(new[] { "check.ps1", "big.ps1" }, children.Select(m => m.ScriptFullPath));
+    }
+
+    [Fact]
     public async Task ParallelStepsRunTheirScriptsSideBySide()
     {
         var files = new Dictionary<string, string>
