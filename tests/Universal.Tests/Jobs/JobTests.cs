@@ -1,5 +1,6 @@
 using PowerShellUniversal;
 using PowerShellUniversal.Services;
+using Universal.Tests.Workflows;
 using Xunit;
 
 namespace Universal.Tests.Jobs;
@@ -74,6 +75,21 @@ public class JobTests
         var stop = server.App.StopAsync();
         Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(TimeSpan.FromSeconds(60))));
         Assert.Equal(JobStatus.Canceled, server.Database.GetTable<Job>().Get(jobId).Status);
+    }
+
+    [Fact]
+    public async Task RetryingAWorkflowJobRunsTheWorkflowAgain()
+    {
+        await using var server = await JobServer.StartAsync(("check.ps1", "5"), ("big.ps1", "'big'"), ("small.ps1", "'small'"));
+        var first = await WorkflowRepository.RunAsync(server.App.Services);
+        Assert.True(first.Status == JobStatus.Completed, first.Status + ": " + first.StatusDescription);
+
+        var response = await server.Service<IJobInvokerServiceGrpc>().RetryJob(new RetryJobRequest { JobId = first.Id });
+        Assert.True(response.JobId > 0, response.ResultType + ": " + response.Message);
+        var retry = await server.WaitAsync(response.JobId, m => m.Status.IsFinished());
+
+        Assert.Equal((JobType.Workflow, "Nightly"), (retry.Type, retry.ScriptFullPath));
+        Assert.True(retry.Status == JobStatus.Completed, retry.Status + ": " + retry.StatusDescription);
     }
 
     [Fact]
