@@ -40,4 +40,11 @@ public class ResourcesAndSettingsTests
         var settings = Assert.Single(server.App.Services.GetRequiredService<IDatabase>().GetTable<Settings>().Get());
         Assert.Equal(("Warning", 30, true), (settings.LogLevel, settings.GroomInterval, settings.DarkTheme));
     }
+
+    [Fact]
+    public void ADailyGroomIntervalBecomesTheGroomJobsDailyCron()
+    {
+        // The groom job's cron is built from the GroomInterval setting in minutes.
+        Assert.Equal("0 0 */1 * *", CronUtils.ToCron(1440));
+    }
 }
