@@ -37,6 +37,19 @@ public class LiveModuleScheduleTests
     }
 
     [Fact]
+    public async Task AScheduleForAWorkflowThatDoesNotExistIsRefused()
+    {
+        var (server, shell) = await ConnectAsync();
+        await using (server)
+        using (shell)
+        {
+            var error = Assert.Throws<InvalidOperationException>(() => Run(shell, "New-PSUSchedule -Workflow ([PowerShellUniversal.Models.Workflows.Workflow]@{ Name = 'Missing' }) -Cron '0 5 * * *' -Name nightly"));
+            Assert.Contains("Workflow 'Missing' not found", error.Message);
+            Assert.Empty(Run(shell, "Get-PSUSchedule"));
+        }
+    }
+
+    [Fact]
     public async Task AScheduleParameterThatIsAnEnumIsWrittenToSchedulesPs1ByName()
     {
         var (server, shell) = await ConnectAsync();
