@@ -29,7 +29,7 @@ namespace PowerShellUniversal.Configuration
             var model = context.Item;
 
             // Tag names must be unique, so a duplicate create throws before anything is inserted
-            // or written. Update does not repeat this check.
+            // or written. Update applies the same check against the other tags.
             if (_database.Any<Tag>(m => m.Name == model.Name))
             {
                 throw new Exception("Tag already exists.");
@@ -99,6 +99,11 @@ namespace PowerShellUniversal.Configuration
             var oldName = _database.GetTable<Tag>().Get(context.Item.Id).Name;
             var model = context.Item;
 
+            if (_database.Any<Tag>(m => m.Name == model.Name && m.Id != model.Id))
+            {
+                throw new Exception("Tag already exists.");
+            }
+
             await _database.UpdateAsync<Tag>(model);
 
             if (context.Serialize)
@@ -126,7 +131,10 @@ namespace PowerShellUniversal.Configuration
                 if (model?.Tags != null && model.Tags.Contains(oldTag))
                 {
                     model.Tags.Remove(oldTag);
-                    model.Tags.Add(newTag);
+                    if (!model.Tags.Contains(newTag))
+                    {
+                        model.Tags.Add(newTag);
+                    }
 
                     await service.UpdateAsync(new ModelOperationContext<T>(model) { Serialize = serialize });
                 }
