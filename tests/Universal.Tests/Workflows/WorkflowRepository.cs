@@ -23,13 +23,13 @@ internal static class WorkflowRepository
         ["small.ps1"] = "'small'"
     };
 
-    public static List<DesignerStep> CheckThenBranch() => new()
+    public static List<DesignerStep> CheckThenBranch(string condition = "($PreviousActivity.Output | Select-Object -First 1) -gt $Workflow.Threshold") => new()
     {
         new DesignerStep { TypeName = "PSU.Script.check.ps1" },
         new DesignerStep
         {
             TypeName = WorkflowDesignerService.FlowDecisionTypeName,
-            InputValues = { ["Condition"] = "($PreviousActivity.Output | Select-Object -First 1) -gt $Workflow.Threshold" },
+            InputValues = { ["Condition"] = condition },
             InputModes = { ["Condition"] = "PowerShell" },
             Branches =
             {

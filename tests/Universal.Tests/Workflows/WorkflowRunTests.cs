@@ -29,21 +29,7 @@ public class WorkflowRunTests
     {
         await using var server = await ConfigurationServer.StartAsync(WorkflowRepository.Files);
         using var scope = server.App.Services.CreateScope();
-        var definition = scope.ServiceProvider.GetRequiredService<WorkflowDesignerService>().BuildDefinitionJson("Typed", new List<DesignerStep>
-        {
-            new DesignerStep { TypeName = "PSU.Script.check.ps1" },
-            new DesignerStep
-            {
-                TypeName = WorkflowDesignerService.FlowDecisionTypeName,
-                InputValues = { ["Condition"] = "$Workflow.Threshold -is [int]" },
-                InputModes = { ["Condition"] = "PowerShell" },
-                Branches =
-                {
-                    new DesignerBranch { Outcome = "True", Steps = { new DesignerStep { TypeName = "PSU.Script.big.ps1" } } },
-                    new DesignerBranch { Outcome = "False", Steps = { new DesignerStep { TypeName = "PSU.Script.small.ps1" } } }
-                }
-            }
-        });
+        var definition = scope.ServiceProvider.GetRequiredService<WorkflowDesignerService>().BuildDefinitionJson("Typed", WorkflowRepository.CheckThenBranch("$Workflow.Threshold -is [int]"));
         await scope.ServiceProvider.GetRequiredService<IModelService<Workflow>>().CreateAsync(new Workflow { Name = "Typed", Definition = definition, WorkflowParameters = { new WorkflowParameter { Name = "Threshold", DefaultValue = "3" } } });
 
         var response = await scope.ServiceProvider.GetRequiredService<IJobInvokerService>().InvokeWorkflow(new JobContext
