@@ -124,6 +124,11 @@ namespace UniversalAutomation
                     throw new Exception("Database was not found. This cmdlet can only be run in this mode when configuring PSU.");
                 }
 
+                if (Script == null)
+                {
+                    return Array.Empty<ScriptParameter>();
+                }
+
                 // Backslashes become the platform separator, so a Windows-style path still matches
                 // on Linux. The case-insensitive match runs on the rows (the database can't run it).
                 var script = database.Scripts.ToArray()
