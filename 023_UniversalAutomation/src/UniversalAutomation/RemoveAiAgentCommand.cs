@@ -8,7 +8,7 @@ namespace UniversalAutomation
     /// <summary>
     /// ConfirmImpact High makes PowerShell ask for confirmation by default before removing.
     /// </summary>
-    [Cmdlet("Remove", "PSUAiAgent", DefaultParameterSetName = "All", ConfirmImpact = ConfirmImpact.High)]
+    [Cmdlet("Remove", "PSUAiAgent", DefaultParameterSetName = "All", SupportsShouldProcess = true, ConfirmImpact = ConfirmImpact.High)]
     public class RemoveAiAgentCommand : GrpcCommand
     {
         [Parameter(Mandatory = true, ParameterSetName = "AiAgent", ValueFromPipeline = true, Position = 0)]
@@ -24,11 +24,13 @@ namespace UniversalAutomation
             if (ParameterSetName == "Id")
             {
                 var agent = modelService.Get(Id).ToResult();
-                modelService.DeleteAsync(agent).ToResult();
+                if (ShouldProcess(Id.ToString()))
+                    modelService.DeleteAsync(agent).ToResult();
             }
             else
             {
-                modelService.DeleteAsync(AiAgent).ToResult();
+                if (ShouldProcess(AiAgent?.ToString()))
+                    modelService.DeleteAsync(AiAgent).ToResult();
             }
         }
     }

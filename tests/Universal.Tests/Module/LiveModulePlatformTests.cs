@@ -102,7 +102,7 @@ public class LiveModulePlatformTests
             Run(shell, "Invoke-PSUAiAgent -AiAgent $a -Prompt 'ping' -Wait -WaitTimeout 60 | Out-Null");
             Assert.Contains("ping", Run(shell, "Get-PSUJobOutput -Job (Get-PSUJob)"));
 
-            Run(shell, "Get-PSUMcpServer | Remove-PSUMcpServer; Get-PSUAiAgent | Remove-PSUAiAgent; Get-PSUAiTool | Remove-PSUAiTool");
+            Run(shell, "Get-PSUMcpServer | Remove-PSUMcpServer; Get-PSUAiAgent | Remove-PSUAiAgent -Confirm:$false; Get-PSUAiTool | Remove-PSUAiTool");
             Assert.Empty(Run(shell, "Get-PSUMcpServer; Get-PSUAiAgent; Get-PSUAiTool"));
         }
     }
