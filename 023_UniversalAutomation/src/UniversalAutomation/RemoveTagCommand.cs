@@ -24,6 +24,11 @@ namespace UniversalAutomation
             {
                 // Fetched first so the prompt can show the tag's name.
                 var tag = serv.Get(Id).ToResult();
+                if (tag == null)
+                {
+                    WriteError(new ErrorRecord(new ItemNotFoundException($"Tag with ID {Id} was not found."), "TagNotFound", ErrorCategory.ObjectNotFound, Id));
+                    return;
+                }
 
                 if (ShouldProcess(tag.Name, "Remove tag"))
                 {
