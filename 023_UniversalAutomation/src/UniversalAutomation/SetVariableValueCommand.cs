@@ -94,9 +94,9 @@ namespace UniversalAutomation
                             }
                         }
                         variable.Value = PSSerializer.Serialize(InputObject);
-                        // Keeps an existing type and falls back to "PSObject" only when none is
-                        // set.
-                        variable.Type = variable.Type ?? "PSObject";
+                        // Keeps an existing non-credential type and falls back to "PSObject"
+                        // when none is set or the variable held a credential.
+                        variable.Type = variable.Type == null || variable.Type == "PSCredential" ? "PSObject" : variable.Type;
                     }
 
                     break;
