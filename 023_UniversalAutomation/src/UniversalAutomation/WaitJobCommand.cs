@@ -97,14 +97,17 @@ namespace UniversalAutomation
                     {
                         var feedback = dataService.GetJobFeedback(request).ToResult().FirstOrDefault(m => m.Complete == false);
 
-                        var result = Host.UI.Prompt(null, null, new Collection<FieldDescription>
+                        if (feedback != null)
                         {
-                            new FieldDescription(feedback.Message)
-                        });
+                            var result = Host.UI.Prompt(null, null, new Collection<FieldDescription>
+                            {
+                                new FieldDescription(feedback.Message)
+                            });
 
-                        feedback.Data = result.First().Value.ToString();
-                        feedback.Complete = true;
-                        dataService.UpdateJobFeedback(feedback).ToResult();
+                            feedback.Data = result.First().Value.ToString();
+                            feedback.Complete = true;
+                            dataService.UpdateJobFeedback(feedback).ToResult();
+                        }
                     }
 
                     var outputs = dataService.GetJobOutput(request).ToResult().ToArray();
