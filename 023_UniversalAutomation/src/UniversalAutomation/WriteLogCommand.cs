@@ -44,9 +44,9 @@ namespace UniversalAutomation
             {
                 foreach (var key in Properties.Keys)
                 {
-                    // Each property value is turned into text with ToString, so a null value in
-                    // the hashtable throws here.
-                    properties.Add(new KeyValue() { Key = key.ToString(), Value = Properties[key].ToString() });
+                    // Each property value is turned into text with ToString; a null value in
+                    // the hashtable becomes an empty string.
+                    properties.Add(new KeyValue() { Key = key.ToString(), Value = Properties[key]?.ToString() ?? string.Empty });
                 }
             }
 
@@ -145,7 +145,7 @@ namespace UniversalAutomation
         }
 
         /// <summary>
-        /// Disposes the contexts in the order they were added.
+        /// Disposes the contexts in the reverse of the order they were added.
         /// </summary>
         private sealed class CompositeDisposable : IDisposable
         {
@@ -158,7 +158,7 @@ namespace UniversalAutomation
 
             public void Dispose()
             {
-                foreach (var disposable in this.loggingContexts)
+                foreach (var disposable in this.loggingContexts.Reverse())
                 {
                     disposable.Dispose();
                 }
