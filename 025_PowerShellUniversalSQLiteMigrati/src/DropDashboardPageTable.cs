@@ -8,12 +8,12 @@ namespace PowerShellUniversal.SQLite.Migrations
     public partial class DropDashboardPageTable : Migration
     {
         /// <summary>
-        /// Rolling back this step deletes the DashboardPage table, so any dashboard page rows
+        /// Applying this step deletes the DashboardPage table, so any dashboard page rows
         /// stored in it are lost.
         /// </summary>
-        protected override void Down(MigrationBuilder migrationBuilder)
+        protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // Only Down is overridden, so applying this step changes nothing in the schema.
+            // Only Up is overridden; no Down operations are defined for this step.
             migrationBuilder.DropTable(
                 name: "DashboardPage");
         }

@@ -22,7 +22,6 @@ partial class CustomHealthChecks { protected override void Up(MigrationBuilder m
 partial class Dashboards { protected override void Up(MigrationBuilder migrationBuilder) { } }
 partial class DataProtection { protected override void Up(MigrationBuilder migrationBuilder) { } }
 partial class DatabaseInitialization { protected override void Up(MigrationBuilder migrationBuilder) { } }
-partial class DropDashboardPageTable { protected override void Up(MigrationBuilder migrationBuilder) { } }
 partial class Endpoints { protected override void Up(MigrationBuilder migrationBuilder) { } }
 partial class HideRunLater { protected override void Up(MigrationBuilder migrationBuilder) { } }
 partial class Init { protected override void Up(MigrationBuilder migrationBuilder) { } }
