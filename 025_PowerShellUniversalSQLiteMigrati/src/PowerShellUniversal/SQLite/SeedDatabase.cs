@@ -14,9 +14,11 @@ public static class SeedDatabase
     private const int MacAclTypeExtended = 0x100;
     private const int NoEntryError = 2;
     private const int NotSupportedError = 45;
+    private const int InvalidArgumentError = 22;
     private const int MacAclFirstEntry = 0;
-    private const int MacAclNextEntry = 1;
-    private const int MacAclEntryFileInherit = 2;
+    private const int MacAclNextEntry = -1;
+    private const int MacAclEntryFileInherit = 1 << 5;
+    private const int MacOpenReadOnly = 0x0000;
     private const int MacOpenWriteOnly = 0x0001;
     private const int MacOpenCreate = 0x0200;
     private const int MacOpenExclusive = 0x0800;
@@ -47,6 +49,9 @@ public static class SeedDatabase
 
     [DllImport("libSystem.B.dylib", EntryPoint = "fchmod", SetLastError = true)]
     private static extern int MacFchmod(int fileDescriptor, uint mode);
+
+    [DllImport("libSystem.B.dylib", EntryPoint = "open", CharSet = CharSet.Ansi, SetLastError = true)]
+    private static extern int MacOpen(string path, int flags);
 
     [DllImport("libc", EntryPoint = "fchmod", SetLastError = true)]
     private static extern int Fchmod(int fileDescriptor, uint mode);
@@ -85,19 +90,29 @@ public static class SeedDatabase
         using FileStream destinationStream = OperatingSystem.IsMacOS()
             ? OpenMacDestination(fullPath, directory!)
             : new FileStream(fullPath, CreateDestinationOptions());
-        SecureDestinationFile(destinationStream);
+        try
+        {
+            SecureDestinationFile(destinationStream);
 
-        seedStream.CopyTo(destinationStream);
+            seedStream.CopyTo(destinationStream);
+        }
+        catch
+        {
+            destinationStream.Dispose();
+            File.Delete(fullPath);
+            throw;
+        }
     }
 
     private static FileStream OpenMacDestination(string fullPath, string directory)
     {
-        using var parentHandle = File.OpenHandle(
-            directory,
-            FileMode.Open,
-            FileAccess.Read,
-            FileShare.Read | FileShare.Write | FileShare.Delete
-        );
+        int directoryDescriptor = MacOpen(directory, MacOpenReadOnly | MacOpenCloseOnExec);
+        if (directoryDescriptor < 0)
+        {
+            int directoryError = Marshal.GetLastPInvokeError();
+            throw new IOException($"Unable to open the SQLite database directory (errno {directoryError}).");
+        }
+        using var parentHandle = new SafeFileHandle(new IntPtr(directoryDescriptor), ownsHandle: true);
         EnsureNoInheritableMacFileAcl(parentHandle);
         // Opening relative to the already-checked directory descriptor means the ACL check and the
         // create act on the same directory even if the path is swapped in between.
@@ -136,9 +151,9 @@ public static class SeedDatabase
         try
         {
             int entryResult = MacAclGetEntry(acl, MacAclFirstEntry, out IntPtr entry);
-            // acl_get_entry returns 1 while an entry was fetched, 0 at the end of the list and a
-            // negative value on error, which is checked after the loop.
-            while (entryResult == 1)
+            // acl_get_entry returns 0 while an entry was fetched and -1 otherwise; EINVAL marks the
+            // end of the list, and any other error is checked after the loop.
+            while (entryResult == 0)
             {
                 if (MacAclGetFlagSet(entry, out IntPtr flagSet) != 0)
                 {
@@ -162,7 +177,10 @@ public static class SeedDatabase
             if (entryResult < 0)
             {
                 int enumerationError = Marshal.GetLastPInvokeError();
-                throw new IOException($"Unable to enumerate the SQLite database directory ACL (errno {enumerationError}).");
+                if (enumerationError != InvalidArgumentError)
+                {
+                    throw new IOException($"Unable to enumerate the SQLite database directory ACL (errno {enumerationError}).");
+                }
             }
         }
         finally
