@@ -160,21 +160,21 @@ namespace PowerShellUniversal.SQLite.Migrations
                 table: "Tags",
                 column: "PortalPageId");
 
-            // The index is created on a column named TagId, while the table above defines TagsId.
+            // The index is created on the TagsId column that the table above defines.
             migrationBuilder.CreateIndex(
                 name: "IX_DashboardTag_TagId",
                 table: "DashboardTag",
-                column: "TagId");
+                column: "TagsId");
 
             migrationBuilder.CreateIndex(
                 name: "IX_EndpointTag_TagId",
                 table: "EndpointTag",
-                column: "TagId");
+                column: "TagsId");
 
             migrationBuilder.CreateIndex(
                 name: "IX_ScriptTag_TagId",
                 table: "ScriptTag",
-                column: "TagId");
+                column: "TagsId");
 
             // For TagVariable, the index is on VariablesId, not on the tag column.
             migrationBuilder.CreateIndex(
