@@ -85,6 +85,7 @@ namespace PowerShellUniversal.SQLite.Migrations
                 Status = table.Column<string>("TEXT", nullable: true, collation: "NOCASE"),
                 ScriptPath = table.Column<string>("TEXT", nullable: true, collation: "NOCASE"),
                 QueueTime = table.Column<DateTime>("TEXT", nullable: false),
+                Schedule = table.Column<string>("TEXT", nullable: true, collation: "NOCASE"),
                 Input = table.Column<string>("TEXT", nullable: true, collation: "NOCASE"),
                 JobId = table.Column<long>("INTEGER", nullable: true),
                 CorrelationId = table.Column<Guid>("TEXT", nullable: false)
