@@ -40,6 +40,17 @@ public class ServiceConfigFeature : IServiceProviderFeature
         return new Uri(normalizedEndpoint);
     }
 
+    private static OtlpExportProtocol GetProtocol(IConfiguration configuration)
+    {
+        var value = configuration["OTEL_EXPORTER_OTLP_PROTOCOL"];
+        return value?.ToLowerInvariant() switch
+        {
+            "grpc" => OtlpExportProtocol.Grpc,
+            "http/protobuf" => OtlpExportProtocol.HttpProtobuf,
+            _ => Enum.TryParse(value, true, out OtlpExportProtocol protocol) ? protocol : OtlpExportProtocol.HttpProtobuf,
+        };
+    }
+
     public void AddServices(IServiceCollection services, IConfiguration configuration)
     {
         // Service name falls back to PowerShellUniversal when the key is absent.
@@ -58,7 +69,7 @@ public class ServiceConfigFeature : IServiceProviderFeature
                         exporterOptions.Endpoint = traceEndpoint;
                         // Protocol defaults to HTTP/protobuf when OTEL_EXPORTER_OTLP_PROTOCOL is
                         // not set.
-                        exporterOptions.Protocol = configuration.GetValue("OTEL_EXPORTER_OTLP_PROTOCOL", OtlpExportProtocol.HttpProtobuf);
+                        exporterOptions.Protocol = GetProtocol(configuration);
                     });
                 }
             })
@@ -75,7 +86,7 @@ public class ServiceConfigFeature : IServiceProviderFeature
                     builder.AddOtlpExporter((exporterOptions, metricReaderOptions) =>
                     {
                         exporterOptions.Endpoint = metricEndpoint;
-                        exporterOptions.Protocol = configuration.GetValue("OTEL_EXPORTER_OTLP_PROTOCOL", OtlpExportProtocol.HttpProtobuf);
+                        exporterOptions.Protocol = GetProtocol(configuration);
                         // Metrics are pushed every second.
                         metricReaderOptions.PeriodicExportingMetricReaderOptions.ExportIntervalMilliseconds = 1_000;
                     });
