@@ -37,9 +37,9 @@ namespace UniversalAutomation
                 // The name is the full path from the runtimes folder, so Combine returns it
                 // unchanged rather than the copy in the assembly folder.
                 var localDllPath = Path.Combine (folder, unmanagedDllName);
-                // Flags 0 passes no RTLD mode to dlopen; the LoadLibrary import binds to kernel32
+                // Flags 2 passes RTLD_NOW to dlopen; the LoadLibrary import binds to kernel32
                 // only on Windows.
-                pDll = RuntimeInformation.IsOSPlatform (OSPlatform.Windows) ? LoadLibrary (localDllPath) : dlopen (localDllPath, 0);
+                pDll = RuntimeInformation.IsOSPlatform (OSPlatform.Windows) ? LoadLibrary (localDllPath) : dlopen (localDllPath, 2);
 
                 if (pDll == IntPtr.Zero)
                 {
@@ -56,12 +56,16 @@ namespace UniversalAutomation
         
         private static string[] GetNativeFolders()
         {
-            // Pointer size picks x64 or x86; a 32-bit Arm process is then overridden to "arm".
+            // Pointer size picks x64 or x86; an Arm process is then overridden to "arm" or "arm64".
             var arch = IntPtr.Size == 8 ? "x64" : "x86";
 
             if (RuntimeInformation.ProcessArchitecture == Architecture.Arm)
             {
                 arch = "arm";
+            }
+            else if (RuntimeInformation.ProcessArchitecture == Architecture.Arm64)
+            {
+                arch = "arm64";
             }
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
