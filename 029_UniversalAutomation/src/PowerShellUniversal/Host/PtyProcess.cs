@@ -158,7 +158,11 @@ namespace PowerShellUniversal.Host
             using var reader = new StreamReader(pipe, new UTF8Encoding(false), false, 4096, leaveOpen: true);
             using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true };
             if (!string.Equals(await reader.ReadLineAsync().ConfigureAwait(false), secret, StringComparison.Ordinal))
-                throw new UnauthorizedAccessException("Terminal bootstrap authentication failed.");
+            {
+                var failure = new UnauthorizedAccessException("Terminal bootstrap authentication failed.");
+                ready.TrySetException(failure);
+                throw failure;
+            }
             await writer.WriteLineAsync(JsonConvert.SerializeObject(new PtyBootstrapConfiguration
             {
                 Environment = options.Configuration,
@@ -166,7 +170,11 @@ namespace PowerShellUniversal.Host
                 Debugger = debugger != null
             })).ConfigureAwait(false);
             if (await reader.ReadLineAsync().ConfigureAwait(false) != "ready")
-                throw new InvalidDataException("Terminal bootstrap did not finish.");
+            {
+                var failure = new InvalidDataException("Terminal bootstrap did not finish.");
+                ready.TrySetException(failure);
+                throw failure;
+            }
             ready.TrySetResult(true);
             cancellation.Dispose();
             startup.CancelAfter(Timeout.Infinite);
@@ -354,14 +362,24 @@ namespace PowerShellUniversal.Host
         {
             _pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.None);
             _pipe.Connect(30000);
-            _reader = new StreamReader(_pipe, new UTF8Encoding(false), false, 4096, leaveOpen: true);
-            _writer = new StreamWriter(_pipe, new UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true };
-            var secret = Environment.GetEnvironmentVariable("PSU_PTY_BOOTSTRAP_SECRET")
-                ?? throw new InvalidOperationException("Terminal bootstrap credentials are missing.");
-            Environment.SetEnvironmentVariable("PSU_PTY_BOOTSTRAP_SECRET", null);
-            // Establish that the server is the host process before receiving runspace configuration.
-            _writer.WriteLine(secret);
-            Configuration = JsonConvert.DeserializeObject<PtyBootstrapConfiguration>(_reader.ReadLine() ?? throw new EndOfStreamException("Terminal bootstrap closed.")) ?? throw new InvalidDataException("Invalid terminal bootstrap.");
+            try
+            {
+                _reader = new StreamReader(_pipe, new UTF8Encoding(false), false, 4096, leaveOpen: true);
+                _writer = new StreamWriter(_pipe, new UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true };
+                var secret = Environment.GetEnvironmentVariable("PSU_PTY_BOOTSTRAP_SECRET")
+                    ?? throw new InvalidOperationException("Terminal bootstrap credentials are missing.");
+                Environment.SetEnvironmentVariable("PSU_PTY_BOOTSTRAP_SECRET", null);
+                // Establish that the server is the host process before receiving runspace configuration.
+                _writer.WriteLine(secret);
+                Configuration = JsonConvert.DeserializeObject<PtyBootstrapConfiguration>(_reader.ReadLine() ?? throw new EndOfStreamException("Terminal bootstrap closed.")) ?? throw new InvalidDataException("Invalid terminal bootstrap.");
+            }
+            catch
+            {
+                _reader?.Dispose();
+                _writer?.Dispose();
+                _pipe.Dispose();
+                throw;
+            }
         }
 
         /// <summary>Configuration supplied by the host.</summary>
