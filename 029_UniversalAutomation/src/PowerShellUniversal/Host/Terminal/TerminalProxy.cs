@@ -87,24 +87,7 @@ namespace PowerShellUniversal.Host.Terminal
             {
                 // The runspace is created lazily by whichever of execute or complete runs first,
                 // and always under the lock.
-                if (_runspace == null)
-                {
-                    var state = EnvironmentConfigService.CreateSessionState(environment, null);
-                    _runspace = RunspaceFactory.CreateRunspace(this, state);
-                    _runspace.Name = "Terminal";
-                    _runspace.Open();
-
-                    using (var ps = PowerShell.Create())
-                    {
-                        ps.Runspace = _runspace;
-                        // On PowerShell 7 or later, output is forced to ANSI rendering so colours
-                        // survive Out-String. Older versions skip this step.
-                        ps.AddScript("if ($PSVersionTable.PSVersion.Major -ge 7) {" +
-                                     "   $PSStyle.OutputRendering = 'Ansi';" +
-                                     "   $env:TERM = 'xterm-256color' }");
-                        ps.Invoke();
-                    }
-                }
+                EnsureRunspace();
                 
                 var output = new System.Text.StringBuilder();
 
@@ -118,7 +101,7 @@ namespace PowerShellUniversal.Host.Terminal
                         _commandHistory.Add(command);
                     }
 
-                    ps.Runspace = _runspace;
+                    ps.Runspace = Runspace;
 
                     // SecurityContext is set in its own invocation, and the commands are cleared
                     // afterwards so it does not become part of the user's pipeline.
@@ -178,6 +161,29 @@ namespace PowerShellUniversal.Host.Terminal
             }
         }
 
+        private void EnsureRunspace()
+        {
+            if (_runspace != null)
+                return;
+
+            var state = EnvironmentConfigService.CreateSessionState(environment, null);
+            var runspace = RunspaceFactory.CreateRunspace(this, state);
+            runspace.Name = "Terminal";
+            runspace.Open();
+            _runspace = runspace;
+
+            using (var ps = PowerShell.Create())
+            {
+                ps.Runspace = _runspace;
+                // On PowerShell 7 or later, output is forced to ANSI rendering so colours survive
+                // Out-String. Older versions skip this step.
+                ps.AddScript("if ($PSVersionTable.PSVersion.Major -ge 7) {" +
+                             "   $PSStyle.OutputRendering = 'Ansi';" +
+                             "   $env:TERM = 'xterm-256color' }");
+                ps.Invoke();
+            }
+        }
+
         public async Task<TerminalCompletion> CompleteCommandAsync(string command, int cursorPosition, string? securityContext = null)
         {
             // The cursor may sit at command.Length, which means the end of the input. A cursor of
@@ -191,13 +197,7 @@ namespace PowerShellUniversal.Host.Terminal
 
             try
             {
-                if (_runspace == null)
-                {
-                    var state = EnvironmentConfigService.CreateSessionState(environment, null);
-                    _runspace = RunspaceFactory.CreateRunspace(this, state);
-                    _runspace.Name = "Terminal";
-                    _runspace.Open();
-                }
+                EnsureRunspace();
 
                 using (var ps = PowerShell.Create())
                 {
