@@ -76,13 +76,22 @@ namespace PowerShellUniversal.Host.Terminal
                     var iss = UniversalAutomation.Host.EnvironmentConfigService.CreateSessionState(_environment);
                     // Passing this object as the host is what lets the session call PushRunspace
                     // and PopRunspace for remote sessions.
-                    _runspace = RunspaceFactory.CreateRunspace(this, iss);
-                    _runspace.Open();
+                    var runspace = RunspaceFactory.CreateRunspace(this, iss);
+                    try
+                    {
+                        runspace.Open();
+                    }
+                    catch
+                    {
+                        runspace.Dispose();
+                        throw;
+                    }
+                    _runspace = runspace;
                 }
 
                 var output = new StringBuilder();
                 using var ps = PowerShell.Create();
-                ps.Runspace = _runspace;
+                ps.Runspace = Runspace;
                 ps.AddScript(command);
                 // Out-String folds the whole pipeline into one string, so Invoke yields a single
                 // element and First takes it.
