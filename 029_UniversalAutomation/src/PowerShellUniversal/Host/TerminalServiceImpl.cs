@@ -32,6 +32,7 @@ namespace PowerShellUniversal.Host
                 {
                     throw ex.InnerException;
                 }
+                throw;
             }
         }
     }
