@@ -305,9 +305,9 @@ namespace Security
                                 }
                                 catch (Exception ex)
                                 {
-                                    // This assignment replaces error text collected from earlier
-                                    // scripts; later errors are appended to it.
-                                    response.InternalErrorMessage = ex.Message;
+                                    // The exception message is appended to error text collected
+                                    // from earlier scripts; later errors are appended to it.
+                                    response.InternalErrorMessage += Environment.NewLine + ex.Message;
                                 }
                             }
 
