@@ -16,8 +16,8 @@ using ProtoBuf.Grpc.Server;
 namespace Security
 {
     /// <summary>
-    /// Entry point for the security host. Only an inner exception is rethrown; any other exception
-    /// is discarded without being logged.
+    /// Entry point for the security host. An inner exception is rethrown in place of its wrapper;
+    /// any other exception is rethrown as is.
     /// </summary>
     public static class Startup
     {
@@ -36,6 +36,7 @@ namespace Security
                 {
                     throw ex.InnerException;
                 }
+                throw;
             }
         }
     }
