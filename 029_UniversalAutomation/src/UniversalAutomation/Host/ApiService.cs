@@ -301,11 +301,11 @@ namespace UniversalAutomation.Host
 
                                 try
                                 {
-                                    // EndInvoke throws after Stop or on a terminating error;
-                                    // result then stays null.
+                                    // EndInvoke throws after Stop, which is ignored, or on a
+                                    // terminating error, which reaches the outer catch.
                                     result = powerShell.EndInvoke(invokeResult);
                                 }
-                                catch
+                                catch when (timedOut)
                                 {
 
                                 }
