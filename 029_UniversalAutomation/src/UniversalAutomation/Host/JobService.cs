@@ -73,9 +73,8 @@ namespace UniversalAutomation.Host
 
             // Environment variables come first, then request variables with the same name override
             // them, because later SetVariable calls win. Vault-backed and unnamed entries are
-            // skipped. With no environment the whole list is empty, so request variables are
-            // dropped as well.
-            var variables = request.Environment?.Variables
+            // skipped. With no environment only the request variables are used.
+            var variables = (request.Environment?.Variables ?? Enumerable.Empty<Variable>())
                 .Concat(request.Variables)
                 .Where(variable => string.IsNullOrWhiteSpace(variable.Vault) && !string.IsNullOrWhiteSpace(variable.Name))
                 .ToArray()
