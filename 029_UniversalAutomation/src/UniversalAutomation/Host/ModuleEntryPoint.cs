@@ -109,14 +109,14 @@ namespace UniversalAutomation.Host
                         var moduleScript = Path.Combine(modulePath, $"{directoryInfo.Name}.psm1");
                         if (File.Exists(moduleScript))
                         {
-                            modules.Add(new Module(modulePath, "Unknown", moduleScript));
+                            modules.Add(new Module(directoryInfo.Name, "Unknown", directoryInfo.FullName) { Environment = environment });
                             continue;
                         }
 
                         var script = Path.Combine(modulePath, $"{directoryInfo.Name}.ps1");
                         if (File.Exists(script))
                         {
-                            modules.Add(new Module(modulePath, "Unknown", script));
+                            modules.Add(new Module(directoryInfo.Name, "Unknown", directoryInfo.FullName) { Environment = environment });
                             continue;
                         }
 
