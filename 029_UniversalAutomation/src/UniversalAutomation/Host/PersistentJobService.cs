@@ -213,7 +213,7 @@ namespace UniversalAutomation.Host
             /// Before Start, this reports Running, so a poll between registration and Start never
             /// sees a completed task.
             /// </summary>
-            public Task<ExecuteScriptResponse> Task { get; private set; } = System.Threading.Tasks.Task.FromResult(new ExecuteScriptResponse { Running = true });
+            public Task<ExecuteScriptResponse> Task { get; private set; } = new TaskCompletionSource<ExecuteScriptResponse>().Task;
 
             public PersistentJobExecution(
                 int callbackPort,
