@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
@@ -753,9 +754,8 @@ else {
                 suite.ChildSuites = results.Elements("test-suite").Select(ReadSuite).ToList();
             }
 
-            // The time is parsed with the current culture, so a decimal separator that differs
-            // from the file's may leave Time unset.
-            if (double.TryParse(element.Attribute("time")?.Value, out double time))
+            // The time is parsed with the invariant culture, matching the result file's format.
+            if (double.TryParse(element.Attribute("time")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double time))
             {
                 suite.Time = TimeSpan.FromSeconds(time);
             }
@@ -827,7 +827,7 @@ else {
                 testCase.Success = true;
             }
 
-            if (double.TryParse(element.Attribute("time")?.Value, out double time))
+            if (double.TryParse(element.Attribute("time")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double time))
             {
                 testCase.Time = TimeSpan.FromSeconds(time);
             }
