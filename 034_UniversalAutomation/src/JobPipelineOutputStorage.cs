@@ -117,9 +117,9 @@ namespace UniversalAutomation
         /// </summary>
         public T Get(long id)
         {
-            if ( _cache.ContainsKey(id))
+            if ( _cache.TryGetValue(id, out var cached))
             {
-                return _cache[id];
+                return cached;
             }
 
             var data = _liteRepository.Database.FileStorage.FindById($"$/{_fileName}/{id}");
@@ -239,7 +239,7 @@ namespace UniversalAutomation
                 _liteRepository.Database.FileStorage.Upload($"$/{_fileName}/{item.Id}", $"{_fileName}.{item.Id}.txt", stream);
             }
 
-            _cache.TryRemove(item.Id, out var removed);
+            ((System.Collections.Generic.ICollection<System.Collections.Generic.KeyValuePair<long, T>>)_cache).Remove(new System.Collections.Generic.KeyValuePair<long, T>(item.Id, item));
         }
     }
 }
