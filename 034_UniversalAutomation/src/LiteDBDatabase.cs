@@ -43,14 +43,14 @@ namespace UniversalAutomation
 
             BsonMapper.Global.Entity<JobOutput>().DbRef(x => x.Job, "job");
 
-            BsonMapper.Global.Entity<Notification>().DbRef(x => x.CreatedTime, "createdTime");
+            BsonMapper.Global.Entity<Notification>().Field(x => x.CreatedTime, nameof(Notification.CreatedTime));
 
             BsonMapper.Global.Entity<Notification>().DbRef(x => x.Dashboard, "dashboard");
             BsonMapper.Global.Entity<Notification>().DbRef(x => x.Identity, "identity");
             BsonMapper.Global.Entity<Notification>().DbRef(x => x.Job, "job");
             BsonMapper.Global.Entity<Notification>().DbRef(x => x.Script, "script");
-            BsonMapper.Global.Entity<Notification>().DbRef(x => x.Title, "title");
-            BsonMapper.Global.Entity<Notification>().DbRef(x => x.Description, "description");
+            BsonMapper.Global.Entity<Notification>().Field(x => x.Title, nameof(Notification.Title));
+            BsonMapper.Global.Entity<Notification>().Field(x => x.Description, nameof(Notification.Description));
 
             // Upload payloads are excluded from documents, so a read from the collection returns
             // them without Data or RawData.
