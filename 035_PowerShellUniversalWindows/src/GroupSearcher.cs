@@ -101,8 +101,9 @@ namespace PowerShellUniversal.Windows
             // The context stays open until enumeration ends or the enumerator is disposed, because
             // the using sits inside the iterator.
             using var context = new PrincipalContext(ContextType.Domain, Environment.UserDomainName);
-            var searcher = new PrincipalSearcher(new GroupPrincipal(context) { Name = $"*{filter}*" });
-             foreach (var result in searcher.FindAll())
+            using var searcher = new PrincipalSearcher(new GroupPrincipal(context) { Name = $"*{filter}*" });
+            using var results = searcher.FindAll();
+             foreach (var result in results)
              {
                  yield return new WindowsGroup
                  {
@@ -121,8 +122,9 @@ namespace PowerShellUniversal.Windows
             }
 
             using var context = new PrincipalContext(ContextType.Machine);
-            var searcher = new PrincipalSearcher(new GroupPrincipal(context) { Name = $"*{filter}*" });
-             foreach (var result in searcher.FindAll())
+            using var searcher = new PrincipalSearcher(new GroupPrincipal(context) { Name = $"*{filter}*" });
+            using var results = searcher.FindAll();
+             foreach (var result in results)
              {
                  yield return new WindowsGroup
                  {
