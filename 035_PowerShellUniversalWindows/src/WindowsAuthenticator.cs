@@ -80,7 +80,7 @@ namespace PowerShellUniversal.Windows
                     return new Security.AuthenticationResult { Success = false };
                 }
 
-                var user = UserPrincipal.FindByIdentity(principalContext, IdentityType.SamAccountName, username);
+                using var user = UserPrincipal.FindByIdentity(principalContext, IdentityType.SamAccountName, username);
                 
                 var claims = new List<Security.Claim>();
                 
@@ -111,7 +111,8 @@ namespace PowerShellUniversal.Windows
                     // carrying only the name and SID claims.
                     try
                     {
-                        foreach (var group in user.GetAuthorizationGroups())
+                        using var groups = user.GetAuthorizationGroups();
+                        foreach (var group in groups)
                         {
                              claims.Add(new Security.Claim 
                             {
