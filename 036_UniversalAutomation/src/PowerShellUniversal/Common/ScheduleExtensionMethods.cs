@@ -23,9 +23,21 @@ namespace PowerShellUniversal.Common
                     return TimeZoneInfo.Utc;
                 }
 
-                // The zone gets one fixed offset, taken at the current instant, and no
-                // daylight-saving rules. A schedule built from it keeps that offset even after the
-                // region's clocks change.
+                // Prefer the system zone of the same name, which carries the daylight-saving rules.
+                try
+                {
+                    return TimeZoneInfo.FindSystemTimeZoneById(dateTimeZone.Id);
+                }
+                catch (TimeZoneNotFoundException)
+                {
+                }
+                catch (InvalidTimeZoneException)
+                {
+                }
+
+                // Without a system zone, the zone gets one fixed offset, taken at the current instant,
+                // and no daylight-saving rules. A schedule built from it keeps that offset even after
+                // the region's clocks change.
                 var timeZone = TimeZoneInfo.CreateCustomTimeZone(
                 schedule.TimeZoneString,
                 TimeSpan.FromSeconds(dateTimeZone.GetUtcOffset(Instant.FromDateTimeUtc(DateTime.UtcNow)).Seconds),
