@@ -65,9 +65,9 @@ public abstract class FileStorage<T> where T : IModel
     /// </summary>
     public T Get(long id)
     {
-        if (_cache.ContainsKey(id))
+        if (_cache.TryGetValue(id, out var cached))
         {
-            return _cache[id];
+            return cached;
         }
 
         var fileInfo = _liteRepository.Database.FileStorage.FindById($"$/{_fileName}/{id}");
@@ -181,9 +181,10 @@ public abstract class FileStorage<T> where T : IModel
             _liteRepository.Database.FileStorage.Upload($"$/{_fileName}/{item.Id}", $"{_fileName}.{item.Id}.txt", memoryStream);
         }
 
-        // The item is dropped from the cache only after the upload succeeds. If Upload throws, the
-        // item stays cached.
-        _cache.TryRemove(item.Id, out _);
+        // The item is dropped from the cache only after the upload succeeds, and only while it is
+        // still the cached one: newer data inserted during the upload stays cached. If Upload
+        // throws, the item stays cached.
+        _cache.TryRemove(new KeyValuePair<long, T>(item.Id, item));
     }
 
     public IUaQueryable<T> NewQuery()
