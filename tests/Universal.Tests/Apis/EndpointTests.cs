@@ -16,6 +16,7 @@ public class EndpointTests
         New-PSUEndpoint -Url '/admin' -Method 'GET' -Authentication -Role 'Administrator' -Endpoint { 'secret' }
         New-PSUEndpoint -Url '/created' -Method 'GET' -Endpoint { New-PSUApiResponse -StatusCode 201 -Body 'made' }
         New-PSUEndpoint -Url '/user/(?<id>\d+)' -RegEx -Method 'GET' -Endpoint { "user $id" }
+        New-PSUEndpoint -Url '/limited' -Method 'GET' -Timeout 30 -Endpoint { throw 'limited failed' }
         """;
 
     [Fact]
@@ -31,6 +32,8 @@ public class EndpointTests
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         Assert.Equal("made", await created.Content.ReadAsStringAsync());
         Assert.Equal("user 17", await server.Client.GetStringAsync("/user/17"));
+        var limited = await server.Client.GetAsync("/limited");
+        Assert.Equal((HttpStatusCode.BadRequest, "limited failed"), (limited.StatusCode, await limited.Content.ReadAsStringAsync()));
     }
 
     [Fact]
