@@ -136,6 +136,8 @@ public class LiveModuleGroupTests
         {
             Run(shell, "New-PSUVariable -Name Limit -Value 1 | Out-Null; Set-PSUVariable -Variable (Get-PSUVariable -Name Limit) -Value 2 | Out-Null");
             Assert.Equal(2, Run(shell, "Get-PSUVariable -Name Limit -ValueOnly").Single());
+            Run(shell, "$c = [pscredential]::new('ann', (ConvertTo-SecureString 'pw' -AsPlainText -Force)); New-PSUVariable -Name Login -Value $c | Out-Null; Set-PSUVariable -Variable (Get-PSUVariable -Name Login) -Value 'plain' | Out-Null");
+            Assert.Equal("PSObject", Run(shell, "(Get-PSUVariable -Name Login).Type").Single());
 
             Run(shell, "Get-PSUVariable -Name Limit | Remove-PSUVariable -Confirm:$false");
             Assert.DoesNotContain("Limit", Run(shell, "Get-PSUVariable | ForEach-Object Name"));
