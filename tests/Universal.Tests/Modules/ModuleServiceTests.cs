@@ -20,6 +20,8 @@ public class ModuleServiceTests
         var modulePath = Path.Combine(server.Folder, "EnvModules");
         Directory.CreateDirectory(Path.Combine(modulePath, "Foo"));
         File.WriteAllText(Path.Combine(modulePath, "Foo", "Foo.psd1"), "@{ ModuleVersion = '1.2.3'; Description = 'Foo module' }");
+        Directory.CreateDirectory(Path.Combine(modulePath, "Baz"));
+        File.WriteAllText(Path.Combine(modulePath, "Baz", "Baz.psm1"), "function Get-Baz { 'Baz' }");
 
         using (var scope = server.App.Services.CreateScope())
         {
@@ -30,6 +32,8 @@ public class ModuleServiceTests
         var list = await modules.ListInstalledModulesAsync(new ModuleRequest { Environment = "Discovery", Search = "Foo" });
         var foo = Assert.Single(list.Items);
         Assert.Equal(("Foo", "1.2.3", "Foo module", true), (foo.Name, foo.Version, foo.Description, foo.ReadOnly));
+        var baz = Assert.Single((await modules.ListInstalledModulesAsync(new ModuleRequest { Environment = "Discovery", Search = "Baz" })).Items);
+        Assert.Equal(("Baz", "Unknown"), (baz.Name, baz.Version));
     }
 
     [Fact]
