@@ -91,21 +91,7 @@ namespace PowerShellUniversal.Services.Terminals
                 // i reaches 20 only when no break happened, meaning the port never appeared.
                 if (i == 20)
                 {
-                    try
-                    {
-                        using (var process = Process.GetProcessById(job.ProcessId))
-                        {
-                            if (!process.HasExited)
-                                process.Kill();
-                        }
-                    }
-                    catch (ArgumentException)
-                    {
-                    }
-                    catch (InvalidOperationException)
-                    {
-                    }
-
+                    _jobProcessManager.Kill(job);
                     instance.Status = TerminalStatus.Stopped;
                     await _database.UpdateAsync(instance);
                     throw new Exception("Failed to connect to terminal. Timed out.");
