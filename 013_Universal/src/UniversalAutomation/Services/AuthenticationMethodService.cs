@@ -199,7 +199,7 @@ public class AuthenticationMethodService : IModelService<AuthenticationMethod>
     }
 }
 
-/* Older copy of 011's AuthenticationMethodsConfigurationScript, which is the one built.
+/* Older copy of the AuthenticationMethodsConfigurationScript in AuthenticationMethodsConfigurationScript.cs, which is the one built.
 public class AuthenticationMethodsConfigurationScript : ConfigurationScript<AuthenticationMethod>
 {
     /// <summary>
