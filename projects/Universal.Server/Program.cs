@@ -70,7 +70,7 @@ public class Program
         var loggerFactory = LoggerFactory.Create(logging => logging.AddConfiguration(configuration.GetSection("Logging")).AddConsole());
         var pluginService = new PluginService(configuration, loggerFactory.CreateLogger<PluginService>());
         pluginService.LoadPlugins();
-        // The desktop features (021) are the server's own plug-in: hot keys, protocol handlers, system events.
+        // The desktop features are the server's own plug-in: hot keys, protocol handlers, system events.
         pluginService.RegisterPlugin(new DesktopPlugin());
 
         builder.Services.AddSingleton<PowerShellUniversal.Extensibility.IPluginService>(pluginService);
@@ -112,7 +112,7 @@ public class Program
         // the job chain; the Hangfire server works this node's queue and the default one; the
         // integrated gRPC host child processes call back on (IClient.InstancePort).
         builder.Services.AddAutomationServices(configuration, pluginService);
-        // C# endpoints (027, the CSharpLang experimental feature): compiled and run by ApiService.
+        // C# endpoints (the CSharpLang experimental feature): compiled and run by ApiService.
         builder.Services.AddSingleton<CSharpExecutionService>();
         // PTY terminals (PtyTerminalManager behind the admin terminal service).
         builder.Services.AddTerminalServices();
@@ -121,7 +121,7 @@ public class Program
         builder.Services.AddSingleton<IClient>(services => services.GetRequiredService<IntegratedClient>());
         builder.Services.AddHostedService(services => services.GetRequiredService<IntegratedClient>());
 
-        // Workflows (005): the engine on the server's database (its own "workflows" schema and
+        // Workflows: the engine on the server's database (its own "workflows" schema and
         // migrations history), the designer, the palette's activities and the workflow job back end.
         var plugins = configuration.GetSection("Plugins").Get<string[]>() ?? [];
         var workflowDatabase = PowerShellUniversal.Database.FromPlugins(plugins);
@@ -131,12 +131,12 @@ public class Program
             SchemaName = workflowDatabase.Type.Equals("SQLite", StringComparison.OrdinalIgnoreCase) ? null : "workflows"
         }, plugins, PowerShellUniversal.Workflows.ServiceExtensions.ShouldRunElsaMigrations(configuration));
 
-        // AI (012): script-backed AI tools, the MCP server and its tool catalog (agents run as jobs).
+        // AI: script-backed AI tools, the MCP server and its tool catalog (agents run as jobs).
         builder.Services.AddIntelligenceServices();
 
         // The [Service] classes of the server's parts, and the code-first gRPC services among them.
         ServiceRegistrar.RegisterAssembly(typeof(Program).Assembly);
-        // Secrets (016): the secret manager over the vaults (Database, CredMan, Azure Key Vault,
+        // Secrets: the secret manager over the vaults (Database, CredMan, Azure Key Vault,
         // SecretManagement) and Import-PSUSecret's gRPC service.
         builder.Services.AddSecretServices();
         builder.Services.AddServices();
@@ -144,13 +144,13 @@ public class Program
         // Each call is checked against the [Permission] of the method it reaches (ServiceRegistrar's
         // table): the model services are mapped by their generic interface, which carries none.
         builder.Services.AddCodeFirstGrpc(options => options.Interceptors.Add<Universal.Server.Middleware.AvaloniaGrpcResourcePermissionInterceptor>());
-        // The admin console's gRPC services (014 protocol) and what they share (Admin/AdminConsoleServices).
+        // The admin console's gRPC services and what they share (Admin/AdminConsoleServices).
         builder.Services.AddAdminConsoleServices();
 
         // The configuration repository: serializer, configuration scripts, the watcher that reads
         // .universal/*.ps1 at start and on change.
         builder.Services.AddConfigurationServices();
-        // Apps (13): dashboards.ps1; the app manager runs each app in a host in --dashboard mode.
+        // Apps: dashboards.ps1; the app manager runs each app in a host in --dashboard mode.
         Universal.Server.Apps.AppServices.AddAppServices(builder.Services);
         // PowerShell middleware kept in middleware.ps1.
         builder.Services.AddMiddlewareConfiguration();
@@ -179,14 +179,14 @@ public class Program
         builder.Services.AddSignalR();
         builder.Services.AddMemoryCache();
         builder.Services.AddHttpClient();
-        // REST APIs (008): the routes of the endpoints and published folders, the rate limits of ratelimits.ps1.
+        // REST APIs: the routes of the endpoints and published folders, the rate limits of ratelimits.ps1.
         builder.Services.AddSingleton<Universal.Server.Services.UniversalEndpointDataSource>();
         builder.Services.AddSingleton<PowerShellUniversal.Interfaces.IUniversalEndpointDataSource>(services => services.GetRequiredService<Universal.Server.Services.UniversalEndpointDataSource>());
         Universal.Server.Services.RateLimitOptions.AddServices(builder.Services);
         // API documentation: the management API's document and the Swagger UI's schema generator.
         builder.Services.AddSwaggerGen();
 
-        // Sign-in and permissions (011): the sign-in methods as plug-in features, then the
+        // Sign-in and permissions: the sign-in methods as plug-in features, then the
         // schemes (cookie "Cookies", app-token bearer, PSU integrated, Basic...), identities, app
         // tokens and the permission policies.
         pluginService.RegisterPlugin(new AuthenticationPlugin());

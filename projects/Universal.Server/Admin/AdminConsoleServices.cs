@@ -15,7 +15,7 @@ using UniversalAutomation.Common.Interfaces;
 namespace Universal.Server;
 
 /// <summary>
-/// The admin console: its gRPC services (the 014 protocol, also over gRPC-Web for the browser
+/// The admin console: its gRPC services (the admin protocol, also over gRPC-Web for the browser
 /// console), the state they share, the browser console's files and the console selection.
 /// </summary>
 internal static class AdminConsoleServices

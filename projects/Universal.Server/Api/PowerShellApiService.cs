@@ -5,7 +5,7 @@ using Endpoint = PowerShellUniversal.Endpoint;
 namespace UniversalAutomation.Host
 {
     /// <summary>
-    /// The host's endpoint runner (029 ApiService) under the names the in-process proxy
+    /// The host's endpoint runner (ApiService) under the names the in-process proxy
     /// (ApiIntegrated) calls it by.
     /// </summary>
     public class PowerShellApiService : ApiService

@@ -9,7 +9,7 @@ using UniversalDashboard.Interfaces;
 namespace Universal.Server.Apps;
 
 /// <summary>
-/// Apps (13): the apps' configuration file and the admin console's notification hub. The app
+/// Apps: the apps' configuration file and the admin console's notification hub. The app
 /// manager, model services and asset manager are [Service] classes; the running apps are routed
 /// through the endpoint data source.
 /// </summary>

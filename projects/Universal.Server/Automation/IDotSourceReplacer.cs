@@ -4,7 +4,7 @@ namespace UniversalAutomation;
 
 /// <summary>
 /// Rewrites a script's dot-sourced .ps1 files that are scripts of the repository into calls of
-/// those scripts by id (013 DotSourceReplacer).
+/// those scripts by id (DotSourceReplacer).
 /// </summary>
 public interface IDotSourceReplacer
 {

@@ -15,7 +15,7 @@ namespace PowerShellUniversal.Automation;
 /// The server's integrated gRPC host: a Grpc.Core server on a loopback port the OS picks
 /// (InstancePort, which child processes get as --clientPort), serving IClientGrpc, the callback
 /// service child processes call (environments, script parameters, invoking scripts, logs, the
-/// terminal handshake), and every code-first [Service] of the server (015's forwarding proxies),
+/// terminal handshake), and every code-first [Service] of the server (ServiceRegistrar's forwarding proxies),
 /// so cmdlets in a job reach e.g. IJobInvokerServiceGrpc. The same object is the server-side
 /// IClient. The calls of later parts (apps, APIs, debugger, secrets, translations) are answered
 /// by their own services once those are registered. To cmdlets in the server's own runspaces it

@@ -61,7 +61,7 @@ public class JobDispatcher
             return;
         }
 
-        // A scheduled job's random delay (moved from 013's ExecutionService).
+        // A scheduled job's random delay (moved from the older ExecutionService, left out of the build).
         var schedule = job.ScheduleId == 0 ? null : await _database.GetTable<Schedule>().GetAsync(job.ScheduleId);
         if (schedule?.RandomDelay == true)
         {
@@ -98,7 +98,7 @@ public class JobDispatcher
     }
 
     /// <summary>
-    /// A schedule's Condition (moved from 013's ExecutionService), run before the schedule's job is
+    /// A schedule's Condition (moved from the older ExecutionService, left out of the build), run before the schedule's job is
     /// created: the script block runs with $Script and $Schedule set, and the run goes on only when it outputs $true.
     /// </summary>
     public bool ConditionMet(Schedule schedule, Script script)

@@ -8,10 +8,10 @@ using UniversalAutomation;
 namespace PowerShellUniversal.Automation;
 
 /// <summary>
-/// The command terminals (ITerminalProxy sessions, 010's TerminalProxy): a terminal definition's
+/// The command terminals (ITerminalProxy sessions, TerminalProxy): a terminal definition's
 /// instance runs in the Integrated environment in process, or in a terminal host process for any
 /// other environment; each administrator has one in-process admin terminal. Commands of terminals
-/// that keep history are recorded. Supersedes 013's TerminalManager (older, without the admin
+/// that keep history are recorded. Supersedes the older TerminalManager (left out of the build, without the admin
 /// terminal).
 /// </summary>
 public class TerminalManager : ITerminalManager

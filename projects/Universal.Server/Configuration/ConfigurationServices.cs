@@ -17,7 +17,7 @@ namespace Universal.Server.Configuration;
 public static class ConfigurationServices
 {
     /// <summary>
-    /// The fullest copy of each configuration script (the 020 ones over 013's) without a
+    /// The fullest copy of each configuration script (the PowerShellUniversal.Configuration ones over those of UniversalAutomation.Services) without a
     /// [Service] attribute of its own.
     /// </summary>
     private static readonly Type[] Scripts =
@@ -30,7 +30,7 @@ public static class ConfigurationServices
         typeof(TriggersConfigurationScript), typeof(LoginPageConfigurationScript), typeof(PowerShellUniversal.Api.EventHubsConfigurationScript),
         // protocolHandlers.ps1 comes with the desktop plug-in's ProtocolHandlerResource.
         typeof(FileAssociationConfigurationScript), typeof(ComputerGroupConfigurationScript),
-        // Sign-in and permissions (011, 020): authentication.ps1, accessControls.ps1, roles.ps1.
+        // Sign-in and permissions: authentication.ps1, accessControls.ps1, roles.ps1.
         typeof(AuthenticationMethodsConfigurationScript), typeof(AccessControlConfigurationScript), typeof(PowerShellUniversal.Configuration.RolesConfigurationScript),
     };
 

@@ -6,7 +6,7 @@ using PowerShellUniversal.Extensibility;
 namespace PowerShellUniversal.Desktop.Server;
 
 /// <summary>
-/// The desktop features (021) as plug-in features, registered with the plug-in loader at start:
+/// The desktop features as plug-in features, registered with the plug-in loader at start:
 /// the system event service, hot keys, protocol handlers and system events as resources whose
 /// configuration scripts the server reads, and the desktop client's hub.
 /// </summary>

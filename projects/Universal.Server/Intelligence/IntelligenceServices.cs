@@ -11,7 +11,7 @@ using UniversalAutomation.Services;
 namespace PowerShellUniversal.Intelligence.Tools;
 
 /// <summary>
-/// The AI part (012): the script-backed tools agents and MCP clients call, the tool catalog of the
+/// The AI part: the script-backed tools agents and MCP clients call, the tool catalog of the
 /// console, and the MCP server at /api/v1/mcp (all tools) and /api/v1/mcp/{url} (a stored MCP
 /// server's tools, for its callers only), and the repository files that define them.
 /// </summary>
