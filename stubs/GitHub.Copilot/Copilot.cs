@@ -1,5 +1,5 @@
 // Stand-in for the GitHub Copilot SDK, written from this code base's calls (the GitHubCopilot
-// provider of 012's AgentClientFactory). The Copilot service cannot be reached from here: the
+// provider of AgentClientFactory). The Copilot service cannot be reached from here: the
 // client keeps its options and session settings, and building an agent from it refuses.
 using Microsoft.Agents.AI;
 using Microsoft.Extensions.AI;

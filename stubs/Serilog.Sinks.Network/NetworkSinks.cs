@@ -1,4 +1,4 @@
-// Stand-in for Serilog.Sinks.Network (not served on NuGet), written from 004 LogConfigService's
+// Stand-in for Serilog.Sinks.Network (not served on NuGet), written from LogConfigService's
 // calls only: WriteTo.TCPSink(host, port, restrictedToMinimumLevel) and WriteTo.UDPSink(...).
 // Each event is rendered as one line of JSON and sent over a real socket: one TCP connection per
 // sink (opened on the first event and again after a failure), one UDP datagram per event.

@@ -1,4 +1,4 @@
-// Stand-in for Serilog.Sinks.SignalR.Core (not served on NuGet), written from 013 LogConfiguration's
+// Stand-in for Serilog.Sinks.SignalR.Core (not served on NuGet), written from LogConfiguration's
 // call only: WriteTo.SignalR(IHubContext<THub, ISerilogHub>). Each event is rendered with the
 // output template and sent to every client connected to the hub.
 using System;
