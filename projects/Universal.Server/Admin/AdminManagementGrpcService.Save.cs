@@ -107,23 +107,23 @@ internal sealed partial class AdminManagementGrpcService
         if (changes("period_seconds")) rule.Period = TimeSpan.FromSeconds(settings.PeriodSeconds);
         if (rule.Limit < 1 || rule.Period <= TimeSpan.Zero || string.IsNullOrWhiteSpace(rule.Endpoint)) throw AdminGrpc.Invalid("RequiredFields");
 
-        var identity = await lfc.GetIdentityAsync();
-        if (lgl.IsDatabase<RateLimitRule>())
+        var identity = await identities.GetIdentityAsync();
+        if (persistence.IsDatabase<RateLimitRule>())
         {
             var saved = rule;
-            await lgf.ExecuteChangeAsync(existing, rule, identity, async token =>
+            await universalConfiguration.ExecuteChangeAsync(existing, rule, identity, async token =>
             {
                 token.ThrowIfCancellationRequested();
-                if (existing is null) saved = await lew.InsertAsync(rule); else await lew.UpdateAsync(rule);
+                if (existing is null) saved = await database.InsertAsync(rule); else await database.UpdateAsync(rule);
             }, cancellationToken);
-            lgm.Refresh();
+            rateLimitOptions.Refresh();
             return saved;
         }
 
-        var result = await lgf.WriteAndSyncAsync(rule, identity);
+        var result = await universalConfiguration.WriteAndSyncAsync(rule, identity);
         if (!result.Success) throw AdminGrpc.Invalid(string.IsNullOrWhiteSpace(result.Error) ? "RequiredFields" : result.Error);
-        lgm.Refresh();
-        return lew.Get<RateLimitRule>().FirstOrDefault(item => string.Equals(item.Name, rule.Name, StringComparison.OrdinalIgnoreCase)) ?? rule;
+        rateLimitOptions.Refresh();
+        return database.Get<RateLimitRule>().FirstOrDefault(item => string.Equals(item.Name, rule.Name, StringComparison.OrdinalIgnoreCase)) ?? rule;
     }
 
     /// <summary>
@@ -147,7 +147,7 @@ internal sealed partial class AdminManagementGrpcService
                 break;
             case ManagementAction.ClearClaims:
                 await RequireAsync(ManagementKind.Identities, "update", context);
-                await lfp.ClearCachedClaims();
+                await publicClient.ClearCachedClaims();
                 break;
             default:
                 throw AdminGrpc.Unimplemented(request.Action.ToString());
@@ -160,7 +160,7 @@ internal sealed partial class AdminManagementGrpcService
     private (PublishedFolder Folder, string Root, string Path) FolderPath(ManagementReference reference, string relative)
     {
         var folder = (PublishedFolder)Find(reference);
-        var root = PublishedFolderFiles.GetRoot(folder, lfj);
+        var root = PublishedFolderFiles.GetRoot(folder, configuration);
         return (folder, root, ResolveFolderPath(root, relative));
     }
 
@@ -180,7 +180,7 @@ internal sealed partial class AdminManagementGrpcService
         var (folder, root, directory) = FolderPath(reference, request.Value);
         using var content = new MemoryStream(request.Data.ToByteArray());
         var written = await PublishedFolderFiles.WriteAsync(folder, root, Path.GetRelativePath(root, Path.Combine(directory, request.FileName)),
-            content, (await lfc.GetIdentityAsync())?.Name, lfj, lfl, lgf, lgc);
+            content, (await identities.GetIdentityAsync())?.Name, configuration, gitSync, universalConfiguration, folderFiles);
         return written switch
         {
             PublishedFolderWriteResult.Written => true,

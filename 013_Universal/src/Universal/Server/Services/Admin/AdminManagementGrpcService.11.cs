@@ -17,26 +17,26 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     /// </summary>
     private async Task<bool> CanEditAsync(ManagementKind kind)
     {
-        if (await AdminConsoleEditability.CanEditAsync(this.lfj, this.lfl, this.lfm, this.lfn, this.lew))
+        if (await AdminConsoleEditability.CanEditAsync(this.configuration, this.gitSync, this.gitSettings, this.nodeName, this.database))
         {
             return true;
         }
 
         // With a read-only Git sync, these kinds stay editable on a writable computer that has no deployed version.
         if (kind is not ManagementKind.Triggers
-            || !this.lfl.IsEnabled
-            || this.lfj.GetSetting(ConfigurationSetting.Mode) == "Demo"
-            || this.lfj.GetSetting(ConfigurationSetting.NoAdmin) == "true")
+            || !this.gitSync.IsEnabled
+            || this.configuration.GetSetting(ConfigurationSetting.Mode) == "Demo"
+            || this.configuration.GetSetting(ConfigurationSetting.NoAdmin) == "true")
         {
             return false;
         }
 
         // Settings are read with a null argument, so this uses the settings that the call returns
         // for null rather than ones looked up by this computer's name.
-        var settings = await this.lfm.GetSettingsForComputerAsync(null);
+        var settings = await this.gitSettings.GetSettingsForComputerAsync(null);
         // Matches the computer record by the current node name; no match leaves computer null and
         // the pattern below returns false.
-        var computer = this.lew.First<Computer>(item => item.Name == this.lfn.GetNodeName());
+        var computer = this.database.First<Computer>(item => item.Name == this.nodeName.GetNodeName());
         return settings?.SyncBehavior == GitSyncBehavior.OneWay
             && computer is { ReadOnly: false }
             && computer.DeploymentVersion is null;
@@ -169,8 +169,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             throw AdminGrpc.Invalid("ApiDocumentationInvalidUrl");
         }
 
-        var knownRoles = this.lew.Get<Role>().Select(role => role.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // A null role list counts as empty, and any role not defined in the lew, compared
+        var knownRoles = this.database.Get<Role>().Select(role => role.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        // A null role list counts as empty, and any role not defined in the database, compared
         // without regard to case, fails the request.
         if ((documentation.Role ?? new List<string>()).Any(role => !knownRoles.Contains(role)))
         {
@@ -179,7 +179,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
         try
         {
-            this.lgk.Validate(documentation);
+            this.urlValidator.Validate(documentation);
         }
         catch (Exception exception) when (exception is not OperationCanceledException and not RpcException)
         {
@@ -187,8 +187,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
 
         return existing is null
-            ? await this.lgg.CreateAsync((ModelOperationContext<EndpointDocumentation>)documentation)
-            : await this.lgg.UpdateAsync((ModelOperationContext<EndpointDocumentation>)documentation);
+            ? await this.apiDocumentation.CreateAsync((ModelOperationContext<EndpointDocumentation>)documentation)
+            : await this.apiDocumentation.UpdateAsync((ModelOperationContext<EndpointDocumentation>)documentation);
     }
 
     private async Task<ComputerGroup> BuildComputerGroupAsync(ManagementItem input, ComputerGroup? existing, Func<string, bool> changes)
@@ -224,7 +224,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
 
         return existing is null
-            ? await this.lfx.CreateAsync((ModelOperationContext<ComputerGroup>)group)
-            : await this.lfx.UpdateAsync((ModelOperationContext<ComputerGroup>)group);
+            ? await this.computerGroups.CreateAsync((ModelOperationContext<ComputerGroup>)group)
+            : await this.computerGroups.UpdateAsync((ModelOperationContext<ComputerGroup>)group);
     }
 }

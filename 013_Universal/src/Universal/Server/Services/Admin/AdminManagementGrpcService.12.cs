@@ -64,20 +64,20 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         if (changes("roles"))
         {
             // Requested roles and tags must each be a name already known to the repositories.
-            ValidatePortalChoices(portalPage.Roles, lew.Get<Role>().Select(role => role.Name));
+            ValidatePortalChoices(portalPage.Roles, database.Get<Role>().Select(role => role.Name));
             // An empty role list is stored as null rather than an empty list.
             page.Role = portalPage.Roles.Count == 0 ? null : portalPage.Roles.ToList();
         }
         if (changes("tags"))
         {
-            ValidatePortalChoices(portalPage.Tags, lew.Get<Tag>().Select(tag => tag.Name));
+            ValidatePortalChoices(portalPage.Tags, database.Get<Tag>().Select(tag => tag.Name));
             page.Tags = [.. portalPage.Tags];
         }
         // Cancellation is checked last, after all validation, so a cancelled call stores nothing.
         context.CancellationToken.ThrowIfCancellationRequested();
         return existing == null
-            ? await lgh.CreateAsync(page)
-            : await lgh.UpdateAsync(page);
+            ? await portalPages.CreateAsync(page)
+            : await portalPages.UpdateAsync(page);
     }
     private async Task<PortalComponent> UpsertPortalComponent(ManagementItem input, PortalComponent existing, Func<string, bool> changes,
         ServerCallContext context)
@@ -138,8 +138,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
         context.CancellationToken.ThrowIfCancellationRequested();
         return existing == null
-            ? await lgi.CreateAsync(component)
-            : await lgi.UpdateAsync(component);
+            ? await portalWidgets.CreateAsync(component)
+            : await portalWidgets.UpdateAsync(component);
     }
     private async Task<PublishedFolder> UpsertFolder(ManagementItem input, PublishedFolder existing, Func<string, bool> changes)
     {
@@ -176,14 +176,14 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         if (string.IsNullOrWhiteSpace(item.Path) || string.IsNullOrWhiteSpace(item.RequestPath)) throw AdminGrpc.Invalid("RequiredFields");
         try
         {
-            lgk.Validate(item);
+            urlValidator.Validate(item);
         }
         catch (Exception ex) when (ex is not RpcException and not OperationCanceledException)
         {
             throw AdminGrpc.Invalid(ex.Message);
         }
         return existing == null
-            ? await lfy.CreateAsync(item)
-            : await lfy.UpdateAsync(item);
+            ? await publishedFolders.CreateAsync(item)
+            : await publishedFolders.UpdateAsync(item);
     }
 }

@@ -107,8 +107,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
         // A null existing item means create; otherwise the copied Id targets the update.
         return existing is null
-            ? await lfa.CreateAsync(role)
-            : await lfa.UpdateAsync(role);
+            ? await roles.CreateAsync(role)
+            : await roles.UpdateAsync(role);
     }
 
     private async Task<Tag> SaveTagAsync(ManagementItem input, Tag existing, Func<string, bool> changes)
@@ -178,8 +178,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
 
         return existing is null
-            ? await ley.CreateAsync(tag)
-            : await ley.UpdateAsync(tag);
+            ? await tags.CreateAsync(tag)
+            : await tags.UpdateAsync(tag);
     }
 
     private async Task<Trigger> SaveTriggerAsync(SaveManagementRequest request, ManagementItem input, Trigger existing, Func<string, bool> changes, ServerCallContext context)
@@ -288,7 +288,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             // Variable parameters carry the variable name in Variable and an empty Value; literal
             // ones the reverse. Excluded names are also dropped from the changed list, so the
             // merge does not treat them as edited.
-            trigger.Parameters = await lfr.MergeScheduleParametersAsync(
+            trigger.Parameters = await scriptRuns.MergeScheduleParametersAsync(
                 script,
                 previous,
                 settings.Parameters
@@ -307,8 +307,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
 
         return existing is null
-            ? await lez.CreateAsync(trigger)
-            : await lez.UpdateAsync(trigger);
+            ? await triggers.CreateAsync(trigger)
+            : await triggers.UpdateAsync(trigger);
     }
 }
 

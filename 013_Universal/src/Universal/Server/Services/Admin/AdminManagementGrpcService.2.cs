@@ -47,7 +47,7 @@ if (request.Kind == ManagementKind.Computers && !string.IsNullOrWhiteSpace(reque
 var members = new List<object>();
 foreach (var model in models)
 {
-if (await lfz.ComputerInGroupAsync(ModelName(model), request.Group)) members.Add(model);
+if (await computers.ComputerInGroupAsync(ModelName(model), request.Group)) members.Add(model);
 }
 models = members;
 }
@@ -103,12 +103,12 @@ CanEdit = await CanEditAsync(request.Kind),
 CanUpdate = await AuthorizedAsync(request.Kind, "update", context),
 CanDelete = await AuthorizedAsync(request.Kind, "delete", context),
 PageSize = 20,
-CanPermissions = await lfi.IsAuthorized(context.GetHttpContext().User, "security.permissions/create"),
+CanPermissions = await permissions.IsAuthorized(context.GetHttpContext().User, "security.permissions/create"),
 CanClearClaims = request.Kind == ManagementKind.Roles && await AuthorizedAsync(request.Kind, "update", context),
 CanImportWindows = request.Kind == ManagementKind.Roles && OperatingSystem.IsWindows() && await AuthorizedAsync(request.Kind, "create", context)
 };
 if (IsPortalKind(request.Kind)) await AddPortalOptionsAsync(result, request.Kind, context);
-var identity = await lfc.GetIdentityAsync();
+var identity = await identities.GetIdentityAsync();
 if (!string.IsNullOrWhiteSpace(identity?.Settings))
 {
 // If the stored settings deserialize to null, defaults are used and the warning flag is false.
@@ -119,14 +119,14 @@ result.HideLegacyAgentDeprecationWarning = settings.HideLegacyAgentDeprecationWa
 }
 if (request.Kind is ManagementKind.Identities or ManagementKind.Roles or ManagementKind.ApiDocumentation)
 {
-Add(result, "roles", lew.Get<Role>().Select(item => item.Name));
+Add(result, "roles", database.Get<Role>().Select(item => item.Name));
 }
 if (request.Kind is ManagementKind.RateLimits or ManagementKind.ApiDocumentation)
 {
 var tabs = new List<string>();
 foreach (var item in new (string Tab, string Operation)[] {("endpoints", "apis.endpoints"), ("docs", "apis.docs"), ("ratelimits", "platform.ratelimits")})
 {
-if (await lfi.IsAuthorized(context.GetHttpContext().User, $"{item.Operation}/read"))
+if (await permissions.IsAuthorized(context.GetHttpContext().User, $"{item.Operation}/read"))
 tabs.Add(item.Tab);
 }
 var list = new ManagementChoiceList();
@@ -135,7 +135,7 @@ result.Choices["api_tabs"] = list;
 }
 if (request.Kind == ManagementKind.AppTokens)
 {
-var settings = lew.GetTable<Settings>().First();
+var settings = database.GetTable<Settings>().First();
 result.EnhancedAppTokenSecurity = settings.EnhancedAppTokenSecurity;
 // A stored zero lifetime means unset, so the defaults 5300 and 30 are used instead.
 result.MaximumTokenLifetime = settings.MaximumTokenLifetime == 0 ? 5300 : settings.MaximumTokenLifetime;
@@ -145,46 +145,46 @@ result.DefaultTokenLifetime = Math.Clamp(settings.DefaultTokenLifetime == 0 ? 30
 // Role and identity choices are sent only to callers who may create tokens.
 if (result.CanCreate)
 {
-Add(result, "roles", lew.Get<Role>().Select(item => item.Name));
-Add(result, "identities", lew.Get<Identity>().Where(item => item.Name != "System" && !item.System).Select(item => item.Name));
+Add(result, "roles", database.Get<Role>().Select(item => item.Name));
+Add(result, "identities", database.Get<Identity>().Where(item => item.Name != "System" && !item.System).Select(item => item.Name));
 }
 }
-if (request.Kind == ManagementKind.Identities) Add(result, "vaults", lfh.GetVaults().Select(item => item.Name));
+if (request.Kind == ManagementKind.Identities) Add(result, "vaults", secrets.GetVaults().Select(item => item.Name));
 if (request.Kind == ManagementKind.Vaults) Add(result, "secret_variables", VaultSecretVariables(context).Select(item => item.Name));
 if (request.Kind is ManagementKind.Environments or ManagementKind.Triggers)
 {
 var tabs = new List<string>();
-foreach (var script in lew.Get<Script>())
+foreach (var script in database.Get<Script>())
 {
 // A script is offered only if the caller may read it, so the list differs from user to user.
-if (!string.IsNullOrWhiteSpace(script.FullPath) && await lfi.IsAuthorized(context.GetHttpContext().User, $"{script.Resource}/read")) tabs.Add(script.FullPath);
+if (!string.IsNullOrWhiteSpace(script.FullPath) && await permissions.IsAuthorized(context.GetHttpContext().User, $"{script.Resource}/read")) tabs.Add(script.FullPath);
 }
 Add(result, "scripts", tabs);
 }
 if (request.Kind == ManagementKind.Triggers)
 {
-Add(result, "environments", lew.Get<ExecutionEnvironment>().Select(item => item.Name));
-Add(result, "dashboards", lew.Get<Dashboard>().Select(item => item.Name));
-Add(result, "variables", lew.Get<PowerShellUniversal.Variable>().Where(item => item.Type != "PSCredential" && item.Type != "SecureString").Select(item => item.Name));
+Add(result, "environments", database.Get<ExecutionEnvironment>().Select(item => item.Name));
+Add(result, "dashboards", database.Get<Dashboard>().Select(item => item.Name));
+Add(result, "variables", database.Get<PowerShellUniversal.Variable>().Where(item => item.Type != "PSCredential" && item.Type != "SecureString").Select(item => item.Name));
 // Each group is offered twice, as "(All)" and "(Any)", next to the individual servers.
-Add(result,"computers", lew.Get<Computer>().Where(item => item.Type == ComputerType.Server).Select(item => item.Name)
-.Concat(lew.Get<ComputerGroup>().SelectMany(item => new[] { item.Name + " (All)", item.Name + " (Any)" })));
+Add(result,"computers", database.Get<Computer>().Where(item => item.Type == ComputerType.Server).Select(item => item.Name)
+.Concat(database.Get<ComputerGroup>().SelectMany(item => new[] { item.Name + " (All)", item.Name + " (Any)" })));
 }
 if (request.Kind == ManagementKind.Environments)
 {
-Add(result, "variables", lew.Get<PowerShellUniversal.Variable>().Select(item => item.Name).Append("*"));
-Add(result, "credentials", lew.Get<PowerShellUniversal.Variable>().Where(item => item.Type == "PSCredential").Select(item => item.Name));
-var availability = await lfg.GetAvailabilityAsync();
+Add(result, "variables", database.Get<PowerShellUniversal.Variable>().Select(item => item.Name).Append("*"));
+Add(result, "credentials", database.Get<PowerShellUniversal.Variable>().Where(item => item.Type == "PSCredential").Select(item => item.Name));
+var availability = await multiPwsh.GetAvailabilityAsync();
 if (!availability.IsAvailable) result.Warning = availability.Error ?? "MultiPwshExecutableMissing";
-var versions = await lfg.GetPowerShellVersionsAsync();
+var versions = await multiPwsh.GetPowerShellVersionsAsync();
 Add(result, "versions", versions.Where(item => item.Isolated).Select(item => item.Version));
 }
 if (request.Kind == ManagementKind.ComputerGroups)
 {
-Add(result, "tags", lew.Get<ComputerTag>().Select(item => item.Value)
-.Concat(lew.Get<ComputerGroup>().SelectMany(item => item.Tags ?? new List<string>())));
+Add(result, "tags", database.Get<ComputerTag>().Select(item => item.Value)
+.Concat(database.Get<ComputerGroup>().SelectMany(item => item.Tags ?? new List<string>())));
 }
-if (request.Kind == ManagementKind.PublishedFolders) Add(result, "roles", lew.Get<Role>().Select(item => item.Name));
+if (request.Kind == ManagementKind.PublishedFolders) Add(result, "roles", database.Get<Role>().Select(item => item.Name));
 if (request.Kind == ManagementKind.Permissions && (result.CanCreate || result.CanUpdate)) await AddPermissionChoicesAsync(result, context);
 if (request.Kind == ManagementKind.Middleware)
 {
@@ -210,14 +210,14 @@ await RequireAsync(input.Kind, create ? "create" : "update", context);
 if (!await CanEditAsync(input.Kind))
 throw ReadOnly();
 // The save runs inside the write gate for this kind.
-return await lgo.RunAsync(input.Kind, () => SaveCoreAsync(request, context), context.CancellationToken);
+return await writeGate.RunAsync(input.Kind, () => SaveCoreAsync(request, context), context.CancellationToken);
 }
 public override async Task<DeleteResourceResponse> Delete(ManagementReference request, ServerCallContext context)
 {
 await RequireAsync(request.Kind, "delete", context);
 // Lookup, the revision check and the delete all run inside the gate, so the revision is checked
 // against the state that is actually deleted.
-return await lgo.RunAsync(request.Kind, async () =>
+return await writeGate.RunAsync(request.Kind, async () =>
 {
 var model = await FindAsync(request, context);
 var item = await MapAsync(model, request.Kind, context);
@@ -227,31 +227,31 @@ if (!item.CanDelete) throw ReadOnly();
 CheckRevision(item, request.ExpectedRevision);
 switch (model)
 {
-case Computer value: await lfz.DeleteAsync(value); break;
-case ComputerGroup value: await lfx.DeleteAsync(value); break;
-case PublishedFolder value: await lfy.DeleteAsync(value); break;
+case Computer value: await computers.DeleteAsync(value); break;
+case ComputerGroup value: await computerGroups.DeleteAsync(value); break;
+case PublishedFolder value: await publishedFolders.DeleteAsync(value); break;
 case CacheItem value:
 // The cache entry is removed under the caller's security context, whose Id is stamped on the entry
 // first.
-using (var scope = lgb.CreateContextScope(context.GetHttpContext().User))
+using (var scope = authCache.CreateContextScope(context.GetHttpContext().User))
 {
 value.SecurityContextId = scope.Context.Id;
-lga.RemoveCacheData(value);
+cache.RemoveCacheData(value);
 }
 break;
-case ExecutionEnvironment value: await lex.DeleteAsync(value); break;
-case Tag value: await ley.DeleteAsync(value); break;
-case Trigger value: await lez.DeleteAsync(value); break;
-case Role value: await lfa.DeleteAsync(value); break;
-case Identity value: await lew.DeleteAsync(value); break;
+case ExecutionEnvironment value: await environments.DeleteAsync(value); break;
+case Tag value: await tags.DeleteAsync(value); break;
+case Trigger value: await triggers.DeleteAsync(value); break;
+case Role value: await roles.DeleteAsync(value); break;
+case Identity value: await database.DeleteAsync(value); break;
 // Claims are cached, so they are cleared after a permission is removed.
-case Permission value: await lew.DeleteAsync(value); await lfp.ClearCachedClaims(); break;
-case AppToken value: lfu.Revoke(value); break;
-case Vault value: await lge.DeleteAsync(value); break;
+case Permission value: await database.DeleteAsync(value); await publicClient.ClearCachedClaims(); break;
+case AppToken value: appTokens.Revoke(value); break;
+case Vault value: await vaults.DeleteAsync(value); break;
 case RateLimitRule value: await DeleteRateLimitAsync(value, context.CancellationToken); break;
-case EndpointDocumentation value: await lgg.DeleteAsync(value); break;
-case PortalPage value: await lgh.DeleteAsync(value); break;
-case PortalComponent value: await lgi.DeleteAsync(value); break;
+case EndpointDocumentation value: await apiDocumentation.DeleteAsync(value); break;
+case PortalPage value: await portalPages.DeleteAsync(value); break;
+case PortalComponent value: await portalWidgets.DeleteAsync(value); break;
 case PowerShellMiddleware value: await DeleteMiddlewareAsync(value); break;
 // Any model type not listed here is rejected as invalid input.
 default: throw AdminGrpc.Invalid("RequiredFields");

@@ -34,24 +34,24 @@ internal sealed partial class AdminManagementGrpcService : Daldevel.PowerShellUn
         // ordered by type, then order, then name ignoring case. Unlisted kinds are rejected.
         return kind switch
         {
-            ManagementKind.Environments => lew.Get<ExecutionEnvironment>(),
-            ManagementKind.Tags => lew.Get<Tag>(),
-            ManagementKind.Triggers => lew.GetTable<Trigger>().Include(item => item.Parameters).ToList(),
-            ManagementKind.Processes => lew.Get<ChildProcess>(),
-            ManagementKind.Roles => lew.Get<Role>(),
-            ManagementKind.Identities => lew.Get<Identity>(),
+            ManagementKind.Environments => database.Get<ExecutionEnvironment>(),
+            ManagementKind.Tags => database.Get<Tag>(),
+            ManagementKind.Triggers => database.GetTable<Trigger>().Include(item => item.Parameters).ToList(),
+            ManagementKind.Processes => database.Get<ChildProcess>(),
+            ManagementKind.Roles => database.Get<Role>(),
+            ManagementKind.Identities => database.Get<Identity>(),
             ManagementKind.Permissions => PermissionModels(),
-            ManagementKind.AppTokens => lew.GetTable<AppToken>().Include(item => item.Identity).Include(item => item.CreatedBy).ToList(),
-            ManagementKind.Vaults => lfh.GetVaults(),
-            ManagementKind.RateLimits => lew.Get<RateLimitRule>(),
-            ManagementKind.ApiDocumentation => lew.Get<EndpointDocumentation>(),
-            ManagementKind.Computers => lew.GetTable<Computer>().Include(item => item.Tags).ToList(),
-            ManagementKind.ComputerGroups => lew.Get<ComputerGroup>(),
-            ManagementKind.PublishedFolders => lew.Get<PublishedFolder>(),
-            ManagementKind.PortalPages => lew.Get<PortalPage>(),
-            ManagementKind.PortalWidgets => lew.Get<PortalComponent>(),
-            ManagementKind.PortalResources => lgj.GetResources(null),
-            ManagementKind.Middleware => lew.Get<PowerShellMiddleware>().OrderBy(item => item.Type).ThenBy(item => item.Order).ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase).ToList(),
+            ManagementKind.AppTokens => database.GetTable<AppToken>().Include(item => item.Identity).Include(item => item.CreatedBy).ToList(),
+            ManagementKind.Vaults => secrets.GetVaults(),
+            ManagementKind.RateLimits => database.Get<RateLimitRule>(),
+            ManagementKind.ApiDocumentation => database.Get<EndpointDocumentation>(),
+            ManagementKind.Computers => database.GetTable<Computer>().Include(item => item.Tags).ToList(),
+            ManagementKind.ComputerGroups => database.Get<ComputerGroup>(),
+            ManagementKind.PublishedFolders => database.Get<PublishedFolder>(),
+            ManagementKind.PortalPages => database.Get<PortalPage>(),
+            ManagementKind.PortalWidgets => database.Get<PortalComponent>(),
+            ManagementKind.PortalResources => portalResources.GetResources(null),
+            ManagementKind.Middleware => database.Get<PowerShellMiddleware>().OrderBy(item => item.Type).ThenBy(item => item.Order).ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase).ToList(),
             _ => throw AdminGrpc.Invalid("RequiredFields")
         };
     }
@@ -93,10 +93,10 @@ internal sealed partial class AdminManagementGrpcService : Daldevel.PowerShellUn
     {
         // The script path must match FullPath exactly. Read permission is checked on the script's
         // resource before the full record is loaded.
-        var script = lew.Get<Script>().FirstOrDefault(item => item.FullPath == path) ?? throw AdminGrpc.NotFound("Script");
-        if (!await lfi.IsAuthorized(context.GetHttpContext().User, $"{script.Resource}/read", null))
+        var script = database.Get<Script>().FirstOrDefault(item => item.FullPath == path) ?? throw AdminGrpc.NotFound("Script");
+        if (!await permissions.IsAuthorized(context.GetHttpContext().User, $"{script.Resource}/read", null))
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
-        return await lfb.Get(new LongRequest(script.Id)) ?? throw AdminGrpc.NotFound("Script");
+        return await scripts.Get(new LongRequest(script.Id)) ?? throw AdminGrpc.NotFound("Script");
     }
 
     /// <summary>
@@ -142,7 +142,7 @@ internal sealed partial class AdminManagementGrpcService : Daldevel.PowerShellUn
     };
 
     Task<bool> AuthorizedAsync(ManagementKind kind, string access, ServerCallContext context) =>
-        lfi.IsAuthorized(context.GetHttpContext().User, $"{ResourceName(kind)}/{access}", null);
+        permissions.IsAuthorized(context.GetHttpContext().User, $"{ResourceName(kind)}/{access}", null);
 
     async Task RequireAsync(ManagementKind kind, string access, ServerCallContext context)
     {

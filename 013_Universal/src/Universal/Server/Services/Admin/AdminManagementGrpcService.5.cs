@@ -560,7 +560,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 	private int ServerCount()
 	{
 		// Counts only computers of server type; agents and other types are left out.
-		return lew.Get<Computer>().Count((Computer item) => item.Type == ComputerType.Server);
+		return database.Get<Computer>().Count((Computer item) => item.Type == ComputerType.Server);
 	}
 
 	/// <summary>

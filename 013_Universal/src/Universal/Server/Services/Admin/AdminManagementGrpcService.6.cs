@@ -219,8 +219,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
 
         return existing == null
-            ? await lex.CreateAsync(environment)
-            : await lex.UpdateAsync(environment);
+            ? await environments.CreateAsync(environment)
+            : await environments.UpdateAsync(environment);
     }
 
     Identity SaveIdentity(ManagementItem input, Identity existing, Func<string, bool> changes, SaveManagementRequest request, ServerCallContext context)
@@ -258,7 +258,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             // Roles are matched by name, case-sensitively. Unnamed roles are treated as empty
             // strings. An empty role list is stored as null.
-            var roles = lew.Get<Role>().Select(item => item.Name ?? "").ToHashSet(StringComparer.Ordinal);
+            var roles = database.Get<Role>().Select(item => item.Name ?? "").ToHashSet(StringComparer.Ordinal);
             if (value.Roles.Any(role => !roles.Contains(role)))
             {
                 throw AdminGrpc.Invalid("RequiredFields");
@@ -273,10 +273,10 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
 
         // The vault is updated only for local accounts. Otherwise CredentialVault keeps its
-        // existing value. The vault name must exactly match a vault known to lfh.
+        // existing value. The vault name must exactly match a vault known to the secret manager.
         if (identity.LocalAccount && changes("vault"))
         {
-            if (!lfh.GetVaults().Any(vault => vault.Name == value.Vault))
+            if (!secrets.GetVaults().Any(vault => vault.Name == value.Vault))
             {
                 throw AdminGrpc.Invalid("RequiredFields");
             }
@@ -290,7 +290,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             if (!changes("password")
                 || !identity.LocalAccount
-                || !lfc.ValidatePasswordComplexity(request.Password))
+                || !identities.ValidatePasswordComplexity(request.Password))
             {
                 throw AdminGrpc.Invalid("PasswordsNotComplexEnough");
             }
@@ -315,17 +315,17 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
         if (existing == null)
         {
-            return lfc.CreateIdentity(identity);
+            return identities.CreateIdentity(identity);
         }
 
-        lfc.UpdateIdentity(identity);
+        identities.UpdateIdentity(identity);
         return identity;
     }
 
     void AuthorizeIdentityEdit(ManagementIdentitySettings value, Identity existing, Func<string, bool> changes, SaveManagementRequest request, ServerCallContext context)
     {
         var user = context.GetHttpContext().User;
-        var current = lfd.Current;
+        var current = integratedRequestContextAccessor.Current;
         // Integrated calls and administrators skip every check below. For this to be an integrated
         // call, the marker service must be registered and the header must say exactly "true".
         if (IsIntegratedCall(context) || user.IsInRole("Administrator"))
@@ -355,7 +355,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
         // Editing the login name or the local-account flag of an existing identity, or setting its
         // password, is allowed only for the identity itself. The caller matches if the name equals
-        // either the HTTP user's name or the ambient lfd user's name, ignoring case.
+        // either the HTTP user's name or the name of the ambient integrated request context's user, ignoring case.
         var privilegedEdit = IsCaller(existing?.Name, user.Identity?.Name) || IsCaller(existing?.Name, current?.Identity?.Name);
         if (existing != null && (changes("name") || changes("local_account")) && !privilegedEdit)
         {
@@ -396,8 +396,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
     async Task<IEnumerable<CacheItem>> CacheModelsAsync(ServerCallContext context, string search)
     {
-        using var scope = lgb.CreateContextScope(context.GetHttpContext().User);
-        var items = await lga.GetCacheDataAsync(new CacheItem
+        using var scope = authCache.CreateContextScope(context.GetHttpContext().User);
+        var items = await cache.GetCacheDataAsync(new CacheItem
         {
             SecurityContextId = scope.Context.Id,
             Key = string.IsNullOrWhiteSpace(search) ? null : $"*{search}*"
@@ -415,13 +415,13 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             Status = ComputerStatus.Offline
         };
 
-        return await lew.InsertAsync(computer);
+        return await database.InsertAsync(computer);
     }
 
     async Task InvokeComputerAsync(ManagementActionRequest request, ManagementReference reference, ServerCallContext context)
     {
         await RequireAsync(reference.Kind, "update", context);
-        await lgo.RunAsync(async () =>
+        await writeGate.RunAsync(async () =>
         {
             var computer = (Computer)Find(reference);
 
@@ -434,7 +434,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                     {
                         throw AdminGrpc.Invalid("RequiredFields");
                     }
-                    await lew.InsertAsync(new ComputerTag { Computer = computer, Name = value, Value = value });
+                    await database.InsertAsync(new ComputerTag { Computer = computer, Name = value, Value = value });
                     break;
                 case ManagementAction.RemoveComputerTag:
                     var id = AdminGrpc.ParseId(request.Value, "id");
@@ -444,11 +444,11 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                     {
                         throw ReadOnly();
                     }
-                    await lew.DeleteAsync(tag);
+                    await database.DeleteAsync(tag);
                     break;
                 case ManagementAction.SetComputerMaintenance:
                     computer.Maintenance = request.Enabled;
-                    await lew.UpdateAsync(computer);
+                    await database.UpdateAsync(computer);
                     break;
                 case ManagementAction.SetComputerReadOnly:
                     // The read-only flag only applies to nodes.
@@ -457,7 +457,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                         throw AdminGrpc.Invalid("RequiredFields");
                     }
                     computer.ReadOnly = request.Enabled;
-                    await lew.UpdateAsync(computer);
+                    await database.UpdateAsync(computer);
                     break;
                 default:
                     throw AdminGrpc.Invalid("RequiredFields");
@@ -473,29 +473,29 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             case ManagementAction.ListFolder:
                 await RequireAsync(ManagementKind.PublishedFolders, "get", context);
-                // Listing runs from the repository root, outside lgo, so the request path is
+                // Listing runs from the repository root, outside the write gate, so the request path is
                 // relative to the root and not to the referenced folder.
-                ListFolder(lfj.RepositoryDirectory, request.Value, result);
+                ListFolder(configuration.RepositoryDirectory, request.Value, result);
                 break;
             case ManagementAction.ReadFile:
                 await RequireAsync(ManagementKind.PublishedFolders, "download", context);
-                await lgo.RunAsync(() => ReadPublishedFolderFile(reference, request, result), context.CancellationToken);
+                await writeGate.RunAsync(() => ReadPublishedFolderFile(reference, request, result), context.CancellationToken);
                 break;
             case ManagementAction.UploadFile:
                 await RequireAsync(ManagementKind.PublishedFolders, "upload", context);
-                await lgo.RunAsync(() => SavePublishedFolderFile(reference, request), context.CancellationToken);
+                await writeGate.RunAsync(() => SavePublishedFolderFile(reference, request), context.CancellationToken);
                 break;
             case ManagementAction.CreateFolder:
                 await RequireAsync(ManagementKind.PublishedFolders, "upload", context);
-                await lgo.RunAsync(() => CreatePublishedFolderDirectory(reference, request), context.CancellationToken);
+                await writeGate.RunAsync(() => CreatePublishedFolderDirectory(reference, request), context.CancellationToken);
                 break;
             case ManagementAction.DeletePath:
                 await RequireAsync(ManagementKind.PublishedFolders, "delete", context);
-                await lgo.RunAsync(() => DeletePublishedFolderItem(reference, request), context.CancellationToken);
+                await writeGate.RunAsync(() => DeletePublishedFolderItem(reference, request), context.CancellationToken);
                 break;
             case ManagementAction.RenamePath:
                 await RequireAsync(ManagementKind.PublishedFolders, "upload", context);
-                await lgo.RunAsync(() => RenamePublishedFolderItem(reference, request), context.CancellationToken);
+                await writeGate.RunAsync(() => RenamePublishedFolderItem(reference, request), context.CancellationToken);
                 break;
             default:
                 throw AdminGrpc.Invalid("RequiredFields");
@@ -505,7 +505,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     public override async Task DownloadFolderFiles(DownloadFolderFilesRequest request, IServerStreamWriter<FileChunk> responseStream, ServerCallContext context)
     {
         await RequireAsync(ManagementKind.PublishedFolders, "download", context);
-        var bytes = await lgo.RunAsync(async () =>
+        var bytes = await writeGate.RunAsync(async () =>
         {
             var folder = (PublishedFolder)Find(new ManagementReference
             {
@@ -520,7 +520,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                 throw AdminGrpc.Invalid("RequiredFields");
             }
 
-            var root = lfj.RepositoryDirectory;
+            var root = configuration.RepositoryDirectory;
             // The folder path and the request path are joined, then checked to stay inside the
             // repository root.
             var full = ResolveFolderPath(root, folder.Path ?? "");
@@ -616,12 +616,12 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         if (changes("order")) middleware.Order = value.Order;
         if (changes("timeout")) middleware.Timeout = value.Timeout;
         if (changes("script_block")) middleware.ScriptBlock = value.ScriptBlock;
-        var error = MiddlewareValidation.GetError(middleware, lew.Get<PowerShellMiddleware>());
+        var error = MiddlewareValidation.GetError(middleware, database.Get<PowerShellMiddleware>());
         if (error != null) throw AdminGrpc.Invalid(error);
         ConfigurationResult result;
         try
         {
-            result = await lgf.WriteAndSyncAsync(middleware, await lfc.GetIdentityAsync());
+            result = await universalConfiguration.WriteAndSyncAsync(middleware, await identities.GetIdentityAsync());
         }
         catch (ArgumentException exception)
         {
@@ -630,12 +630,12 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         if (!result.Success) throw AdminGrpc.Invalid(string.IsNullOrWhiteSpace(result.Error) ? "RequiredFields" : result.Error);
         // After the write, the entry is re-read by name, ignoring case, to return the synced
         // record.
-        return lew.Get<PowerShellMiddleware>().FirstOrDefault(item => string.Equals(item.Name, middleware.Name, StringComparison.OrdinalIgnoreCase)) ?? throw AdminGrpc.NotFound("Resource");
+        return database.Get<PowerShellMiddleware>().FirstOrDefault(item => string.Equals(item.Name, middleware.Name, StringComparison.OrdinalIgnoreCase)) ?? throw AdminGrpc.NotFound("Resource");
     }
 
     async Task DeleteMiddlewareAsync(PowerShellMiddleware item)
     {
-        await lgf.RemoveAndSyncAsync(item, await lfc.GetIdentityAsync());
+        await universalConfiguration.RemoveAndSyncAsync(item, await identities.GetIdentityAsync());
     }
 
     static string PermissionSourceLabel(PermissionSourceKind kind) => kind switch
@@ -658,7 +658,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     /// </summary>
     static PermissionRow PermissionDatabaseRow(Permission value) => PermissionRows.Build([value], [], false, PermissionSourceLabel).Single();
 
-    IEnumerable<Permission> PermissionModels() => lew.GetTable<Permission>()
+    IEnumerable<Permission> PermissionModels() => database.GetTable<Permission>()
         .Include(item => item.Identity)
         .Where(item => !item.BuiltIn)
         .ToList();

@@ -107,7 +107,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
         // Rows combine stored permissions with role-derived entries. Source labels are localized
         // with the request culture.
-        var rows = PermissionRows.Build(PermissionModels(), lew.Get<Role>(), request.DisplayBuiltIn,
+        var rows = PermissionRows.Build(PermissionModels(), database.Get<Role>(), request.DisplayBuiltIn,
             kind => PermissionSourceLabel(kind, culture));
         var query = new TableQueryModel
         {
@@ -127,8 +127,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         // PageSize throws a divide-by-zero here.
         var page = Math.Min(request.PageIndex, Math.Max(0, (matches.Length - 1) / request.PageSize));
         var user = context.GetHttpContext().User;
-        var canEditRole = await lfi.IsAuthorized(user, "security.roles/read");
-        var canUpdateRole = await lfi.IsAuthorized(user, "security.roles/update");
+        var canEditRole = await permissions.IsAuthorized(user, "security.roles/read");
+        var canUpdateRole = await permissions.IsAuthorized(user, "security.roles/update");
         var rolesEditable = await CanEditAsync(ManagementKind.Roles);
         var result = new ManagementPage { TotalCount = filtered.TotalCount, PageIndex = page };
         // Rows without a stored permission come from roles. They are read-only and carry their own
@@ -174,7 +174,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             .Select(field => field.GetValue(null) as string)
             .OfType<string>()
             .ToList();
-        foreach (var script in lew.Get<Script>())
+        foreach (var script in database.Get<Script>())
         {
             context.CancellationToken.ThrowIfCancellationRequested();
             if (string.IsNullOrWhiteSpace(script.FullPath) || string.IsNullOrWhiteSpace(script.Resource))
@@ -184,9 +184,9 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             var resource = script.Resource.Replace('\\', '/');
             // Scripts are offered only when the user can read the script resource and, if one is
             // set, the script's own read permission. Backslashes are normalized first.
-            var allowed = await lfi.IsAuthorized(user, resource + "/read") &&
+            var allowed = await permissions.IsAuthorized(user, resource + "/read") &&
                           (string.IsNullOrWhiteSpace(script.ReadPermission) ||
-                           await lfi.IsAuthorized(user, script.ReadPermission.Replace('\\', '/')));
+                           await permissions.IsAuthorized(user, script.ReadPermission.Replace('\\', '/')));
             if (allowed)
             {
                 resources.Add(resource);
@@ -203,7 +203,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
     private IEnumerable<string> PermissionScriptFolders()
     {
-        return lgn.GetScriptFolders(null, true, true)
+        return folderService.GetScriptFolders(null, true, true)
             .Where(folder => !folder.ReadOnly && !string.IsNullOrWhiteSpace(folder.Path))
             .Select(folder => folder.Path)
             .Order();
@@ -213,10 +213,10 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     {
         void AddChoices(string key, IEnumerable<string> values) => result.Choices[key] =
             new() { Values = { values } };
-        AddChoices("roles", lew.Get<Role>().Select(item => item.Name).OfType<string>()
+        AddChoices("roles", database.Get<Role>().Select(item => item.Name).OfType<string>()
             .Where(name => !string.IsNullOrWhiteSpace(name)).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal));
         // The System identity is never offered, and SavePermissionAsync rejects it too.
-        AddChoices("identities", lew.Get<Identity>().Where(item => item.Name != "System")
+        AddChoices("identities", database.Get<Identity>().Where(item => item.Name != "System")
             .Select(item => item.Name).OfType<string>().Where(name => !string.IsNullOrWhiteSpace(name))
             .Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal));
         AddChoices("resources", await PermissionResourcesAsync(context, null));
@@ -247,7 +247,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             {
                 throw AdminGrpc.Invalid("RequiredFields");
             }
-            identity = lew.GetTable<Identity>().FirstOrDefault(item => item.Name == identityName) ??
+            identity = database.GetTable<Identity>().FirstOrDefault(item => item.Name == identityName) ??
                        throw AdminGrpc.Invalid("RequiredFields");
         }
         else if (assigneeType == "Role")
@@ -256,7 +256,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             {
                 throw AdminGrpc.Invalid("RequiredFields");
             }
-            role = lew.GetTable<Role>().FirstOrDefault(item => item.Name == roleName)?.Name ??
+            role = database.GetTable<Role>().FirstOrDefault(item => item.Name == roleName)?.Name ??
                    throw AdminGrpc.Invalid("RequiredFields");
         }
         else
@@ -305,7 +305,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         long id;
         if (existing is null)
         {
-            var inserted = await lew.InsertAsync(new Permission
+            var inserted = await database.InsertAsync(new Permission
             {
                 Identity = identity,
                 Role = role,
@@ -318,7 +318,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         else
         {
             id = existing.Id;
-            await lew.GetTable<Permission>().UpdateAsync(id, stored =>
+            await database.GetTable<Permission>().UpdateAsync(id, stored =>
             {
                 // The identity reference is replaced only when its id differs, so an unchanged
                 // identity keeps the stored object.
@@ -333,7 +333,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         }
         // Cached claims are cleared after every write so changed permissions apply on the next
         // check.
-        await lfp.ClearCachedClaims();
+        await publicClient.ClearCachedClaims();
         // Re-reads the saved permission so the result matches what a later list returns.
         return PermissionModels().FirstOrDefault(item => item.Id == id) ?? throw AdminGrpc.NotFound("Resource");
     }
@@ -341,7 +341,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     private async Task RemoveRolePermissionAsync(ManagementReference reference, ServerCallContext context)
     {
         var user = context.GetHttpContext().User;
-        if (!await lfi.IsAuthorized(user, "security.roles/update"))
+        if (!await permissions.IsAuthorized(user, "security.roles/update"))
         {
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
         }
@@ -353,12 +353,12 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             throw AdminGrpc.Invalid("RequiredFields");
         }
-        await lgo.RunAsync(ManagementKind.Roles, async () =>
+        await writeGate.RunAsync(ManagementKind.Roles, async () =>
         {
             // Protected (built-in) roles are never deleted; the result reports whether a row was removed.
-            var role = lew.Get<Role>().FirstOrDefault(item => item.Name == reference.Id);
+            var role = database.Get<Role>().FirstOrDefault(item => item.Name == reference.Id);
             if (role is null || role.BuiltIn) return false;
-            await lew.DeleteAsync(role);
+            await database.DeleteAsync(role);
             return true;
         }, context.CancellationToken);
     }
@@ -393,7 +393,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             }
         }
         options.Choices["portal_tabs"] = tabs;
-        foreach (var tagStyle in lew.Get<Tag>())
+        foreach (var tagStyle in database.Get<Tag>())
         {
             options.PortalTagStyles.Add(new VariableTagStyle
             {
@@ -407,8 +407,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             return;
         }
-        options.Choices["roles"] = new() { Values = { lew.Get<Role>().Select(role => role.Name).OfType<string>() } };
-        options.Choices["tags"] = new() { Values = { lew.Get<Tag>().Select(tag => tag.Name).OfType<string>() } };
+        options.Choices["roles"] = new() { Values = { database.Get<Role>().Select(role => role.Name).OfType<string>() } };
+        options.Choices["tags"] = new() { Values = { database.Get<Tag>().Select(tag => tag.Name).OfType<string>() } };
     }
 
     private void MapPortalPage(ManagementItem item, PortalPage value)
@@ -481,17 +481,17 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         // database-backed; everything else is read from definition files.
         if (!item.ReadOnly && string.IsNullOrWhiteSpace(item.SourceModule))
         {
-            if (item is PortalPage portalPage && lgl.IsDatabase<PortalPage>())
+            if (item is PortalPage portalPage && persistence.IsDatabase<PortalPage>())
             {
                 return (portalPage.XamlContent ?? "", portalPage.PowerShellContent ?? "");
             }
-            if (item is PortalComponent portalWidget && lgl.IsDatabase<PortalComponent>())
+            if (item is PortalComponent portalWidget && persistence.IsDatabase<PortalComponent>())
             {
                 return (portalWidget.XamlContent ?? "", portalWidget.PowerShellContent ?? "");
             }
         }
-        var root = PortalContentFiles.ResolveRoot(lfj.RepositoryDirectory, item.SourceModuleBase);
-        var (xaml, powerShell) = PortalDefinitionFiles.Read(lfk, root, category, item.Name);
+        var root = PortalContentFiles.ResolveRoot(configuration.RepositoryDirectory, item.SourceModuleBase);
+        var (xaml, powerShell) = PortalDefinitionFiles.Read(fileService, root, category, item.Name);
         return (xaml ?? "", powerShell ?? "");
     }
 

@@ -83,9 +83,9 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 	public override async Task<PowerShellVersionsPage> GetPowerShellVersions(PowerShellVersionsRequest request, ServerCallContext context)
 	{
 		await RequireAsync(ManagementKind.Environments, "read", context);
-		bool canInstall = await lfg.CanInstallAsync(request.Refresh, context.CancellationToken);
-		IReadOnlyList<PowerShellVersionInfo> versions = await lfg.GetPowerShellVersionsAsync(request.Refresh, context.CancellationToken);
-		MultiPwshAvailability availability = await lfg.GetAvailabilityAsync(false, context.CancellationToken);
+		bool canInstall = await multiPwsh.CanInstallAsync(request.Refresh, context.CancellationToken);
+		IReadOnlyList<PowerShellVersionInfo> versions = await multiPwsh.GetPowerShellVersionsAsync(request.Refresh, context.CancellationToken);
+		MultiPwshAvailability availability = await multiPwsh.GetAvailabilityAsync(false, context.CancellationToken);
 		bool canDelete = await AuthorizedAsync(ManagementKind.Environments, "delete", context);
 		PowerShellVersionsPage page = new PowerShellVersionsPage
 		{
@@ -122,11 +122,11 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 		}
 		// Rechecked here since the page's CanInstall may be stale, and calling the installer when
 		// it is unavailable gives FailedPrecondition rather than a failed install.
-		if (!await lfg.CanInstallAsync(false, context.CancellationToken))
+		if (!await multiPwsh.CanInstallAsync(false, context.CancellationToken))
 		{
 			throw new RpcException(new Grpc.Core.Status(StatusCode.FailedPrecondition, "PowerShellInstallUnavailable"));
 		}
-		await lfg.InstallAsync(request.Selector, context.CancellationToken);
+		await multiPwsh.InstallAsync(request.Selector, context.CancellationToken);
 		return new PowerShellVersionMutationResponse();
 	}
 
@@ -137,7 +137,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 		{
 			throw AdminGrpc.Invalid("RequiredFields");
 		}
-		IReadOnlyList<PowerShellVersionInfo> versions = await lfg.GetPowerShellVersionsAsync(false, context.CancellationToken);
+		IReadOnlyList<PowerShellVersionInfo> versions = await multiPwsh.GetPowerShellVersionsAsync(false, context.CancellationToken);
 		// The version must be one the listing reports as removable, and the scope must match as
 		// well; a missing scope on the listed version compares as empty, so a request with an
 		// empty scope matches it.
@@ -146,13 +146,13 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 			throw AdminGrpc.Invalid("RequiredFields");
 		}
 		// A blank scope goes on as null rather than an empty string.
-		await lfg.RemoveAsync(request.Version, string.IsNullOrWhiteSpace(request.Scope) ? null : request.Scope, context.CancellationToken);
+		await multiPwsh.RemoveAsync(request.Version, string.IsNullOrWhiteSpace(request.Scope) ? null : request.Scope, context.CancellationToken);
 		return new PowerShellVersionMutationResponse();
 	}
 
 	private IEnumerable<Variable> VaultSecretVariables(ServerCallContext context)
 	{
-		return from item in lew.Get<Variable>()
+		return from item in database.Get<Variable>()
 			where item.Secret && item.Type == "System.String" && (item.Roles == null || !item.Roles.Any() || item.Roles.Any(context.GetHttpContext().User.IsInRole))
 			select item;
 	}
@@ -236,9 +236,9 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 		}
 		if (existing != null)
 		{
-			return await lge.UpdateAsync(vault);
+			return await vaults.UpdateAsync(vault);
 		}
-		return await lge.CreateAsync(vault);
+		return await vaults.CreateAsync(vault);
 	}
 
 	public override async Task<VaultConfiguration> GetVaultConfiguration(VaultConfigurationRequest request, ServerCallContext context)
@@ -246,7 +246,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 		// Reading the script requires update permission, not read, because the content configures
 		// credentials.
 		await RequireAsync(ManagementKind.Vaults, "update", context);
-		FileSystemItem fileContent = await lgf.GetFileContentAsync(Path.Combine(".universal", "vaults.ps1"));
+		FileSystemItem fileContent = await universalConfiguration.GetFileContentAsync(Path.Combine(".universal", "vaults.ps1"));
 		return new VaultConfiguration
 		{
 			Content = fileContent.Content,
@@ -276,7 +276,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 			throw AdminGrpc.Invalid("EditorParseFailed");
 		}
 		context.CancellationToken.ThrowIfCancellationRequested();
-		string? revision = await lgf.SetFileContentAsync(Path.Combine(".universal", "vaults.ps1"), context.GetHttpContext().User.Identity?.Name ?? "", new FileSystemItem
+		string? revision = await universalConfiguration.SetFileContentAsync(Path.Combine(".universal", "vaults.ps1"), context.GetHttpContext().User.Identity?.Name ?? "", new FileSystemItem
 		{
 			Content = request.Content
 		}, request.ExpectedRevision, true);

@@ -20,101 +20,101 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 {
     private const int MaxFolderFileReadBytes = 2 * 1024 * 1024;
     private const string PermissionRolePrefix = "automation.scripts.";
-    private PowerShellUniversal.IDatabase lew;
+    private PowerShellUniversal.IDatabase database;
 
-    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.ExecutionEnvironment> lex;
+    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.ExecutionEnvironment> environments;
 
-    private PowerShellUniversal.Platform.IModelService<Tag> ley;
+    private PowerShellUniversal.Platform.IModelService<Tag> tags;
 
-    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Trigger> lez;
+    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Trigger> triggers;
 
-    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Role> lfa;
+    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Role> roles;
 
-    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Script> lfb;
+    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Script> scripts;
 
-    private UniversalAutomation.IIdentityService lfc;
+    private UniversalAutomation.IIdentityService identities;
 
-    private PowerShellUniversal.IIntegratedRequestContextAccessor lfd;
+    private PowerShellUniversal.IIntegratedRequestContextAccessor integratedRequestContextAccessor;
 
-    private IEnvironmentService lfe;
+    private IEnvironmentService environmentService;
 
-    private UniversalAutomation.IPowerShellResolver lff;
+    private UniversalAutomation.IPowerShellResolver resolver;
 
-    private PowerShellUniversal.IMultiPwshService lfg;
+    private PowerShellUniversal.IMultiPwshService multiPwsh;
 
-    private UniversalAutomation.ISecretManagerService lfh;
+    private UniversalAutomation.ISecretManagerService secrets;
 
-    private PowerShellUniversal.Services.IPermissionHandler lfi;
+    private PowerShellUniversal.Services.IPermissionHandler permissions;
 
-    private PowerShellUniversal.IConfigurationService lfj;
+    private PowerShellUniversal.IConfigurationService configuration;
 
-    private PowerShellUniversal.IFileService lfk;
+    private PowerShellUniversal.IFileService fileService;
 
-    private UniversalAutomation.IGitSyncService lfl;
+    private UniversalAutomation.IGitSyncService gitSync;
 
-    private PowerShellUniversal.IGitSettingsService lfm;
+    private PowerShellUniversal.IGitSettingsService gitSettings;
 
-    private PowerShellUniversal.INodeNameService lfn;
+    private PowerShellUniversal.INodeNameService nodeName;
 
     private UniversalAutomation.Common.Interfaces.ILicenseService lfo;
 
-    private PowerShellUniversal.IPublicClient lfp;
+    private PowerShellUniversal.IPublicClient publicClient;
 
-    private UniversalAutomation.IJobProcessManager lfq;
+    private UniversalAutomation.IJobProcessManager processes;
 
-    private AdminJobGrpcService lfr;
+    private AdminJobGrpcService scriptRuns;
 
-    private PowerShellUniversal.IUserSettingsService lfs;
+    private PowerShellUniversal.IUserSettingsService userSettings;
 
-    private PowerShellUniversal.ILogViewerService lft;
+    private PowerShellUniversal.ILogViewerService logViewer;
 
-    private UniversalAutomation.Common.Interfaces.IAppTokenService lfu;
+    private UniversalAutomation.Common.Interfaces.IAppTokenService appTokens;
 
-    private UniversalAutomation.Common.Interfaces.IJwtGenerator lfv;
+    private UniversalAutomation.Common.Interfaces.IJwtGenerator jwtGenerator;
 
-    private UniversalAutomation.IJobService lfw;
+    private UniversalAutomation.IJobService jobService;
 
-    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.ComputerGroup> lfx;
+    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.ComputerGroup> computerGroups;
 
-    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.PublishedFolder> lfy;
+    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.PublishedFolder> publishedFolders;
 
-    private PowerShellUniversal.IComputerService lfz;
+    private PowerShellUniversal.IComputerService computers;
 
-    private PowerShellUniversal.Platform.ICacheService lga;
+    private PowerShellUniversal.Platform.ICacheService cache;
 
-    private PowerShellUniversal.IIntegratedAuthCache lgb;
+    private PowerShellUniversal.IIntegratedAuthCache authCache;
 
-    private IPublishedFolderService lgc;
+    private IPublishedFolderService folderFiles;
 
-    private PowerShellUniversal.IFeaturesService lgd;
+    private PowerShellUniversal.IFeaturesService features;
 
-    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Vault> lge;
+    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Vault> vaults;
 
-    private UniversalAutomation.IUniversalConfigurationService lgf;
+    private UniversalAutomation.IUniversalConfigurationService universalConfiguration;
 
-    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.EndpointDocumentation> lgg;
+    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.EndpointDocumentation> apiDocumentation;
 
-    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.PortalPage> lgh;
+    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.PortalPage> portalPages;
 
-    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.PortalComponent> lgi;
+    private PowerShellUniversal.Platform.IModelService<PowerShellUniversal.PortalComponent> portalWidgets;
 
-    private PowerShellUniversal.IPortalResourceService lgj;
+    private PowerShellUniversal.IPortalResourceService portalResources;
 
-    private PowerShellUniversal.IUrlValidator lgk;
+    private PowerShellUniversal.IUrlValidator urlValidator;
 
-    private PowerShellUniversal.Interfaces.IConfigurationPersistencePolicy lgl;
+    private PowerShellUniversal.Interfaces.IConfigurationPersistencePolicy persistence;
 
-    private AspNetCoreRateLimit.IRateLimitOptions lgm;
+    private AspNetCoreRateLimit.IRateLimitOptions rateLimitOptions;
 
-    private PowerShellUniversal.IFolderService lgn;
+    private PowerShellUniversal.IFolderService folderService;
 
-    private AdminManagementWriteGate lgo;
+    private AdminManagementWriteGate writeGate;
 
     private async Task RequirePermissionCreationAsync(ServerCallContext context)
     {
         // This check is tied to the permission-creation right, not to the kind of item being
         // changed.
-        bool flag = await this.lfi.IsAuthorized(context.GetHttpContext().User, "security.permissions/create", (object) null);
+        bool flag = await this.permissions.IsAuthorized(context.GetHttpContext().User, "security.permissions/create", (object) null);
         if (!flag)
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
     }
@@ -217,27 +217,27 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     /// </summary>
     private async Task DeleteRateLimitAsync(PowerShellUniversal.RateLimitRule item, CancellationToken cancellationToken)
     {
-        if (this.lgl.IsDatabase<PowerShellUniversal.RateLimitRule>())
+        if (this.persistence.IsDatabase<PowerShellUniversal.RateLimitRule>())
         {
-            UniversalAutomation.IUniversalConfigurationService lief = this.lgf;
+            UniversalAutomation.IUniversalConfigurationService lief = this.universalConfiguration;
             PowerShellUniversal.RateLimitRule original = item;
-            Identity identity = await this.lfc.GetIdentityAsync();
+            Identity identity = await this.identities.GetIdentityAsync();
             await lief.ExecuteChangeAsync(original, null, identity, async token =>
             {
                 // Checked inside the change delegate so that a cancelled request performs neither
                 // the delete nor the refresh.
                 token.ThrowIfCancellationRequested();
-                await this.lew.DeleteAsync(item);
+                await this.database.DeleteAsync(item);
                 // The options are refreshed after the delete so that enforcement stops using the
                 // removed rule.
-                this.lgm.Refresh();
+                this.rateLimitOptions.Refresh();
             }, cancellationToken);
         }
         else
         {
-            UniversalAutomation.IUniversalConfigurationService lief = this.lgf;
+            UniversalAutomation.IUniversalConfigurationService lief = this.universalConfiguration;
             PowerShellUniversal.RateLimitRule removeRule = item;
-            Identity identity = await this.lfc.GetIdentityAsync();
+            Identity identity = await this.identities.GetIdentityAsync();
             await lief.RemoveAndSyncAsync<PowerShellUniversal.RateLimitRule>(removeRule, identity);
         }
     }
@@ -252,9 +252,9 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             throw AdminManagementGrpcService.ReadOnly();
         // The whole grant runs inside the write gate, so the settings read, identity creation and
         // token insert happen under it as one unit.
-        GrantAdminAppTokenResponse adminAppTokenResponse = await this.lgo.RunAsync<GrantAdminAppTokenResponse>(async () =>
+        GrantAdminAppTokenResponse adminAppTokenResponse = await this.writeGate.RunAsync<GrantAdminAppTokenResponse>(async () =>
     {
-        Settings settings = this.lew.GetTable<Settings>().Get().First<Settings>();
+        Settings settings = this.database.GetTable<Settings>().Get().First<Settings>();
         // A stored lifetime of zero means no configured limit, and this fixed ceiling applies
         // instead. Any non-zero setting replaces it.
         int maximumAppTokenDays = settings.MaximumTokenLifetime == 0 ? 5300 : settings.MaximumTokenLifetime;
@@ -271,24 +271,24 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             Role role;
             // An unknown requested role fails the whole request. An unknown child role below is
             // skipped instead.
-            if ((role = this.lew.GetTable<Role>().GetByName(name)) == null)
+            if ((role = this.database.GetTable<Role>().GetByName(name)) == null)
                 throw AdminGrpc.Invalid("RequiredFields");
             roleNames.Add(role.Name);
             // Only one level of child roles is expanded. Children of children are not followed.
             foreach (string childRoleName in (IEnumerable<string>) (role.ChildRoles ?? new List<string>()))
             {
                 Role byName;
-                if ((byName = this.lew.GetTable<Role>().GetByName(childRoleName)) != null)
+                if ((byName = this.database.GetTable<Role>().GetByName(childRoleName)) != null)
                     roleNames.Add(byName.Name);
             }
         }
-        Identity identity1 = this.lew.GetTable<Identity>().GetByName(request.Identity);
+        Identity identity1 = this.database.GetTable<Identity>().GetByName(request.Identity);
         // A missing identity is accepted only when the request asks for a system identity, and an
         // existing identity must match the requested System flag. This keeps a token from being
         // granted to a new non-system name or from flipping the kind of an existing identity.
         if ((identity1 == null && !request.SystemIdentity || identity1 != null && identity1.System != request.SystemIdentity))
             throw AdminGrpc.Invalid("RequiredFields");
-        Identity identity = await this.lfc.GetIdentityAsync();
+        Identity identity = await this.identities.GetIdentityAsync();
         // The permission check sees the fully expanded role set, including child roles, so a
         // caller cannot gain roles indirectly through a parent. A placeholder identity stands in
         // when none exists yet.
@@ -296,35 +296,35 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             Name = request.Identity,
             System = request.SystemIdentity
-        }, (IEnumerable<string>) roleNames, this.lfd.Current?.Roles))
+        }, (IEnumerable<string>) roleNames, this.integratedRequestContextAccessor.Current?.Roles))
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
         if (identity1 == null)
         {
             // This branch runs only when SystemIdentity was requested (see the check above), so
             // the new identity is stored as a system identity. It is inserted only after CanGrant
             // passes, so a denied request never creates an identity.
-            identity1 = await this.lew.GetTable<Identity>().InsertAsync(new Identity()
+            identity1 = await this.database.GetTable<Identity>().InsertAsync(new Identity()
             {
                 Name = request.Identity,
                 System = true
             });
-            this.lfw.TriggerEvent(EventType.NewUserLogin, (object) identity1, "User", false);
+            this.jobService.TriggerEvent(EventType.NewUserLogin, (object) identity1, "User", false);
         }
         // This is the last cancellation point before the token is generated and stored. An
         // identity inserted above stays in place if the call is cancelled here.
         context.CancellationToken.ThrowIfCancellationRequested();
-        AppToken generated = this.lfv.Generate(identity1, roleNames.ToArray<string>(), DateTime.UtcNow.AddDays((double) request.ExpirationDays));
+        AppToken generated = this.jwtGenerator.Generate(identity1, roleNames.ToArray<string>(), DateTime.UtcNow.AddDays((double) request.ExpirationDays));
         generated.Identity = identity1;
         generated.Description = request.Description;
         AppToken appToken = generated;
-        appToken.CreatedBy = await this.lfc.GetIdentityAsync();
+        appToken.CreatedBy = await this.identities.GetIdentityAsync();
         generated = appToken;
         // An empty token is treated as a server failure (Internal) rather than bad input.
         if (string.IsNullOrWhiteSpace(generated.Token))
             throw new RpcException(new Status(StatusCode.Internal, "RequiredFields"));
         // The raw token is captured before Add, and it is returned only in this response.
         string response = generated.Token;
-        if (this.lfu.Add(generated) == null)
+        if (this.appTokens.Add(generated) == null)
             throw AdminGrpc.Invalid("RequiredFields");
         return new GrantAdminAppTokenResponse()
         {
@@ -339,7 +339,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     {
         int pageIndex = request.PageIndex;
         CancellationToken cancellationToken = context.CancellationToken;
-        QueryResult<AppToken> page = await this.lew.GetTable<AppToken>().QueryResultAsync(query => Task.FromResult(AppTokenPage(query, request.Search, request.PageSize, pageIndex)));
+        QueryResult<AppToken> page = await this.database.GetTable<AppToken>().QueryResultAsync(query => Task.FromResult(AppTokenPage(query, request.Search, request.PageSize, pageIndex)));
         ManagementPage result = new ManagementPage()
         {
             TotalCount = page.TotalCount,
@@ -372,7 +372,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     {
         // With enhanced app token security on, no token can be copied by anyone, including
         // administrators.
-        if (this.lew.GetTable<Settings>().Get().First<Settings>().EnhancedAppTokenSecurity)
+        if (this.database.GetTable<Settings>().Get().First<Settings>().EnhancedAppTokenSecurity)
             return (Func<AppToken, bool>) (_ => false);
         ClaimsPrincipal user = context.GetHttpContext().User;
         // Administrators may copy any token that is not revoked and still has its token value.
@@ -380,7 +380,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             return (Func<AppToken, bool>) (token => !token.Revoked && token.Token != null);
         // The caller identity is resolved once here and captured, so the returned predicate does
         // no further lookups per token.
-        Identity identity = await this.lfc.GetIdentityAsync();
+        Identity identity = await this.identities.GetIdentityAsync();
         Identity caller = identity;
         return (Func<AppToken, bool>) (token =>
         {
@@ -401,50 +401,50 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 
     public AdminManagementGrpcService(PowerShellUniversal.IDatabase database, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.ExecutionEnvironment> environments, PowerShellUniversal.Platform.IModelService<Tag> tags, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Trigger> triggers, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Role> roles, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Script> scripts, UniversalAutomation.IIdentityService identities, PowerShellUniversal.IIntegratedRequestContextAccessor integratedRequestContextAccessor, IEnvironmentService environmentService, UniversalAutomation.IPowerShellResolver resolver, PowerShellUniversal.IMultiPwshService multiPwsh, UniversalAutomation.ISecretManagerService secrets, PowerShellUniversal.Services.IPermissionHandler permissions, PowerShellUniversal.IConfigurationService configuration, PowerShellUniversal.IFileService fileService, UniversalAutomation.IGitSyncService gitSync, PowerShellUniversal.IGitSettingsService gitSettings, PowerShellUniversal.INodeNameService nodeName, UniversalAutomation.Common.Interfaces.ILicenseService license, PowerShellUniversal.IPublicClient publicClient, UniversalAutomation.IJobProcessManager processes, AdminJobGrpcService scriptRuns, PowerShellUniversal.IUserSettingsService userSettings, PowerShellUniversal.ILogViewerService logViewer, UniversalAutomation.Common.Interfaces.IAppTokenService appTokens, UniversalAutomation.Common.Interfaces.IJwtGenerator jwtGenerator, UniversalAutomation.IJobService jobService, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.ComputerGroup> computerGroups, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.PublishedFolder> publishedFolders, PowerShellUniversal.IComputerService computers, PowerShellUniversal.Platform.ICacheService cache, PowerShellUniversal.IIntegratedAuthCache authCache, IPublishedFolderService folderFiles, PowerShellUniversal.IFeaturesService features, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Vault> vaults, UniversalAutomation.IUniversalConfigurationService universalConfiguration, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.EndpointDocumentation> apiDocumentation, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.PortalPage> portalPages, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.PortalComponent> portalWidgets, PowerShellUniversal.IPortalResourceService portalResources, PowerShellUniversal.IUrlValidator urlValidator, PowerShellUniversal.Interfaces.IConfigurationPersistencePolicy persistence, AspNetCoreRateLimit.IRateLimitOptions rateLimitOptions, PowerShellUniversal.IFolderService folderService, AdminManagementWriteGate writeGate)
     {
-        this.lew = database;
-        this.lex = environments;
-        this.ley = tags;
-        this.lez = triggers;
-        this.lfa = roles;
-        this.lfb = scripts;
-        this.lfc = identities;
-        this.lfd = integratedRequestContextAccessor;
-        this.lfe = environmentService;
-        this.lff = resolver;
-        this.lfg = multiPwsh;
-        this.lfh = secrets;
-        this.lfi = permissions;
-        this.lfj = configuration;
-        this.lfk = fileService;
-        this.lfl = gitSync;
-        this.lfm = gitSettings;
-        this.lfn = nodeName;
+        this.database = database;
+        this.environments = environments;
+        this.tags = tags;
+        this.triggers = triggers;
+        this.roles = roles;
+        this.scripts = scripts;
+        this.identities = identities;
+        this.integratedRequestContextAccessor = integratedRequestContextAccessor;
+        this.environmentService = environmentService;
+        this.resolver = resolver;
+        this.multiPwsh = multiPwsh;
+        this.secrets = secrets;
+        this.permissions = permissions;
+        this.configuration = configuration;
+        this.fileService = fileService;
+        this.gitSync = gitSync;
+        this.gitSettings = gitSettings;
+        this.nodeName = nodeName;
         this.lfo = license;
-        this.lfp = publicClient;
-        this.lfq = processes;
-        this.lfr = scriptRuns;
-        this.lfs = userSettings;
-        this.lft = logViewer;
-        this.lfu = appTokens;
-        this.lfv = jwtGenerator;
-        this.lfw = jobService;
-        this.lfx = computerGroups;
-        this.lfy = publishedFolders;
-        this.lfz = computers;
-        this.lga = cache;
-        this.lgb = authCache;
-        this.lgc = folderFiles;
-        this.lgd = features;
-        this.lge = vaults;
-        this.lgf = universalConfiguration;
-        this.lgg = apiDocumentation;
-        this.lgh = portalPages;
-        this.lgi = portalWidgets;
-        this.lgj = portalResources;
-        this.lgk = urlValidator;
-        this.lgl = persistence;
-        this.lgm = rateLimitOptions;
-        this.lgn = folderService;
-        this.lgo = writeGate;
+        this.publicClient = publicClient;
+        this.processes = processes;
+        this.scriptRuns = scriptRuns;
+        this.userSettings = userSettings;
+        this.logViewer = logViewer;
+        this.appTokens = appTokens;
+        this.jwtGenerator = jwtGenerator;
+        this.jobService = jobService;
+        this.computerGroups = computerGroups;
+        this.publishedFolders = publishedFolders;
+        this.computers = computers;
+        this.cache = cache;
+        this.authCache = authCache;
+        this.folderFiles = folderFiles;
+        this.features = features;
+        this.vaults = vaults;
+        this.universalConfiguration = universalConfiguration;
+        this.apiDocumentation = apiDocumentation;
+        this.portalPages = portalPages;
+        this.portalWidgets = portalWidgets;
+        this.portalResources = portalResources;
+        this.urlValidator = urlValidator;
+        this.persistence = persistence;
+        this.rateLimitOptions = rateLimitOptions;
+        this.folderService = folderService;
+        this.writeGate = writeGate;
     }
 }
