@@ -10,10 +10,10 @@ namespace PowerShellUniversal.Automation
     [Service(typeof(IJobInvokerServiceGrpc), ServiceLifetime.Transient, true)]
     public class JobInvokerGrpcService : IJobInvokerServiceGrpc
     {
-        IJobInvokerService ss;
+        IJobInvokerService jobInvokerService;
         public JobInvokerGrpcService(IJobInvokerService jobInvokerService)
         {
-            ss = jobInvokerService;
+            this.jobInvokerService = jobInvokerService;
         }
         /// <summary>
         /// Only InvokeScript uses PermissibleResource with a resolver, so its check can depend on
@@ -22,12 +22,12 @@ namespace PowerShellUniversal.Automation
         /// </summary>
         [PermissibleResource("automation.scripts", "execute")]
         [GrpcResourceResolver("ScriptInvocation")]
-        public ValueTask<InvokeScriptResponse> InvokeScript(InvokeScriptRequest request) => ss.InvokeScript(JobInvocationRequestMapper.ToJobContext(request));
+        public ValueTask<InvokeScriptResponse> InvokeScript(InvokeScriptRequest request) => jobInvokerService.InvokeScript(JobInvocationRequestMapper.ToJobContext(request));
         [Permission("automation.scripts", "execute")]
-        public ValueTask<InvokeScriptResponse> RetryJob(RetryJobRequest job) => ss.RetryJob(job);
+        public ValueTask<InvokeScriptResponse> RetryJob(RetryJobRequest job) => jobInvokerService.RetryJob(job);
         [Permission("automation.workflows", "execute")]
-        public ValueTask<InvokeScriptResponse> InvokeWorkflow(InvokeWorkflowRequest request) => ss.InvokeWorkflow(JobInvocationRequestMapper.ToJobContext(request));
+        public ValueTask<InvokeScriptResponse> InvokeWorkflow(InvokeWorkflowRequest request) => jobInvokerService.InvokeWorkflow(JobInvocationRequestMapper.ToJobContext(request));
         [Permission("intelligence.agents", "execute")]
-        public ValueTask<InvokeScriptResponse> InvokeAiPrompt(InvokeAiPromptRequest request) => ss.InvokeAiPrompt(JobInvocationRequestMapper.ToJobContext(request));
+        public ValueTask<InvokeScriptResponse> InvokeAiPrompt(InvokeAiPromptRequest request) => jobInvokerService.InvokeAiPrompt(JobInvocationRequestMapper.ToJobContext(request));
     }
 }
