@@ -20,7 +20,7 @@ namespace UniversalAutomation.Services
         readonly IDatabase _database;
         readonly IPathService _pathService;
         readonly IConfigurationSystemWatcher _systemWatcher;
-        readonly IJobService _dashboardManager;
+        readonly IJobService _jobService;
         readonly INotificationService _notificationService;
 
         public DashboardPageService(IPowerShellSerializer<DashboardPage> serializer, IDatabase database, IPathService pathService, IConfigurationSystemWatcher watcher, IJobService jobService, INotificationService notificationService)
@@ -29,7 +29,7 @@ namespace UniversalAutomation.Services
             _database = database;
             _pathService = pathService;
             _systemWatcher = watcher;
-            _dashboardManager = jobService;
+            _jobService = jobService;
             _notificationService = notificationService;
         }
 
@@ -146,7 +146,7 @@ namespace UniversalAutomation.Services
 
                     if (dashboard.AutoDeploy)
                     {
-                        _dashboardManager.EnqueueLocal<IDashboardManager>(x => x.Refresh(dashboard));
+                        _jobService.EnqueueLocal<IDashboardManager>(x => x.Refresh(dashboard));
                     }
                 }
 
