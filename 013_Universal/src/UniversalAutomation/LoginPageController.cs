@@ -22,14 +22,14 @@ public class LoginPageController : Controller
     private readonly ILicenseService _licenseService;
     private readonly IGitSyncService _gitSyncService;
 
-    public LoginPageController(IDatabase database, Microsoft.Extensions.Logging.ILogger<LoginPageController> logger, IUniversalConfigurationService configurationService, IConfigurationService configurationService1, IIdentityService identityService, ILicenseService licenseService, IGitSyncService gitSyncService)
+    public LoginPageController(IDatabase database, Microsoft.Extensions.Logging.ILogger<LoginPageController> logger, IUniversalConfigurationService universalConfigurationService, IConfigurationService configurationService, IIdentityService identityService, ILicenseService licenseService, IGitSyncService gitSyncService)
     {
         _database = database;
         _logger = logger;
-        _configService = configurationService;
+        _configService = universalConfigurationService;
         _identityService = identityService;
         _licenseService = licenseService;
-        _configurationService = configurationService1;
+        _configurationService = configurationService;
         _gitSyncService = gitSyncService;
     }
 
