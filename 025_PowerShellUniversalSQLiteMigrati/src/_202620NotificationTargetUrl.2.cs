@@ -1,9 +1,0 @@
-using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.EntityFrameworkCore.Migrations;
-
-namespace PowerShellUniversal.SQLite.Migrations
-{
-    public partial class _202620NotificationTargetUrl : Migration
-    {
-    }
-}
