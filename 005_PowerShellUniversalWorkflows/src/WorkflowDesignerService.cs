@@ -715,7 +715,7 @@ public class WorkflowDesignerService
             .GroupBy(connection => connection.Source.Activity!.Id!, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.ToList(), StringComparer.OrdinalIgnoreCase);
 
-        return LoadFlowchartPath(start, connectionsBySource, activitiesById, typeToDescriptor, new HashSet<string>(), (IReadOnlySet<string>)new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+        return LoadFlowchartPath(start, connectionsBySource, activitiesById, typeToDescriptor, new HashSet<string>(), new HashSet<string>(StringComparer.OrdinalIgnoreCase));
     }
 
     private static IActivity? FindImplicitStart(Flowchart flowchart)

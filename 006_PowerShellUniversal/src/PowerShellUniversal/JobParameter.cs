@@ -157,7 +157,7 @@ public class JobParameter : IModel
             if (Value != null)
             {
                 var date = TryConvertFromString<DateTime>(Value);
-                return date == default(DateTime) ? (DateTime?)null : date;
+                return date == default(DateTime) ? null : date;
             }
 
             return null;

@@ -211,29 +211,29 @@ namespace PowerShellUniversal
         /// while the members that call _inner directly still work.
         /// </summary>
         public System.Threading.Tasks.ValueTask<int> CountAsync() =>
-            ((IUaQueryable<T>)_inner).CountAsync();
+            _inner.CountAsync();
 
         public System.Threading.Tasks.ValueTask<int> CountAsync(
             System.Linq.Expressions.Expression<System.Func<T, bool>> predicate) =>
-            ((IUaQueryable<T>)_inner).CountAsync(predicate);
+            _inner.CountAsync(predicate);
 
-        public bool Exists() => ((IUaQueryable<T>)_inner).Exists();
+        public bool Exists() => _inner.Exists();
 
         public bool Exists(
             System.Linq.Expressions.Expression<System.Func<T, bool>> predicate) =>
-            ((IUaQueryable<T>)_inner).Exists(predicate);
+            _inner.Exists(predicate);
 
         /// <summary>
         /// First without a predicate goes through the cast, while the predicate overload calls
         /// _inner directly; both forward to the inner table.
         /// </summary>
-        public T First() => ((IUaQueryable<T>)_inner).First();
+        public T First() => _inner.First();
 
-        public T FirstOrDefault() => ((IUaQueryable<T>)_inner).FirstOrDefault();
+        public T FirstOrDefault() => _inner.FirstOrDefault();
 
         public T FirstOrDefault(
             System.Linq.Expressions.Expression<System.Func<T, bool>> predicate) =>
-            ((IUaQueryable<T>)_inner).FirstOrDefault(predicate);
+            _inner.FirstOrDefault(predicate);
 
         public T[] ToArray() => _inner.ToArray();
 
@@ -257,11 +257,11 @@ namespace PowerShellUniversal
 
         public System.Threading.Tasks.Task<QueryResult<T>> QueryAsync(
             System.Func<System.Linq.IQueryable<T>, System.Threading.Tasks.Task<QueryResult<T>>> process) =>
-            ((IUaQueryable<T>)_inner).QueryAsync(process);
+            _inner.QueryAsync(process);
 
         public System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<T2>> QueryAsync<T2>(
             System.Func<System.Linq.IQueryable<T>, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<T2>>> process) =>
-            ((IUaQueryable<T>)_inner).QueryAsync<T2>(process);
+            _inner.QueryAsync<T2>(process);
 
         /// <summary>
         /// Where and Include hand back the inner table's queryable, not this wrapper, so any write

@@ -103,7 +103,7 @@ namespace PowerShellUniversal
         /// <summary>
         /// This is the only hint in the class with a second argument, here the Vertical layout.
         /// </summary>
-        [SerializerHint("LoginPageLayout", (object)PowerShellUniversal.LoginPageLayout.Vertical)]
+        [SerializerHint("LoginPageLayout", PowerShellUniversal.LoginPageLayout.Vertical)]
         [DataMember(Order=30)]
         public PowerShellUniversal.LoginPageLayout LoginPageLayout {get;set;}
         [SerializerHint("LoginPageBackgroundColor")]
