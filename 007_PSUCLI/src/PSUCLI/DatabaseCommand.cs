@@ -304,7 +304,7 @@ namespace PSUCLI
             // unknown type throws here, before any context exists, so nothing needs disposing.
             PSUDataContext source = options.SourceDatabaseType.ToLower() switch
             {
-                "sql" => PowerShellUniversal.SQL.PsuDbContext.Create(options.SourceConnectionString, (ILogger)null, 200, false),
+                "sql" => PowerShellUniversal.SQL.PsuDbContext.Create(options.SourceConnectionString, null, 200, false),
                 "postgresql" => PowerShellUniversal.PostgreSQL.PsuDbContext.Create(options.SourceConnectionString, null),
                 "sqlite" => new PowerShellUniversal.SQLite.PsuDbContext(options.SourceConnectionString, null),
                 _ => throw new Exception("Source database type not supported. Supported types are SQL, PostgreSQL, and SQLite.")
@@ -319,7 +319,7 @@ namespace PSUCLI
                 // MigrateAsync call below to set up the schema.
                 PSUDataContext target = options.TargetDatabaseType.ToLower() switch
                 {
-                    "sql" => options.CreateDatabase ? PowerShellUniversal.SQL.PsuDbContext.CreateForMigration(options.TargetConnectionString, (ILogger)null, 200, false, null) : PowerShellUniversal.SQL.PsuDbContext.Create(options.TargetConnectionString, (ILogger)null, 200, false),
+                    "sql" => options.CreateDatabase ? PowerShellUniversal.SQL.PsuDbContext.CreateForMigration(options.TargetConnectionString, null, 200, false, null) : PowerShellUniversal.SQL.PsuDbContext.Create(options.TargetConnectionString, null, 200, false),
                     "postgresql" => PowerShellUniversal.PostgreSQL.PsuDbContext.Create(options.TargetConnectionString, null),
                     "sqlite" => new PowerShellUniversal.SQLite.PsuDbContext(options.TargetConnectionString, null),
                     _ => throw new Exception("Target database type not supported. Supported types are SQL, PostgreSQL, and SQLite.")

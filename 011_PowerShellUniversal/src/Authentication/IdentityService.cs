@@ -296,7 +296,7 @@ public class IdentityService : UniversalAutomation.IIdentityService
 
         IntPtr tokenHandler = IntPtr.Zero;
 
-        bool validation = Native.LogonUser(getUserName, domain, password, (int)Native.LogonType.LOGON32_LOGON_NETWORK, (int)Native.LogonProvider.LOGON32_PROVIDER_DEFAULT, ref tokenHandler);
+        bool validation = Native.LogonUser(getUserName, domain, password, Native.LogonType.LOGON32_LOGON_NETWORK, Native.LogonProvider.LOGON32_PROVIDER_DEFAULT, ref tokenHandler);
         if (validation)
         {
             Native.CloseHandle(tokenHandler);

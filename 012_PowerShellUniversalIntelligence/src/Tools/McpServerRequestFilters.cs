@@ -24,9 +24,9 @@ internal static class McpServerRequestFilters
 
             // A matched MCP path with no resolved server lists no tools at all rather than
             // everything.
-            result.Tools = (IList<Tool>)(server is null
+            result.Tools = server is null
                 ? []
-                : result.Tools.Where(x => McpServerRules.AllowsTool(server, x.Name)).ToList());
+                : result.Tools.Where(x => McpServerRules.AllowsTool(server, x.Name)).ToList();
 
             return result;
         };

@@ -244,12 +244,12 @@ namespace Universal.Server.Services
 
         public async ValueTask<List<ChildRunspace>> GetRunspaces()
         {
-            return await ((IChildProcess)this._client).GetRunspaces();
+            return await this._client.GetRunspaces();
         }
 
         public async ValueTask<List<ChildProcessAssembly>> GetAssemblies()
         {
-            return await ((IChildProcess)this._client).GetAssemblies();
+            return await this._client.GetAssemblies();
         }
 
         public void Restart()
@@ -263,7 +263,7 @@ namespace Universal.Server.Services
 
         public async ValueTask ResetRunspacePool()
         {
-            await ((IChildProcess)this._client).ResetRunspacePool();
+            await this._client.ResetRunspacePool();
         }
 
         public async ValueTask<BoolRequest> IsRunspacePoolExhaustedAsync(CancellationToken cancellationToken)
