@@ -27,7 +27,7 @@ namespace PowerShellUniversal
             {
                 // Sequence numbers stay fixed literals so Blazor can diff renders.
                 __builder.OpenComponent<AntDesign.Tag>(0);
-                __builder.AddComponentParameter(1, "Icon", (string)IconType.Outline.Branches);
+                __builder.AddComponentParameter(1, "Icon", IconType.Outline.Branches);
                 __builder.AddAttribute(2, "ChildContent", (RenderFragment)((__builder2) =>
                 {
                     // The branch list is joined into one comma-separated argument, for example

@@ -14,15 +14,15 @@ public class HealthMonitoringChart : ComponentBase
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<global::AntDesign.Card>(0);
-        __builder.AddComponentParameter(1, "Title", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Title));
+        __builder.AddComponentParameter(1, "Title", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Title));
         __builder.AddAttribute(2, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) =>
         {
             if (Points is null)
             {
                 __builder2.OpenComponent<global::AntDesign.Alert>(3);
-                __builder2.AddComponentParameter(4, "Type", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::AntDesign.AlertType?>(global::AntDesign.AlertType.Warning));
-                __builder2.AddComponentParameter(5, "ShowIcon", (object)true);
-                __builder2.AddComponentParameter(6, "Message", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc["MonitoringPermissionRequired"]!));
+                __builder2.AddComponentParameter(4, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::AntDesign.AlertType?>(global::AntDesign.AlertType.Warning));
+                __builder2.AddComponentParameter(5, "ShowIcon", true);
+                __builder2.AddComponentParameter(6, "Message", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc["MonitoringPermissionRequired"]!));
                 __builder2.CloseComponent();
             }
             else
@@ -50,7 +50,7 @@ public class HealthMonitoringChart : ComponentBase
                 {
                     __builder3.OpenComponent<global::AntDesign.Charts.Column>(13);
                     __builder3.AddComponentParameter(14, "Data", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<object>(data));
-                    __builder3.AddComponentParameter(15, "Config", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::AntDesign.Charts.ColumnConfig>(config));
+                    __builder3.AddComponentParameter(15, "Config", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::AntDesign.Charts.ColumnConfig>(config));
                     __builder3.CloseComponent();
                 }));
                 __builder2.CloseComponent();

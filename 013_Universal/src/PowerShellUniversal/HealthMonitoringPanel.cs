@@ -47,21 +47,21 @@ public class HealthMonitoringPanel : ComponentBase, IDisposable
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<AntDesign.Space>(0);
-        __builder.AddComponentParameter(1, "Direction", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<AntDesign.SpaceDirection>(AntDesign.SpaceDirection.Vertical));
-        __builder.AddComponentParameter(2, "Style", (object)"width: 100%");
+        __builder.AddComponentParameter(1, "Direction", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<AntDesign.SpaceDirection>(AntDesign.SpaceDirection.Vertical));
+        __builder.AddComponentParameter(2, "Style", "width: 100%");
         __builder.AddAttribute(3, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
             __builder2.OpenComponent<AntDesign.SpaceItem>(4);
             __builder2.AddAttribute(5, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.OpenComponent<global::PowerShellUniversal.PageToolbarActions>(6);
                 __builder3.AddAttribute(7, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) => {
                     __builder4.OpenComponent<AntDesign.Select<int, int>>(8);
-                    __builder4.AddComponentParameter(9, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(minutes));
-                    __builder4.AddComponentParameter(10, "OnSelectedItemChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<int>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int>(this, ChangeRangeAsync)));
+                    __builder4.AddComponentParameter(9, "Value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(minutes));
+                    __builder4.AddComponentParameter(10, "OnSelectedItemChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<int>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int>(this, ChangeRangeAsync)));
                     // Both the selector and the refresh button are disabled while loading. This
                     // keeps the UI from starting a second refresh over one still in progress.
-                    __builder4.AddComponentParameter(11, "Disabled", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(loading));
-                    __builder4.AddComponentParameter(12, "Style", (object)"min-width: 180px");
-                    __builder4.AddComponentParameter(13, "aria-label", (object)Loc["MonitoringTimeRange"]);
+                    __builder4.AddComponentParameter(11, "Disabled", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(loading));
+                    __builder4.AddComponentParameter(12, "Style", "min-width: 180px");
+                    __builder4.AddComponentParameter(13, "aria-label", Loc["MonitoringTimeRange"]);
                     __builder4.AddAttribute(14, "SelectOptions", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         // The offered ranges in minutes. A range added here is passed straight
                         // through as the window length for the service call.
@@ -73,18 +73,18 @@ public class HealthMonitoringPanel : ComponentBase, IDisposable
                             // options by their order, so the numbers must stay fixed per source
                             // position and not be computed per item.
                             __builder5.OpenComponent<AntDesign.SelectOption<int, int>>(15);
-                            __builder5.AddComponentParameter(16, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(option));
-                            __builder5.AddComponentParameter(17, "Label", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc["MonitoringLastMinutes", option]));
+                            __builder5.AddComponentParameter(16, "Value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(option));
+                            __builder5.AddComponentParameter(17, "Label", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc["MonitoringLastMinutes", option]));
                             __builder5.CloseComponent();
                         }
                     }));
                     __builder4.CloseComponent();
                     __builder4.AddMarkupContent(18, "\r\n            ");
                     __builder4.OpenComponent<AntDesign.Button>(19);
-                    __builder4.AddComponentParameter(20, "Icon", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(AntDesign.IconType.Outline.Reload));
-                    __builder4.AddComponentParameter(21, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, RefreshAsync)));
-                    __builder4.AddComponentParameter(22, "Loading", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(loading));
-                    __builder4.AddComponentParameter(23, "Disabled", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(loading));
+                    __builder4.AddComponentParameter(20, "Icon", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(AntDesign.IconType.Outline.Reload));
+                    __builder4.AddComponentParameter(21, "OnClick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, RefreshAsync)));
+                    __builder4.AddComponentParameter(22, "Loading", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(loading));
+                    __builder4.AddComponentParameter(23, "Disabled", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(loading));
                     __builder4.AddAttribute(24, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                         __builder5.AddContent(25, Loc["Refresh"]);
                     }));
@@ -97,9 +97,9 @@ public class HealthMonitoringPanel : ComponentBase, IDisposable
             __builder2.OpenComponent<AntDesign.SpaceItem>(27);
             __builder2.AddAttribute(28, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                 __builder3.OpenComponent<AntDesign.Alert>(29);
-                __builder3.AddComponentParameter(30, "Type", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<AntDesign.AlertType?>(AntDesign.AlertType.Info));
-                __builder3.AddComponentParameter(31, "ShowIcon", (object)true);
-                __builder3.AddComponentParameter(32, "Message", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc["MonitoringDataCoverage"]));
+                __builder3.AddComponentParameter(30, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<AntDesign.AlertType?>(AntDesign.AlertType.Info));
+                __builder3.AddComponentParameter(31, "ShowIcon", true);
+                __builder3.AddComponentParameter(32, "Message", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc["MonitoringDataCoverage"]));
                 __builder3.CloseComponent();
             }));
             __builder2.CloseComponent();
@@ -119,11 +119,11 @@ public class HealthMonitoringPanel : ComponentBase, IDisposable
                     __builder2.OpenComponent<AntDesign.SpaceItem>(36);
                     __builder2.AddAttribute(37, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.OpenComponent<AntDesign.Alert>(38);
-                        __builder3.AddComponentParameter(39, "Type", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<AntDesign.AlertType?>(AntDesign.AlertType.Error));
-                        __builder3.AddComponentParameter(40, "ShowIcon", (object)true);
+                        __builder3.AddComponentParameter(39, "Type", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<AntDesign.AlertType?>(AntDesign.AlertType.Error));
+                        __builder3.AddComponentParameter(40, "ShowIcon", true);
                         // errorKey is only ever set to known resource keys in RefreshAsync, so the
                         // lookup resolves to a localized message.
-                        __builder3.AddComponentParameter(41, "Message", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc[errorKey]));
+                        __builder3.AddComponentParameter(41, "Message", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc[errorKey]));
                         __builder3.CloseComponent();
                     }));
                     __builder2.CloseComponent();
@@ -138,11 +138,11 @@ public class HealthMonitoringPanel : ComponentBase, IDisposable
                             __builder3.AddContent(45, Loc["MonitoringWindow"]);
                             __builder3.AddContent(46, " ");
                             __builder3.OpenComponent<LocalTime>(47);
-                            __builder3.AddComponentParameter(48, "DateTime", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DateTime?>(snapshot.StartUtc));
+                            __builder3.AddComponentParameter(48, "DateTime", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DateTime?>(snapshot.StartUtc));
                             __builder3.CloseComponent();
                             __builder3.AddContent(49, " - ");
                             __builder3.OpenComponent<LocalTime>(50);
-                            __builder3.AddComponentParameter(51, "DateTime", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DateTime?>(snapshot.EndUtc));
+                            __builder3.AddComponentParameter(51, "DateTime", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DateTime?>(snapshot.EndUtc));
                             __builder3.CloseComponent();
                             __builder3.CloseElement();
                             // LastUpdatedUtc is nullable. The "last persisted" line is left out
@@ -153,7 +153,7 @@ public class HealthMonitoringPanel : ComponentBase, IDisposable
                                 __builder3.AddContent(53, Loc["MonitoringLastPersisted"]);
                                 __builder3.AddContent(54, " ");
                                 __builder3.OpenComponent<LocalTime>(55);
-                                __builder3.AddComponentParameter(56, "DateTime", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DateTime?>(lastUpdatedUtc));
+                                __builder3.AddComponentParameter(56, "DateTime", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<DateTime?>(lastUpdatedUtc));
                                 __builder3.CloseComponent();
                                 __builder3.CloseElement();
                             }
@@ -163,8 +163,8 @@ public class HealthMonitoringPanel : ComponentBase, IDisposable
                         __builder2.OpenComponent<AntDesign.SpaceItem>(58);
                         __builder2.AddAttribute(59, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                             __builder3.OpenComponent<global::PowerShellUniversal.HealthMonitoringChart>(60);
-                            __builder3.AddComponentParameter(61, "Title", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc["MonitoringApiRequests"]));
-                            __builder3.AddComponentParameter(62, "Points", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<HealthMonitoringPoint>>(snapshot.ApiRequests));
+                            __builder3.AddComponentParameter(61, "Title", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc["MonitoringApiRequests"]));
+                            __builder3.AddComponentParameter(62, "Points", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<HealthMonitoringPoint>>(snapshot.ApiRequests));
                             __builder3.CloseComponent();
                         }));
                         __builder2.CloseComponent();
@@ -172,8 +172,8 @@ public class HealthMonitoringPanel : ComponentBase, IDisposable
                         __builder2.OpenComponent<AntDesign.SpaceItem>(64);
                         __builder2.AddAttribute(65, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                             __builder3.OpenComponent<global::PowerShellUniversal.HealthMonitoringChart>(66);
-                            __builder3.AddComponentParameter(67, "Title", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc["MonitoringSessionStarts"]));
-                            __builder3.AddComponentParameter(68, "Points", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<HealthMonitoringPoint>>(snapshot.SessionStarts));
+                            __builder3.AddComponentParameter(67, "Title", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc["MonitoringSessionStarts"]));
+                            __builder3.AddComponentParameter(68, "Points", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<HealthMonitoringPoint>>(snapshot.SessionStarts));
                             __builder3.CloseComponent();
                         }));
                         __builder2.CloseComponent();
@@ -181,8 +181,8 @@ public class HealthMonitoringPanel : ComponentBase, IDisposable
                         __builder2.OpenComponent<AntDesign.SpaceItem>(70);
                         __builder2.AddAttribute(71, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                             __builder3.OpenComponent<global::PowerShellUniversal.HealthMonitoringChart>(72);
-                            __builder3.AddComponentParameter(73, "Title", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc["MonitoringAppEvents"]));
-                            __builder3.AddComponentParameter(74, "Points", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<HealthMonitoringPoint>>(snapshot.AppEvents));
+                            __builder3.AddComponentParameter(73, "Title", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Loc["MonitoringAppEvents"]));
+                            __builder3.AddComponentParameter(74, "Points", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<HealthMonitoringPoint>>(snapshot.AppEvents));
                             __builder3.CloseComponent();
                         }));
                         __builder2.CloseComponent();

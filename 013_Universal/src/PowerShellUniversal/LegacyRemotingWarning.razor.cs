@@ -24,7 +24,7 @@ public class LegacyRemotingWarning : ComponentBase
             __builder.AddComponentParameter(4, "Type", (AlertType?)AlertType.Warning);
             __builder.AddComponentParameter(5, "ShowIcon", (bool?)true);
             __builder.AddComponentParameter(6, "Message", (string)Loc[EventHubs ? "EventHubsDeprecated" : "PsuAgentsDeprecated"]);
-            __builder.AddComponentParameter(7, "Style", (object)"margin-bottom: 16px;");
+            __builder.AddComponentParameter(7, "Style", "margin-bottom: 16px;");
             __builder.AddAttribute(8, "ChildContent", (RenderFragment)(__builder2 =>
             {
                 __builder2.OpenElement(9, "Description");
@@ -48,11 +48,11 @@ public class LegacyRemotingWarning : ComponentBase
                     __builder2.AddAttribute(19, "style", "margin-top: 8px;");
                     __builder2.OpenComponent<Button>(20);
                     __builder2.AddComponentParameter(21, "Type", (ButtonType?)ButtonType.Link);
-                    __builder2.AddComponentParameter(22, "Style", (object)"padding: 0;");
+                    __builder2.AddComponentParameter(22, "Style", "padding: 0;");
                     // Loading reflects _dismissing, which gives visual feedback while DismissAsync
                     // awaits the save and reload.
-                    __builder2.AddComponentParameter(23, "Loading", (bool)_dismissing);
-                    __builder2.AddComponentParameter(24, "OnClick", (EventCallback<MouseEventArgs>)EventCallback.Factory.Create<MouseEventArgs>(this, DismissAsync));
+                    __builder2.AddComponentParameter(23, "Loading", _dismissing);
+                    __builder2.AddComponentParameter(24, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, DismissAsync));
                     __builder2.AddAttribute(25, "ChildContent", (RenderFragment)(__builder3 =>
                     {
                         __builder3.AddContent(26, (string)Loc["DontShowAgain"]);

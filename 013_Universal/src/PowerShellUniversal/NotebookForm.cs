@@ -97,7 +97,7 @@ namespace PowerShellUniversal
             {
                 content.OpenComponent<ResourceMultiSelect<Tag>>(0);
                 content.AddComponentParameter(1, "ValueName", "Name");
-                content.AddComponentParameter(2, "Value", (IEnumerable<string>)context.Tags);
+                content.AddComponentParameter(2, "Value", context.Tags);
                 // The selected tags are copied into a list; a null selection leaves Tags null
                 // rather than empty.
                 content.AddComponentParameter(3, "ValueChanged", EventCallback.Factory.Create<IEnumerable<string>>(this, value => context.Tags = value?.ToList()));

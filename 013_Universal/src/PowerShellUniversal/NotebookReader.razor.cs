@@ -267,8 +267,8 @@ namespace PowerShellUniversal
                     form.AddComponentParameter(104, "ParameterSet", _parameterSet);
                     form.AddComponentParameter(105, "OnParameterSetChanged", EventCallback.Factory.Create<string>(this, ChangeParameterSetAsync));
                     form.AddComponentParameter(106, "StaticParametersOnly", true);
-                    form.AddComponentParameter(107, "DeferredDefaults", (ISet<string>)_deferredDefaults);
-                    form.AddComponentParameter(108, "UseScriptDefaults", (ISet<string>)_useScriptDefaults);
+                    form.AddComponentParameter(107, "DeferredDefaults", _deferredDefaults);
+                    form.AddComponentParameter(108, "UseScriptDefaults", _useScriptDefaults);
                     form.CloseComponent();
                     form.AddMarkupContent(109, "\r\n                ");
                     form.OpenComponent<FormItem>(110);

@@ -76,7 +76,7 @@ namespace PowerShellUniversal
             {
                 content.OpenComponent<UniversalTable<Notebook>>(17);
                 content.AddComponentParameter(18, "HideSearch", true);
-                content.AddComponentParameter(19, "ScrollY", (string?)null);
+                content.AddComponentParameter(19, "ScrollY", null);
                 // Rows are keyed by the numeric id, so two notebooks with the same name stay
                 // distinct rows.
                 content.AddComponentParameter(20, "RowKey", new Func<Notebook, object>(item => item.Id));

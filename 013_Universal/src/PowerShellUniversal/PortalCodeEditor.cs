@@ -80,8 +80,8 @@ public class PortalCodeEditor<TItem> : ComponentBase where TItem : IModel
         // The list crumb links back through ListHref; the current page crumb has no link.
         IReadOnlyList<PageCrumb> breadcrumb = new PageCrumb[]
         {
-            new PageCrumb(ListTitle, ListHref, (IReadOnlyList<PageTab>?)null),
-            new PageCrumb(Title, null, (IReadOnlyList<PageTab>?)null)
+            new PageCrumb(ListTitle, ListHref, null),
+            new PageCrumb(Title, null, null)
         };
 
         RenderFragment<TItem> titleSettings = context => settingsBuilder =>

@@ -34,7 +34,7 @@ namespace PowerShellUniversal
         {
             builder.OpenComponent<Select<string, Variable>>(0);
             builder.AddComponentParameter(1, "ValueName", "Name");
-            builder.AddComponentParameter(2, "DataSource", (IEnumerable<Variable>)_options);
+            builder.AddComponentParameter(2, "DataSource", _options);
             builder.AddComponentParameter(3, "AllowClear", true);
             // The bound value is the secret's Name (per ValueName), not the Variable itself.
             builder.AddComponentParameter(4, "Value", CurrentValue);

@@ -58,7 +58,7 @@ namespace Universal.Server.Pages.Intelligence
             builder.AddComponentParameter(4, "Icon", "link");
             builder.AddComponentParameter(5, "Resource", "intelligence.mcpservers");
             builder.AddComponentParameter(6, "DocumentationUrl", "intelligence/ai-tools");
-            builder.AddComponentParameter(7, "Tabs", (IReadOnlyList<PageTab>)_tabs);
+            builder.AddComponentParameter(7, "Tabs", _tabs);
             builder.AddAttribute(8, "Toolbar", (RenderFragment)(toolbar =>
             {
                 toolbar.OpenComponent<PageToolbarSearch>(9);
@@ -129,7 +129,7 @@ namespace Universal.Server.Pages.Intelligence
                         cell.AddComponentParameter(46, "Policy", PermissionPolicy.GetPolicyName("intelligence.mcpservers", "update"));
                         cell.AddComponentParameter(47, "Title", Loc["EditProperties"].Value);
                         cell.AddComponentParameter(48, "OnClick", EventCallback.Factory.Create(this, () => OpenEditForm(server)));
-                        cell.AddComponentParameter(49, "Item", (IModel)server);
+                        cell.AddComponentParameter(49, "Item", server);
                         cell.CloseComponent();
 
                         cell.OpenComponent<RowActionButton>(51);
@@ -138,7 +138,7 @@ namespace Universal.Server.Pages.Intelligence
                         cell.AddComponentParameter(54, "Danger", true);
                         cell.AddComponentParameter(55, "Title", Loc["Delete"].Value);
                         cell.AddComponentParameter(56, "OnClick", EventCallback.Factory.Create(this, () => Delete(server)));
-                        cell.AddComponentParameter(57, "Item", (IModel)server);
+                        cell.AddComponentParameter(57, "Item", server);
                         cell.CloseComponent();
 
                         cell.CloseElement();
@@ -430,7 +430,7 @@ namespace Universal.Server.Pages.Intelligence
             // longer apply, or miss new ones.
             _catalog = Catalog.GetTools();
 
-            var servers = (IEnumerable<McpServer>)Database.Get<McpServer>();
+            var servers = Database.Get<McpServer>();
 
             // Rules with Direction None are skipped. Each remaining rule re-sorts the whole
             // sequence. Enumerable.OrderBy is stable, so the order from an earlier rule decides

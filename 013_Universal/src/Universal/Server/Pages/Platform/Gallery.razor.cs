@@ -28,9 +28,9 @@ namespace Universal.Server.Pages.Platform
             // failing.
             __builder.AddComponentParameter(1, "Title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Loc)["Gallery"]);
             __builder.AddComponentParameter(2, "Description", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Loc)["LibraryDescription"]);
-            __builder.AddComponentParameter(3, "Icon", (string)AntDesign.IconType.Outline.Appstore);
-            __builder.AddComponentParameter(4, "Resource", (string)"platform.gallery");
-            __builder.AddComponentParameter(5, "DocumentationUrl", (string?)"platform/library");
+            __builder.AddComponentParameter(3, "Icon", AntDesign.IconType.Outline.Appstore);
+            __builder.AddComponentParameter(4, "Resource", "platform.gallery");
+            __builder.AddComponentParameter(5, "DocumentationUrl", "platform/library");
             // Passed as ChildContent, the gallery renders inside the header component.
             __builder.AddAttribute(6, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
             {

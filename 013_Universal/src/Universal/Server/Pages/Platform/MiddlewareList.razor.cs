@@ -80,7 +80,7 @@ namespace Universal.Server.Pages.Platform;
                     // The blank template stops the table from showing its own "No Data" text, for
                     // example while _items is null.
                     content.AddComponentParameter(21, "EmptyTemplate", _blankEmpty);
-                    content.AddComponentParameter(22, "DataSource", (IEnumerable<PowerShellMiddleware>)_items);
+                    content.AddComponentParameter(22, "DataSource", _items);
                     content.AddComponentParameter(23, "RowKey", new Func<PowerShellMiddleware, object>(x => x.Id));
                     content.AddComponentParameter(24, "Loading", _loading);
                     content.AddComponentParameter(25, "Resizable", true);
@@ -104,7 +104,7 @@ namespace Universal.Server.Pages.Platform;
                             // The edit button's policy is built from the row item itself, so
                             // permission can differ per entry. The delete button below uses the
                             // fixed "delete" action instead.
-                            cell.AddComponentParameter(37, "Policy", PermissionPolicy.GetPolicyName("platform.middleware", (IModel)context));
+                            cell.AddComponentParameter(37, "Policy", PermissionPolicy.GetPolicyName("platform.middleware", context));
                             cell.AddComponentParameter(38, "Title", Loc["EditProperties"].Value);
                             cell.AddComponentParameter(39, "OnClick", EventCallback.Factory.Create(this, () => OpenEditForm(context)));
                             cell.CloseComponent();
@@ -117,7 +117,7 @@ namespace Universal.Server.Pages.Platform;
                             cell.AddComponentParameter(44, "Danger", true);
                             cell.AddComponentParameter(45, "Title", Loc["Delete"].Value);
                             cell.AddComponentParameter(46, "OnClick", EventCallback.Factory.Create(this, () => Delete(context)));
-                            cell.AddComponentParameter(47, "Item", (IModel)context);
+                            cell.AddComponentParameter(47, "Item", context);
                             cell.CloseComponent();
 
                             cell.CloseElement();
