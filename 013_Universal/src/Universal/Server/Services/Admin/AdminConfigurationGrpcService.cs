@@ -232,7 +232,7 @@ internal sealed class AdminConfigurationGrpcService(
         var response = new ListVariablesResponse();
         // Import candidates are always shown as redacted secrets, with no value or array items,
         // even if mapping read them.
-        foreach (var item in await ((IPublicSecretManagerService)secrets).ImportSecrets())
+        foreach (var item in await secrets.ImportSecrets())
         {
             context.CancellationToken.ThrowIfCancellationRequested();
             var variable = await MapAsync(item, context);
@@ -250,7 +250,7 @@ internal sealed class AdminConfigurationGrpcService(
     {
         await RequireAsync("create", context);
         if (!await CanEditAsync()) throw ReadOnly();
-        var source = (await ((IPublicSecretManagerService)secrets).ImportSecrets()).FirstOrDefault(item => item.Name == request.Name && item.Vault == request.Vault) ?? throw AdminGrpc.NotFound("Secret");
+        var source = (await secrets.ImportSecrets()).FirstOrDefault(item => item.Name == request.Name && item.Vault == request.Vault) ?? throw AdminGrpc.NotFound("Secret");
         var existing = await variables.GetAll();
         // The name clash check ignores case, matching the rule used when saving.
         if (existing.Any(item => string.Equals(item.Name, source.Name, StringComparison.OrdinalIgnoreCase))) throw AdminGrpc.Invalid("SecretAlreadyExists");

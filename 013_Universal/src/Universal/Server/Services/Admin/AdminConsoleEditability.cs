@@ -47,7 +47,7 @@ internal static class AdminConsoleEditability
         // Git sync that fires on all events always blocks editing; in read-write mode, editing
         // additionally requires the sync service to report an active edit session.
         return settings?.SyncBehavior != GitSyncBehavior.OneWay &&
-               (settings?.Mode != GitMode.Manual || (bool)((IPublicGitSyncService)gitSync).IsEditing());
+               (settings?.Mode != GitMode.Manual || (bool)gitSync.IsEditing());
     }
 
 }

@@ -301,7 +301,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
         var page = _database is null ? values.Take(maximum).ToArray()
             : values.Take(maximum).OrderBy(record => record.Timestamp).ThenBy(record => record.Id).ToArray();
         for (int i = 0; i < page.Length; i++)
-            response.Records.Add(Map(page[i], _database is null ? (ulong)request.AfterSequence + (ulong)i + 1 : (ulong)page[i].Id));
+            response.Records.Add(Map(page[i], _database is null ? request.AfterSequence + (ulong)i + 1 : (ulong)page[i].Id));
         // NextSequence is what the caller sends back as AfterSequence. An empty page repeats the
         // old value, so polling a running job resumes at the same point.
         response.NextSequence = _database is null ? request.AfterSequence + (ulong)page.Length

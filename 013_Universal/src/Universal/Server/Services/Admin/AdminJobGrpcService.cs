@@ -246,7 +246,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
           Name = parameter.Name,
           Type = parameter.Type,
           Value = parameter.IsVariable
-            ? System.Management.Automation.PSSerializer.Serialize((object?)(parameter.Variable?.Name ?? parameter.StringValue))
+            ? System.Management.Automation.PSSerializer.Serialize(parameter.Variable?.Name ?? parameter.StringValue)
             : parameter.Value,
           Variable = parameter.IsVariable
         }).ToList()

@@ -47,7 +47,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 		// A deep copy, so edits to the result never change the source instances or their
 		// properties; null lists become empty ones.
 		return (instances ?? new List<PortalComponentInstance>()).Select(
-			(Func<PortalComponentInstance, PortalComponentInstance>)((PortalComponentInstance instance) => new PortalComponentInstance
+			(PortalComponentInstance instance) => new PortalComponentInstance
 			{
 				Name = instance.Name,
 				Width = instance.Width,
@@ -56,7 +56,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 				Column = instance.Column,
 				Offset = instance.Offset,
 				ModulePath = instance.ModulePath,
-				Properties = ((IList<PortalComponentProperty>)(from property in instance.Properties ?? new List<PortalComponentProperty>()
+				Properties = (from property in instance.Properties ?? new List<PortalComponentProperty>()
 				select new PortalComponentProperty
 				{
 					Name = property.Name,
@@ -65,8 +65,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
 					Value = property.Value,
 					DefaultValue = property.DefaultValue,
 					Required = property.Required
-				}).ToList())
-			})).ToList();
+				}).ToList()
+			}).ToList();
 	}
 
 	private static void ValidatePortalChoices(IEnumerable<string> selected, IEnumerable<string> choices)

@@ -114,7 +114,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     {
         // This check is tied to the permission-creation right, not to the kind of item being
         // changed.
-        bool flag = await this.lfi.IsAuthorized(context.GetHttpContext().User, "security.permissions/create", (object) null);
+        bool flag = await this.lfi.IsAuthorized(context.GetHttpContext().User, "security.permissions/create", null);
         if (!flag)
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
     }
@@ -161,16 +161,16 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
     private static PowerShellUniversal.RateLimitRule CopyRateLimit(PowerShellUniversal.RateLimitRule? rule)
     {
         long id = rule?.Id ?? 0L;
-        string str1 = rule != null ? rule.Name : (string) null;
-        string str2 = rule != null ? rule.Endpoint : (string) null;
+        string str1 = rule != null ? rule.Name : null;
+        string str2 = rule != null ? rule.Endpoint : null;
         TimeSpan? nullable = rule != null ? new TimeSpan?(rule.Period) : new TimeSpan?();
         TimeSpan timeSpan = nullable ?? TimeSpan.FromMinutes(1.0);
         int num = rule != null ? rule.Limit : 0;
         bool readOnly = rule != null && rule.ReadOnly;
-        string str3 = rule != null ? rule.Module : (string) null;
-        string str4 = rule != null ? rule.SourceModule : (string) null;
-        string str5 = rule != null ? rule.SourceModuleBase : (string) null;
-        string str6 = rule != null ? rule.Command : (string) null;
+        string str3 = rule != null ? rule.Module : null;
+        string str4 = rule != null ? rule.SourceModule : null;
+        string str5 = rule != null ? rule.SourceModuleBase : null;
+        string str6 = rule != null ? rule.Command : null;
         return new PowerShellUniversal.RateLimitRule()
         {
             Id = id,
@@ -204,8 +204,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         // Blank or whitespace-only role names are dropped, and a null role list maps to no roles.
         RepeatedField<string> repeatedField = apiDocumentationSettings.Roles;
         IList<string> source = document.Role ?? new List<string>();
-        Func<string, bool> predicate = (Func<string, bool>) (role => !string.IsNullOrWhiteSpace(role));
-        IEnumerable<string> collection = ((IEnumerable<string>) source).Where<string>(predicate);
+        Func<string, bool> predicate = role => !string.IsNullOrWhiteSpace(role);
+        IEnumerable<string> collection = source.Where<string>(predicate);
         repeatedField.Add(collection);
         return apiDocumentationSettings;
     }
@@ -265,7 +265,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
             throw AdminGrpc.Invalid("RequiredFields");
         // Ordinal and set-based, so a role named twice or reached both directly and as a child is
         // passed to the generator only once.
-        HashSet<string> roleNames = new HashSet<string>((IEqualityComparer<string>) StringComparer.Ordinal);
+        HashSet<string> roleNames = new HashSet<string>(StringComparer.Ordinal);
         foreach (string name in (IEnumerable<string>) request.Roles)
         {
             Role role;
@@ -296,7 +296,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             Name = request.Identity,
             System = request.SystemIdentity
-        }, (IEnumerable<string>) roleNames, this.lfd.Current?.Roles))
+        }, roleNames, this.lfd.Current?.Roles))
             throw new RpcException(new Status(StatusCode.PermissionDenied, "PermissionDenied"));
         if (identity1 == null)
         {
@@ -308,12 +308,12 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                 Name = request.Identity,
                 System = true
             });
-            this.lfw.TriggerEvent(EventType.NewUserLogin, (object) identity1, "User", false);
+            this.lfw.TriggerEvent(EventType.NewUserLogin, identity1, "User", false);
         }
         // This is the last cancellation point before the token is generated and stored. An
         // identity inserted above stays in place if the call is cancelled here.
         context.CancellationToken.ThrowIfCancellationRequested();
-        AppToken generated = this.lfv.Generate(identity1, roleNames.ToArray<string>(), DateTime.UtcNow.AddDays((double) request.ExpirationDays));
+        AppToken generated = this.lfv.Generate(identity1, roleNames.ToArray<string>(), DateTime.UtcNow.AddDays(request.ExpirationDays));
         generated.Identity = identity1;
         generated.Description = request.Description;
         AppToken appToken = generated;
@@ -355,7 +355,7 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         {
             cancellationToken.ThrowIfCancellationRequested();
             RepeatedField<ManagementItem> items2 = result.Items;
-            ManagementItem item = await this.MapAsync(appToken, ManagementKind.AppTokens, context, capabilities, getCopyAuthorization, (int?) null);
+            ManagementItem item = await this.MapAsync(appToken, ManagementKind.AppTokens, context, capabilities, getCopyAuthorization, null);
             items2.Add(item);
         }
         return result;
@@ -373,16 +373,16 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
         // With enhanced app token security on, no token can be copied by anyone, including
         // administrators.
         if (this.lew.GetTable<Settings>().Get().First<Settings>().EnhancedAppTokenSecurity)
-            return (Func<AppToken, bool>) (_ => false);
+            return _ => false;
         ClaimsPrincipal user = context.GetHttpContext().User;
         // Administrators may copy any token that is not revoked and still has its token value.
         if (user.IsInRole("Administrator"))
-            return (Func<AppToken, bool>) (token => !token.Revoked && token.Token != null);
+            return token => !token.Revoked && token.Token != null;
         // The caller identity is resolved once here and captured, so the returned predicate does
         // no further lookups per token.
         Identity identity = await this.lfc.GetIdentityAsync();
         Identity caller = identity;
-        return (Func<AppToken, bool>) (token =>
+        return token =>
         {
             // A caller without a resolvable identity can copy nothing.
             if (token.Revoked || token.Token == null || caller == null)
@@ -395,8 +395,8 @@ internal sealed partial class AdminManagementGrpcService : ManagementService.Man
                 return false;
             string[] collection = token.Role?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) ?? Array.Empty<string>();
             Func<string, bool> predicate = new Func<string, bool>(user.IsInRole);
-            return Enumerable.All<string>((IEnumerable<string>) collection, predicate);
-        });
+            return Enumerable.All<string>(collection, predicate);
+        };
     }
 
     public AdminManagementGrpcService(PowerShellUniversal.IDatabase database, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.ExecutionEnvironment> environments, PowerShellUniversal.Platform.IModelService<Tag> tags, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Trigger> triggers, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Role> roles, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Script> scripts, UniversalAutomation.IIdentityService identities, PowerShellUniversal.IIntegratedRequestContextAccessor integratedRequestContextAccessor, IEnvironmentService environmentService, UniversalAutomation.IPowerShellResolver resolver, PowerShellUniversal.IMultiPwshService multiPwsh, UniversalAutomation.ISecretManagerService secrets, PowerShellUniversal.Services.IPermissionHandler permissions, PowerShellUniversal.IConfigurationService configuration, PowerShellUniversal.IFileService fileService, UniversalAutomation.IGitSyncService gitSync, PowerShellUniversal.IGitSettingsService gitSettings, PowerShellUniversal.INodeNameService nodeName, UniversalAutomation.Common.Interfaces.ILicenseService license, PowerShellUniversal.IPublicClient publicClient, UniversalAutomation.IJobProcessManager processes, AdminJobGrpcService scriptRuns, PowerShellUniversal.IUserSettingsService userSettings, PowerShellUniversal.ILogViewerService logViewer, UniversalAutomation.Common.Interfaces.IAppTokenService appTokens, UniversalAutomation.Common.Interfaces.IJwtGenerator jwtGenerator, UniversalAutomation.IJobService jobService, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.ComputerGroup> computerGroups, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.PublishedFolder> publishedFolders, PowerShellUniversal.IComputerService computers, PowerShellUniversal.Platform.ICacheService cache, PowerShellUniversal.IIntegratedAuthCache authCache, IPublishedFolderService folderFiles, PowerShellUniversal.IFeaturesService features, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.Vault> vaults, UniversalAutomation.IUniversalConfigurationService universalConfiguration, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.EndpointDocumentation> apiDocumentation, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.PortalPage> portalPages, PowerShellUniversal.Platform.IModelService<PowerShellUniversal.PortalComponent> portalWidgets, PowerShellUniversal.IPortalResourceService portalResources, PowerShellUniversal.IUrlValidator urlValidator, PowerShellUniversal.Interfaces.IConfigurationPersistencePolicy persistence, AspNetCoreRateLimit.IRateLimitOptions rateLimitOptions, PowerShellUniversal.IFolderService folderService, AdminManagementWriteGate writeGate)
