@@ -22,7 +22,7 @@ public class PublishedFoldersConfigurationScript(
     public override IEnumerable<PublishedFolder> GetExistingItems()
     {
         // Materializes the stored folders into an array so the query runs immediately.
-        return ((IUaQueryable<PublishedFolder>)Database.PublishedFolders).ToArray();
+        return Database.PublishedFolders.ToArray();
     }
 
     /// <summary>

@@ -1310,7 +1310,7 @@ namespace PowerShellUniversal.Extensibility
 					// The filtered query is wrapped in a MemoryTable while the context is still
 					// open. It is disposed when this method returns, so the caller gets nothing
 					// usable if MemoryTable enumerates lazily.
-					result = new MemoryTable<T>((IEnumerable<T>)EFTable<TContext, T>.Queryable(dbContext).Where(predicate));
+					result = new MemoryTable<T>(EFTable<TContext, T>.Queryable(dbContext).Where(predicate));
 				}
 			}
 			return result;
@@ -1427,7 +1427,7 @@ namespace PowerShellUniversal.Extensibility
 				IEFContextFactory contextFactory = scope.ServiceProvider.GetRequiredService<IEFContextFactory>();
 				using (PSUDataContext dbContext = contextFactory.GetContext<TContext>(this._local, this._exclusive))
 				{
-					result = new MemoryTable<T>((IEnumerable<T>)EntityFrameworkQueryableExtensions.Include<T, TK>(EFTable<TContext, T>.Queryable(dbContext), dbref));
+					result = new MemoryTable<T>(EntityFrameworkQueryableExtensions.Include<T, TK>(EFTable<TContext, T>.Queryable(dbContext), dbref));
 				}
 			}
 			return result;

@@ -17,7 +17,7 @@ namespace PowerShellUniversal.Extensibility.Persistence.Extensions
             Folder selectedFolder, bool folderView, bool showTests, Tag[] selectedTags,
             IEnumerable<string> permissions, IReadOnlySet<string>? contentMatches = null)
         {
-            var result = await ((IUaQueryable<Script>)table).QueryAsync(async m =>
+            var result = await table.QueryAsync(async m =>
             {
                 // Yield to ensure true async execution. QueryAsync is async by contract
                 // and callers may await it expecting asynchronous behavior.
