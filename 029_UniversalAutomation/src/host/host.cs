@@ -118,7 +118,7 @@ namespace host
                     // is written with no buffering.
                     _inner ??= new LoggerConfiguration()
                         .MinimumLevel.Verbose()
-                        .WriteTo.File(_path, LogEventLevel.Verbose, "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", null, (long?)1073741824, null, false, false, null, RollingInterval.Infinite, false, 31)
+                        .WriteTo.File(_path, LogEventLevel.Verbose, "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", null, 1073741824, null, false, false, null, RollingInterval.Infinite, false, 31)
                         .CreateLogger();
                 }
             }

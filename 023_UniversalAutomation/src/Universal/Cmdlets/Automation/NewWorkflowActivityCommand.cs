@@ -240,7 +240,7 @@ namespace Universal.Cmdlets.Automation
             }
 
             // Everything left after filtering KnownParameters is a dynamic activity parameter.
-            foreach (var pair in (Dictionary<string, object>)MyInvocation.BoundParameters)
+            foreach (var pair in MyInvocation.BoundParameters)
             {
                 if (KnownParameters.Contains(pair.Key, System.StringComparer.OrdinalIgnoreCase))
                 {

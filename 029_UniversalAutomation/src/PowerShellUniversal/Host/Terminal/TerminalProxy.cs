@@ -38,7 +38,7 @@ namespace PowerShellUniversal.Host.Terminal
             _invocationLock = new SemaphoreSlim(1, 1);
             // The execution context is built with no job agent and no agent factory, so scripts in
             // the terminal only see the client.
-            _privateData = PSObject.AsPSObject(new PSUExecutionContext(universalClient, (IJobAgent)null, (Func<IJobAgent>)null));
+            _privateData = PSObject.AsPSObject(new PSUExecutionContext(universalClient, null, null));
             InstanceId = Guid.NewGuid();
         }
 
