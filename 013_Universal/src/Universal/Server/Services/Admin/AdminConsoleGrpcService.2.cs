@@ -28,8 +28,8 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         {
             Limits = new TransportLimits
             {
-                MaximumPageSize = 200,
-                MaximumMessageBytes = 4 * 1024 * 1024,
+                MaximumPageSize = AdminGrpc.MaximumPageSize,
+                MaximumMessageBytes = AdminGrpc.MaximumMessageBytes,
                 MaximumUploadBytes = 0,
                 StreamRetentionSeconds = 0
             }
@@ -65,7 +65,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         var result = new EffectivePermissions();
         // At most 200 resources are evaluated per call, which matches MaximumPageSize; any further
         // entries are dropped without an error.
-        foreach (var resource in request.Resources.Take(200))
+        foreach (var resource in request.Resources.Take(AdminGrpc.MaximumPageSize))
         {
             var resourceType = resource.Name;
             // Unknown resource types are skipped and produce no entry at all, so the response can

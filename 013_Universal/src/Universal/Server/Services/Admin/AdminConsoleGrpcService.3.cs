@@ -595,7 +595,7 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         // Page must be at least 1, PageSize from 1 to 200, Level (when given) from 0 to 2, and
         // Sort empty or one of the four notification property names.
         if (request.Page < 1 ||
-            request.PageSize is < 1 or > 200 ||
+            request.PageSize is < 1 or > AdminGrpc.MaximumPageSize ||
             (request.HasLevel && request.Level is < 0 or > 2) ||
             request.Sort is not ("" or nameof(Notification.Level) or nameof(Notification.Title) or nameof(Notification.Description) or nameof(Notification.CreatedTime)))
         {

@@ -108,7 +108,7 @@ namespace Universal.Server.Services.Admin
             var identity = await GetEditorIdentityAsync(context);
             // Page size defaults to 20 when zero or negative and is capped at 200; page numbers
             // below 1 are treated as page 1.
-            var size = request.PageSize <= 0 ? 20 : Math.Min(request.PageSize, 200);
+            var size = request.PageSize <= 0 ? 20 : Math.Min(request.PageSize, AdminGrpc.MaximumPageSize);
             var page = Math.Max(1, request.Page);
             // Guards the skip offset, since (page - 1) * size must stay within int. With size 200,
             // any page above 10737418 is rejected before the query runs.

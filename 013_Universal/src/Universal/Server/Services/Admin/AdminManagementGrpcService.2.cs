@@ -33,7 +33,7 @@ public override async Task<ManagementPage> List(ManagementQuery request, ServerC
 await RequireAsync(request.Kind, "read", context);
 // The page size is limited to 1..200 before any model is loaded, so a single call can never map
 // more than 200 rows into the reply.
-if (request.PageIndex < 0 || request.PageSize is < 1 or > 200) throw AdminGrpc.Invalid("RequiredFields");
+if (request.PageIndex < 0 || request.PageSize is < 1 or > AdminGrpc.MaximumPageSize) throw AdminGrpc.Invalid("RequiredFields");
 var options = await CapabilitiesAsync(request.Kind, context);
 if (request.Kind == ManagementKind.AppTokens) return await ListAppTokensAsync(request, context, options);
 if (request.Kind == ManagementKind.Permissions) return await ListPermissionsAsync(request, context, options);
