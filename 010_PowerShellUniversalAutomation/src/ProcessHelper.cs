@@ -203,7 +203,7 @@ namespace PowerShellUniversal.Automation
                 processStartInfo.Domain,
                 password,
                 logonType,
-                0,
+                Native.LogonProvider.LOGON32_PROVIDER_DEFAULT,
                 ref passwordHandle
             );
 
