@@ -225,7 +225,7 @@ namespace Universal.Server.Pages.Intelligence
 
             if (!McpServerUrl.IsValid(Item.Url))
             {
-                return new System.ComponentModel.DataAnnotations.ValidationResult(Loc["McpServerUrlInvalid", 256]);
+                return new System.ComponentModel.DataAnnotations.ValidationResult(Loc["McpServerUrlInvalid", McpServerUrl.MaxLength]);
             }
 
             // URLs are compared through McpServerUrl.AreEqual rather than plain string equality,
