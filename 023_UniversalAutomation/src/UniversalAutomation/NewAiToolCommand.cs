@@ -85,7 +85,7 @@ namespace UniversalAutomation
         /// </para>
         /// </summary>
         [Parameter(Mandatory = false)]
-        public int DefaultMaxWaitTimeoutSeconds { get; set; } = 30;
+        public int DefaultMaxWaitTimeoutSeconds { get; set; } = AiTool.DefaultMaxWaitTimeoutSecondsValue;
 
         protected override void ProcessRecord()
         {

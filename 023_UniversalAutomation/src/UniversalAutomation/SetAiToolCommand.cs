@@ -100,7 +100,7 @@ namespace UniversalAutomation
             {
                 // Only reached when the parameter was bound; an explicit $null stores 30 instead
                 // of null.
-                item.DefaultMaxWaitTimeoutSeconds = DefaultMaxWaitTimeoutSeconds.GetValueOrDefault(30);
+                item.DefaultMaxWaitTimeoutSeconds = DefaultMaxWaitTimeoutSeconds.GetValueOrDefault(AiTool.DefaultMaxWaitTimeoutSecondsValue);
             }
 
             if(MyInvocation.BoundParameters.ContainsKey(nameof(Environment)))
