@@ -147,8 +147,7 @@ namespace UniversalDashboard
         {
             var terminalId = (long)Context.Items["terminalId"];
             var instance = _database.TerminalInstances.Where(m => m.Id == terminalId).FirstOrDefault();
-            var output = await _terminalManager.ExecuteCommandAsync(instance, command);
-            return output;
+            return await _terminalManager.ExecuteCommandAsync(instance, command);
         }
     }
 }

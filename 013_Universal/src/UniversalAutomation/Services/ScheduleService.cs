@@ -204,15 +204,13 @@ namespace UniversalAutomation.Services
       [Permission("automation.schedules", "read")]
       public async Task<Schedule> Get(LongRequest id)
       {
-         var schedule = await _database.GetTable<Schedule>().GetAsync(id);
-         return schedule;
+         return await _database.GetTable<Schedule>().GetAsync(id);
       }
 
       [Permission("automation.schedules", "read")]
       public async Task<IEnumerable<Schedule>> GetAll()
       {
-         var schedules = await _database.GetTable<Schedule>().GetAsync();
-         return schedules;
+         return await _database.GetTable<Schedule>().GetAsync();
       }
 
       /// <summary>

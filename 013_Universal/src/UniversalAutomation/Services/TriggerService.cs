@@ -78,15 +78,13 @@ namespace UniversalAutomation.Services
         [Permission("automation.triggers", "read")]
         public async Task<Trigger> Get(PowerShellUniversal.LongRequest id)
         {
-            var trigger = await _database.GetTable<Trigger>().GetAsync((long)id);
-            return trigger;
+            return await _database.GetTable<Trigger>().GetAsync((long)id);
         }
 
         [Permission("automation.triggers", "read")]
         public async Task<IEnumerable<Trigger>> GetAll()
         {
-            var trigger = await _database.GetTable<Trigger>().GetAsync();
-            return trigger;
+            return await _database.GetTable<Trigger>().GetAsync();
         }
     }
 }

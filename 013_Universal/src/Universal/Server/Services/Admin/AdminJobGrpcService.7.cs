@@ -52,8 +52,7 @@ internal sealed partial class AdminJobGrpcService : JobService.JobServiceBase
                 IsVariable = parameter.IsVariable
             }));
         }
-        var response = await RunJobAsync(job, rerun, context, false);
-        return response;
+        return await RunJobAsync(job, rerun, context, false);
     }
 
     private sealed record UploadGrant(long JobId, long ScriptId, string Name, string Identity);

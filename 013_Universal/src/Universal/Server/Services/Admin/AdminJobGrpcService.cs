@@ -37,8 +37,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
   {
     var job = await FindJobAsync(request.Id);
     await RequireRerunAsync(job, context);
-    var options = await GetJobRunOptionsAsync(job, context.CancellationToken);
-    return options;
+    return await GetJobRunOptionsAsync(job, context.CancellationToken);
   }
 
   private void AddParameterDescriptors(
@@ -135,8 +134,7 @@ internal sealed partial class AdminJobGrpcService : Daldevel.PowerShellUniversal
     context.CancellationToken.ThrowIfCancellationRequested();
     var job = await FindJobAsync(request.JobId);
     await RequireRerunAsync(job, context);
-    var response = await RunJobAsync(job, request, context);
-    return response;
+    return await RunJobAsync(job, request, context);
   }
 
   private async Task<Daldevel.PowerShellUniversal.Admin.V1.RerunJobResponse> RunJobAsync(

@@ -33,15 +33,13 @@ namespace Universal.Server.Services.Configuration
         [Permission("settings.deployments", "create")]
         public async Task<DeploymentContent> Generate(Deployment deployment)
         {
-            DeploymentContent content = await service.Generate(deployment);
-            return content;
+            return await service.Generate(deployment);
         }
 
         [Permission("settings.deployments", "read")]
         public async Task<IEnumerable<Deployment>> GetAsync()
         {
-            IEnumerable<Deployment> deployments = await service.GetAsync();
-            return deployments;
+            return await service.GetAsync();
         }
 
         [Permission("settings.deployments", "execute")]
