@@ -268,8 +268,7 @@ namespace PowerShellUniversal.Workflows
                     .Where(output => !string.IsNullOrWhiteSpace(output.Data))
                     .Select(output =>
                     {
-                        var deserialized = PSSerializer.Deserialize(output.Data);
-                        return deserialized;
+                        return PSSerializer.Deserialize(output.Data);
                     })
                     .ToList();
             }

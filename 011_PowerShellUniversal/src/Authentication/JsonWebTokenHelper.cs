@@ -101,8 +101,7 @@ public class JsonWebTokenHelper
         }
 
         // Return the SymmetricSecurityKey with the padded byte array
-        var key = new SymmetricSecurityKey(paddedKeyByteArray);
-        return key;
+        return new SymmetricSecurityKey(paddedKeyByteArray);
     }
 
     /// <summary>

@@ -225,8 +225,7 @@ function Get-ParameterMetadata {
                 }
 
                 // Only the first output object is returned; null when the command writes nothing.
-                var component = powerShell.Invoke().FirstOrDefault();
-                return component;
+                return powerShell.Invoke().FirstOrDefault();
             }
         }
 

@@ -103,8 +103,7 @@ namespace UniversalAutomation.Host
             // included.
             try
             {
-                var eventData = RehydrateUploadValue(ConvertJsonToken(JToken.Parse(value)));
-                return eventData;
+                return RehydrateUploadValue(ConvertJsonToken(JToken.Parse(value)));
             }
             catch (JsonReaderException)
             {

@@ -38,12 +38,11 @@ namespace PowerShellUniversal.Common
                 // Without a system zone, the zone gets one fixed offset, taken at the current instant,
                 // and no daylight-saving rules. A schedule built from it keeps that offset even after
                 // the region's clocks change.
-                var timeZone = TimeZoneInfo.CreateCustomTimeZone(
+                return TimeZoneInfo.CreateCustomTimeZone(
                 schedule.TimeZoneString,
                 TimeSpan.FromSeconds(dateTimeZone.GetUtcOffset(Instant.FromDateTimeUtc(DateTime.UtcNow)).Seconds),
                 schedule.TimeZoneString,
                 schedule.TimeZoneString);
-                return timeZone;
             }
             catch (Exception e)
             {

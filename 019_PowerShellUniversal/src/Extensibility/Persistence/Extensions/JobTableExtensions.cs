@@ -17,8 +17,7 @@ namespace PowerShellUniversal.Extensibility.Persistence.Extensions
 		{
 			return table.QuerySingleAsync(async m =>
 			{
-				var isRunning = await AnyAsync(m, x => x.Status == JobStatus.Running && x.ScheduleId == scheduleId);
-				return isRunning;
+				return await AnyAsync(m, x => x.Status == JobStatus.Running && x.ScheduleId == scheduleId);
 			});
 		}
 
