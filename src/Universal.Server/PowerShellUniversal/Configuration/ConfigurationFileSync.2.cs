@@ -405,7 +405,7 @@ namespace PowerShellUniversal.Configuration {
                         throw ModuleError("Layout");
                 }
 
-                await ImportModuleCoreAsync(Path.GetFileName(manifests[0]), true, cancellationToken).ConfigureAwait(false);
+                await ImportModuleCoreAsync(Path.Combine(manifests[0], Path.GetFileName(manifests[0]) + ".psd1"), true, cancellationToken).ConfigureAwait(false);
                 return true;
             }, cancellationToken).ConfigureAwait(false);
         }
