@@ -1,4 +1,6 @@
 using Daldevel.PowerShellUniversal.Admin.V1;
+using Google.Protobuf.WellKnownTypes;
+using Grpc.Core;
 using Microsoft.Extensions.DependencyInjection;
 using PowerShellUniversal.Platform;
 using Xunit;
@@ -47,5 +49,20 @@ public class ConsoleServiceTests
         var last = await console.ListUserTokensAsync(new UserTokensRequest { Page = 2, PageSize = 2 });
         Assert.Single(last.Tokens);
         Assert.Equal("", last.Page.ContinuationToken);
+    }
+
+    [Fact]
+    public async Task SavingUserSettingsWithAStaleRevisionIsRefusedAndKeepsTheNewerSettings()
+    {
+        await using var server = await AdminServer.StartAsync();
+        var console = new ConsoleService.ConsoleServiceClient(server.Channel(await server.GrantTokenAsync("admin", "Administrator")));
+        var read = await console.GetUserSettingsAsync(new UserSettingsRequest());
+
+        var saved = await console.SaveUserSettingsAsync(new SaveUserSettingsRequest { Settings = new UserSettingsSnapshot { PageSize = 50 }, ExpectedRevision = read.Revision, UpdateMask = new FieldMask { Paths = { "page_size" } } });
+        Assert.Equal(50, saved.PageSize);
+
+        var stale = await Assert.ThrowsAsync<RpcException>(async () => await console.SaveUserSettingsAsync(new SaveUserSettingsRequest { Settings = new UserSettingsSnapshot { PageSize = 10 }, ExpectedRevision = read.Revision, UpdateMask = new FieldMask { Paths = { "page_size" } } }));
+        Assert.Equal(StatusCode.Aborted, stale.StatusCode);
+        Assert.Equal(50, (await console.GetUserSettingsAsync(new UserSettingsRequest())).PageSize);
     }
 }

@@ -53,6 +53,13 @@ internal sealed partial class AdminConsoleGrpcService : ConsoleService.ConsoleSe
         var menu = fields.Contains("menu") ? ReadUserMenu(value.Menu) : null;
         await _identityService.UpdateIdentitySettingsAsync(identity.Id, current =>
         {
+            // The revision is compared inside the update, so a save based on settings that have
+            // changed since they were read is refused before anything is written.
+            if (UserSettingsRevision(current) != request.ExpectedRevision)
+            {
+                throw new RpcException(new Status(StatusCode.Aborted, "EditorConflict"));
+            }
+
             if (fields.Contains("app_code_by_default"))
             {
                 current.AppCodeByDefault = value.AppCodeByDefault;
