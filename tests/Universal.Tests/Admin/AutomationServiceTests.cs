@@ -30,4 +30,23 @@ public class AutomationServiceTests
         }));
         Assert.Equal(StatusCode.PermissionDenied, denied.StatusCode);
     }
+
+    [Fact]
+    public async Task AnAdministratorCreatesAndDeletesAScriptAndANewScriptStaysInTheRepository()
+    {
+        await using var server = await AdminServer.StartAsync();
+        var admin = new AutomationService.AutomationServiceClient(server.Channel(await server.GrantTokenAsync("admin", "Administrator")));
+        var created = await admin.SaveScriptAsync(new SaveScriptRequest { Script = new Script { Resource = new ResourceRef { Name = "Hello" }, Content = "'Hello'" } });
+        Assert.Equal("Hello.ps1", created.Resource.Name);
+
+        var refused = await Assert.ThrowsAsync<RpcException>(async () => await admin.SaveScriptAsync(new SaveScriptRequest
+        {
+            Script = new Script { Resource = new ResourceRef { Name = "../Other.ps1" }, Content = "'x'" }
+        }));
+        Assert.Equal(StatusCode.InvalidArgument, refused.StatusCode);
+        Assert.False(File.Exists(Path.Combine(server.Folder, "Other.ps1")));
+
+        var deleted = await admin.DeleteScriptAsync(new DeleteResourceRequest { Id = created.Resource.Id, ExpectedRevision = created.Resource.Revision });
+        Assert.True(deleted.Deleted);
+    }
 }

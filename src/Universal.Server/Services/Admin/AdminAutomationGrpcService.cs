@@ -308,7 +308,7 @@ internal sealed partial class AdminAutomationGrpcService : V1.AutomationService.
             model.Content = "# Script contents";
         }
 
-        if (existing is not null && !await ScriptPathResolver.TryResolveAsync(database, model))
+        if (!await ScriptPathResolver.TryResolveAsync(database, model))
         {
             throw AdminGrpc.Invalid("Script folder or file name is invalid.");
         }
@@ -356,7 +356,7 @@ internal sealed partial class AdminAutomationGrpcService : V1.AutomationService.
         var script = await scriptService.Get(new LongRequest(AdminGrpc.ParseId(request.Id, "id")));
         if (script is null) throw AdminGrpc.NotFound("Script");
         if (script.ReadOnly) throw new Grpc.Core.RpcException(new Grpc.Core.Status(Grpc.Core.StatusCode.PermissionDenied, "This script is read-only."));
-        CheckRevision(request.ExpectedRevision, script.CommitId);
+        CheckRevision(request.ExpectedRevision, Revision(script));
         await scriptService.DeleteAsync(script);
         return new V1.DeleteResourceResponse { Deleted = true };
     }
