@@ -19,13 +19,18 @@ namespace PowerShellUniversal
         /// <summary>
         /// Reads Log as a JSON array and writes each entry's Data followed by a newline.
         /// [{"Data":"a"},{"Data":"b"}] gives "a", newline, "b", newline. An entry without Data
-        /// still adds a blank line. The Json flag is not consulted. A null Log, or a Log that
-        /// parses to null, falls back to the type name.
+        /// still adds a blank line. A plain-text log (Json false) is returned as it is. A null Log,
+        /// or a Log that parses to null, falls back to the type name.
         /// </summary>
         public override string ToString()
         {
             if(Log is not null)
             {
+                if(!Json)
+                {
+                    return Log;
+                }
+
                 if(JsonConvert.DeserializeObject<JArray>(Log) is JArray array)
                 {
                     var logBuilder = new StringBuilder();

@@ -378,7 +378,7 @@ public class JobDispatcher
             });
         }
 
-        if (job.Status is JobStatus.Canceling or JobStatus.Canceled || response.Canceled)
+        if (job.Status is JobStatus.Canceling or JobStatus.Canceled || response.Canceled && job.Status != JobStatus.TimedOut)
             job.Status = JobStatus.Canceled;
         else if (job.Status != JobStatus.TimedOut && job.Status != JobStatus.Failed)
             job.Status = response.Success ? JobStatus.Completed : JobStatus.Failed;

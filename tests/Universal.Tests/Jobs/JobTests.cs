@@ -122,4 +122,10 @@ public class JobTests
         Assert.Equal(JobStatus.Failed, job.Status);
         Assert.Equal("The credential 'NoRunAs' can not be used for Run As support.", job.StatusDescription);
     }
+
+    [Fact]
+    public void APlainTextJobLogReadsAsItsText()
+    {
+        Assert.Equal("first line\nsecond line", new JobLog { Id = 1, Log = "first line\nsecond line" }.ToString());
+    }
 }

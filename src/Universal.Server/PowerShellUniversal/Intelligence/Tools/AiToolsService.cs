@@ -802,7 +802,7 @@ namespace PowerShellUniversal.Intelligence.Tools
         /// </summary>
         private static bool IsTerminalJobStatus(JobStatus status)
         {
-            return status is JobStatus.Completed or JobStatus.Failed or JobStatus.Canceled or JobStatus.SkippedTimeout or JobStatus.SkippedLimit;
+            return status is JobStatus.Completed or JobStatus.Warning or JobStatus.Error or JobStatus.Failed or JobStatus.Canceled or JobStatus.TimedOut or JobStatus.SkippedTimeout or JobStatus.SkippedLimit;
         }
 
         /// <summary>
