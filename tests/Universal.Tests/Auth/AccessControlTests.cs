@@ -1,5 +1,8 @@
 using System.Net.Http.Headers;
+using Microsoft.Extensions.DependencyInjection;
+using PowerShellUniversal;
 using Universal.Tests.Apis;
+using UniversalAutomation.Common;
 using Xunit;
 
 namespace Universal.Tests.Auth;
@@ -47,5 +50,20 @@ public class AccessControlTests
         var rules = await server.Client.GetStringAsync("/api/v1/accessControl");
         Assert.Contains("\"objectId\":\"a.ps1\",\"objectType\":0", rules);
         Assert.DoesNotContain("\"tag\":\"ops\"", rules);
+    }
+
+    /// <summary>
+    /// A user in both the Reader and the Execute role may run every script, as the Execute role
+    /// alone allows; Reader's read-only access takes none of it away.
+    /// </summary>
+    [Fact]
+    public async Task AUserInTheReaderAndExecuteRolesMayExecuteScripts()
+    {
+        await using var server = await ApiServer.StartAsync();
+        using var scope = server.App.Services.CreateScope();
+        var access = scope.ServiceProvider.GetRequiredService<IAccessControlService>();
+
+        Assert.Equal(AccessControlType.View, access.AllowedAccess(["Reader"], AccessControlObjectType.Script));
+        Assert.Equal(AccessControlType.Execute | AccessControlType.View, access.AllowedAccess(["Reader", "Execute"], AccessControlObjectType.Script));
     }
 }

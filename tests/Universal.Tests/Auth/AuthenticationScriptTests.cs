@@ -1,4 +1,6 @@
 using System.Net;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.Extensions.DependencyInjection;
 using Universal.Tests.Configuration;
 using Xunit;
 
@@ -24,5 +26,24 @@ public class AuthenticationScriptTests
         Assert.StartsWith("/login", (await SignIn("wrong")).Headers.Location.OriginalString);
         Assert.Equal("/admin", (await SignIn("letmein")).Headers.Location.OriginalString);
         Assert.Contains("\"username\":\"carol\"", await client.GetStringAsync("/api/v1/accessible"));
+    }
+
+    /// <summary>
+    /// The desktop edition (Mode Desktop) ignores the stored methods, so an OpenID Connect method in
+    /// authentication.ps1 registers no OpenIdConnect scheme there; another edition registers it.
+    /// </summary>
+    [Fact]
+    public async Task TheDesktopEditionRegistersNoStoredOpenIdConnectMethod()
+    {
+        var files = new Dictionary<string, string> { [".universal/authentication.ps1"] = "Set-PSUAuthenticationMethod -Type OpenIDConnect -Authority 'https://login.example' -ClientId 'psu' -CallbackPath '/auth/signin-oidc'\n" };
+        await using (var server = await ConfigurationServer.StartAsync(files))
+        {
+            Assert.NotNull(await server.App.Services.GetRequiredService<IAuthenticationSchemeProvider>().GetSchemeAsync("OpenIdConnect"));
+        }
+
+        await using (var desktop = await ConfigurationServer.StartAsync(files, "--Data:Mode=Desktop"))
+        {
+            Assert.Null(await desktop.App.Services.GetRequiredService<IAuthenticationSchemeProvider>().GetSchemeAsync("OpenIdConnect"));
+        }
     }
 }

@@ -225,7 +225,7 @@ namespace UniversalAutomation.Services
                 return AccessControlType.Create | AccessControlType.Delete | AccessControlType.Execute | AccessControlType.Read | AccessControlType.Update;
             }
 
-            if (roles.Any(m => m.Equals("Reader", StringComparison.OrdinalIgnoreCase)))
+            if (roles.Any(m => m.Equals("Reader", StringComparison.OrdinalIgnoreCase)) && !roles.Any(m => m.Equals("Execute", StringComparison.OrdinalIgnoreCase)))
             {
                 return AccessControlType.Read;
             }

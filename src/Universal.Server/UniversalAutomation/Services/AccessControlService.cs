@@ -267,8 +267,8 @@ namespace UniversalAutomation.Services
 
       public AccessControlType AllowedAccess(IEnumerable<string> roles, AccessControlObjectType accessControlObjectType)
       {
-          // Roles are checked in a fixed order, so the first match wins. A user holding both
-          // Reader and Execute gets only Read, because Reader is tested first.
+          // Roles are checked in a fixed order, so the first match wins. Reader alone gives only
+          // Read; a user who also holds Execute gets Execute and Read, as IsDefaultRole grants.
           if(roles.Any(m => m.Equals("Administrator", StringComparison.OrdinalIgnoreCase)))
           {
               return AccessControlType.Anonymous | AccessControlType.Edit | AccessControlType.Create | AccessControlType.Delete | AccessControlType.Execute | AccessControlType.View;
@@ -279,7 +279,7 @@ namespace UniversalAutomation.Services
               return AccessControlType.Anonymous | AccessControlType.Edit | AccessControlType.Create | AccessControlType.Delete | AccessControlType.Execute | AccessControlType.View;
           }
 
-          if(roles.Any(m => m.Equals("Reader", StringComparison.OrdinalIgnoreCase)))
+          if(roles.Any(m => m.Equals("Reader", StringComparison.OrdinalIgnoreCase)) && !roles.Any(m => m.Equals("Execute", StringComparison.OrdinalIgnoreCase)))
           {
               return AccessControlType.View;
           }

@@ -122,7 +122,7 @@ public class AuthenticationMethodsConfigurationScript :
         var proxy = scope.ServiceProvider.GetRequiredService<Universal.ISecurityProxy>();
         var pluginService = scope.ServiceProvider.GetRequiredService<IPluginService>();
 
-        var isDesktop = configurationService.GetSetting(ConfigurationSetting.Mode) == "desktop";
+        var isDesktop = configurationService.GetSetting(ConfigurationSetting.Mode) == "Desktop";
 
         // Always add the Deny scheme
         schemeProvider.TryAddScheme(new AuthenticationScheme("Deny", "Deny", typeof(DenyAuthHandler)));
