@@ -40,7 +40,7 @@ public class GrpcExecutionService : IExecutionService
             // Check Roles
 
             var foundRole = credential.Role.Where(m => m != null).Any(role =>
-                job.Roles.ToLower().Contains(role.ToLower()));
+                job.Roles.Split(',', StringSplitOptions.TrimEntries).Contains(role, StringComparer.OrdinalIgnoreCase));
 
             if (!foundRole)
             {

@@ -22,6 +22,7 @@ internal sealed class JobServer : IAsyncDisposable
     private static readonly ClientFactory ClientFactory = ClientFactory.Create(BinderConfiguration.Create(binder: new UniversalServiceBinder()));
     private readonly string _folder;
     private GrpcChannel _channel;
+    private readonly List<GrpcChannel> _otherChannels = new();
 
     private JobServer(string folder, WebApplication app)
     {
@@ -64,27 +65,36 @@ internal sealed class JobServer : IAsyncDisposable
     /// <summary>A gRPC client of the server's service, calling with an administrator's app token.</summary>
     public T Service<T>() where T : class
     {
-        if (_channel == null)
-        {
-            using var scope = App.Services.CreateScope();
-            var identity = Database.GetTable<Identity>().InsertAsync(new Identity { Name = "jobs-admin" }).GetAwaiter().GetResult();
-            var token = scope.ServiceProvider.GetRequiredService<IJwtGenerator>().Generate(identity, ["Administrator"], DateTime.UtcNow.AddDays(1));
-            token.Identity = identity;
-            scope.ServiceProvider.GetRequiredService<IAppTokenService>().Add(token);
-            // As the module's cmdlets call: gRPC-Web over HTTP/1.1.
-            _channel = GrpcChannel.ForAddress(App.Urls.Single(), new GrpcChannelOptions
-            {
-                HttpHandler = new GrpcWebHandler(GrpcWebMode.GrpcWeb, new HttpClientHandler()) { HttpVersion = System.Net.HttpVersion.Version11 },
-                Credentials = ChannelCredentials.Create(ChannelCredentials.Insecure, CallCredentials.FromInterceptor((_, metadata) =>
-                {
-                    metadata.Add("Authorization", "Bearer " + token.Token);
-                    return Task.CompletedTask;
-                })),
-                UnsafeUseInsecureChannelCallCredentials = true
-            });
-        }
-
+        _channel ??= CreateChannel("jobs-admin", "Administrator");
         return _channel.CreateGrpcService<T>(ClientFactory);
+    }
+
+    /// <summary>A gRPC client of the server's service, calling with the app token of another identity that has the given role.</summary>
+    public T Service<T>(string identityName, string role) where T : class
+    {
+        var channel = CreateChannel(identityName, role);
+        _otherChannels.Add(channel);
+        return channel.CreateGrpcService<T>(ClientFactory);
+    }
+
+    private GrpcChannel CreateChannel(string identityName, string role)
+    {
+        using var scope = App.Services.CreateScope();
+        var identity = Database.GetTable<Identity>().InsertAsync(new Identity { Name = identityName }).GetAwaiter().GetResult();
+        var token = scope.ServiceProvider.GetRequiredService<IJwtGenerator>().Generate(identity, [role], DateTime.UtcNow.AddDays(1));
+        token.Identity = identity;
+        scope.ServiceProvider.GetRequiredService<IAppTokenService>().Add(token);
+        // As the module's cmdlets call: gRPC-Web over HTTP/1.1.
+        return GrpcChannel.ForAddress(App.Urls.Single(), new GrpcChannelOptions
+        {
+            HttpHandler = new GrpcWebHandler(GrpcWebMode.GrpcWeb, new HttpClientHandler()) { HttpVersion = System.Net.HttpVersion.Version11 },
+            Credentials = ChannelCredentials.Create(ChannelCredentials.Insecure, CallCredentials.FromInterceptor((_, metadata) =>
+            {
+                metadata.Add("Authorization", "Bearer " + token.Token);
+                return Task.CompletedTask;
+            })),
+            UnsafeUseInsecureChannelCallCredentials = true
+        });
     }
 
     public async Task<Job> WaitAsync(long jobId, Func<Job, bool> done, int seconds = 60)
@@ -103,6 +113,7 @@ internal sealed class JobServer : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         _channel?.Dispose();
+        _otherChannels.ForEach(m => m.Dispose());
         await App.StopAsync();
         await App.DisposeAsync();
         try { Directory.Delete(_folder, true); } catch (IOException) { }

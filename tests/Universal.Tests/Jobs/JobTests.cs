@@ -122,4 +122,35 @@ public class JobTests
         Assert.Equal(JobStatus.Failed, job.Status);
         Assert.Equal("The credential 'NoRunAs' can not be used for Run As support.", job.StatusDescription);
     }
+
+    [Theory]
+    [InlineData("PowerShell 7")]
+    [InlineData("Lean")]
+    public async Task AJobIsRefusedACredentialForARoleWhoseNameOnlyContainsTheCredentialsRole(string environment)
+    {
+        await using var server = await JobServer.StartAsync(new[] { ("who.ps1", "'ran'") }, new[]
+        {
+            (".universal/scripts.ps1", "New-PSUScript -Name 'who.ps1' -Path 'who.ps1' -Credential 'AdminOnly'"),
+            (".universal/variables.ps1", "New-PSUVariable -Name 'AdminOnly' -Type 'PSCredential' -Vault 'Database' -Role 'Admin'"),
+            (".universal/environments.ps1", "New-PSUEnvironment -Name 'PowerShell 7' -Path 'pwsh'; New-PSUEnvironment -Name 'Lean' -Path 'pwsh' -Minimal")
+        });
+
+        var (job, _) = await InvokeAsync(server, "who.ps1", environment);
+
+        Assert.Equal(JobStatus.Failed, job.Status);
+        Assert.Equal("The credential 'AdminOnly' can not be used for the roles 'Administrator'.", job.StatusDescription);
+    }
+
+    [Fact]
+    public async Task RetryingAJobNeedsAccessToTheJobBeyondRunningScripts()
+    {
+        await using var server = await JobServer.StartAsync(("hello.ps1", "'hello'"));
+        var (first, _) = await InvokeAsync(server, "hello.ps1", "Integrated");
+        var jobCount = server.Database.GetTable<Job>().Get().Count();
+
+        var response = await server.Service<IJobInvokerServiceGrpc>("jobs-executor", "Execute").RetryJob(new RetryJobRequest { JobId = first.Id });
+
+        Assert.Equal(ResponseType.NotAuthorized, response.ResultType);
+        Assert.Equal(jobCount, server.Database.GetTable<Job>().Get().Count());
+    }
 }

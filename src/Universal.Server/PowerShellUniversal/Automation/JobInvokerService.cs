@@ -605,6 +605,16 @@ namespace PowerShellUniversal.Automation
             if (job == null)
                 return new InvokeScriptResponse { ResultType = ResponseType.NotFound };
 
+            // A caller needs read access to the job, as for its other operations by id, and create
+            // access to jobs, since the retry runs under the job's own identity and tokens. A retry
+            // the server starts itself has no caller and is not checked.
+            var caller = ResolveTrustedSecurityContext(new JobContext(), out _);
+            var permissionHandler = _serviceProvider.GetRequiredService<IPermissionHandler>();
+            bool IsAuthorized(string permission) => caller is not { Identity.Name: { } name, Permissions: { } granted } || permissionHandler.IsAuthorized(name, granted, permission);
+            if (!(string.IsNullOrWhiteSpace(job.ReadPermission) ? IsAuthorized("automation.jobs/read") || IsAuthorized($"automation.jobs.{job.Id}/read") : IsAuthorized(job.ReadPermission))
+                || !(IsAuthorized("automation.jobs/create") || IsAuthorized($"automation.jobs.{job.Id}/create")))
+                return new InvokeScriptResponse { ResultType = ResponseType.NotAuthorized };
+
             // The script may no longer exist. Its path then falls back to the original job's, its
             // read permission becomes null, and the commit id falls back to the original job's.
             var script = _database.Scripts.GetScript(job.ScriptFullPath);

@@ -38,9 +38,9 @@ public class MinimalExecutionService : IExecutionService, IDisposable
         if (credential?.DisableRunAsSupport == true)
             throw new Exception($"The credential '{credential.Name}' can not be used for Run As support.");
 
-        // Roles are compared as a case-insensitive substring of the job's role string, so a role
-        // name contained in a longer one also matches.
-        if (credential?.Role != null && job.Roles != null && !credential.Role.Any(role => job.Roles.ToLower().Contains(role.ToLower())))
+        // Roles are compared case-insensitively with each of the job's comma-separated roles, so a
+        // role name contained in a longer one does not match.
+        if (credential?.Role != null && job.Roles != null && !credential.Role.Any(role => job.Roles.Split(',', StringSplitOptions.TrimEntries).Contains(role, StringComparer.OrdinalIgnoreCase)))
             throw new Exception($"The credential '{credential.Name}' can not be used for the roles '{job.Roles}'.");
 
         List<Variable> variables = new List<Variable>();
@@ -157,8 +157,9 @@ public class MinimalExecutionService : IExecutionService, IDisposable
     {
         GC.SuppressFinalize(this);
 
-		// The process is given up to 2 seconds to exit before it is killed.
-		if (!this.jobProcessManager.WaitForExit(_jobProcess, 2000))
+		// The process is given up to 2 seconds to exit before it is killed. There is none when the
+		// job failed before it started.
+		if (_jobProcess != null && !this.jobProcessManager.WaitForExit(_jobProcess, 2000))
 		{
 			this.jobProcessManager.Kill(_jobProcess);
 		}

@@ -77,7 +77,7 @@ namespace PowerShellUniversal.Automation
                 // Check Roles
 
                 var foundRole = creds.Role.Where(m => m != null).Any(role =>
-                    job.Roles.ToLower().Contains(role.ToLower()));
+                    job.Roles.Split(',', StringSplitOptions.TrimEntries).Contains(role, StringComparer.OrdinalIgnoreCase));
 
                 if (!foundRole)
                 {

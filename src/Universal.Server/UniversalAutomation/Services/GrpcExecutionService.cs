@@ -63,12 +63,12 @@ namespace UniversalAutomation.Services
                 throw new Exception($"The credential '{credential.Name}' can not be used for Run As support.");
             }
 
-            // The check is a case-insensitive substring match against the role string, so a
-            // credential role "Admin" also passes for a job role "Administrator".
+            // The check compares case-insensitively with each of the job's comma-separated roles,
+            // so a credential role "Admin" does not pass for a job role "Administrator".
             if (credential?.Role != null && job.Roles != null)
             {
                 // The role of the credential has to be present in the Roles assigned to the identity.
-                if (!credential.Role.Where(m => m != null).Any(role => job.Roles.ToLower().Contains(role.ToLower())))
+                if (!credential.Role.Where(m => m != null).Any(role => job.Roles.Split(',', StringSplitOptions.TrimEntries).Contains(role, StringComparer.OrdinalIgnoreCase)))
                 {
                     throw new Exception($"The credential '{credential.Name}' can not be used for the roles '{job.Roles}'.");
                 }

@@ -39,11 +39,11 @@ public class MinimalExecutionService : IExecutionService, IDisposable
             throw new Exception($"The credential '{credential.Name}' can not be used for Run As support.");
         }
 
-        if (credential?.Role != null)
+        if (credential?.Role != null && job.Roles != null)
         {
-            // A substring match, case-insensitive: a credential role passes if it appears anywhere
-            // in the job's role string, so "admin" also matches "administrators".
-            if (!credential.Role.Any(role => job.Roles.ToLower().Contains(role.ToLower())))
+            // A whole-name match, case-insensitive: a credential role passes if it is one of the
+            // job's comma-separated roles, so "admin" does not match "administrators".
+            if (!credential.Role.Any(role => job.Roles.Split(',', StringSplitOptions.TrimEntries).Contains(role, StringComparer.OrdinalIgnoreCase)))
             {
                 throw new Exception($"The credential '{credential.Name}' can not be used for the roles '{job.Roles}'.");
             }
