@@ -46,7 +46,7 @@ public class McpServerTests
         using (var scope = server.App.Services.CreateScope())
         {
             var scripts = scope.ServiceProvider.GetRequiredService<IModelService<Script>>();
-            await scripts.CreateAsync(new Script { Name = "slow.ps1", FullPath = "slow.ps1", Content = "'started'\n[System.Threading.Thread]::Sleep(20000)\n", TimeOut = 0.02 });
+            await scripts.CreateAsync(new Script { Name = "slow.ps1", FullPath = "slow.ps1", Content = "'started'\nStart-Sleep -Seconds 20\n", TimeOut = 0.02 });
             await scripts.CreateAsync(new Script { Name = "warn.ps1", FullPath = "warn.ps1", Content = "Write-Warning 'careful'\n'done'\n" });
         }
         var database = server.App.Services.GetRequiredService<IDatabase>();
