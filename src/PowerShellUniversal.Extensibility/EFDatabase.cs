@@ -177,13 +177,13 @@ public abstract partial class EFDatabase<T> : DatabaseBase where T : PSUDataCont
         }
 
         // Entity types that share their table with types not being cleared; only their own rows
-        // can be deleted.
+        // can be deleted. Owned types stored in the table go with their owner's rows.
         var partial = new HashSet<IEntityType>();
 
         foreach (var entity in selected)
         {
             var cotenants = model.GetEntityTypes()
-                .Where(other => other.GetTableName() == entity.GetTableName() && other.GetSchema() == entity.GetSchema());
+                .Where(other => !other.IsOwned() && other.GetTableName() == entity.GetTableName() && other.GetSchema() == entity.GetSchema());
 
             if (cotenants.All(selected.Contains))
             {

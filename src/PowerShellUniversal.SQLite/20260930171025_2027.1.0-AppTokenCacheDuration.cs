@@ -4,10 +4,11 @@ using PowerShellUniversal;
 
 #nullable disable
 
-/// <inheritdoc />
-[DbContext(typeof(PsuDbContext))]
-[Migration("20260930171025_2027.1.0-AppTokenCacheDuration")]
-public partial class AppTokenCacheDuration : Migration
+namespace PowerShellUniversal.SQLite.Migrations
 {
+    /// <inheritdoc />
+    public partial class AppTokenCacheDuration : Migration
+    {
 
+    }
 }
