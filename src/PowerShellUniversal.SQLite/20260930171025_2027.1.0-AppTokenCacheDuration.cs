@@ -4,11 +4,10 @@ using PowerShellUniversal;
 
 #nullable disable
 
-namespace PowerShellUniversal.SQLite.Migrations
+/// <inheritdoc />
+[DbContext(typeof(PsuDbContext))]
+[Migration("20260930171025_2027.1.0-AppTokenCacheDuration")]
+public partial class AppTokenCacheDuration : Migration
 {
-    /// <inheritdoc />
-    public partial class AppTokenCacheDuration : Migration
-    {
 
-    }
 }
