@@ -72,7 +72,7 @@ namespace PowerShellUniversal
 
         public async ValueTask<IEnumerable<ExecutionEnvironment>> GetEnvironments() => await Get<ExecutionEnvironment>("environment");
 
-        public async ValueTask<Response<Folder>> GetFolderById(LongRequest id) => new Response<Folder>(await Get<Folder>("folder", id));
+        public async ValueTask<Response<Folder>> GetFolderById(LongRequest id) => new Response<Folder>(await Get<Folder>("folder", id.Value));
 
         /// <summary>
         /// Looks a folder up by its path under folder/path, with the path appended as one escaped

@@ -240,12 +240,11 @@ namespace UniversalAutomation
                         }
                         else if (type.Equals("System.Management.Automation.SwitchParameter", StringComparison.OrdinalIgnoreCase))
                         {
-                            // Any switch named in the table is stored as true, even if its value
-                            // was $false.
+                            // A switch is stored as the truth of its value, so $false stays false.
                             scheduleParameters.Add(new ScheduleParameter()
                             {
                                 Name = boundParameterName,
-                                Value = PSSerializer.Serialize(true),
+                                Value = PSSerializer.Serialize(LanguagePrimitives.IsTrue(boundParameterValue)),
                                 Type = type
                             });
                         }

@@ -37,6 +37,20 @@ public class LiveModuleScheduleTests
     }
 
     [Fact]
+    public async Task ASwitchGivenFalseInTheParametersTableStaysFalse()
+    {
+        var (server, shell) = await ConnectAsync();
+        await using (server)
+        using (shell)
+        {
+            Run(shell, "New-PSUScript -Name sw.ps1 -ScriptBlock { param([switch]$Sw) \"Sw=$Sw\" } | Out-Null; $id = (New-PSUSchedule -Script sw.ps1 -Cron '0 5 * * *' -Parameters @{ Sw = $false }).Id");
+            Assert.Contains("<B>false</B>", (string)Run(shell, "(Get-PSUSchedule -Id $id).Parameters.Value").Single());
+            Run(shell, "Set-PSUSchedule -Id $id -Parameters @{ Sw = $true }; Set-PSUSchedule -Id $id -Parameters @{ Sw = $false }");
+            Assert.Contains("<B>false</B>", (string)Run(shell, "(Get-PSUSchedule -Id $id).Parameters.Value").Single());
+        }
+    }
+
+    [Fact]
     public async Task AScheduleForAWorkflowThatDoesNotExistIsRefused()
     {
         var (server, shell) = await ConnectAsync();

@@ -61,11 +61,11 @@ internal static class ScheduleParameterBuilder
                 }
                 else if (type.Equals(typeof(System.Management.Automation.SwitchParameter).FullName, StringComparison.OrdinalIgnoreCase))
                 {
-                    // A bound switch is always stored as true, whatever value was passed.
+                    // A switch is stored as the truth of its value, so $false stays false.
                     scheduleParameters.Add(new ScheduleParameter
                     {
                         Name = boundParameterName,
-                        Value = System.Management.Automation.PSSerializer.Serialize(true),
+                        Value = System.Management.Automation.PSSerializer.Serialize(System.Management.Automation.LanguagePrimitives.IsTrue(value)),
                         Type = type
                     });
                 }
