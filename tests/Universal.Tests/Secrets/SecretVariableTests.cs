@@ -64,6 +64,18 @@ public class SecretVariableTests
     }
 
     [Fact]
+    public async Task AVaultedArrayListIsWrittenToTheVault()
+    {
+        await using var server = await ConfigurationServer.StartAsync(Repository);
+        await server.App.Services.GetRequiredService<IComputerService>().GetThisComputerAsync();
+
+        await server.App.Services.GetRequiredService<IModelService<Variable>>().CreateAsync(new ModelOperationContext<Variable>(new Variable { Name = "Colors", Type = "System.Collections.ArrayList", Value = "[\"red\",\"blue\"]", Vault = "Database" }) { Serialize = true });
+
+        var stored = server.App.Services.GetRequiredService<ISecretManagerService>().GetSecret<object>("Database", "Colors");
+        Assert.Equal(new object[] { "red", "blue" }, ((stored as System.Management.Automation.PSObject)?.BaseObject as System.Collections.ArrayList)?.ToArray());
+    }
+
+    [Fact]
     public async Task TheCliReadsTheSecretsTheServerEncrypts()
     {
         await using var server = await ConfigurationServer.StartAsync(Repository);

@@ -202,7 +202,7 @@ namespace PowerShellUniversal.Configuration {
                     }
 
                     var destinationAfter = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var path in destinationFiles.Select(file => copy || file.Path != destination ? destination + file.Path[source.Length..] : file.Path)) {
+                    foreach (var path in destinationFiles.Select(file => copy || file.Path != destination ? destination + file.Path[destination.Length..] : file.Path)) {
                         var current = await database.GetTable<ConfigurationFile>().FirstOrDefaultAsync(file => file.Path == path);
                         destinationAfter[path] = current == null ? null : ConfigurationChangeHash.ComputeSha(current.Content);
                     }
@@ -215,7 +215,7 @@ namespace PowerShellUniversal.Configuration {
                     }
                 }
                 catch {
-                    foreach (var createdPath in destinationFiles.Select(file => copy || file.Path != destination ? destination + file.Path[source.Length..] : file.Path).Except(sourceFiles.Select(file => file.Path), StringComparer.OrdinalIgnoreCase)) {
+                    foreach (var createdPath in destinationFiles.Select(file => copy || file.Path != destination ? destination + file.Path[destination.Length..] : file.Path).Except(sourceFiles.Select(file => file.Path), StringComparer.OrdinalIgnoreCase)) {
                         database.Delete(await database.GetTable<ConfigurationFile>().FirstOrDefaultAsync(file => file.Path == createdPath));
                     }
 
@@ -249,7 +249,7 @@ namespace PowerShellUniversal.Configuration {
                             await ConfigurationManifest.MoveAsync(_configurationService.RepositoryDirectory, path, rollback,
                                 new[] { (path, ConfigurationType(path), (string)null) }, false, cancellationToken);
                             await ConfigurationManifest.MoveAsync(_configurationService.RepositoryDirectory, rollback, path,
-                                new[] { (path, ConfigurationType(path), destinationExpected[path]) }, false, cancellationToken);
+                                new[] { (path, ConfigurationType(path), destinationExpected[path]) }, true, cancellationToken);
                             deleteDescriptors.Add((path, ConfigurationType(path), destinationExpected[path]));
                         }
 

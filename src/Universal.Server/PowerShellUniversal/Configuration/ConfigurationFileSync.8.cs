@@ -199,7 +199,6 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
                 foreach (var asset in assetCopies) if (_assetHasher.Hash(asset.asset.Bytes!) != asset.Hash) throw new InvalidOperationException("Imported file hash does not match stored content.");
                 return true;
             }
-            await database.GetTable<ConfigurationFile>().DeleteRangeAsync(assets.Where(asset => ModuleType(asset.Path, ModulePackages) == null));
             Directory.CreateDirectory(destinationFull);
             foreach (var textCopy in textCopies)
             {
@@ -223,9 +222,7 @@ public partial class ConfigurationFileSync : IConfigurationFileSync
                     continue;
                 }
                 File.WriteAllBytes(asset.Destination, asset.Bytes!);
-                asset.asset.Path = asset.Destination;
-                asset.asset.Bytes = null;
-                await database.GetTable<ConfigurationFile>().UpdateAsync(asset.asset);
+                await database.GetTable<ConfigurationFile>().InsertAsync(new ConfigurationFile { Path = asset.Destination });
             }
             await SynchronizeAsync(cancellationToken);
             foreach (var textCopy in textCopies)

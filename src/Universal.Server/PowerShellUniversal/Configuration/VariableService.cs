@@ -126,7 +126,7 @@ namespace PowerShellUniversal.Configuration
             if (string.IsNullOrEmpty(variable.Vault))
                 return;
 
-            if (variable.Type == "System.String" && !string.IsNullOrEmpty(variable.Value))
+            if (variable.Type != "PSCredential" && !string.IsNullOrEmpty(variable.Value))
             {
                 if (!secretManagerService.SetSecret(variable.Name, variable.Value, variable.Vault)) {
                     throw new Exception($"Failed to set variable in secret management.");

@@ -139,7 +139,7 @@ namespace UniversalAutomation.Services
 
         /// <summary>
         /// Moves the value into the vault named by Vault and strips it from the model. Only
-        /// non-empty System.String values and PSCredentials with both a user name and a password
+        /// non-empty values of types other than PSCredential, and PSCredentials with both a user name and a password,
         /// are stored. Throws when the secret manager reports failure, and nothing has been
         /// inserted or updated at that point.
         /// </summary>
@@ -150,7 +150,7 @@ namespace UniversalAutomation.Services
                 return;
             }
 
-            if (variable.Type == "System.String" && !string.IsNullOrEmpty(variable.Value))
+            if (variable.Type != "PSCredential" && !string.IsNullOrEmpty(variable.Value))
             {
                 if (!secretManagerService.SetSecret(variable.Name, variable.Value, variable.Vault))
                 {
