@@ -33,16 +33,16 @@ namespace PowerShellUniversal
         public string SourceModuleBase { get; set; }
 
         /// <summary>
-        /// The Role, ObjectId and Tag comparisons ignore case, and a null on the other object never
-        /// matches, even when both sides are null. Id and ReadOnly are left out.
+        /// The Role, ObjectId and Tag comparisons ignore case, and two nulls match. Id and ReadOnly
+        /// are left out.
         /// </summary>
         public override bool Equals(object obj)
         {
             if (obj is AccessControl acl)
             {
-                return acl.Role?.Equals(Role, StringComparison.OrdinalIgnoreCase) == true &&
-                    acl.ObjectId?.Equals(ObjectId, StringComparison.OrdinalIgnoreCase) == true &&
-                    acl.Tag?.Equals(Tag, StringComparison.OrdinalIgnoreCase) == true &&
+                return string.Equals(acl.Role, Role, StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(acl.ObjectId, ObjectId, StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(acl.Tag, Tag, StringComparison.OrdinalIgnoreCase) &&
                     acl.ObjectType == ObjectType &&
                     acl.Type == Type;
             }

@@ -50,6 +50,19 @@ public class EndpointTests
     }
 
     [Fact]
+    public async Task EndpointsJsonTagsAnOperationWhoseTagHasNoRecord()
+    {
+        await using var server = await ApiServer.StartAsync((".universal/endpoints.ps1", "New-PSUEndpoint -Url '/tagged' -Method 'GET' -Tag 'orphan' -Endpoint { 'tagged' }"));
+
+        var request = new HttpRequestMessage(HttpMethod.Get, "/endpoints.json");
+        request.Headers.Authorization = new("Bearer", server.GrantToken("reader", "Administrator"));
+        var document = System.Text.Json.JsonDocument.Parse(await (await server.Client.SendAsync(request)).Content.ReadAsStringAsync());
+        var operation = document.RootElement.GetProperty("paths").GetProperty("/tagged").GetProperty("get");
+        Assert.True(operation.TryGetProperty("tags", out var tags));
+        Assert.Equal("orphan", Assert.Single(tags.EnumerateArray()).GetString());
+    }
+
+    [Fact]
     public async Task DocumentationOfTheConfigurationServesTheEndpointsThatNameIt()
     {
         await using var server = await ApiServer.StartAsync(

@@ -53,6 +53,26 @@ public class AccessControlTests
     }
 
     /// <summary>
+    /// Rules without a tag keep their ids when the file is read back, so the id the list gave
+    /// a rule still deletes it after another rule was deleted.
+    /// </summary>
+    [Fact]
+    public async Task ARuleWithoutATagIsDeletedByItsListedIdAfterAnotherRuleIsDeleted()
+    {
+        await using var server = await ApiServer.StartAsync((".universal/accessControls.ps1", """
+            New-PSUAccessControl -Role 'Ops' -ObjectId 'a.ps1' -ObjectType Script -Type Execute
+            New-PSUAccessControl -Role 'Ops' -ObjectId 'b.ps1' -ObjectType Script -Type Execute
+            """));
+        server.Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", server.GrantToken("admin", "Administrator"));
+        var ids = System.Text.Json.JsonDocument.Parse(await server.Client.GetStringAsync("/api/v1/accessControl")).RootElement.EnumerateArray()
+            .ToDictionary(m => m.GetProperty("objectId").GetString()!, m => m.GetProperty("id").GetInt64());
+
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await server.Client.DeleteAsync($"/api/v1/accessControl/{ids["a.ps1"]}")).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await server.Client.DeleteAsync($"/api/v1/accessControl/{ids["b.ps1"]}")).StatusCode);
+        Assert.Equal("[]", await server.Client.GetStringAsync("/api/v1/accessControl"));
+    }
+
+    /// <summary>
     /// A user in both the Reader and the Execute role may run every script, as the Execute role
     /// alone allows; Reader's read-only access takes none of it away.
     /// </summary>

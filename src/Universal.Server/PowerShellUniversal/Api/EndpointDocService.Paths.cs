@@ -157,16 +157,14 @@ public partial class EndpointDocService : IEndpointDocService
                                         {
                                             var tagObject = _database.GetTable<Tag>().FirstOrDefault(m => m.Name == tag);
 
-                                            if (tagObject is null)
+                                            if (tagObject is not null)
                                             {
-                                                continue;
+                                                document.Tags.Add(new OpenApiTag()
+                                                {
+                                                    Name = tagObject.Name,
+                                                    Description = tagObject.Description
+                                                });
                                             }
-
-                                            document.Tags.Add(new OpenApiTag()
-                                            {
-                                                Name = tagObject.Name,
-                                                Description = tagObject.Description
-                                            });
                                         }
 
                                         operation.Tags.Add(new OpenApiTag()

@@ -39,9 +39,7 @@ namespace PowerShellUniversal.Windows
                     };
                 }
 
-                // A domain that answers but has no match returns null without trying the machine,
-                // so local groups are found only when the domain lookup throws.
-                return null;
+                // A domain that answers but has no match drops to the machine search below.
             }
             catch
             {
