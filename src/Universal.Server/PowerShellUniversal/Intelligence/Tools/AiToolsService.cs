@@ -798,11 +798,11 @@ namespace PowerShellUniversal.Intelligence.Tools
         }
 
         /// <summary>
-        /// A job with one of these statuses has stopped, so its output is final.
+        /// A finished job has stopped, so its output is final.
         /// </summary>
         private static bool IsTerminalJobStatus(JobStatus status)
         {
-            return status is JobStatus.Completed or JobStatus.Warning or JobStatus.Error or JobStatus.Failed or JobStatus.Canceled or JobStatus.TimedOut or JobStatus.SkippedTimeout or JobStatus.SkippedLimit;
+            return status.IsFinished();
         }
 
         /// <summary>
